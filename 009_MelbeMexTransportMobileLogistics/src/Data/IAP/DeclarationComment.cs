@@ -1,0 +1,12 @@
+using SQLite;
+using MelbeMex.Transport.Mobile.Logistics.Utility;
+
+namespace MelbeMex.Transport.Mobile.Logistics.Data.IAP
+{
+    public class DeclarationComment : Declaration
+    {
+        public int CommentCode { get; set; }
+        public string CommentDescription { get; set; }
+        public string Comment { get; set; }
+    }
+}
