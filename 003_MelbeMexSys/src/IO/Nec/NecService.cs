@@ -4,7 +4,6 @@ using System.Xml;
 using MelbeMex.Sys.Comms;
 using MelbeMex.Sys.Config;
 using MelbeMex.Sys.CustomStrings;
-using MelbeMex.Sys.Errors;
 using MelbeMex.Sys.IO.Serial;
 using MelbeMex.Sys.Loader;
 using MelbeMex.Sys.Services;
