@@ -1460,6 +1460,15 @@ namespace MelbeMex.Transport.Mobile.Swift {
             
             private Drawable() {
             }
+            
+            // aapt resource value: 0x7F0200EA
+            public const int Refresh = 2130837738;
+            
+            // aapt resource value: 0x7F0200EB
+            public const int Settings = 2130837739;
+            
+            // aapt resource value: 0x7F0200EC
+            public const int tracking = 2130837740;
         }
         
         public class Id {
@@ -2099,6 +2108,12 @@ namespace MelbeMex.Transport.Mobile.Swift {
             
             private Id() {
             }
+            
+            // aapt resource value: 0x7F0B0274
+            public const int profilesListView = 2131427956;
+            
+            // aapt resource value: 0x7F0B0275
+            public const int menu_aboutTaskScreen = 2131427957;
         }
         
         public class Raw {
@@ -2263,6 +2278,9 @@ namespace MelbeMex.Transport.Mobile.Swift {
             
             private Layout() {
             }
+            
+            // aapt resource value: 0x7F03008D
+            public const int ProfileRow = 2130903181;
         }
         
         public class Animation {
@@ -2305,6 +2323,9 @@ namespace MelbeMex.Transport.Mobile.Swift {
             
             private Menu() {
             }
+            
+            // aapt resource value: 0x7F0A0006
+            public const int ProfilesMenu = 2131361798;
         }
         
         public class String {
