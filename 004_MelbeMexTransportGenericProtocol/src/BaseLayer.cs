@@ -16,6 +16,12 @@ namespace MelbeMex.Transport.GenericProtocol
 		private int _version;		  // version of the packet
 		private byte[] _data;		  // a reference to the data that was contained in the packet
 
+		/// <summary>
+		/// Delimiters of strings that carry no length limit and of forwarded message strings: the default one (18).
+		/// </summary>
+		public const byte NO_MAX_LENGTH = 18;
+		public const byte MessageForwardStringOptions = 18;
+
 		public abstract byte[] GetBytes();
 		public abstract int Decode(byte[] payload);
 

@@ -126,7 +126,9 @@ namespace MelbeMex.Transport.GenericProtocol
 		/// <summary>
 		/// Declared without a value, so this is 5.
 		/// </summary>
-		Unknown			
+		Unknown,			
+		MCC_INTERNODE_ACK = Ack,
+		MCC_INTERNODE_DATA = Data,
 	};					
 
 	public enum HardwareType : int
@@ -173,6 +175,26 @@ namespace MelbeMex.Transport.GenericProtocol
 		ShellAPI = 24,
 		PC = 25,
 		Talon = 26,
+		Generic = 27,
+		SmartManagerData = 28,
+		SwiftPal = 29,
+		Android = 30,
+		XAmarinAndroid = 31,
+		XamarinDevice = 32,
+		AndroidE70 = 33,
+		DriverMate = 34,
+		NautizCs4 = 35,
+		FMS3G = 36,
+		Flailer2 = 37,
+		GT55 = 38,
+		Kenwood_Hand_Held = 39,
+		NextGen = 40,
+		T3C1207C50 = 41,
+		ThreeSixT = 42,
+		UIC = 43,
+		Xelio_2 = 44,
+		ZebraTC70 = 45,
+		ZebraTC70Mass = 46,
 	};
 
 	public enum SegmentTypes : int
@@ -224,6 +246,12 @@ namespace MelbeMex.Transport.GenericProtocol
 		OrdinaryBreak = 0x00,  // set when driver requests an ordinary driver break, 
 		NonDrivingWork = 0x01,  // special change to the 6 and quarter hour rule
 		Driving = 0x02,  // special change to the 6 and quarter hour rule
+		BreakOrLocalWork = 0x04,
+		CurrentClockAdjustmentNonDriving = 0x08,
+		Lunch = 0x10,
+		Work = 0x20,
+		Break = OrdinaryBreak,
+		Drive = Driving,
 	};
 
 	[Flags]
@@ -239,6 +267,12 @@ namespace MelbeMex.Transport.GenericProtocol
 		ShortRest = 0x03,
 		Rest = 0x04,
 		NonDrivingWork = 0x05,
+		WorkFatigueWorkType = 0x06,
+		RestBreakPndFatigueWorkType = 0x07,
+		OtherWorkInProgress = 0x08,
+		WaitingWorkAfterLoading = 0x09,
+		WaitingWorkBeforeLoading = 0x0A,
+		DrivingFatigueWorkType = Driving,
 	};
 
 	[Flags]
@@ -249,7 +283,9 @@ namespace MelbeMex.Transport.GenericProtocol
 		/// This is zero, so it is also the default value of an unset field of this type.
 		/// </summary>
 		MissedStartBreak = 0x0,
-		BreakFinishedEarly = 0x01
+		BreakFinishedEarly = 0x01,
+		Missed = MissedStartBreak,
+		BreakEnd = BreakFinishedEarly,
 	};
 
 	/// <summary>
@@ -264,7 +300,7 @@ namespace MelbeMex.Transport.GenericProtocol
 		/// <param name="unitId">The unit id.</param>
 		/// <param name="data">The data.</param>
 		/// <returns>encrypted data</returns>
-		[Obsolete("Not used, do not use.", true)]
+		[Obsolete("Not used, do not use.", false)]
 		byte[] EncryptData(int unitId, byte[] data);
 
 		/// <summary>

@@ -14,6 +14,9 @@ namespace MelbeMex.Transport.GenericProtocol.Downloads
         Talon = 0x07,
         Swift = 0x08,
         Talon3rdPartyApp = 0x09,
+        DriverConfig = 0x0A,
+        TalonSCube2DI = 0x0B,
+        TalonIII = 0x0C,
     }
 
     /// <summary>

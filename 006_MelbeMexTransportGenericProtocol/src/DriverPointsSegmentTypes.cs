@@ -17,5 +17,10 @@ namespace MelbeMex.Transport.GenericProtocol.DriverPoints
         , SendGraphs = 20
         , SendGraphData = 21
         , SendVehicleRuleGroupWithVersion = 22
+        , SendDriverCurrentScoreSegmentId = SendDriverCurrentScore
+        , SendVehicleRuleGroupSegmentId = SendVehicleRuleGroup
+        , SendDriverHistorySegmentId = SendDriverHistory
+        , SendGraphsSegmentId = SendGraphs
+        , SendVehicleRuleGroupWithVersionSegmentSegmentId = SendVehicleRuleGroupWithVersion
     }
 }

@@ -11,7 +11,8 @@ namespace MelbeMex.Transport.GenericProtocol.DriverPoints
         Unknown = 0,
         Driver = 1,
         Fleet = 2,
-        Level = 3
+        Level = 3,
+        Day = 4,
     }
 
     /// <summary>

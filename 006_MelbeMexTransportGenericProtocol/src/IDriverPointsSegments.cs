@@ -6,6 +6,7 @@ using System.Text;
 
 namespace MelbeMex.Transport.GenericProtocol.DriverPoints
 {
+#if false
     /// <summary>
     /// Each member's value is the segment Type byte on the wire, so renumbering breaks decoding by
     /// the other side. Requests run 1 to 5; each reply is a request value plus 16, where one
@@ -23,6 +24,7 @@ namespace MelbeMex.Transport.GenericProtocol.DriverPoints
         SendDriverHistory = 19,
         SendGraphData = 21
     }
+#endif // duplicate of DriverPointsSegmentTypes.cs
 
     /// <summary>
     /// Request for a driver's current score: three 4-byte integers (fleet, vehicle, driver), 12
@@ -802,6 +804,7 @@ namespace MelbeMex.Transport.GenericProtocol.DriverPoints
         }
     }
 
+#if false
     /// <summary>
     /// A series in a graph, with its display colour and label type.
     /// </summary>
@@ -823,6 +826,7 @@ namespace MelbeMex.Transport.GenericProtocol.DriverPoints
             _labelType = labelType;
         }
     }
+#endif // duplicate of DataLabel in Graphs.cs
 
     /// <summary>
     /// Reply with graph data for one label: a start time, then the data points.

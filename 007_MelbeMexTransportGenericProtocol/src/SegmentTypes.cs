@@ -61,6 +61,8 @@ namespace MelbeMex.Transport.GenericProtocol.Fatigue
 		/// <summary>
 		/// Non Stationary Rest
 		/// </summary>
-		NonStationaryRest = 0x07
+		NonStationaryRest = 0x07,
+		DualDrivers = TwoUp,
+		NonDrivingWork = NonDringWork,
 	}
 }

@@ -75,7 +75,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 		[Description("Break Missed")]
 		BreakMissed,
 		[Description("Break Finished Early")]
-		BreakFinishedEarly
+		BreakFinishedEarly,
+		[Description("Defect Note")]
+		AddDefectNote = DefectNote,
+		[Description("Defect Note")]
+		Defect_AddNote = DefectNote,
+		[Description("Defect Raised")]
+		Defect_UnitCreatedNewDefect = DefectRaised,
+		[Description("Incident Raised")]
+		IncidentCreated = IncidentRaised,
 	}
 
 	/// <summary>

@@ -33,7 +33,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.DefectReport
 		/// </summary>
 		[Description("Decommission Vehicle")]
 		[Obsolete]
-		DecommissionVehicle = 4
+		DecommissionVehicle = 4,
+		Undecided = 8,
 	}
 
 	/// <summary>
@@ -60,7 +61,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.DefectReport
 		/// <summary>
 		/// Defect has been closed for here is no further action.
 		/// </summary>
-		Closed
+		Closed,
+		Open,
 	}
 
 	#endregion
@@ -89,6 +91,16 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.DefectReport
 		/// <summary>
 		/// Not applicable
 		/// </summary>
-		N_A
+		N_A,
+		Initial = None,
+		NotInspected = None,
+		Unchecked = None,
+		Pass = Yes,
+		Okay = Yes,
+		Fail = No,
+		Failed = No,
+		Defect = No,
+		NA = N_A,
+		NotAchecked = N_A,
 	}
 }

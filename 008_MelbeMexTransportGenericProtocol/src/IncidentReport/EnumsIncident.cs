@@ -18,7 +18,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.IncidentReport
 		/// <summary>
 		/// Assets e.g. MobileTemperature Sensor/Bin.
 		/// </summary>
-		Asset
+		Asset,
+		Equipment,
 	}
 
 	/// <summary>
@@ -34,6 +35,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.IncidentReport
 		/// <summary>
 		/// Incident has been closed.
 		/// </summary>
-		Closed
+		Closed,
+		Unconfirmed,
 	}
 }

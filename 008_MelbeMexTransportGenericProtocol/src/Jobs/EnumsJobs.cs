@@ -17,7 +17,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		SendOnArrival		= 0x2,
 
-		SendOnCompletation	= 0x4
+		SendOnCompletation	= 0x4,
+		AtDistanceWord = SendAtDistance,
+		AtLocationWord = SendOnArrival,
+		LegCompleteEMail = SendOnCompletation,
 	}
 
 	/// <summary>
@@ -134,7 +137,23 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// MT-12416: All of the legs in the job has been 'completed' by the device and is pending job valiadations, 
 		/// see WhileJobIsVerifyingJobCompletation()
 		/// </summary>
-		AllLegsCompleted
+		AllLegsCompleted,
+		Active,
+		ToDo,
+		PendingAccept,
+		ReadyForWork,
+		ClearedToLoad,
+		OnSite,
+		AwaitingConfirmation,
+		FurtherAction,
+		Incomplete,
+		Finished,
+		CompletedSuccesfully,
+		CompletedOfflineDriver,
+		CompletedUnloadingAtSystemRequest,
+		Deleted,
+		Completed = Complete,
+		EnRoute = OnRoute,
 	}
 
 	/// <summary>
@@ -175,7 +194,46 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// <summary>
 		/// Leg's driver has left the complete.
 		/// </summary>
-		LeftSite
+		LeftSite,
+		Unknown,
+		Undefined,
+		New,
+		Created,
+		Planned,
+		Scheduled,
+		Pending,
+		Confirmed,
+		QueuedBySystem,
+		Idle,
+		WaitingToStart,
+		Started,
+		Commenced,
+		Active,
+		EnRoute,
+		OnRoute,
+		Arrived,
+		ArriveSignalled,
+		ArriveAcknowledged,
+		LateArrivalProcessed,
+		Loading,
+		Unloading,
+		Waiting,
+		Empty,
+		ProgressOpen,
+		Changed,
+		Departing,
+		DepartSignalled,
+		DepartureAcknowledged,
+		AwaitingConfirmation,
+		Ended,
+		CompletedSuccesfully,
+		Rejected,
+		Skipped,
+		Represent,
+		Completed = Complete,
+		NotYetArrived = NotArrived,
+		Approaching = OnApproach,
+		OnSite = AtSite,
 	}
 
 	/// <summary>
@@ -201,7 +259,16 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// <summary>
 		/// Leg action has completed with changes, changes?
 		/// </summary>
-		CompleteWithChanges
+		CompleteWithChanges,
+		New,
+		ToDo,
+		Pending,
+		Outstanding,
+		Alert,
+		Skipped,
+		Failed,
+		Represent,
+		Completed = Complete,
 	}
 
 	/// <summary>
@@ -222,7 +289,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// <summary>
 		/// Job action has been completed.
 		/// </summary>
-		Complete
+		Complete,
+		Confirmed,
+		Completed = Complete,
 	}
 
 	/// <summary>
@@ -247,7 +316,13 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// <summary>
 		/// Marks the site/leg as 'Start' Actions.
 		/// </summary>
-		StartActions
+		StartActions,
+		ArrivedAtInternalLegLocation,
+		Depot_Other,
+		Exited,
+		OnSite,
+		Manual = ArriveManual,
+		ManualArrive = ArriveManual,
 	}
 
 	/// <summary>
@@ -259,5 +334,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// Failed to create an empty job template.
 		/// </summary>
 		CreateJobTemplateFailed,
+		NoError,
 	}
 }

@@ -24,7 +24,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
             None = 0,
             Insert = 1,
             Update = 2,
-            Delete = 3
+            Delete = 3,
+            Add = Insert,
+            Edit = Update,
         }
         #endregion
 

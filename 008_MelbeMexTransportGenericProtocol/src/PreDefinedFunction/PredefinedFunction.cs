@@ -34,6 +34,12 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.PreDefinedFunction
 
 		DeleteFirstMccPacketAndResendNext,
 
-		SendCommsLog
+		SendCommsLog,
+		DatabaseWriterComms,
+		MccQueueClear = DropMccQueue,
+		MccPendingSend = ResendFirstMccPacket,
+		MccPendingDelete = DeleteFirstMccPacketAndResendNext,
+		MccPendingEnd = SendCommsLog,
+		SendAssetDetails = RequestAssetPacket,
 	}
 }

@@ -60,7 +60,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 		/// <summary>
 		/// The unit report fail to send the Safe Journey.
 		/// </summary>
-		SendFailure
+		SendFailure,
+		Accepted,
+		Failed,
+		ManuallyCompleted,
 	}
 
 	/// <summary>
@@ -116,7 +119,20 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 		/// <summary>
 		/// Unit report it have error sending Safe Journey.
 		/// </summary>
-		Error
+		Error,
+		New,
+		NotDisplayed,
+		Displayed,
+		Loading,
+		Failed,
+		SJP_STATUS_NEW,
+		SJP_STATUS_UPDATE,
+		SJP_STATUS_SEARCH_NEW,
+		SJP_STATUS_ACCEPT,
+		SJP_STATUS_WITHDRAW,
+		SJP_STATUS_SEARCH_ACCEPT,
+		Declared = DriverDeclared,
+		AmendmentAcknowledged = DriverChangeAcknowledged,
 	}
 
 	/// <summary>
@@ -144,7 +160,19 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 		/// <summary>
 		/// Mass declaration or tasks has changed.
 		/// </summary>
-		Tasks = 4
+		Tasks = 4,
+		SJP_AMEND_START_TIME = 8,
+		SJP_AMEND_DISTANCE_EST = 16,
+		SJP_AMEND_DRIVING_MINUTES_EST = 32,
+		SJP_AMEND_LONG_REST_MIN_EST = 64,
+		SJP_AMEND_SHORT_REST_MIN_EST = 128,
+		AmendCollectTime = TripEstimate,
+		AmendTrailer = Trailers,
+		TrailerAssets = Trailers,
+		SJP_AMEND_TRAILERS = Trailers,
+		AmendTask = Tasks,
+		Task = Tasks,
+		SJP_AMEND_TASKS = Tasks,
 	}
 
 	/// <summary>

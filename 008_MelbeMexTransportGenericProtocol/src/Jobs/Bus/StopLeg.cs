@@ -1,4 +1,5 @@
 using System.IO;
+using static MelbeMex.Transport.GenericProtocol.BaseLayer;
 
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus
 {

@@ -11,6 +11,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus
 
 		Multi,
 
-		Period
+		Period,
+		NotSet,
+		Prepaid,
+		SingleTrip = Single,
+		MultiTrip = Multi,
+		TimePeriod = Period,
 	}
 }

@@ -19,6 +19,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Common
 		/// <summary>
 		/// Vehicle exited in a failure condition.
 		/// </summary>
-		DriveOutput2
+		DriveOutput2,
+		Blink,
+		High,
+		DoNothing = Nothing,
 	}
 }

@@ -14,6 +14,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 
 		OnDeliveryRequired,		// 3
 
-		RequiredAtEveryLeg		// 4 Required at every leg.
+		RequiredAtEveryLeg,		// 4 Required at every leg.
+		Full,
+		Single,
+		Maximum,
 	}
 }

@@ -20,6 +20,13 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		Dehire,
 
-		Issue
+		Issue,
+		OnSite,
+		OffSite,
+		NearSite,
+		Customer,
+		Freefloat,
+		FreeFloatOffSite,
+		FreeFloatReturn,
 	}
 }

@@ -11,6 +11,17 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
 
 		Disembark = 2,
 
-		Absent = 3
+		Absent = 3,
+		None = 4,
+		Unspecified = 5,
+		Attend = 6,
+		PresentShow = 7,
+		AbsentShow = 8,
+		CancelledNotShow = 9,
+		NotDone = 10,
+		Completed = 11,
+		NotSentToServer = 12,
+		Boarded = Board,
+		Disembarked = Disembark,
 	}
 }

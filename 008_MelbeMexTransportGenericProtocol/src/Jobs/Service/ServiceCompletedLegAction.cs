@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using static MelbeMex.Transport.GenericProtocol.BaseLayer;
 
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 

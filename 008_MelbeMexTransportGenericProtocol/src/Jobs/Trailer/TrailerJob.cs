@@ -2,7 +2,7 @@ using System.IO;
 
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Common;
-using MelbeMex.Transport.GenericProtocol.Logistics.Forms;
+using static MelbeMex.Transport.GenericProtocol.BaseLayer;
 
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Trailer
 {

@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using System.IO;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
+{
+	/// <summary>
+	/// Ask the driver for additional information on the job through a question list.
+	/// Wire form: version, length, the JobAction body, then QuestionListId.
+	/// </summary>
+	public class AdditionalInfoJobAction : JobAction
+	{
+		private int _versionNumber = 1;
+
+		public ListId QuestionListId { get; set; } = new ListId();
+
+		public AdditionalInfoJobAction()
+		{
+			JobActionType = JobActionTypes.AdditionalInfo;
+		}
+
+		public override void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			base.Decode(data, ref index);
+			QuestionListId = ReadListId(data, ref index);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public override void Encode(MemoryStream stream)
+		{
+			using (MemoryStream m = new MemoryStream())
+			{
+				base.Encode(m);
+				QuestionListId.Encode(m);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
+				BaseLayer.CopyStream(m, stream);
+			}
+		}
+
+		private static ListId ReadListId(byte[] data, ref int index)
+		{
+			ListId listId = new ListId();
+			listId.Decode(data, ref index);
+			return listId;
+		}
+	}
+}

@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using System.IO;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
+{
+	/// <summary>
+	/// The items picked up or delivered, with their total weight in kg.
+	/// Wire form: version, length, the CompletedAction body, then Items, TotalWeight.
+	/// </summary>
+	public class ItemsCompletedLegAction : CompletedAction
+	{
+		private int _versionNumber = 1;
+
+		public List<PalletLoad> Items { get; set; } = new List<PalletLoad>();
+		public int TotalWeight { get; set; }
+
+		public ItemsCompletedLegAction()
+		{
+			LegActionType = LegActionTypes.Pickup;
+		}
+
+		public override void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			base.Decode(data, ref index);
+			Items = ReadPallets(data, ref index);
+			TotalWeight = BaseLayer.Read4ByteInteger(data, ref index);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public override void Encode(MemoryStream stream)
+		{
+			using (MemoryStream m = new MemoryStream())
+			{
+				base.Encode(m);
+				WritePallets(m, Items);
+				BaseLayer.Write4ByteInteger(m, TotalWeight);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
+				BaseLayer.CopyStream(m, stream);
+			}
+		}
+
+		private static List<PalletLoad> ReadPallets(byte[] data, ref int index)
+		{
+			List<PalletLoad> pallets = new List<PalletLoad>();
+			int count = BaseLayer.Read2ByteInteger(data, ref index);
+			for (int i = 0; i < count; i++)
+			{
+				PalletLoad palletLoad = new PalletLoad();
+				palletLoad.Decode(data, ref index);
+				pallets.Add(palletLoad);
+			}
+			return pallets;
+		}
+
+		private static void WritePallets(MemoryStream m, List<PalletLoad> pallets)
+		{
+			BaseLayer.Write2ByteInteger(m, pallets.Count);
+			foreach (PalletLoad palletLoad in pallets)
+				palletLoad.Encode(m);
+		}
+	}
+}

@@ -1,0 +1,94 @@
+using System.IO;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
+{
+	/// <summary>
+	/// An action for the whole job, e.g. accept, start or finish questions.
+	/// Wire form: version, length, type, dispatch id, action id, action number, title, notes, status, external reference.
+	/// </summary>
+	public class JobAction : IJobAction
+	{
+		private int _versionNumber = 1;
+		private JobActionStatus _status = JobActionStatus.NotStarted;
+
+		public JobAction()
+		{
+			Title = string.Empty;
+			Notes = string.Empty;
+			ExternalReference = string.Empty;
+		}
+
+		public JobAction(JobActionTypes jobActionType, int jobActionId) : this()
+		{
+			JobActionType = jobActionType;
+			JobActionId = jobActionId;
+		}
+
+		public JobActionTypes JobActionType { get; set; }
+		public int DispatchId { get; set; }
+		public int JobActionId { get; set; }
+		/// <summary>
+		/// The 1 indexed order of this action within the job.
+		/// </summary>
+		public int JobActionNumber { get; set; }
+		public string Title { get; set; }
+		public string Notes { get; set; }
+		public string ExternalReference { get; set; }
+
+		/// <summary>
+		/// Raises OnJobActionStatusChanged on a real change only.
+		/// </summary>
+		public JobActionStatus Status
+		{
+			get { return _status; }
+			set
+			{
+				if (_status != value)
+				{
+					_status = value;
+					if (OnJobActionStatusChanged != null)
+						OnJobActionStatusChanged(this);
+				}
+			}
+		}
+
+		public event JobActionEvent OnJobActionStatusChanged;
+
+		public virtual void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			JobActionType = (JobActionTypes)data[index++];
+			DispatchId = BaseLayer.Read4ByteInteger(data, ref index);
+			JobActionId = BaseLayer.Read4ByteInteger(data, ref index);
+			JobActionNumber = BaseLayer.Read4ByteInteger(data, ref index);
+			Title = BaseLayer.ReadString(data, ref index, 18);
+			Notes = BaseLayer.ReadString(data, ref index, 18);
+			_status = (JobActionStatus)data[index++];
+			ExternalReference = BaseLayer.ReadString(data, ref index, 18);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public virtual void Encode(MemoryStream stream)
+		{
+			using (MemoryStream tmpStream = new MemoryStream())
+			{
+				tmpStream.WriteByte((byte)JobActionType);
+				BaseLayer.Write4ByteInteger(tmpStream, DispatchId);
+				BaseLayer.Write4ByteInteger(tmpStream, JobActionId);
+				BaseLayer.Write4ByteInteger(tmpStream, JobActionNumber);
+				BaseLayer.WriteString(tmpStream, Title, 18);
+				BaseLayer.WriteString(tmpStream, Notes, 18);
+				tmpStream.WriteByte((byte)_status);
+				BaseLayer.WriteString(tmpStream, ExternalReference, 18);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
+				BaseLayer.CopyStream(tmpStream, stream);
+			}
+		}
+	}
+}

@@ -1,0 +1,72 @@
+using System.IO;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
+{
+	/// <summary>
+	/// Where a leg takes place. EmailFlags (EMailFlag bits) tell when the base wants an email;
+	/// EmailAtDistance is the distance in metres for SendAtDistance.
+	/// Wire form: version, length, name, address, latitude, longitude, radius, contact, phone, email flags, email distance.
+	/// </summary>
+	public class LegLocation : ILegLocation
+	{
+		private int _versionNumber = 1;
+
+		public string Name { get; set; } = string.Empty;
+		public string Address { get; set; } = string.Empty;
+		public double Latitude { get; set; }
+		public double Longitude { get; set; }
+		public int Radius { get; set; }
+		public string ContactName { get; set; } = string.Empty;
+		public string PhoneNumber { get; set; } = string.Empty;
+		public EMailFlag EmailFlags { get; set; }
+		public int EmailAtDistance { get; set; }
+
+		/// <summary>
+		/// The area of the leg: a circle of Radius metres around Latitude and Longitude.
+		/// </summary>
+		public Location Location { get { return new Location(Latitude, Longitude, Radius); } }
+
+		public bool IsEmailSendAtDistance { get { return (EmailFlags & EMailFlag.SendAtDistance) != 0; } }
+		public bool IsEmailSendOnArrival { get { return (EmailFlags & EMailFlag.SendOnArrival) != 0; } }
+		public bool IsEmailSendOnCompletion { get { return (EmailFlags & EMailFlag.SendOnCompletation) != 0; } }
+
+		public void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			Name = BaseLayer.ReadString(data, ref index, 18);
+			Address = BaseLayer.ReadString(data, ref index, 18);
+			Latitude = BaseLayer.ReadCoordinate(data, ref index);
+			Longitude = BaseLayer.ReadCoordinate(data, ref index);
+			Radius = BaseLayer.Read4ByteInteger(data, ref index);
+			ContactName = BaseLayer.ReadString(data, ref index, 18);
+			PhoneNumber = BaseLayer.ReadString(data, ref index, 18);
+			EmailFlags = (EMailFlag)data[index++];
+			EmailAtDistance = BaseLayer.Read4ByteInteger(data, ref index);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public void Encode(MemoryStream stream)
+		{
+			using (MemoryStream tmpStream = new MemoryStream())
+			{
+				BaseLayer.WriteString(tmpStream, Name, 18);
+				BaseLayer.WriteString(tmpStream, Address, 18);
+				BaseLayer.WriteCoordinate(tmpStream, Latitude);
+				BaseLayer.WriteCoordinate(tmpStream, Longitude);
+				BaseLayer.Write4ByteInteger(tmpStream, Radius);
+				BaseLayer.WriteString(tmpStream, ContactName, 18);
+				BaseLayer.WriteString(tmpStream, PhoneNumber, 18);
+				tmpStream.WriteByte((byte)EmailFlags);
+				BaseLayer.Write4ByteInteger(tmpStream, EmailAtDistance);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
+				BaseLayer.CopyStream(tmpStream, stream);
+			}
+		}
+	}
+}

@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
+{
+	/// <summary>
+	/// The times of a leg. Wire form: version, length, arrive, depart, delivery window start and end.
+	/// </summary>
+	public class LegTime : ILegTime
+	{
+		private int _versionNumber = 1;
+
+		public DateTime ArriveTime { get; set; } = DateTime.MinValue;
+		public DateTime DepartTime { get; set; } = DateTime.MinValue;
+		public DateTime DeliveryWindowStart { get; set; } = DateTime.MinValue;
+		public DateTime DeliveryWindowEnd { get; set; } = DateTime.MinValue;
+
+		public void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			ArriveTime = BaseLayer.ReadDateTime(data, ref index);
+			DepartTime = BaseLayer.ReadDateTime(data, ref index);
+			DeliveryWindowStart = BaseLayer.ReadDateTime(data, ref index);
+			DeliveryWindowEnd = BaseLayer.ReadDateTime(data, ref index);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public void Encode(MemoryStream stream)
+		{
+			using (MemoryStream tmpStream = new MemoryStream())
+			{
+				BaseLayer.WriteDateTime(tmpStream, ArriveTime);
+				BaseLayer.WriteDateTime(tmpStream, DepartTime);
+				BaseLayer.WriteDateTime(tmpStream, DeliveryWindowStart);
+				BaseLayer.WriteDateTime(tmpStream, DeliveryWindowEnd);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
+				BaseLayer.CopyStream(tmpStream, stream);
+			}
+		}
+	}
+}

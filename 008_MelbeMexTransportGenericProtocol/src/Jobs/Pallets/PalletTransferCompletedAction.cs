@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using System.IO;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
+{
+	/// <summary>
+	/// A pallet transfer between a sender and a receiver account, each picked from a list.
+	/// Wire form: version, length, the CompletedAction body, then TransferType, SenderListId, SenderUniqueKey, SenderAccount, ReceiverListId, ReceiverUniqueKey, ReceiverAccount, DocketNumber, Pallets.
+	/// </summary>
+	public class PalletTransferCompletedAction : CompletedAction
+	{
+		private int _versionNumber = 1;
+
+		public PalletTransferTypes TransferType { get; set; } = PalletTransferTypes.None;
+		public int SenderListId { get; set; }
+		public int SenderUniqueKey { get; set; }
+		public string SenderAccount { get; set; } = string.Empty;
+		public int ReceiverListId { get; set; }
+		public int ReceiverUniqueKey { get; set; }
+		public string ReceiverAccount { get; set; } = string.Empty;
+		public string DocketNumber { get; set; } = string.Empty;
+		public List<PalletLoad> Pallets { get; set; } = new List<PalletLoad>();
+
+		public PalletTransferCompletedAction()
+		{
+			LegActionType = LegActionTypes.PalletTransfer;
+		}
+
+		public override void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			base.Decode(data, ref index);
+			TransferType = (PalletTransferTypes)BaseLayer.Read4ByteInteger(data, ref index);
+			SenderListId = BaseLayer.Read4ByteInteger(data, ref index);
+			SenderUniqueKey = BaseLayer.Read4ByteInteger(data, ref index);
+			SenderAccount = BaseLayer.ReadString(data, ref index, 18);
+			ReceiverListId = BaseLayer.Read4ByteInteger(data, ref index);
+			ReceiverUniqueKey = BaseLayer.Read4ByteInteger(data, ref index);
+			ReceiverAccount = BaseLayer.ReadString(data, ref index, 18);
+			DocketNumber = BaseLayer.ReadString(data, ref index, 18);
+			Pallets = ReadPallets(data, ref index);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public override void Encode(MemoryStream stream)
+		{
+			using (MemoryStream m = new MemoryStream())
+			{
+				base.Encode(m);
+				BaseLayer.Write4ByteInteger(m, (int)TransferType);
+				BaseLayer.Write4ByteInteger(m, SenderListId);
+				BaseLayer.Write4ByteInteger(m, SenderUniqueKey);
+				BaseLayer.WriteString(m, SenderAccount, 18);
+				BaseLayer.Write4ByteInteger(m, ReceiverListId);
+				BaseLayer.Write4ByteInteger(m, ReceiverUniqueKey);
+				BaseLayer.WriteString(m, ReceiverAccount, 18);
+				BaseLayer.WriteString(m, DocketNumber, 18);
+				WritePallets(m, Pallets);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
+				BaseLayer.CopyStream(m, stream);
+			}
+		}
+
+		private static List<PalletLoad> ReadPallets(byte[] data, ref int index)
+		{
+			List<PalletLoad> pallets = new List<PalletLoad>();
+			int count = BaseLayer.Read2ByteInteger(data, ref index);
+			for (int i = 0; i < count; i++)
+			{
+				PalletLoad palletLoad = new PalletLoad();
+				palletLoad.Decode(data, ref index);
+				pallets.Add(palletLoad);
+			}
+			return pallets;
+		}
+
+		private static void WritePallets(MemoryStream m, List<PalletLoad> pallets)
+		{
+			BaseLayer.Write2ByteInteger(m, pallets.Count);
+			foreach (PalletLoad palletLoad in pallets)
+				palletLoad.Encode(m);
+		}
+	}
+}

@@ -1,0 +1,105 @@
+using System.Collections.Generic;
+using System.IO;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
+{
+	/// <summary>
+	/// The pallets picked up, with the lists they were chosen from and the answers for rejected pallets.
+	/// Wire form: version, length, the CompletedAction body, then PalletListId, DivisionListId, DivisionId, DelayReasonId, Pallets, RejectedAnswers.
+	/// </summary>
+	public class PalletsPickupCompletedAction : CompletedAction
+	{
+		private int _versionNumber = 1;
+
+		public ListId PalletListId { get; set; } = new ListId();
+		public ListId DivisionListId { get; set; } = new ListId();
+		public int DivisionId { get; set; }
+		public int DelayReasonId { get; set; }
+		public List<PalletLoad> Pallets { get; set; } = new List<PalletLoad>();
+		public AnsweredQuestions RejectedAnswers { get; set; }
+
+		public PalletsPickupCompletedAction()
+		{
+			LegActionType = LegActionTypes.PalletPickup;
+		}
+
+		public override void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			base.Decode(data, ref index);
+			PalletListId = ReadListId(data, ref index);
+			DivisionListId = ReadListId(data, ref index);
+			DivisionId = BaseLayer.Read4ByteInteger(data, ref index);
+			DelayReasonId = BaseLayer.Read4ByteInteger(data, ref index);
+			Pallets = ReadPallets(data, ref index);
+			RejectedAnswers = ReadAnswers(data, ref index);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public override void Encode(MemoryStream stream)
+		{
+			using (MemoryStream m = new MemoryStream())
+			{
+				base.Encode(m);
+				PalletListId.Encode(m);
+				DivisionListId.Encode(m);
+				BaseLayer.Write4ByteInteger(m, DivisionId);
+				BaseLayer.Write4ByteInteger(m, DelayReasonId);
+				WritePallets(m, Pallets);
+				WriteAnswers(m, RejectedAnswers);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
+				BaseLayer.CopyStream(m, stream);
+			}
+		}
+
+		private static ListId ReadListId(byte[] data, ref int index)
+		{
+			ListId listId = new ListId();
+			listId.Decode(data, ref index);
+			return listId;
+		}
+
+		private static List<PalletLoad> ReadPallets(byte[] data, ref int index)
+		{
+			List<PalletLoad> pallets = new List<PalletLoad>();
+			int count = BaseLayer.Read2ByteInteger(data, ref index);
+			for (int i = 0; i < count; i++)
+			{
+				PalletLoad palletLoad = new PalletLoad();
+				palletLoad.Decode(data, ref index);
+				pallets.Add(palletLoad);
+			}
+			return pallets;
+		}
+
+		private static void WritePallets(MemoryStream m, List<PalletLoad> pallets)
+		{
+			BaseLayer.Write2ByteInteger(m, pallets.Count);
+			foreach (PalletLoad palletLoad in pallets)
+				palletLoad.Encode(m);
+		}
+
+		private static AnsweredQuestions ReadAnswers(byte[] data, ref int index)
+		{
+			if (!BaseLayer.ReadBool(data, ref index))
+				return null;
+			AnsweredQuestions answers = new AnsweredQuestions();
+			answers.Decode(data, ref index);
+			return answers;
+		}
+
+		private static void WriteAnswers(MemoryStream m, AnsweredQuestions answers)
+		{
+			BaseLayer.WriteBool(m, answers != null);
+			if (answers != null)
+				answers.Encode(m);
+		}
+	}
+}

@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.IO;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
+{
+	/// <summary>
+	/// What happened to a passenger at a stop; a passenger not on the lists is entered by hand (Manual*).
+	/// Wire form: version, length, the CompletedAction body, then PassengerStopAction, PassengerListId, PassengerId, OrganisationListId, OrganisationId, PassengerStopListId, PassengerStopId, AutoExternalRef, ManualExternalRef, ManualPassengerName, ManualOrganisationName, IsValidPassengerForStop, IsValidPassengerForStopList.
+	/// </summary>
+	public class PassengerStopCompletedLegAction : CompletedAction
+	{
+		private int _versionNumber = 1;
+
+		public PassengerStopAction PassengerStopAction { get; set; }
+		public ListId PassengerListId { get; set; } = new ListId();
+		public int PassengerId { get; set; }
+		public ListId OrganisationListId { get; set; } = new ListId();
+		public int OrganisationId { get; set; }
+		public ListId PassengerStopListId { get; set; } = new ListId();
+		public int PassengerStopId { get; set; }
+		public string AutoExternalRef { get; set; } = string.Empty;
+		public string ManualExternalRef { get; set; } = string.Empty;
+		public string ManualPassengerName { get; set; } = string.Empty;
+		public string ManualOrganisationName { get; set; } = string.Empty;
+		public bool IsValidPassengerForStop { get; set; }
+		public bool IsValidPassengerForStopList { get; set; }
+
+		public PassengerStopCompletedLegAction()
+		{
+			LegActionType = LegActionTypes.PassengerStop;
+		}
+
+		public override void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			base.Decode(data, ref index);
+			PassengerStopAction = (PassengerStopAction)data[index++];
+			PassengerListId = ReadListId(data, ref index);
+			PassengerId = BaseLayer.Read4ByteInteger(data, ref index);
+			OrganisationListId = ReadListId(data, ref index);
+			OrganisationId = BaseLayer.Read4ByteInteger(data, ref index);
+			PassengerStopListId = ReadListId(data, ref index);
+			PassengerStopId = BaseLayer.Read4ByteInteger(data, ref index);
+			AutoExternalRef = BaseLayer.ReadString(data, ref index, 18);
+			ManualExternalRef = BaseLayer.ReadString(data, ref index, 18);
+			ManualPassengerName = BaseLayer.ReadString(data, ref index, 18);
+			ManualOrganisationName = BaseLayer.ReadString(data, ref index, 18);
+			IsValidPassengerForStop = BaseLayer.ReadBool(data, ref index);
+			IsValidPassengerForStopList = BaseLayer.ReadBool(data, ref index);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public override void Encode(MemoryStream stream)
+		{
+			using (MemoryStream m = new MemoryStream())
+			{
+				base.Encode(m);
+				m.WriteByte((byte)PassengerStopAction);
+				PassengerListId.Encode(m);
+				BaseLayer.Write4ByteInteger(m, PassengerId);
+				OrganisationListId.Encode(m);
+				BaseLayer.Write4ByteInteger(m, OrganisationId);
+				PassengerStopListId.Encode(m);
+				BaseLayer.Write4ByteInteger(m, PassengerStopId);
+				BaseLayer.WriteString(m, AutoExternalRef, 18);
+				BaseLayer.WriteString(m, ManualExternalRef, 18);
+				BaseLayer.WriteString(m, ManualPassengerName, 18);
+				BaseLayer.WriteString(m, ManualOrganisationName, 18);
+				BaseLayer.WriteBool(m, IsValidPassengerForStop);
+				BaseLayer.WriteBool(m, IsValidPassengerForStopList);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
+				BaseLayer.CopyStream(m, stream);
+			}
+		}
+
+		private static ListId ReadListId(byte[] data, ref int index)
+		{
+			ListId listId = new ListId();
+			listId.Decode(data, ref index);
+			return listId;
+		}
+	}
+}

@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+using System.IO;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
+{
+	/// <summary>
+	/// Recover a vehicle: the lists to pick the towing service, the problem and the action taken from.
+	/// Wire form: version, length, the LegAction body, then TowingServiceListId, ActualProblemListId, ActionTakenListId.
+	/// </summary>
+	public class RecoveryLegAction : LegAction
+	{
+		private int _versionNumber = 1;
+
+		public ListId TowingServiceListId { get; set; } = new ListId();
+		public ListId ActualProblemListId { get; set; } = new ListId();
+		public ListId ActionTakenListId { get; set; } = new ListId();
+
+		public RecoveryLegAction()
+		{
+			LegActionType = LegActionTypes.Recovery;
+		}
+
+		public override void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			base.Decode(data, ref index);
+			TowingServiceListId = ReadListId(data, ref index);
+			ActualProblemListId = ReadListId(data, ref index);
+			ActionTakenListId = ReadListId(data, ref index);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public override void Encode(MemoryStream stream)
+		{
+			using (MemoryStream m = new MemoryStream())
+			{
+				base.Encode(m);
+				TowingServiceListId.Encode(m);
+				ActualProblemListId.Encode(m);
+				ActionTakenListId.Encode(m);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
+				BaseLayer.CopyStream(m, stream);
+			}
+		}
+
+		private static ListId ReadListId(byte[] data, ref int index)
+		{
+			ListId listId = new ListId();
+			listId.Decode(data, ref index);
+			return listId;
+		}
+	}
+}
