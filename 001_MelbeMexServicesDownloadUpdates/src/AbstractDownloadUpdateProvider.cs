@@ -99,7 +99,7 @@ namespace MelbeMex.Services.DownloadUpdates
         _currentVersion = new Version();
         _currentVersion.Major = majorVersion;
         _currentVersion.Minor = minorVersion;
-        _currentVersion.Path = String.Format("{0}\\{1}{2}_{3}.{4}", _installFolder,_name, majorVersion, minorVersion, _installFileType);
+        _currentVersion.Path = Path.Combine(_installFolder, String.Format("{0}{1}_{2}.{3}", _name, majorVersion, minorVersion, _installFileType));
 
         if (File.Exists(_currentVersion.Path) && ValidateCheckSum(checkSum))
         {

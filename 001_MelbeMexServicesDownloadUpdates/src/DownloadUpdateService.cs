@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using MelbeMex.Sys.Config;
 using MelbeMex.Sys.Services;
-using MelbeMex.Sys.Trace;
 
 namespace MelbeMex.Services.DownloadUpdates
 {

@@ -11,6 +11,10 @@ namespace MelbeMex.Services.DownloadUpdates
     ReadyToInstall,
     InstallingFile,
     DownloadAborted,
+    // names the app uses: idle (ready for a header), and installing
+    InActive = Nothing,
+    READY = Nothing,
+    Active = InstallingFile,
   }
 
   public interface IDownloadUpdateProvider : IProvider, IVersion

@@ -65,6 +65,12 @@ namespace MelbeMex.Services.Phone
 		RINGING_OUTGOING,
 		RINGING_INCOMING,
 		ACTIVE,
+		// names the app uses for the same states
+		Idle = INACTIVE,
+		Dialling = DIALING,
+		Ringing = RINGING_OUTGOING,
+		Incoming = RINGING_INCOMING,
+		Connected = ACTIVE,
 	}
 
 	public delegate void PhoneEvent(IPhoneProvider phone);

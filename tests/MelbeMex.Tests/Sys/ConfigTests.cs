@@ -8,6 +8,7 @@ using Xunit;
 
 namespace MelbeMex.Tests.Sys
 {
+	[Collection("ServicesList")]
 	public class ConfigTests
 	{
 		static XmlNode Xml(string xml)
