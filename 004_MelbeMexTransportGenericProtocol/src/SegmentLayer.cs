@@ -26,10 +26,41 @@ namespace MelbeMex.Transport.GenericProtocol
 		}
 
 		/// <summary>
+		/// Copies a segment that must be of the given type and reads its fields.
+		/// </summary>
+		protected SegmentLayer(SegmentLayer segment, int type) : this(segment)
+		{
+			if (segment.Type != type)
+				throw new Exception(String.Format("Can only create a segment of type {0}, not {1}", type, segment.Type));
+			int index = 0;
+			DecodeFields(this.Data ?? new byte[0], ref index);
+		}
+
+		/// <summary>
+		/// A typed segment writes its fields here and returns true; GetBytes then sends them as Data.
+		/// </summary>
+		protected virtual bool EncodeFields(MemoryStream stream)
+		{
+			return false;
+		}
+
+		/// <summary>
+		/// A typed segment reads back here what EncodeFields wrote.
+		/// </summary>
+		protected virtual void DecodeFields(byte[] data, ref int index)
+		{
+		}
+
+		/// <summary>
 		/// Turns itself into an byte array
 		/// </summary>
 		public override byte[] GetBytes()
 		{
+			using (MemoryStream fields = new MemoryStream())
+			{
+				if (EncodeFields(fields))
+					this.Data = fields.ToArray();
+			}
 			using (MemoryStream stream = new MemoryStream())
 			{
 				stream.WriteByte(this.StartOfPacket);
@@ -60,6 +91,8 @@ namespace MelbeMex.Transport.GenericProtocol
 			byte[] data = new byte[dataLength];
 			Array.Copy(payload, index, data, 0, dataLength);
 			this.Data = data;
+			int fieldIndex = 0;
+			DecodeFields(data, ref fieldIndex);
 			return index + dataLength;
 		}
 	}

@@ -151,7 +151,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 				Status = JobStatus.OnRoute;
 		}
 
-		private static ILeg CreateLeg(LegTypes legType)
+		internal static ILeg CreateLeg(LegTypes legType)
 		{
 			switch (legType)
 			{
@@ -161,7 +161,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			}
 		}
 
-		private static IJobAction CreateJobAction(JobActionTypes jobActionType)
+		internal static IJobAction CreateJobAction(JobActionTypes jobActionType)
 		{
 			switch (jobActionType)
 			{
@@ -178,7 +178,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			}
 		}
 
-		private static ICompletedJobAction CreateCompletedJobAction(JobActionTypes jobActionType)
+		internal static ICompletedJobAction CreateCompletedJobAction(JobActionTypes jobActionType)
 		{
 			switch (jobActionType)
 			{

@@ -72,7 +72,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
 
             foreach (SegmentLayer seg in dev.Segments)
             {
-                switch (seg.Type)
+                switch (ToPacketType(seg.Type))
                 {
                     case (int) MCCPacketType.Login_Response:
                         ParseLoginResponse(seg);
@@ -2192,7 +2192,31 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
                     segmentType = mccLayer.DeviceLayer.Segments[0].Type;
                 }
             }
-            return segmentType;
+            return segmentType < 0 ? segmentType : ToPacketType(segmentType);
+        }
+
+        // Segments carry LogisticsSegmentTypes/DownloadSegmentTypes numbers; the dispatch and ack checks use MCCPacketType.
+        private static readonly Dictionary<int, MCCPacketType> WireTypes = new Dictionary<int, MCCPacketType> {
+            {(int)LogisticsSegmentTypes.Login, MCCPacketType.Login}, {(int)LogisticsSegmentTypes.Logout, MCCPacketType.Logout}, {(int)LogisticsSegmentTypes.KeepAlive, MCCPacketType.KeepAlive}, {(int)LogisticsSegmentTypes.Asset5080, MCCPacketType.Asset},
+            {(int)LogisticsSegmentTypes.SendLoginResponse, MCCPacketType.Login_Response}, {(int)LogisticsSegmentTypes.SendForceLogout, MCCPacketType.Force_Logout}, {(int)LogisticsSegmentTypes.SendList, MCCPacketType.Send_List},
+            {(int)LogisticsSegmentTypes.CreateJob, MCCPacketType.Job_Create}, {(int)LogisticsSegmentTypes.CancelJob, MCCPacketType.Job_Cancel}, {(int)LogisticsSegmentTypes.AddLeg, MCCPacketType.Job_Add_Leg},
+            {(int)LogisticsSegmentTypes.DeleteLeg, MCCPacketType.Job_Delete_Leg}, {(int)LogisticsSegmentTypes.AddAction, MCCPacketType.Job_Add_Action}, {(int)LogisticsSegmentTypes.DeleteAction, MCCPacketType.Job_Delete_Action},
+            {(int)LogisticsSegmentTypes.SendMessage, MCCPacketType.Send_Message_To_Unit}, {(int)LogisticsSegmentTypes.SendTrailer, MCCPacketType.Send_Trailer_Id}, {(int)LogisticsSegmentTypes.PreDefinedFunction, MCCPacketType.PredefinedFunctionStart},
+            {(int)LogisticsSegmentTypes.SendVersioNumbers, MCCPacketType.Firmware_Version_Numbers}, {(int)LogisticsSegmentTypes.SendCreatedLegId, MCCPacketType.Leg_New_Ids}, {(int)LogisticsSegmentTypes.SendCreatedJobActionId, MCCPacketType.Job_Action_New_Ids},
+            {(int)LogisticsSegmentTypes.SendCreatedLegActionId, MCCPacketType.Leg_Action_New_Ids}, {(int)LogisticsSegmentTypes.ErrorMessage, MCCPacketType.Error_Message}, {(int)LogisticsSegmentTypes.SendJobHistory, MCCPacketType.Job_History},
+            {(int)LogisticsSegmentTypes.SendJobHistoryDetailed, MCCPacketType.Job_History_Detailed}, {(int)DownloadSegmentTypes.SendDownloadHeader, MCCPacketType.Download_Header}, {(int)DownloadSegmentTypes.SendDownloadSegment, MCCPacketType.Download_Data},
+            {(int)DownloadSegmentTypes.SendDownloadVerification, MCCPacketType.Download_Verify}, {(int)LogisticsSegmentTypes.SendMultiList, MCCPacketType.MultiList}, {(int)LogisticsSegmentTypes.SendDocumentManifest, MCCPacketType.Document_Manifest},
+            {(int)LogisticsSegmentTypes.AssociationChange, MCCPacketType.AssociationChange}, {(int)LogisticsSegmentTypes.AssociationError, MCCPacketType.AssociationError}, {(int)LogisticsSegmentTypes.SafeJourneyPlan, MCCPacketType.SafeJourneyPlan},
+            {(int)LogisticsSegmentTypes.SafeJourneySimpleEventBase, MCCPacketType.SafeJourneyPlanStatusChange}, {(int)LogisticsSegmentTypes.SendFleetTrailers, MCCPacketType.SendFleetTrailers}, {(int)LogisticsSegmentTypes.Defects, MCCPacketType.Defects},
+            {(int)LogisticsSegmentTypes.UnitCreatedDefectAck, MCCPacketType.UnitCreatedDefect}, {(int)LogisticsSegmentTypes.DefectsExtraData, MCCPacketType.DefectExtraData}, {(int)LogisticsSegmentTypes.EventRefresh, MCCPacketType.EventRefresh},
+            {(int)LogisticsSegmentTypes.UnitCreatedIncidentAck, MCCPacketType.UnitCreatedIncident}, {(int)LogisticsSegmentTypes.Incidents, MCCPacketType.Incidents}, {(int)LogisticsSegmentTypes.IncidentExtraData, MCCPacketType.IncidentExtraData},
+            {(int)LogisticsSegmentTypes.RequestListAck, MCCPacketType.RequestListAck}, {(int)LogisticsSegmentTypes.SendDefectsForAsset, MCCPacketType.SendAssetDefects}, {(int)LogisticsSegmentTypes.AssociationSync, MCCPacketType.AssociationSync},
+            {(int)LogisticsSegmentTypes.AssociationRefresh, MCCPacketType.AssociationRefresh}, {(int)LogisticsSegmentTypes.AssociationWarning, MCCPacketType.AssociationWarning}, {(int)LogisticsSegmentTypes.SendIncidentsForAsset, MCCPacketType.SendAssetIncidents} };
+
+        private static int ToPacketType(int wireType)
+        {
+            MCCPacketType packetType;
+            return WireTypes.TryGetValue(wireType, out packetType) ? (int)packetType : (int)MCCPacketType.UnknownPacket;
         }
 
         /// <summary>
