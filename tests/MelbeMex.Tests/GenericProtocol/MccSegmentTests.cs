@@ -86,7 +86,7 @@ namespace MelbeMex.Tests.GenericProtocol
 			MccLayer[] parts = MccLayer.SplitMccPacket(mcc, 700);
 			Assert.Equal(3, parts.Length);
 			Assert.All(parts, p => Assert.True(p.ToByteArray.Length <= 700));
-			MccLayer[] received = parts.Reverse().Select(p => (MccLayer)MccPackets.DecodeMccPacket(p.ToByteArray)).ToArray();
+			MccLayer[] received = Enumerable.Reverse(parts).Select(p => (MccLayer)MccPackets.DecodeMccPacket(p.ToByteArray)).ToArray();
 			Assert.Equal(new[] { 3, 3, 3 }, received.Select(p => p.PacketTotal));
 			Assert.Equal(data, MccLayer.ReformMccPacket(received).Payload);
 			Assert.ThrowsAny<Exception>(() => MccLayer.ReformMccPacket(new[] { received[0], received[2] }));
