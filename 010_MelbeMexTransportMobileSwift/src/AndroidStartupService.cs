@@ -269,7 +269,7 @@ namespace MelbeMex.Transport.Mobile.Swift
                 // The service is created before the serial check. Handlers and status are attached
                 // even when comms are not initialised, so a later registration can reuse this
                 // instance.
-                _logistics = new AndroidLogisticsService(this, Resource.Id.content_frame, _locationHandler);
+                _logistics = new AndroidLogisticsService(this, Resource.Raw.TransportShell, _locationHandler);
 
                 // SelectedProfile must be non-null here. Both callers only reach this point after
                 // a profile was selected or registered.

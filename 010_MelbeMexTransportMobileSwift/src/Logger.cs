@@ -17,8 +17,8 @@ namespace MelbeMex.Transport.Mobile.Swift
         /// </summary>
         private const string LOG_PATTERN = "%d [%t] %-5p %c - %m%n";
 
-        public static string FileName = "/data/data/au.com.melbemex.transport.swift/files/log.txt";
-        public static string FileNameCopy = "/data/data/au.com.melbemex.transport.swift/files/logCopy.txt";
+        public static string FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "log.txt");
+        public static string FileNameCopy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "logCopy.txt");
 
         /// <summary>
         /// All appenders attach to the root, so every logger gets console, trace and file output at

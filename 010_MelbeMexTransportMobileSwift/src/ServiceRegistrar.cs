@@ -1,7 +1,6 @@
 using Android.OS;
 using log4net;
 using MelbeMex.Transport.Mobile.Logistics.Data;
-using MelbeMex.Transport.Mobile.Logistics.Lib;
 using MelbeMex.Transport.Mobile.Logistics.Services;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;

@@ -4,7 +4,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
 	/// SQLite-net stores enums as integers, so reordering these members changes the meaning of
 	/// saved rows.
 	/// </summary>
-	public enum AppNames { Home, PreTrip, PostTrip, Defects, FleetServices, SilentMode, RoadSafetyPlan, PDF, RoadBlocks, PostDutyEvents, Payslip, PreviousPreTrip, Leave, MassDeclaration, Weighbridge }
+	public enum AppNames { Home, PreTrip, PostTrip, Defects, FleetServices, SilentMode, RoadSafetyPlan, PDF, RoadBlocks, PostDutyEvents, Payslip, PreviousPreTrip, Leave, MassDeclaration, Weighbridge,
+		Login, Jobs, Messages, Break, Phone, SMS, EmergencyCall, DriverPoints, Fuel, Mass, IAP, EDocs, JobState, EngineData, Assets, VehicleUsage,
+		DefectReport, IncidentReport, Inspection, SafeJourneyPlan, TripAnswer, ThirdParty, Browser, Map, PageBreak, Settings }
 
 	public class App
 	{

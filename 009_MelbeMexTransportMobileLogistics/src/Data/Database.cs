@@ -193,7 +193,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
         /// Blocks the calling thread on first use until tables exist. Each call opens a new
         /// connection object on the same file.
         /// </summary>
-        public static SQLiteAsyncConnection GetConnection(CancellationToken cancellationToken)
+        public static SQLiteAsyncConnection GetConnection(CancellationToken cancellationToken = default(CancellationToken))
         {
             var connection = new SQLiteAsyncConnection(Path, true);
             // The flag is set only when creation finishes, so two threads arriving before then can
@@ -213,7 +213,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
             {
                 // Tables must exist before the profile count below, or the count query fails on a
                 // new install.
-                connection.CreateTablesAsync(tableTypes).Wait();
+                connection.CreateTablesAsync(CreateFlags.None, tableTypes).Wait();
 
                 var profiles = connection.Table<Profile>().CountAsync();
                 profiles.Wait();

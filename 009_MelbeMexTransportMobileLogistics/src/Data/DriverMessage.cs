@@ -1,7 +1,6 @@
 using System;
 using System.Net.Sockets;
 using MelbeMex.Sys.Services;
-using MelbeMex.Transport.GenericProtocol.Messaging;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Services;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MelbeMex.Sys.Providers;
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16;

@@ -2,6 +2,7 @@ using System.Drawing;
 using Android.Graphics;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using Java.IO;
+using Bitmap = Android.Graphics.Bitmap;
 using MelbeMex.Transport.GenericProtocol;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Utilities

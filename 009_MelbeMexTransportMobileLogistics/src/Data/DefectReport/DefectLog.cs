@@ -1,11 +1,7 @@
 using System;
 using SQLite;
-using MelbeMex.Sys.Logging;
-using MelbeMex.Transport.Mobile.Logistics.Util;
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.Mobile.Logistics.Services;
-using MelbeMex.Transport.GenericProtocol.Listener;
-using MelbeMex.Transport.GenericProtocol.Listener.Android.Util;
 using log4net;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 

@@ -1,7 +1,6 @@
 using System;
 using SQLite;
 
-using MelbeMex.Transport.Mobile.Logistics.Util;
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.Mobile.Logistics.Services;
 

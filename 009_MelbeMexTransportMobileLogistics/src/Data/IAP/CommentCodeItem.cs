@@ -1,5 +1,4 @@
 using SQLite;
-using MelbeMex.Transport.Mobile.Logistics.Utility;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Data.IAP
 {

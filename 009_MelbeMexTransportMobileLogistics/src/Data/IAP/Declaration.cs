@@ -1,6 +1,5 @@
 using System;
 using SQLite;
-using MelbeMex.Transport.Mobile.Logistics.Utility;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Data.IAP
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SQLite;
 using MelbeMex.Transport.GenericProtocol.Logistics.IncidentReport;
 using MelbeMex.Transport.GenericProtocol.Logistics;
-using MelbeMex.Transport.Mobile.Logistics.Utility;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Data.IncidentReport
 {

@@ -1,7 +1,6 @@
 using System;
 using SQLite;
 using MelbeMex.Transport.GenericProtocol.Logistics;
-using MelbeMex.Transport.Mobile.Logistics.Utility;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Data.IncidentReport
 {

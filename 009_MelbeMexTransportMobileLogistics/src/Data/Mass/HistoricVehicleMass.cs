@@ -1,5 +1,4 @@
 using System;
-using MelbeMex.Transport.GenericProtocol.Common.Lists;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Data.Mass
 {

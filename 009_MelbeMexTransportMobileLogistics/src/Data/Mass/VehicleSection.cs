@@ -1,13 +1,9 @@
 using System;
 using System.Linq;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
-using MelbeMex.Transport.GenericProtocol.Logistics.Module;
-using MelbeMex.Transport.GenericProtocol.Device;
-using MelbeMex.Transport.Module.Service;
 using System.IO.Compression;
 using System.Threading;
 using SQLite;
-using MelbeMex.Transport.Mobile.Logistics.Utility;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using System.ComponentModel;
 

@@ -1,10 +1,7 @@
 using MelbeMex.Sys.Services;
-using MelbeMex.Transport.GenericProtocol.Fatigue.Lists.Vehicles;
 using MelbeMex.Transport.Mobile.Logistics.Data.Mass;
 using MelbeMex.Transport.Mobile.Logistics.Services;
-using MelbeMex.Transport.Mobile.Logistics.Services.Main;
 using System;
-using MelbeMex.Transport.Mobile.Logistics.Services.Overspeed;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Data.OverSpeed
 {

@@ -1,4 +1,5 @@
 using System;
+using MelbeMex.Sys;
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 

@@ -20,7 +20,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
 {
     public delegate void MccDataReceived(object data);
     public delegate void MccDataReceived<T>(T data);
-    public delegate void MccOwnerDataReceived(object data, int fleetId, int vehicleId);
     public delegate void MccDeleteJob(int dispatchId, string cancelMessage);
     /// <summary>
     /// One call may remove several legs of the same dispatch, which is why legId is a list.

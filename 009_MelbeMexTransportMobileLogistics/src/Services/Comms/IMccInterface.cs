@@ -15,8 +15,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
         Fatigue,
         Tracking
     }
-    public delegate void SendMessageToMcc(Action<IService> function);
-    public delegate void MccPacketDelegate(IMccPacket packet);
 
     /// <summary>
     /// A protocol channel on the link; each interface type parses its own payloads and handles its

@@ -6,15 +6,9 @@ using MelbeMex.Sys.Comms;
 using MelbeMex.Sys.IO.Nec;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Logistics;
-using MelbeMex.Transport.GenericProtocol.Mss;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
-using MelbeMex.Transport.Mobile.Logistics.Services.Comms.Driverpoints;
-using MelbeMex.Transport.Mobile.Logistics.Services.Comms.MCC;
-using MelbeMex.Transport.Mobile.Logistics.Services.Comms.MCC.Fatigue;
-using MelbeMex.Transport.Mobile.Logistics.Services.Comms.MSTP;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
-using MelbeMex.Transport.Mobile.Logistics.TempUI;
 using MelbeMex.Transport.Mobile.Logistics.Services.Network;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms

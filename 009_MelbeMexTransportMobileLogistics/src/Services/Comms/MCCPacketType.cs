@@ -149,6 +149,19 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
         /// <summary>
         /// This is the newest code; the next new type must use 127.
         /// </summary>
-        List_Fuel_Types = 126
+        List_Fuel_Types = 126,
+        Login_Response = 127,
+        Force_Logout = 128,
+        Send_List = 129,
+        Job_Create = 130,
+        Job_Cancel = 131,
+        Job_Delete_Leg = 132,
+        Job_Add_Action = 133,
+        Job_Delete_Action = 134,
+        Send_Message_To_Unit = 135,
+        Send_Trailer_Id = 136,
+        AssociationSync = 137,
+        AssociationRefresh = 138,
+        AssociationWarning = 139
     }
 }

@@ -84,7 +84,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             RepeatBarCode,
             PassengerBarCodePassengerAdded,
             LogoutNotAllowed,
-            DriverPointsReinstated
+            DriverPointsReinstated,
+            DriverMessage,
+            UnreadJobs,
+            DriverPointInteraction
         }
 
         public enum ButtonTypes

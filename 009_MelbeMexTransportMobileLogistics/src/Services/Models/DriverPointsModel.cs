@@ -384,7 +384,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                     _driverPoints[_driver].OnGraphDataUpdated -= CurrentDriverGraphDataUpdated;
                 }
 
-                if (result.Status == LoginStatus.Ok)
+                if (result.Status == LoginStatus.LoggedIn)
                 {
                     await InitialiseNewDriver(result.User.UserName, false);
                 }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using log4net;
-using SQLite.Net;
-using SQLite.Net.Async;
 using MelbeMex.Sys.Config;
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;

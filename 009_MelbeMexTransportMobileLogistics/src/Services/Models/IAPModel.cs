@@ -16,7 +16,6 @@ using MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
-using SQLite.Net;
 using IEvent=MelbeMex.Sys.IEvent;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Models

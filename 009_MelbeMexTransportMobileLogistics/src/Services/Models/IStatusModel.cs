@@ -34,7 +34,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
         /// </summary>
         Disconnected,
         Connected_Off,
-        Connected_On
+        Connected_On,
+        Connected,
+        Connecting
     };
 
     /// <summary>

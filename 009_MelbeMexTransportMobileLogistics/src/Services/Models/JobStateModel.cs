@@ -7,10 +7,8 @@ using System.Drawing;
 using log4net;
 
 using MelbeMex.Transport.Mobile.Logistics.Data;
-using MelbeMex.Transport.Mobile.Logistics.Services.DataPackets;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
-using MelbeMex.Transport.Mobile.Logistics.Data.Extensions;
 
 using MelbeMex.Sys;
 using MelbeMex.Sys.Config;
@@ -322,7 +320,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             if (providerName.Equals("MccLoginProvider") && result.IsStatusChangeSuccessful)
             {
               JobState defaultOrOffState = null;
-              if (result.Status == UserSessionStatus.LoggedIn)
+              if (result.Status == LoginStatus.LoggedIn)
               {
               // May be null when DefaultState has no match, and the null check below then leaves
               // the state unchanged.

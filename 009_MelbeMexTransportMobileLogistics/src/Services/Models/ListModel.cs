@@ -319,7 +319,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 // If data is not a ListId, id is null and only the re-arm below runs.
                 ListId id = data as ListId;
                 if (data != null
-                    && _service.CurrentCommsState == ScsCommsState.ConnectUdp
+                    && _service.CurrentCommsState == CommsState.Gprs
                     && !_service.IsDownloadingSplitPacket)
                 {
                     _log.DebugFormat("Timer timed out - send request to Mcc for list id {0} ver {1}", id.Id, id.Version);
@@ -997,7 +997,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             {
                 int timeOut = 60000;
                 bool isConnected = false;
-                if (_service.CurrentCommsState == ScsCommsState.ConnectUdp)
+                if (_service.CurrentCommsState == CommsState.Gprs)
                 {
                     isConnected = true;
                 }

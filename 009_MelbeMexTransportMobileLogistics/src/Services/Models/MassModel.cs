@@ -242,11 +242,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
       }
 
       bool updateMapMarkers = false;
-      // Subscribers decide through the out parameter whether map markers need redrawing. With no
+      // Subscribers decide through the ref parameter whether map markers need redrawing. With no
       // subscriber the method returns false.
       if (OnMassDeclared != null)
       {
-        OnMassDeclared((float)_currentVehicle.TotalMass, _legId, out updateMapMarkers);
+        OnMassDeclared((float)_currentVehicle.TotalMass, _legId, ref updateMapMarkers);
       }
 
       _legId = -1;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using MelbeMex.Sys.Config;
-using MelbeMex.Sys.Message;
 
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol.Logistics.TrackableAsset;

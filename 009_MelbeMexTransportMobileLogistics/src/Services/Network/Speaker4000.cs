@@ -6,7 +6,6 @@ using MelbeMex.Sys.Services;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
-using SQLite.Net.Async;
 using System;
 using System.Collections;
 using System.Collections.Generic;

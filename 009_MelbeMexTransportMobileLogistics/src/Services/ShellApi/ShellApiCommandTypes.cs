@@ -6,7 +6,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.ShellApi
     public enum ShellApiCommandTypes
     {
         /// <summary>
-        /// Wire codes shared with the shell; 7 is absent, so do not reuse it.
+        /// Wire codes shared with the shell; 7 is the SMS state event sent to it (ShellApiResponseTypes.SmsState).
         /// </summary>
         RequestDeviceInfo = 1,
         StartPhoneCall = 2,
@@ -17,6 +17,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.ShellApi
         SendState = 8,
         RequestDriverInfo = 9,
         SetScreenBrightness = 10,
-        RegisterBarcodeEvent = 11
+        RegisterBarcodeEvent = 11,
+        SMSState = 7
     }
 }

@@ -142,7 +142,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16
         /// </summary>
         public void SetDistanceFormat(DistanceSpeed setting)
         {
-            if (setting == DistanceSpeed.Metric)
+            if (setting == DistanceSpeed.Km)
             {
                 _engineInfo[_odometerIndexInEngineInfo].Value = _odometer.ToString();
                 _engineInfo[_odometerIndexInEngineInfo+1].Value = ((int)_vehicleSpeed).ToString();

@@ -1,7 +1,7 @@
 using MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints;
 using MelbeMex.Transport.Mobile.Logistics.Data.OverSpeed;
 using MelbeMex.Sys.Comms;
-using MCC_Iridium_Protocols;
+using static MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16.MCC_Iridium_Protocols;
 using System;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16

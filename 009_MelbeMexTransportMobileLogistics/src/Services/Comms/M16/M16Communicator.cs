@@ -9,13 +9,11 @@ using System.Xml;
 
 using log4net;
 using MelbeMex.Sys;
-using MelbeMex.Services;
 using MelbeMex.Sys.Comms;
 using MelbeMex.Sys.Config;
 using MelbeMex.Sys.IO;
 using MelbeMex.Sys.IO.Network;
 using MelbeMex.Sys.Services;
-using MelbeMex.Transport.Mobile.Logistics.Services.Serialization;
 using MelbeMex.Transport.Mobile.Logistics.Services.Network;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;

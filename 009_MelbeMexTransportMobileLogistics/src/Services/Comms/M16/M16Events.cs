@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using MCC_Iridium_Protocols;
+using static MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16.MCC_Iridium_Protocols;
 using MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints;
 using MelbeMex.Transport.Mobile.Logistics.Data.OverSpeed;
 

@@ -14,7 +14,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol
         private ILog _log = log4net.LogManager.GetLogger(typeof(CE_GET_LOCAL_TIME));
 
         public CE_GET_LOCAL_TIME()
-            : base((byte)NECPrivateMessageType.TransceiverGetLocalTime)
+            : base((byte)NECPrivateMessageType.NEC_GET_LOCAL_TIME)
             {
             }
 

@@ -246,5 +246,33 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol
       return (_status & (uint)status) != 0;
     }
 
+    /// <summary>
+    /// 15 bits per big-endian 16-bit group, lowest group first, the high bit set on every group
+    /// but the last.
+    /// </summary>
+    private int Write16BitBigEndianMoreFlag(Stream stream, int value)
+    {
+      int written = 0;
+      while ((uint)value > 0x7FFF)
+      {
+        written += WriteBigEndian(stream, (ushort)((value & 0x7FFF) | 0x8000));
+        value = (int)((uint)value >> 15);
+      }
+      return written + WriteBigEndian(stream, (ushort)value);
+    }
+
+    private void Read16BitBigEndianMoreFlag(byte[] data, ref int byteIndex, ref int value)
+    {
+      value = 0;
+      ushort group = 0;
+      for (int shift = 0; ; shift += 15)
+      {
+        ReadBigEndian(data, ref byteIndex, ref group);
+        value |= (group & 0x7FFF) << shift;
+        if ((group & 0x8000) == 0)
+          break;
+      }
+    }
+
   }
 }

@@ -116,4 +116,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol
         AlarmCaseIntrustion = 0x200      // 0000 0010 0000 0000
     }
 
+    /// <summary>
+    /// First payload byte of a packet that the unit forwards from its own modules.
+    /// </summary>
+    public enum NECPayloadTypes
+    {
+        FEC_OPERNATIONAL_STATUS = 0x61
+    }
 }

@@ -790,7 +790,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Fatigue
 			{
 				if (result.IsStatusChangeSuccessful)
 				{
-					if (result.Status == LoginStatus.Login)
+					if (result.Status == LoginStatus.LoggedIn)
 					{
 						_userLoggedIn = true;
 						VehicleStopTime = DateTime.Now.AddSeconds(1);

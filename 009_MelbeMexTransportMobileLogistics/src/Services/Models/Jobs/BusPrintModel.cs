@@ -6,7 +6,6 @@ using MelbeMex.Sys.Services;
 using log4net;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
-using MelbeMex.Transport.Mobile.Logistics.Services.Reporting;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus;
 
@@ -278,7 +277,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 		{
 			if(providerName.Equals("MccLoginProvider") && result.IsStatusChangeSuccessful)
 			{
-				if(result.Status == MelbeMex.Transport.GenericProtocol.Implementation.LoginStatus.LoggedIn)
+				if(result.Status == LoginStatus.LoggedIn)
 				{
 					UpdateDriver (result.User);
 				}

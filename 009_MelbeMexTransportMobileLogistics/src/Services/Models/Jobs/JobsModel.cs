@@ -21,6 +21,12 @@ using System.Linq;
 using SQLite;
 using System.Threading.Tasks;
 using System.Threading;
+using Pallet = MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
+using Bus = MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
+using Container = MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
+using Delivery = MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
+using Concrete = MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
+using Passenger = MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 {
@@ -1986,9 +1992,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
                 case JobTypes.Passenger:
                     if (job != null)
-                        shellJob = new MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs.Passenger.ShellPassengerJob(job, this);
+                        shellJob = new Passenger.ShellPassengerJob(job, this);
                     else
-                        shellJob = new MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs.Passenger.ShellPassengerJob(this);
+                        shellJob = new Passenger.ShellPassengerJob(this);
                     break;
 
                 case JobTypes.Bed:

@@ -6,7 +6,6 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using SQLite;
-using SQLiteNetExtensions.Extensions;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;

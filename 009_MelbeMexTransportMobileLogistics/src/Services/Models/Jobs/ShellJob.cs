@@ -1634,7 +1634,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
         /// <param name="listId">the list id to find</param>
         /// <param name="listDownloaded">if the list is downloaded or not</param>
         /// <returns>the list found, can be null</returns>
-        protected IList FindList(ListId listId, ListDownloaded listDownloaded)
+        protected IList FindList(ListId listId, ListDownloaded listDownloaded = null)
         {
             return _listModel.GetList(listId, listDownloaded);
         }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using log4net;
 
-using MelbeMex.Transport.Mobile.Data;
 using MelbeMex.Transport.GenericProtocol.Logistics.Json;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
@@ -12,7 +11,6 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
 
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.Mobile.Logistics.Data;
-using MelbeMex.Sys.Android.Services;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs

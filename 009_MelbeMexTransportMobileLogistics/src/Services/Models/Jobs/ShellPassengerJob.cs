@@ -9,10 +9,8 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
-using MelbeMex.Transport.Mobile.Logistics.Services.Location;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
-using MelbeMex.Transport.Mobile.Logistics.ViewModels.Job;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 {

@@ -1,0 +1,1 @@
+[assembly: Android.Runtime.ResourceDesigner("MelbeMex.Transport.Mobile.Swift.Resource", IsApplication = true)]
