@@ -438,7 +438,8 @@ namespace Android.Content.PM
 {
     public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
     public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1, User = 2, Behind = 3, Sensor = 4, Nosensor = 5, SensorLandscape = 6, SensorPortrait = 7, FullSensor = 10, Locked = 14 }
-    [Flags] public enum PackageInfoFlags { None = 0, Activities = 1, MetaData = 128 }
+    [Flags] public enum PackageInfoFlags { None = 0, Activities = 1, MetaData = 128, MatchDefaultOnly = 0x10000 }
+    public class ResolveInfo : Java.Lang.Object { }
     [Flags] public enum ConfigChanges { Orientation = 128, ScreenSize = 1024, KeyboardHidden = 32, Keyboard = 16 }
 
     public class PackageInfo : Java.Lang.Object
@@ -493,6 +494,14 @@ namespace Android.Content.PM
                 return new ApplicationInfo { PackageName = packageName, SourceDir = AppAssembly?.Location, DataDir = HostSettings.DataFolder };
             if (packageName != null && HostSettings.InstalledPackages.ContainsKey(packageName)) return new ApplicationInfo { PackageName = packageName };
             throw new NameNotFoundException(packageName);
+        }
+
+        /// <summary>The camera is the host's operator (Host.Requests), present while HostSettings.HasCamera.</summary>
+        public IList<ResolveInfo> QueryIntentActivities(Intent intent, PackageInfoFlags flags)
+        {
+            var found = new List<ResolveInfo>();
+            if (intent.Action == Android.Provider.MediaStore.ActionImageCapture && HostSettings.HasCamera) found.Add(new ResolveInfo());
+            return found;
         }
 
         public Intent GetLaunchIntentForPackage(string packageName)

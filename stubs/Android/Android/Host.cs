@@ -35,6 +35,7 @@ namespace Android.Runtime
         public static string Release = "6.0";
         public static bool GpsEnabled = true, NetworkLocationEnabled = true;
         public static bool PowerSaveMode;
+        public static bool HasCamera = true;
         public static bool UsageStatsAllowed;
         public static string TimeZone;
         /// <summary>Other packages on the device: package name to version name.</summary>
