@@ -151,6 +151,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 				Status = JobStatus.OnRoute;
 		}
 
+		/// <summary>
+		/// The leg class this job decodes a leg of the given type into.
+		/// </summary>
+		protected virtual ILeg CreateJobLeg(LegTypes legType)
+		{
+			return CreateLeg(legType);
+		}
+
 		internal static ILeg CreateLeg(LegTypes legType)
 		{
 			switch (legType)
@@ -215,7 +223,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			int count = BaseLayer.Read2ByteInteger(data, ref index);
 			for (int i = 0; i < count; i++)
 			{
-				ILeg leg = CreateLeg((LegTypes)data[index++]);
+				ILeg leg = CreateJobLeg((LegTypes)data[index++]);
 				leg.Decode(data, ref index);
 				leg.OnLegStatusChanged += Leg_OnLegStatusChanged;
 				_legs.Add(leg);

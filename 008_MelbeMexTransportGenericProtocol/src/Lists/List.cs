@@ -83,6 +83,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 				case ListTypes.DefectType: return new DefectTypeItem();
 				case ListTypes.IncidentTemplate: return new IncidentTemplateItem();
 				case ListTypes.DefectSeverity: return new DefectSeverityItem();
+				case ListTypes.Questions: return new QuestionItem();
 				default: return new ListItem();
 			}
 		}

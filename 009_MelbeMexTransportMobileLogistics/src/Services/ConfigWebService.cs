@@ -1,7 +1,6 @@
 using log4net;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.MobileLogisticsClient;
-using MelbeMex.Transport.Mobile.Logistics.Resources;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using System;

@@ -9,7 +9,6 @@ using MelbeMex.Transport.GenericProtocol.Logistics.DefectReport;
 using MelbeMex.Transport.GenericProtocol.Logistics.EventRefresh;
 using MelbeMex.Transport.GenericProtocol.Logistics.IncidentReport;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
-using MelbeMex.Transport.GenericProtocol.Logistics.List;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol.Logistics.Message;
 using MelbeMex.Transport.GenericProtocol.Logistics.PreDefinedFunction;

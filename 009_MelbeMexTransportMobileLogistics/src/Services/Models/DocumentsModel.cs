@@ -10,7 +10,6 @@ using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.GenericProtocol.Logistics.Documents;
 using SQLite;
-using MelbeMex.Transport.GenericProtocol.Logistics.Services;
 using System.Threading;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Models

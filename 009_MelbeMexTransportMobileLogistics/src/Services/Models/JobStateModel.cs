@@ -14,7 +14,6 @@ using MelbeMex.Sys;
 using MelbeMex.Sys.Config;
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
-using MelbeMex.Transport.GenericProtocol.Logistics.Messages;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 {

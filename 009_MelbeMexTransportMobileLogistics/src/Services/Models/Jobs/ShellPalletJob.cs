@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using log4net;
 
-using MelbeMex.Transport.GenericProtocol.Logistics.Json;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;

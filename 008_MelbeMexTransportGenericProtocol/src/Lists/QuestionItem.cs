@@ -1,0 +1,102 @@
+using System.IO;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
+{
+	/// <summary>
+	/// One question of a question list: its answer type, the list its answers come from, the lists asked after a
+	/// Yes or a No, and how it is shown. Wire form: version, length, ListItem, then the fields below.
+	/// </summary>
+	public class QuestionItem : ListItem
+	{
+		private int _versionNumber = 1;
+
+		public QuestionItem()
+		{
+			ListId = new ListId();
+			YesQuestionList = new ListId();
+			NoQuestionList = new ListId();
+			IsMandatory = true;
+		}
+
+		public QuestionItem(int id, string name, QuestionTypes questionType) : this()
+		{
+			ItemId = id;
+			Name = name;
+			QuestionType = questionType;
+		}
+
+		public QuestionTypes QuestionType { get; set; }
+		public ListId ListId { get; set; }
+		public ListId YesQuestionList { get; set; }
+		public ListId NoQuestionList { get; set; }
+		public string ShortName { get; set; }
+		public string DefaultValue { get; set; }
+		public string IncorrectAnswerMessage { get; set; }
+		public bool IsMandatory { get; set; }
+		public bool MultiSelect { get; set; }
+		/// <summary>Whether the answer is checked against CorrectAnswer (a check list: against every item being picked).</summary>
+		public bool IsAnswerChecked { get; set; }
+		public bool IsCheckList { get; set; }
+		public string CorrectAnswer { get; set; }
+
+		/// <summary>
+		/// True when the answer matches CorrectAnswer, case and surrounding blanks aside.
+		/// </summary>
+		public bool CheckAnswerCorrect(string answer)
+		{
+			if (answer == null)
+				return string.IsNullOrEmpty(CorrectAnswer);
+			return string.Equals(answer.Trim(), (CorrectAnswer ?? string.Empty).Trim(), System.StringComparison.OrdinalIgnoreCase);
+		}
+
+		public override void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			base.Decode(data, ref index);
+			QuestionType = (QuestionTypes)BaseLayer.ReadMoreFlag(data, ref index);
+			ListId = new ListId();
+			ListId.Decode(data, ref index);
+			YesQuestionList = new ListId();
+			YesQuestionList.Decode(data, ref index);
+			NoQuestionList = new ListId();
+			NoQuestionList.Decode(data, ref index);
+			ShortName = BaseLayer.ReadString(data, ref index, 18);
+			DefaultValue = BaseLayer.ReadString(data, ref index, 18);
+			IncorrectAnswerMessage = BaseLayer.ReadString(data, ref index, 18);
+			IsMandatory = BaseLayer.ReadBool(data, ref index);
+			MultiSelect = BaseLayer.ReadBool(data, ref index);
+			IsAnswerChecked = BaseLayer.ReadBool(data, ref index);
+			IsCheckList = BaseLayer.ReadBool(data, ref index);
+			CorrectAnswer = BaseLayer.ReadString(data, ref index, 18);
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public override void Encode(MemoryStream stream)
+		{
+			using (MemoryStream tmpStream = new MemoryStream())
+			{
+				base.Encode(tmpStream);
+				BaseLayer.WriteMoreFlag(tmpStream, (int)QuestionType);
+				(ListId ?? new ListId()).Encode(tmpStream);
+				(YesQuestionList ?? new ListId()).Encode(tmpStream);
+				(NoQuestionList ?? new ListId()).Encode(tmpStream);
+				BaseLayer.WriteString(tmpStream, ShortName, 18);
+				BaseLayer.WriteString(tmpStream, DefaultValue, 18);
+				BaseLayer.WriteString(tmpStream, IncorrectAnswerMessage, 18);
+				BaseLayer.WriteBool(tmpStream, IsMandatory);
+				BaseLayer.WriteBool(tmpStream, MultiSelect);
+				BaseLayer.WriteBool(tmpStream, IsAnswerChecked);
+				BaseLayer.WriteBool(tmpStream, IsCheckList);
+				BaseLayer.WriteString(tmpStream, CorrectAnswer, 18);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
+				BaseLayer.CopyStream(tmpStream, stream);
+			}
+		}
+	}
+}
