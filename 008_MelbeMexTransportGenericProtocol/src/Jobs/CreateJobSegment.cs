@@ -5,6 +5,11 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Concrete;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Trailer;
 
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
@@ -43,6 +48,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 				case JobTypes.Bus: return new BusJob();
 				case JobTypes.Concrete: return new ConcreteJob();
 				case JobTypes.Trailer: return new TrailerJob();
+				case JobTypes.Pallets: return new PalletsJob();
+				case JobTypes.Passenger: return new PassengerJob();
+				case JobTypes.Delivery: return new DeliveryJob();
+				case JobTypes.Service: return new ServiceJob();
+				case JobTypes.Recovery: return new RecoveryJob();
 				default: return new Job() { JobType = jobType };
 			}
 		}

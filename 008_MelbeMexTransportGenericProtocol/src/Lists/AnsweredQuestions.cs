@@ -128,6 +128,27 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
             }
         }
 
+        /// <summary>
+        /// Readies the signature image of this set and of each conditional set for sending: the signature is
+        /// GZip-compressed, since the wire gives it a 2-byte length. One already compressed is left as it is.
+        /// </summary>
+        public void EncodeSignatures()
+        {
+            if (_signature != null && _signature.Length > 0 && !(_signature.Length > 1 && _signature[0] == 0x1F && _signature[1] == 0x8B))
+            {
+                using (MemoryStream memory = new MemoryStream())
+                {
+                    using (var zip = new System.IO.Compression.GZipStream(memory, System.IO.Compression.CompressionMode.Compress, true))
+                        zip.Write(_signature, 0, _signature.Length);
+                    _signature = memory.ToArray();
+                }
+            }
+            if (_answers != null)
+                foreach (Answer answer in _answers)
+                    if (answer.ConditionalAnsweredQuestions != null)
+                        answer.ConditionalAnsweredQuestions.EncodeSignatures();
+        }
+
         public void ClearAnswers()
         {
             _answers.Clear();
