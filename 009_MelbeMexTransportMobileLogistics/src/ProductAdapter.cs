@@ -61,7 +61,7 @@ namespace MelbeMex.Transport.Mobile.Logistics
 
             // Views are recycled, so the hidden or disabled state set here stays on that view when
             // it is reused for another row.
-            if (_viewModel.ShowActuals == ShowActualsEnum.None)
+            if (_viewModel.ShowActuals == ShowActualsEnum.No)
             {
                 actualLayout.Visibility = ViewStates.Gone;
             }

@@ -13,7 +13,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.DefectReport
 		public int DefectTypeItemId { get; set; }
 		public InspectionResults InspectionResults { get; set; }
 		public int ExistingDefectId { get; set; }
-		public DefectItem NewDefect { get; set; }
+		public UnitCreatedDefect NewDefect { get; set; }
 
 		public void Decode(byte[] data, ref int index)
 		{
@@ -26,7 +26,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.DefectReport
 			NewDefect = null;
 			if (BaseLayer.ReadBool(data, ref index))
 			{
-				NewDefect = new DefectItem();
+				NewDefect = new UnitCreatedDefect();
 				NewDefect.Decode(data, ref index);
 			}
 			int parsedLength = index - start;

@@ -57,6 +57,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 			set { _radius = value; }
 		}
 
+		/// <summary>
+		/// The area of the item: its position and radius.
+		/// </summary>
+		public Location Location
+		{
+			get { return new Location(_latitude, _longitude, _radius); }
+		}
+
 		public override void Decode(byte[] data, ref int index)
 		{
 			BaseLayer.ReadMoreFlag(data, ref index);

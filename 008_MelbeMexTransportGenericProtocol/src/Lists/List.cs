@@ -66,10 +66,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 				case ListTypes.PalletTypes: return new PalletTypeItem();
 				case ListTypes.FleetPhoneBook:
 				case ListTypes.DriverPhoneBook: return new PhoneItem();
+				case ListTypes.FuelStations: return new FuelStationItem();
+				case ListTypes.TransferStations: return new TransferStationItem();
+				case ListTypes.MassScheme: return new MassSchemeItem();
+				case ListTypes.Category: return new CategoryItem();
+				case ListTypes.TrackableAsset: return new TrackableAssetListItem();
+				case ListTypes.VehicleUsages: return new VehicleUsageItem();
 				case ListTypes.FleetAddressBook:
 				case ListTypes.DriverAddressBook:
-				case ListTypes.FuelStations:
-				case ListTypes.TransferStations:
 				case ListTypes.TagLocations:
 				case ListTypes.Customers: return new AddressItem();
 				case ListTypes.Parts: return new PartItem();

@@ -5,7 +5,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 {
 	/// <summary>
 	/// A trailer or asset that travels on a safe journey plan.
-	/// Wire form: version, length, type, fleet, vehicle, asset list id, list item id, name.
+	/// Wire form: version, length, type, fleet, vehicle, asset list id, list item id, name, vehicle type description,
+	/// then defect template unique key and list id (each a presence byte and the value).
 	/// </summary>
 	public class SafeJourneyTrailerAssets : IPacketEncode
 	{
@@ -23,6 +24,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 		public ListId ListId { get; set; } = new ListId();
 		public int TrackableAssetListItemID { get; set; }
 		public string Name { get; set; }
+		public string VehicleTypeDescription { get; set; }
+		public int? DefectTemplateUniqueKey { get; set; }
+		public int? DefectTemplateListId { get; set; }
 
 		public void Decode(byte[] data, ref int index)
 		{
@@ -36,6 +40,13 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 			ListId.Decode(data, ref index);
 			TrackableAssetListItemID = BaseLayer.Read4ByteInteger(data, ref index);
 			Name = BaseLayer.ReadString(data, ref index, BaseLayer.MessageForwardStringOptions);
+			VehicleTypeDescription = null; DefectTemplateUniqueKey = null; DefectTemplateListId = null;
+			if (index - start < length)
+			{
+				VehicleTypeDescription = BaseLayer.ReadString(data, ref index, BaseLayer.MessageForwardStringOptions);
+				DefectTemplateUniqueKey = BaseLayer.Read4ByteNullableInteger(data, ref index);
+				DefectTemplateListId = BaseLayer.Read4ByteNullableInteger(data, ref index);
+			}
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -51,6 +62,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 				(ListId ?? new ListId()).Encode(payload);
 				BaseLayer.Write4ByteInteger(payload, TrackableAssetListItemID);
 				BaseLayer.WriteString(payload, Name, BaseLayer.MessageForwardStringOptions);
+				BaseLayer.WriteString(payload, VehicleTypeDescription, BaseLayer.MessageForwardStringOptions);
+				BaseLayer.Write4ByteNullableInteger(payload, DefectTemplateUniqueKey);
+				BaseLayer.Write4ByteNullableInteger(payload, DefectTemplateListId);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);

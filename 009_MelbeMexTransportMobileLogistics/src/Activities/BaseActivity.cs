@@ -33,6 +33,7 @@ using MelbeMex.Transport.Mobile.Logistics.Fragments;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using MelbeMex.Transport.Mobile.Logistics.Views;
+using Notification = Android.App.Notification;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Activities
 {
@@ -155,7 +156,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
             _log.DebugFormat("{0} OnStart, bind service", GetType().Name);
             var intent = new Intent(this, ServiceContainer.ServiceType);
 
-            if (_logisticsViewModel.StartupServiceState == LogisticsViewModel.LogisticsServiceState.NotYetStarted)
+            if (_logisticsViewModel.StartupServiceState == LogisticsViewModel.LogisticsStates.NotStarted)
             {
                 StartService(intent);
             }

@@ -21,7 +21,6 @@ using MelbeMex.Transport.Mobile.Logistics.Fragments.SafeJourney;
 using MelbeMex.Transport.Mobile.Logistics.Services;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
-using MelbeMex.Transport.Mobile.Logistics.ViewModels.IAP;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using System.ComponentModel;
 

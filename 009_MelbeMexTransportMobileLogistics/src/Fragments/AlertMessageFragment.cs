@@ -373,7 +373,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                         break;
                 }
 
-                if (_summaryViewModel.ShowNotification != SummaryViewModel.ShowNotifications.ShowNone)
+                if (_summaryViewModel.ShowNotification != SummaryViewModel.ShowNotifications.None)
                 {
                     _activity.UpdateFromModelNotification();
                 }

@@ -175,7 +175,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
         /// </summary>
         private void _loginViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(LoginViewModel.LoginComplete))
+            if (e.PropertyName == "LoginComplete")
             {
                 LoginComplete();
             }
@@ -491,7 +491,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                 {
                     _log.DebugFormat("Validated wait task started");
                 },
-                (sender, e, a) =>
+                (sender, e, args) =>
                 {
                     WaitDialog wd = sender as WaitDialog;
                     _log.DebugFormat("Validated wait task returned {0}, {1}",

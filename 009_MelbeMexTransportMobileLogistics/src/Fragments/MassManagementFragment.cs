@@ -98,7 +98,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                         // Only a valid mass is declared at once; any other result sends the driver
                         // to confirm the breach, and the declaration then continues in
                         // ViewModel_OnQuestionAnswered.
-                        if (_viewModel.ValidateVehicleMass() == MassManagementViewModel.VehicleMassValidation.Valid)
+                        if (_viewModel.ValidateVehicleMass() == MassValidations.Valid)
                         {
                             _viewModel.DeclareVehicleMass();
                             ServiceContainer.Resolve<StatusBarViewModel>().UpdateStatusText("Mass Declaration Completed", true);

@@ -5,19 +5,14 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using MelbeMex.Transport.Mobile.Logistics.Activities;
-using MelbeMex.Transport.Mobile.Logistics.Controls;
-using MelbeMex.Transport.Mobile.Logistics.Helpers;
-using MelbeMex.Transport.Mobile.Logistics.Receivers;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using log4net;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using ZXing.Mobile;
-using Document = MelbeMex.Transport.Mobile.Logistics.Controls.Document;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 {
-    using MelbeMex.Sys.Android;
 
     /// <summary>
     /// Screen for writing a new message to dispatch, or a reply when a message is already selected

@@ -6,14 +6,11 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using MelbeMex.Transport.Mobile.Logistics.Activities;
-using MelbeMex.Transport.Mobile.Logistics.Controls;
-using MelbeMex.Transport.Mobile.Logistics.Helpers;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using log4net;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using ZXing.Mobile;
-using Document = MelbeMex.Transport.Mobile.Logistics.Controls.Document;
 using View = Android.Views.View;
 using Android.Views.InputMethods;
 

@@ -7,12 +7,8 @@ using Android.Text;
 using Android.Views;
 using Android.Widget;
 using MelbeMex.Transport.Mobile.Logistics.Activities;
-using MelbeMex.Transport.Mobile.Logistics.Controls;
-using MelbeMex.Transport.Mobile.Logistics.Helpers;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
-using Document = MelbeMex.Transport.Mobile.Logistics.Controls.Document;
-using ListFilter = MelbeMex.Transport.Mobile.Logistics.ViewModels.ListFilter;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 {
@@ -299,7 +295,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                         _buttonsViewModel.AddButton(_nextButton);
                     }
 
-                    if (_viewModel.ShowBackButton || (_tripViewModel.CurrentTripState != TripStates.NotInTrip && _tripViewModel.ShowBackButton))
+                    if (_viewModel.ShowBackButton || (_tripViewModel.CurrentTripState != TripViewModel.TripState.None && _tripViewModel.ShowBackButton))
                     {
                         _buttonsViewModel.AddButton(_backButton);
                     }

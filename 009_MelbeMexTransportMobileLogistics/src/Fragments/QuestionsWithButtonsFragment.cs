@@ -129,7 +129,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                         // popped.
                         if (_viewModel.CurrentQuestionAnswered == null)
                             FragmentManager.PopBackStack();
-                        else if (_viewModel.CurrentQuestionAnswered.TagType == QuestionTag.TagTypes.Checkbox)
+                        else if (_viewModel.CurrentQuestionAnswered.TagType == QuestionTag.TagTypes.Question)
                             _activity.ReplaceContentFragment(new QuestionFragment(), "Question");
 						else if(_viewModel.CurrentQuestionAnswered.TagType == QuestionTag.TagTypes.Signature)
                         {

@@ -11,7 +11,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 	using GenericProtocol;
 	using log4net;
 	using ViewModels;
-	using Services.Interfaces;
 	using Services.Models;
 	using Utilities;
     using Android.Content;

@@ -983,7 +983,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                 _laySat.Visibility = ViewStates.Visible;
 
                 // In receive-only state the icon turns red and the signal number is hidden.
-                if (_statusBarViewModel.SatelliteStatus == SatelliteStatus.RxOnly)
+                if (_statusBarViewModel.SatelliteStatus == TriStateStatus.RxOnly)
                 {
                     _ivSat.SetImageResource(Resource.Drawable.sat_red);
                     _tvSatSignal.Visibility = ViewStates.Invisible;
@@ -1007,7 +1007,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
         /// </summary>
         void UpdateSpeedUnit()
         {
-            if (_statusBarViewModel.Distance == DistanceSetting.Kilometers)
+            if (_statusBarViewModel.Distance == DistanceSpeed.Km)
             {
                 _tvSpeedUnit.Text = "km/h";
             }

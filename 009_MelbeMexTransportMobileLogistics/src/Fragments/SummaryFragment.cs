@@ -12,27 +12,13 @@ using log4net;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Activities;
 using MelbeMex.Transport.Mobile.Logistics.Data;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.Breaks;
 using MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.EngineData;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.Fuel;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.IAP.IAPDeclaration;
 using MelbeMex.Transport.Mobile.Logistics.Fragments.Inspection;
 using MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.JobState;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.DriverPoints;
 using MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.Libraries;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.Mass;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.Messages;
 using MelbeMex.Transport.Mobile.Logistics.Fragments.Phone;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.Profiles;
 using MelbeMex.Transport.Mobile.Logistics.Fragments.SafeJourney;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.Settings;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.Sms;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.TrackableAssets;
 using MelbeMex.Transport.Mobile.Logistics.Fragments.TripAnswers;
-using MelbeMex.Transport.Mobile.Logistics.Fragments.VehicleUsage;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
@@ -1077,7 +1063,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 
                 if (_jobsViewModel.JobsModel != null)
                 {
-                    foreach (var job in _jobsViewModel.JobsModel)
+                    foreach (ShellJob job in _jobsViewModel.JobsModel)
                     {
                         AddJobNotification(job);
                     }
@@ -1254,7 +1240,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     // with other types are skipped.
                     if (jobType == JobTypes.Generic && leg.ActionsCount == 0)
                         return "Return";
-                    foreach (var legAction in leg)
+                    foreach (ILegAction legAction in leg)
                         switch (legAction.LegActionType)
                         {
                             case LegActionTypes.Dependent:

@@ -9,7 +9,6 @@ using Android.Widget;
 using Android.Graphics;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.Mobile.Logistics.Activities;
-using MelbeMex.Transport.Mobile.Logistics.ExtensionMethods;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using MelbeMex.Transport.Mobile.Logistics.Views;
@@ -270,7 +269,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                         Bitmap bitmap = null;
                         // The decoded bitmap is kept so it can be recycled later; an unanswered
                         // photo gets a row with no image.
-                        imageView = _activity.GetPhotoPadImage(answer.Photo, out bitmap);
+                        imageView = _activity.GetPhotoPadImage(answer.Photo, ref bitmap);
                         if (bitmap != null)
                         {
                             _images.Add(bitmap);
@@ -325,7 +324,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
             if (questions.SignatureRequired)
             {
                 Bitmap bitmap = null;
-                var sigImageView = _activity.GetSignaturePad(answers.Signature, out bitmap);
+                var sigImageView = _activity.GetSignaturePad(answers.Signature, ref bitmap);
                 if (bitmap != null)
                 {
                     _images.Add(bitmap);

@@ -255,7 +255,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 
         private void FinishClick(object sender, EventArgs e)
         {
-            _viewModel.EndUsage();
+            _viewModel.EndUsage(false);
         }
     }
 }

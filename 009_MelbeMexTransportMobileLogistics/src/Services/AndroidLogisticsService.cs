@@ -8,7 +8,6 @@ using MelbeMex.Transport.Mobile.Logistics.Utilities;
 
 using log4net;
 using MelbeMex.Transport.GenericProtocol.Logistics;
-using MelbeMex.Transport.GenericProtocol.Packets.Logistics;
 using Android.Telephony;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services

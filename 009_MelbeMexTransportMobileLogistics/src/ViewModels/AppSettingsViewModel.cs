@@ -10,7 +10,6 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.Mobile.Logistics.Services;
 using Android.Provider;
-using MelbeMex.Transport.Service.Message;
 using Android.Content;
 using Android.App;
 using System.ComponentModel;

@@ -7,7 +7,6 @@ using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using log4net;
 using MelbeMex.Sys.Services;
-using MelbeMex.Transport.Mobile.Logistics.Services.Status;
 
 namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 {

@@ -4,7 +4,6 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
-using MelbeMex.Transport.Mobile.Logistics.ViewModels.Model;
 
 namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 {

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using log4net;
 using MelbeMex.Sys.Services;
-using MelbeMex.Transport.GenericProtocol.Files;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints;
 using MelbeMex.Transport.Mobile.Logistics.Services;
@@ -14,13 +13,9 @@ using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery.Bulk;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
-using MelbeMex.Transport.Mobile.Logistics.Services.Models.IncidentReport;
-using MelbeMex.Transport.Mobile.Logistics.Services.Models.Defects;
 using System.Threading.Tasks;
-using MelbeMex.Transport.Mobile.Logistics.Data.ELogbook;
 
 namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 {

@@ -53,6 +53,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             NotStarted,
             Initialising,
             Running,
+            Started,
+            Starting,
+            // Names the view models read for the state LogisticsService sets when it stops.
+            Stopped = NotStarted, NotRunning = NotStarted, Terminated = NotStarted, Idle = NotStarted, Ended = NotStarted,
+            Unknown = NotStarted, NotInitialised = NotStarted, Initialise = NotStarted, Initial = NotStarted, Inactive = NotStarted,
         }
     }
 }

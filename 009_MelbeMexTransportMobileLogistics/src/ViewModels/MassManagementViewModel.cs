@@ -5,7 +5,7 @@ using MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
-using MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol.CE_IAP_SD_CATEGORY_UPDATE;
+using static MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol.CE_IAP_SD_CATEGORY_UPDATE;
 
 
 namespace MelbeMex.Transport.Mobile.Logistics.ViewModels

@@ -10,7 +10,6 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.Mobile.Logistics.Services;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
-using MelbeMex.Transport.Mobile.Logistics.ViewModels.Lists;
 
 namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 {

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 using System.Text;
 using System.Linq;
 using MelbeMex.Services.Phone;
+using Android.Runtime;
 
 using MelbeMex.Transport.Mobile.Logistics.Data.Phone;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
-using MelbeMex.Transport.Mobile.Logistics.Data.StatusBar;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.Mobile.Logistics.Services.Network;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;

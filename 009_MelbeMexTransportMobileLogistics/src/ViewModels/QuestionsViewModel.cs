@@ -11,7 +11,6 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 
 namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 {
-	public delegate string OnAdditionalValidationRequired(Answer answer);
 
 	public class QuestionTag : IEquatable<QuestionTag>
 	{
@@ -157,7 +156,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 			DecimalPlaces = 2;
 		}
 
-		public QuestionTag(QuestionItem question, QuestionTag parentTag, int number)
+		public QuestionTag(QuestionItem question, QuestionTag parentTag = null, int number = 1)
 		{
 			_question = question;
 			_parentTag = parentTag;
@@ -435,8 +434,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 		#endregion
 	}
 
-	public delegate void OnSingleQuestionAnswered(Answer answer);
-	public delegate void OnSingleQuestionButtonPressed();
 
 	public class QuestionsViewModel : ViewModelBase
 	{

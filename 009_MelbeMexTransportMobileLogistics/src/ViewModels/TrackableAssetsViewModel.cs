@@ -1,10 +1,7 @@
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.GenericProtocol.Logistics;
-using MelbeMex.Transport.GenericProtocol.Logistics.EventLog;
-using MelbeMex.Transport.GenericProtocol.Logistics.FieldInstaller;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pickup;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Data.SafeJourney;

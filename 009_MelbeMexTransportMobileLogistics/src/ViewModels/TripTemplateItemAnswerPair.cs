@@ -8,18 +8,12 @@ using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Fragments;
 using MelbeMex.Transport.Mobile.Logistics.Services;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
-using MelbeMex.Transport.Mobile.Logistics.Services.Models.FileTransfers;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
-using MelbeMex.Transport.Mobile.Logistics.Services.Storage.Providers;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
-using MelbeMex.Transport.Mobile.Logistics.Utilities.LocationHelpers;
-using MelbeMex.Transport.Mobile.Logistics.View;
-using MelbeMex.Mobile.Downloads;
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using Java.IO;
-using MelbeMex.Transport.Mobile.Logistics.Services.Models.Attachments;
 
 namespace MelbeMex.Transport.Mobile.Logistics.ViewModels {
     /// <summary>

@@ -18,7 +18,6 @@ using MelbeMex.Transport.Mobile.Logistics.Services.ShellApi;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Sys;
 using MelbeMex.Transport.GenericProtocol;
-using MelbeMex.Transport.GenericProtocol.Core;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.DefectReport;
 using MelbeMex.Transport.GenericProtocol.Logistics.IncidentReport;

@@ -5,7 +5,6 @@ using System.Timers;
 using Android.Locations;
 using Android.OS;
 using log4net;
-using MelbeMex.Mobile.Fatigue;
 using MelbeMex.Sys.Services;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Logistics;

@@ -5,7 +5,6 @@ using Android.Graphics.Drawables;
 using System.ComponentModel;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
-using MelbeMex.Transport.GenericProtocol.Logistics.Ldc;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport

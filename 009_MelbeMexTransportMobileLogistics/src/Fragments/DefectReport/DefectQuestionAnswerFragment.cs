@@ -6,7 +6,7 @@ using MelbeMex.Transport.Mobile.Logistics.Activities;
 using MelbeMex.Transport.Mobile.Logistics.Data.DefectReport;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
-using MelbeMex.Transport.Mobile.Logistics.ViewModels.ButtonsViewModel;
+using static MelbeMex.Transport.Mobile.Logistics.ViewModels.ButtonsViewModel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -77,7 +77,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport
                         try
                         {
                             Bitmap bitmap = null;
-                            listItemDetails.AddView(BaseActivity.GetPhotoPadImage(photo.Photo, out bitmap));
+                            listItemDetails.AddView(BaseActivity.GetPhotoPadImage(photo.Photo, ref bitmap));
                             if (bitmap != null)
                             { 
                                 _images.Add(bitmap);

@@ -15,7 +15,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport
     using global::MelbeMex.Transport.Mobile.Logistics.Services;
     using global::MelbeMex.Transport.Mobile.Logistics.Utilities;
     using global::MelbeMex.Transport.Mobile.Logistics.ViewModels;
-    using global::MelbeMex.Transport.Mobile.Logistics.ViewModels.ButtonsViewModel;
+    using static global::MelbeMex.Transport.Mobile.Logistics.ViewModels.ButtonsViewModel;
     using global::MelbeMex.Sys.Services;
 
     public class DefectReportFragment : Fragment

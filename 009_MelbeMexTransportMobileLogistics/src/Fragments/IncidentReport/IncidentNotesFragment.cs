@@ -5,10 +5,7 @@ using MelbeMex.Transport.Mobile.Logistics.Activities;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Data.IncidentReport;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
-using MelbeMex.Transport.Mobile.Logistics.Utilities.NDW;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
-using MelbeMex.Transport.Mobile.Logistics.ViewModels.RouteAssembly;
-using MelbeMex.Transport.Mobile.Logistics.ViewModels.NDW;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
 {

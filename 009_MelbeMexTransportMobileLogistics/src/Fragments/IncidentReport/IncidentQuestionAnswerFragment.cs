@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using MelbeMex.Transport.Mobile.Logistics.Data.IncidentReport;
-using MelbeMex.Transport.Mobile.Logistics.ViewModels.RouteAssembly;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
 {
@@ -75,7 +74,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
 #pragma warning disable CS0618 // Type or member is obsolete
 						// Each decoded bitmap is tracked for recycling; a photo that fails to load
 						// is skipped so the rest still show.
-						details.AddView(BaseActivity.GetPhotoPadImage(photo.Photo, out image));
+						details.AddView(BaseActivity.GetPhotoPadImage(photo.Photo, ref image));
 #pragma warning restore CS0618 // Type or member is obsolete
 						if (image != null)
 							_images.Add(image);

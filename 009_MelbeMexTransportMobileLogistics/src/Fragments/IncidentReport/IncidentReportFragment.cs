@@ -5,7 +5,6 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using MelbeMex.Transport.Base.Protocol.Messages.Logistics;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Data.IncidentReport;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;

@@ -9,7 +9,6 @@ using Android.Text;
 using Android.Text.Style;
 using Android.Views;
 using Android.Widget;
-using MelbeMex.Transport.Base.Protocol.Messages.Logistics;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Data.IncidentReport;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;

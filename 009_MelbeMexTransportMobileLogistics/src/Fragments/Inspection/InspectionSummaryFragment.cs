@@ -414,9 +414,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Inspection
             {
                 treeviewlistLayout.Visibility = ViewStates.Gone;
                 titleHeaderLayout.Visibility = ViewStates.Visible;
-                var title = treeItemView.FindViewById<TextView>(Resource.Id.listItemTitle);
+                var header = treeItemView.FindViewById<TextView>(Resource.Id.listItemTitle);
                 var prefix = treeNode.GetFullIndex();
-                title.Text = $"{prefix} {item.DefectTypeName}";
+                header.Text = $"{prefix} {item.DefectTypeName}";
                 return;
             }
             var view = treeviewlistLayout.GetChildAt(0) as LinearLayout;

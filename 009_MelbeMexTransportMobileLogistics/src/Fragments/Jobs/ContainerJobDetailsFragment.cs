@@ -12,6 +12,7 @@ using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using log4net;
+using Container = MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container.Container;
 
 
 
@@ -116,7 +117,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
       // Every refresh rebuilds the table from scratch, so rows never pile up across updates.
       _table.RemoveAllViews();
 
-      foreach (var leg in job.Job)
+      foreach (ILeg leg in job.Job)
       {
         switch (job.FindLegType(leg))
         {

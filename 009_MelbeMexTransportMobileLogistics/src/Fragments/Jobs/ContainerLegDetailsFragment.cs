@@ -165,7 +165,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
         AddQuestions(_questionsAction, _questionsCompletedAction, true);
       }
 
-      if (_jobsViewModel.IsMassActionAvailable != MassActions.None)
+      if (_jobsViewModel.IsMassActionAvailable != JobsViewModel.MassRequired.No)
       {
         if (leg.Status == LegStatus.Started)
         {

@@ -10,7 +10,6 @@ using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.Adapters;
 using Android.Views.InputMethods;
-using Area = MelbeMex.Transport.Mobile.Logistics.Utilities.Area;
 using log4net;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
@@ -133,7 +132,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 		{
 			try
 			{
-				_adapter = new GenericArrayAdapter<DeliveryItemsViewModel.DeliveryItem>(_activity, resourcdID ?? ListViewItemResourceID, items ?? ListViewItems);
+				_adapter = new GenericArrayAdapter<DeliveryItemsViewModel.DeliveryItem>(BaseActivity, resourcdID ?? ListViewItemResourceID, items ?? ListViewItems);
 				_adapter.GetViewHandler = this.Adapter_GetView;
 				_listView.Adapter = _adapter;
 			}

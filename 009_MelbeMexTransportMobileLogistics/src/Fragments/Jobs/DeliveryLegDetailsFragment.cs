@@ -16,7 +16,7 @@ using Android.Graphics;
 using Android.Provider;
 using System.Drawing;
 using ImageView = Android.Widget.ImageView;
-using MelbeMex.Transport.Application.Persist;
+using Bitmap = Android.Graphics.Bitmap;
 using log4net;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
@@ -213,7 +213,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 				}
 			}
 
-			if (_jobsViewModel.IsMassActionAvailable != LogisticNetworkAction.Unavailable)
+			if (_jobsViewModel.IsMassActionAvailable != JobsViewModel.MassRequired.No)
 			{
 				// We don't allow this button to be enabled when we are waiting for the arrive action to 
 				// be complete :a) to show the user that this is a blocking operation
@@ -338,7 +338,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 				string reason = string.Empty;
                 // The network-level check runs before any branch, so a refused leg never changes
                 // status.
-                if (!_jobsViewModel.JobsModel.CanStartLeg(leg, out reason))
+                if (!_jobsViewModel.JobsModel.CanStartLeg(leg, ref reason))
 				{
 					_activity.Message("", reason);
 					return;

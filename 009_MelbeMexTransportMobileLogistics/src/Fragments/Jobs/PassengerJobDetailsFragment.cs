@@ -13,7 +13,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
     using MelbeMex.Transport.Mobile.Logistics.Activities;
     using MelbeMex.Transport.Mobile.Logistics.Utilities;
     using MelbeMex.Transport.Mobile.Logistics.ViewModels;
-    using MelbeMex.Transport.Mobile.Logistics.ViewModels.JobDetails;
 
     using log4net;
 

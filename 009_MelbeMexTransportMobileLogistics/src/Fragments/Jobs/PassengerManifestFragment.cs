@@ -10,7 +10,6 @@ using Android.OS;
 using Android.Preferences;
 using Android.Views;
 using Android.Widget;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.WUIDNamespace;
 using MelbeMex.Transport.Mobile.Logistics.Adapters;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;

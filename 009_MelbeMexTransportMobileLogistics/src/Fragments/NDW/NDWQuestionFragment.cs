@@ -13,9 +13,6 @@ using Android.Graphics.Drawables;
 using MelbeMex.Transport.Mobile.Logistics.Adapters;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
-using MelbeMex.Transport.Mobile.Logistics.Activities.NDW;
-using MelbeMex.Transport.Mobile.Logistics.Utilities.NDW;
-using MelbeMex.Transport.Mobile.Logistics.Activities.FilterList;
 using Android.Provider;
 using Android.Graphics.Pdf;
 using System.ComponentModel;
@@ -302,7 +299,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.NDW
 
 					// In landscape the back button can also come from the trip view model, but
 					// only away from home; portrait uses the question view model's flag alone.
-					if (_viewModel.ShowBackButton || (_tripViewModel.CurrentTripState != TripStates.AtHome
+					if (_viewModel.ShowBackButton || (_tripViewModel.CurrentTripState != TripViewModel.TripState.None
 						&& _tripViewModel.ShowBackButton))
 					{
 						_buttonsViewModel.AddButton(_backButton, -1);

@@ -8,7 +8,6 @@ using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using log4net;
 using System;
-using MelbeMex.Transport.Mobile.Logistics.Data.NDW;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments.NDW
 {

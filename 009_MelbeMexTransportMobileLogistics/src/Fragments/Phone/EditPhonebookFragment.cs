@@ -11,7 +11,6 @@ using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using log4net;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using System.Collections.Generic;
-using MelbeMex.Transport.GenericProtocol.Logistics.Lists.PhonebookRequest;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Phone

@@ -6,7 +6,6 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using MelbeMex.Transport.Mobile.Logistics.Adapters;
-using MelbeMex.Transport.Mobile.Logistics.Controls;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Data.SafeJourney;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;

@@ -65,7 +65,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.SafeJourney
 		{
 			// Nothing is shown when there is no question type or current question, leaving the
 			// blank layout.
-			if (_safeJourneyViewModel.QuestionType != QuestionsViewModel.QuestionTypes.None && _safeJourneyViewModel.CurrentQuestion != null)
+			if (_safeJourneyViewModel.QuestionType != SafeJourneyViewModel.SjpQuestions.None && _safeJourneyViewModel.CurrentQuestion != null)
 			{
 				switch (_safeJourneyViewModel.CurrentQuestion.TagType)
 				{

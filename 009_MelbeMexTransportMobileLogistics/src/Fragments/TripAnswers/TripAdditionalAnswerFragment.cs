@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Android.Views;
 using Android.Widget;
-using MelbeMex.Transport.Mobile.Logistics.Controls;
 using MelbeMex.Transport.Mobile.Logistics.Data.TripAnswers;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.Views;

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using MelbeMex.Transport.Mobile.Logistics.Views;
 using MelbeMex.Transport.GenericProtocol.Logistics.DefectReport;
 using Android.Graphics;
-using static MelbeMex.Transport.Mobile.Logistics.BaseActivity;
+using MelbeMex.Transport.Mobile.Logistics.Activities;
 using Android.Content;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments.TripAnswers
@@ -48,10 +48,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.TripAnswers
             // styles the fragment title rather than a row's asset title.
             var tvTitle = View.FindViewById<TextView>(Resource.Id.tvTitle);
 
-            SetTypeface(doNotLayout, "fonts/effra_regular.ttf", BaseActivity.ViewModelMain.TextSizeMedium);
-            SetTypeface(layNo, "fonts/effra_regular.ttf", BaseActivity.ViewModelMain.TextSizeMedium);
-            SetTypeface(layYes, "fonts/effra_regular.ttf", BaseActivity.ViewModelMain.TextSizeMedium);
-            SetTitleTypeface(tvTitle);
+            BaseActivity.SetTypeface(doNotLayout, "fonts/effra_regular.ttf", BaseActivity.ViewModelMain.TextSizeMedium);
+            BaseActivity.SetTypeface(layNo, "fonts/effra_regular.ttf", BaseActivity.ViewModelMain.TextSizeMedium);
+            BaseActivity.SetTypeface(layYes, "fonts/effra_regular.ttf", BaseActivity.ViewModelMain.TextSizeMedium);
+            BaseActivity.SetTitleTypeface(tvTitle);
 
             // Inspection rows are one and a half times the standard list item height, e.g. a
             // ListItemHeight of 80 gives 120.
@@ -137,7 +137,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.TripAnswers
                             // hold a previous item's picture.
                             pictureLayout.RemoveAllViews();
                             Bitmap bmp = null;
-                            var imageView = GetPhotoPadImage(item.Picture, ref bmp);
+                            var imageView = BaseActivity.GetPhotoPadImage(item.Picture, ref bmp);
                             pictureLayout.AddView((imageView));
                         }
                         else
@@ -243,7 +243,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.TripAnswers
                             // signature.
                             signatureLayout.RemoveAllViews();
                             Bitmap bmp = null;
-                            var imageView = GetSignaturePad(item.Picture, ref bmp);
+                            var imageView = BaseActivity.GetSignaturePad(item.Picture, ref bmp);
                             signatureLayout.AddView((imageView));
                         }
                         break;

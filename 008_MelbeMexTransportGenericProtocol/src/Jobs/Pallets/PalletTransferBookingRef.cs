@@ -1,0 +1,10 @@
+using System.IO;
+
+namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
+{
+	public class PalletTransferBookingRef : IPacketEncode
+	{
+		public void Encode(MemoryStream stream) { }
+		public void Decode(byte[] data, ref int index) { }
+	}
+}

@@ -1,0 +1,281 @@
+// Stand-in for the MCC server (the base the app talks to over UDP), which can't be had here.
+// It listens on loopback at the address the profile names (MccAddress:MccPort), acks every data packet, prints each
+// segment it receives, answers logins from data/drivers.xml and fatigue requests from what the unit reported, and
+// sends what its operator types on standard input (jobs, messages, lists, fatigue, forced logout, documents).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Xml;
+using MelbeMex.Transport.GenericProtocol;
+using MelbeMex.Transport.GenericProtocol.Fatigue;
+using MelbeMex.Transport.GenericProtocol.Logistics;
+using MelbeMex.Transport.GenericProtocol.Logistics.Documents;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+using MelbeMex.Transport.GenericProtocol.Logistics.Message;
+
+namespace MelbeMex.Stubs.MccServer
+{
+	public class Program
+	{
+		private const string Usage = "MccServer [--address 127.0.0.1] [--port 4450] [--data DIR] [--logistics 2] [--fatigue 3] [--driverpoints 1]";
+		private const string Help = "commands: job FILE | message [-r] TEXT | list FILE | fatigue | logout [TEXT] | manifest FILE | status | quit\n"
+			+ "(FILE is looked up under the data folder too)";
+
+		private readonly string _data;
+		private readonly int _logistics, _fatigueChannel, _driverPoints;
+		private readonly MccLink _link;
+		private readonly FatigueLog _fatigue;
+		private int _nextId = (int)(DateTime.UtcNow - new DateTime(2020, 1, 1)).TotalSeconds;
+		private int _driver, _fleet, _vehicle;
+
+		public static int Main(string[] args)
+		{
+			var opt = new Dictionary<string, string> { { "address", "127.0.0.1" }, { "port", "4450" }, { "logistics", "2" }, { "fatigue", "3" },
+				{ "driverpoints", "1" }, { "data", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data") } };
+			for (int i = 0; i < args.Length; i++)
+			{
+				if (!args[i].StartsWith("--") || i + 1 == args.Length || !opt.ContainsKey(args[i].Substring(2)))
+				{
+					Console.Error.WriteLine(Usage);
+					return 2;
+				}
+				opt[args[i].Substring(2)] = args[++i];
+			}
+			new Program(opt).Run();
+			return 0;
+		}
+
+		private Program(Dictionary<string, string> opt)
+		{
+			_data = opt["data"];
+			_logistics = int.Parse(opt["logistics"]);
+			_fatigueChannel = int.Parse(opt["fatigue"]);
+			_driverPoints = int.Parse(opt["driverpoints"]);
+			_fatigue = new FatigueLog(Path.Combine(_data, "fatigue.xml"));
+			_link = new MccLink(new IPEndPoint(IPAddress.Parse(opt["address"]), int.Parse(opt["port"])));
+			_link.Received += Received;
+			Console.WriteLine("MCC stand-in listening on udp {0}:{1}, data in {2}\n{3}", opt["address"], opt["port"], _data, Help);
+		}
+
+		private void Run()
+		{
+			string line;
+			while ((line = Console.ReadLine()) != null)
+			{
+				string[] words = line.Trim().Split(new[] { ' ' }, 2);
+				string rest = words.Length > 1 ? words[1].Trim() : "";
+				try
+				{
+					switch (words[0])
+					{
+						case "": break;
+						case "job": SendJob(Load(rest)); break;
+						case "message": SendMessage(rest); break;
+						case "list": SendList(Load(rest)); break;
+						case "fatigue": SendFatigue(_driver); break;
+						case "logout": SendLogistics(new SendForceLogoutSegment { DriverUserId = _driver, FleetId = _fleet, VehicleId = _vehicle, Message = rest, FromBase = true }); break;
+						case "manifest": SendManifest(Load(rest)); break;
+						case "status": Console.WriteLine("unit {0} at {1}, fleet {2} vehicle {3}, driver {4}", _link.UnitKey, _link.Unit, _fleet, _vehicle, _driver); break;
+						case "quit": return;
+						default: Console.WriteLine(Help); break;
+					}
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine("{0}: {1}", words[0], ex.Message);
+				}
+			}
+		}
+
+		private XmlElement Load(string file)
+		{
+			var doc = new XmlDocument();
+			doc.Load(File.Exists(file) ? file : Path.Combine(_data, file));
+			return doc.DocumentElement;
+		}
+
+		private void SendLogistics(SegmentLayer seg)
+		{
+			Send(_logistics, seg);
+		}
+
+		private void Send(int channel, SegmentLayer seg)
+		{
+			Console.WriteLine("> {0}", Segments.Describe(seg));
+			_link.Send(channel, new List<SegmentLayer> { seg });
+		}
+
+		private void Received(int channel, DeviceLayer dev)
+		{
+			string family = channel == _fatigueChannel ? "Fatigue" : channel == _driverPoints ? "DriverPoints" : "Logistics";
+			DateTime now = DateTime.Now;
+			foreach (SegmentLayer raw in dev.Segments)
+			{
+				SegmentLayer seg = Segments.Decode(raw, family);
+				Console.WriteLine("  {0} (type {1} v{2})", Segments.Describe(seg), seg.Type, seg.Version);
+				if (seg is LogisticsHeaderSegment)
+				{
+					var header = (LogisticsHeaderSegment)seg;
+					_fleet = header.Fleet;
+					_vehicle = header.Vehicle;
+				}
+				else if (seg is LoginSegment)
+					Login(channel, (LoginSegment)seg);
+				else if (seg is LogoutSegment && _driver != 0)
+				{
+					_fatigue.Logout(_driver, now);
+					_driver = 0;
+				}
+				else if (seg is DriverBreakSegment && _driver != 0)
+					_fatigue.Rest(_driver, ((DriverBreakSegment)seg).StartBreak, now);
+				else if (seg is DriverOnBreakSegment)
+				{
+					var b = (DriverOnBreakSegment)seg;
+					_fatigue.Rest(b.Driver, b.OnBreak, b.BreakTime == DateTime.MinValue ? now : b.BreakTime);
+				}
+				else if (seg is DriverRetrospectiveBreakSegment)
+				{
+					var b = (DriverRetrospectiveBreakSegment)seg;
+					_fatigue.AddRest(b.Driver, b.StartBreak, b.EndBreak);
+				}
+				else if (seg is RequestDriverBreaksSegment)
+					Send(channel, _fatigue.Breaks(((RequestDriverBreaksSegment)seg).Driver));
+				else if (seg is RequestDriverBreachesSegment)
+				{
+					var q = (RequestDriverBreachesSegment)seg;
+					Send(channel, _fatigue.Breaches(q.Driver, q.StartTime, q.EndTime));
+				}
+				else if (seg is RequestFatigueHourSegment)
+				{
+					var q = (RequestFatigueHourSegment)seg;
+					Send(channel, _fatigue.Hours(q.Driver, q.NumOfDays));
+				}
+				else if (seg is RequestDriverFatigueSummarySegment)
+					Send(channel, _fatigue.Summary(((RequestDriverFatigueSummarySegment)seg).Driver));
+			}
+		}
+
+		/// <summary>
+		/// Checks the driver id and PIN against data/drivers.xml; a driver whose passwordExpires date has passed
+		/// gets PasswordExpired. The unit's own shell config version is sent back, so it has no config to fetch.
+		/// </summary>
+		private void Login(int channel, LoginSegment login)
+		{
+			XmlElement root = Load("drivers.xml");
+			var driver = root.SelectSingleNode("driver[@id='" + login.DriverId + "']") as XmlElement;
+			var reply = new SendLoginResponseSegment { DriverId = login.DriverId, DriverName = "", WebServiceUrl = "", LoadType = "", VehicleDisplayName = "" };
+			if (driver == null)
+				reply.LoginResult = SendLoginResponseSegment.ELoginResult.InvalidDriverId;
+			else if (driver.GetAttribute("pin") != login.Pin.ToString())
+				reply.LoginResult = SendLoginResponseSegment.ELoginResult.InvalidPin;
+			else if (driver.HasAttribute("passwordExpires") && DateTime.Parse(driver.GetAttribute("passwordExpires")) < DateTime.Today)
+				reply.LoginResult = SendLoginResponseSegment.ELoginResult.PasswordExpired;
+			else
+			{
+				reply.LoginResult = SendLoginResponseSegment.ELoginResult.Success;
+				reply.DriverName = driver.GetAttribute("name");
+				reply.AllowFreeDial = driver.GetAttribute("allowFreeDial") == "true";
+				reply.LoadType = driver.GetAttribute("loadType");
+				reply.WebServiceUrl = string.Format("{0}:{1}@{2}", login.DriverId, login.Pin, root.GetAttribute("webService"));
+				reply.VehicleDisplayName = string.Format("Fleet {0} vehicle {1}", _fleet, _vehicle);
+				string[] firmware = root.GetAttribute("firmware").Split('.');
+				reply.FirmwareVersion = new VersionInfo(int.Parse(firmware[0]), int.Parse(firmware[1]));
+				reply.ShellConfigVersion = login.ShellConfigVersion;
+				_driver = login.DriverId;
+				_fatigue.Login(_driver, DateTime.Now);
+			}
+			Send(channel, reply);
+		}
+
+		private void SendMessage(string text)
+		{
+			bool reply = text.StartsWith("-r ");
+			SendLogistics(new SendMessageToUnitSegment { MessageId = _nextId++, Message = reply ? text.Substring(3) : text, ReplyRequired = reply,
+				Name = "Base", Address = "", PhoneNumber = "", ExpiryDate = DateTime.MinValue });
+		}
+
+		/// <summary>
+		/// A job from a job file: the job element's attributes set the job's properties (type picks the job class),
+		/// each leg element a leg (Location and Time children), each action element a leg action. Ids left out are allocated.
+		/// </summary>
+		private void SendJob(XmlElement e)
+		{
+			IJob job = Segments.Fill(CreateJobSegment.CreateJob((JobTypes)Segments.Parse(typeof(JobTypes), e.GetAttribute("type"))), e);
+			if (job.DispatchId == 0)
+				job.DispatchId = _nextId++;
+			int legNumber = 0;
+			foreach (XmlElement l in e.SelectNodes("leg"))
+			{
+				var type = (LegTypes)Segments.Parse(typeof(LegTypes), l.GetAttribute("type"));
+				ILeg leg = Segments.Fill(type == LegTypes.Stop ? new StopLeg() : type == LegTypes.PassengerStop ? new PassengerStopLeg() : (ILeg)new Leg(), l);
+				leg.LegType = type;
+				leg.DispatchId = job.DispatchId;
+				leg.LegNumber = ++legNumber;
+				if (leg.LegId == 0)
+					leg.LegId = _nextId++;
+				int actionNumber = 0;
+				foreach (XmlElement a in l.SelectNodes("action"))
+				{
+					ILegAction action = Segments.Fill(UnitCreateLegActionSegment.CreateLegAction((LegActionTypes)Segments.Parse(typeof(LegActionTypes), a.GetAttribute("type"))), a);
+					action.LegId = leg.LegId;
+					action.LegActionNumber = ++actionNumber;
+					if (action.LegActionId == 0)
+						action.LegActionId = _nextId++;
+					leg.AddLegAction(action);
+				}
+				job.AddLeg(leg);
+			}
+			SendLogistics(new CreateJobSegment { AllocationId = _nextId++, Job = job });
+		}
+
+		/// <summary>
+		/// A list file: type, id, version, default and owner on the list element, one item element a list item
+		/// (attributes and children set the item class's properties).
+		/// </summary>
+		private void SendList(XmlElement e)
+		{
+			var listType = (ListTypes)Segments.Parse(typeof(ListTypes), e.GetAttribute("type"));
+			var list = new List(listType);
+			list.Id.Id = int.Parse(e.GetAttribute("id"));
+			list.Id.Version = int.Parse(e.GetAttribute("version"));
+			foreach (XmlElement item in e.SelectNodes("item"))
+				list.ListItems.Add(Segments.Fill(List.CreateListItem(listType), item));
+			Type segType = typeof(SegmentLayer).Assembly.GetType("MelbeMex.Transport.GenericProtocol.Logistics.Lists.SendListSegment");
+			if (segType == null)
+				throw new Exception("the protocol has no SendListSegment yet");
+			var seg = (SegmentLayer)Activator.CreateInstance(segType);
+			segType.GetProperty("List").SetValue(seg, list, null);
+			segType.GetProperty("DefaultList").SetValue(seg, e.GetAttribute("default") != "false", null);
+			segType.GetProperty("OwnerId").SetValue(seg, e.HasAttribute("owner") ? int.Parse(e.GetAttribute("owner")) : _driver, null);
+			SendLogistics(seg);
+		}
+
+		private void SendFatigue(int driver)
+		{
+			if (driver == 0)
+				throw new Exception("no driver logged in");
+			Send(_fatigueChannel, _fatigue.Breaks(driver));
+			Send(_fatigueChannel, _fatigue.Breaches(driver, DateTime.Now.AddDays(-7), DateTime.MinValue));
+			Send(_fatigueChannel, _fatigue.Hours(driver, 1));
+			Send(_fatigueChannel, _fatigue.Summary(driver));
+		}
+
+		/// <summary>
+		/// A manifest file: the file service's address and its libraries with their files. The token is new each time.
+		/// </summary>
+		private void SendManifest(XmlElement e)
+		{
+			var seg = new DocumentManifestSegment { ServiceUrl = e.GetAttribute("serviceUrl"), Token = Guid.NewGuid().ToString("N") };
+			foreach (XmlElement lib in e.SelectNodes("library"))
+				seg.Manifests.Add(new DocumentManifest(int.Parse(lib.GetAttribute("id")), lib.GetAttribute("name"),
+					lib.SelectNodes("file").Cast<XmlElement>().Select(f => new DocumentManifestFile(int.Parse(f.GetAttribute("id")),
+						f.GetAttribute("name"), "." + f.GetAttribute("ext"))).ToList(), lib.GetAttribute("private") == "true"));
+			SendLogistics(seg);
+		}
+	}
+}

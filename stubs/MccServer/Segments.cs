@@ -1,0 +1,132 @@
+// Stand-in for the MCC server: reads the unit's segments into the protocol's own classes and prints them,
+// and builds the protocol's objects (jobs, lists, manifests) from the stand-in's XML data files.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Xml;
+using MelbeMex.Transport.GenericProtocol;
+
+namespace MelbeMex.Stubs.MccServer
+{
+	public static class Segments
+	{
+		private static readonly Dictionary<int, List<Type>> _byType = new Dictionary<int, List<Type>>();
+
+		static Segments()
+		{
+			foreach (Type t in typeof(SegmentLayer).Assembly.GetTypes())
+			{
+				if (t.IsAbstract || !typeof(SegmentLayer).IsAssignableFrom(t) || t == typeof(SegmentLayer)
+					|| t.GetConstructor(new[] { typeof(SegmentLayer) }) == null || t.GetConstructor(Type.EmptyTypes) == null)
+					continue;
+				try
+				{
+					int type = ((SegmentLayer)Activator.CreateInstance(t)).Type;
+					if (!_byType.ContainsKey(type))
+						_byType[type] = new List<Type>();
+					_byType[type].Add(t);
+				}
+				catch (Exception)
+				{
+				}
+			}
+		}
+
+		/// <summary>
+		/// The segment read into the protocol class of its type, preferring classes whose namespace holds the family
+		/// name (Fatigue, DriverPoints, Logistics...); the plain segment when no class reads it.
+		/// </summary>
+		public static SegmentLayer Decode(SegmentLayer seg, string family)
+		{
+			List<Type> types;
+			if (!_byType.TryGetValue(seg.Type, out types))
+				return seg;
+			foreach (Type t in types.OrderBy(t => (t.Namespace ?? "").Contains(family) ? 0 : 1))
+			{
+				try
+				{
+					return (SegmentLayer)Activator.CreateInstance(t, seg);
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return seg;
+		}
+
+		public static string Describe(object o, int depth = 0)
+		{
+			if (o == null)
+				return "null";
+			Type t = o.GetType();
+			if (t.IsPrimitive || t.IsEnum || o is string || o is DateTime || o is decimal)
+				return o is string ? "\"" + o + "\"" : Convert.ToString(o, CultureInfo.InvariantCulture);
+			if (o is byte[])
+				return BitConverter.ToString((byte[])o);
+			if (depth > 4)
+				return t.Name;
+			if (o is IEnumerable && !(o is SegmentLayer))
+				return "[" + string.Join(", ", ((IEnumerable)o).Cast<object>().Select(x => Describe(x, depth + 1))) + "]";
+			var sb = new StringBuilder(t.Name).Append(" {");
+			foreach (PropertyInfo p in t.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+			{
+				if (p.GetIndexParameters().Length > 0 || p.DeclaringType == typeof(BaseLayer) || p.DeclaringType == typeof(SegmentLayer))
+					continue;
+				string value;
+				try { value = Describe(p.GetValue(o, null), depth + 1); }
+				catch (Exception ex) { value = "(" + (ex.InnerException ?? ex).Message + ")"; }
+				sb.Append(' ').Append(p.Name).Append('=').Append(value);
+			}
+			return sb.Append(" }").ToString();
+		}
+
+		/// <summary>
+		/// Sets the object's public properties from the element: each attribute by name, each child element
+		/// whose name is a property by filling that property's object (created when null).
+		/// </summary>
+		public static T Fill<T>(T o, XmlElement e)
+		{
+			Type t = o.GetType();
+			foreach (XmlAttribute a in e.Attributes)
+			{
+				PropertyInfo p = Property(t, a.Name);
+				if (p != null && p.CanWrite)
+					p.SetValue(o, Parse(p.PropertyType, a.Value), null);
+			}
+			foreach (XmlElement child in e.ChildNodes.OfType<XmlElement>())
+			{
+				PropertyInfo p = Property(t, child.Name);
+				if (p == null)
+					continue;
+				object value = p.GetValue(o, null);
+				if (value == null)
+				{
+					value = Activator.CreateInstance(p.PropertyType.IsInterface
+						? p.PropertyType.Assembly.GetType(p.PropertyType.Namespace + "." + p.PropertyType.Name.Substring(1)) : p.PropertyType);
+					p.SetValue(o, value, null);
+				}
+				Fill(value, child);
+			}
+			return o;
+		}
+
+		private static PropertyInfo Property(Type t, string name)
+		{
+			return t.GetProperties().FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+		}
+
+		public static object Parse(Type type, string text)
+		{
+			if (type.IsEnum)
+				return Enum.Parse(type, text, true);
+			if (type == typeof(DateTime))
+				return text.StartsWith("+") ? DateTime.Now.AddMinutes(double.Parse(text.Substring(1), CultureInfo.InvariantCulture))
+					: DateTime.Parse(text, CultureInfo.InvariantCulture);
+			return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+		}
+	}
+}
