@@ -96,6 +96,18 @@ namespace MelbeMex.Transport.Mobile.Swift
                 ServiceContainer.Register<InspectionViewModel>();
                 ServiceContainer.Register<PalletTransferViewModel>();
                 ServiceContainer.Register<LegAssetsViewModel>();
+                ServiceContainer.Register<FatigueSummaryViewModel>();
+                ServiceContainer.Register<FatigueHourHistoryViewModel>();
+                ServiceContainer.Register<FatigueFutureBreaksViewModel>();
+                ServiceContainer.Register<FatigueBreachesViewModel>();
+                ServiceContainer.Register<IAPDeclarationsViewModel>();
+                ServiceContainer.Register<IAPDeclareMassViewModel>();
+                ServiceContainer.Register<IAPDeclareCommentViewModel>();
+                ServiceContainer.Register<MassManagementViewModel>();
+                ServiceContainer.Register<MassSchemeViewModel>();
+                ServiceContainer.Register<MassHistoryViewModel>();
+                ServiceContainer.Register<IPowerService>(() => new PowerService());
+                ServiceContainer.Register<Logistics.Services.Network.IReachabilityService>(() => new Logistics.Services.Network.ReachabilityService());
 
                 // Set last and still inside the lock, so the flag only marks a run that reached
                 // the end. If a Register call throws, the flag stays false and the next call

@@ -240,18 +240,13 @@ namespace MelbeMex.Stubs.MccServer
 		private void SendList(XmlElement e)
 		{
 			var listType = (ListTypes)Segments.Parse(typeof(ListTypes), e.GetAttribute("type"));
-			var list = new List(listType);
+			IList list = SendListSegment.CreateList(listType);
 			list.Id.Id = int.Parse(e.GetAttribute("id"));
 			list.Id.Version = int.Parse(e.GetAttribute("version"));
 			foreach (XmlElement item in e.SelectNodes("item"))
 				list.ListItems.Add(Segments.Fill(List.CreateListItem(listType), item));
-			Type segType = typeof(SegmentLayer).Assembly.GetType("MelbeMex.Transport.GenericProtocol.Logistics.Lists.SendListSegment");
-			if (segType == null)
-				throw new Exception("the protocol has no SendListSegment yet");
-			var seg = (SegmentLayer)Activator.CreateInstance(segType);
-			segType.GetProperty("List").SetValue(seg, list, null);
-			segType.GetProperty("DefaultList").SetValue(seg, e.GetAttribute("default") != "false", null);
-			segType.GetProperty("OwnerId").SetValue(seg, e.HasAttribute("owner") ? int.Parse(e.GetAttribute("owner")) : _driver, null);
+			var seg = new SendListSegment { List = list, DefaultList = e.GetAttribute("default") != "false",
+				OwnerId = e.HasAttribute("owner") ? int.Parse(e.GetAttribute("owner")) : _driver };
 			SendLogistics(seg);
 		}
 

@@ -69,8 +69,9 @@ namespace MelbeMex.Stubs.MccServer
 				return BitConverter.ToString((byte[])o);
 			if (depth > 4)
 				return t.Name;
-			if (o is IEnumerable && !(o is SegmentLayer))
-				return "[" + string.Join(", ", ((IEnumerable)o).Cast<object>().Select(x => Describe(x, depth + 1))) + "]";
+			string items = o is IEnumerable ? "[" + string.Join(", ", ((IEnumerable)o).Cast<object>().Select(x => Describe(x, depth + 1))) + "]" : null;
+			if (o is ICollection)
+				return items;
 			var sb = new StringBuilder(t.Name).Append(" {");
 			foreach (PropertyInfo p in t.GetProperties(BindingFlags.Public | BindingFlags.Instance))
 			{
@@ -81,6 +82,8 @@ namespace MelbeMex.Stubs.MccServer
 				catch (Exception ex) { value = "(" + (ex.InnerException ?? ex).Message + ")"; }
 				sb.Append(' ').Append(p.Name).Append('=').Append(value);
 			}
+			if (items != null)
+				sb.Append(" items=").Append(items);
 			return sb.Append(" }").ToString();
 		}
 

@@ -6,7 +6,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 	/// <summary>
 	/// A job sent to the driver (see Job); enumerates its legs.
 	/// </summary>
-	public interface IJob : IPacketEncode, IEnumerable
+	public interface IJob : IPacketEncode, IEnumerable<ILeg>
 	{
 		JobTypes JobType { get; set; }
 		int DispatchId { get; set; }
@@ -17,6 +17,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		string DocketNumber { get; set; }
 		bool CanDriverEditDocketNumber { get; set; }
 		int LegsCount { get; }
+		ILeg this[int index] { get; }
+		int JobReferenceInt { get; set; }
+		void SortLegsOnLegNumber();
 		List<IJobAction> JobActions { get; }
 		List<ICompletedJobAction> CompletedJobActions { get; }
 		int JobActionCount { get; }

@@ -14,7 +14,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		string PhoneNumber { get; set; }
 		int EmailAtDistance { get; set; }
 		Location Location { get; }
-		bool IsEmailSendAtDistance { get; }
+		bool IsEmailSendAtDistance { get; set; }
 		bool IsEmailSendOnArrival { get; }
 		bool IsEmailSendOnCompletion { get; }
 	}

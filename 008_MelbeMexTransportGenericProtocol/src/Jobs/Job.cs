@@ -67,9 +67,26 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		public List<ICompletedJobAction> CompletedJobActions { get { return _completedJobActions; } }
 		public int JobActionCount { get { return _jobActions.Count; } }
 
-		public IEnumerator GetEnumerator()
+		/// <summary>
+		/// The numeric job reference the driver gave a job created on the unit; not part of the job's wire form.
+		/// </summary>
+		public int JobReferenceInt { get; set; }
+
+		public ILeg this[int index] { get { return _legs[index]; } }
+
+		public IEnumerator<ILeg> GetEnumerator()
 		{
 			return _legs.GetEnumerator();
+		}
+
+		IEnumerator IEnumerable.GetEnumerator()
+		{
+			return GetEnumerator();
+		}
+
+		public void SortLegsOnLegNumber()
+		{
+			_legs.Sort((a, b) => a.LegNumber.CompareTo(b.LegNumber));
 		}
 
 		public ILeg GetLegWithId(int legId)

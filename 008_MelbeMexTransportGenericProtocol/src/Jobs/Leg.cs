@@ -215,9 +215,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
         /// <summary>
         /// An enumerator of all the actions in this leg.
         /// </summary>
-        public IEnumerator GetEnumerator()
+        public IEnumerator<ILegAction> GetEnumerator()
         {
             return _actions.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         /// <summary>

@@ -24,9 +24,22 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// <summary>
 		/// The area of the leg: a circle of Radius metres around Latitude and Longitude.
 		/// </summary>
-		public Location Location { get { return new Location(Latitude, Longitude, Radius); } }
+		public Location Location
+		{
+			get { return new Location(Latitude, Longitude, Radius); }
+			set
+			{
+				Latitude = value.CentrePoint.Latitude;
+				Longitude = value.CentrePoint.Longitude;
+				Radius = value.Radius;
+			}
+		}
 
-		public bool IsEmailSendAtDistance { get { return (EmailFlags & EMailFlag.SendAtDistance) != 0; } }
+		public bool IsEmailSendAtDistance
+		{
+			get { return (EmailFlags & EMailFlag.SendAtDistance) != 0; }
+			set { EmailFlags = value ? EmailFlags | EMailFlag.SendAtDistance : EmailFlags & ~EMailFlag.SendAtDistance; }
+		}
 		public bool IsEmailSendOnArrival { get { return (EmailFlags & EMailFlag.SendOnArrival) != 0; } }
 		public bool IsEmailSendOnCompletion { get { return (EmailFlags & EMailFlag.SendOnCompletation) != 0; } }
 

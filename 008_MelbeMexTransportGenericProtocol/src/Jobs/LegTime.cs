@@ -4,7 +4,7 @@ using System.IO;
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 {
 	/// <summary>
-	/// The times of a leg. Wire form: version, length, arrive, depart, delivery window start and end.
+	/// The times of a leg. Wire form: version, length, arrive, depart, delivery window start and end (4-byte minutes from midnight).
 	/// </summary>
 	public class LegTime : ILegTime
 	{
@@ -12,8 +12,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public DateTime ArriveTime { get; set; } = DateTime.MinValue;
 		public DateTime DepartTime { get; set; } = DateTime.MinValue;
-		public DateTime DeliveryWindowStart { get; set; } = DateTime.MinValue;
-		public DateTime DeliveryWindowEnd { get; set; } = DateTime.MinValue;
+		public int DeliveryWindowStart { get; set; } = -1;
+		public int DeliveryWindowEnd { get; set; } = -1;
 
 		public void Decode(byte[] data, ref int index)
 		{
@@ -22,8 +22,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			int start = index;
 			ArriveTime = BaseLayer.ReadDateTime(data, ref index);
 			DepartTime = BaseLayer.ReadDateTime(data, ref index);
-			DeliveryWindowStart = BaseLayer.ReadDateTime(data, ref index);
-			DeliveryWindowEnd = BaseLayer.ReadDateTime(data, ref index);
+			DeliveryWindowStart = BaseLayer.Read4ByteInteger(data, ref index);
+			DeliveryWindowEnd = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -35,8 +35,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			{
 				BaseLayer.WriteDateTime(tmpStream, ArriveTime);
 				BaseLayer.WriteDateTime(tmpStream, DepartTime);
-				BaseLayer.WriteDateTime(tmpStream, DeliveryWindowStart);
-				BaseLayer.WriteDateTime(tmpStream, DeliveryWindowEnd);
+				BaseLayer.Write4ByteInteger(tmpStream, DeliveryWindowStart);
+				BaseLayer.Write4ByteInteger(tmpStream, DeliveryWindowEnd);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);

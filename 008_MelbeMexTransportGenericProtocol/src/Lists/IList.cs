@@ -4,9 +4,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 	/// <summary>
 	/// Protocol list interface. The name hides System.Collections.IList inside this namespace. It
-	/// enumerates through the non-generic IEnumerable only.
+	/// enumerates its items.
 	/// </summary>
-	public interface IList : System.Collections.IEnumerable, IPacketEncode
+	public interface IList : IEnumerable<IListItem>, IPacketEncode
 	{
 		/// <summary>
 		/// The ID of this list.

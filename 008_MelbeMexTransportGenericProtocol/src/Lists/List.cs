@@ -51,9 +51,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 			get { return _listItems.Find(i => i.ItemId == itemId); }
 		}
 
-		public IEnumerator GetEnumerator()
+		public IEnumerator<IListItem> GetEnumerator()
 		{
 			return _listItems.GetEnumerator();
+		}
+
+		IEnumerator IEnumerable.GetEnumerator()
+		{
+			return GetEnumerator();
 		}
 
 		/// <summary>

@@ -15,6 +15,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 		public ListId(ListId listId) : this(listId._id, listId._version) { }
 
+		/// <summary>
+		/// The list with the given id, at whatever version the unit holds (-1).
+		/// </summary>
+		public ListId(int id) : this(id, -1) { }
+
 		public ListId(int id, int version)
 		{
 			_id = id;

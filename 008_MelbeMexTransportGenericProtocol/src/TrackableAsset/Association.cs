@@ -5,7 +5,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.TrackableAsset
 	/// <summary>
 	/// The link of an asset to the vehicle. The header data is the asset list id, the asset unique id
 	/// and the association type; the full form is version, length, header data, terminal creation id,
-	/// slave fleet and slave vehicle.
+	/// slave fleet, slave vehicle, and the dispatch and leg action ids of the job action that made it.
 	/// </summary>
 	public class Association : IPacketEncode
 	{
@@ -17,6 +17,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.TrackableAsset
 		public int TerminalCreationId { get; set; }
 		public int SlaveFleetId { get; set; }
 		public int SlaveVehicleId { get; set; }
+		public int DispatchId { get; set; }
+		public int LegActionId { get; set; }
 
 		public void DecodeHeaderData(byte[] data, ref int index)
 		{
@@ -34,6 +36,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.TrackableAsset
 			TerminalCreationId = BaseLayer.Read4ByteInteger(data, ref index);
 			SlaveFleetId = BaseLayer.Read4ByteInteger(data, ref index);
 			SlaveVehicleId = BaseLayer.Read4ByteInteger(data, ref index);
+			DispatchId = BaseLayer.Read4ByteInteger(data, ref index);
+			LegActionId = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -49,6 +53,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.TrackableAsset
 				BaseLayer.Write4ByteInteger(payload, TerminalCreationId);
 				BaseLayer.Write4ByteInteger(payload, SlaveFleetId);
 				BaseLayer.Write4ByteInteger(payload, SlaveVehicleId);
+				BaseLayer.Write4ByteInteger(payload, DispatchId);
+				BaseLayer.Write4ByteInteger(payload, LegActionId);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);

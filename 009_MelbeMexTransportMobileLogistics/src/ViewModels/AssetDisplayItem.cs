@@ -68,7 +68,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             {
                 if (AssetCompletedAction.Inspection != null)
                 {
-                    if (AssetCompletedAction.Inspection.InspectionComplete())
+                    if (AssetCompletedAction.Inspection.InspectionComplete)
                         return AssetInspectionType.Complete;
                     else
                         return AssetInspectionType.Started;

@@ -62,7 +62,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             get
             {
                 // Anything other than Kms is labelled as miles.
-                if (_statusModel != null && _statusModel.DistanceSetting != DistanceSpeed.Kms) return "Miles";
+                if (_statusModel != null && _statusModel.DistanceSetting != DistanceSpeed.Km) return "Miles";
                 return "KM";
             }
         }

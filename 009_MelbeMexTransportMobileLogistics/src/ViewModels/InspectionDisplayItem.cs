@@ -23,6 +23,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
         public bool Inspectable { get; set; }
         public bool HasError { get; private set; }
         public Defect ExistingDefect { get; set; }
+        public string ExistingDefectNote { get; set; }
 
 
         /// <summary>

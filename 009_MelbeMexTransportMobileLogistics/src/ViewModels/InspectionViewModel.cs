@@ -230,7 +230,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                             _addedListenerToQuestionModel = true;
                         }
 
-                        _questionsViewModel.InitialiseNewQuestions(QuestionList, Answers, true, allowImageQuestion: true);
+                        _questionsViewModel.InitialiseNewQuestions(QuestionList, Answers, true);
                         _questionsViewModel.ActionTitleBarName = "DEFECT QUESTION";
                         _questionsViewModel.SaveButtonName = "Save\nDefect";
                     }

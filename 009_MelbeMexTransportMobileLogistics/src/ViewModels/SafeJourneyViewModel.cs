@@ -337,7 +337,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 // without either would attach the handler twice.
                 _questionsViewModel.PropertyChanged += QuestionsPropertyChanged;
                 Answers.QuestionListId = list.Id;
-                _questionsViewModel.InitialiseNewQuestions(QuestionList, Answers, showDefaults: true, searchList: false);
+                _questionsViewModel.InitialiseNewQuestions(QuestionList, Answers, true, false);
                 switch (QuestionType)
                 {
                     case SjpQuestions.None:

@@ -3,6 +3,7 @@ using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+using TrackableAsset = MelbeMex.Transport.GenericProtocol.Logistics.TrackableAsset;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Data.SafeJourney;
 using MelbeMex.Transport.Mobile.Logistics.Services;

@@ -258,7 +258,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 			// A successful change of the "MccLoginProvider" status to anything other than logged
 			// in ends a running usage.
 			if (providerName.Equals ("MccLoginProvider") &&
-					result.IsStatusChangeSuccessful && result.Status != LoginResult.LoginStatus.LoggedIn) {
+					result.IsStatusChangeSuccessful && result.Status != LoginStatus.LoggedIn) {
 				if (UsageStarted) {
 					EndUsage (true);
 				}

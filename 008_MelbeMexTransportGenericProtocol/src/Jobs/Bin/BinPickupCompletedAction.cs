@@ -6,7 +6,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 {
 	/// <summary>
 	/// A bin pick up: the vessels and weight collected, with the docket number.
-	/// Wire form: version, length, the CompletedAction body, then Quantity, ActualWeightKg, DocketNumber.
+	/// Wire form: version, length, the CompletedAction body, then Quantity, ActualWeightKg, DocketNumber, then each reason list (delay, futile, missed, miscellaneous) and the reason chosen from it (-1 for none).
 	/// </summary>
 	public class BinPickupCompletedAction : CompletedAction
 	{
@@ -15,6 +15,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 		public int Quantity { get; set; }
 		public int ActualWeightKg { get; set; }
 		public string DocketNumber { get; set; } = string.Empty;
+		public ListId DelayReasonGroup { get; set; } = new ListId();
+		public int DelayReasonId { get; set; } = -1;
+		public ListId FutileGroup { get; set; } = new ListId();
+		public int FutileId { get; set; } = -1;
+		public ListId MissedGroup { get; set; } = new ListId();
+		public int MissedId { get; set; } = -1;
+		public ListId MiscellaneousGroup { get; set; } = new ListId();
+		public int MiscellaneousId { get; set; } = -1;
 
 		public BinPickupCompletedAction()
 		{
@@ -30,6 +38,18 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 			Quantity = BaseLayer.Read4ByteInteger(data, ref index);
 			ActualWeightKg = BaseLayer.Read4ByteInteger(data, ref index);
 			DocketNumber = BaseLayer.ReadString(data, ref index, 18);
+			DelayReasonGroup = new ListId();
+			DelayReasonGroup.Decode(data, ref index);
+			DelayReasonId = BaseLayer.Read4ByteInteger(data, ref index);
+			FutileGroup = new ListId();
+			FutileGroup.Decode(data, ref index);
+			FutileId = BaseLayer.Read4ByteInteger(data, ref index);
+			MissedGroup = new ListId();
+			MissedGroup.Decode(data, ref index);
+			MissedId = BaseLayer.Read4ByteInteger(data, ref index);
+			MiscellaneousGroup = new ListId();
+			MiscellaneousGroup.Decode(data, ref index);
+			MiscellaneousId = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -43,6 +63,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 				BaseLayer.Write4ByteInteger(m, Quantity);
 				BaseLayer.Write4ByteInteger(m, ActualWeightKg);
 				BaseLayer.WriteString(m, DocketNumber, 18);
+				(DelayReasonGroup ?? new ListId()).Encode(m);
+				BaseLayer.Write4ByteInteger(m, DelayReasonId);
+				(FutileGroup ?? new ListId()).Encode(m);
+				BaseLayer.Write4ByteInteger(m, FutileId);
+				(MissedGroup ?? new ListId()).Encode(m);
+				BaseLayer.Write4ByteInteger(m, MissedId);
+				(MiscellaneousGroup ?? new ListId()).Encode(m);
+				BaseLayer.Write4ByteInteger(m, MiscellaneousId);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);

@@ -1,10 +1,11 @@
+using System.Collections.Generic;
 using System.IO;
 
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
 {
 	/// <summary>
 	/// The container a container job or leg action moves, and the cargo in it.
-	/// Wire form: version, length, the text fields, weight in kg, POD required, then a cargo flag and the cargo.
+	/// Wire form: version, length, the text fields, weight in kg, POD required, a cargo flag and the cargo, then the count and text of the container refs.
 	/// </summary>
 	public class Container : IPacketEncode
 	{
@@ -28,6 +29,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
 		public int Weight { get; set; }
 		public bool PodRequired { get; set; }
 		public ContainerCargo Cargo { get; set; }
+		public List<string> ContainerRefs { get; set; } = new List<string>();
 
 		public void Decode(byte[] data, ref int index)
 		{
@@ -57,6 +59,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
 				Cargo = new ContainerCargo();
 				Cargo.Decode(data, ref index);
 			}
+			ContainerRefs = new List<string>();
+			for (int n = BaseLayer.ReadMoreFlag(data, ref index); n > 0; n--)
+				ContainerRefs.Add(BaseLayer.ReadString(data, ref index, 18));
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -86,6 +91,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
 				BaseLayer.WriteBool(m, Cargo != null);
 				if (Cargo != null)
 					Cargo.Encode(m);
+				BaseLayer.WriteMoreFlag(m, ContainerRefs.Count);
+				foreach (string s in ContainerRefs)
+					BaseLayer.WriteString(m, s, 18);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);

@@ -5,15 +5,20 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 {
 	/// <summary>
-	/// Add or drop a trackable asset: the asset list and the unique key of the asset.
-	/// Wire form: version, length, the LegAction body, then TrackableAssetListId, TrackableAssetUniqueKey.
+	/// Add or drop a trackable asset: the asset list and the unique key of the asset, its name, the fleet and vehicle of a
+	/// trailer (-1 when none) and whether it must be inspected.
+	/// Wire form: version, length, the LegAction body, then list id, unique key, name, slave fleet, slave vehicle, inspection flag.
 	/// </summary>
 	public class TrackableAssetLegAction : LegAction
 	{
 		private int _versionNumber = 1;
 
-		public ListId TrackableAssetListId { get; set; } = new ListId();
+		public int TrackableAssetListId { get; set; }
 		public int TrackableAssetUniqueKey { get; set; }
+		public string Name { get; set; } = string.Empty;
+		public int SlaveFleetId { get; set; } = -1;
+		public int SlaveVehicleId { get; set; } = -1;
+		public bool InspectionRequired { get; set; }
 
 		public TrackableAssetLegAction()
 		{
@@ -26,8 +31,12 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
 			base.Decode(data, ref index);
-			TrackableAssetListId = ReadListId(data, ref index);
+			TrackableAssetListId = BaseLayer.Read4ByteInteger(data, ref index);
 			TrackableAssetUniqueKey = BaseLayer.Read4ByteInteger(data, ref index);
+			Name = BaseLayer.ReadString(data, ref index, 18);
+			SlaveFleetId = BaseLayer.Read4ByteInteger(data, ref index);
+			SlaveVehicleId = BaseLayer.Read4ByteInteger(data, ref index);
+			InspectionRequired = BaseLayer.ReadBool(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -38,20 +47,17 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 			using (MemoryStream m = new MemoryStream())
 			{
 				base.Encode(m);
-				TrackableAssetListId.Encode(m);
+				BaseLayer.Write4ByteInteger(m, TrackableAssetListId);
 				BaseLayer.Write4ByteInteger(m, TrackableAssetUniqueKey);
+				BaseLayer.WriteString(m, Name, 18);
+				BaseLayer.Write4ByteInteger(m, SlaveFleetId);
+				BaseLayer.Write4ByteInteger(m, SlaveVehicleId);
+				BaseLayer.WriteBool(m, InspectionRequired);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static ListId ReadListId(byte[] data, ref int index)
-		{
-			ListId listId = new ListId();
-			listId.Decode(data, ref index);
-			return listId;
 		}
 	}
 }

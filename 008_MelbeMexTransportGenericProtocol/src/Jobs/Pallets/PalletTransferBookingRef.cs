@@ -1,10 +1,56 @@
+using System.Collections.Generic;
 using System.IO;
 
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 {
+	/// <summary>
+	/// A booking of a pallet transfer: its reference, the vendor (list id and item unique key) and its pallets.
+	/// Wire form: version, length, booking ref, vendor list id, vendor unique key, pallet count, pallets.
+	/// </summary>
 	public class PalletTransferBookingRef : IPacketEncode
 	{
-		public void Encode(MemoryStream stream) { }
-		public void Decode(byte[] data, ref int index) { }
+		private const int _versionNumber = 1;
+
+		public string BookingRef { get; set; } = string.Empty;
+		public int VendorListId { get; set; }
+		public int VendorUniqueKey { get; set; }
+		public List<PalletTransferPallet> Pallets { get; set; } = new List<PalletTransferPallet>();
+
+		public void Decode(byte[] data, ref int index)
+		{
+			BaseLayer.ReadMoreFlag(data, ref index);
+			int length = BaseLayer.ReadMoreFlag(data, ref index);
+			int start = index;
+			BookingRef = BaseLayer.ReadString(data, ref index, 18);
+			VendorListId = BaseLayer.Read4ByteInteger(data, ref index);
+			VendorUniqueKey = BaseLayer.Read4ByteInteger(data, ref index);
+			Pallets = new List<PalletTransferPallet>();
+			for (int n = BaseLayer.ReadMoreFlag(data, ref index); n > 0; n--)
+			{
+				PalletTransferPallet pallet = new PalletTransferPallet();
+				pallet.Decode(data, ref index);
+				Pallets.Add(pallet);
+			}
+			int parsedLength = index - start;
+			if (length > parsedLength)
+				index += (length - parsedLength);
+		}
+
+		public void Encode(MemoryStream stream)
+		{
+			using (MemoryStream m = new MemoryStream())
+			{
+				BaseLayer.WriteString(m, BookingRef, 18);
+				BaseLayer.Write4ByteInteger(m, VendorListId);
+				BaseLayer.Write4ByteInteger(m, VendorUniqueKey);
+				BaseLayer.WriteMoreFlag(m, Pallets.Count);
+				foreach (PalletTransferPallet pallet in Pallets)
+					pallet.Encode(m);
+
+				BaseLayer.WriteMoreFlag(stream, _versionNumber);
+				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
+				BaseLayer.CopyStream(m, stream);
+			}
+		}
 	}
 }

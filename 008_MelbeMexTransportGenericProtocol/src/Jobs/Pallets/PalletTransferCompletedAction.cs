@@ -21,6 +21,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 		public string ReceiverAccount { get; set; } = string.Empty;
 		public string DocketNumber { get; set; } = string.Empty;
 		public List<PalletLoad> Pallets { get; set; } = new List<PalletLoad>();
+		public List<PalletTransferBookingRef> BookingRefs { get; set; } = new List<PalletTransferBookingRef>();
 
 		public PalletTransferCompletedAction()
 		{
@@ -42,6 +43,13 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			ReceiverAccount = BaseLayer.ReadString(data, ref index, 18);
 			DocketNumber = BaseLayer.ReadString(data, ref index, 18);
 			Pallets = ReadPallets(data, ref index);
+			BookingRefs = new List<PalletTransferBookingRef>();
+			for (int n = index - start < length ? BaseLayer.ReadMoreFlag(data, ref index) : 0; n > 0; n--)
+			{
+				PalletTransferBookingRef bookingRef = new PalletTransferBookingRef();
+				bookingRef.Decode(data, ref index);
+				BookingRefs.Add(bookingRef);
+			}
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -61,6 +69,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				BaseLayer.WriteString(m, ReceiverAccount, 18);
 				BaseLayer.WriteString(m, DocketNumber, 18);
 				WritePallets(m, Pallets);
+				BaseLayer.WriteMoreFlag(m, BookingRefs.Count);
+				foreach (PalletTransferBookingRef bookingRef in BookingRefs)
+					bookingRef.Encode(m);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);

@@ -6,7 +6,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 {
 	/// <summary>
 	/// Pick up pallets: the loads to collect and the division they belong to.
-	/// Wire form: version, length, the LegAction body, then SkipPalletQuestions, DivisionId, Pallets.
+	/// Wire form: version, length, the LegAction body, then SkipPalletQuestions, DivisionId, Pallets, DivisionName, TotalWeightKg.
 	/// </summary>
 	public class PalletsPickupAction : LegAction
 	{
@@ -15,6 +15,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 		public bool SkipPalletQuestions { get; set; }
 		public int DivisionId { get; set; }
 		public List<PalletLoad> Pallets { get; set; } = new List<PalletLoad>();
+		public string DivisionName { get; set; } = string.Empty;
+		public int TotalWeightKg { get; set; }
 
 		public PalletsPickupAction()
 		{
@@ -30,6 +32,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			SkipPalletQuestions = BaseLayer.ReadBool(data, ref index);
 			DivisionId = BaseLayer.Read4ByteInteger(data, ref index);
 			Pallets = ReadPallets(data, ref index);
+			DivisionName = BaseLayer.ReadString(data, ref index, 18);
+			TotalWeightKg = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -43,6 +47,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				BaseLayer.WriteBool(m, SkipPalletQuestions);
 				BaseLayer.Write4ByteInteger(m, DivisionId);
 				WritePallets(m, Pallets);
+				BaseLayer.WriteString(m, DivisionName, 18);
+				BaseLayer.Write4ByteInteger(m, TotalWeightKg);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);

@@ -6,13 +6,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 {
 	/// <summary>
 	/// The answers to the pallet questions of a leg.
-	/// Wire form: version, length, the QuestionCompletedAction body, then DelayReasonId.
+	/// Wire form: version, length, the QuestionCompletedAction body, then DelayReasonId, DelayListId, HasDocumentation.
 	/// </summary>
 	public class PalletsQuestionCompletedAction : QuestionCompletedAction
 	{
 		private int _versionNumber = 1;
 
 		public int DelayReasonId { get; set; }
+		public ListId DelayListId { get; set; } = new ListId();
+		public bool HasDocumentation { get; set; }
 
 		public PalletsQuestionCompletedAction() : base(LegActionTypes.PalletQuestions)
 		{
@@ -25,6 +27,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			int start = index;
 			base.Decode(data, ref index);
 			DelayReasonId = BaseLayer.Read4ByteInteger(data, ref index);
+			DelayListId = new ListId();
+			DelayListId.Decode(data, ref index);
+			HasDocumentation = BaseLayer.ReadBool(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -36,6 +41,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			{
 				base.Encode(m);
 				BaseLayer.Write4ByteInteger(m, DelayReasonId);
+				(DelayListId ?? new ListId()).Encode(m);
+				BaseLayer.WriteBool(m, HasDocumentation);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);

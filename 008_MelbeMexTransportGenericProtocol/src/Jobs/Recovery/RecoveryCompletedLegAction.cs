@@ -6,7 +6,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 {
 	/// <summary>
 	/// The result of a recovery: towing service, actual problem and action taken, with a comment.
-	/// Wire form: version, length, the CompletedAction body, then TowingServiceId, ActualProblemId, ActionTakenId, Comment.
+	/// Wire form: version, length, the CompletedAction body, then TowingServiceId, ActualProblemId, ActionTakenId, Comment, the towing service, actual problem, action taken and parts list ids, PassengerCount (-1 when not asked).
 	/// </summary>
 	public class RecoveryCompletedLegAction : CompletedAction
 	{
@@ -16,6 +16,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 		public int ActualProblemId { get; set; }
 		public int ActionTakenId { get; set; }
 		public string Comment { get; set; } = string.Empty;
+		public ListId TowingServiceListId { get; set; } = new ListId();
+		public ListId ActualProblemListId { get; set; } = new ListId();
+		public ListId ActionTakenListId { get; set; } = new ListId();
+		public ListId PartsListId { get; set; } = new ListId();
+		public int PassengerCount { get; set; } = -1;
 
 		public RecoveryCompletedLegAction()
 		{
@@ -32,6 +37,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 			ActualProblemId = BaseLayer.Read4ByteInteger(data, ref index);
 			ActionTakenId = BaseLayer.Read4ByteInteger(data, ref index);
 			Comment = BaseLayer.ReadString(data, ref index, 18);
+			TowingServiceListId = new ListId();
+			TowingServiceListId.Decode(data, ref index);
+			ActualProblemListId = new ListId();
+			ActualProblemListId.Decode(data, ref index);
+			ActionTakenListId = new ListId();
+			ActionTakenListId.Decode(data, ref index);
+			PartsListId = new ListId();
+			PartsListId.Decode(data, ref index);
+			PassengerCount = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -46,6 +60,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 				BaseLayer.Write4ByteInteger(m, ActualProblemId);
 				BaseLayer.Write4ByteInteger(m, ActionTakenId);
 				BaseLayer.WriteString(m, Comment, 18);
+				(TowingServiceListId ?? new ListId()).Encode(m);
+				(ActualProblemListId ?? new ListId()).Encode(m);
+				(ActionTakenListId ?? new ListId()).Encode(m);
+				(PartsListId ?? new ListId()).Encode(m);
+				BaseLayer.Write4ByteInteger(m, PassengerCount);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);

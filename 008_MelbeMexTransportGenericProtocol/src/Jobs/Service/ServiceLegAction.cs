@@ -6,7 +6,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service
 {
 	/// <summary>
 	/// A service task: the list of parts and the list of service job types to choose from.
-	/// Wire form: version, length, the LegAction body, then PartsListId, ServiceJobTypeList, ServiceJobTypeId.
+	/// Wire form: version, length, the LegAction body, then PartsListId, ServiceJobTypeList, ServiceJobTypeId, PriorityList, PriorityId.
 	/// </summary>
 	public class ServiceLegAction : LegAction
 	{
@@ -15,6 +15,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service
 		public ListId PartsListId { get; set; } = new ListId();
 		public ListId ServiceJobTypeList { get; set; } = new ListId();
 		public int ServiceJobTypeId { get; set; }
+		public ListId PriorityList { get; set; } = new ListId();
+		public int PriorityId { get; set; }
 
 		public ServiceLegAction()
 		{
@@ -30,6 +32,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service
 			PartsListId = ReadListId(data, ref index);
 			ServiceJobTypeList = ReadListId(data, ref index);
 			ServiceJobTypeId = BaseLayer.Read4ByteInteger(data, ref index);
+			PriorityList = new ListId();
+			PriorityList.Decode(data, ref index);
+			PriorityId = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -43,6 +48,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service
 				PartsListId.Encode(m);
 				ServiceJobTypeList.Encode(m);
 				BaseLayer.Write4ByteInteger(m, ServiceJobTypeId);
+				(PriorityList ?? new ListId()).Encode(m);
+				BaseLayer.Write4ByteInteger(m, PriorityId);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);

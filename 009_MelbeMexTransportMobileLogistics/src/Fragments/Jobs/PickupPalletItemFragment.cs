@@ -497,10 +497,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
         {
             if (e.PropertyName.Equals("QuestionChanged"))
             {
-                // List answers open the single question screen. Signature answers start
+                // Plain questions open the single question screen. Signature answers start
                 // SignatureActivity for a result. Other tag types are handled elsewhere.
                 if (_questionsModel.CurrentQuestionAnswered.TagType ==
-                    QuestionTag.TagTypes.List)
+                    QuestionTag.TagTypes.Question)
                 {
                     _activity.ReplaceContentFragment(new QuestionFragment(), "Question");
                 }

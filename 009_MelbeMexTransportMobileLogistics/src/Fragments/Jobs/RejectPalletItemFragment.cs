@@ -303,7 +303,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
             {
                 // Message questions open on their own question screen. Signature questions start
                 // the signature activity for a result.
-                if (_questionsModel.CurrentQuestionAnswered.TagType == QuestionTag.TagTypes.Message)
+                if (_questionsModel.CurrentQuestionAnswered.TagType == QuestionTag.TagTypes.Question)
                 {
                     _activity.ReplaceContentFragment(new QuestionFragment(), "Question");
                 }

@@ -272,7 +272,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
         {
             if (e.PropertyName.Equals("QuestionChanged"))
             {
-                if (_questionsModel.CurrentQuestionAnswered.TagType == QuestionTag.TagTypes.Message)
+                if (_questionsModel.CurrentQuestionAnswered.TagType == QuestionTag.TagTypes.Question)
                 {
                     _activity.ReplaceContentFragment(new QuestionFragment(), "Question");
                 }

@@ -6,7 +6,6 @@ using MelbeMex.Transport.GenericProtocol.Downloads;
 using MelbeMex.Transport.GenericProtocol.Fatigue;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.DefectReport;
-using MelbeMex.Transport.GenericProtocol.Logistics.EventRefresh;
 using MelbeMex.Transport.GenericProtocol.Logistics.IncidentReport;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;

@@ -17,6 +17,8 @@ using System.Threading.Tasks;
 using ListId = MelbeMex.Transport.GenericProtocol.Logistics.Lists.ListId;
 using QuestionItem = MelbeMex.Transport.GenericProtocol.Logistics.Lists.QuestionItem;
 using DefectLog = MelbeMex.Transport.Mobile.Logistics.Data.DefectReport.DefectLog;
+using EventRefreshSegment = MelbeMex.Transport.GenericProtocol.Logistics.EventRefreshSegment;
+using EventType = MelbeMex.Transport.GenericProtocol.Logistics.EventType;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 {

@@ -187,7 +187,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
         /// for this plan and profile are deleted and the current in-memory lists are inserted
         /// again. Raises OnSafeJourneyPlanUpdated at the end even when the plan update fails.
         /// </summary>
-        internal void SaveSJP(SafeJourneyPlan sjp, bool saveTrailers = false, bool saveTasks = false)
+        internal void SaveSJP(SafeJourneyPlan sjp, bool amendTrailers = false, bool amendTasks = false)
         {
             var conn = Data.Database.GetConnection(CancellationToken.None);
 
@@ -201,7 +201,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             }
 
             var profileid = ProfileId;
-            if (saveTrailers)
+            if (amendTrailers)
             {
                 // The trailer delete runs while the trailers are stamped with the plan and
                 // profile, and is waited on before the insert so the new rows are not removed by
@@ -219,7 +219,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 conn.InsertAllAsync(newTrailers);
             }
 
-            if (saveTasks)
+            if (amendTasks)
             {
                 try
                 {

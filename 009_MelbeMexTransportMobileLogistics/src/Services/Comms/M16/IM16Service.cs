@@ -351,7 +351,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16
         DOWNLOAD_IO_BOX = 0x8D,
         DOWNLOAD_IO_BOX_VERIFY = 0x8C,
         DOWNLOAD_MDT = 0x88,
-        DOWNLOAD_MDT_VERIFY = 0x87
+        DOWNLOAD_MDT_VERIFY = 0x87,
+        NONE = 0
 
     }
 
