@@ -14,6 +14,7 @@ using MelbeMex.Transport.Mobile.Logistics.Services;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
+using Notification = Android.App.Notification;
 
 namespace MelbeMex.Transport.Mobile.Swift
 {

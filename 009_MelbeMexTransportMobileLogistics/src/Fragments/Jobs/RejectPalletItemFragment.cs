@@ -301,7 +301,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
         {
             if (e.PropertyName.Equals("QuestionChanged"))
             {
-                // Message questions open on their own question screen. Signature questions start
+                // Plain questions open on their own question screen. Signature questions start
                 // the signature activity for a result.
                 if (_questionsModel.CurrentQuestionAnswered.TagType == QuestionTag.TagTypes.Question)
                 {
