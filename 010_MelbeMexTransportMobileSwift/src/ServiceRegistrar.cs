@@ -108,6 +108,7 @@ namespace MelbeMex.Transport.Mobile.Swift
                 ServiceContainer.Register<MassHistoryViewModel>();
                 ServiceContainer.Register<IPowerService>(() => new PowerService());
                 ServiceContainer.Register<Logistics.Services.Network.IReachabilityService>(() => new Logistics.Services.Network.ReachabilityService());
+                ServiceContainer.Register<Logistics.Services.Network.IWifiService>(() => new Logistics.Services.Network.WifiService());
 
                 // Set last and still inside the lock, so the flag only marks a run that reached
                 // the end. If a Register call throws, the flag stays false and the next call

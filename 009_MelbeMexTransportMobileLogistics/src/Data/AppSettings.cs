@@ -3,8 +3,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
 	/// <summary>
 	/// Stored as integers; keep the member order.
 	/// </summary>
-	public enum FuelUsageDisplay { Gallons, Litres }
-	public enum DateAndTimeDisplay { _12hr, _24hr }
+	public enum FuelUsageDisplay { Gallons, Litres, Percentage, Per100Km, PerKm, MPG }
+	public enum DateAndTimeDisplay { _12hr, _24hr, DateAndTime, TimeOnly, DateOnly }
 
 	public class AppSettings
 	{

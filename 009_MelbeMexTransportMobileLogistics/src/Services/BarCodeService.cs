@@ -23,7 +23,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
         private static ILog _log = LogManager.GetLogger(typeof(BarCodeService));
 
         // hosted tcp os version and port number.
-        private const string fmtEndPoint = "10.5.5.1:{0}";
+        private string fmtEndPoint = "10.5.5.1:{0}";
         private string _name;
         private ISerialIO _barCodeStream;
         private MemoryStream _buffer;
@@ -75,6 +75,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
             _log.Debug("Initialising barcode service.");
 
             _name = name;
+            fmtEndPoint = configSection["IPAddress", "10.5.5.1"] + ":{0}";
             _factory = new RemoteCOMPortSerialIOFactory();
 			_buffer = new MemoryStream();
 

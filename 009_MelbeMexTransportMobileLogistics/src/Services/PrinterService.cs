@@ -29,6 +29,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
     private Timer _timer;
     private int _port;
     private int _baudRate;
+    private string _address;
     private MelbeMex.Transport.Mobile.Logistics.Services.Network.IReachabilityService _reachabilityService;
 
 
@@ -66,6 +67,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
 
     public void Initialise(string name, MelbeMex.Sys.Config.IConfigSection configSection)
     {
+      _address = configSection["IPAddress", "10.5.5.1"];
       _factory = new RemoteCOMPortSerialIOFactory();
     }
 
@@ -161,7 +163,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
         {
           // The port comes from the profile override "PrinterPort"; -1 (not set) never gets this
           // far.
-          _printerStream = _factory.Create(string.Format("10.5.5.1:{0}", _port), _baudRate);
+          _printerStream = _factory.Create(string.Format("{0}:{1}", _address, _port), _baudRate);
           _printerStream.ErrorHandler = new SerialIOErrorHandler(PrinterSerialIOError);
           _printerStream.RxHandler = new SerialIORxHandler(PrinterSerialRx);
         }

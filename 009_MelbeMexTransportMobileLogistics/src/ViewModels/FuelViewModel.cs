@@ -158,7 +158,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
             // -1 is sent as the station item when the report is not tied to a known fuel station.
             if (_jobsModel != null && _jobsModel.CurrentFuelStation != null)
-                stationItemId = _jobsModel.CurrentFuelStation.AreaObject.ItemId;
+                stationItemId = ((FuelStationItem)_jobsModel.CurrentFuelStation.AreaObject).ItemId;
 
             _logisticsViewModel.Logistics.Mcc.DataHandler.SendFuelReport(
                 _jobsModel.FuelStations.Id.Id,

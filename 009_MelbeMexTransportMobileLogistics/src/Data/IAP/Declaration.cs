@@ -13,7 +13,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.IAP
     /// Shares 300 to 501 with SDEntryState, but from Ok onward the orders differ: Draft sits where
     /// SDEntryState has New, so the same number means different states.
     /// </summary>
-    public enum DeclarationState {New=100, Local=200, Saved=300, Submitted=400, Updatable=501, Ok, Problem, PendingSubmission, Declined, Draft, Pulled };
+    public enum DeclarationState {New=100, Local=200, Saved=300, Submitted=400, Updatable=501, Ok, Problem, PendingSubmission, Declined, Draft, Pulled, Created, Unknown };
 
     public class Declaration
     {

@@ -36,7 +36,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
         Connected_Off,
         Connected_On,
         Connected,
-        Connecting
+        Connecting,
+        RxOnly
     };
 
     /// <summary>

@@ -18,6 +18,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.ShellApi
         RequestDriverInfo = 9,
         SetScreenBrightness = 10,
         RegisterBarcodeEvent = 11,
-        SMSState = 7
+        SMSState = 7,
+        RegisterBarcodeStateEvent = RegisterBarcodeEvent
     }
 }

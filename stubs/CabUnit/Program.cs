@@ -1,0 +1,88 @@
+// Stand-in for the in-cab units the TransportShell file configures, which can't be had here: the M16 (UDP, IDP
+// frames), the NEC unit (NEC frames on a serial port served over TCP, with its phone), the speaker (TCP), and the
+// bar code scanner and printer (serial ports served over TCP). Each answers from data/unit.xml; the operator types
+// bar code scans and switches GPRS on standard input; prints go to files.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+
+namespace MelbeMex.Stubs.CabUnit
+{
+	public class Program
+	{
+		private const string Usage = "CabUnit [--address 127.0.0.1] [--nec 9010] [--m16 8852] [--speaker 9002] [--barcode 9020] [--printer 9030]"
+			+ " [--data DIR] [--prints prints]   (a port of 0 leaves that unit out; a serial port also takes PORT+1 for its settings)";
+		private const string Help = "commands: scan CODE | gprs on|off | quit";
+		private static readonly object _logLock = new object();
+
+		public static void Log(string format, params object[] args)
+		{
+			lock (_logLock)
+				Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + String.Format(format, args));
+		}
+
+		public static int Main(string[] args)
+		{
+			var opt = new Dictionary<string, string> { { "address", "127.0.0.1" }, { "nec", "9010" }, { "m16", "8852" }, { "speaker", "9002" },
+				{ "barcode", "9020" }, { "printer", "9030" }, { "prints", "prints" }, { "data", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data") } };
+			for (int i = 0; i < args.Length; i++)
+			{
+				if (!args[i].StartsWith("--") || i + 1 == args.Length || !opt.ContainsKey(args[i].Substring(2)))
+				{
+					Console.Error.WriteLine(Usage);
+					return 2;
+				}
+				opt[args[i].Substring(2)] = args[++i];
+			}
+			UnitData unit = UnitData.Load(Path.Combine(opt["data"], "unit.xml"));
+			IPAddress address = IPAddress.Parse(opt["address"]);
+			Func<string, bool> on = name => int.Parse(opt[name]) > 0;
+			NecUnit nec = on("nec") ? new NecUnit(unit, address, int.Parse(opt["nec"])) : null;
+			if (on("m16"))
+				new M16Unit(unit, address, int.Parse(opt["m16"]));
+			if (on("speaker"))
+				new Speaker(address, int.Parse(opt["speaker"]));
+			BarCodeScanner scanner = on("barcode") ? new BarCodeScanner(address, int.Parse(opt["barcode"])) : null;
+			if (on("printer"))
+				new Printer(address, int.Parse(opt["printer"]), opt["prints"]);
+			Log("cab units on {0}: nec tcp {1} (settings +1), m16 udp {2}, speaker tcp {3}, barcode tcp {4} (+1), printer tcp {5} (+1); "
+				+ "fleet {6} unit {7} serial {8}\n{9}", opt["address"], opt["nec"], opt["m16"], opt["speaker"], opt["barcode"], opt["printer"],
+				unit.FleetId, unit.UnitId, unit.SerialNumber, Help);
+
+			string line;
+			while ((line = Console.ReadLine()) != null)
+			{
+				string[] words = line.Trim().Split(new[] { ' ' }, 2);
+				string rest = words.Length > 1 ? words[1].Trim() : "";
+				switch (words[0])
+				{
+					case "":
+						break;
+					case "scan":
+						if (scanner == null || rest == "")
+							Log("no scanner, or no code");
+						else
+							scanner.Scan(rest);
+						break;
+					case "gprs":
+						if (rest != "on" && rest != "off")
+						{
+							Log(Help);
+							break;
+						}
+						unit.GprsActive = rest == "on";
+						if (nec != null)
+							nec.SendPhoneStatus();
+						break;
+					case "quit":
+						return 0;
+					default:
+						Log(Help);
+						break;
+				}
+			}
+			return 0;
+		}
+	}
+}
