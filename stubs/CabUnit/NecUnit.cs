@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using MelbeMex.Services.Phone.NecPhone;
 using MelbeMex.Sys.IO.Nec;
 using MelbeMex.Sys.IO.Serial;
@@ -29,14 +30,31 @@ namespace MelbeMex.Stubs.CabUnit
 
 		private void Connected(TcpClient client)
 		{
-			NECComs comms = null;
-			comms = new NECComs(new TcpSerialIO(client, (io, ex) => { Program.Log("nec: link closed ({0})", ex.Message); comms.Dispose(); }), new EventFactory());
+			// NECComs is started on a relay before the socket is read, so no byte comes in before it listens.
+			Relay relay = new Relay();
+			NECComs comms = new NECComs(relay, new EventFactory());
 			comms.PacketReceived += Received;
+			comms.Start();
+			relay.Io = new TcpSerialIO(client, (io, ex) =>
+			{
+				Program.Log("nec: link closed ({0})", ex.Message);
+				Interlocked.CompareExchange(ref _comms, null, comms);
+				comms.Dispose();
+			})
+				{ RxHandler = (io, data) => relay.RxHandler?.Invoke(relay, data), ErrorHandler = (io, ex) => relay.ErrorHandler?.Invoke(relay, ex) };
 			NECComs old = _comms;
 			_comms = comms;
 			if (old != null)
 				old.Dispose();
-			comms.Start();
+		}
+
+		private class Relay : ISerialIO
+		{
+			public TcpSerialIO Io;
+			public SerialIORxHandler RxHandler { get; set; }
+			public SerialIOErrorHandler ErrorHandler { get; set; }
+			public void TxBytes(byte[] data) { Io.TxBytes(data); }
+			public void Dispose() { Io.Dispose(); }
 		}
 
 		/// <summary>

@@ -21,6 +21,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
   [Activity (ScreenOrientation=Android.Content.PM.ScreenOrientation.SensorLandscape)]
   public class SignatureActivity : BaseActivity
   {
+    /// <summary>Request codes callers start this screen with; the result goes back by request code.</summary>
+    public enum RequestCodes { SignatureForQuestionlist }
+
     private SignaturePadView _signatureView;
     private IMenu _menu;
 

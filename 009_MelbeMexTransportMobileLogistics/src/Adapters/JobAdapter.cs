@@ -26,7 +26,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Adapters
             // copy silently and keeps the jobs added so far.
             try
             {
-                foreach (var job in jobsModel)
+                foreach (ShellJob job in jobsModel)
                 {
                     Add(job);
                 }

@@ -40,7 +40,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
     /// Central handler for server traffic: each incoming packet type raises a typed event, and the
     /// Send methods build outgoing packets.
     /// </summary>
-    public interface IMccDataHandler : IDisposable
+    public interface IMccDataHandler : IMccInterface
     {
         event MccLogin OnMccLoginStatus;
         event MccOwnerDataReceived OnPhoneBook;
