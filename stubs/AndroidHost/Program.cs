@@ -26,6 +26,8 @@ namespace AndroidHost
             + "  notifications | notify N (tap notification id N) | requests | answer N [cancel|TEXT|FILE]\n"
             + "  screen | wait [SECONDS] | help | quit";
 
+        static readonly string Cwd = Environment.CurrentDirectory;
+
         static int Main(string[] args)
         {
             string app = null, data = "hostdata";
@@ -45,8 +47,18 @@ namespace AndroidHost
                 return 2;
             }
             HostSettings.DataFolder = Path.GetFullPath(data);
+            // Android's app home (Personal: database, log, documents) is the data folder's files; Mono reads $HOME only at start.
+            string home = Directory.CreateDirectory(Path.Combine(HostSettings.DataFolder, "files")).FullName;
+            if (Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).TrimEnd('/') != home.TrimEnd('/'))
+            {
+                var psi = new System.Diagnostics.ProcessStartInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName,
+                    string.Join(" ", new[] { Assembly.GetEntryAssembly().Location }.Concat(args).Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""))) { UseShellExecute = false };
+                psi.EnvironmentVariables["HOME"] = home;
+                using (var child = System.Diagnostics.Process.Start(psi)) { child.WaitForExit(); return child.ExitCode; }
+            }
             app = Path.GetFullPath(app ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelbeMex.Transport.Mobile.Swift.dll"));
             if (!File.Exists(app)) { Console.Error.WriteLine("no app assembly " + app + "\n" + Usage.Substring(0, Usage.IndexOf('\n'))); return 2; }
+            Environment.CurrentDirectory = HostSettings.DataFolder; // the app's relative paths (TransportShell's files/...) start there
             if (!Directory.Exists(Host.ResourcesFolder)) Console.WriteLine("* no Resources folder beside the host: " + Host.ResourcesFolder);
 
             Host.Message += m => Console.WriteLine("* " + m);
@@ -162,6 +174,7 @@ namespace AndroidHost
                         if (more == "cancel") { Host.Answer(r, Result.Canceled, null); return null; }
                         if (r.OutputFile != null)
                         {
+                            more = Path.Combine(Cwd, more);
                             if (!File.Exists(more)) return "request " + n + " wants a file (answer " + n + " FILE) for " + r.OutputFile;
                             Directory.CreateDirectory(Path.GetDirectoryName(r.OutputFile));
                             File.Copy(more, r.OutputFile, true);

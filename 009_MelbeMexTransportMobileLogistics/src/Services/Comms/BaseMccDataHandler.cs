@@ -26,7 +26,7 @@ using MelbeMex.Services.DownloadUpdates;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
 {
-    public abstract class BaseMccDataHandler : IMccDataHandler
+    public abstract class BaseMccDataHandler : IMccDataHandler, IRunnable
     {
         public static readonly string NO_MCC_CONNECTION = "Can't connect to the internet, try again later.";
         public static readonly string FAILED_CACHED_LOGIN = "Your cached login is invalid, please login again.";
