@@ -173,7 +173,7 @@ namespace Android.Provider
             public static int GetInt(ContentResolver cr, string name) => Get(name);
             public static int GetInt(ContentResolver cr, string name, int def) => Get(name, def);
             public static bool PutInt(ContentResolver cr, string name, int value) => Put(name, value);
-            public static bool CanWrite(Context context) => true;
+            public static bool CanWrite(Context context) => false;
         }
 
         public static class Secure

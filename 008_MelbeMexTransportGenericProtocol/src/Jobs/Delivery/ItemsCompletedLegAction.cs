@@ -27,7 +27,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
 			base.Decode(data, ref index);
-			Items = ReadPallets(data, ref index);
+			Items = PalletLoad.ReadList(data, ref index);
 			TotalWeight = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
@@ -39,33 +39,13 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 			using (MemoryStream m = new MemoryStream())
 			{
 				base.Encode(m);
-				WritePallets(m, Items);
+				PalletLoad.WriteList(m, Items);
 				BaseLayer.Write4ByteInteger(m, TotalWeight);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static List<PalletLoad> ReadPallets(byte[] data, ref int index)
-		{
-			List<PalletLoad> pallets = new List<PalletLoad>();
-			int count = BaseLayer.Read2ByteInteger(data, ref index);
-			for (int i = 0; i < count; i++)
-			{
-				PalletLoad palletLoad = new PalletLoad();
-				palletLoad.Decode(data, ref index);
-				pallets.Add(palletLoad);
-			}
-			return pallets;
-		}
-
-		private static void WritePallets(MemoryStream m, List<PalletLoad> pallets)
-		{
-			BaseLayer.Write2ByteInteger(m, pallets.Count);
-			foreach (PalletLoad palletLoad in pallets)
-				palletLoad.Encode(m);
 		}
 	}
 }

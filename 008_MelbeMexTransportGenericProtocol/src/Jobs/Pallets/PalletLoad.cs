@@ -272,6 +272,26 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
                 BaseLayer.CopyStream(m, stream);
             }
         }
+
+        /// <summary>A list of pallet lines: a 2-byte count, then each line.</summary>
+        internal static List<PalletLoad> ReadList(byte[] data, ref int index)
+        {
+            List<PalletLoad> pallets = new List<PalletLoad>();
+            for (int count = BaseLayer.Read2ByteInteger(data, ref index); count > 0; count--)
+            {
+                PalletLoad palletLoad = new PalletLoad();
+                palletLoad.Decode(data, ref index);
+                pallets.Add(palletLoad);
+            }
+            return pallets;
+        }
+
+        internal static void WriteList(MemoryStream m, List<PalletLoad> pallets)
+        {
+            BaseLayer.Write2ByteInteger(m, pallets.Count);
+            foreach (PalletLoad palletLoad in pallets)
+                palletLoad.Encode(m);
+        }
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			ReceiverUniqueKey = BaseLayer.Read4ByteInteger(data, ref index);
 			ReceiverAccount = BaseLayer.ReadString(data, ref index, 18);
 			DocketNumber = BaseLayer.ReadString(data, ref index, 18);
-			Pallets = ReadPallets(data, ref index);
+			Pallets = PalletLoad.ReadList(data, ref index);
 			BookingRefs = new List<PalletTransferBookingRef>();
 			for (int n = index - start < length ? BaseLayer.ReadMoreFlag(data, ref index) : 0; n > 0; n--)
 			{
@@ -68,7 +68,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				BaseLayer.Write4ByteInteger(m, ReceiverUniqueKey);
 				BaseLayer.WriteString(m, ReceiverAccount, 18);
 				BaseLayer.WriteString(m, DocketNumber, 18);
-				WritePallets(m, Pallets);
+				PalletLoad.WriteList(m, Pallets);
 				BaseLayer.WriteMoreFlag(m, BookingRefs.Count);
 				foreach (PalletTransferBookingRef bookingRef in BookingRefs)
 					bookingRef.Encode(m);
@@ -77,26 +77,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static List<PalletLoad> ReadPallets(byte[] data, ref int index)
-		{
-			List<PalletLoad> pallets = new List<PalletLoad>();
-			int count = BaseLayer.Read2ByteInteger(data, ref index);
-			for (int i = 0; i < count; i++)
-			{
-				PalletLoad palletLoad = new PalletLoad();
-				palletLoad.Decode(data, ref index);
-				pallets.Add(palletLoad);
-			}
-			return pallets;
-		}
-
-		private static void WritePallets(MemoryStream m, List<PalletLoad> pallets)
-		{
-			BaseLayer.Write2ByteInteger(m, pallets.Count);
-			foreach (PalletLoad palletLoad in pallets)
-				palletLoad.Encode(m);
 		}
 	}
 }

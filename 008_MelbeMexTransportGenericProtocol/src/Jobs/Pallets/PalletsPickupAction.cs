@@ -31,7 +31,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			base.Decode(data, ref index);
 			SkipPalletQuestions = BaseLayer.ReadBool(data, ref index);
 			DivisionId = BaseLayer.Read4ByteInteger(data, ref index);
-			Pallets = ReadPallets(data, ref index);
+			Pallets = PalletLoad.ReadList(data, ref index);
 			DivisionName = BaseLayer.ReadString(data, ref index, 18);
 			TotalWeightKg = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
@@ -46,7 +46,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				base.Encode(m);
 				BaseLayer.WriteBool(m, SkipPalletQuestions);
 				BaseLayer.Write4ByteInteger(m, DivisionId);
-				WritePallets(m, Pallets);
+				PalletLoad.WriteList(m, Pallets);
 				BaseLayer.WriteString(m, DivisionName, 18);
 				BaseLayer.Write4ByteInteger(m, TotalWeightKg);
 
@@ -54,26 +54,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static List<PalletLoad> ReadPallets(byte[] data, ref int index)
-		{
-			List<PalletLoad> pallets = new List<PalletLoad>();
-			int count = BaseLayer.Read2ByteInteger(data, ref index);
-			for (int i = 0; i < count; i++)
-			{
-				PalletLoad palletLoad = new PalletLoad();
-				palletLoad.Decode(data, ref index);
-				pallets.Add(palletLoad);
-			}
-			return pallets;
-		}
-
-		private static void WritePallets(MemoryStream m, List<PalletLoad> pallets)
-		{
-			BaseLayer.Write2ByteInteger(m, pallets.Count);
-			foreach (PalletLoad palletLoad in pallets)
-				palletLoad.Encode(m);
 		}
 	}
 }

@@ -34,7 +34,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			DivisionListId = ReadListId(data, ref index);
 			DivisionId = BaseLayer.Read4ByteInteger(data, ref index);
 			DelayReasonId = BaseLayer.Read4ByteInteger(data, ref index);
-			Pallets = ReadPallets(data, ref index);
+			Pallets = PalletLoad.ReadList(data, ref index);
 			RejectedAnswers = ReadAnswers(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
@@ -50,7 +50,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				DivisionListId.Encode(m);
 				BaseLayer.Write4ByteInteger(m, DivisionId);
 				BaseLayer.Write4ByteInteger(m, DelayReasonId);
-				WritePallets(m, Pallets);
+				PalletLoad.WriteList(m, Pallets);
 				WriteAnswers(m, RejectedAnswers);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
@@ -64,26 +64,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			ListId listId = new ListId();
 			listId.Decode(data, ref index);
 			return listId;
-		}
-
-		private static List<PalletLoad> ReadPallets(byte[] data, ref int index)
-		{
-			List<PalletLoad> pallets = new List<PalletLoad>();
-			int count = BaseLayer.Read2ByteInteger(data, ref index);
-			for (int i = 0; i < count; i++)
-			{
-				PalletLoad palletLoad = new PalletLoad();
-				palletLoad.Decode(data, ref index);
-				pallets.Add(palletLoad);
-			}
-			return pallets;
-		}
-
-		private static void WritePallets(MemoryStream m, List<PalletLoad> pallets)
-		{
-			BaseLayer.Write2ByteInteger(m, pallets.Count);
-			foreach (PalletLoad palletLoad in pallets)
-				palletLoad.Encode(m);
 		}
 
 		private static AnsweredQuestions ReadAnswers(byte[] data, ref int index)

@@ -2172,9 +2172,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
         }
 
         /// <summary>
-        /// Returns the payload segment type of a packet that was sent. When there are two or more
-        /// segments it reads index 1, the segment after the header. When there is a single segment
-        /// it reads index 0. It returns -1 when the packet is not an MccLayer, has no device layer,
+        /// Returns the payload segment type of a packet that was sent, as its MCCPacketType. When there
+        /// are two or more segments it reads index 1, the segment after the header. When there is a
+        /// single segment it reads index 0. It returns -1 when the packet is not an MccLayer, has no device layer,
         /// or has no segments.
         /// </summary>
         private int GetSegmentType(IMccPacket packet)

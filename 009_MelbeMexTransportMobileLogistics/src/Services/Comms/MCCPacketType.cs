@@ -146,9 +146,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
         IncidentExtraData = 123,
         RequestAssetIncidents = 124,
         SendAssetIncidents = 125,
-        /// <summary>
-        /// This is the newest code; the next new type must use 127.
-        /// </summary>
         List_Fuel_Types = 126,
         Login_Response = 127,
         Force_Logout = 128,
@@ -162,6 +159,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
         Send_Trailer_Id = 136,
         AssociationSync = 137,
         AssociationRefresh = 138,
+        /// <summary>
+        /// This is the newest code; the next new type must use 140.
+        /// </summary>
         AssociationWarning = 139
     }
 }
