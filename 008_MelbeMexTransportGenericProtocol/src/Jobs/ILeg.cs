@@ -6,7 +6,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 	/// <summary>
 	/// A section of a job (see Leg); enumerates its actions.
 	/// </summary>
-	public interface ILeg : IPacketEncode, IEnumerable<ILegAction>
+	public interface ILeg : IPacketEncode, IEnumerable<ILegAction>, System.IComparable<ILeg>
 	{
 		LegTypes LegType { get; set; }
 		int DispatchId { get; set; }

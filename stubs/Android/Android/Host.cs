@@ -125,6 +125,7 @@ namespace Android.Runtime
         public static void Start(Assembly app)
         {
             UseApp(app);
+            ResourceIdManager.UpdateIdValues(); // before any thread touches a Resource class: their type initialisers wait on it
             Send(() =>
             {
                 CreateApplication();

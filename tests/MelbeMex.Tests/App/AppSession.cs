@@ -29,6 +29,7 @@ namespace MelbeMex.Tests.App
 			lock (typeof(AppSession))
 			{
 				if (_session != null) return _session;
+				ServiceContainer.Hardware = Transport.GenericProtocol.HardwareType.SwiftPal;
 				UseDatabase(Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid().ToString("N") + ".db"));
 				MethodInfo register = typeof(ServiceContainer).GetMethods().First(m => m.Name == "Register" && m.GetParameters().Length == 0);
 				foreach (Type t in typeof(LogisticsViewModel).Assembly.GetTypes().Where(t => t.Namespace == typeof(LogisticsViewModel).Namespace && t.IsClass && !t.IsAbstract && !t.IsGenericType && t.GetConstructor(Type.EmptyTypes) != null))
@@ -39,6 +40,8 @@ namespace MelbeMex.Tests.App
 				ServiceContainer.Register<IWifiService>(() => new WifiService());
 				var profile = new Profile { Title = "Test fleet", MccAddress = "127.0.0.1", MccPort = 1, FleetId = 1, UnitId = 2 };
 				new ProfileService().SaveProfileAsync(profile).Wait();
+				// the MCC link is the device's own network (no phone unit reporting GPRS)
+				Database.GetConnection(CancellationToken.None).InsertAsync(new Override { ProfileId = profile.Id, Name = "EthernetSolution", Value = "true" }).Wait();
 				ServiceContainer.Resolve<IProfilesViewModel>().SelectedProfile = profile;
 				_session = new AppSession(Path.Combine(Path.GetDirectoryName(here), "../../../010_MelbeMexTransportMobileSwift/Resources/raw/TransportShell.xml"));
 				return _session;

@@ -1089,7 +1089,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
                     }
                 }
             }
-            else if (packetType == MCCPacketType.KeepAlive || packetType == MCCPacketType.PredefinedFunctionResult)
+            else if (packetType == MCCPacketType.KeepAlive || packetType == MCCPacketType.Asset || packetType == MCCPacketType.PredefinedFunctionResult)
             {
                 SendPacketToMCC(packet, false);
             }

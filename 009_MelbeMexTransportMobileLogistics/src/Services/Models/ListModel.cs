@@ -18,7 +18,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
     /// version), and keeps the default POI, trackable asset, category and defect template sets that
     /// decide which cached lists stay in use.
     /// </summary>
-    public class ListModel : BaseModel, IListModel
+    public class ListModel : BaseModel, IListModel, IRunnable
     {
         #region Fields
 

@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 {
-    public class StatusModel : BaseModel, IStatusModel
+    public class StatusModel : BaseModel, IStatusModel, IRunnable
     {
         public delegate void StatusModelEvent(StatusModel model);
 

@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 
 namespace MelbeMex.Transport.Mobile.Logistics.Services.Network
 {
-    public class Speaker4000 : IService
+    public class Speaker4000 : IService, IRunnable
     {
         private static log4net.ILog _log = log4net.LogManager.GetLogger(typeof(Speaker4000));
         private string _name = "Speaker";

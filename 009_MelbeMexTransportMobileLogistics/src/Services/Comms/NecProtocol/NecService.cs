@@ -17,7 +17,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol
   /// Service that owns the serial link and the NEC comms object. It opens and closes them as the
   /// network profile connects and disconnects, and passes their packet and state events on.
   /// </summary>
-  public class NecService : IService, INECComs
+  public class NecService : IService, INECComs, IRunnable
   {
     readonly ILog _log = LogManager.GetLogger(typeof(NecService));
 
