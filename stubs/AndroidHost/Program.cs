@@ -199,8 +199,8 @@ namespace AndroidHost
         {
             for (; v != null; v = v.Parent as View)
             {
-                if (v.Tap()) return true;
-                if (v.Clickable || v is Button) return false;
+                if ((v.Clickable || !(v is Button)) && v.Tap()) return true; // a button made unclickable leaves the touch to its parent
+                if (v.Clickable) return false;
                 if (v.Parent is ListView l) return l.TapRow(l.Children.ToList().IndexOf(v));
             }
             return false;

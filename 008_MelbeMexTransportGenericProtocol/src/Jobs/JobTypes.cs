@@ -22,7 +22,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		ContractorDelivery = 14,
 		Delivery = 15,
 		DeliveryJobTemplate = 16,
-		General = 17,
+		General = Simple, // one job type: JobsViewModel selects its only leg, MainActivity shows it (SimpleLegDetails)
 		Generic = 18,
 		JobTypeAddressInformationRequired = 19,
 		JobTypeContainerDelivery = 20,

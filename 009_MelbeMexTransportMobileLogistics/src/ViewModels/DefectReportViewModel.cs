@@ -113,6 +113,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 					DisplayList(questionList);
 				    return true;
 				}
+				QuestionList = questionList;
+				ResetAnswers();
 				SendNewDefect();
 			    return false;
 			}

@@ -4,8 +4,11 @@ using System.Threading;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Fatigue;
 using MelbeMex.Transport.GenericProtocol.Logistics;
+using MelbeMex.Transport.GenericProtocol.Logistics.DefectReport;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol.Logistics.Message;
+using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Fatigue;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
@@ -102,6 +105,46 @@ namespace MelbeMex.Tests.App
 			var report = new FuelReportSegment(sent());
 			Assert.Equal(50f, report.NumberOfLitres);
 			Assert.Equal(123456, report.Odometer);
+		}
+
+		[Theory]
+		[InlineData(9322, 2, "Park the vehicle")]
+		[InlineData(9321, 1, null)]
+		public void ADefectWithAStopWorkSeverityStopsTheDriver(int type, int severity, string stopWork)
+		{
+			var lists = _app.Model<ListModel>("Lists");
+			var severities = new List(ListTypes.DefectSeverity) { Id = new ListId(9304, 1) };
+			severities.ListItems.Add(new DefectSeverityItem { ItemId = 1, UniqueKey = 9341, Name = "Minor" });
+			severities.ListItems.Add(new DefectSeverityItem { ItemId = 2, UniqueKey = 9342, Name = "Critical", StopWork = true, Instructions = "Park the vehicle" });
+			var types = new DefectTypeList { Id = new ListId(9302, 1), DefectSeverityListId = 9304 };
+			types.ListItems.Add(new DefectTypeItem { ItemId = 9321, UniqueKey = 9331, Name = "Mirror", SeverityItemUniqueID = 9341 });
+			types.ListItems.Add(new DefectTypeItem { ItemId = 9322, UniqueKey = 9332, Name = "Brakes", SeverityItemUniqueID = 9342 });
+			var template = new List(ListTypes.DefectTemplate) { Id = new ListId(9301, 1) };
+			template.ListItems.Add(new DefectTemplateItem { ItemId = 1, UniqueKey = 9311, Name = "Truck", DefectTypeListID = 9302, QuestionListId = 9303 });
+			foreach (IList list in new IList[] { severities, types, new QuestionList { Id = new ListId(9303, 1) }, template })
+				_peer.Send(MccPeer.Logistics, new SendListSegment { DefaultList = list == template, List = list });
+			Assert.True(SpinWait.SpinUntil(() => lists.GetAllDefectTemplateListItems().Any(i => i.UniqueKey == 9311), 3000));
+			_app.CurrentProfile.DefectTemplateUniqueKey = 9311; // as the login response names it
+
+			var vm = ServiceContainer.Resolve<DefectReportViewModel>();
+			var q = ServiceContainer.Resolve<QuestionsViewModel>();
+			vm.QuestionType = DefectReportViewModel.DefectQuestions.DefectAsset;
+			foreach (string answer in new[] { "0", type.ToString(), "Worn out" })
+			{
+				typeof(DefectReportViewModel).GetMethod("AskQuestion", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(vm, null);
+				q.CurrentQuestionAnswered.Answer = new Answer(q.CurrentQuestionAnswered.Question.ItemId, answer);
+				q.NextButtonPressed();
+			}
+			Assert.Equal(DefectReportViewModel.DefectQuestions.DefectQuestion, vm.QuestionType);
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreatedDefect);
+			Assert.False(vm.SetupQuestion());
+			var defect = new UnitCreatedDefectSegment(sent()).Defect;
+			Assert.Equal(type, defect.TypeListItemId);
+			Assert.Equal(severity, defect.DefaultSeverityListItemId);
+			Assert.Equal("Worn out", defect.Comment);
+			Assert.Equal(stopWork != null, vm.QuestionType == DefectReportViewModel.DefectQuestions.StopWork);
+			if (stopWork != null)
+				Assert.Equal(stopWork, vm.LastStopWork.Instructions);
 		}
 	}
 }
