@@ -198,16 +198,12 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		Unknown,
 		Undefined,
 		New,
-		Created,
 		Planned,
 		Scheduled,
 		Pending,
-		Confirmed,
-		QueuedBySystem,
 		Idle,
 		WaitingToStart,
 		Started,
-		Commenced,
 		Active,
 		EnRoute,
 		OnRoute,
@@ -234,6 +230,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		NotYetArrived = NotArrived,
 		Approaching = OnApproach,
 		OnSite = AtSite,
+		Created = NotArrived,
+		QueuedBySystem = NotArrived,
+		Confirmed = Loading,
+		Commenced = Started,
 	}
 
 	/// <summary>

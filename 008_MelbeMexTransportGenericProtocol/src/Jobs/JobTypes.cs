@@ -41,6 +41,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		Recovery = 33,
 		Service = 34,
 		ShellDelivery = 35,
-		Simple = 36,
+		Simple = Bed,
 	}
 }

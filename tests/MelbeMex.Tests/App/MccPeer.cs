@@ -78,7 +78,21 @@ namespace MelbeMex.Tests.App
 			_udp.Send(bytes, bytes.Length, _unit);
 		}
 
-		/// <summary>The first segment of the type the app sends on the channel from now on (within 5 s), or null.</summary>
+		/// <summary>Sends a logistics segment and waits until the app has handled it (reported a packet of that type received), as a driver only sees it then.</summary>
+		public void SendHandled(AppSession app, SegmentLayer seg, MCCPacketType type)
+		{
+			using (var done = new ManualResetEventSlim())
+			{
+				MccPacketDelegate seen = (t, p) => { if (p == type) done.Set(); };
+				app.Mcc.OnPacketReceived += seen;
+				Send(Logistics, seg);
+				bool ok = done.Wait(5000);
+				app.Mcc.OnPacketReceived -= seen;
+				Assert.True(ok, type + " not handled");
+			}
+		}
+
+		/// <summary>The first segment of the type the app sends on the channel from now on (within 15 s: the app resends every 5 s), or null.</summary>
 		public Func<SegmentLayer> Expect(int channel, int type)
 		{
 			int from;
@@ -86,7 +100,7 @@ namespace MelbeMex.Tests.App
 			return () =>
 			{
 				Tuple<int, SegmentLayer> hit = null;
-				SpinWait.SpinUntil(() => { lock (_got) hit = _got.Skip(from).FirstOrDefault(g => g.Item1 == channel && g.Item2.Type == type); return hit != null; }, 5000);
+				SpinWait.SpinUntil(() => { lock (_got) hit = _got.Skip(from).FirstOrDefault(g => g.Item1 == channel && g.Item2.Type == type); return hit != null; }, 15000);
 				return hit == null ? null : hit.Item2;
 			};
 		}

@@ -8,6 +8,7 @@ using MelbeMex.Transport.GenericProtocol.Logistics.DefectReport;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol.Logistics.Message;
+using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Fatigue;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
@@ -37,8 +38,8 @@ namespace MelbeMex.Tests.App
 			IJob job = CreateJobSegment.CreateJob(JobTypes.Simple);
 			job.DispatchId = 9101;
 			job.AddLeg(new Leg { LegId = 9102, DispatchId = 9101, LegNumber = 1, LegType = LegTypes.Delivery, Title = "Site" });
-			_peer.Send(MccPeer.Logistics, new CreateJobSegment { AllocationId = 9100, Job = job });
-			Assert.True(SpinWait.SpinUntil(() => jobs.FindJob(9101) != null, 3000));
+			_peer.SendHandled(_app, new CreateJobSegment { AllocationId = 9100, Job = job }, MCCPacketType.Job);
+			Assert.NotNull(jobs.FindJob(9101));
 
 			var vm = ServiceContainer.Resolve<JobsViewModel>();
 			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete);
@@ -54,8 +55,8 @@ namespace MelbeMex.Tests.App
 		public void ReplyingToAMessageSendsTheReplyForThatMessage()
 		{
 			var jobs = _app.Model<JobsModel>("Jobs");
-			_peer.Send(MccPeer.Logistics, new SendMessageToUnitSegment { MessageId = 9201, Message = "Where are you?", ReplyRequired = true, Name = "Base", Address = "", PhoneNumber = "", ExpiryDate = DateTime.MinValue });
-			Assert.True(SpinWait.SpinUntil(() => jobs.Messages.Any(m => m.MessageId == 9201), 3000));
+			_peer.SendHandled(_app, new SendMessageToUnitSegment { MessageId = 9201, Message = "Where are you?", ReplyRequired = true, Name = "Base", Address = "", PhoneNumber = "", ExpiryDate = DateTime.MinValue }, MCCPacketType.Message_Received);
+			Assert.Contains(jobs.Messages, m => m.MessageId == 9201);
 
 			var vm = ServiceContainer.Resolve<JobsViewModel>();
 			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.MessageReply);
@@ -121,9 +122,10 @@ namespace MelbeMex.Tests.App
 			types.ListItems.Add(new DefectTypeItem { ItemId = 9322, UniqueKey = 9332, Name = "Brakes", SeverityItemUniqueID = 9342 });
 			var template = new List(ListTypes.DefectTemplate) { Id = new ListId(9301, 1) };
 			template.ListItems.Add(new DefectTemplateItem { ItemId = 1, UniqueKey = 9311, Name = "Truck", DefectTypeListID = 9302, QuestionListId = 9303 });
-			foreach (IList list in new IList[] { severities, types, new QuestionList { Id = new ListId(9303, 1) }, template })
-				_peer.Send(MccPeer.Logistics, new SendListSegment { DefaultList = list == template, List = list });
-			Assert.True(SpinWait.SpinUntil(() => lists.GetAllDefectTemplateListItems().Any(i => i.UniqueKey == 9311), 3000));
+			foreach (IList list in new IList[] { severities, types, new QuestionList { Id = new ListId(9303, 1) } })
+				_peer.Send(MccPeer.Logistics, new SendListSegment { List = list });
+			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = template }, MCCPacketType.List_Defect_Template); // handled in order
+			Assert.Contains(lists.GetAllDefectTemplateListItems(), i => i.UniqueKey == 9311);
 			_app.CurrentProfile.DefectTemplateUniqueKey = 9311; // as the login response names it
 
 			var vm = ServiceContainer.Resolve<DefectReportViewModel>();

@@ -1095,12 +1095,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
             }
             else
             {
-                AddPacket(packet);
-
                 // Only the packet that lands in an empty queue is sent from here. Later packets
                 // wait for the ack of the packet ahead of them, through PackedAcked, so at most
                 // one queued packet is in flight at a time.
-                if (_queuedPackets.Count == 1)
+                if (AddPacket(packet) == 1)
                 {
                     SendPacketToMCC(packet, true);
                 }
