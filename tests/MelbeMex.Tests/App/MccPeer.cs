@@ -33,8 +33,13 @@ namespace MelbeMex.Tests.App
 			{
 				if (_peer != null) return _peer;
 				_peer = new MccPeer();
+				// up once the unit has its key: a keep-alive in flight meanwhile can put the next one a minute off
+				bool ready = false;
+				InterfaceCommsService.MccInitData up = () => ready = true;
+				app.Mcc.InitDataChanged += up;
 				app.InitialiseComms(1, 2, "127.0.0.1", ((IPEndPoint)_peer._udp.Client.LocalEndPoint).Port, "12345");
-				Assert.True(SpinWait.SpinUntil(() => app.Mcc.CurrentCommsState == CommsState.Gprs && _peer._unit != null, 5000), "no MCC link");
+				Assert.True(SpinWait.SpinUntil(() => app.Mcc.CurrentCommsState == CommsState.Gprs && (ready || _peer._unit != null), 5000), "no MCC link");
+				app.Mcc.InitDataChanged -= up;
 				return _peer;
 			}
 		}
@@ -49,6 +54,7 @@ namespace MelbeMex.Tests.App
 				var packet = MccPackets.DecodeMccPacket(_udp.Receive(ref from)) as MccLayer;
 				if (packet == null || packet.PacketType != MccPacketType.MCC_INTERNODE_DATA) continue;
 				_key = packet.CreateUnitKey();
+				_unit = from;
 				byte[] ack = MccPackets.CreateMccAckPacket(packet.Channel, _key, packet.SequenceNumber).ToByteArray;
 				_udp.Send(ack, ack.Length, from);
 				var dev = new DeviceLayer();
@@ -65,7 +71,6 @@ namespace MelbeMex.Tests.App
 							WebServiceUrl = "101:1234@127.0.0.1", ShellConfigVersion = login.ShellConfigVersion });
 					}
 				}
-				_unit = from;
 			}
 		}
 

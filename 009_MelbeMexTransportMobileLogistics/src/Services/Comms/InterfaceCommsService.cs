@@ -413,8 +413,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
             _log.Debug("packet acked, Clear MCCResend timer");
             _timer.ClearTimer(CLEAR_MCC_AND_RESEND_COOKIE);
             HasCommsReceivedData = true;
-            RemovePacket();
-            SendNextPacket();
+            lock (_queuedPackets) // a packet added between the two must not be sent twice
+            {
+                RemovePacket();
+                SendNextPacket();
+            }
         }
 
         public void ResendLaskPacket()
@@ -1098,9 +1101,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
                 // Only the packet that lands in an empty queue is sent from here. Later packets
                 // wait for the ack of the packet ahead of them, through PackedAcked, so at most
                 // one queued packet is in flight at a time.
-                if (AddPacket(packet) == 1)
+                lock (_queuedPackets)
                 {
-                    SendPacketToMCC(packet, true);
+                    if (AddPacket(packet) == 1)
+                    {
+                        SendPacketToMCC(packet, true);
+                    }
                 }
             }
         }
