@@ -1,16 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Common;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Trailer;
 
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 {
@@ -35,36 +25,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		public int Odometer { get; set; }
 		public int TotalFuel { get; set; }
 		/// <summary>
-		/// The completed-action class of each leg action type, as a leg decodes them.
+		/// The completed-action class of each leg action type, as a leg decodes them; the generic class for a type a leg has none for.
 		/// </summary>
 		public static ICompetedAction CreateCompletedAction(LegActionTypes type)
 		{
-			switch (type)
-			{
-				case LegActionTypes.PalletPickup: return new PalletsPickupCompletedAction();
-				case LegActionTypes.PalletDelivery: return new PalletsDeliveryCompletedAction();
-				case LegActionTypes.PalletQuestions: return new PalletsQuestionCompletedAction();
-				case LegActionTypes.Questions:
-				case LegActionTypes.OutOfSequence: return new QuestionCompletedAction(type);
-				case LegActionTypes.BinPickup: return new BinPickupCompletedAction();
-				case LegActionTypes.BinPickupDrop: return new BinDropCompletedAction();
-				case LegActionTypes.BinTransferStation: return new BinTransferStationCompletedAction();
-				case LegActionTypes.TagLocation: return new TagLocationCompletedAction();
-				case LegActionTypes.Recovery: return new RecoveryCompletedLegAction();
-				case LegActionTypes.PassengerStop: return new PassengerStopCompletedLegAction();
-				case LegActionTypes.Pickup:
-				case LegActionTypes.Deliver: return new ItemsCompletedLegAction() { LegActionType = type };
-				case LegActionTypes.Service: return new ServiceCompletedLegAction();
-				case LegActionTypes.Mass: return new MassCompletedLegAction();
-				case LegActionTypes.Photo: return new PhotoCompletedLegAction();
-				case LegActionTypes.Ticket: return new TicketCompletedLegAction();
-				case LegActionTypes.ConcreteLoad:
-				case LegActionTypes.ConcretePour: return new ProductsCompletedLegAction();
-				case LegActionTypes.PalletTransfer: return new PalletTransferCompletedAction();
-				case LegActionTypes.AddAsset:
-				case LegActionTypes.DropAsset: return new TrackableAssetCompletedLegAction() { LegActionType = type };
-				default: return new CompletedAction() { LegActionType = type };
-			}
+			return Leg.CreateCompletedAction(type) ?? new CompletedAction() { LegActionType = type };
 		}
 
 		protected override bool EncodeFields(MemoryStream ms)

@@ -333,6 +333,120 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
         }
 
         /// <summary>
+        /// The action class of each leg action type, as a leg decodes them; null for a type with none.
+        /// </summary>
+        internal static ILegAction CreateLegAction(LegActionTypes legActionType)
+        {
+            ILegAction legAction = null;
+            switch (legActionType)
+            {
+                case LegActionTypes.PalletPickup: legAction = new PalletsPickupAction(); break;
+                case LegActionTypes.PalletDelivery: legAction = new PalletsDeliveryAction(); break;
+                case LegActionTypes.PalletQuestions: legAction = new PalletsQuestionAction(); break;
+                case LegActionTypes.Questions: legAction = new QuestionAction(legActionType); break;
+                case LegActionTypes.OutOfSequence: legAction = new QuestionAction(legActionType); break;
+                case LegActionTypes.BinPickup: legAction = new BinPickupAction(); break;
+                case LegActionTypes.Recovery: legAction = new RecoveryLegAction(); break;
+                case LegActionTypes.PassengerStop: legAction = new PassengerStopLegAction(); break;
+
+                case LegActionTypes.Coupling:
+                case LegActionTypes.Decoupling:
+                case LegActionTypes.BinPickupDrop:
+                case LegActionTypes.BinTransferStation:
+                case LegActionTypes.TagLocation:
+                case LegActionTypes.Mass:
+                case LegActionTypes.Photo:
+                case LegActionTypes.Ticket:
+                case LegActionTypes.PalletTransfer:
+                    // Types with no specialised class share the base LegAction. The type is
+                    // set here and then overwritten by the type read from the action body.
+                    legAction = new LegAction();
+                    ((LegAction)legAction).LegActionType = legActionType;
+                    break;
+
+                case LegActionTypes.Pickup:
+                case LegActionTypes.Deliver:
+                    legAction = new ItemsLegAction();
+                    ((LegAction)legAction).LegActionType = legActionType;
+                    break;
+
+                case LegActionTypes.AddTrailer:
+                case LegActionTypes.DropTrailer:
+                    legAction = new TrailerLegAction();
+                    ((LegAction)legAction).LegActionType = legActionType;
+                    break;
+
+                case LegActionTypes.Service: legAction = new ServiceLegAction(); break;
+                case LegActionTypes.Alert: legAction = new AlertLegAction(); break;
+                case LegActionTypes.Container: legAction = new ContainerLegAction(); break;
+
+                case LegActionTypes.ConcreteLoad: legAction = new ProductLegAction(); break;
+                case LegActionTypes.ConcretePour: legAction = new ProductLegAction(); break;
+
+                case LegActionTypes.AddAsset:
+                case LegActionTypes.DropAsset:
+                    legAction = new TrackableAssetLegAction();
+                    ((LegAction)legAction).LegActionType = legActionType;
+                    break;
+            }
+            return legAction;
+        }
+
+        /// <summary>
+        /// The completed-action class of each leg action type, as a leg decodes them; null for a type with none.
+        /// </summary>
+        internal static ICompetedAction CreateCompletedAction(LegActionTypes legActionType)
+        {
+            ICompetedAction completedLegAction = null;
+            switch (legActionType)
+            {
+                case LegActionTypes.PalletPickup: completedLegAction = new PalletsPickupCompletedAction(); break;
+                case LegActionTypes.PalletDelivery: completedLegAction = new PalletsDeliveryCompletedAction(); break;
+                case LegActionTypes.PalletQuestions: completedLegAction = new PalletsQuestionCompletedAction(); break;
+                case LegActionTypes.Questions: completedLegAction = new QuestionCompletedAction(legActionType); break;
+                case LegActionTypes.OutOfSequence: completedLegAction = new QuestionCompletedAction(legActionType); break;
+                case LegActionTypes.BinPickup: completedLegAction = new BinPickupCompletedAction(); break;
+                case LegActionTypes.BinPickupDrop: completedLegAction = new BinDropCompletedAction(); break;
+                case LegActionTypes.BinTransferStation: completedLegAction = new BinTransferStationCompletedAction(); break;
+                case LegActionTypes.TagLocation: completedLegAction = new TagLocationCompletedAction(); break;
+                case LegActionTypes.Coupling:
+                case LegActionTypes.Decoupling:
+                case LegActionTypes.AddTrailer:
+                case LegActionTypes.DropTrailer:
+                case LegActionTypes.Container:
+                case LegActionTypes.Alert:
+                    completedLegAction = new CompletedAction();
+                    ((CompletedAction)completedLegAction).LegActionType = legActionType;
+                    break;
+                case LegActionTypes.Recovery: completedLegAction = new RecoveryCompletedLegAction(); break;
+                case LegActionTypes.PassengerStop: completedLegAction = new PassengerStopCompletedLegAction(); break;
+
+                case LegActionTypes.Pickup:
+                case LegActionTypes.Deliver:
+                    completedLegAction = new ItemsCompletedLegAction();
+                    ((CompletedAction)completedLegAction).LegActionType = legActionType;
+                    break;
+
+                case LegActionTypes.Service: completedLegAction = new ServiceCompletedLegAction(); break;
+                case LegActionTypes.Mass: completedLegAction = new MassCompletedLegAction(); break;
+                case LegActionTypes.Photo: completedLegAction = new PhotoCompletedLegAction(); break;
+                case LegActionTypes.Ticket: completedLegAction = new TicketCompletedLegAction(); break;
+
+                case LegActionTypes.ConcreteLoad: completedLegAction = new ProductsCompletedLegAction(); break;
+                case LegActionTypes.ConcretePour: completedLegAction = new ProductsCompletedLegAction(); break;
+
+                case LegActionTypes.PalletTransfer: completedLegAction = new PalletTransferCompletedAction(); break;
+
+                case LegActionTypes.AddAsset:
+                case LegActionTypes.DropAsset:
+                    completedLegAction = new TrackableAssetCompletedLegAction();
+                    ((CompletedAction)completedLegAction).LegActionType = legActionType;
+                    break;
+            }
+            return completedLegAction;
+        }
+
+        /// <summary>
         /// Derives leg status from action status. AtSite moves to InProgress once any non-Alert
         /// action is in progress. InProgress moves to Complete or CompleteWithChanges once every
         /// action is finished. Other statuses are never changed here.
@@ -476,58 +590,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
                 // class. The action's own body repeats its type, and that decoded value wins for
                 // the generic classes.
                 LegActionTypes legActionType = (LegActionTypes)data[index++];
-                ILegAction legAction = null;
-                switch (legActionType)
-                {
-                    case LegActionTypes.PalletPickup: legAction = new PalletsPickupAction(); break;
-                    case LegActionTypes.PalletDelivery: legAction = new PalletsDeliveryAction(); break;
-                    case LegActionTypes.PalletQuestions: legAction = new PalletsQuestionAction(); break;
-                    case LegActionTypes.Questions: legAction = new QuestionAction(legActionType); break;
-                    case LegActionTypes.OutOfSequence: legAction = new QuestionAction(legActionType); break;
-                    case LegActionTypes.BinPickup: legAction = new BinPickupAction(); break;
-                    case LegActionTypes.Recovery: legAction = new RecoveryLegAction(); break;
-                    case LegActionTypes.PassengerStop: legAction = new PassengerStopLegAction(); break;
-
-                    case LegActionTypes.Coupling:
-                    case LegActionTypes.Decoupling:
-                    case LegActionTypes.BinPickupDrop:
-                    case LegActionTypes.BinTransferStation:
-                    case LegActionTypes.TagLocation:
-                    case LegActionTypes.Mass:
-                    case LegActionTypes.Photo:
-                    case LegActionTypes.Ticket:
-                    case LegActionTypes.PalletTransfer:
-                        // Types with no specialised class share the base LegAction. The type is
-                        // set here and then overwritten by the type read from the action body.
-                        legAction = new LegAction();
-                        ((LegAction)legAction).LegActionType = legActionType;
-                        break;
-
-                    case LegActionTypes.Pickup:
-                    case LegActionTypes.Deliver:
-                        legAction = new ItemsLegAction();
-                        ((LegAction)legAction).LegActionType = legActionType;
-                        break;
-
-                    case LegActionTypes.AddTrailer:
-                    case LegActionTypes.DropTrailer:
-                        legAction = new TrailerLegAction();
-                        ((LegAction)legAction).LegActionType = legActionType;
-                        break;
-
-                    case LegActionTypes.Service: legAction = new ServiceLegAction(); break;
-                    case LegActionTypes.Alert: legAction = new AlertLegAction(); break;
-                    case LegActionTypes.Container: legAction = new ContainerLegAction(); break;
-
-                    case LegActionTypes.ConcreteLoad: legAction = new ProductLegAction(); break;
-                    case LegActionTypes.ConcretePour: legAction = new ProductLegAction(); break;
-
-                    case LegActionTypes.AddAsset:
-                    case LegActionTypes.DropAsset:
-                        legAction = new TrackableAssetLegAction();
-                        ((LegAction)legAction).LegActionType = legActionType;
-                        break;
-                }
+                ILegAction legAction = CreateLegAction(legActionType);
                 // An unknown action type stops the decode. Its body length is not known at this
                 // point, so the rest of the buffer cannot be stepped over.
                 if (legAction == null)
@@ -548,52 +611,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
             for (int i = 0; i < completedLegActionCount; ++i)
             {
                 LegActionTypes legActionType = (LegActionTypes)data[index++];
-                ICompetedAction completedLegAction = null;
-                switch (legActionType)
-                {
-                    case LegActionTypes.PalletPickup: completedLegAction = new PalletsPickupCompletedAction(); break;
-                    case LegActionTypes.PalletDelivery: completedLegAction = new PalletsDeliveryCompletedAction(); break;
-                    case LegActionTypes.PalletQuestions: completedLegAction = new PalletsQuestionCompletedAction(); break;
-                    case LegActionTypes.Questions: completedLegAction = new QuestionCompletedAction(legActionType); break;
-                    case LegActionTypes.OutOfSequence: completedLegAction = new QuestionCompletedAction(legActionType); break;
-                    case LegActionTypes.BinPickup: completedLegAction = new BinPickupCompletedAction(); break;
-                    case LegActionTypes.BinPickupDrop: completedLegAction = new BinDropCompletedAction(); break;
-                    case LegActionTypes.BinTransferStation: completedLegAction = new BinTransferStationCompletedAction(); break;
-                    case LegActionTypes.TagLocation: completedLegAction = new TagLocationCompletedAction(); break;
-                    case LegActionTypes.Coupling:
-                    case LegActionTypes.Decoupling:
-                    case LegActionTypes.AddTrailer:
-                    case LegActionTypes.DropTrailer:
-                    case LegActionTypes.Container:
-                    case LegActionTypes.Alert:
-                        completedLegAction = new CompletedAction();
-                        ((CompletedAction)completedLegAction).LegActionType = legActionType;
-                        break;
-                    case LegActionTypes.Recovery: completedLegAction = new RecoveryCompletedLegAction(); break;
-                    case LegActionTypes.PassengerStop: completedLegAction = new PassengerStopCompletedLegAction(); break;
-
-                    case LegActionTypes.Pickup:
-                    case LegActionTypes.Deliver:
-                        completedLegAction = new ItemsCompletedLegAction();
-                        ((CompletedAction)completedLegAction).LegActionType = legActionType;
-                        break;
-
-                    case LegActionTypes.Service: completedLegAction = new ServiceCompletedLegAction(); break;
-                    case LegActionTypes.Mass: completedLegAction = new MassCompletedLegAction(); break;
-                    case LegActionTypes.Photo: completedLegAction = new PhotoCompletedLegAction(); break;
-                    case LegActionTypes.Ticket: completedLegAction = new TicketCompletedLegAction(); break;
-
-                    case LegActionTypes.ConcreteLoad: completedLegAction = new ProductsCompletedLegAction(); break;
-                    case LegActionTypes.ConcretePour: completedLegAction = new ProductsCompletedLegAction(); break;
-
-                    case LegActionTypes.PalletTransfer: completedLegAction = new PalletTransferCompletedAction(); break;
-
-                    case LegActionTypes.AddAsset:
-                    case LegActionTypes.DropAsset:
-                        completedLegAction = new TrackableAssetCompletedLegAction();
-                        ((CompletedAction)completedLegAction).LegActionType = legActionType;
-                        break;
-                }
+                ICompetedAction completedLegAction = CreateCompletedAction(legActionType);
                 if (completedLegAction == null)
                 {
                     // As with actions, an unknown completed type aborts the decode.

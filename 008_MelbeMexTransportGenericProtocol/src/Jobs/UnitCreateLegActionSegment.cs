@@ -1,15 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Common;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container;
-using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Trailer;
 
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 {
@@ -34,33 +25,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		public int Odometer { get; set; }
 		public int TotalFuel { get; set; }
 		/// <summary>
-		/// The leg-action class of each leg action type, as a leg decodes them.
+		/// The leg-action class of each leg action type, as a leg decodes them; the generic class for a type a leg has none for.
 		/// </summary>
 		public static ILegAction CreateLegAction(LegActionTypes type)
 		{
-			switch (type)
-			{
-				case LegActionTypes.PalletPickup: return new PalletsPickupAction();
-				case LegActionTypes.PalletDelivery: return new PalletsDeliveryAction();
-				case LegActionTypes.PalletQuestions: return new PalletsQuestionAction();
-				case LegActionTypes.Questions:
-				case LegActionTypes.OutOfSequence: return new QuestionAction(type);
-				case LegActionTypes.BinPickup: return new BinPickupAction();
-				case LegActionTypes.Recovery: return new RecoveryLegAction();
-				case LegActionTypes.PassengerStop: return new PassengerStopLegAction();
-				case LegActionTypes.Pickup:
-				case LegActionTypes.Deliver: return new ItemsLegAction() { LegActionType = type };
-				case LegActionTypes.AddTrailer:
-				case LegActionTypes.DropTrailer: return new TrailerLegAction() { LegActionType = type };
-				case LegActionTypes.Service: return new ServiceLegAction();
-				case LegActionTypes.Alert: return new AlertLegAction();
-				case LegActionTypes.Container: return new ContainerLegAction();
-				case LegActionTypes.ConcreteLoad:
-				case LegActionTypes.ConcretePour: return new ProductLegAction();
-				case LegActionTypes.AddAsset:
-				case LegActionTypes.DropAsset: return new TrackableAssetLegAction() { LegActionType = type };
-				default: return new LegAction() { LegActionType = type };
-			}
+			return Leg.CreateLegAction(type) ?? new LegAction() { LegActionType = type };
 		}
 
 		protected override bool EncodeFields(MemoryStream ms)
