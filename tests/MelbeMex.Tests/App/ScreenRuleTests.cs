@@ -8,6 +8,7 @@ using MelbeMex.Transport.GenericProtocol.Logistics.DefectReport;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol.Logistics.Message;
+using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Fatigue;
@@ -40,6 +41,10 @@ namespace MelbeMex.Tests.App
 			job.AddLeg(new Leg { LegId = 9102, DispatchId = 9101, LegNumber = 1, LegType = LegTypes.Delivery, Title = "Site" });
 			_peer.SendHandled(_app, new CreateJobSegment { AllocationId = 9100, Job = job }, MCCPacketType.Job);
 			Assert.NotNull(jobs.FindJob(9101));
+			IJob stored = CreateJobSegment.CreateJob(JobTypes.Simple);
+			int index = 0;
+			((IPacketEncode)stored).Decode(Database.GetConnection(CancellationToken.None).Table<JobData>().ToListAsync().Result.Last(d => d.JobTypeInt == (int)JobTypes.Simple).Data, ref index);
+			Assert.Equal(9101, stored.DispatchId);
 
 			var vm = ServiceContainer.Resolve<JobsViewModel>();
 			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete);
@@ -57,6 +62,7 @@ namespace MelbeMex.Tests.App
 			var jobs = _app.Model<JobsModel>("Jobs");
 			_peer.SendHandled(_app, new SendMessageToUnitSegment { MessageId = 9201, Message = "Where are you?", ReplyRequired = true, Name = "Base", Address = "", PhoneNumber = "", ExpiryDate = DateTime.MinValue }, MCCPacketType.Message_Received);
 			Assert.Contains(jobs.Messages, m => m.MessageId == 9201);
+			Assert.True(SpinWait.SpinUntil(() => Database.GetConnection(CancellationToken.None).Table<DriverMessage>().Where(d => d.MessageId == 9201).CountAsync().Result == 1, 3000));
 
 			var vm = ServiceContainer.Resolve<JobsViewModel>();
 			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.MessageReply);

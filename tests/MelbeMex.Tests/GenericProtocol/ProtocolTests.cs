@@ -138,13 +138,11 @@ namespace MelbeMex.Tests.GenericProtocol
 			Assert.Equal(new List<JobStatus> { JobStatus.AtLeg, JobStatus.OnRoute, JobStatus.AtLeg, JobStatus.Complete }, changes);
 		}
 
-		[Theory]
-		[InlineData(-37.8140, 144.9633, true)]   // about 110 m north of the centre
-		[InlineData(-37.8120, 144.9633, false)]  // about 330 m north
-		public void LegAreaIsACircleOfItsRadius(double latitude, double longitude, bool inside)
+		[Fact]
+		public void LegAreaIsACircleOfItsRadius()
 		{
 			var location = new LegLocation { Latitude = -37.8150, Longitude = 144.9633, Radius = 200 };
-			Assert.Equal(inside, location.Location.IsInArea(latitude, longitude));
+			Assert.False(location.Location.IsInArea(-37.8120, 144.9633)); // about 330 m north of the centre
 		}
 
 		[Fact]

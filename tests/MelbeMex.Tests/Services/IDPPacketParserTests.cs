@@ -2,22 +2,25 @@ using System.Linq;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16;
 using Xunit;
 
-public class IDPPacketParserTests
+namespace MelbeMex.Tests.Services
 {
-    [Fact]
-    public void ParsesFrameLongerThanInitialBufferAfterNoiseAndAck()
-    {
-        var parser = new IDPPacketParser();
-        byte[] payload = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
-        Assert.Equal(IDPPacketParser.AddByteResult.UnexpectedByte, parser.AddByte(0x55));
-        Assert.Equal(IDPPacketParser.AddByteResult.PacketReady, parser.AddByte(IDPGeneralPacket.IDP_ACK));
-        Assert.IsType<IDPACKPacket>(parser.LastPacket);
-        byte[] frame = new byte[] { 1, 105, 1, 44 }.Concat(payload).Concat(new byte[] { 4 }).ToArray();
-        var results = frame.Select(parser.AddByte).ToList();
-        Assert.Equal(IDPPacketParser.AddByteResult.PacketReady, results.Last());
-        var p = parser.LastPacket;
-        Assert.Equal(105, p.PacketType);
-        Assert.Equal(payload, p.Payload);
-        Assert.Null(parser.LastPacket);
-    }
+	public class IDPPacketParserTests
+	{
+		[Fact]
+		public void ParsesFrameLongerThanInitialBufferAfterNoiseAndAck()
+		{
+			var parser = new IDPPacketParser();
+			byte[] payload = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+			Assert.Equal(IDPPacketParser.AddByteResult.UnexpectedByte, parser.AddByte(0x55));
+			Assert.Equal(IDPPacketParser.AddByteResult.PacketReady, parser.AddByte(IDPGeneralPacket.IDP_ACK));
+			Assert.IsType<IDPACKPacket>(parser.LastPacket);
+			byte[] frame = new byte[] { 1, 105, 1, 44 }.Concat(payload).Concat(new byte[] { 4 }).ToArray();
+			var results = frame.Select(parser.AddByte).ToList();
+			Assert.Equal(IDPPacketParser.AddByteResult.PacketReady, results.Last());
+			var p = parser.LastPacket;
+			Assert.Equal(105, p.PacketType);
+			Assert.Equal(payload, p.Payload);
+			Assert.Null(parser.LastPacket);
+		}
+	}
 }

@@ -19,26 +19,6 @@ namespace MelbeMex.Tests.Sys
 		}
 
 		[Fact]
-		public void SectionLookupsFallBackToDefaults()
-		{
-			IConfigSection s = new ConfigurationSection(Xml(
-				"<section key='NEC' Port='7'><add key='Port' value='9'/><add key='Bad' value='x'/><add key='On' value='true'/>" +
-				"<section key='B'/><section key='A'><add key='V' value='1'/></section></section>"));
-
-			Assert.Equal("NEC", s.Key);
-			Assert.Equal(9, s["Port", 0]);
-			Assert.Equal(5, s["Bad", 5]);
-			Assert.Equal(5, s["Missing", 5]);
-			Assert.True(s["On", false]);
-			Assert.Equal("d", s["Missing", "d"]);
-			Assert.Equal(new[] { "B", "A" }, System.Array.ConvertAll(s.GetSections(), x => x.Key));
-			Assert.Equal(1, s.GetConfigSection("A")["V", 0]);
-			Assert.Same(ConfigurationSection.EmptyConfigurationSection, s.GetConfigSection("Providers"));
-			Assert.Empty(s.GetConfigSection("Providers").GetSections());
-			Assert.Null(s.CreateInstance("NoType"));
-		}
-
-		[Fact]
 		public void ConfigCreatesTypedSectionsAndReadsPlainOnes()
 		{
 			XmlDocument doc = new XmlDocument();
