@@ -1,12 +1,14 @@
 // Stand-in for the MCC server (the base the app talks to over UDP), which can't be had here.
 // It listens on loopback at the address the profile names (MccAddress:MccPort), acks every data packet, prints each
 // segment it receives, answers logins from data/drivers.xml and fatigue requests from what the unit reported, and
-// sends what its operator types on standard input (jobs, messages, lists, fatigue, forced logout, documents).
+// sends what its operator types on standard input (jobs, messages, lists, fatigue, forced logout, documents, and any
+// segment the app handles from a file: SegmentFile.cs); requests the app makes of its own are answered in Replies.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Xml;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Fatigue;
@@ -23,13 +25,15 @@ namespace MelbeMex.Stubs.MccServer
 	public class Program
 	{
 		private const string Usage = "MccServer [--address 127.0.0.1] [--port 4450] [--data DIR] [--logistics 2] [--fatigue 3] [--driverpoints 1]";
-		private const string Help = "commands: job FILE | message [-r] TEXT | list FILE | fatigue | logout [TEXT] | manifest FILE | status | quit\n"
+		private const string Help = "commands: job FILE | message [-r] TEXT | list FILE | send FILE | fatigue | logout [TEXT] | manifest FILE | status | quit\n"
 			+ "(FILE is looked up under the data folder too)";
 
 		private readonly string _data;
 		private readonly int _logistics, _fatigueChannel, _driverPoints;
 		private readonly MccLink _link;
 		private readonly FatigueLog _fatigue;
+		private readonly SegmentFile _file;
+		private readonly Replies _replies;
 		private int _nextId = (int)(DateTime.UtcNow - new DateTime(2020, 1, 1)).TotalSeconds;
 		private int _driver, _fleet, _vehicle;
 
@@ -57,6 +61,8 @@ namespace MelbeMex.Stubs.MccServer
 			_fatigueChannel = int.Parse(opt["fatigue"]);
 			_driverPoints = int.Parse(opt["driverpoints"]);
 			_fatigue = new FatigueLog(Path.Combine(_data, "fatigue.xml"));
+			_file = new SegmentFile(() => _nextId++);
+			_replies = new Replies(_data, _file, () => _nextId++);
 			_link = new MccLink(new IPEndPoint(IPAddress.Parse(opt["address"]), int.Parse(opt["port"])));
 			_link.Received += Received;
 			Console.WriteLine("MCC stand-in listening on udp {0}:{1}, data in {2}\n{3}", opt["address"], opt["port"], _data, Help);
@@ -77,6 +83,7 @@ namespace MelbeMex.Stubs.MccServer
 						case "job": SendJob(Load(rest)); break;
 						case "message": SendMessage(rest); break;
 						case "list": SendList(Load(rest)); break;
+						case "send": SendFile(Load(rest)); break;
 						case "fatigue": SendFatigue(_driver); break;
 						case "logout": SendLogistics(new SendForceLogoutSegment { DriverUserId = _driver, FleetId = _fleet, VehicleId = _vehicle, Message = rest, FromBase = true }); break;
 						case "manifest": SendManifest(Load(rest)); break;
@@ -131,9 +138,9 @@ namespace MelbeMex.Stubs.MccServer
 					_fatigue.Logout(_driver, now);
 					_driver = 0;
 				}
-				else if (seg is DriverBreakSegment && _driver != 0)
+				else if (seg is DriverBreakSegment && _driver != 0 && ((DriverBreakSegment)seg).BreakType != BreakType.NonDrivingWork)
 					_fatigue.Rest(_driver, ((DriverBreakSegment)seg).StartBreak, now);
-				else if (seg is DriverOnBreakSegment)
+				else if (seg is DriverOnBreakSegment && ((DriverOnBreakSegment)seg).BreakType != BreakType.NonDrivingWork)
 				{
 					var b = (DriverOnBreakSegment)seg;
 					_fatigue.Rest(b.Driver, b.OnBreak, b.BreakTime == DateTime.MinValue ? now : b.BreakTime);
@@ -157,6 +164,8 @@ namespace MelbeMex.Stubs.MccServer
 				}
 				else if (seg is RequestDriverFatigueSummarySegment)
 					Send(channel, _fatigue.Summary(((RequestDriverFatigueSummarySegment)seg).Driver));
+				else if (_replies.Answer(seg) is SegmentLayer answer)
+					Send(channel, answer);
 			}
 		}
 
@@ -179,6 +188,7 @@ namespace MelbeMex.Stubs.MccServer
 			{
 				reply.LoginResult = SendLoginResponseSegment.ELoginResult.Success;
 				reply.DriverName = driver.GetAttribute("name");
+				_file.Fill(reply, driver);	// the driver's other reply properties (DefectTemplateUniqueKey, NewPreTripQuestions, ThirdPartyLoginInfo...)
 				reply.AllowFreeDial = driver.GetAttribute("allowFreeDial") == "true";
 				reply.LoadType = driver.GetAttribute("loadType");
 				reply.WebServiceUrl = string.Format("{0}:{1}@{2}", login.DriverId, login.Pin, root.GetAttribute("webService"));
@@ -201,18 +211,19 @@ namespace MelbeMex.Stubs.MccServer
 
 		/// <summary>
 		/// A job from a job file: the job element's attributes set the job's properties (type picks the job class),
-		/// each leg element a leg (Location and Time children), each action element a leg action. Ids left out are allocated.
+		/// each leg element a leg of the class the job reads it into (Location and Time children), each action element
+		/// a leg action (its items as children), each jobaction element a job action. Ids left out are allocated.
 		/// </summary>
 		private void SendJob(XmlElement e)
 		{
-			IJob job = Segments.Fill(CreateJobSegment.CreateJob((JobTypes)Segments.Parse(typeof(JobTypes), e.GetAttribute("type"))), e);
+			var job = (Job)_file.Fill(CreateJobSegment.CreateJob((JobTypes)_file.Parse(typeof(JobTypes), e.GetAttribute("type"))), e);
 			if (job.DispatchId == 0)
 				job.DispatchId = _nextId++;
 			int legNumber = 0;
 			foreach (XmlElement l in e.SelectNodes("leg"))
 			{
-				var type = (LegTypes)Segments.Parse(typeof(LegTypes), l.GetAttribute("type"));
-				ILeg leg = Segments.Fill(type == LegTypes.Stop ? new StopLeg() : type == LegTypes.PassengerStop ? new PassengerStopLeg() : (ILeg)new Leg(), l);
+				var type = (LegTypes)_file.Parse(typeof(LegTypes), l.GetAttribute("type"));
+				ILeg leg = _file.Fill((ILeg)typeof(Job).GetMethod("CreateJobLeg", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(job, new object[] { type }), l);
 				leg.LegType = type;
 				leg.DispatchId = job.DispatchId;
 				leg.LegNumber = ++legNumber;
@@ -221,7 +232,7 @@ namespace MelbeMex.Stubs.MccServer
 				int actionNumber = 0;
 				foreach (XmlElement a in l.SelectNodes("action"))
 				{
-					ILegAction action = Segments.Fill(UnitCreateLegActionSegment.CreateLegAction((LegActionTypes)Segments.Parse(typeof(LegActionTypes), a.GetAttribute("type"))), a);
+					ILegAction action = _file.Fill(UnitCreateLegActionSegment.CreateLegAction((LegActionTypes)_file.Parse(typeof(LegActionTypes), a.GetAttribute("type"))), a);
 					action.LegId = leg.LegId;
 					action.LegActionNumber = ++actionNumber;
 					if (action.LegActionId == 0)
@@ -230,24 +241,35 @@ namespace MelbeMex.Stubs.MccServer
 				}
 				job.AddLeg(leg);
 			}
+			int jobActionNumber = 0;
+			foreach (XmlElement a in e.SelectNodes("jobaction"))
+			{
+				var action = (IJobAction)typeof(Job).GetMethod("CreateJobAction", BindingFlags.NonPublic | BindingFlags.Static)
+					.Invoke(null, new object[] { _file.Parse(typeof(JobActionTypes), a.GetAttribute("type")) });
+				_file.Fill(action, a);
+				action.DispatchId = job.DispatchId;
+				action.JobActionNumber = ++jobActionNumber;
+				if (action.JobActionId == 0)
+					action.JobActionId = _nextId++;
+				job.AddJobAction(action);
+			}
 			SendLogistics(new CreateJobSegment { AllocationId = _nextId++, Job = job });
 		}
 
-		/// <summary>
-		/// A list file: type, id, version, default and owner on the list element, one item element a list item
-		/// (attributes and children set the item class's properties).
-		/// </summary>
 		private void SendList(XmlElement e)
 		{
-			var listType = (ListTypes)Segments.Parse(typeof(ListTypes), e.GetAttribute("type"));
-			IList list = SendListSegment.CreateList(listType);
-			list.Id.Id = int.Parse(e.GetAttribute("id"));
-			list.Id.Version = int.Parse(e.GetAttribute("version"));
-			foreach (XmlElement item in e.SelectNodes("item"))
-				list.ListItems.Add(Segments.Fill(List.CreateListItem(listType), item));
-			var seg = new SendListSegment { List = list, DefaultList = e.GetAttribute("default") != "false",
-				OwnerId = e.HasAttribute("owner") ? int.Parse(e.GetAttribute("owner")) : _driver };
-			SendLogistics(seg);
+			SendLogistics(_file.List(e, _driver));
+		}
+
+		/// <summary>
+		/// Any segment the app handles, from a file whose root element names its class (SegmentFile.cs), on the channel
+		/// of its family.
+		/// </summary>
+		private void SendFile(XmlElement e)
+		{
+			SegmentLayer seg = _file.Build(e);
+			string family = SegmentFile.Family(seg);
+			Send(family == "Fatigue" ? _fatigueChannel : family == "DriverPoints" ? _driverPoints : _logistics, seg);
 		}
 
 		private void SendFatigue(int driver)

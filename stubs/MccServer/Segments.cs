@@ -1,5 +1,5 @@
-// Stand-in for the MCC server: reads the unit's segments into the protocol's own classes and prints them,
-// and builds the protocol's objects (jobs, lists, manifests) from the stand-in's XML data files.
+// Stand-in for the MCC server: reads the unit's segments into the protocol's own classes and prints them
+// (SegmentFile.cs builds the protocol's objects from the stand-in's XML data files).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Xml;
 using MelbeMex.Transport.GenericProtocol;
 
 namespace MelbeMex.Stubs.MccServer
@@ -85,51 +84,6 @@ namespace MelbeMex.Stubs.MccServer
 			if (items != null)
 				sb.Append(" items=").Append(items);
 			return sb.Append(" }").ToString();
-		}
-
-		/// <summary>
-		/// Sets the object's public properties from the element: each attribute by name, each child element
-		/// whose name is a property by filling that property's object (created when null).
-		/// </summary>
-		public static T Fill<T>(T o, XmlElement e)
-		{
-			Type t = o.GetType();
-			foreach (XmlAttribute a in e.Attributes)
-			{
-				PropertyInfo p = Property(t, a.Name);
-				if (p != null && p.CanWrite)
-					p.SetValue(o, Parse(p.PropertyType, a.Value), null);
-			}
-			foreach (XmlElement child in e.ChildNodes.OfType<XmlElement>())
-			{
-				PropertyInfo p = Property(t, child.Name);
-				if (p == null)
-					continue;
-				object value = p.GetValue(o, null);
-				if (value == null)
-				{
-					value = Activator.CreateInstance(p.PropertyType.IsInterface
-						? p.PropertyType.Assembly.GetType(p.PropertyType.Namespace + "." + p.PropertyType.Name.Substring(1)) : p.PropertyType);
-					p.SetValue(o, value, null);
-				}
-				Fill(value, child);
-			}
-			return o;
-		}
-
-		private static PropertyInfo Property(Type t, string name)
-		{
-			return t.GetProperties().FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
-		}
-
-		public static object Parse(Type type, string text)
-		{
-			if (type.IsEnum)
-				return Enum.Parse(type, text, true);
-			if (type == typeof(DateTime))
-				return text.StartsWith("+") ? DateTime.Now.AddMinutes(double.Parse(text.Substring(1), CultureInfo.InvariantCulture))
-					: DateTime.Parse(text, CultureInfo.InvariantCulture);
-			return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
 		}
 	}
 }
