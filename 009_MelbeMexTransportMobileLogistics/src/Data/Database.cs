@@ -184,10 +184,16 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
         /// </summary>
         public static Task Initialize(CancellationToken cancellationToken)
         {
-            var connection = new SQLiteAsyncConnection(Path, true);
+            var connection = new SQLiteAsyncConnection(Path, Flags, true);
 
             return CreateDatabase(connection, cancellationToken);
         }
+
+        /// <summary>
+        /// Without FullMutex, sqlite-net locks the one shared connection for each call, so the
+        /// transactions of two models saving at once (InsertAllAsync) do not interleave.
+        /// </summary>
+        private const SQLiteOpenFlags Flags = SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create;
 
         /// <summary>
         /// Blocks the calling thread on first use until tables exist. Each call opens a new
@@ -195,7 +201,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
         /// </summary>
         public static SQLiteAsyncConnection GetConnection(CancellationToken cancellationToken = default(CancellationToken))
         {
-            var connection = new SQLiteAsyncConnection(Path, true);
+            var connection = new SQLiteAsyncConnection(Path, Flags, true);
             // The flag is set only when creation finishes, so two threads arriving before then can
             // both run creation. CreateTables leaves existing tables in place, but the seed check
             // may then pass twice.
