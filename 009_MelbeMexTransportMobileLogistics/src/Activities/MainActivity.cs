@@ -572,8 +572,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
             }
             else if (job.Job.JobType == GenericProtocol.Logistics.Jobs.JobTypes.BusJobPassenger)
             {
-                // Passenger jobs are cast to ShellPassengerJob here; a BusJobPassenger job of
-                // another type throws.
                 if (((Services.Models.Jobs.ShellPassengerJob)job).PassengerManifestJob)
                 {
                     ReplaceContentFragment(new PassengerManifestFragment(), "PassengerManifest");

@@ -1363,6 +1363,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
                 case JobTypes.Container:
                 case JobTypes.ContainerPickup:
+                case JobTypes.ContractorDelivery:
+                case JobTypes.MultiWindowPickupContainer:
                     _job = new ContainerJob(type);
                     break;
 
