@@ -139,21 +139,21 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// </summary>
 		AllLegsCompleted,
 		Active,
-		ToDo,
 		PendingAccept,
 		ReadyForWork,
 		ClearedToLoad,
 		OnSite,
-		AwaitingConfirmation,
 		FurtherAction,
 		Incomplete,
-		Finished,
 		CompletedSuccesfully,
 		CompletedOfflineDriver,
 		CompletedUnloadingAtSystemRequest,
 		Deleted,
 		Completed = Complete,
 		EnRoute = OnRoute,
+		AwaitingConfirmation = Complete,
+		Finished = AllLegsCompleted,
+		ToDo = NotStarted,
 	}
 
 	/// <summary>
@@ -290,7 +290,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// Job action has been completed.
 		/// </summary>
 		Complete,
-		Confirmed,
+		Confirmed = Complete,
 		Completed = Complete,
 	}
 
