@@ -380,8 +380,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
                 case LegActionTypes.Alert: legAction = new AlertLegAction(); break;
                 case LegActionTypes.Container: legAction = new ContainerLegAction(); break;
 
-                case LegActionTypes.ConcreteLoad: legAction = new ProductLegAction(); break;
-                case LegActionTypes.ConcretePour: legAction = new ProductLegAction(); break;
+                case LegActionTypes.ConcreteLoad:
+                case LegActionTypes.ConcretePour:
+                    legAction = new ProductLegAction();
+                    ((LegAction)legAction).LegActionType = legActionType;
+                    break;
 
                 case LegActionTypes.AddAsset:
                 case LegActionTypes.DropAsset:
@@ -432,8 +435,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
                 case LegActionTypes.Photo: completedLegAction = new PhotoCompletedLegAction(); break;
                 case LegActionTypes.Ticket: completedLegAction = new TicketCompletedLegAction(); break;
 
-                case LegActionTypes.ConcreteLoad: completedLegAction = new ProductsCompletedLegAction(); break;
-                case LegActionTypes.ConcretePour: completedLegAction = new ProductsCompletedLegAction(); break;
+                case LegActionTypes.ConcreteLoad:
+                case LegActionTypes.ConcretePour:
+                    completedLegAction = new ProductsCompletedLegAction();
+                    ((CompletedAction)completedLegAction).LegActionType = legActionType;
+                    break;
 
                 case LegActionTypes.PalletTransfer: completedLegAction = new PalletTransferCompletedAction(); break;
 

@@ -97,7 +97,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                     var leg = _jobsViewModel.SelectedLeg;
                     foreach (var action in leg)
                     {
-                        if (action.LegActionType == LegActionTypes.Delivery)
+                        if (action.LegActionType == LegActionTypes.PalletDelivery)
                         {
                             var deliveryAction = action as PalletsDeliveryAction;
                             _returnsOrder = new PalletOrder(deliveryAction,                                
@@ -210,7 +210,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                             leg.GetCompletedLegActionWithId(action.LegActionId) as
                                 PalletsPickupCompletedAction));
                     }
-                    else if (action.LegActionType == LegActionTypes.Delivery)
+                    else if (action.LegActionType == LegActionTypes.PalletDelivery)
                     {
                         var deliveryAction = action as PalletsDeliveryAction;
 
@@ -260,7 +260,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                                     PalletsDeliveryCompletedAction, PalletOrderTypes.Exchange));
                         }
                     }
-                    else if (action.LegActionType == LegActionTypes.QuestionList)
+                    else if (action.LegActionType == LegActionTypes.PalletQuestions)
                     {
                         _questionAction = action as PalletsQuestionAction;
                         _questionCompletedAction = leg.GetCompletedLegActionWithId(action.LegActionId) as PalletsQuestionCompletedAction;

@@ -285,7 +285,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 int divisionId = -1;
                 foreach (ILegAction action in leg)
                 {
-                    if (action.LegActionType == LegActionTypes.Delivery)
+                    if (action.LegActionType == LegActionTypes.PalletDelivery)
                     {
                         PalletsDeliveryAction deliveryAction = (PalletsDeliveryAction)action;
 
@@ -301,7 +301,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                                     {
                                         foreach (ILegAction subaction in Job[legIdx])
                                         {
-                                            if (subaction.LegActionType == LegActionTypes.Pickup)
+                                            if (subaction.LegActionType == LegActionTypes.PalletPickup)
                                             {
                                                 divisionId = ((PalletsPickupAction)subaction).DivisionId;
                                                 foundDeliveryDivision = true;
@@ -440,7 +440,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                         PalletsDeliveryLeg deliveryLeg = FindReturnItemsLeg();
                         foreach (ILegAction action in leg)
                         {
-                            if (action.LegActionType == LegActionTypes.Delivery)
+                            if (action.LegActionType == LegActionTypes.PalletDelivery)
                             {
                                 PalletsDeliveryCompletedAction deliveryCompletedAction = (PalletsDeliveryCompletedAction)leg.GetCompletedLegActionWithId(action.LegActionId);
 
@@ -739,7 +739,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
                         switch (action.LegActionType)
                         {
-                            case LegActionTypes.Question:
+                            case LegActionTypes.PalletQuestions:
                                 var questionAction = (PalletsQuestionAction)action;
 
                                 if (questionAction != null && questionAction.QuestionListId.Id > 0)
@@ -752,10 +752,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                                     }
                                 }
                                 break;
-                            case LegActionTypes.Pickup:
+                            case LegActionTypes.PalletPickup:
                                 deliveryPallets = ((PalletsPickupAction)action).Pallets;
                                 break;
-                            case LegActionTypes.Delivery:
+                            case LegActionTypes.PalletDelivery:
                                 deliveryPallets = ((PalletsDeliveryAction)action).Pallets;
                                 exchangedPallets = ((PalletsDeliveryAction)action).ExchangePallets;
                                 break;
@@ -911,7 +911,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 {
                     foreach (var completedAction in leg.CompletedActions)
                     {
-                        if (completedAction.LegActionType == LegActionTypes.Pickup)
+                        if (completedAction.LegActionType == LegActionTypes.PalletPickup)
                         {
                             PalletsPickupCompletedAction pickupCompletedAction = completedAction as PalletsPickupCompletedAction;
 
@@ -944,7 +944,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 {
                     foreach (var completedAction in leg.CompletedActions)
                     {
-                        if (completedAction.LegActionType == LegActionTypes.Delivery)
+                        if (completedAction.LegActionType == LegActionTypes.PalletDelivery)
                         {
                             PalletsDeliveryCompletedAction deliveryCompletedAction = completedAction as PalletsDeliveryCompletedAction;
 
@@ -1001,7 +1001,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
         {
             foreach (ILegAction action in leg)
             {
-                if (action.LegActionType == LegActionTypes.Question)
+                if (action.LegActionType == LegActionTypes.PalletQuestions)
                 {
                     var qAction = (PalletsQuestionAction)action;
 
@@ -1208,7 +1208,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 var arrivedAfterDeliveryWindow = GetMinutesFromMidnight(palletLegArriveTime.LocalArriveTime) > leg.Time.DeliveryWindowEnd;
 
                 var hasDelayReason = false;
-                var deliveryCompletedAction = leg.CompletedActions.First(act => act.LegActionType == LegActionTypes.Question) as PalletsQuestionCompletedAction;
+                var deliveryCompletedAction = leg.CompletedActions.First(act => act.LegActionType == LegActionTypes.PalletQuestions) as PalletsQuestionCompletedAction;
                 if (deliveryCompletedAction != null && deliveryCompletedAction.DelayReasonId > 0)
                 {
                     hasDelayReason = true;
@@ -1231,7 +1231,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
             // Requires the leg to already have a completed question action, and answers to hold at
             // least one answer. Otherwise First throws. The answer text must parse as an integer
             // reason id.
-            var deliveryCompletedAction = leg.CompletedActions.First(act => act.LegActionType == LegActionTypes.Question) as PalletsQuestionCompletedAction;
+            var deliveryCompletedAction = leg.CompletedActions.First(act => act.LegActionType == LegActionTypes.PalletQuestions) as PalletsQuestionCompletedAction;
 
             var answer = answers.Answers.First();
 
@@ -1254,7 +1254,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
             {
                 switch (action.LegActionType)
                 {
-                    case LegActionTypes.Pickup:
+                    case LegActionTypes.PalletPickup:
                         PalletsPickupCompletedAction pickupCompletedAction = (PalletsPickupCompletedAction)leg.GetCompletedLegActionWithId(action.LegActionId);
                         // Planned pallets are always read from the leg's first action, so the
                         // pickup or delivery action must be at index 0.
@@ -1266,7 +1266,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                             pickupCompletedAction.Pallets.Add(pl);
                         }
                         break;
-                    case LegActionTypes.Delivery:
+                    case LegActionTypes.PalletDelivery:
                         PalletsDeliveryCompletedAction deliveryCompletedAction = (PalletsDeliveryCompletedAction)leg.GetCompletedLegActionWithId(action.LegActionId);
                         PalletsDeliveryAction deliveryAction = (PalletsDeliveryAction)leg[0];
                         deliveryCompletedAction.RejectReasonId = 0;
@@ -1288,7 +1288,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                         // even though GetCompletedLegActionWithId already returned it.
                         leg.CompletedActions.Add(deliveryCompletedAction);
                         break;
-                    case LegActionTypes.Question:
+                    case LegActionTypes.PalletQuestions:
                         var questionCompletedAction = (PalletsQuestionCompletedAction)leg.GetCompletedLegActionWithId(action.LegActionId);
                         questionCompletedAction.DelayReasonId = 0;
                         questionCompletedAction.HasDocumentation = true;
@@ -1314,7 +1314,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 {
                     foreach (ILegAction action in leg)
                     {
-                        if (action.LegActionType == LegActionTypes.Delivery)
+                        if (action.LegActionType == LegActionTypes.PalletDelivery)
                         {
                             PalletsDeliveryCompletedAction deliveryCompletedAction = (PalletsDeliveryCompletedAction)leg.GetCompletedLegActionWithId(action.LegActionId);
 
