@@ -199,7 +199,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		Undefined,
 		New,
 		Planned,
-		Scheduled,
 		Pending,
 		Idle,
 		WaitingToStart,
@@ -220,11 +219,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		Departing,
 		DepartSignalled,
 		DepartureAcknowledged,
-		AwaitingConfirmation,
 		Ended,
-		CompletedSuccesfully,
 		Rejected,
-		Skipped,
 		Represent,
 		Completed = Complete,
 		NotYetArrived = NotArrived,
@@ -234,6 +230,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		QueuedBySystem = NotArrived,
 		Confirmed = Loading,
 		Commenced = Started,
+		Scheduled = NotArrived,
+		Skipped = LeftSite,
+		AwaitingConfirmation = Complete,
+		CompletedSuccesfully = Complete,
 	}
 
 	/// <summary>

@@ -172,12 +172,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
                 var actionImageId = Resource.Drawable.refresh;
                 switch (_jobsViewModel.SelectedLeg.Status)
                 {
-                    case LegStatus.Empty:
+                    case LegStatus.NotArrived:
                     case LegStatus.Waiting:
                         actionText = "Arrive";
                         actionImageId = Resource.Drawable.arrived_at_job;
                         break;
-                    case LegStatus.Arrived:
+                    case LegStatus.Loading:
                         actionText = "Start";
                         actionImageId = Resource.Drawable.job_en_route;
                         break;

@@ -94,11 +94,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
                     text = "Arrive";
                     image = Resource.Drawable.arrived_at_job;
                     break;
-                case LegStatus.EnRoute:
+                case LegStatus.Loading:
                     text = "Start";
                     image = Resource.Drawable.job_en_route;
                     break;
-                case LegStatus.Arrived:
+                case LegStatus.OnSite:
                     text = "Complete";
                     image = Resource.Drawable.completed_job;
                     break;
@@ -137,26 +137,26 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
                 {
                     // Start may be pressed while the leg is still Scheduled or earlier; recording
                     // the arrival first keeps the arrive event in the history before the status
-                    // jumps to Arrived.
+                    // jumps to OnSite.
                     if (leg.Status <= LegStatus.Scheduled)
                     {
                         concreteJob.ArrivedAtLeg(leg, ArriveTypes.ArrivedAtInternalLegLocation);
                     }
-                    leg.Status = LegStatus.Arrived;
+                    leg.Status = LegStatus.OnSite;
                     UpdateGui();
                     _activity.Message("LEG STARTED", "The leg has been started");
                 }
                 else if (_actionButton.Text.Equals("Complete"))
                 {
                     // Complete performs any skipped steps: it records arrival if none exists and
-                    // raises the status to at least Arrived before completing.
+                    // raises the status to at least OnSite before completing.
                     if (leg.Status <= LegStatus.Scheduled)
                     {
                         concreteJob.ArrivedAtLeg(leg, ArriveTypes.ArrivedAtInternalLegLocation);
                     }
-                    if (leg.Status < LegStatus.Arrived)
+                    if (leg.Status < LegStatus.OnSite)
                     {
-                        leg.Status = LegStatus.Arrived;
+                        leg.Status = LegStatus.OnSite;
                     }
                     _jobsViewModel.CompleteSelectedLeg();
                     // Returns to the "Legs" back stack entry, which keeps that entry and drops
