@@ -1,0 +1,197 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using MelbeMex.Transport.GenericProtocol;
+using MelbeMex.Transport.GenericProtocol.Logistics;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+using MelbeMex.Transport.Mobile.Logistics.Data;
+using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
+using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
+using MelbeMex.Transport.Mobile.Logistics.Utilities;
+using MelbeMex.Transport.Mobile.Logistics.ViewModels;
+using Xunit;
+
+namespace MelbeMex.Tests.App
+{
+	/// <summary>Jobs of each type from the MCC, worked through the view models the job screens use.</summary>
+	[Collection("ServicesList")]
+	public class JobTypeRouteTests
+	{
+		readonly AppSession _app = AppSession.Get();
+		readonly MccPeer _peer;
+		readonly JobsModel _jobs;
+		readonly JobsViewModel _vm = ServiceContainer.Resolve<JobsViewModel>();
+
+		public JobTypeRouteTests()
+		{
+			MccPeer.LoggedIn(_app);
+			_peer = MccPeer.Get(_app);
+			_jobs = _app.Model<JobsModel>("Jobs");
+		}
+
+		ShellJob Send(IJob job, int id, params ILeg[] legs)
+		{
+			job.DispatchId = id;
+			foreach (ILeg leg in legs)
+				job.AddLeg(leg);
+			_peer.SendHandled(_app, new CreateJobSegment { AllocationId = id, Job = job }, MCCPacketType.Job);
+			return _jobs.FindJob(id);
+		}
+
+		static ILeg Leg(ILeg leg, int id, int number, params LegActionTypes[] actions)
+		{
+			leg.LegId = id;
+			leg.DispatchId = id / 100 * 100;
+			leg.LegNumber = number;
+			leg.Location.Latitude = leg.Location.Longitude = 10; // away from where the unit is
+			foreach (LegActionTypes type in actions)
+			{
+				ILegAction action = UnitCreateLegActionSegment.CreateLegAction(type);
+				action.LegId = id;
+				action.LegActionId = id * 10 + leg.ActionsCount;
+				leg.AddLegAction(action);
+			}
+			return leg;
+		}
+
+		/// <summary>The job as it loads from storage after a restart.</summary>
+		ShellJob Stored(ShellJob shell)
+		{
+			ShellJob loaded = null;
+			Assert.True(SpinWait.SpinUntil(() => Database.GetConnection(CancellationToken.None).Table<JobData>().ToListAsync().Result.Where(r => r.JobTypeInt == (int)shell.Job.JobType).Any(row =>
+			{
+				loaded = (ShellJob)typeof(JobsModel).GetMethod("CreateShellJob", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_jobs, new object[] { shell.Job.JobType, null });
+				loaded.LoadJob(row);
+				loaded.RemoveLegsFromWaypointsModel();
+				loaded.RemoveListModelEvents();
+				loaded.RemoveJobEvents();
+				return loaded.Job.DispatchId == shell.Job.DispatchId && loaded.Job.Sum(l => l.ActionsCount) == shell.Job.Sum(l => l.ActionsCount);
+			}), 5000), "stored job not loaded");
+			return loaded;
+		}
+
+		[Theory]
+		[InlineData(JobTypes.PointToPoint, typeof(ShellDeliveryJob), LegActionTypes.Deliver)]
+		[InlineData(JobTypes.Products, typeof(ShellConcreteJob), LegActionTypes.Load)]
+		[InlineData(JobTypes.Pallet, typeof(ShellPalletJob), LegActionTypes.Questions)]
+		[InlineData(JobTypes.BusJob, typeof(ShellBusJob), LegActionTypes.Ticket)]
+		[InlineData(JobTypes.BusJobPassenger, typeof(ShellPassengerJob), LegActionTypes.Passenger)]
+		[InlineData(JobTypes.ContractorDelivery, typeof(ShellContainerJob), LegActionTypes.Container)]
+		[InlineData(JobTypes.MultiWindowPickupContainer, typeof(ShellContainerJob), LegActionTypes.Container)]
+		public void AJobOfEachTypeTheScreensRouteIsMadeIntoTheirModelAndLoadsAgain(JobTypes type, Type shell, LegActionTypes action)
+		{
+			int id = 20000 + (int)type * 100;
+			IJob job = CreateJobSegment.CreateJob(type);
+			if (job is ContainerJob)
+				((ContainerJob)job).ContainerInfo = new Container();
+			if (job is BusJob)
+			{
+				((BusJob)job).TicketListId = new ListId(id, 1);
+				_peer.Send(MccPeer.Logistics, new SendListSegment { List = new List(ListTypes.Unknown) { Id = new ListId(id, 1) } });
+			}
+			var leg = job is BusJob ? new StopLeg() : job is PassengerJob ? new PassengerStopLeg() : (ILeg)new Leg();
+			var made = Send(job, id, Leg(leg, id + 1, 1, action));
+			Assert.IsType(shell, made);
+			Assert.Equal(type, made.Job.JobType);
+			Assert.IsType(shell, Stored(made));
+		}
+
+		[Fact]
+		public void ASimpleJobAsksItsLegQuestionsSendsItsPhotoAndCompletesLegByLeg()
+		{
+			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 9600, Leg(new Leg(), 9601, 1, LegActionTypes.Questions, LegActionTypes.Photo), Leg(new Leg(), 9602, 2));
+			_vm.SelectedJob = made;
+			Assert.Equal(9601, _vm.SelectedLeg.LegId);
+			Assert.IsType<QuestionCompletedAction>(_vm.SelectedLeg.GetCompletedLegActionWithId(96010));
+			made.AddPhotoImage(9601, new byte[] { 1, 2, 3 });
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 9601);
+			_vm.CompleteSelectedLeg();
+			var done = new JobLegCompletedSegment(sent());
+			Assert.Contains(done.CompletedActions, a => a is QuestionCompletedAction);
+			Assert.Contains(done.CompletedActions, a => (a as PhotoCompletedLegAction)?.Image?.Length == 3);
+			Assert.Equal(3, Stored(made).Job[0].ActionsCount);
+
+			_vm.SelectedJob = made;
+			Assert.Equal(9602, _vm.SelectedLeg.LegId);
+			_vm.CompleteSelectedLeg();
+			Assert.True(SpinWait.SpinUntil(() => _jobs.FindJob(9600) == null, 3000), "job not complete");
+		}
+
+		[Fact]
+		public void DelayRejectStartAndFinishReachTheMccWithTheirAnswers()
+		{
+			var list = new QuestionList { Id = new ListId(9701, 1) };
+			list.ListItems.Add(new QuestionItem(1, "Reason", QuestionTypes.Text));
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = list });
+			IJob job = CreateJobSegment.CreateJob(JobTypes.Delivery);
+			foreach (JobActionTypes type in new[] { JobActionTypes.Start, JobActionTypes.Finish })
+				job.AddJobAction(new QuestionsJobAction(type) { DispatchId = 9700, JobActionId = 9710 + (int)type, QuestionListId = list.Id });
+			_vm.SelectedJob = Send(job, 9700, Leg(new Leg(), 9701, 1));
+			var q = ServiceContainer.Resolve<QuestionsViewModel>();
+			foreach (JobActionTypes type in new[] { JobActionTypes.Delayed, JobActionTypes.Rejected, JobActionTypes.StartingJob, JobActionTypes.FinishingJob })
+			{
+				bool created = type == JobActionTypes.Delayed || type == JobActionTypes.Rejected;
+				var sent = _peer.Expect(MccPeer.Logistics, (int)(created ? LogisticsSegmentTypes.UnitCreateJobAction : LogisticsSegmentTypes.JobActionComplete),
+					s => (created ? new UnitCreateJobActionSegment(s).JobAction.DispatchId : new JobActionCompletedSegment(s).JobDispatchId) == 9700);
+				_vm.StartJobActionQuestions(type, list);
+				q.Answers.Answers.Add(new Answer(1, "Traffic"));
+				q.SaveButtonPressed();
+				var answered = created ? new UnitCreateJobActionSegment(sent()).CompletedJobAction : new JobActionCompletedSegment(sent()).CompletedAction;
+				Assert.Equal(type, answered.JobActionType);
+				Assert.Equal("Traffic", ((QuestionsCompletedJobAction)answered).AnsweredQuestions.Answers.Single().QuestionAnswer);
+			}
+			Assert.True(SpinWait.SpinUntil(() => _jobs.FindJob(9700) == null, 3000), "finish did not complete the job");
+		}
+
+		[Fact]
+		public void APalletPickupIsFoundOnItsLegAndLoadsTheTruck()
+		{
+			var leg = Leg(new PalletsPickupLeg(), 9801, 1, LegActionTypes.PalletPickup);
+			((PalletsPickupAction)leg[0]).Pallets.Add(new PalletLoad(4, 3, new ListId(9801, 1)));
+			var made = (ShellPalletJob)Send(CreateJobSegment.CreateJob(JobTypes.Pallets), 9800, leg, Leg(new PalletsDeliveryLeg(), 9802, 2, LegActionTypes.PalletDelivery));
+			var items = ServiceContainer.Resolve<PalletItemsViewModel>();
+			_vm.SelectedJob = made;
+			_vm.SelectedLeg = made.Job[0];
+			Assert.Single(items.Orders);
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 9801);
+			_vm.CompleteSelectedLeg();
+			Assert.Equal(3, ((PalletsPickupCompletedAction)new JobLegCompletedSegment(sent()).CompletedActions.Single()).Pallets.Single().Count);
+			Assert.Equal(3, made.ItemsLoadedOnTruck.Values.Single().Count);
+		}
+
+		[Fact]
+		public void ACompletedPassengerStopReachesTheMcc()
+		{
+			var made = (ShellPassengerJob)Send(CreateJobSegment.CreateJob(JobTypes.Passenger), 9850, Leg(new PassengerStopLeg(), 9851, 1), Leg(new PassengerStopLeg(), 9852, 2));
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 9851);
+			made.CompleteCurrentStop();
+			Assert.NotNull(sent());
+			Assert.Equal(9852, made.CurrentStop.LegId);
+		}
+
+		[Fact]
+		public void AnAssetActionOnALegShowsTheAssetsRow()
+		{
+			_vm.SelectedJob = Send(CreateJobSegment.CreateJob(JobTypes.Delivery), 9900, Leg(new Leg(), 9901, 1, LegActionTypes.AddAsset, LegActionTypes.DropAsset));
+			_vm.SelectedLeg = _vm.SelectedJob.Job[0];
+			Assert.Equal(2, _vm.AssetActions.Count);
+			Assert.True(_vm.AssetsRequired);
+		}
+
+		[Fact]
+		public void APalletJobTemplateKeepsItsPalletInfo()
+		{
+			var templates = new List(ListTypes.JobTemplates) { Id = new ListId(9951, 1) };
+			templates.ListItems.Add(new JobTemplateItem(1, "Pallets", 2, JobTypes.Pallets));
+			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = templates }, MCCPacketType.List_Job_Templates);
+			Assert.NotNull(((JobTemplateItem)_jobs.JobTemplates.ListItems.Single()).PalletJobTemplateInfo);
+		}
+	}
+}
