@@ -139,21 +139,21 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// </summary>
 		AllLegsCompleted,
 		Active,
-		ToDo,
 		PendingAccept,
 		ReadyForWork,
 		ClearedToLoad,
 		OnSite,
-		AwaitingConfirmation,
 		FurtherAction,
 		Incomplete,
-		Finished,
 		CompletedSuccesfully,
 		CompletedOfflineDriver,
 		CompletedUnloadingAtSystemRequest,
 		Deleted,
 		Completed = Complete,
 		EnRoute = OnRoute,
+		AwaitingConfirmation = Complete,
+		Finished = AllLegsCompleted,
+		ToDo = NotStarted,
 	}
 
 	/// <summary>
@@ -199,7 +199,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		Undefined,
 		New,
 		Planned,
-		Scheduled,
 		Pending,
 		Idle,
 		WaitingToStart,
@@ -220,11 +219,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		Departing,
 		DepartSignalled,
 		DepartureAcknowledged,
-		AwaitingConfirmation,
 		Ended,
-		CompletedSuccesfully,
 		Rejected,
-		Skipped,
 		Represent,
 		Completed = Complete,
 		NotYetArrived = NotArrived,
@@ -234,6 +230,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		QueuedBySystem = NotArrived,
 		Confirmed = Loading,
 		Commenced = Started,
+		Scheduled = NotArrived,
+		Skipped = LeftSite,
+		AwaitingConfirmation = Complete,
+		CompletedSuccesfully = Complete,
 	}
 
 	/// <summary>
@@ -290,7 +290,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// Job action has been completed.
 		/// </summary>
 		Complete,
-		Confirmed,
+		Confirmed = Complete,
 		Completed = Complete,
 	}
 
