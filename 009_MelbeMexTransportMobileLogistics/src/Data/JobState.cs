@@ -33,7 +33,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
         public Byte InputNumber { get; set; }
 
         [Ignore]
-        public List<JobStateAdditionalInfo> AdditionalInfo { get; set; }
+        public List<JobStateAdditionalInfo> AdditionalInfo { get; set; } = new List<JobStateAdditionalInfo>();
 
         /// <summary>
         /// Returns the first entry whose label matches exactly, case-sensitive. It returns null
