@@ -1504,6 +1504,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16
                 payload[5] = (byte)time.Minute;
                 payload[6] = (byte)time.Second;
             }
+            Send(new IDPGeneralPacket(IDPMessageTypes.CmdM16Fatigue, payload));
         }
 
         public void SendFatigueStartBreak(DateTime breakTimeUtc)
@@ -1517,6 +1518,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16
             payload[4] = (byte)breakTimeUtc.Hour;
             payload[5] = (byte)breakTimeUtc.Minute;
             payload[6] = (byte)breakTimeUtc.Second;
+            Send(new IDPGeneralPacket(IDPMessageTypes.CmdM16Fatigue, payload));
         }
         #endregion
         #region get m16 states
