@@ -349,7 +349,7 @@ namespace MelbeMex.Transport.Mobile.Swift
         {
             switch (alert.AlertType)
             {
-                case Alert.AlertTypes.DriverMessage:
+                case Alert.AlertTypes.NewDriverMessage:
                     // Settings are read for each alert, so changes to the notification preferences
                     // apply without a restart.
                     if (Settings.ShowMessageNotifications)
@@ -357,7 +357,7 @@ namespace MelbeMex.Transport.Mobile.Swift
                         NewNotification(alert, Settings.MessageSound);
                     }
                     break;
-                case Alert.AlertTypes.UnreadJobs:
+                case Alert.AlertTypes.NewJob:
                     if (Settings.ShowJobNotifications)
                     {
                         NewNotification(alert, Settings.JobSound);
@@ -463,7 +463,7 @@ namespace MelbeMex.Transport.Mobile.Swift
             if (!jobsModel.UnreadJobs)
             {
                 var notificationManager = GetSystemService(NotificationService) as NotificationManager;
-                notificationManager.Cancel((int)Alert.AlertTypes.UnreadJobs);
+                notificationManager.Cancel((int)Alert.AlertTypes.NewJob);
             }
         }
 
@@ -472,7 +472,7 @@ namespace MelbeMex.Transport.Mobile.Swift
             if (!jobModel.UnreadMessages)
             {
                 var notificationManager = GetSystemService(NotificationService) as NotificationManager;
-                notificationManager.Cancel((int)Alert.AlertTypes.DriverMessage);
+                notificationManager.Cancel((int)Alert.AlertTypes.NewDriverMessage);
             }
         }
 

@@ -85,8 +85,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             PassengerBarCodePassengerAdded,
             LogoutNotAllowed,
             DriverPointsReinstated,
-            DriverMessage,
-            UnreadJobs,
             DriverPointInteraction
         }
 
