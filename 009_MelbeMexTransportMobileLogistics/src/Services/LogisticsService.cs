@@ -450,6 +450,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
                                     // reported "TCS123" matches a stored "123".
                                     if (serialNumber.StartsWith("TCS"))
                                         serialNumber = serialNumber.Substring(3);
+                                    if (StatusModel != null)
+                                        StatusModel.SerialNumber = serialNumber;
                                     // The profile is saved only when the serial changes.
                                     // SelectedProfileUpdated is not raised here, unlike the
                                     // address and unit handlers.

@@ -208,15 +208,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
         }
 
         /// <summary>
-        /// Any value other than 0 or 1 from the unit is treated as Disconnected, not as an error.
+        /// The unit's ignition state: 1 is off, 3 is on; no info (0) and unknown (2) are Disconnected.
         /// </summary>
         private TriStateStatus ConvertToTriState(int status)
         {
-            if (status == 0)
+            if (status == 1)
             {
                 return TriStateStatus.Connected_Off;
             }
-            else if (status == 1)
+            else if (status == 3)
             {
                 return TriStateStatus.Connected_On;
             }
