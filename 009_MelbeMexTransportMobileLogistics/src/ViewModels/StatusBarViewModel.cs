@@ -398,12 +398,13 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
         /// <summary>
         /// This cycles through date and time, then time only, then date only, and back. Each step
-        /// saves the settings. Any other value is left unchanged.
+        /// saves the settings. Any other value (the stored default) shows date and time, so it goes to time only.
         /// </summary>
         public void GoToNextTimeDisplay()
         {
             switch(TimeDisplay)
             {
+                default:
                 case DateAndTimeDisplay.DateAndTime:
                     TimeDisplay = DateAndTimeDisplay.TimeOnly;
                     break;
