@@ -32,6 +32,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
         private static bool initialized = false;
 
         /// <summary>
+        /// Without FullMutex sqlite-net locks the shared connection for each call, so the row id an
+        /// insert reads back is its own, not that of another thread's insert at the same moment.
+        /// </summary>
+        private const SQLiteOpenFlags OpenFlags = SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create;
+
+        /// <summary>
         /// Every type here gets a table at startup. A new persisted type must be added here, or
         /// queries against it will fail for lack of a table.
         /// </summary>
@@ -184,7 +190,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
         /// </summary>
         public static Task Initialize(CancellationToken cancellationToken)
         {
-            var connection = new SQLiteAsyncConnection(Path, true);
+            var connection = new SQLiteAsyncConnection(Path, OpenFlags, true);
 
             return CreateDatabase(connection, cancellationToken);
         }
@@ -195,7 +201,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
         /// </summary>
         public static SQLiteAsyncConnection GetConnection(CancellationToken cancellationToken = default(CancellationToken))
         {
-            var connection = new SQLiteAsyncConnection(Path, true);
+            var connection = new SQLiteAsyncConnection(Path, OpenFlags, true);
             // The flag is set only when creation finishes, so two threads arriving before then can
             // both run creation. CreateTables leaves existing tables in place, but the seed check
             // may then pass twice.
