@@ -21,7 +21,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
     using System.Linq;
     using System.Xml.Linq;
 
-    public class CurrentProfileService : IService
+    public class CurrentProfileService : IService, IRunnable
     {
         /// <summary>
         /// Returns -1 when no profile is selected. CurrentFleetId and CurrentUnitId follow the same
