@@ -528,7 +528,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
                         app.Arguments = appElement.Attribute("Arguments").Value;
                     }
 
-                    conn.InsertAsync(app);
+                    conn.InsertAsync(app).Wait();
                 }
                 catch (Exception ex)
                 {
