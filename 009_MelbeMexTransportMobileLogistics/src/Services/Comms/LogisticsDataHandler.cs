@@ -2046,8 +2046,24 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
 
         private void ParseDownloadSegment(SegmentLayer segment)
         {
-            var seg = new SendDownloadSegment(segment);
+            SendDownloadSegment seg;
             var downloadService = ServicesList.Instance["DownloadUpdates"] as IDownloadUpdateService;
+            try
+            {
+                seg = new SendDownloadSegment(segment);
+            }
+            catch (Exception ex)
+            {
+                // A damaged segment is asked for again.
+                _log.ErrorFormat("Download segment not read, ask again: {0}", ex.Message);
+                var provider = downloadService[ANDROID_CONFIG_DOWNLOAD_PROVIDER_NAME];
+                if (provider != null && provider.State == DownloadUpdateState.DownloadingFile)
+                {
+                    provider.RequestSegmentFailed();
+                    provider.RequestNextSegment();
+                }
+                return;
+            }
             if (seg.DownloadType == DownloadTypes.DriverConfig)
             {
                 var configProvider = downloadService[ANDROID_CONFIG_DOWNLOAD_PROVIDER_NAME];
