@@ -412,13 +412,13 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                         break;
                     case Alert.AlertTypes.DownloadReady:
                         message = "There is a new update to download, would you like to start the download?";
-                        buttons.Add(new Alert.Button(Alert.ButtonTypes.Cancel));
-                        buttons.Add(new Alert.Button(Alert.ButtonTypes.Ok));
+                        buttons.Add(new Alert.Button(Alert.ButtonTypes.No));
+                        buttons.Add(new Alert.Button(Alert.ButtonTypes.Yes));
                         break;
                     case Alert.AlertTypes.StartInstall:
                         message = "New update downloaded. Would you like to install the update?";
-                        buttons.Add(new Alert.Button(Alert.ButtonTypes.Cancel));
-                        buttons.Add(new Alert.Button(Alert.ButtonTypes.Ok));
+                        buttons.Add(new Alert.Button(Alert.ButtonTypes.No));
+                        buttons.Add(new Alert.Button(Alert.ButtonTypes.Yes));
                         break;
                 }
 
