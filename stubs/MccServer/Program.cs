@@ -1,7 +1,8 @@
 // Stand-in for the MCC server (the base the app talks to over UDP), which can't be had here.
 // It listens on loopback at the address the profile names (MccAddress:MccPort), acks every data packet, prints each
-// segment it receives, answers logins from data/drivers.xml and fatigue requests from what the unit reported, and
-// sends what its operator types on standard input (jobs, messages, lists, fatigue, forced logout, documents).
+// segment it receives, answers logins from data/drivers.xml, fatigue requests from what the unit reported and download
+// requests from data/config.xml and data/app.zip (Downloads.cs), and sends what its operator types on standard input
+// (jobs, messages, lists, fatigue, forced logout, documents, versions offered).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,20 +23,21 @@ namespace MelbeMex.Stubs.MccServer
 {
 	public class Program
 	{
-		private const string Usage = "MccServer [--address 127.0.0.1] [--port 4450] [--data DIR] [--logistics 2] [--fatigue 3] [--driverpoints 1]";
-		private const string Help = "commands: job FILE | message [-r] TEXT | list FILE | fatigue | logout [TEXT] | manifest FILE | status | quit\n"
+		private const string Usage = "MccServer [--address 127.0.0.1] [--port 4450] [--http 8083] [--data DIR] [--logistics 2] [--fatigue 3] [--driverpoints 1]";
+		private const string Help = "commands: job FILE | message [-r] TEXT | list FILE | fatigue | logout [TEXT] | manifest FILE | update [X.Y] | damage [N] | status | quit\n"
 			+ "(FILE is looked up under the data folder too)";
 
 		private readonly string _data;
 		private readonly int _logistics, _fatigueChannel, _driverPoints;
 		private readonly MccLink _link;
 		private readonly FatigueLog _fatigue;
+		private readonly Downloads _downloads;
 		private int _nextId = (int)(DateTime.UtcNow - new DateTime(2020, 1, 1)).TotalSeconds;
 		private int _driver, _fleet, _vehicle;
 
 		public static int Main(string[] args)
 		{
-			var opt = new Dictionary<string, string> { { "address", "127.0.0.1" }, { "port", "4450" }, { "logistics", "2" }, { "fatigue", "3" },
+			var opt = new Dictionary<string, string> { { "address", "127.0.0.1" }, { "port", "4450" }, { "http", "8083" }, { "logistics", "2" }, { "fatigue", "3" },
 				{ "driverpoints", "1" }, { "data", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data") } };
 			for (int i = 0; i < args.Length; i++)
 			{
@@ -59,6 +61,7 @@ namespace MelbeMex.Stubs.MccServer
 			_fatigue = new FatigueLog(Path.Combine(_data, "fatigue.xml"));
 			_link = new MccLink(new IPEndPoint(IPAddress.Parse(opt["address"]), int.Parse(opt["port"])));
 			_link.Received += Received;
+			_downloads = new Downloads(_data, _link, opt["address"], int.Parse(opt["http"]), Load("drivers.xml").GetAttribute("firmware"));
 			Console.WriteLine("MCC stand-in listening on udp {0}:{1}, data in {2}\n{3}", opt["address"], opt["port"], _data, Help);
 		}
 
@@ -80,6 +83,8 @@ namespace MelbeMex.Stubs.MccServer
 						case "fatigue": SendFatigue(_driver); break;
 						case "logout": SendLogistics(new SendForceLogoutSegment { DriverUserId = _driver, FleetId = _fleet, VehicleId = _vehicle, Message = rest, FromBase = true }); break;
 						case "manifest": SendManifest(Load(rest)); break;
+						case "update": _downloads.Offer(_logistics, rest); break;
+						case "damage": _downloads.Damage(rest); break;
 						case "status": Console.WriteLine("unit {0} at {1}, fleet {2} vehicle {3}, driver {4}", _link.UnitKey, _link.Unit, _fleet, _vehicle, _driver); break;
 						case "quit": return;
 						default: Console.WriteLine(Help); break;
@@ -157,12 +162,14 @@ namespace MelbeMex.Stubs.MccServer
 				}
 				else if (seg is RequestDriverFatigueSummarySegment)
 					Send(channel, _fatigue.Summary(((RequestDriverFatigueSummarySegment)seg).Driver));
+				else
+					_downloads.Answer(channel, seg);
 			}
 		}
 
 		/// <summary>
 		/// Checks the driver id and PIN against data/drivers.xml; a driver whose passwordExpires date has passed
-		/// gets PasswordExpired. The unit's own shell config version is sent back, so it has no config to fetch.
+		/// gets PasswordExpired. The app and config versions offered are the stand-in's (see Downloads).
 		/// </summary>
 		private void Login(int channel, LoginSegment login)
 		{
@@ -183,9 +190,8 @@ namespace MelbeMex.Stubs.MccServer
 				reply.LoadType = driver.GetAttribute("loadType");
 				reply.WebServiceUrl = string.Format("{0}:{1}@{2}", login.DriverId, login.Pin, root.GetAttribute("webService"));
 				reply.VehicleDisplayName = string.Format("Fleet {0} vehicle {1}", _fleet, _vehicle);
-				string[] firmware = root.GetAttribute("firmware").Split('.');
-				reply.FirmwareVersion = new VersionInfo(int.Parse(firmware[0]), int.Parse(firmware[1]));
-				reply.ShellConfigVersion = login.ShellConfigVersion;
+				reply.FirmwareVersion = _downloads.AppVersion;
+				reply.ShellConfigVersion = _downloads.ConfigVersion;
 				_driver = login.DriverId;
 				_fatigue.Login(_driver, DateTime.Now);
 			}
