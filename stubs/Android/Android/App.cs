@@ -469,7 +469,7 @@ namespace Android.App
         readonly List<FragmentTransaction> _backStack = new List<FragmentTransaction>();
         readonly Queue<Func<bool>> _pending = new Queue<Func<bool>>();
         int _state;
-        bool _executing;
+        bool _executing, _deferMoves;
         int _nextIndex;
 
         internal FragmentManager(Activity activity, Fragment parent) { _activity = activity; _parent = parent; _state = parent == null ? Created : Math.Min(parent._state, Resumed); }
@@ -549,12 +549,20 @@ namespace Android.App
                 keep = i + 1;
             }
             if (keep >= _backStack.Count) return false;
-            for (int i = _backStack.Count - 1; i >= keep; i--)
+            // As Android: the popped transactions are reversed together and the fragments move to their states once, so
+            // a screen between the first and the last is not made again on the way.
+            _deferMoves = true;
+            try
             {
-                var t = _backStack[i];
-                _backStack.RemoveAt(i);
-                Reverse(t);
+                for (int i = _backStack.Count - 1; i >= keep; i--)
+                {
+                    var t = _backStack[i];
+                    _backStack.RemoveAt(i);
+                    Reverse(t);
+                }
             }
+            finally { _deferMoves = false; }
+            foreach (var f in _active.OrderBy(f => Target(f) >= f._state).ToList()) MoveToState(f, Target(f));
             BackStackChanged?.Invoke(this, EventArgs.Empty);
             return true;
         }
@@ -634,7 +642,7 @@ namespace Android.App
             _added.Add(f);
             f._added = true;
             f._removing = false;
-            MoveToState(f, _state);
+            if (!_deferMoves) MoveToState(f, _state);
         }
 
         void RemoveFragment(Fragment f)
@@ -642,7 +650,7 @@ namespace Android.App
             _added.Remove(f);
             f._added = false;
             f._removing = true;
-            MoveToState(f, f._backStackNesting > 0 ? Math.Min(Created, _state) : Initializing);
+            if (!_deferMoves) MoveToState(f, f._backStackNesting > 0 ? Math.Min(Created, _state) : Initializing);
         }
 
         int Target(Fragment f) => f._added ? _state : f._backStackNesting > 0 ? Math.Min(Created, _state) : Initializing;
