@@ -20,10 +20,11 @@ namespace AndroidHost
     static class Program
     {
         const string Usage = "usage: mono AndroidHost.exe [APP.dll] [--data DIR] [--set SETTING=VALUE]...\n  settings (Android.Runtime.HostSettings; NAME.KEY=VALUE for a dictionary): ";
-        const string Help = "commands (ID: a view's id name, NAME#K for its K-th visible view):\n"
+        const string Help = "commands (ID: a view's id name, NAME#K for its K-th visible view; \"TEXT\" a view by its text, -#K the K-th without an id):\n"
             + "  tap ID | hold ID (long press) | type ID TEXT | key ID [Done|Next|Go|Send|Search] | row LISTID N\n"
             + "  menu (list) | menu ITEM (id name or title; 'home' for the action bar's home) | back\n"
-            + "  notifications | notify N (tap notification id N) | requests | answer N [cancel|TEXT|FILE]\n"
+            + "  notifications | notify N (tap notification id N) | requests | answer N [cancel|on|TEXT|FILE] (on: the setting asked for)\n"
+            + "  gps LAT LON [KMH [SATELLITES]] (a GPS fix)\n"
             + "  screen | wait [SECONDS] | help | quit";
 
         static readonly string Cwd = Environment.CurrentDirectory;
@@ -93,7 +94,7 @@ namespace AndroidHost
         /// <summary>Runs one command; returns what to say instead of printing the screen, or null when the screen follows.</summary>
         static string Do(string cmd, string rest)
         {
-            int sp = rest.IndexOf(' ');
+            int sp = rest.StartsWith("\"") && rest.IndexOf('"', 1) > 0 ? rest.IndexOf(' ', rest.IndexOf('"', 1)) : rest.IndexOf(' ');
             string arg = sp < 0 ? rest : rest.Substring(0, sp), more = sp < 0 ? "" : rest.Substring(sp + 1);
             switch (cmd)
             {
@@ -182,6 +183,17 @@ namespace AndroidHost
                         Host.Answer(r, Result.Ok, new Intent(), more);
                         return null;
                     }
+                case "gps":
+                    {
+                        var w = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (w.Length < 2) return "gps LAT LON [KMH [SATELLITES]]";
+                        Func<int, double> num = i => w.Length > i ? double.Parse(w[i], CultureInfo.InvariantCulture) : 0;
+                        var extras = new Android.OS.Bundle();
+                        extras.PutInt("satellites", (int)num(3));
+                        Android.Locations.LocationManager.Deliver(new Android.Locations.Location(Android.Locations.LocationManager.GpsProvider)
+                            { Latitude = num(0), Longitude = num(1), Speed = (float)(num(2) / 3.6), Extras = extras });
+                        return null;
+                    }
                 case "wait":
                     Thread.Sleep((int)(double.Parse(rest == "" ? "1" : rest, CultureInfo.InvariantCulture) * 1000));
                     return null;
@@ -206,13 +218,16 @@ namespace AndroidHost
             return false;
         }
 
-        /// <summary>A visible view of the top window by id name; NAME#K picks the K-th (from 1) of several.</summary>
+        /// <summary>A visible view of the top window by id name, "its text" or - (no id); #K picks the K-th (from 1) of several.</summary>
         static View Find(string spec, out string err)
         {
             err = null;
-            var parts = spec.Split('#');
+            int hash = spec.LastIndexOf('#');
+            var parts = hash > 0 && hash > spec.LastIndexOf('"') ? new[] { spec.Substring(0, hash), spec.Substring(hash + 1) } : new[] { spec };
             int k = parts.Length > 1 ? int.Parse(parts[1]) : 1;
-            var hits = ScreenPrinter.Reachable().Where(v => ScreenPrinter.IdName(v) == parts[0]).ToList();
+            string text = parts[0].Length > 1 && parts[0][0] == '"' && parts[0].EndsWith("\"") ? parts[0].Trim('"').Trim() : null;
+            var hits = ScreenPrinter.Reachable().Where(v => text != null ? v is TextView t && t.Text?.Trim() == text
+                : ScreenPrinter.IdName(v) == (parts[0] == "-" ? null : parts[0])).ToList();
             if (k >= 1 && k <= hits.Count) return hits[k - 1];
             err = spec == "" ? "which view? (an id name from the screen)" : hits.Count == 0 ? "no visible view " + parts[0] + " in the top window" : parts[0] + " shows " + hits.Count + " times";
             return null;

@@ -259,6 +259,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
 			position.Speed = location.Speed;
 			position.Accuracy = location.Accuracy;
 			position.Provider = location.Provider;
+			// A location is a fix; Android counts the satellites it used in its extras.
+			position.Fix = true;
+			position.SatelliteCount = location.Extras?.GetInt("satellites") ?? 0;
 
 			_log.DebugFormat("Received new Location pos ({0}, {1}) at {2} from provider {3}", position.Latitude, position.Longitude, position.Time.ToString(), position.Provider);
 

@@ -217,6 +217,9 @@ namespace Android.Runtime
         public static void Answer(HostRequest req, Result result, Intent data, string text = null)
         {
             lock (_requests) _requests.Remove(req);
+            // The security settings screen: its person turns "Unknown sources" on ("answer N on") or leaves it.
+            if (req.Intent?.Action == Android.Provider.Settings.ActionSecuritySettings && result == Result.Ok && text == "on")
+                lock (HostSettings.SystemInts) HostSettings.SystemInts[Android.Provider.Settings.Secure.InstallNonMarketApps] = 1;
             if (req.Answer != null) { req.Answer.TrySetResult(result == Result.Ok ? text : null); return; }
             if (req.Caller != null && req.RequestCode >= 0)
                 Send(() => req.Caller.DeliverResult(req.RequestCode, result, data, req.Fragment));

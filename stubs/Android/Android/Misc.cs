@@ -248,6 +248,7 @@ namespace Android.Locations
         public float Bearing { get; set; }
         public float Accuracy { get; set; }
         public long Time { get; set; }
+        public Android.OS.Bundle Extras { get; set; }
         public bool HasSpeed => true;
         public bool HasBearing => true;
         public bool HasAltitude => true;
