@@ -4,14 +4,18 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Xml;
+using MelbeMex.Sys.IO;
+using MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16;
 
 namespace MelbeMex.Stubs.CabUnit
 {
 	/// <summary>
 	/// The M16 on UDP (IDP frames, one a datagram). It acks each of the app's frames with 0xAC, answers the
-	/// requests for fleet/unit id, MDT server address, revision and watch-list state from unit.xml, and reports
-	/// its keep-alive time every 2 s once the app has spoken, so the app sees a frame at least every 5 s.
+	/// requests for fleet/unit id, MDT server address, revision, watch-list state, driver points rule group and MDT
+	/// rules from unit.xml and for the MDT state the app last set, and reports its keep-alive time every 2 s once the
+	/// app has spoken, so the app sees a frame at least every 5 s. The operator sends engine data and broken rules.
 	/// </summary>
 	public class M16Unit
 	{
@@ -20,6 +24,7 @@ namespace MelbeMex.Stubs.CabUnit
 		private readonly UdpClient _udp;
 		private readonly Timer _keepAlive;
 		private IPEndPoint _app;
+		private int _mdtState, _ruleBreaks;
 
 		static M16Unit()
 		{
@@ -92,9 +97,106 @@ namespace MelbeMex.Stubs.CabUnit
 						(byte)_unit.RevisionMajor, (byte)_unit.RevisionMinor });
 				case IDPMessageTypes.CmdM16GeneralAppSetting:
 					return new IDPGeneralPacket(request.PacketType, new[] { req.Length > 0 ? req[0] : (byte)0, (byte)(_unit.WatchList ? 1 : 0) });
+				case IDPMessageTypes.CmdM16MdtRulesVersion:
+					ByteStreamWriter group = new ByteStreamWriter();
+					group.Write4ByteInteger(UnitData.Int(_unit.Rules, "group"));
+					group.WriteByte((byte)UnitData.Int(_unit.Rules, "major"));
+					group.WriteByte((byte)UnitData.Int(_unit.Rules, "minor"));
+					return new IDPGeneralPacket(request.PacketType, group.ToByteArray());
+				case IDPMessageTypes.CmdM16MdtRules:
+					XmlNodeList rules = _unit.Rules.SelectNodes("rule");
+					ByteStreamWriter w = new ByteStreamWriter();
+					w.WriteByte((byte)rules.Count);
+					foreach (XmlElement rule in rules)
+					{
+						RuleHead(w, rule, UnitData.Int(rule, "id"));
+						w.Write4ByteInteger((int)Enum.Parse(typeof(MDTRuleType), rule.GetAttribute("type")));
+						w.WriteByte((byte)Math.Round(UnitData.Int(rule, "speed") / 1.852));
+						w.Write4ByteInteger(UnitData.Int(rule, "duration"));
+						w.Write4ByteInteger(UnitData.Int(rule, "reset"));
+					}
+					return new IDPGeneralPacket(request.PacketType, w.ToByteArray());
+				case IDPMessageTypes.CmdM16MdtStateResponse:
+					// The app sets the MDT state (one byte) or asks for it (none).
+					if (req.Length == 0)
+						return new IDPGeneralPacket(IDPMessageTypes.CmdM16MdtState, new[] { (byte)_mdtState });
+					_mdtState = req[0];
+					Program.Log("m16: MDT state {0}", _mdtState);
+					return null;
+				case IDPMessageTypes.CmdM16Fatigue:
+				case IDPMessageTypes.CmdM16MassDec:
+				case IDPMessageTypes.CMDMTDStatusReport:
+				case IDPMessageTypes.CmdM16StatusReport:
+				case IDPMessageTypes.CmdMdtDriverPointsEvent:
+				case IDPMessageTypes.CmdMdtRequestSpeedLimit:
+					return null; // the app's commands and reports, printed as they came
 			}
 			Program.Log("m16: no data for {0}, not answered", Name(request.PacketType));
 			return null;
+		}
+
+		/// <summary>
+		/// Sends the engine values as an engine data frame, laid out as the unit's revision lays it out (6.80 drops
+		/// the RPM block and adds air temperature and acceleration, 10.27 the GPS odometer).
+		/// </summary>
+		public void SendEngineData()
+		{
+			Func<string, double> v = name => _unit.Engine.ContainsKey(name) ? _unit.Engine[name] : 0;
+			Func<int, int, bool> from = (major, minor) => _unit.RevisionMajor > major || (_unit.RevisionMajor == major && _unit.RevisionMinor >= minor);
+			ByteStreamWriter w = new ByteStreamWriter();
+			w.Write2ByteInteger((int)(v("battery") * 20));
+			w.WriteByte((byte)(v("coolantLevel") * 2.5));
+			w.Write2ByteInteger((int)v("coolantTemp"));
+			w.Write2ByteInteger((int)((v("oilTemp") + 273) * 32));
+			w.WriteByte((byte)(v("oilPressure") / 4));
+			w.WriteByte((byte)(v("gear") + 125));
+			w.Write2ByteInteger((int)v("maxRpm"));
+			w.WriteRepeatingByte(0, from(6, 80) ? 1 : 5); // max RPM divided, RPM block
+			w.Write2ByteInteger((int)v("brakeApplications"));
+			w.WriteByte(1); // brake pedal off
+			w.WriteRepeatingByte(0, 6); // brake pedal timing, G forces
+			w.Write4ByteInteger((int)v("engineHours"));
+			w.Write4ByteInteger(0);
+			w.Write4ByteInteger((int)Math.Round(v("fuelEconomy") * 10 / (from(6, 80) ? 512 : 1)));
+			w.Write4ByteInteger((int)v("totalFuel"));
+			w.Write4ByteInteger((int)v("odometer"));
+			w.WriteRepeatingByte(255, 4); // no engine error code
+			w.Write2ByteInteger((int)(v("speed") * 256));
+			w.Write4ByteInteger((int)v("lastOdometer"));
+			w.WriteRepeatingByte(0, 5);
+			if (from(6, 80))
+			{
+				w.Write2ByteInteger((int)v("airTemp"));
+				w.WriteRepeatingByte(0, 6);
+				if (from(10, 27))
+					w.Write4ByteInteger((int)(v("gpsOdometer") / 1.852 * 3600));
+			}
+			Send(new IDPGeneralPacket(IDPMessageTypes.CmdM16EngineData, w.ToByteArray()));
+		}
+
+		/// <summary>
+		/// The M16 saw the driver break an MDT rule of unit.xml: it reports the rule, its points and outputs.
+		/// </summary>
+		public void RuleBroken(int id)
+		{
+			XmlElement rule = (XmlElement)_unit.Rules.SelectSingleNode("rule[@id='" + id + "']");
+			if (rule == null)
+			{
+				Program.Log("m16: no rule {0} in unit.xml", id);
+				return;
+			}
+			ByteStreamWriter w = new ByteStreamWriter();
+			RuleHead(w, rule, Interlocked.Increment(ref _ruleBreaks));
+			Send(new IDPGeneralPacket(IDPMessageTypes.CmdM16MdtDriverPointsEvent, w.ToByteArray()));
+		}
+
+		private static void RuleHead(ByteStreamWriter w, XmlElement rule, int unique)
+		{
+			w.Write4ByteInteger(UnitData.Int(rule, "id"));
+			w.WriteByte((byte)UnitData.Int(rule, "points"));
+			w.Write2ByteInteger(UnitData.Int(rule, "output1"));
+			w.Write2ByteInteger(UnitData.Int(rule, "output2"));
+			w.Write4ByteInteger(unique);
 		}
 
 		private IDPGeneralPacket KeepAlive()
@@ -104,6 +206,11 @@ namespace MelbeMex.Stubs.CabUnit
 
 		private void Send(IDPGeneralPacket packet)
 		{
+			if (_app == null)
+			{
+				Program.Log("m16: no app has spoken yet");
+				return;
+			}
 			byte[] frame = packet.Encode();
 			if (packet.PacketType != IDPGeneralPacket.IDP_ACK && packet.PacketType != IDPMessageTypes.CmdM16KeepAliveTime)
 				Program.Log("m16 -> {0} {1}", Name(packet.PacketType), BitConverter.ToString(packet.Payload ?? new byte[0]));

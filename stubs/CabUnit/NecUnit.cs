@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -13,14 +14,21 @@ namespace MelbeMex.Stubs.CabUnit
 	/// <summary>
 	/// The NEC unit on its serial link (NECComs frames over a RemotePort). It answers the version/serial request
 	/// (0x60) and the operating status request (0x61) from unit.xml, and the phone's requests (status with the GPRS
-	/// state, IMEI, network name, volume, SMS sending reports). The app reads the version/serial reply under three
-	/// message types (InterfaceCommsService: PeripheralResponse, LogisticsService: SpecialCommand, StatusModel:
-	/// type 11), so the reply goes out under each.
+	/// and call state, IMEI, network name, volume, SMS sending reports). Its phone takes calls and SMS from the
+	/// operator (an SMS stays on the SIM, reported on each check, until the app deletes all) and prints the calls, keys
+	/// and SMS the app makes. The app reads the version/serial reply under three message types (InterfaceCommsService:
+	/// PeripheralResponse, LogisticsService: SpecialCommand, StatusModel: type 11), so the reply goes out under each.
 	/// </summary>
 	public class NecUnit
 	{
+		private enum Call { None, Incoming, Outgoing, Active }
+
 		private readonly UnitData _unit;
+		private readonly object _phoneLock = new object();
+		private readonly List<CE_SMS_MESSAGE> _sim = new List<CE_SMS_MESSAGE>();
 		private NECComs _comms;
+		private Call _call;
+		private string _number = "";
 
 		public NecUnit(UnitData unit, IPAddress address, int port)
 		{
@@ -58,11 +66,73 @@ namespace MelbeMex.Stubs.CabUnit
 		}
 
 		/// <summary>
-		/// Tells the app the phone's state now (after "gprs on|off").
+		/// Tells the app the phone's state now (after "gprs on|off": out of coverage, a call is lost).
 		/// </summary>
 		public void SendPhoneStatus()
 		{
+			if (!_unit.GprsActive)
+				lock (_phoneLock)
+					_call = Call.None;
 			Send(MessageType.Event, PhoneStatus());
+		}
+
+		/// <summary>
+		/// A call comes in from number: the phone rings until the app picks up or the caller hangs up.
+		/// </summary>
+		public void IncomingCall(string number)
+		{
+			if (number.Length == 0 || number.Length > 20)
+				Program.Log("nec: a caller's number has 1 to 20 characters");
+			else if (!_unit.GprsActive || _call != Call.None)
+				Program.Log("nec: the phone {0}", _unit.GprsActive ? "is on a call" : "has no network");
+			else
+			{
+				lock (_phoneLock)
+				{
+					_call = Call.Incoming;
+					_number = number;
+				}
+				SendPhoneStatus();
+			}
+		}
+
+		/// <summary>
+		/// The other party answers the app's call ("answer") or ends the call ("hangup").
+		/// </summary>
+		public void OtherParty(bool answers)
+		{
+			if (answers ? _call != Call.Outgoing : _call == Call.None)
+			{
+				Program.Log("nec: no call {0}", answers ? "ringing out" : "to end");
+				return;
+			}
+			lock (_phoneLock)
+				_call = answers ? Call.Active : Call.None;
+			SendPhoneStatus();
+		}
+
+		/// <summary>
+		/// An SMS arrives on the SIM: the phone tells the app, which asks for the SIM's messages.
+		/// </summary>
+		public void IncomingSms(string number, string text)
+		{
+			DateTime now = DateTime.Now;
+			CE_SMS_MESSAGE sms = new CE_SMS_MESSAGE { MessageDateTime = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second) };
+			try
+			{
+				sms.PhoneNumber = number;
+				sms.Message = text;
+			}
+			catch (Exception ex)
+			{
+				Program.Log("nec: {0}", ex.Message);
+				return;
+			}
+			lock (_phoneLock)
+				_sim.Add(sms);
+			CE_VOICE_COMMAND notice = PhoneStatus();
+			notice.SubCommand = VoiceSubCommand.RequestSMS;
+			Send(MessageType.Event, notice);
 		}
 
 		private void Send(MessageType type, BasePacket packet)
@@ -118,8 +188,40 @@ namespace MelbeMex.Stubs.CabUnit
 					command.Parse(p);
 					if (command.SubCommand == VoiceSubCommand.RequestNetworkName)
 						Send(MessageType.Event, new CE_MOBILE_NETWORK_NAME { NetworkName = _unit.Network });
-					else if (command.SubCommand == VoiceSubCommand.Status || command.SubCommand == VoiceSubCommand.EndCall)
+					else if (command.SubCommand == VoiceSubCommand.DTMF)
+						Program.Log("nec: DTMF {0} on the call with {1}", command.DtmfValue, _number);
+					else if (command.SubCommand == VoiceSubCommand.RequestSMS)
+						lock (_phoneLock)
+							_sim.ForEach(sms => Send(MessageType.Event, sms));
+					else if (command.SubCommand == VoiceSubCommand.RequestDeleteAllSMSMessages)
+					{
+						lock (_phoneLock)
+							_sim.Clear();
+						Program.Log("nec: the SIM's SMS deleted");
+					}
+					else if (command.SubCommand == VoiceSubCommand.PickedUpCall || command.SubCommand == VoiceSubCommand.EndCall)
+					{
+						bool answers = command.SubCommand == VoiceSubCommand.PickedUpCall;
+						Program.Log("nec: the app {0} the call with {1}", answers ? "answers" : "ends", _number);
+						lock (_phoneLock)
+							if (!answers || _call == Call.Incoming)
+								_call = answers ? Call.Active : Call.None;
 						SendPhoneStatus();
+					}
+					else if (command.SubCommand == VoiceSubCommand.Status)
+						SendPhoneStatus();
+					break;
+				case NECPhoneMessageType.NEC_GSM_VOICE_DIAL:
+					NEC_GSM_VOICE_DIAL dial = new NEC_GSM_VOICE_DIAL();
+					dial.Parse(p);
+					Program.Log("nec: the app calls {0}", dial.PhoneNumber);
+					lock (_phoneLock)
+						if (_unit.GprsActive && _call == Call.None)
+						{
+							_call = Call.Outgoing;
+							_number = dial.PhoneNumber;
+						}
+					SendPhoneStatus();
 					break;
 				case NECPhoneMessageType.NEC_REQUEST_IMEI:
 					Send(MessageType.Event, new CE_RECEIVE_IMEI { ImeiNumber = _unit.Imei });
@@ -145,6 +247,8 @@ namespace MelbeMex.Stubs.CabUnit
 			{
 				SubCommand = VoiceSubCommand.Status, GprsActive = _unit.GprsActive, SignalStrength = _unit.SignalStrength,
 				Volume = _unit.Volume, SimCardNumber = _unit.SimCardNumber, SimCardSlot = 1,
+				Incoming = _call == Call.Incoming, Outgoing = _call == Call.Outgoing, VoiceCallActive = _call == Call.Active,
+				PhoneNumber = _call == Call.None ? "" : _number,
 			};
 		}
 	}

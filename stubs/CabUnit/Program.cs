@@ -1,9 +1,11 @@
 // Stand-in for the in-cab units the TransportShell file configures, which can't be had here: the M16 (UDP, IDP
 // frames), the NEC unit (NEC frames on a serial port served over TCP, with its phone), the speaker (TCP), and the
 // bar code scanner and printer (serial ports served over TCP). Each answers from data/unit.xml; the operator types
-// bar code scans and switches GPRS on standard input; prints go to files.
+// bar code scans, switches GPRS, calls and texts the cab's phone, sends engine data and broken driver points rules on
+// standard input; prints go to files.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 
@@ -13,7 +15,8 @@ namespace MelbeMex.Stubs.CabUnit
 	{
 		private const string Usage = "CabUnit [--address 127.0.0.1] [--nec 9010] [--m16 8852] [--speaker 9002] [--barcode 9020] [--printer 9030]"
 			+ " [--data DIR] [--prints prints]   (a port of 0 leaves that unit out; a serial port also takes PORT+1 for its settings)";
-		private const string Help = "commands: scan CODE | gprs on|off | quit";
+		private const string Help = "commands: scan CODE | gprs on|off | call NUMBER (rings the cab) | answer | hangup (the other party)"
+			+ " | sms NUMBER TEXT | engine [NAME=VALUE...] (unit.xml's engine values) | broken RULEID | quit";
 		private static readonly object _logLock = new object();
 
 		public static void Log(string format, params object[] args)
@@ -39,8 +42,7 @@ namespace MelbeMex.Stubs.CabUnit
 			IPAddress address = IPAddress.Parse(opt["address"]);
 			Func<string, bool> on = name => int.Parse(opt[name]) > 0;
 			NecUnit nec = on("nec") ? new NecUnit(unit, address, int.Parse(opt["nec"])) : null;
-			if (on("m16"))
-				new M16Unit(unit, address, int.Parse(opt["m16"]));
+			M16Unit m16 = on("m16") ? new M16Unit(unit, address, int.Parse(opt["m16"])) : null;
 			if (on("speaker"))
 				new Speaker(address, int.Parse(opt["speaker"]));
 			BarCodeScanner scanner = on("barcode") ? new BarCodeScanner(address, int.Parse(opt["barcode"])) : null;
@@ -74,6 +76,49 @@ namespace MelbeMex.Stubs.CabUnit
 						unit.GprsActive = rest == "on";
 						if (nec != null)
 							nec.SendPhoneStatus();
+						break;
+					case "call":
+					case "answer":
+					case "hangup":
+					case "sms":
+						string[] sms = rest.Split(new[] { ' ' }, 2);
+						if (nec == null || (words[0] == "call" && rest == "") || (words[0] == "sms" && sms.Length < 2))
+							Log("no NEC unit, or no number or text");
+						else if (words[0] == "call")
+							nec.IncomingCall(rest);
+						else if (words[0] == "sms")
+							nec.IncomingSms(sms[0], sms[1].Trim());
+						else
+							nec.OtherParty(words[0] == "answer");
+						break;
+					case "engine":
+						if (m16 == null)
+						{
+							Log("no M16 unit");
+							break;
+						}
+						try
+						{
+							foreach (string pair in rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+							{
+								string[] nv = pair.Split('=');
+								if (nv.Length != 2 || !unit.Engine.ContainsKey(nv[0]))
+									throw new FormatException();
+								unit.Engine[nv[0]] = double.Parse(nv[1], CultureInfo.InvariantCulture);
+							}
+							m16.SendEngineData();
+						}
+						catch (FormatException)
+						{
+							Log("engine NAME=VALUE..., NAME one of {0}", String.Join(" ", unit.Engine.Keys));
+						}
+						break;
+					case "broken":
+						int rule;
+						if (m16 == null || !int.TryParse(rest, out rule))
+							Log("no M16 unit, or no rule id");
+						else
+							m16.RuleBroken(rule);
 						break;
 					case "quit":
 						return 0;
