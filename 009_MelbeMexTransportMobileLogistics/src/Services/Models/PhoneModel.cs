@@ -572,7 +572,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 {
                     AlertType = Alert.AlertTypes.IncomingPhoneCall,
                     AlertData = phone.IncomingPhoneNumber,
-                    ActionFlags = Alert.AlertActionFlags.ShowAppScreen | Alert.AlertActionFlags.BringToFront | Alert.AlertActionFlags.DeviceWakeUp
+                    ActionFlags = Alert.AlertActionFlags.BringToFront | Alert.AlertActionFlags.DeviceWakeUp
                 });
             }
             else if (state == PhoneStateEnum.Idle)
