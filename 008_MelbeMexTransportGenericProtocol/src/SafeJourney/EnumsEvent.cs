@@ -61,8 +61,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 		/// The unit report fail to send the Safe Journey.
 		/// </summary>
 		SendFailure,
-		Accepted,
-		Failed,
+		Accepted = DriverDeclared,
+		Failed = SendFailure,
 		ManuallyCompleted,
 	}
 
@@ -120,17 +120,17 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 		/// Unit report it have error sending Safe Journey.
 		/// </summary>
 		Error,
-		New,
-		NotDisplayed,
-		Displayed,
-		Loading,
-		Failed,
-		SJP_STATUS_NEW,
-		SJP_STATUS_UPDATE,
-		SJP_STATUS_SEARCH_NEW,
-		SJP_STATUS_ACCEPT,
-		SJP_STATUS_WITHDRAW,
-		SJP_STATUS_SEARCH_ACCEPT,
+		NotDisplayed = Draft,
+		New = Sending,
+		Displayed = ReceivedByUnit,
+		Loading = DriverDeclaredWithAmends,
+		Failed = Error,
+		SJP_STATUS_NEW = New,
+		SJP_STATUS_UPDATE = Draft,
+		SJP_STATUS_SEARCH_NEW = ReceivedByUnit,
+		SJP_STATUS_ACCEPT = DriverDeclared,
+		SJP_STATUS_WITHDRAW = DriverDeclaredWithAmends,
+		SJP_STATUS_SEARCH_ACCEPT = DriverChangeAcknowledged,
 		Declared = DriverDeclared,
 		AmendmentAcknowledged = DriverChangeAcknowledged,
 	}
@@ -161,11 +161,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.SafeJourney
 		/// Mass declaration or tasks has changed.
 		/// </summary>
 		Tasks = 4,
-		SJP_AMEND_START_TIME = 8,
-		SJP_AMEND_DISTANCE_EST = 16,
-		SJP_AMEND_DRIVING_MINUTES_EST = 32,
-		SJP_AMEND_LONG_REST_MIN_EST = 64,
-		SJP_AMEND_SHORT_REST_MIN_EST = 128,
+		SJP_AMEND_START_TIME = TripEstimate,
+		SJP_AMEND_DISTANCE_EST = TripEstimate,
+		SJP_AMEND_DRIVING_MINUTES_EST = TripEstimate,
+		SJP_AMEND_LONG_REST_MIN_EST = TripEstimate,
+		SJP_AMEND_SHORT_REST_MIN_EST = TripEstimate,
 		AmendCollectTime = TripEstimate,
 		AmendTrailer = Trailers,
 		TrailerAssets = Trailers,
