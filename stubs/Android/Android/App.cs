@@ -469,7 +469,7 @@ namespace Android.App
         readonly List<FragmentTransaction> _backStack = new List<FragmentTransaction>();
         readonly Queue<Func<bool>> _pending = new Queue<Func<bool>>();
         int _state;
-        bool _executing;
+        bool _executing, _popping;
         int _nextIndex;
 
         internal FragmentManager(Activity activity, Fragment parent) { _activity = activity; _parent = parent; _state = parent == null ? Created : Math.Min(parent._state, Resumed); }
@@ -549,12 +549,20 @@ namespace Android.App
                 keep = i + 1;
             }
             if (keep >= _backStack.Count) return false;
-            for (int i = _backStack.Count - 1; i >= keep; i--)
+            // As Android pops: removed fragments move down at once, fragments put back move up only at the end,
+            // so one popped between two others gets no view.
+            _popping = true;
+            try
             {
-                var t = _backStack[i];
-                _backStack.RemoveAt(i);
-                Reverse(t);
+                for (int i = _backStack.Count - 1; i >= keep; i--)
+                {
+                    var t = _backStack[i];
+                    _backStack.RemoveAt(i);
+                    Reverse(t);
+                }
             }
+            finally { _popping = false; }
+            foreach (var f in _active.ToList()) MoveToState(f, Target(f));
             BackStackChanged?.Invoke(this, EventArgs.Empty);
             return true;
         }
@@ -634,7 +642,7 @@ namespace Android.App
             _added.Add(f);
             f._added = true;
             f._removing = false;
-            MoveToState(f, _state);
+            if (!_popping) MoveToState(f, _state);
         }
 
         void RemoveFragment(Fragment f)
