@@ -29,6 +29,7 @@ namespace MelbeMex.Tests.App
 			lock (typeof(AppSession))
 			{
 				if (_session != null) return _session;
+				HostBootTests.Boot();
 				ServiceContainer.Hardware = Transport.GenericProtocol.HardwareType.SwiftPal;
 				UseDatabase(Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid().ToString("N") + ".db"));
 				MethodInfo register = typeof(ServiceContainer).GetMethods().First(m => m.Name == "Register" && m.GetParameters().Length == 0);

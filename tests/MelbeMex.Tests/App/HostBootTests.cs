@@ -14,19 +14,37 @@ namespace MelbeMex.Tests.App
 	[Collection("ServicesList")]
 	public class HostBootTests
 	{
-		[Fact]
-		public void AppBootsInTheHostToTheSummaryScreen()
+		static bool _booted;
+		static Exception _crash;
+		static object _activity;
+		static Tuple<ViewStates?, string, string> _shown;
+
+		/// <summary>The host boots once, before any AppSession: its start replaces the session's services.</summary>
+		public static void Boot()
 		{
+			if (_booted) return;
+			_booted = true;
 			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "boot-" + Guid.NewGuid().ToString("N"))).FullName;
 			if (!(bool)typeof(Database).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
 				AppSession.UseDatabase(Path.Combine(dir, "Database.db"));
 			HostSettings.DataFolder = dir;
 			HostSettings.SystemInts["install_non_market_apps"] = 1;
 			Host.Start(typeof(MelbeMex.Transport.Mobile.Swift.Application).Assembly);
-			Assert.Null(Host.CrashException);
-			var main = Assert.IsType<MainActivity>(Host.CurrentActivity);
-			var shown = Host.Send(() => Tuple.Create(main.FindViewById<View>(Id.frmStatusBar)?.Visibility, main.FindViewById<TextView>(Id.tvClock)?.Text,
-				main.FindViewById<View>(Id.incLayout0)?.FindViewById<TextView>(Id.tvText)?.Text));
+			_crash = Host.CrashException;
+			_activity = Host.CurrentActivity;
+			var main = _activity as MainActivity;
+			if (main != null)
+				_shown = Host.Send(() => Tuple.Create(main.FindViewById<View>(Id.frmStatusBar)?.Visibility, main.FindViewById<TextView>(Id.tvClock)?.Text,
+					main.FindViewById<View>(Id.incLayout0)?.FindViewById<TextView>(Id.tvText)?.Text));
+		}
+
+		[Fact]
+		public void AppBootsInTheHostToTheSummaryScreen()
+		{
+			Boot(); // as the host started it, before any other test's session
+			Assert.Null(_crash);
+			Assert.IsType<MainActivity>(_activity);
+			var shown = _shown;
 			Assert.Equal(ViewStates.Visible, shown.Item1);
 			Assert.False(string.IsNullOrEmpty(shown.Item2));
 			Assert.Equal("Login", shown.Item3);
