@@ -3,102 +3,102 @@ using System.IO;
 
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
 {
-	/// <summary>
-	/// The container a container job or leg action moves, and the cargo in it.
-	/// Wire form: version, length, the text fields, weight in kg, POD required, a cargo flag and the cargo, then the count and text of the container refs.
-	/// </summary>
-	public class Container : IPacketEncode
-	{
-		private const int _versionNumber = 1;
+    /// <summary>
+    /// The container a container job or leg action moves, and the cargo in it.
+    /// Wire form: version, length, the text fields, weight in kg, POD required, a cargo flag and the cargo, then the count and text of the container refs.
+    /// </summary>
+    public class Container : IPacketEncode
+    {
+        private const int _versionNumber = 1;
 
-		public string Release { get; set; } = string.Empty;
-		public string Customer { get; set; } = string.Empty;
-		public string Consignee { get; set; } = string.Empty;
-		public string CustomerRef { get; set; } = string.Empty;
-		public string IsoCode { get; set; } = string.Empty;
-		public string TypeSize { get; set; } = string.Empty;
-		public string MovementCode { get; set; } = string.Empty;
-		public string SealNo { get; set; } = string.Empty;
-		public string CargoType { get; set; } = string.Empty;
-		public string ShipmentType { get; set; } = string.Empty;
-		public string TimeSlot { get; set; } = string.Empty;
-		public string Vessel { get; set; } = string.Empty;
-		public string VesselId { get; set; } = string.Empty;
-		public string Voyage { get; set; } = string.Empty;
-		public string ShippingAgent { get; set; } = string.Empty;
-		public int Weight { get; set; }
-		public bool PodRequired { get; set; }
-		public ContainerCargo Cargo { get; set; }
-		public List<string> ContainerRefs { get; set; } = new List<string>();
+        public string Release { get; set; } = string.Empty;
+        public string Customer { get; set; } = string.Empty;
+        public string Consignee { get; set; } = string.Empty;
+        public string CustomerRef { get; set; } = string.Empty;
+        public string IsoCode { get; set; } = string.Empty;
+        public string TypeSize { get; set; } = string.Empty;
+        public string MovementCode { get; set; } = string.Empty;
+        public string SealNo { get; set; } = string.Empty;
+        public string CargoType { get; set; } = string.Empty;
+        public string ShipmentType { get; set; } = string.Empty;
+        public string TimeSlot { get; set; } = string.Empty;
+        public string Vessel { get; set; } = string.Empty;
+        public string VesselId { get; set; } = string.Empty;
+        public string Voyage { get; set; } = string.Empty;
+        public string ShippingAgent { get; set; } = string.Empty;
+        public int Weight { get; set; }
+        public bool PodRequired { get; set; }
+        public ContainerCargo Cargo { get; set; }
+        public List<string> ContainerRefs { get; set; } = new List<string>();
 
-		public void Decode(byte[] data, ref int index)
-		{
-			BaseLayer.ReadMoreFlag(data, ref index);
-			int length = BaseLayer.ReadMoreFlag(data, ref index);
-			int start = index;
-			Release = BaseLayer.ReadString(data, ref index, 18);
-			Customer = BaseLayer.ReadString(data, ref index, 18);
-			Consignee = BaseLayer.ReadString(data, ref index, 18);
-			CustomerRef = BaseLayer.ReadString(data, ref index, 18);
-			IsoCode = BaseLayer.ReadString(data, ref index, 18);
-			TypeSize = BaseLayer.ReadString(data, ref index, 18);
-			MovementCode = BaseLayer.ReadString(data, ref index, 18);
-			SealNo = BaseLayer.ReadString(data, ref index, 18);
-			CargoType = BaseLayer.ReadString(data, ref index, 18);
-			ShipmentType = BaseLayer.ReadString(data, ref index, 18);
-			TimeSlot = BaseLayer.ReadString(data, ref index, 18);
-			Vessel = BaseLayer.ReadString(data, ref index, 18);
-			VesselId = BaseLayer.ReadString(data, ref index, 18);
-			Voyage = BaseLayer.ReadString(data, ref index, 18);
-			ShippingAgent = BaseLayer.ReadString(data, ref index, 18);
-			Weight = BaseLayer.Read4ByteInteger(data, ref index);
-			PodRequired = BaseLayer.ReadBool(data, ref index);
-			Cargo = null;
-			if (BaseLayer.ReadBool(data, ref index))
-			{
-				Cargo = new ContainerCargo();
-				Cargo.Decode(data, ref index);
-			}
-			ContainerRefs = new List<string>();
-			for (int n = BaseLayer.ReadMoreFlag(data, ref index); n > 0; n--)
-				ContainerRefs.Add(BaseLayer.ReadString(data, ref index, 18));
-			int parsedLength = index - start;
-			if (length > parsedLength)
-				index += (length - parsedLength);
-		}
+        public void Decode(byte[] data, ref int index)
+        {
+            BaseLayer.ReadMoreFlag(data, ref index);
+            int length = BaseLayer.ReadMoreFlag(data, ref index);
+            int start = index;
+            Release = BaseLayer.ReadString(data, ref index, 18);
+            Customer = BaseLayer.ReadString(data, ref index, 18);
+            Consignee = BaseLayer.ReadString(data, ref index, 18);
+            CustomerRef = BaseLayer.ReadString(data, ref index, 18);
+            IsoCode = BaseLayer.ReadString(data, ref index, 18);
+            TypeSize = BaseLayer.ReadString(data, ref index, 18);
+            MovementCode = BaseLayer.ReadString(data, ref index, 18);
+            SealNo = BaseLayer.ReadString(data, ref index, 18);
+            CargoType = BaseLayer.ReadString(data, ref index, 18);
+            ShipmentType = BaseLayer.ReadString(data, ref index, 18);
+            TimeSlot = BaseLayer.ReadString(data, ref index, 18);
+            Vessel = BaseLayer.ReadString(data, ref index, 18);
+            VesselId = BaseLayer.ReadString(data, ref index, 18);
+            Voyage = BaseLayer.ReadString(data, ref index, 18);
+            ShippingAgent = BaseLayer.ReadString(data, ref index, 18);
+            Weight = BaseLayer.Read4ByteInteger(data, ref index);
+            PodRequired = BaseLayer.ReadBool(data, ref index);
+            Cargo = null;
+            if (BaseLayer.ReadBool(data, ref index))
+            {
+                Cargo = new ContainerCargo();
+                Cargo.Decode(data, ref index);
+            }
+            ContainerRefs = new List<string>();
+            for (int n = BaseLayer.ReadMoreFlag(data, ref index); n > 0; n--)
+                ContainerRefs.Add(BaseLayer.ReadString(data, ref index, 18));
+            int parsedLength = index - start;
+            if (length > parsedLength)
+                index += (length - parsedLength);
+        }
 
-		public void Encode(MemoryStream stream)
-		{
-			using (MemoryStream m = new MemoryStream())
-			{
-				BaseLayer.WriteString(m, Release, 18);
-				BaseLayer.WriteString(m, Customer, 18);
-				BaseLayer.WriteString(m, Consignee, 18);
-				BaseLayer.WriteString(m, CustomerRef, 18);
-				BaseLayer.WriteString(m, IsoCode, 18);
-				BaseLayer.WriteString(m, TypeSize, 18);
-				BaseLayer.WriteString(m, MovementCode, 18);
-				BaseLayer.WriteString(m, SealNo, 18);
-				BaseLayer.WriteString(m, CargoType, 18);
-				BaseLayer.WriteString(m, ShipmentType, 18);
-				BaseLayer.WriteString(m, TimeSlot, 18);
-				BaseLayer.WriteString(m, Vessel, 18);
-				BaseLayer.WriteString(m, VesselId, 18);
-				BaseLayer.WriteString(m, Voyage, 18);
-				BaseLayer.WriteString(m, ShippingAgent, 18);
-				BaseLayer.Write4ByteInteger(m, Weight);
-				BaseLayer.WriteBool(m, PodRequired);
-				BaseLayer.WriteBool(m, Cargo != null);
-				if (Cargo != null)
-					Cargo.Encode(m);
-				BaseLayer.WriteMoreFlag(m, ContainerRefs.Count);
-				foreach (string s in ContainerRefs)
-					BaseLayer.WriteString(m, s, 18);
+        public void Encode(MemoryStream stream)
+        {
+            using (MemoryStream m = new MemoryStream())
+            {
+                BaseLayer.WriteString(m, Release, 18);
+                BaseLayer.WriteString(m, Customer, 18);
+                BaseLayer.WriteString(m, Consignee, 18);
+                BaseLayer.WriteString(m, CustomerRef, 18);
+                BaseLayer.WriteString(m, IsoCode, 18);
+                BaseLayer.WriteString(m, TypeSize, 18);
+                BaseLayer.WriteString(m, MovementCode, 18);
+                BaseLayer.WriteString(m, SealNo, 18);
+                BaseLayer.WriteString(m, CargoType, 18);
+                BaseLayer.WriteString(m, ShipmentType, 18);
+                BaseLayer.WriteString(m, TimeSlot, 18);
+                BaseLayer.WriteString(m, Vessel, 18);
+                BaseLayer.WriteString(m, VesselId, 18);
+                BaseLayer.WriteString(m, Voyage, 18);
+                BaseLayer.WriteString(m, ShippingAgent, 18);
+                BaseLayer.Write4ByteInteger(m, Weight);
+                BaseLayer.WriteBool(m, PodRequired);
+                BaseLayer.WriteBool(m, Cargo != null);
+                if (Cargo != null)
+                    Cargo.Encode(m);
+                BaseLayer.WriteMoreFlag(m, ContainerRefs.Count);
+                foreach (string s in ContainerRefs)
+                    BaseLayer.WriteString(m, s, 18);
 
-				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
-			}
-		}
-	}
+                BaseLayer.WriteMoreFlag(stream, _versionNumber);
+                BaseLayer.WriteMoreFlag(stream, (int)m.Length);
+                BaseLayer.CopyStream(m, stream);
+            }
+        }
+    }
 }
