@@ -355,9 +355,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     }
                     break;
                 case QuestionTypes.Numeric:
-                case QuestionTypes.Decimal:
                 case QuestionTypes.FreeText:
-                case QuestionTypes.List:                    
                     if (answer != null)
                     {
                         ans = answer.QuestionAnswer;

@@ -396,8 +396,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     break;
                 case QuestionTypes.Number:
                 case QuestionTypes.Text:
-                case QuestionTypes.ListNumber:
-                case QuestionTypes.ListText:
                     if (answer != null)
                     {
                         answerObject = answer.QuestionAnswer;

@@ -1,12 +1,11 @@
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.PartsCollection
 {
 	/// <summary>
-	/// Question types beyond QuestionTypes. Callers cast them to QuestionTypes, so they start clear
-	/// of its values.
+	/// Other names for question types. Callers cast them to QuestionTypes, so each is the value of the type it asks as.
 	/// </summary>
 	public enum QuestionTypesExt
 	{
-		ShortInt = 100,
-		LookupList = 101,
+		ShortInt = Lists.QuestionTypes.Numeric,
+		LookupList = Lists.QuestionTypes.List,
 	}
 }
