@@ -93,6 +93,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 				case ListTypes.IncidentTemplate: return new IncidentTemplateItem();
 				case ListTypes.DefectSeverity: return new DefectSeverityItem();
 				case ListTypes.Questions: return new QuestionItem();
+				case ListTypes.PreTripTemplate:
+				case ListTypes.PostTripTemplate: return new TripTemplateItem();
 				default: return new ListItem();
 			}
 		}
