@@ -40,9 +40,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
         {
             base.OnResume();
 
-            // A trip already in the post-trip state goes straight to completion, so no handler is
-            // attached and no stage is loaded.
-            if (_tripViewModel.CurrentTripState == TripViewModel.TripState.PostTrip)
+            // A trip that has already ended (its answers sent, the state back to None) goes
+            // straight to completion, so no handler is attached and no stage is loaded.
+            if (_tripViewModel.CurrentTripState == TripViewModel.TripState.None)
             {
                 TripCompleted();
                 return;
