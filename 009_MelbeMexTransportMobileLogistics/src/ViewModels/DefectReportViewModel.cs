@@ -387,21 +387,23 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 						_selectedTemplateDefectQuestionListID = defectTemplate.QuestionListId;
 						// GetList may return null now and fill the field later through the
 						// callback, so the type, question and severity lists can arrive after this
-						// method returns. Code reading them must allow for null.
-						_selectedTemplateDefectTypeList = listModel.GetList(new ListId(_selectedTemplateDefectTypeListID, -1), (l) => { _selectedTemplateDefectTypeList = l as DefectTypeList; }) as DefectTypeList;
+						// method returns. Code reading them must allow for null. The severity list
+						// is the type list's, so it is looked up again when the type list arrives.
+						Action getSeverityList = () =>
+						{
+							if (_selectedTemplateDefectTypeList != null)
+							{
+								var severityListID = _selectedTemplateDefectTypeList.DefectSeverityListId;
+								_selectedTemplateSeverityList = listModel.GetList(new ListId(severityListID, -1), (l) => { _selectedTemplateSeverityList = l as List; }) as List;
+							}
+							else
+							{
+								_selectedTemplateSeverityList = null;
+							}
+						};
+						_selectedTemplateDefectTypeList = listModel.GetList(new ListId(_selectedTemplateDefectTypeListID, -1), (l) => { _selectedTemplateDefectTypeList = l as DefectTypeList; getSeverityList(); }) as DefectTypeList;
 						_selectedTemplateDefectQuestionList = listModel.GetList(new ListId(_selectedTemplateDefectQuestionListID, -1), (l) => { _selectedTemplateDefectQuestionList = l as QuestionList; }) as QuestionList;
-						if (_selectedTemplateDefectTypeList != null)
-						{
-							var severityListID = _selectedTemplateDefectTypeList.DefectSeverityListId;
-							// The severity list is only looked up when the type list is already
-							// present; if the type list arrives later through its callback, the
-							// severity list stays null and no severity or stop-work is found.
-							_selectedTemplateSeverityList = listModel.GetList(new ListId(severityListID, -1), (l) => { _selectedTemplateSeverityList = l as List; }) as List;
-						}
-						else
-						{
-							_selectedTemplateSeverityList = null;
-						}
+						getSeverityList();
 
 						_selectedTypeParentID = 0;
 						QuestionType = DefectQuestions.DefectType;
