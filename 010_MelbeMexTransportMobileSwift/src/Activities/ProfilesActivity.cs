@@ -71,6 +71,14 @@ namespace MelbeMex.Transport.Mobile.Swift.Activities
             // Reads IsBusy now, because a change made while paused raised no event here.
             UpdateBusyState();
 
+            LoadButtons();
+            // A question put over this screen (the unknown-sources one, BaseActivity.OnStart) has its
+            // own buttons; when it leaves the back stack the screen's own come back.
+            FragmentManager.BackStackChanged += FragmentManager_BackStackChanged;
+        }
+
+        private void LoadButtons()
+        {
             var bvm = ServiceContainer.Resolve<ButtonsViewModel>();
 
             bvm.RefreshUI(
@@ -82,6 +90,14 @@ namespace MelbeMex.Transport.Mobile.Swift.Activities
                 });
         }
 
+        private void FragmentManager_BackStackChanged(object sender, EventArgs e)
+        {
+            if (FragmentManager.BackStackEntryCount == 0)
+            {
+                LoadButtons();
+            }
+        }
+
 
         protected override void OnPause()
         {
@@ -89,6 +105,7 @@ namespace MelbeMex.Transport.Mobile.Swift.Activities
 
             _profilesViewModel.IsBusyChanged -= ViewModelOnIsBusyChanged;
             _profilesViewModel.PropertyChanged -= ProfilesViewModelOnPropertyChanged;
+            FragmentManager.BackStackChanged -= FragmentManager_BackStackChanged;
         }
 
 
