@@ -392,6 +392,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
                 return;
             }
 
+            // A logout question left unanswered (backed out of, or ended by a forced logout) is
+            // not asked at a login.
+            _loginViewModel.ConfirmLogout = false;
             intent = new Intent(this, typeof(LoginActivity));
 
             intent.SetFlags(ActivityFlags.ClearTop);
