@@ -1,5 +1,5 @@
 // Stand-in for SignaturePad.SignaturePadView (the Signature Pad component 1.x, served by no registry):
-// strokes are drawn in (the host adds them as points), GetImage renders them into a bitmap.
+// strokes are drawn in (a tap of the host's finger draws one), GetImage renders them into a bitmap.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -26,6 +26,8 @@ namespace SignaturePad
             Caption = new TextView(Context) { Text = "Sign here" };
             ClearLabel = new TextView(Context) { Text = "Clear", Visibility = ViewStates.Invisible };
             ClearLabel.Click += (s, e) => Clear();
+            // The host's finger: a tap on the pad draws a stroke across it.
+            Click += (s, e) => AddStroke(new[] { new PointF(10, 10), new PointF(90, 40), new PointF(160, 15) });
             AddView(SignaturePrompt);
             AddView(Caption);
             AddView(ClearLabel);
