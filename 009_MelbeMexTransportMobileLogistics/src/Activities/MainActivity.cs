@@ -476,11 +476,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
             // Leaving the alert screen also cancels that alert so it is not shown again at once.
             if (CurrentFragmentName == "AlertMessage")
             {
+                var alert = _alertViewModel.FirstDisplayAlert;
                 RunOnUiThread(() =>
                 {
                     base.OnBackPressed();
                 });
-                CancelCurrentAlert();
+                if (alert != null)
+                {
+                    alert.AlertCancelled(true);
+                }
                 return;
             }
             
