@@ -819,7 +819,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
         {
             if (_aboutViewModel.OpertionalStatus != null)
             {
-                SetText(aboutIgnition, "Ignition", ConvertToTriState(_aboutViewModel.OpertionalStatus.IgnitionState));
+                // The unit's ignition is 1 off and 3 on; no info (0) and unknown (2) are Disconnected.
+                int ignition = _aboutViewModel.OpertionalStatus.IgnitionState;
+                SetText(aboutIgnition, "Ignition", ConvertToTriState(ignition == 3 ? 1 : ignition == 1 ? 0 : -1));
                 SetText(aboutGPSAntenna, "Gps Antenna", ConvertToTriState(_aboutViewModel.OpertionalStatus.GpsAntenna));
                 SetText(aboutMotionState, "Motion State", ConvertToTriState(_aboutViewModel.OpertionalStatus.MotionState));
                 SetText(aboutSimCard, "SimCard", _aboutViewModel.OpertionalStatus.SimCard);
