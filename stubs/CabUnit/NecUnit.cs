@@ -77,6 +77,18 @@ namespace MelbeMex.Stubs.CabUnit
 		}
 
 		/// <summary>
+		/// Tells the app the vehicle's state now (after "ignition on|off"), as the operating status request is answered.
+		/// </summary>
+		public void SendOperationalStatus()
+		{
+			Send(MessageType.OtherMessage_NonCDMAInitiated_16, new CE_OpertionalStatus
+			{
+				IgnitionState = _unit.IgnitionOn ? 3 : 1, MotionState = _unit.Moving ? 1 : 0, Battery = _unit.Battery,
+				GpsAntenna = _unit.GpsAntenna, SimCard = (SimCardStatus)Enum.Parse(typeof(SimCardStatus), _unit.SimCard),
+			});
+		}
+
+		/// <summary>
 		/// A call comes in from number: the phone rings until the app picks up or the caller hangs up.
 		/// </summary>
 		public void IncomingCall(string number)
@@ -168,13 +180,7 @@ namespace MelbeMex.Stubs.CabUnit
 				Send(MessageType.OtherMessage_NonCDMAInitiated_16, reply);
 			}
 			else if (packet.MessageType == MessageType.Comms && p[0] == (byte)NECPrivateMessageType.NEC_OPERATING_STATUS)
-			{
-				Send(MessageType.OtherMessage_NonCDMAInitiated_16, new CE_OpertionalStatus
-				{
-					IgnitionState = _unit.IgnitionOn ? 3 : 1, MotionState = _unit.Moving ? 1 : 0, Battery = _unit.Battery,
-					GpsAntenna = _unit.GpsAntenna, SimCard = (SimCardStatus)Enum.Parse(typeof(SimCardStatus), _unit.SimCard),
-				});
-			}
+				SendOperationalStatus();
 			else if (packet.MessageType == MessageType.Direct)
 				Phone(p);
 		}

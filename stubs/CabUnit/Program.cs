@@ -1,8 +1,8 @@
 // Stand-in for the in-cab units the TransportShell file configures, which can't be had here: the M16 (UDP, IDP
 // frames), the NEC unit (NEC frames on a serial port served over TCP, with its phone), the speaker (TCP), and the
 // bar code scanner and printer (serial ports served over TCP). Each answers from data/unit.xml; the operator types
-// bar code scans, switches GPRS, calls and texts the cab's phone, sends engine data and broken driver points rules on
-// standard input; prints go to files.
+// bar code scans, switches GPRS and the ignition, calls and texts the cab's phone, sends engine data and broken
+// driver points rules on standard input; prints go to files.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,7 +15,7 @@ namespace MelbeMex.Stubs.CabUnit
 	{
 		private const string Usage = "CabUnit [--address 127.0.0.1] [--nec 9010] [--m16 8852] [--speaker 9002] [--barcode 9020] [--printer 9030]"
 			+ " [--data DIR] [--prints prints]   (a port of 0 leaves that unit out; a serial port also takes PORT+1 for its settings)";
-		private const string Help = "commands: scan CODE | gprs on|off | call NUMBER (rings the cab) | answer | hangup (the other party)"
+		private const string Help = "commands: scan CODE | gprs on|off | ignition on|off | call NUMBER (rings the cab) | answer | hangup (the other party)"
 			+ " | sms NUMBER TEXT | engine [NAME=VALUE...] (unit.xml's engine values) | broken RULEID | quit";
 		private static readonly object _logLock = new object();
 
@@ -76,6 +76,16 @@ namespace MelbeMex.Stubs.CabUnit
 						unit.GprsActive = rest == "on";
 						if (nec != null)
 							nec.SendPhoneStatus();
+						break;
+					case "ignition":
+						if (rest != "on" && rest != "off")
+						{
+							Log(Help);
+							break;
+						}
+						unit.IgnitionOn = rest == "on";
+						if (nec != null)
+							nec.SendOperationalStatus();
 						break;
 					case "call":
 					case "answer":

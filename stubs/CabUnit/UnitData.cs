@@ -7,7 +7,7 @@ using System.Xml;
 namespace MelbeMex.Stubs.CabUnit
 {
 	/// <summary>
-	/// What data/unit.xml says about the units; GprsActive, Volume and the engine values change while it runs.
+	/// What data/unit.xml says about the units; GprsActive, IgnitionOn, Volume and the engine values change while it runs.
 	/// </summary>
 	public class UnitData
 	{
@@ -17,7 +17,8 @@ namespace MelbeMex.Stubs.CabUnit
 		public string SerialNumber, SimCardNumber, Imei, Network, SimCard;
 		public int ProtocolVersion, SignalStrength, GpsAntenna;
 		public int[] NecVersion, CpldVersion, HardwareVersion, ModemVersion;
-		public bool IgnitionOn, Moving;
+		public volatile bool IgnitionOn;
+		public bool Moving;
 		public float Battery;
 		public volatile bool GprsActive;
 		public volatile int Volume;
