@@ -24,19 +24,7 @@ namespace MelbeMex.Tests.App
 
 		public CabScreenTests()
 		{
-			if (Host.Application == null)
-			{
-				HostSettings.DataFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cab-" + Guid.NewGuid().ToString("N"))).FullName;
-				HostSettings.SystemInts["install_non_market_apps"] = 1;
-				Host.Start(typeof(MelbeMex.Transport.Mobile.Swift.Application).Assembly);
-			}
-			// the head registers its own view models: they take the session as LoadServices hands it on
-			var logistics = ServiceContainer.Resolve<LogisticsViewModel>();
-			if (logistics.Logistics != _app)
-			{
-				logistics.Logistics = _app;
-				logistics.CurrentLogisticsState = LogisticsViewModel.LogisticsStates.Running;
-			}
+			TripQuestionTests.Main(); // the summary screen, made anew on the session's view models
 		}
 
 		[Fact]
@@ -67,7 +55,7 @@ namespace MelbeMex.Tests.App
 			var about = Assert.IsType<AboutActivity>(Host.CurrentActivity);
 			try
 			{
-				foreach (var ignition in new[] { Tuple.Create(3, "On"), Tuple.Create(1, "Off") })
+				foreach (var ignition in new[] { Tuple.Create(1, "Off"), Tuple.Create(3, "On") }) // the unit is left with its ignition on
 				{
 					object nec = ServicesList.Instance["NEC"];
 					nec.GetType().GetMethod("NecPacketReceived", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(nec, new object[] {

@@ -37,7 +37,7 @@ namespace MelbeMex.Tests.App
 		}
 
 		/// <summary>The summary screen, made anew on the session's view models (the host booted on its own).</summary>
-		static MainActivity Main()
+		internal static MainActivity Main()
 		{
 			Host.Send(() => Host.Application.StartActivity(new Intent(Host.Application, typeof(MainActivity)).AddFlags(ActivityFlags.ClearTop)));
 			return Shown<MainActivity>();
