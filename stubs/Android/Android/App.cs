@@ -17,14 +17,12 @@ namespace Android.App
 {
     public enum Result { Canceled = 0, Ok = -1, FirstUser = 1 }
     [Flags] public enum PopBackStackFlags { None = 0, NoFlags = 0, Inclusive = 1 }
-    public enum StartCommandResult { StickyCompatibility = 0, Sticky = 1, NotSticky = 2, RedeliverIntent = 3 }
-    [Flags] public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
-    [Flags] public enum PendingIntentFlags { OneShot = 0x40000000, NoCreate = 0x20000000, CancelCurrent = 0x10000000, UpdateCurrent = 0x08000000, Immutable = 0x04000000 }
-    public enum AlarmType { RtcWakeup = 0, Rtc = 1, ElapsedRealtimeWakeup = 2, ElapsedRealtime = 3 }
-    [Flags] public enum NotificationFlags { ShowLights = 1, OngoingEvent = 2, Insistent = 4, OnlyAlertOnce = 8, AutoCancel = 16, NoClear = 32, ForegroundService = 64 }
-    public enum NotificationPriority { Min = -2, Low = -1, Default = 0, High = 1, Max = 2 }
-    public enum AppOpsManagerMode { Allowed = 0, Ignored = 1, Errored = 2, Default = 3 }
-    [Flags] public enum ActionBarDisplayOptions { UseLogo = 1, ShowHome = 2, HomeAsUp = 4, ShowTitle = 8, ShowCustom = 16 }
+    public enum StartCommandResult { Sticky = 1 }
+    [Flags] public enum StartCommandFlags { }
+    [Flags] public enum PendingIntentFlags { UpdateCurrent = 0x08000000 }
+    public enum AlarmType { ElapsedRealtimeWakeup = 2, ElapsedRealtime = 3 }
+    [Flags] public enum NotificationFlags { AutoCancel = 16, NoClear = 32 }
+    public enum AppOpsManagerMode { Allowed = 0, Default = 3 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ActivityAttribute : Attribute
@@ -32,38 +30,20 @@ namespace Android.App
         public string Label { get; set; }
         public bool MainLauncher { get; set; }
         public string Theme { get; set; }
-        public string Icon { get; set; }
-        public string Name { get; set; }
-        public bool Exported { get; set; }
         public bool NoHistory { get; set; }
         public LaunchMode LaunchMode { get; set; }
         public ScreenOrientation ScreenOrientation { get; set; } = ScreenOrientation.Unspecified;
         public SoftInput WindowSoftInputMode { get; set; }
-        public ConfigChanges ConfigurationChanges { get; set; }
-        public bool AlwaysRetainTaskState { get; set; }
-        public bool ExcludeFromRecents { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ServiceAttribute : Attribute
-    {
-        public string Name { get; set; }
-        public string Label { get; set; }
-        public bool Exported { get; set; }
-        public bool Enabled { get; set; } = true;
-        public string Process { get; set; }
-    }
+    public sealed class ServiceAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Assembly)]
     public sealed class ApplicationAttribute : Attribute
     {
         public string Label { get; set; }
         public string Theme { get; set; }
-        public string Icon { get; set; }
-        public string Name { get; set; }
-        public bool Debuggable { get; set; }
-        public bool AllowBackup { get; set; }
-        public bool LargeHeap { get; set; }
     }
 
     public class Application : ContextWrapper
@@ -71,10 +51,7 @@ namespace Android.App
         public Application() { }
         public Application(IntPtr javaReference, JniHandleOwnership transfer) { }
         public virtual void OnCreate() { }
-        public virtual void OnTerminate() { }
-        public virtual void OnLowMemory() { }
         public override Context ApplicationContext => this;
-        public static Context Context => Host.Application;
     }
 
     // ------------------------------------------------------------------ Activity
@@ -108,17 +85,10 @@ namespace Android.App
         public MenuInflater MenuInflater => new MenuInflater(this);
         public bool IsFinishing { get; private set; }
         public bool IsDestroyed => _state == State.Destroyed;
-        public bool IsResumed => _state == State.Resumed;
-        public ComponentName ComponentName => new ComponentName(this, GetType());
-        public ComponentName CallingActivity => _resultTo?.ComponentName;
-        public Activity Parent => null;
         public string Title { get => ActionBar.Title; set => ActionBar.Title = value; }
-        public WindowManagerFlags WindowFlags => Window.Flags;
         public bool ProgressBarIndeterminateVisible { get; private set; }
         public IReadOnlyList<Dialog> Dialogs => _dialogs.ToList();
         public Menu OptionsMenu => _menu;
-        public View CurrentFocus => Window.CurrentFocus;
-        public int TaskId => 1;
 
         // lifecycle callbacks
         protected virtual void OnCreate(Bundle savedInstanceState) { }
@@ -139,27 +109,17 @@ namespace Android.App
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
         public virtual bool OnMenuItemSelected(int featureId, IMenuItem item) => OnOptionsItemSelected(item) || FragmentManager.DispatchOptionsItemSelected(item);
         public virtual void OnWindowFocusChanged(bool hasFocus) { }
-        public virtual void OnAttachedToWindow() { }
-        public virtual bool OnKeyDown([GeneratedEnum] Keycode keyCode, KeyEvent e) { if (keyCode == Keycode.Back) { OnBackPressed(); return true; } return false; }
-        public virtual bool OnKeyUp([GeneratedEnum] Keycode keyCode, KeyEvent e) => false;
-        public virtual bool DispatchKeyEvent(KeyEvent e) => e.Action == KeyEventActions.Down ? OnKeyDown(e.KeyCode, e) : OnKeyUp(e.KeyCode, e);
-        public virtual void OnUserInteraction() { }
         public virtual void OnAttachFragment(Fragment fragment) { }
 
         public override void SetTheme(int resid) => base.SetTheme(resid);
         public bool RequestWindowFeature(WindowFeatures featureId) => Window.RequestFeature(featureId);
         public void SetProgressBarIndeterminateVisibility(bool visible) => ProgressBarIndeterminateVisible = visible;
-        public void SetProgressBarIndeterminate(bool indeterminate) { }
         public void SetContentView(int layoutResID) => Window.SetContentView(layoutResID);
-        public void SetContentView(View view) => Window.SetContentView(view);
         public View FindViewById(int id) => Window.FindViewById(id);
         public T FindViewById<T>(int id) where T : View => Window.FindViewById<T>(id);
 
         /// <summary>Runs the action now when on the UI thread, else queues it there.</summary>
         public void RunOnUiThread(Action action) => Host.RunOnUi(action);
-        public void RunOnUiThread(Java.Lang.IRunnable action) => Host.RunOnUi(action.Run);
-
-        public void SetResult(Result resultCode) => SetResult(resultCode, null);
         public void SetResult(Result resultCode, Intent data) { _resultCode = resultCode; _resultData = data; }
         public void Finish()
         {
@@ -167,14 +127,10 @@ namespace Android.App
             IsFinishing = true;
             Host.Post(() => ActivityStarter.Remove(this, true));
         }
-        public void FinishAffinity() { foreach (var a in Host.Activities) a.Finish(); }
         public void Recreate() => Host.Post(() => ActivityStarter.Recreate(this));
         public void InvalidateOptionsMenu() => Host.Post(() => { if (!IsDestroyed) BuildMenu(); });
-        public void OpenOptionsMenu() { }
-        public void MoveTaskToBack(bool nonRoot) { }
 
         public void StartActivityForResult(Intent intent, int requestCode) => ActivityStarter.Start(this, intent, requestCode, null);
-        public void StartActivityForResult(Type type, int requestCode) => StartActivityForResult(new Intent(this, type), requestCode);
         public override void StartActivity(Intent intent) => ActivityStarter.Start(this, intent, -1, null);
         internal void StartFromFragment(Fragment f, Intent intent, int requestCode) => ActivityStarter.Start(this, intent, requestCode, f);
 
@@ -351,9 +307,7 @@ namespace Android.App
         readonly Activity _a;
         internal ActionBar(Activity a) { _a = a; }
         public string Title { get; set; }
-        public string Subtitle { get; set; }
         public View CustomView { get; private set; }
-        public bool IsShowing { get; private set; } = true;
         public bool HomeButtonEnabled { get; private set; }
         public bool DisplayHomeAsUp { get; private set; }
         public bool DisplayShowCustom { get; private set; }
@@ -362,13 +316,7 @@ namespace Android.App
         public void SetHomeButtonEnabled(bool enabled) => HomeButtonEnabled = enabled;
         public void SetDisplayHomeAsUpEnabled(bool b) => DisplayHomeAsUp = b;
         public void SetDisplayShowCustomEnabled(bool b) => DisplayShowCustom = b;
-        public void SetDisplayShowTitleEnabled(bool b) { }
-        public void SetDisplayShowHomeEnabled(bool b) { }
-        public void SetDisplayUseLogoEnabled(bool b) { }
-        public ActionBarDisplayOptions DisplayOptions { get; set; }
         public void SetLogo(int resId) => LogoName = Host.ResourceName("Drawable", resId);
-        public void SetLogo(Drawable d) { }
-        public void SetIcon(int resId) { }
         public void SetBackgroundDrawable(Drawable d) => Background = d;
         public void SetCustomView(int resId) => SetCustomView(new LayoutInflater(_a).Inflate(resId, _a.Window.ActionBarFrame, false));
         public void SetCustomView(View view) => SetCustomView(view, new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent));
@@ -378,8 +326,6 @@ namespace Android.App
             CustomView = view;
             _a.Window.ActionBarFrame.AddView(view, p);
         }
-        public void Show() { IsShowing = true; _a.Window.ActionBarFrame.Visibility = ViewStates.Visible; }
-        public void Hide() { IsShowing = false; _a.Window.ActionBarFrame.Visibility = ViewStates.Gone; }
 
         public class LayoutParams : ViewGroup.MarginLayoutParams
         {
@@ -403,26 +349,14 @@ namespace Android.App
         public Fragment(IntPtr handle, JniHandleOwnership transfer) { }
 
         public Activity Activity { get; internal set; }
-        public Context Context => Activity;
         public View View { get; internal set; }
         public FragmentManager FragmentManager { get; internal set; }
         public FragmentManager ChildFragmentManager => _childManager ?? (_childManager = new FragmentManager(Activity, this));
         public Fragment ParentFragment { get; internal set; }
         public Android.Content.Res.Resources Resources => Activity?.Resources ?? throw new Java.Lang.IllegalStateException("Fragment " + GetType().Name + " not attached to Activity");
-        public LayoutInflater LayoutInflater => new LayoutInflater(Activity);
         public Bundle Arguments { get; set; }
         public string Tag { get; internal set; }
-        public int Id => _containerId;
-        public bool IsAdded => Activity != null && _added;
-        public bool IsDetached => false;
-        public bool IsHidden => _hidden;
-        public bool IsRemoving => _removing;
-        public bool IsResumed => _state >= FragmentManager.Resumed;
-        public bool IsVisible => IsAdded && !_hidden && View != null && View.IsAttachedToWindow && View.Visibility == ViewStates.Visible;
         public bool HasOptionsMenu { get; private set; }
-        public bool RetainInstance { get; set; }
-        public bool UserVisibleHint { get; set; } = true;
-        public string GetString(int resId) => Resources.GetString(resId);
 
         public virtual void OnAttach(Context context) { if (context is Activity a) OnAttach(a); }
         public virtual void OnAttach(Activity activity) { }
@@ -438,7 +372,6 @@ namespace Android.App
         public virtual void OnDestroy() { }
         public virtual void OnDetach() { }
         public virtual void OnHiddenChanged(bool hidden) { }
-        public virtual void OnSaveInstanceState(Bundle outState) { }
         public virtual void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data) { }
         public virtual void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater) { }
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
@@ -459,8 +392,7 @@ namespace Android.App
     {
         internal const int Initializing = 0, Created = 1, ActivityCreated = 2, Started = 3, Resumed = 4;
 
-        public interface IBackStackEntry : IJavaObject { string Name { get; } int Id { get; } }
-        public interface IOnBackStackChangedListener : IJavaObject { void OnBackStackChanged(); }
+        public interface IBackStackEntry : IJavaObject { string Name { get; } }
 
         readonly Activity _activity;
         readonly Fragment _parent;
@@ -476,12 +408,9 @@ namespace Android.App
 
         Activity Host_ => _activity ?? _parent?.Activity;
         public event EventHandler BackStackChanged;
-        public void AddOnBackStackChangedListener(IOnBackStackChangedListener l) => BackStackChanged += (s, e) => l.OnBackStackChanged();
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
         public int BackStackEntryCount => _backStack.Count;
         public IBackStackEntry GetBackStackEntryAt(int index) => _backStack[index];
-        public IList<Fragment> Fragments => _added.ToList();
-        public bool IsDestroyed => _state == Initializing && (Host_?.IsDestroyed ?? true);
         public Fragment FindFragmentByTag(string tag) => _added.LastOrDefault(f => f.Tag == tag) ?? _active.LastOrDefault(f => f.Tag == tag);
         public Fragment FindFragmentById(int id) => _added.LastOrDefault(f => f._containerId == id) ?? _active.LastOrDefault(f => f._containerId == id);
 
@@ -523,10 +452,7 @@ namespace Android.App
 
         public void PopBackStack() => Enqueue(() => PopTo(null, -1, PopBackStackFlags.None));
         public void PopBackStack(string name, PopBackStackFlags flags) => Enqueue(() => PopTo(name, -1, flags));
-        public void PopBackStack(int id, PopBackStackFlags flags) => Enqueue(() => PopTo(null, id, flags));
         public bool PopBackStackImmediate() { ExecutePendingTransactions(); return PopTo(null, -1, PopBackStackFlags.None); }
-        public bool PopBackStackImmediate(string name, PopBackStackFlags flags) { ExecutePendingTransactions(); return PopTo(name, -1, flags); }
-        public bool PopBackStackImmediate(int id, PopBackStackFlags flags) { ExecutePendingTransactions(); return PopTo(null, id, flags); }
 
         bool PopTo(string name, int id, PopBackStackFlags flags)
         {
@@ -766,26 +692,16 @@ namespace Android.App
         internal FragmentTransaction(FragmentManager fm) { _fm = fm; }
 
         public string Name { get; private set; }
-        public int Id => Index;
         internal int Index { get; set; } = -1;
 
         FragmentTransaction Do(OpCmd cmd, Fragment f, int container, string tag) { _ops.Add(new Op { Cmd = cmd, Fragment = f, ContainerId = container, Tag = tag }); return this; }
         public FragmentTransaction Add(Fragment fragment, string tag) => Do(OpCmd.Add, fragment, 0, tag);
-        public FragmentTransaction Add(int containerViewId, Fragment fragment) => Do(OpCmd.Add, fragment, containerViewId, null);
-        public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag) => Do(OpCmd.Add, fragment, containerViewId, tag);
         public FragmentTransaction Replace(int containerViewId, Fragment fragment) => Do(OpCmd.Replace, fragment, containerViewId, null);
         public FragmentTransaction Replace(int containerViewId, Fragment fragment, string tag) => Do(OpCmd.Replace, fragment, containerViewId, tag);
         public FragmentTransaction Remove(Fragment fragment) => Do(OpCmd.Remove, fragment, 0, null);
-        public FragmentTransaction Hide(Fragment fragment) => Do(OpCmd.Hide, fragment, 0, null);
-        public FragmentTransaction Show(Fragment fragment) => Do(OpCmd.Show, fragment, 0, null);
         public FragmentTransaction AddToBackStack(string name) { _addToBackStack = true; Name = name; return this; }
-        public FragmentTransaction SetTransition(int transit) => this;
-        public FragmentTransaction SetCustomAnimations(int enter, int exit) => this;
-        public FragmentTransaction SetCustomAnimations(int enter, int exit, int popEnter, int popExit) => this;
-        public bool IsEmpty => _ops.Count == 0;
         public int Commit() => _fm.Commit(this);
         public int CommitAllowingStateLoss() => _fm.Commit(this);
-        public void CommitNow() { _fm.Commit(this); _fm.ExecutePendingTransactions(); }
         public override string ToString() => "BackStackEntry{" + Name + "}";
     }
 
@@ -801,21 +717,13 @@ namespace Android.App
         public Window Window { get; }
         public Activity OwnerActivity { get; set; }
         public bool IsShowing { get; private set; }
-        public bool Cancelable => _cancelable;
         public bool CanceledOnTouchOutside { get; private set; } = true;
         public string Title { get; private set; }
-        public LayoutInflater LayoutInflater => new LayoutInflater(Context);
         public void SetTitle(string title) { Title = title; }
         public void SetCancelable(bool flag) => _cancelable = flag;
         public void SetCanceledOnTouchOutside(bool cancel) => CanceledOnTouchOutside = cancel;
         public void SetContentView(View view) => Window.SetContentView(view);
-        public void SetContentView(int layoutResId) => Window.SetContentView(layoutResId);
-        public View FindViewById(int id) => Window.FindViewById(id);
         public T FindViewById<T>(int id) where T : View => Window.FindViewById<T>(id);
-        public void SetOnDismissListener(Action<IDialogInterface> l) => _onDismiss = l;
-        public void SetOnCancelListener(Action<IDialogInterface> l) => _onCancel = l;
-        public event EventHandler DismissEvent;
-        public event EventHandler CancelEvent;
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         bool _created;
 
@@ -834,14 +742,12 @@ namespace Android.App
             if (!IsShowing && OwnerActivity?._dialogs.Contains(this) != true) return;
             Hide();
             _onDismiss?.Invoke(this);
-            DismissEvent?.Invoke(this, EventArgs.Empty);
         }
         internal void DismissQuietly() { Hide(); }
         /// <summary>Back key or a tap outside: cancels when cancelable.</summary>
         public virtual void Cancel()
         {
             _onCancel?.Invoke(this);
-            CancelEvent?.Invoke(this, EventArgs.Empty);
             Dismiss();
         }
         public virtual void OnBackPressed() { if (_cancelable) Cancel(); }
@@ -850,34 +756,26 @@ namespace Android.App
     public class AlertDialog : Dialog
     {
         internal AlertDialog(Context context) : base(context) { }
-        public Button GetButton(int whichButton) => FindViewById<Button>(whichButton == -1 ? Android.Resource.Id.Button1 : whichButton == -2 ? Android.Resource.Id.Button2 : Android.Resource.Id.Button3);
 
         public class Builder : Java.Lang.Object
         {
             readonly Context _ctx;
-            string _title, _message, _pos, _neg, _neu;
+            string _title, _pos, _neg;
             View _view;
-            EventHandler<DialogClickEventArgs> _onPos, _onNeg, _onNeu;
-            bool _cancelable = true;
+            EventHandler<DialogClickEventArgs> _onPos, _onNeg;
             public Builder(Context context) { _ctx = context; }
             public Builder(Context context, int theme) : this(context) { }
             public Builder SetTitle(string title) { _title = title; return this; }
-            public Builder SetMessage(string message) { _message = message; return this; }
             public Builder SetView(View view) { _view = view; return this; }
-            public Builder SetCancelable(bool c) { _cancelable = c; return this; }
-            public Builder SetIcon(int id) => this;
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { _pos = text; _onPos = handler; return this; }
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { _neg = text; _onNeg = handler; return this; }
-            public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) { _neu = text; _onNeu = handler; return this; }
 
             public AlertDialog Create()
             {
                 var d = new AlertDialog(_ctx);
                 d.SetTitle(_title);
-                d.SetCancelable(_cancelable);
                 var root = new LinearLayout(_ctx) { Orientation = Orientation.Vertical };
                 if (_title != null) root.AddView(new TextView(_ctx) { Id = Android.Resource.Id.Title, Text = _title });
-                if (_message != null) root.AddView(new TextView(_ctx) { Id = Android.Resource.Id.Message, Text = _message });
                 if (_view != null) root.AddView(_view);
                 var buttons = new LinearLayout(_ctx);
                 void Add(string text, int id, int which, EventHandler<DialogClickEventArgs> h)
@@ -889,12 +787,10 @@ namespace Android.App
                 }
                 Add(_pos, Android.Resource.Id.Button1, -1, _onPos);
                 Add(_neg, Android.Resource.Id.Button2, -2, _onNeg);
-                Add(_neu, Android.Resource.Id.Button3, -3, _onNeu);
                 root.AddView(buttons);
                 d.SetContentView(root);
                 return d;
             }
-            public AlertDialog Show() { var d = Create(); d.Show(); return d; }
         }
     }
 
@@ -907,7 +803,6 @@ namespace Android.App
         public bool Cancelable { get; set; } = true;
         public bool ShowsDialog { get; set; } = true;
         public int Theme { get; private set; }
-        public void SetStyle(int style, int theme) { Theme = theme; }
 
         public virtual Dialog OnCreateDialog(Bundle savedInstanceState) => new Dialog(Activity, Theme);
         public virtual void OnCancel(IDialogInterface dialog) { }
@@ -918,13 +813,7 @@ namespace Android.App
             _dismissed = false; _shownByMe = true;
             manager.BeginTransaction().Add(this, tag).Commit();
         }
-        public int Show(FragmentTransaction transaction, string tag)
-        {
-            _dismissed = false; _shownByMe = true;
-            return transaction.Add(this, tag).Commit();
-        }
         public virtual void Dismiss() => DismissInternal(false);
-        public virtual void DismissAllowingStateLoss() => DismissInternal(false);
 
         void DismissInternal(bool fromListener)
         {
@@ -972,11 +861,9 @@ namespace Android.App
         protected Service() { }
         protected Service(IntPtr handle, JniHandleOwnership transfer) { }
         public override Context ApplicationContext => Host.Application;
-        public Application Application => Host.Application;
         public virtual void OnCreate() { }
         public virtual StartCommandResult OnStartCommand(Intent intent, [GeneratedEnum] StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
         public abstract IBinder OnBind(Intent intent);
-        public virtual bool OnUnbind(Intent intent) => false;
         public virtual void OnDestroy() { }
         public Notification ForegroundNotification { get; private set; }
         public void StartForeground(int id, Notification notification)
@@ -991,8 +878,6 @@ namespace Android.App
             if (removeNotification && _foregroundId >= 0) ((NotificationManager)GetSystemService(NotificationService)).Cancel(_foregroundId);
             ForegroundNotification = null;
         }
-        public void StopSelf() => ServiceRunner.Stop(GetType());
-        public void StopSelf(int startId) => StopSelf();
     }
 
     // ------------------------------------------------------------------ Notifications, PendingIntent, alarms
@@ -1003,14 +888,12 @@ namespace Android.App
         public string SmallIconName { get; internal set; }
         public int Number { get; internal set; }
         public bool AutoCancel { get; internal set; }
-        public bool Ongoing { get; internal set; }
         public PendingIntent ContentIntent { get; set; }
         public Android.Net.Uri Sound { get; set; }
         public int ProgressMax { get; internal set; }
         public int Progress { get; internal set; }
         public bool ProgressIndeterminate { get; internal set; }
         public NotificationFlags Flags { get; set; }
-        public long When { get; internal set; } = Java.Lang.JavaSystem.CurrentTimeMillis();
         public override string ToString() => ContentTitle + (string.IsNullOrEmpty(ContentText) ? "" : ": " + ContentText)
             + (Number > 0 ? " (" + Number + ")" : "") + (ProgressMax > 0 || ProgressIndeterminate ? " [" + (ProgressIndeterminate ? "..." : Progress + "/" + ProgressMax) + "]" : "");
 
@@ -1021,17 +904,11 @@ namespace Android.App
             public Builder SetContentTitle(string title) { _n.ContentTitle = title; return this; }
             public Builder SetContentText(string text) { _n.ContentText = text; return this; }
             public Builder SetSmallIcon(int icon) { _n.SmallIconName = Android.Runtime.Host.ResourceName("Drawable", icon); return this; }
-            public Builder SetLargeIcon(Android.Graphics.Bitmap icon) => this;
             public Builder SetNumber(int number) { _n.Number = number; return this; }
             public Builder SetAutoCancel(bool auto) { _n.AutoCancel = auto; if (auto) _n.Flags |= NotificationFlags.AutoCancel; return this; }
-            public Builder SetOngoing(bool ongoing) { _n.Ongoing = ongoing; if (ongoing) _n.Flags |= NotificationFlags.OngoingEvent; return this; }
             public Builder SetContentIntent(PendingIntent intent) { _n.ContentIntent = intent; return this; }
             public Builder SetSound(Android.Net.Uri sound) { _n.Sound = sound; return this; }
             public Builder SetProgress(int max, int progress, bool indeterminate) { _n.ProgressMax = max; _n.Progress = progress; _n.ProgressIndeterminate = indeterminate; return this; }
-            public Builder SetWhen(long when) { _n.When = when; return this; }
-            public Builder SetPriority(int p) => this;
-            public Builder SetTicker(string t) => this;
-            public Builder SetVibrate(long[] pattern) => this;
             public Notification Build() => _n;
             public Notification Notification => _n;
         }
@@ -1044,9 +921,7 @@ namespace Android.App
             lock (Android.Runtime.Host._notifications) Android.Runtime.Host._notifications[id] = notification;
             Android.Runtime.Host.Say("notification " + id + ": " + notification);
         }
-        public void Notify(string tag, int id, Notification notification) => Notify(id, notification);
         public void Cancel(int id) { lock (Android.Runtime.Host._notifications) Android.Runtime.Host._notifications.Remove(id); }
-        public void Cancel(string tag, int id) => Cancel(id);
         public void CancelAll() { lock (Android.Runtime.Host._notifications) Android.Runtime.Host._notifications.Clear(); }
 
         /// <summary>The host taps a notification: its intent is sent, and it goes if it auto-cancels.</summary>
@@ -1069,7 +944,6 @@ namespace Android.App
         PendingIntent(Kind k, Context c, int code, Intent i) { _kind = k; _ctx = c; RequestCode = code; Intent = new Intent(i); }
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, [GeneratedEnum] PendingIntentFlags flags) => new PendingIntent(Kind.Activity, context, requestCode, intent);
         public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, [GeneratedEnum] PendingIntentFlags flags) => new PendingIntent(Kind.Broadcast, context, requestCode, intent);
-        public static PendingIntent GetService(Context context, int requestCode, Intent intent, [GeneratedEnum] PendingIntentFlags flags) => new PendingIntent(Kind.Service, context, requestCode, intent);
         public void Send()
         {
             var ctx = (Context)Android.Runtime.Host.Application ?? _ctx;
@@ -1080,7 +954,6 @@ namespace Android.App
                 case Kind.Service: ctx.StartService(Intent); break;
             }
         }
-        public void Cancel() { }
         public override string ToString() => _kind + " " + Intent;
     }
 
@@ -1109,9 +982,6 @@ namespace Android.App
             a.Timer = new System.Threading.Timer(_ => op.Send(), null, delay, interval > 0 ? interval : System.Threading.Timeout.Infinite);
             lock (Android.Runtime.Host._alarms) Android.Runtime.Host._alarms.Add(a);
         }
-        public void Set(AlarmType type, long triggerAtMillis, PendingIntent operation) => Add(type, triggerAtMillis, 0, operation);
-        public void SetExact(AlarmType type, long triggerAtMillis, PendingIntent operation) => Add(type, triggerAtMillis, 0, operation);
-        public void SetRepeating(AlarmType type, long triggerAtMillis, long intervalMillis, PendingIntent operation) => Add(type, triggerAtMillis, intervalMillis, operation);
         public void SetInexactRepeating(AlarmType type, long triggerAtMillis, long intervalMillis, PendingIntent operation) => Add(type, triggerAtMillis, intervalMillis, operation);
         public void Cancel(PendingIntent operation)
         {

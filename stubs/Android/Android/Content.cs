@@ -14,17 +14,10 @@ using Android.Runtime;
 
 namespace Android.Content
 {
-    public enum FileCreationMode { Private = 0, WorldReadable = 1, WorldWriteable = 2, Append = 32768, MultiProcess = 4 }
-    [Flags] public enum Bind { None = 0, AutoCreate = 1, DebugUnbind = 2, NotForeground = 4 }
+    public enum FileCreationMode { Private = 0 }
+    [Flags] public enum Bind { AutoCreate = 1 }
 
-    [Flags]
-    public enum ActivityFlags
-    {
-        NoHistory = 0x40000000, SingleTop = 0x20000000, NewTask = 0x10000000, MultipleTask = 0x08000000, ClearTop = 0x04000000,
-        ForwardResult = 0x02000000, PreviousIsTop = 0x01000000, ExcludeFromRecents = 0x00800000, BroughtToFront = 0x00400000,
-        ResetTaskIfNeeded = 0x00200000, LaunchedFromHistory = 0x00100000, ClearWhenTaskReset = 0x00080000, NoUserAction = 0x00040000,
-        ReorderToFront = 0x00020000, NoAnimation = 0x00010000, ClearTask = 0x00008000, TaskOnHome = 0x00004000, GrantReadUriPermission = 1
-    }
+    [Flags] public enum ActivityFlags { NoHistory = 0x40000000, SingleTop = 0x20000000, NewTask = 0x10000000, ClearTop = 0x04000000, ClearTask = 0x00008000 }
 
     /// <summary>Context: everything an app component reaches the system through.</summary>
     public abstract class Context : Java.Lang.Object
@@ -65,17 +58,12 @@ namespace Android.Content
         public virtual Resources Resources => Resources.System;
         public virtual AssetManager Assets => new AssetManager();
         public virtual ContentResolver ContentResolver => new ContentResolver();
-        public virtual ApplicationInfo ApplicationInfo => PackageManager.GetApplicationInfo(PackageName, 0);
-        public virtual Java.IO.File FilesDir => new Java.IO.File(HostSettings.Data("files"));
-        public virtual Java.IO.File CacheDir => new Java.IO.File(HostSettings.Data("cache"));
         public virtual Java.IO.File GetExternalFilesDir(string type)
         {
             var f = new Java.IO.File(Path.Combine(HostSettings.External, "Android", "data", PackageName ?? "app", "files", type ?? ""));
             f.Mkdirs();
             return f;
         }
-        public virtual Java.IO.File GetDir(string name, FileCreationMode mode) => new Java.IO.File(HostSettings.Data("app_" + name));
-        public virtual string GetString(int resId) => Resources.GetString(resId);
 
         public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => SharedPreferences.Get(name);
 
@@ -83,18 +71,7 @@ namespace Android.Content
         public virtual void StartActivity(Type type) => StartActivity(new Intent(this, type));
         public virtual void SendBroadcast(Intent intent) => Host.SendBroadcast(intent);
 
-        public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
-        {
-            lock (Host._registered) Host._registered.Add(Tuple.Create(receiver, filter));
-            return null;
-        }
-        public virtual void UnregisterReceiver(BroadcastReceiver receiver)
-        {
-            lock (Host._registered) Host._registered.RemoveAll(r => r.Item1 == receiver);
-        }
-
         public virtual ComponentName StartService(Intent intent) => ServiceRunner.Start(intent);
-        public virtual bool StopService(Intent intent) => ServiceRunner.Stop(intent.ComponentType);
         public virtual bool BindService(Intent service, IServiceConnection conn, Bind flags) => ServiceRunner.Bind(service, conn, flags);
         public virtual void UnbindService(IServiceConnection conn) => ServiceRunner.Unbind(conn);
     }
@@ -116,7 +93,6 @@ namespace Android.Content
         public ComponentName(Context ctx, string cls) : this(ctx?.PackageName, cls) { }
         public string PackageName { get; }
         public string ClassName { get; }
-        public string ShortClassName => ClassName;
         internal Type Type { get; }
         public override string ToString() => "ComponentInfo{" + PackageName + "/" + ClassName + "}";
     }
@@ -156,40 +132,19 @@ namespace Android.Content
 
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
-        public Intent SetType(string type) { Type = type; return this; }
         public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; Type = type; return this; }
         public Intent SetPackage(string pkg) { Package = pkg; return this; }
         public Intent SetFlags(ActivityFlags f) { Flags = f; return this; }
         public Intent AddFlags(ActivityFlags f) { Flags |= f; return this; }
         public Intent AddCategory(string c) { Categories.Add(c); return this; }
-        public Intent SetClass(Context ctx, Type t) { ComponentType = t; Component = new ComponentName(ctx, t); return this; }
-        public Intent SetComponent(ComponentName c) { Component = c; ComponentType = c?.Type; return this; }
 
         Intent Put(string key, object v) { (Extras ?? (Extras = new Bundle())).Put(key, v); return this; }
         public Intent PutExtra(string key, string v) => Put(key, v);
         public Intent PutExtra(string key, int v) => Put(key, v);
-        public Intent PutExtra(string key, long v) => Put(key, v);
         public Intent PutExtra(string key, bool v) => Put(key, v);
-        public Intent PutExtra(string key, float v) => Put(key, v);
-        public Intent PutExtra(string key, double v) => Put(key, v);
-        public Intent PutExtra(string key, string[] v) => Put(key, v);
-        public Intent PutExtra(string key, int[] v) => Put(key, v);
-        public Intent PutExtra(string key, byte[] v) => Put(key, v);
-        public Intent PutExtra(string key, bool[] v) => Put(key, v);
-        public Intent PutExtra(string key, Bundle v) => Put(key, v);
         public Intent PutExtra(string key, Android.Net.Uri v) => Put(key, v);
-        public Intent PutExtras(Bundle b) { (Extras ?? (Extras = new Bundle())).PutAll(b); return this; }
-        public bool HasExtra(string key) => Extras?.ContainsKey(key) == true;
-        public string GetStringExtra(string key) => Extras?.GetString(key);
         public int GetIntExtra(string key, int def) => Extras == null ? def : Extras.GetInt(key, def);
-        public long GetLongExtra(string key, long def) => Extras == null ? def : Extras.GetLong(key, def);
         public bool GetBooleanExtra(string key, bool def) => Extras == null ? def : Extras.GetBoolean(key, def);
-        public float GetFloatExtra(string key, float def) => Extras == null ? def : Extras.GetFloat(key, def);
-        public double GetDoubleExtra(string key, double def) => Extras == null ? def : Extras.GetDouble(key, def);
-        public string[] GetStringArrayExtra(string key) => Extras?.GetStringArray(key);
-        public byte[] GetByteArrayExtra(string key) => Extras?.GetByteArray(key);
-        public Bundle GetBundleExtra(string key) => Extras?.GetBundle(key);
-        public Java.Lang.Object GetParcelableExtra(string key) => Extras?.Get(key) as Java.Lang.Object;
 
         public override string ToString() =>
             "Intent { " + string.Join(" ", new[] { Action == null ? null : "act=" + Action, Data == null ? null : "dat=" + Data, Type == null ? null : "typ=" + Type,
@@ -201,9 +156,7 @@ namespace Android.Content
         readonly List<string> _actions = new List<string>();
         public IntentFilter() { }
         public IntentFilter(string action) { _actions.Add(action); }
-        public void AddAction(string action) => _actions.Add(action);
         public bool Matches(string action) => _actions.Contains(action);
-        public int Priority { get; set; }
     }
 
     public abstract class BroadcastReceiver : Java.Lang.Object
@@ -211,18 +164,12 @@ namespace Android.Content
         protected BroadcastReceiver() { }
         protected BroadcastReceiver(IntPtr handle, JniHandleOwnership transfer) { }
         public abstract void OnReceive(Context context, Intent intent);
-        public bool IsOrderedBroadcast => false;
-        public void AbortBroadcast() { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BroadcastReceiverAttribute : Attribute
     {
         public bool Enabled { get; set; } = true;
-        public bool Exported { get; set; }
-        public string Name { get; set; }
-        public string Label { get; set; }
-        public string Permission { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -230,11 +177,6 @@ namespace Android.Content
     {
         public IntentFilterAttribute(string[] actions) { Actions = actions; }
         public string[] Actions { get; }
-        public string[] Categories { get; set; }
-        public int Priority { get; set; }
-        public string DataScheme { get; set; }
-        public string DataMimeType { get; set; }
-        public string Label { get; set; }
     }
 
     public interface IServiceConnection : IJavaObject
@@ -243,11 +185,7 @@ namespace Android.Content
         void OnServiceDisconnected(ComponentName name);
     }
 
-    public interface IDialogInterface : IJavaObject
-    {
-        void Cancel();
-        void Dismiss();
-    }
+    public interface IDialogInterface : IJavaObject { }
 
     public class DialogClickEventArgs : EventArgs
     {
@@ -259,34 +197,16 @@ namespace Android.Content
 
     public interface ISharedPreferences : IJavaObject
     {
-        bool Contains(string key);
         bool GetBoolean(string key, bool defValue);
         float GetFloat(string key, float defValue);
         int GetInt(string key, int defValue);
         long GetLong(string key, long defValue);
-        string GetString(string key, string defValue);
-        IDictionary<string, object> All { get; }
-        ISharedPreferencesEditor Edit();
-    }
-
-    public interface ISharedPreferencesEditor : IJavaObject
-    {
-        ISharedPreferencesEditor PutBoolean(string key, bool value);
-        ISharedPreferencesEditor PutFloat(string key, float value);
-        ISharedPreferencesEditor PutInt(string key, int value);
-        ISharedPreferencesEditor PutLong(string key, long value);
-        ISharedPreferencesEditor PutString(string key, string value);
-        ISharedPreferencesEditor Remove(string key);
-        ISharedPreferencesEditor Clear();
-        bool Commit();
-        void Apply();
     }
 
     /// <summary>SharedPreferences kept as Android keeps them: shared_prefs/NAME.xml under the host's data folder.</summary>
     internal sealed class SharedPreferences : Java.Lang.Object, ISharedPreferences
     {
         static readonly Dictionary<string, SharedPreferences> _open = new Dictionary<string, SharedPreferences>();
-        readonly string _file;
         readonly Dictionary<string, object> _map = new Dictionary<string, object>();
 
         internal static SharedPreferences Get(string name)
@@ -300,7 +220,6 @@ namespace Android.Content
 
         SharedPreferences(string file)
         {
-            _file = file;
             if (!File.Exists(file)) return;
             foreach (var e in XDocument.Load(file).Root.Elements())
             {
@@ -317,56 +236,13 @@ namespace Android.Content
         }
 
         T Get<T>(string key, T def) { lock (_map) return _map.TryGetValue(key, out var v) ? (T)v : def; }
-        public bool Contains(string key) { lock (_map) return _map.ContainsKey(key); }
         public bool GetBoolean(string key, bool defValue) => Get(key, defValue);
         public float GetFloat(string key, float defValue) => Get(key, defValue);
         public int GetInt(string key, int defValue) => Get(key, defValue);
         public long GetLong(string key, long defValue) => Get(key, defValue);
-        public string GetString(string key, string defValue) => Get(key, defValue);
-        public IDictionary<string, object> All { get { lock (_map) return new Dictionary<string, object>(_map); } }
-        public ISharedPreferencesEditor Edit() => new Editor(this);
-
-        void Save()
-        {
-            XElement root;
-            lock (_map)
-                root = new XElement("map", _map.Select(p =>
-                    p.Value is string s ? new XElement("string", new XAttribute("name", p.Key), s)
-                    : new XElement(p.Value is bool ? "boolean" : p.Value is int ? "int" : p.Value is long ? "long" : "float",
-                        new XAttribute("name", p.Key), new XAttribute("value", Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture).ToLowerInvariant()))));
-            new XDocument(root).Save(_file);
-        }
-
-        sealed class Editor : Java.Lang.Object, ISharedPreferencesEditor
-        {
-            readonly SharedPreferences _p;
-            readonly Dictionary<string, object> _changes = new Dictionary<string, object>();
-            bool _clear;
-            static readonly object Removed = new object();
-            public Editor(SharedPreferences p) { _p = p; }
-            ISharedPreferencesEditor Put(string k, object v) { _changes[k] = v; return this; }
-            public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
-            public ISharedPreferencesEditor PutFloat(string key, float value) => Put(key, value);
-            public ISharedPreferencesEditor PutInt(string key, int value) => Put(key, value);
-            public ISharedPreferencesEditor PutLong(string key, long value) => Put(key, value);
-            public ISharedPreferencesEditor PutString(string key, string value) => Put(key, (object)value ?? Removed);
-            public ISharedPreferencesEditor Remove(string key) => Put(key, Removed);
-            public ISharedPreferencesEditor Clear() { _clear = true; return this; }
-            public bool Commit()
-            {
-                lock (_p._map)
-                {
-                    if (_clear) _p._map.Clear();
-                    foreach (var c in _changes) if (c.Value == Removed) _p._map.Remove(c.Key); else _p._map[c.Key] = c.Value;
-                }
-                _p.Save();
-                return true;
-            }
-            public void Apply() => Commit();
-        }
     }
 
-    /// <summary>Starts, binds and stops the app's services on the UI thread, as Android does.</summary>
+    /// <summary>Starts and binds the app's services on the UI thread, as Android does.</summary>
     internal static class ServiceRunner
     {
         static int _startId;
@@ -423,24 +299,15 @@ namespace Android.Content
         {
             lock (_bound) _bound.RemoveAll(b => b.Item1 == conn);
         }
-
-        internal static bool Stop(Type t)
-        {
-            Service s;
-            lock (Host._services) { if (t == null || !Host._services.TryGetValue(t, out s)) return false; Host._services.Remove(t); }
-            Host.Post(s.OnDestroy);
-            return true;
-        }
     }
 }
 
 namespace Android.Content.PM
 {
     public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1, User = 2, Behind = 3, Sensor = 4, Nosensor = 5, SensorLandscape = 6, SensorPortrait = 7, FullSensor = 10, Locked = 14 }
-    [Flags] public enum PackageInfoFlags { None = 0, Activities = 1, MetaData = 128, MatchDefaultOnly = 0x10000 }
+    public enum ScreenOrientation { Unspecified = -1, SensorLandscape = 6 }
+    [Flags] public enum PackageInfoFlags { MatchDefaultOnly = 0x10000 }
     public class ResolveInfo : Java.Lang.Object { }
-    [Flags] public enum ConfigChanges { Orientation = 128, ScreenSize = 1024, KeyboardHidden = 32, Keyboard = 16 }
 
     public class PackageInfo : Java.Lang.Object
     {
@@ -519,26 +386,7 @@ namespace Android.Content.PM
 
 namespace Android.Content.Res
 {
-    public class AssetManager : Java.Lang.Object
-    {
-        public Stream Open(string fileName)
-        {
-            var path = Path.Combine(Host.AssetsFolder, fileName);
-            if (!File.Exists(path)) throw new Java.IO.IOException(fileName);
-            return File.OpenRead(path);
-        }
-        public string[] List(string path)
-        {
-            var d = Path.Combine(Host.AssetsFolder, path);
-            return Directory.Exists(d) ? Directory.GetFileSystemEntries(d).Select(Path.GetFileName).ToArray() : new string[0];
-        }
-    }
-
-    public class Configuration : Java.Lang.Object
-    {
-        public Android.Content.Res.Orientation Orientation => HostSettings.WidthPixels > HostSettings.HeightPixels ? Orientation.Landscape : Orientation.Portrait;
-    }
-    public enum Orientation { Undefined = 0, Portrait = 1, Landscape = 2 }
+    public class AssetManager : Java.Lang.Object { }
 
     /// <summary>Resources: files under Resources/ of the app's output folder, named by the Resource classes' fields.</summary>
     public class Resources : Java.Lang.Object
@@ -552,7 +400,6 @@ namespace Android.Content.Res
             WidthPixels = HostSettings.WidthPixels, HeightPixels = HostSettings.HeightPixels, Density = HostSettings.Density,
             ScaledDensity = HostSettings.Density, DensityDpi = HostSettings.DensityDpi, Xdpi = HostSettings.DensityDpi, Ydpi = HostSettings.DensityDpi
         };
-        public Configuration Configuration => new Configuration();
 
         string ValueOf(string kind, string resKind, int id)
         {
@@ -561,19 +408,12 @@ namespace Android.Content.Res
         }
 
         public Android.Graphics.Color GetColor(int id) => Android.Graphics.Color.ParseColor(ResolveColor(ValueOf("color", "Color", id)));
-        public Android.Graphics.Color GetColor(int id, Theme theme) => GetColor(id);
         internal static string ResolveColor(string v)
         {
             for (int i = 0; i < 5 && v != null && v.StartsWith("@color/"); i++) v = Host.Value("color", v.Substring(7));
             return v ?? throw new NotFoundException("color");
         }
-        public string GetString(int id) => ValueOf("string", "String", id);
-        public float GetDimension(int id) => float.Parse(new string(ValueOf("dimen", "Dimension", id).TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()), global::System.Globalization.CultureInfo.InvariantCulture);
         public Android.Graphics.Drawables.Drawable GetDrawable(int id) => Android.Graphics.Drawables.Drawable.FromResource(id);
-        public Android.Graphics.Drawables.Drawable GetDrawable(int id, Theme theme) => GetDrawable(id);
         public Stream OpenRawResource(int id) => File.OpenRead(Host.ResourceFile("Raw", id));
-        public string GetResourceEntryName(int id) => Host.ResourceName("Id", id) ?? throw new NotFoundException("Unable to find resource ID #0x" + id.ToString("x"));
-
-        public class Theme : Java.Lang.Object { }
     }
 }

@@ -9,8 +9,8 @@ using SD = System.Drawing;
 
 namespace Android.Graphics
 {
-    public enum TypefaceStyle { Normal = 0, Bold = 1, Italic = 2, BoldItalic = 3 }
-    [Flags] public enum PaintFlags { AntiAlias = 1, FilterBitmap = 2, Dither = 4, UnderlineText = 8, StrikeThruText = 16, FakeBoldText = 32 }
+    public enum TypefaceStyle { Normal = 0, Bold = 1 }
+    [Flags] public enum PaintFlags { AntiAlias = 1 }
 
     public struct Color : IEquatable<Color>
     {
@@ -19,18 +19,8 @@ namespace Android.Graphics
         public Color(int r, int g, int b) : this(255, r, g, b, true) { }
         public Color(int r, int g, int b, int a) : this(a, r, g, b, true) { }
         Color(int a, int r, int g, int b, bool _) { _argb = ((a & 255) << 24) | ((r & 255) << 16) | ((g & 255) << 8) | (b & 255); }
-        public byte A => (byte)(_argb >> 24);
-        public byte R => (byte)(_argb >> 16);
-        public byte G => (byte)(_argb >> 8);
-        public byte B => (byte)_argb;
         public int ToArgb() => _argb;
         public static implicit operator int(Color c) => c._argb;
-        public static Color Argb(int a, int r, int g, int b) => new Color(a, r, g, b, true);
-        public static Color Rgb(int r, int g, int b) => new Color(255, r, g, b, true);
-        public static int GetAlphaComponent(int c) => (c >> 24) & 255;
-        public static int GetRedComponent(int c) => (c >> 16) & 255;
-        public static int GetGreenComponent(int c) => (c >> 8) & 255;
-        public static int GetBlueComponent(int c) => c & 255;
         public bool Equals(Color o) => _argb == o._argb;
         public override bool Equals(object obj) => obj is Color c && Equals(c);
         public override int GetHashCode() => _argb;
@@ -65,18 +55,11 @@ namespace Android.Graphics
         }
 
         public static Color Black => new Color(Names["black"]);
-        public static Color DarkGray => new Color(Names["darkgray"]);
         public static Color Gray => new Color(Names["gray"]);
         public static Color LightGray => new Color(Names["lightgray"]);
         public static Color White => new Color(-1);
         public static Color Red => new Color(Names["red"]);
-        public static Color Green => new Color(Names["green"]);
-        public static Color Blue => new Color(Names["blue"]);
-        public static Color Yellow => new Color(Names["yellow"]);
-        public static Color Cyan => new Color(Names["cyan"]);
-        public static Color Magenta => new Color(Names["magenta"]);
         public static Color Transparent => new Color(0);
-        public static Color Orange => new Color(unchecked((int)0xFFFFA500));
         internal SD.Color ToSd() => SD.Color.FromArgb(_argb);
     }
 
@@ -87,8 +70,6 @@ namespace Android.Graphics
         internal Bitmap(SD.Bitmap image) { Image = image; }
         public int Width => Image?.Width ?? 0;
         public int Height => Image?.Height ?? 0;
-        public bool IsRecycled => Image == null;
-        public int ByteCount => Width * Height * 4;
         public void Recycle() { Image?.Dispose(); Image = null; }
         protected override void Dispose(bool disposing) { if (disposing) Recycle(); }
         SD.Bitmap Live => Image ?? throw new Java.Lang.IllegalStateException("Can't call on a recycled bitmap");
@@ -110,7 +91,6 @@ namespace Android.Graphics
             if (width <= 0 || height <= 0) throw new Java.Lang.IllegalArgumentException("width and height must be > 0");
             return new Bitmap(new SD.Bitmap(width, height, SD.Imaging.PixelFormat.Format32bppArgb));
         }
-        public static Bitmap CreateBitmap(Bitmap src) => new Bitmap(new SD.Bitmap(src.Live));
         public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter)
         {
             if (dstWidth <= 0 || dstHeight <= 0) throw new Java.Lang.IllegalArgumentException("width and height must be > 0");
@@ -123,9 +103,6 @@ namespace Android.Graphics
             Live.Save(stream, format.Format);
             return true;
         }
-        public int GetPixel(int x, int y) => Live.GetPixel(x, y).ToArgb();
-        public void SetPixel(int x, int y, Color c) => Live.SetPixel(x, y, c.ToSd());
-        public void EraseColor(Color c) { using (var g = SD.Graphics.FromImage(Live)) g.Clear(c.ToSd()); }
     }
 
     public static class BitmapFactory
@@ -136,8 +113,6 @@ namespace Android.Graphics
             public int InSampleSize = 1;
             public int OutWidth, OutHeight;
             public string OutMimeType;
-            public Bitmap.Config InPreferredConfig;
-            public bool InPurgeable, InInputShareable, InMutable, InScaled = true;
         }
 
         static Bitmap Decode(Stream s, Options o)
@@ -164,29 +139,11 @@ namespace Android.Graphics
             if (data == null) throw new Java.Lang.NullPointerException();
             using (var s = new MemoryStream(data, offset, length)) return Decode(s, opts);
         }
-        public static Bitmap DecodeFile(string pathName) => DecodeFile(pathName, null);
         public static Bitmap DecodeFile(string pathName, Options opts)
         {
             if (!File.Exists(pathName)) return null;
             using (var s = File.OpenRead(pathName)) return Decode(s, opts);
         }
-        public static Bitmap DecodeStream(Stream s) => Decode(s, null);
-        public static Bitmap DecodeStream(Stream s, Android.Graphics.Rect outPadding, Options opts) => Decode(s, opts);
-    }
-
-    public class Rect : Java.Lang.Object
-    {
-        public int Left, Top, Right, Bottom;
-        public Rect() { }
-        public Rect(int l, int t, int r, int b) { Left = l; Top = t; Right = r; Bottom = b; }
-        public int Width() => Right - Left;
-        public int Height() => Bottom - Top;
-    }
-    public class RectF : Java.Lang.Object
-    {
-        public float Left, Top, Right, Bottom;
-        public RectF() { }
-        public RectF(float l, float t, float r, float b) { Left = l; Top = t; Right = r; Bottom = b; }
     }
 
     public class Path : Java.Lang.Object
@@ -195,9 +152,6 @@ namespace Android.Graphics
         List<SD.PointF> _cur;
         public void MoveTo(float x, float y) { _cur = new List<SD.PointF> { new SD.PointF(x, y) }; Strokes.Add(null); }
         public void LineTo(float x, float y) { if (_cur == null) MoveTo(0, 0); _cur.Add(new SD.PointF(x, y)); Strokes[Strokes.Count - 1] = _cur.ToArray(); }
-        public void QuadTo(float x1, float y1, float x2, float y2) => LineTo(x2, y2);
-        public void Reset() { Strokes.Clear(); _cur = null; }
-        public bool IsEmpty => Strokes.Count == 0;
     }
 
     public class Paint : Java.Lang.Object
@@ -209,20 +163,11 @@ namespace Android.Graphics
             Style() { }
             public static readonly Style Fill = new Style(), Stroke = new Style(), FillAndStroke = new Style();
         }
-        public sealed class Cap : Java.Lang.Object { Cap() { } public static readonly Cap Butt = new Cap(), Round = new Cap(), Square = new Cap(); }
-        public sealed class Join : Java.Lang.Object { Join() { } public static readonly Join Bevel = new Join(), Miter = new Join(), Round = new Join(); }
         public bool AntiAlias { get; set; }
         public Color Color { get; set; } = Color.Black;
         public float StrokeWidth { get; set; }
-        public float TextSize { get; set; } = 12f;
-        public Typeface Typeface { get; set; }
         public Style CurrentStyle { get; private set; } = Style.Fill;
         public void SetStyle(Style style) => CurrentStyle = style;
-        public void SetARGB(int a, int r, int g, int b) => Color = Color.Argb(a, r, g, b);
-        public Cap StrokeCap { get; set; }
-        public Join StrokeJoin { get; set; }
-        public bool Dither { get; set; }
-        public float MeasureText(string text) => (text?.Length ?? 0) * TextSize * 0.5f;
     }
 
     /// <summary>A canvas; over a bitmap it draws for real, else (a view's OnDraw) it only counts the calls.</summary>
@@ -243,7 +188,6 @@ namespace Android.Graphics
         }
         static SD.Pen Pen(Paint p) => new SD.Pen(p.Color.ToSd(), Math.Max(1f, p.StrokeWidth)) { StartCap = SD.Drawing2D.LineCap.Round, EndCap = SD.Drawing2D.LineCap.Round, LineJoin = SD.Drawing2D.LineJoin.Round };
         public void DrawColor(Color c) => Draw(g => g.Clear(c.ToSd()));
-        public void DrawLine(float x1, float y1, float x2, float y2, Paint p) => Draw(g => { using (var pen = Pen(p)) g.DrawLine(pen, x1, y1, x2, y2); });
         public void DrawLines(float[] pts, Paint p) => Draw(g => { using (var pen = Pen(p)) for (int i = 0; i + 3 < pts.Length; i += 4) g.DrawLine(pen, pts[i], pts[i + 1], pts[i + 2], pts[i + 3]); });
         public void DrawLines(float[] pts, int offset, int count, Paint p) => DrawLines(pts.Skip(offset).Take(count).ToArray(), p);
         public void DrawCircle(float cx, float cy, float r, Paint p) => Draw(g =>
@@ -251,14 +195,7 @@ namespace Android.Graphics
             if (p.CurrentStyle == Paint.Style.Stroke) { using (var pen = Pen(p)) g.DrawEllipse(pen, cx - r, cy - r, 2 * r, 2 * r); }
             else using (var b = new SD.SolidBrush(p.Color.ToSd())) g.FillEllipse(b, cx - r, cy - r, 2 * r, 2 * r);
         });
-        public void DrawRect(float l, float t, float r, float b, Paint p) => Draw(g =>
-        {
-            if (p.CurrentStyle == Paint.Style.Stroke) { using (var pen = Pen(p)) g.DrawRectangle(pen, l, t, r - l, b - t); }
-            else using (var br = new SD.SolidBrush(p.Color.ToSd())) g.FillRectangle(br, l, t, r - l, b - t);
-        });
         public void DrawPath(Path path, Paint p) => Draw(g => { using (var pen = Pen(p)) foreach (var s in path.Strokes.Where(s => s != null && s.Length > 1)) g.DrawLines(pen, s); });
-        public void DrawText(string text, float x, float y, Paint p) => Draw(g => { using (var f = new SD.Font(SD.FontFamily.GenericSansSerif, Math.Max(1f, p.TextSize), SD.GraphicsUnit.Pixel)) using (var b = new SD.SolidBrush(p.Color.ToSd())) g.DrawString(text, f, b, x, y - p.TextSize); });
-        public void DrawBitmap(Bitmap bm, float left, float top, Paint p) => Draw(g => g.DrawImage(bm.Image, left, top));
     }
 
     /// <summary>A typeface; CreateFromAsset needs the font file under the app's Assets/, as on Android.</summary>
@@ -267,24 +204,12 @@ namespace Android.Graphics
         Typeface(string name, TypefaceStyle style) { Name = name; Style = style; }
         public string Name { get; }
         public TypefaceStyle Style { get; }
-        public bool IsBold => (Style & TypefaceStyle.Bold) != 0;
-        public static readonly Typeface Default = new Typeface("sans-serif", TypefaceStyle.Normal), DefaultBold = new Typeface("sans-serif", TypefaceStyle.Bold),
-            SansSerif = new Typeface("sans-serif", TypefaceStyle.Normal), Serif = new Typeface("serif", TypefaceStyle.Normal), Monospace = new Typeface("monospace", TypefaceStyle.Normal);
         public static Typeface CreateFromAsset(Android.Content.Res.AssetManager mgr, string path)
         {
             if (!File.Exists(System.IO.Path.Combine(Host.AssetsFolder, path))) throw new Java.Lang.RuntimeException("Font asset not found " + path);
             return new Typeface(path, TypefaceStyle.Normal);
         }
-        public static Typeface CreateFromFile(string path) => File.Exists(path) ? new Typeface(path, TypefaceStyle.Normal) : throw new Java.Lang.RuntimeException("Font not found " + path);
-        public static Typeface Create(Typeface family, TypefaceStyle style) => new Typeface(family?.Name ?? "sans-serif", style);
-        public static Typeface Create(string familyName, TypefaceStyle style) => new Typeface(familyName ?? "sans-serif", style);
-        public static Typeface DefaultFromStyle(TypefaceStyle style) => new Typeface("sans-serif", style);
         public override string ToString() => Name;
-    }
-
-    public class PorterDuff : Java.Lang.Object
-    {
-        public sealed class Mode : Java.Lang.Object { Mode() { } public static readonly Mode SrcAtop = new Mode(), SrcIn = new Mode(), Multiply = new Mode(), Clear = new Mode(); }
     }
 }
 
@@ -295,12 +220,6 @@ namespace Android.Graphics.Drawables
         public string Name { get; protected set; }
         public virtual int IntrinsicWidth => -1;
         public virtual int IntrinsicHeight => -1;
-        public int Alpha { get; set; } = 255;
-        public Rect Bounds { get; private set; } = new Rect();
-        public void SetBounds(int l, int t, int r, int b) => Bounds = new Rect(l, t, r, b);
-        public void SetColorFilter(Color c, PorterDuff.Mode mode) { }
-        public virtual void Draw(Canvas canvas) { }
-        public Drawable Mutate() => this;
         public override string ToString() => Name ?? GetType().Name;
 
         /// <summary>Resources/drawable/NAME.png (or .xml); NotFoundException when missing, as on Android.</summary>
@@ -341,18 +260,13 @@ namespace Android.Graphics.Drawables
 
     public class GradientDrawable : Drawable
     {
-        public enum Orientation { TopBottom = 0, BottomTop = 1, LeftRight = 2, RightLeft = 3 }
+        public enum Orientation { }
         public GradientDrawable() { Name = "gradient"; }
         public GradientDrawable(Orientation o, int[] colors) : this() { }
         public Color Color { get; private set; }
         public int StrokeWidth { get; private set; }
         public Color StrokeColor { get; private set; }
-        public float CornerRadius { get; private set; }
         public void SetColor(int argb) => Color = new Color(argb);
-        public void SetColor(Color c) => Color = c;
         public void SetStroke(int width, Color color) { StrokeWidth = width; StrokeColor = color; }
-        public void SetStroke(int width, int color) => SetStroke(width, new Color(color));
-        public void SetCornerRadius(float r) => CornerRadius = r;
-        public void SetShape(int shape) { }
     }
 }

@@ -75,7 +75,6 @@ namespace Android.Runtime
     public static class Host
     {
         // ---------- UI thread ----------
-        public static Looper UiLooper => Looper.MainLooper;
         public static bool IsUiThread => Looper.MainLooper.IsCurrentThread;
         public static void Post(Action a) => Looper.MainLooper.Post(a);
         public static void RunOnUi(Action a) { if (IsUiThread) Run(a); else Post(a); }
@@ -109,7 +108,6 @@ namespace Android.Runtime
         public static List<Assembly> AppAssemblies { get; } = new List<Assembly>();
         public static Application Application { get; internal set; }
         internal static readonly List<Activity> _activities = new List<Activity>();
-        public static IReadOnlyList<Activity> Activities { get { lock (_activities) return _activities.ToList(); } }
         public static Activity CurrentActivity { get { lock (_activities) return _activities.LastOrDefault(a => !a.IsFinishing); } }
         internal static readonly Dictionary<Type, Service> _services = new Dictionary<Type, Service>();
         public static IReadOnlyList<Service> Services { get { lock (_services) return _services.Values.ToList(); } }
@@ -117,7 +115,6 @@ namespace Android.Runtime
         internal static readonly SortedDictionary<int, Notification> _notifications = new SortedDictionary<int, Notification>();
         public static IDictionary<int, Notification> Notifications { get { lock (_notifications) return new SortedDictionary<int, Notification>(_notifications); } }
         internal static readonly List<AlarmManager.Alarm> _alarms = new List<AlarmManager.Alarm>();
-        public static IReadOnlyList<AlarmManager.Alarm> Alarms { get { lock (_alarms) return _alarms.ToList(); } }
         internal static readonly List<HostRequest> _requests = new List<HostRequest>();
         public static IReadOnlyList<HostRequest> Requests { get { lock (_requests) return _requests.ToList(); } }
 
@@ -188,20 +185,6 @@ namespace Android.Runtime
                     r.OnReceive(ctx, intent);
                 });
             }
-        }
-
-        /// <summary>Fires the alarms that are due (or all with force); each one sends its PendingIntent.</summary>
-        public static int FireAlarms(bool force)
-        {
-            int n = 0;
-            foreach (var a in Alarms)
-            {
-                if (!force && a.NextMillis > SystemClock.ElapsedRealtime()) continue;
-                a.NextMillis = a.IntervalMillis > 0 ? SystemClock.ElapsedRealtime() + a.IntervalMillis : long.MaxValue;
-                a.Operation.Send();
-                n++;
-            }
-            return n;
         }
 
         /// <summary>Back key on the current activity.</summary>

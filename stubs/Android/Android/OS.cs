@@ -16,42 +16,20 @@ namespace Android.OS
         public Bundle(Bundle b) { if (b != null) foreach (var p in b._map) _map[p.Key] = p.Value; }
         T Get<T>(string key, T def) => _map.TryGetValue(key, out var v) && v is T t ? t : def;
         public bool ContainsKey(string key) => _map.ContainsKey(key);
-        public ICollection<string> KeySet() => _map.Keys.ToList();
-        public bool IsEmpty => _map.Count == 0;
-        public int Size() => _map.Count;
-        public void Remove(string key) => _map.Remove(key);
-        public void Clear() => _map.Clear();
         public object Get(string key) => _map.TryGetValue(key, out var v) ? v : null;
         internal void Put(string key, object v) => _map[key] = v;
-        public void PutAll(Bundle b) { foreach (var p in b._map) _map[p.Key] = p.Value; }
         public void PutString(string key, string v) => _map[key] = v;
         public void PutInt(string key, int v) => _map[key] = v;
         public void PutLong(string key, long v) => _map[key] = v;
-        public void PutBoolean(string key, bool v) => _map[key] = v;
-        public void PutFloat(string key, float v) => _map[key] = v;
-        public void PutDouble(string key, double v) => _map[key] = v;
         public void PutBooleanArray(string key, bool[] v) => _map[key] = v;
         public void PutStringArray(string key, string[] v) => _map[key] = v;
-        public void PutIntArray(string key, int[] v) => _map[key] = v;
-        public void PutByteArray(string key, byte[] v) => _map[key] = v;
-        public void PutBundle(string key, Bundle v) => _map[key] = v;
         public string GetString(string key) => Get<string>(key, null);
-        public string GetString(string key, string def) => Get(key, def);
         public int GetInt(string key) => Get(key, 0);
         public int GetInt(string key, int def) => Get(key, def);
         public long GetLong(string key) => _map.TryGetValue(key, out var v) && (v is long || v is int) ? Convert.ToInt64(v) : 0L;
-        public long GetLong(string key, long def) => _map.TryGetValue(key, out var v) && (v is long || v is int) ? Convert.ToInt64(v) : def;
-        public bool GetBoolean(string key) => Get(key, false);
         public bool GetBoolean(string key, bool def) => Get(key, def);
-        public float GetFloat(string key) => Get(key, 0f);
-        public float GetFloat(string key, float def) => Get(key, def);
-        public double GetDouble(string key) => Get(key, 0d);
-        public double GetDouble(string key, double def) => Get(key, def);
         public bool[] GetBooleanArray(string key) => Get<bool[]>(key, null);
         public string[] GetStringArray(string key) => Get<string[]>(key, null);
-        public int[] GetIntArray(string key) => Get<int[]>(key, null);
-        public byte[] GetByteArray(string key) => Get<byte[]>(key, null);
-        public Bundle GetBundle(string key) => Get<Bundle>(key, null);
         public override string ToString() => "Bundle[" + string.Join(", ", _map.Select(p => p.Key + "=" + p.Value)) + "]";
     }
 
@@ -64,14 +42,10 @@ namespace Android.OS
     public static class Build
     {
         public static string Product => HostSettings.Product;
-        public static string Model => HostSettings.Product;
-        public static string Manufacturer => "";
-        public static string Serial => HostSettings.SimSerialNumber;
         public static class VERSION
         {
             public static BuildVersionCodes SdkInt => HostSettings.SdkInt;
             public static string Release => HostSettings.Release;
-            public static string Sdk => ((int)HostSettings.SdkInt).ToString();
         }
     }
 
@@ -79,8 +53,6 @@ namespace Android.OS
     {
         public static string DirectoryPictures = "Pictures", DirectoryDownloads = "Download", DirectoryDocuments = "Documents", DirectoryDcim = "DCIM";
         public static Java.IO.File ExternalStorageDirectory => new Java.IO.File(HostSettings.External);
-        public static Java.IO.File DataDirectory => new Java.IO.File(HostSettings.DataFolder);
-        public static string ExternalStorageState => "mounted";
         public static Java.IO.File GetExternalStoragePublicDirectory(string type) => new Java.IO.File(HostSettings.External, type);
     }
 
@@ -88,13 +60,11 @@ namespace Android.OS
     {
         static readonly Stopwatch _boot = Stopwatch.StartNew();
         public static long ElapsedRealtime() => _boot.ElapsedMilliseconds;
-        public static long UptimeMillis() => _boot.ElapsedMilliseconds;
     }
 
     public static class Process
     {
         public static int MyUid() => 10000 + (HostSettings.PackageName ?? "").Length;
-        public static int MyPid() => System.Diagnostics.Process.GetCurrentProcess().Id;
     }
 
     public interface IBinder : IJavaObject { }
@@ -103,21 +73,15 @@ namespace Android.OS
     public class PowerManager : Java.Lang.Object
     {
         public bool IsPowerSaveMode => HostSettings.PowerSaveMode;
-        public bool IsInteractive => true;
-        public bool IsScreenOn => true;
     }
 
     public enum BatteryPlugged { Ac = 1, Usb = 2, Wireless = 4 }
-    public enum BatteryStatus { Unknown = 1, Charging = 2, Discharging = 3, NotCharging = 4, Full = 5 }
 
     public class Message : Java.Lang.Object
     {
         public int What;
-        public int Arg1, Arg2;
-        public Java.Lang.Object Obj;
         public Handler Target { get; internal set; }
         internal Action Callback;
-        public static Message Obtain() => new Message();
     }
 
     /// <summary>A thread with a message queue; the main one is the app's only UI thread.</summary>
@@ -128,7 +92,6 @@ namespace Android.OS
         [ThreadStatic] static Looper _mine;
         readonly Queue<Action> _queue = new Queue<Action>();
         int _busy;
-        bool _quit;
         public Thread Thread { get; private set; }
         public SynchronizationContext SynchronizationContext { get; private set; }
 
@@ -168,13 +131,6 @@ namespace Android.OS
             lock (_queue) { _queue.Enqueue(a); Monitor.PulseAll(_queue); }
         }
 
-        public void PostDelayed(Action a, long ms)
-        {
-            if (ms <= 0) { Post(a); return; }
-            Timer t = null;
-            t = new Timer(_ => { Post(a); t.Dispose(); }, null, ms, Timeout.Infinite);
-        }
-
         /// <summary>Runs a on this thread and waits for it (inline when already on it).</summary>
         public void Send(Action a)
         {
@@ -202,8 +158,6 @@ namespace Android.OS
             return true;
         }
 
-        public void Quit() { lock (_queue) { _quit = true; Monitor.PulseAll(_queue); } }
-
         void Loop()
         {
             while (true)
@@ -211,8 +165,7 @@ namespace Android.OS
                 Action a;
                 lock (_queue)
                 {
-                    while (_queue.Count == 0 && !_quit) Monitor.Wait(_queue);
-                    if (_quit) return;
+                    while (_queue.Count == 0) Monitor.Wait(_queue);
                     a = _queue.Dequeue();
                     _busy++;
                 }
@@ -238,15 +191,9 @@ namespace Android.OS
         public Handler() { _looper = Looper.MyLooper() ?? Looper.MainLooper; }
         public Handler(Looper looper) { _looper = looper; }
         public Handler(Action<Message> handler) : this() { _callback = handler; }
-        public Looper Looper => _looper;
         public virtual void HandleMessage(Message msg) { _callback?.Invoke(msg); }
         public virtual void DispatchMessage(Message msg) { if (msg.Callback != null) msg.Callback(); else HandleMessage(msg); }
         public bool SendMessage(Message msg) { msg.Target = this; _looper.Post(() => DispatchMessage(msg)); return true; }
         public bool SendEmptyMessage(int what) => SendMessage(new Message { What = what });
-        public bool SendMessageDelayed(Message msg, long ms) { msg.Target = this; _looper.PostDelayed(() => DispatchMessage(msg), ms); return true; }
-        public bool SendEmptyMessageDelayed(int what, long ms) => SendMessageDelayed(new Message { What = what }, ms);
-        public bool Post(Action a) { _looper.Post(a); return true; }
-        public bool PostDelayed(Action a, long ms) { _looper.PostDelayed(a, ms); return true; }
-        public Message ObtainMessage(int what) => new Message { What = what, Target = this };
     }
 }

@@ -18,21 +18,20 @@ using Android.Views.Animations;
 namespace Android.Views
 {
     public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
-    [Flags] public enum GravityFlags { NoGravity = 0, Left = 3, Right = 5, Top = 48, Bottom = 80, CenterVertical = 16, CenterHorizontal = 1, Center = 17, FillVertical = 112, FillHorizontal = 7, Fill = 119, Start = 8388611, End = 8388613 }
-    public enum FocusSearchDirection { Backward = 1, Forward = 2, Left = 17, Up = 33, Right = 66, Down = 130 }
-    public enum DescendantFocusability { BeforeDescendants = 131072, AfterDescendants = 262144, BlockDescendants = 393216 }
-    public enum WindowFeatures { OptionsPanel = 0, NoTitle = 1, Progress = 2, LeftIcon = 3, RightIcon = 4, IndeterminateProgress = 5, ContextMenu = 6, CustomTitle = 7, ActionBar = 8, ActionBarOverlay = 9, ActionModeOverlay = 10 }
-    [Flags] public enum WindowManagerFlags { AllowLockWhileScreenOn = 1, DimBehind = 2, NotFocusable = 8, NotTouchable = 16, KeepScreenOn = 128, LayoutInScreen = 256, Fullscreen = 1024, ForceNotFullscreen = 2048, Secure = 8192, ShowWhenLocked = 524288, DismissKeyguard = 4194304, TurnScreenOn = 2097152 }
-    [Flags] public enum SoftInput { StateUnspecified = 0, Unspecified = 0, StateUnchanged = 1, StateHidden = 2, StateAlwaysHidden = 3, StateVisible = 4, StateAlwaysVisible = 5, AdjustUnspecified = 0, AdjustResize = 16, AdjustPan = 32, AdjustNothing = 48 }
-    [Flags] public enum SystemUiFlags { Visible = 0, LowProfile = 1, HideNavigation = 2, Fullscreen = 4, LayoutStable = 256, LayoutHideNavigation = 512, LayoutFullscreen = 1024, Immersive = 2048, ImmersiveSticky = 4096 }
-    [Flags] public enum StatusBarVisibility { Visible = 0, Hidden = 1 }
-    [Flags] public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3, Outside = 4, PointerDown = 5, PointerUp = 6, Mask = 255 }
-    public enum ShowAsAction { Never = 0, IfRoom = 1, Always = 2, WithText = 4, CollapseActionView = 8 }
-    public enum KeyEventActions { Down = 0, Up = 1, Multiple = 2 }
-    public enum Keycode { Unknown = 0, Home = 3, Back = 4, Call = 5, Num0 = 7, Num1 = 8, Num2 = 9, Num3 = 10, Num4 = 11, Num5 = 12, Num6 = 13, Num7 = 14, Num8 = 15, Num9 = 16, VolumeUp = 24, VolumeDown = 25, Power = 26, Camera = 27, Enter = 66, Del = 67, Menu = 82, Search = 84 }
+    [Flags] public enum GravityFlags { Top = 48, CenterVertical = 16, Center = 17 }
+    public enum FocusSearchDirection { Up = 33, Down = 130 }
+    public enum DescendantFocusability { BeforeDescendants = 131072, BlockDescendants = 393216 }
+    public enum WindowFeatures { NoTitle = 1, IndeterminateProgress = 5 }
+    [Flags] public enum WindowManagerFlags { KeepScreenOn = 128, Fullscreen = 1024, DismissKeyguard = 4194304 }
+    [Flags] public enum SoftInput { Unspecified = 0, StateHidden = 2, AdjustUnspecified = 0, AdjustPan = 32 }
+    [Flags] public enum SystemUiFlags { LowProfile = 1 }
+    [Flags] public enum StatusBarVisibility { }
+    [Flags] public enum MotionEventActions { Down = 0, Up = 1, Move = 2 }
+    public enum KeyEventActions { }
+    public enum Keycode { Home = 3, VolumeUp = 24, VolumeDown = 25 }
 
-    public interface IViewParent : IJavaObject { IViewParent Parent { get; } void RequestLayout(); }
-    public interface IViewManager : IJavaObject { void AddView(View view, ViewGroup.LayoutParams p); void RemoveView(View view); }
+    public interface IViewParent : IJavaObject { IViewParent Parent { get; } }
+    public interface IViewManager : IJavaObject { }
 
     public class MotionEvent : Java.Lang.Object
     {
@@ -43,11 +42,6 @@ namespace Android.Views
         public float Y { get; }
         public float RawX { get; }
         public float RawY { get; }
-        public long EventTime => SystemClock.UptimeMillis();
-        public int PointerCount => 1;
-        public float GetX() => X;
-        public float GetY() => Y;
-        public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, int metaState) => new MotionEvent(action, x, y);
     }
 
     public class KeyEvent : Java.Lang.Object
@@ -59,12 +53,8 @@ namespace Android.Views
 
     public static class MeasureSpec
     {
-        public const int Unspecified = 0, Exactly = 1 << 30, AtMost = 2 << 30;
         public static int GetSize(int spec) => spec & 0x3fffffff;
-        public static MeasureSpecMode GetMode(int spec) => (MeasureSpecMode)(spec & unchecked((int)0xc0000000));
-        public static int MakeMeasureSpec(int size, MeasureSpecMode mode) => (size & 0x3fffffff) | (int)mode;
     }
-    public enum MeasureSpecMode { Unspecified = 0, Exactly = 1 << 30, AtMost = unchecked((int)0x80000000) }
 
     /// <summary>A view: a plain object with what the app sets and reads, and the events the host raises by tapping.</summary>
     public class View : Java.Lang.Object
@@ -93,36 +83,17 @@ namespace Android.Views
         public Context Context { get; }
         public virtual int Id { get; set; } = -1;
         public virtual Java.Lang.Object Tag { get; set; }
-        readonly Dictionary<int, Java.Lang.Object> _keyed = new Dictionary<int, Java.Lang.Object>();
-        public Java.Lang.Object GetTag(int key) => _keyed.TryGetValue(key, out var v) ? v : null;
-        public void SetTag(int key, Java.Lang.Object tag) => _keyed[key] = tag;
         public virtual ViewStates Visibility { get; set; }
         public virtual bool Enabled { get; set; } = true;
         public bool Clickable { get; set; }
-        public bool LongClickable { get; set; }
         public bool Focusable { get; set; }
         public bool FocusableInTouchMode { get; set; }
-        public bool Selected { get; set; }
-        public bool Activated { get; set; }
-        public bool Pressed { get; set; }
-        public bool HapticFeedbackEnabled { get; set; }
-        public bool SoundEffectsEnabled { get; set; }
-        public bool KeepScreenOn { get; set; }
-        public float Alpha { get; set; } = 1f;
-        public float ScaleX { get; set; } = 1f;
-        public float ScaleY { get; set; } = 1f;
-        public float Rotation { get; set; }
-        public float TranslationX { get; set; }
-        public float TranslationY { get; set; }
-        public float Elevation { get; set; }
         public virtual StatusBarVisibility SystemUiVisibility { get; set; }
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
         public IViewParent Parent { get; internal set; }
         public View RootView { get { View v = this; while (v.Parent is View p) v = p; return v; } }
         /// <summary>Set while the view hangs in an activity's or dialog's window.</summary>
         public IBinder WindowToken => RootView is Window.DecorFrame d ? d.Token : null;
-        public bool IsAttachedToWindow => WindowToken != null;
-        public bool IsShown { get { for (View v = this; v != null; v = v.Parent as View) if (v.Visibility != ViewStates.Visible) return false; return IsAttachedToWindow; } }
 
         public Drawable Background { get; set; }
         public Color? BackgroundColor { get; private set; }
@@ -137,56 +108,34 @@ namespace Android.Views
         public int PaddingBottom { get; private set; }
         public void SetPadding(int l, int t, int r, int b) { PaddingLeft = l; PaddingTop = t; PaddingRight = r; PaddingBottom = b; }
         public int MinimumHeight { get; private set; }
-        public int MinimumWidth { get; private set; }
         public void SetMinimumHeight(int h) => MinimumHeight = h;
-        public void SetMinimumWidth(int w) => MinimumWidth = w;
 
         int _measuredW, _measuredH;
-        public int MeasuredWidth => _measuredW;
-        public int MeasuredHeight => _measuredH;
         public int Width => _measuredW > 0 ? _measuredW : Size(LayoutParameters?.Width ?? ViewGroup.LayoutParams.MatchParent, HostSettings.WidthPixels);
         public int Height => _measuredH > 0 ? _measuredH : Size(LayoutParameters?.Height ?? ViewGroup.LayoutParams.WrapContent, HostSettings.HeightPixels);
         static int Size(int p, int full) => p >= 0 ? p : p == ViewGroup.LayoutParams.MatchParent ? full : 0;
         protected void SetMeasuredDimension(int w, int h) { _measuredW = w; _measuredH = h; }
-        public void Measure(int widthSpec, int heightSpec) => OnMeasure(widthSpec, heightSpec);
         protected virtual void OnMeasure(int widthMeasureSpec, int heightMeasureSpec) => SetMeasuredDimension(MeasureSpec.GetSize(widthMeasureSpec), MeasureSpec.GetSize(heightMeasureSpec));
-        public void Layout(int l, int t, int r, int b) { }
         protected virtual void OnDraw(Canvas canvas) { }
-        public virtual void Draw(Canvas canvas) => OnDraw(canvas);
         protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh) { }
         public void Invalidate() { }
-        public void PostInvalidate() { }
         public void RequestLayout() { }
-        public void ForceLayout() { }
         public Animation Animation { get; private set; }
         public void StartAnimation(Animation a) { Animation = a; }
         public void ClearAnimation() { Animation = null; }
-        public ViewPropertyAnimator Animate() => new ViewPropertyAnimator(this);
-
-        public bool IsFocused => Focused == this;
         internal static View Focused;
         public bool RequestFocus() { if (!Focusable && !(this is Android.Widget.EditText)) return false; Focused = this; return true; }
-        public bool RequestFocus(FocusSearchDirection d) => RequestFocus();
-        public void ClearFocus() { if (Focused == this) Focused = null; }
-        public bool HasFocus => Focused == this;
 
         public static int GenerateViewId() => Interlocked.Increment(ref _nextGenerated);
 
         public bool Post(Action action) { Looper.MainLooper.Post(action); return true; }
-        public bool PostDelayed(Action action, long delayMillis) { Looper.MainLooper.PostDelayed(action, delayMillis); return true; }
-        public bool RemoveCallbacks(Action action) => false;
 
         // ----- events -----
         public event EventHandler Click;
         public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<TouchEventArgs> Touch;
-        public event EventHandler<FocusChangeEventArgs> FocusChange;
-        public event EventHandler<KeyEventArgs> KeyPress;
         IOnClickListener _onClick;
         public void SetOnClickListener(IOnClickListener l) { _onClick = l; Clickable = true; }
-        public bool HasOnClickListeners => Click != null || _onClick != null;
-        public bool HasLongClick => LongClick != null;
-        public bool HasTouch => Touch != null;
 
         /// <summary>A tap: touch down/up to Touch handlers (unless one handles it), then the click.</summary>
         public virtual bool PerformClick()
@@ -222,8 +171,6 @@ namespace Android.Views
             h(this, e);
             return e.Handled;
         }
-        public void RaiseFocusChange(bool has) => FocusChange?.Invoke(this, new FocusChangeEventArgs(has));
-        public bool RaiseKey(KeyEvent ev) { var h = KeyPress; if (h == null) return false; var e = new KeyEventArgs(true, ev.KeyCode, ev); h(this, e); return e.Handled; }
 
         // ----- lookup -----
         public View FindViewById(int id) => id == -1 ? null : FindViewTraversal(id);
@@ -234,15 +181,12 @@ namespace Android.Views
             return v as T ?? throw new InvalidCastException("Unable to convert instance of type '" + v.GetType().FullName + "' to type '" + typeof(T).FullName + "'.");
         }
         internal virtual View FindViewTraversal(int id) => Id == id ? this : null;
-        public View FindViewWithTag(Java.Lang.Object tag) => FindTag(tag);
         internal virtual View FindTag(Java.Lang.Object tag) => Equals(Tag, tag) ? this : null;
 
         /// <summary>What the host prints for this view: its state in one line.</summary>
         public virtual string Describe() => "";
 
         public interface IOnClickListener : IJavaObject { void OnClick(View v); }
-        public interface IOnTouchListener : IJavaObject { bool OnTouch(View v, MotionEvent e); }
-        public interface IOnLongClickListener : IJavaObject { bool OnLongClick(View v); }
 
         public class TouchEventArgs : EventArgs
         {
@@ -255,29 +199,6 @@ namespace Android.Views
             public LongClickEventArgs(bool handled) { Handled = handled; }
             public bool Handled { get; set; }
         }
-        public class FocusChangeEventArgs : EventArgs
-        {
-            public FocusChangeEventArgs(bool hasFocus) { HasFocus = hasFocus; }
-            public bool HasFocus { get; }
-        }
-        public class KeyEventArgs : EventArgs
-        {
-            public KeyEventArgs(bool handled, Keycode keyCode, KeyEvent e) { Handled = handled; KeyCode = keyCode; Event = e; }
-            public bool Handled { get; set; }
-            public Keycode KeyCode { get; }
-            public KeyEvent Event { get; }
-        }
-    }
-
-    public class ViewPropertyAnimator : Java.Lang.Object
-    {
-        readonly View _v;
-        internal ViewPropertyAnimator(View v) { _v = v; }
-        public ViewPropertyAnimator Alpha(float a) { _v.Alpha = a; return this; }
-        public ViewPropertyAnimator SetDuration(long d) => this;
-        public ViewPropertyAnimator TranslationX(float x) { _v.TranslationX = x; return this; }
-        public ViewPropertyAnimator TranslationY(float y) { _v.TranslationY = y; return this; }
-        public void Start() { }
     }
 
     public abstract class ViewGroup : View, IViewParent, IViewManager
@@ -295,7 +216,6 @@ namespace Android.Views
         public View GetChildAt(int index) { var c = Children; return index >= 0 && index < c.Count ? c[index] : null; }
         public int IndexOfChild(View child) => Children.ToList().IndexOf(child);
         public DescendantFocusability DescendantFocusability { get; set; } = DescendantFocusability.BeforeDescendants;
-        public bool ClipChildren { get; set; } = true;
 
         public virtual void AddView(View child) => AddView(child, -1);
         public virtual void AddView(View child, int index) => AddView(child, index, child.LayoutParameters ?? GenerateDefaultLayoutParams());
@@ -312,11 +232,8 @@ namespace Android.Views
         }
         internal virtual void OnChildAdded(View child) { }
         public void RemoveView(View view) { if (_children.Remove(view)) view.Parent = null; }
-        public void RemoveViewAt(int index) => RemoveView(_children[index]);
         public void RemoveViews(int start, int count) { foreach (var v in _children.Skip(start).Take(count).ToList()) RemoveView(v); }
-        public void RemoveViewInLayout(View view) => RemoveView(view);
         public virtual void RemoveAllViews() { foreach (var v in _children.ToList()) RemoveView(v); }
-        public void RemoveAllViewsInLayout() => RemoveAllViews();
 
         protected virtual LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
         public virtual LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new MarginLayoutParams(Context, attrs);
@@ -369,8 +286,6 @@ namespace Android.Views
             public int TopMargin { get; set; }
             public int RightMargin { get; set; }
             public int BottomMargin { get; set; }
-            public int MarginStart { get => LeftMargin; set => LeftMargin = value; }
-            public int MarginEnd { get => RightMargin; set => RightMargin = value; }
             public void SetMargins(int left, int top, int right, int bottom) { LeftMargin = left; TopMargin = top; RightMargin = right; BottomMargin = bottom; }
         }
     }
@@ -395,24 +310,8 @@ namespace Android.Views
         readonly List<XAttribute> _attrs;
         internal XmlAttributeSet(XElement e) { Element = e; _attrs = e.Attributes().Where(a => !a.IsNamespaceDeclaration).ToList(); }
         internal XElement Element { get; }
-        public int AttributeCount => _attrs.Count;
-        public string GetAttributeName(int index) => _attrs[index].Name.LocalName;
-        public string GetAttributeValue(int index) => _attrs[index].Value;
         public string GetAttributeValue(string ns, string name) => _attrs.FirstOrDefault(a => a.Name.LocalName == name && (ns == null || a.Name.NamespaceName == ns))?.Value;
-        public int GetAttributeIntValue(string ns, string name, int def) => int.TryParse(GetAttributeValue(ns, name), out var v) ? v : def;
-        public bool GetAttributeBooleanValue(string ns, string name, bool def) => bool.TryParse(GetAttributeValue(ns, name), out var v) ? v : def;
-        public float GetAttributeFloatValue(string ns, string name, float def) => float.TryParse(GetAttributeValue(ns, name), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : def;
-        public int GetAttributeResourceValue(string ns, string name, int def)
-        {
-            var v = GetAttributeValue(ns, name);
-            if (v == null || !v.StartsWith("@")) return def;
-            var parts = v.Substring(1).TrimStart('+').Split('/');
-            return parts.Length == 2 ? Host.ResourceId(Kind(parts[0]), parts[1], false) : def;
-        }
         public string Get(string name) => GetAttributeValue(null, name);
-        public string PositionDescription => "line " + ((System.Xml.IXmlLineInfo)Element).LineNumber;
-
-        static string Kind(string k) => k == "id" ? "Id" : k == "anim" ? "Animation" : char.ToUpperInvariant(k[0]) + k.Substring(1);
 
         internal static int ResolveId(string v)
         {
@@ -537,38 +436,20 @@ namespace Android.Views
     public interface IMenuItem : IJavaObject
     {
         int ItemId { get; }
-        int GroupId { get; }
-        int Order { get; }
         string TitleFormatted { get; }
         bool IsVisible { get; }
         bool IsEnabled { get; }
         bool IsChecked { get; }
-        Drawable Icon { get; }
         IMenuItem SetVisible(bool visible);
         IMenuItem SetEnabled(bool enabled);
-        IMenuItem SetChecked(bool isChecked);
-        IMenuItem SetCheckable(bool checkable);
         IMenuItem SetTitle(string title);
-        IMenuItem SetTitle(int titleRes);
         IMenuItem SetIcon(int iconRes);
-        IMenuItem SetIcon(Drawable icon);
-        IMenuItem SetShowAsActionFlags(ShowAsAction actionEnum);
-        void SetShowAsAction(ShowAsAction actionEnum);
-        IMenuItem SetActionView(View view);
-        View ActionView { get; }
     }
 
     public interface IMenu : IJavaObject
     {
-        IMenuItem Add(string title);
         IMenuItem Add(int groupId, int itemId, int order, string title);
         IMenuItem FindItem(int id);
-        IMenuItem GetItem(int index);
-        int Size();
-        void Clear();
-        void RemoveItem(int id);
-        bool HasVisibleItems { get; }
-        void SetGroupVisible(int group, bool visible);
     }
 
     /// <summary>The options menu the host lists and picks from.</summary>
@@ -576,15 +457,8 @@ namespace Android.Views
     {
         readonly List<MenuItem> _items = new List<MenuItem>();
         public IReadOnlyList<IMenuItem> Items => _items.Cast<IMenuItem>().ToList();
-        public IMenuItem Add(string title) => Add(0, 0, 0, title);
         public IMenuItem Add(int groupId, int itemId, int order, string title) { var i = new MenuItem(itemId, groupId, order, title); _items.Add(i); return i; }
         public IMenuItem FindItem(int id) => _items.FirstOrDefault(i => i.ItemId == id);
-        public IMenuItem GetItem(int index) => _items[index];
-        public int Size() => _items.Count;
-        public void Clear() => _items.Clear();
-        public void RemoveItem(int id) => _items.RemoveAll(i => i.ItemId == id);
-        public bool HasVisibleItems => _items.Any(i => i.IsVisible);
-        public void SetGroupVisible(int group, bool visible) { foreach (var i in _items.Where(i => i.GroupId == group)) i.SetVisible(visible); }
     }
 
     public class MenuItem : Java.Lang.Object, IMenuItem
@@ -597,21 +471,12 @@ namespace Android.Views
         public bool IsVisible { get; private set; } = true;
         public bool IsEnabled { get; private set; } = true;
         public bool IsChecked { get; private set; }
-        public bool IsCheckable { get; private set; }
         public Drawable Icon { get; private set; }
         public string IconName { get; private set; }
-        public View ActionView { get; private set; }
         public IMenuItem SetVisible(bool visible) { IsVisible = visible; return this; }
         public IMenuItem SetEnabled(bool enabled) { IsEnabled = enabled; return this; }
-        public IMenuItem SetChecked(bool c) { IsChecked = c; return this; }
-        public IMenuItem SetCheckable(bool c) { IsCheckable = c; return this; }
         public IMenuItem SetTitle(string title) { TitleFormatted = title; return this; }
-        public IMenuItem SetTitle(int titleRes) { TitleFormatted = Android.Content.Res.Resources.System.GetString(titleRes); return this; }
         public IMenuItem SetIcon(int iconRes) { IconName = Host.ResourceName("Drawable", iconRes); Icon = iconRes == 0 ? null : Drawable.FromResource(iconRes); return this; }
-        public IMenuItem SetIcon(Drawable icon) { Icon = icon; return this; }
-        public IMenuItem SetShowAsActionFlags(ShowAsAction a) => this;
-        public void SetShowAsAction(ShowAsAction a) { }
-        public IMenuItem SetActionView(View view) { ActionView = view; return this; }
         public override string ToString() => TitleFormatted;
     }
 
@@ -675,18 +540,10 @@ namespace Android.Views
         public int LayoutWidth { get; private set; } = ViewGroup.LayoutParams.MatchParent;
         public int LayoutHeight { get; private set; } = ViewGroup.LayoutParams.MatchParent;
         public bool RequestFeature(WindowFeatures f) { Features |= (WindowFeatures)(1 << (int)f); return true; }
-        public bool HasFeature(WindowFeatures f) => (Features & (WindowFeatures)(1 << (int)f)) != 0;
         public void SetLayout(int width, int height) { LayoutWidth = width; LayoutHeight = height; }
         public void SetSoftInputMode(SoftInput mode) => SoftInputMode = mode;
         public void AddFlags(WindowManagerFlags f) => Flags |= f;
         public void ClearFlags(WindowManagerFlags f) => Flags &= ~f;
-        public void SetFlags(WindowManagerFlags f, WindowManagerFlags mask) => Flags = (Flags & ~mask) | (f & mask);
-        public void SetBackgroundDrawable(Drawable d) => Decor.SetBackgroundDrawable(d);
-        public void SetBackgroundDrawableResource(int resid) => Decor.SetBackgroundResource(resid);
-        public void SetGravity(GravityFlags g) { }
-        public void SetTitle(string title) { Title = title; }
-        public string Title { get; private set; }
-        public View CurrentFocus => View.Focused != null && View.Focused.RootView == Decor ? View.Focused : null;
         public View FindViewById(int id) => Decor.FindViewById(id);
         public T FindViewById<T>(int id) where T : View => Decor.FindViewById<T>(id);
         public void SetContentView(View view) { Content.RemoveAllViews(); Content.AddView(view, view.LayoutParameters ?? new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent)); }
@@ -697,9 +554,8 @@ namespace Android.Views
 namespace Android.Views.InputMethods
 {
     public enum ImeAction { Unspecified = 0, None = 1, Go = 2, Search = 3, Send = 4, Next = 5, Done = 6, Previous = 7, ImeNull = 0, ImeMaskAction = 255, ImeFlagNoExtractUi = 268435456 }
-    [Flags] public enum ShowFlags { Implicit = 1, Forced = 2 }
-    [Flags] public enum HideSoftInputFlags { None = 0, ImplicitOnly = 1, NotAlways = 2 }
-    [Flags] public enum ShowSoftInputFlags { None = 0, Implicit = 1, Forced = 2 }
+    [Flags] public enum ShowFlags { Implicit = 1 }
+    [Flags] public enum HideSoftInputFlags { None = 0 }
 
     /// <summary>The soft keyboard: shown or hidden; the host types into views directly.</summary>
     public class InputMethodManager : Java.Lang.Object
@@ -707,14 +563,12 @@ namespace Android.Views.InputMethods
         public bool IsKeyboardShown { get; private set; }
         public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) { IsKeyboardShown = false; return windowToken != null; }
         public bool ShowSoftInput(View view, ShowFlags flags) { IsKeyboardShown = true; return true; }
-        public void ToggleSoftInput(ShowFlags showFlags, HideSoftInputFlags hideFlags) => IsKeyboardShown = !IsKeyboardShown;
-        public bool IsActive => true;
     }
 }
 
 namespace Android.Views.Animations
 {
-    public enum Dimension { Absolute = 0, RelativeToSelf = 1, RelativeToParent = 2 }
+    public enum Dimension { RelativeToSelf = 1 }
     public enum RepeatMode { Restart = 1, Reverse = 2 }
 
     /// <summary>An animation: its settings; the stand-in draws nothing, so it only records them.</summary>
@@ -723,23 +577,10 @@ namespace Android.Views.Animations
         public const int Infinite = -1;
         public long Duration { get; set; }
         public bool FillAfter { get; set; }
-        public bool FillBefore { get; set; }
         public int RepeatCount { get; set; }
         public RepeatMode RepeatMode { get; set; } = RepeatMode.Restart;
-        public long StartOffset { get; set; }
         public string Name { get; internal set; }
-        public IInterpolator Interpolator { get; set; }
-        public void SetInterpolator(Context c, int resId) { }
-        public void Start() { }
-        public void Cancel() { }
-        public void Reset() { }
-        public event EventHandler<AnimationEndEventArgs> AnimationEnd;
-        public event EventHandler<AnimationStartEventArgs> AnimationStart;
-        public class AnimationEndEventArgs : EventArgs { }
-        public class AnimationStartEventArgs : EventArgs { }
     }
-    public interface IInterpolator : IJavaObject { }
-    public class LinearInterpolator : Java.Lang.Object, IInterpolator { }
 
     public class RotateAnimation : Animation
     {
@@ -751,8 +592,6 @@ namespace Android.Views.Animations
         public ScaleAnimation(float fromX, float toX, float fromY, float toY) { }
         public ScaleAnimation(float fromX, float toX, float fromY, float toY, Dimension pivotXType, float pivotXValue, Dimension pivotYType, float pivotYValue) { }
     }
-    public class TranslateAnimation : Animation { public TranslateAnimation(float fromX, float toX, float fromY, float toY) { } }
-    public class AlphaAnimation : Animation { public AlphaAnimation(float from, float to) { } }
 
     public static class AnimationUtils
     {

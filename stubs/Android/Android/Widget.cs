@@ -19,11 +19,8 @@ using CharSequence = Java.Lang.CharSequence;
 
 namespace Android.Widget
 {
-    public enum Orientation { Horizontal = 0, Vertical = 1 }
-    public enum LayoutRules { LeftOf = 0, RightOf = 1, Above = 2, Below = 3, AlignBaseline = 4, AlignLeft = 5, AlignTop = 6, AlignRight = 7, AlignBottom = 8, AlignParentLeft = 9, AlignParentTop = 10, AlignParentRight = 11, AlignParentBottom = 12, CenterInParent = 13, CenterHorizontal = 14, CenterVertical = 15, StartOf = 16, EndOf = 17, AlignStart = 18, AlignEnd = 19, AlignParentStart = 20, AlignParentEnd = 21 }
-    public enum ChoiceMode { None = 0, Single = 1, Multiple = 2 }
-    public enum ScrollbarPosition { Default = 0, Left = 1, Right = 2 }
-    public enum TextAlignment { Inherit = 0, Gravity = 1, TextStart = 2, TextEnd = 3, Center = 4 }
+    public enum Orientation { Vertical = 1 }
+    public enum LayoutRules { LeftOf = 0, AlignParentRight = 11 }
 
     public class TextView : View
     {
@@ -40,15 +37,8 @@ namespace Android.Widget
         public TextView(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
         protected TextView(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
 
-        public enum BufferType { Normal = 0, Spannable = 1, Editable = 2 }
+        public enum BufferType { Spannable = 1 }
         public interface IOnEditorActionListener : IJavaObject { bool OnEditorAction(TextView v, [GeneratedEnum] ImeAction actionId, KeyEvent e); }
-        public class EditorActionEventArgs : EventArgs
-        {
-            public EditorActionEventArgs(bool handled, ImeAction actionId, KeyEvent e) { Handled = handled; ActionId = actionId; Event = e; }
-            public bool Handled { get; set; }
-            public ImeAction ActionId { get; }
-            public KeyEvent Event { get; }
-        }
 
         /// <summary>The text; setting it raises TextChanged as Android's TextWatcher does.</summary>
         public virtual string Text
@@ -59,66 +49,34 @@ namespace Android.Widget
                 var old = _text;
                 var v = value ?? "";
                 if (_filters != null) foreach (var f in _filters.OfType<InputFilterLengthFilter>()) if (v.Length > f.Max) v = v.Substring(0, f.Max);
-                BeforeTextChanged?.Invoke(this, new TextChangedEventArgs(new CharSequence(old), 0, old.Length, v.Length));
                 _text = v;
                 TextChanged?.Invoke(this, new TextChangedEventArgs(new CharSequence(v), 0, old.Length, v.Length));
-                AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs(new CharSequence(v)));
             }
         }
-        public ICharSequence TextFormatted { get => new CharSequence(_text); set => Text = value?.ToString(); }
-        public void SetText(string text, BufferType type) => Text = text;
         public void SetText(ICharSequence text, BufferType type) => Text = text?.ToString();
-        public void SetText(int resId) => Text = Context.Resources.GetString(resId);
-        public void Append(string text) => Text = _text + text;
-        public int Length() => _text.Length;
         public string Hint { get; set; }
         public Color CurrentTextColor { get; private set; } = Color.Black;
         public Color? HintTextColor { get; private set; }
         public void SetTextColor(Color color) => CurrentTextColor = color;
-        public void SetTextColor(int color) => CurrentTextColor = new Color(color);
         public void SetHintTextColor(Color color) => HintTextColor = color;
         public float TextSize { get; set; } = 14f;
         public void SetTextSize(ComplexUnitType unit, float size) => TextSize = unit == ComplexUnitType.Px ? size : size * HostSettings.Density;
         public Typeface Typeface { get; private set; }
         public TypefaceStyle TypefaceStyle { get; private set; }
-        public void SetTypeface(Typeface tf) => Typeface = tf;
         public void SetTypeface(Typeface tf, TypefaceStyle style) { Typeface = tf; TypefaceStyle = style; }
         public GravityFlags Gravity { get; set; }
         public ImeAction ImeOptions { get; set; }
         public InputTypes InputType { get; set; } = InputTypes.ClassText;
         public int MaxWidth { get; private set; }
         public void SetMaxWidth(int w) => MaxWidth = w;
-        public void SetMinWidth(int w) { }
-        public void SetMaxLines(int n) { }
-        public void SetMinLines(int n) { }
-        public void SetLines(int n) { }
-        public void SetSingleLine(bool b) { }
-        public void SetSingleLine() { }
-        public void SetAllCaps(bool b) { }
-        public void SetHorizontallyScrolling(bool b) { }
-        public void SetLineSpacing(float add, float mult) { }
-        public TextUtils.TruncateAt Ellipsize { get; set; }
-        public PaintFlags PaintFlags { get; set; }
         IInputFilter[] _filters;
         public void SetFilters(IInputFilter[] filters) => _filters = filters;
-        public IInputFilter[] GetFilters() => _filters ?? new IInputFilter[0];
         IOnEditorActionListener _editorListener;
         public void SetOnEditorActionListener(IOnEditorActionListener l) => _editorListener = l;
         public event EventHandler<TextChangedEventArgs> TextChanged;
-        public event EventHandler<TextChangedEventArgs> BeforeTextChanged;
-        public event EventHandler<AfterTextChangedEventArgs> AfterTextChanged;
-        public event EventHandler<EditorActionEventArgs> EditorAction;
 
         /// <summary>The keyboard's action key (Done, Next...) pressed in this view.</summary>
-        public bool OnEditorAction(ImeAction action)
-        {
-            if (_editorListener != null && _editorListener.OnEditorAction(this, action, null)) return true;
-            var h = EditorAction;
-            if (h == null) return false;
-            var e = new EditorActionEventArgs(true, action, null);
-            h(this, e);
-            return e.Handled;
-        }
+        public bool OnEditorAction(ImeAction action) => _editorListener != null && _editorListener.OnEditorAction(this, action, null);
         public override string Describe() => "\"" + _text + "\"" + (string.IsNullOrEmpty(_text) && !string.IsNullOrEmpty(Hint) ? " hint \"" + Hint + "\"" : "");
     }
 
@@ -127,17 +85,6 @@ namespace Android.Widget
         public EditText(Context context) : base(context) { Focusable = true; }
         public EditText(Context context, IAttributeSet attrs) : base(context, attrs) { Focusable = true; }
         public EditText(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
-        public int SelectionStart { get; private set; }
-        public int SelectionEnd { get; private set; }
-        public void SetSelection(int index) { SelectionStart = SelectionEnd = index; }
-        public void SetSelection(int start, int stop) { SelectionStart = start; SelectionEnd = stop; }
-        public void SelectAll() { SelectionStart = 0; SelectionEnd = Text.Length; }
-    }
-
-    public class AutoCompleteTextView : EditText
-    {
-        public AutoCompleteTextView(Context context) : base(context) { }
-        public AutoCompleteTextView(Context context, IAttributeSet attrs) : base(context, attrs) { }
     }
 
     public class Button : TextView
@@ -198,12 +145,6 @@ namespace Android.Widget
         public string TextOff { get; set; }
     }
 
-    public class Switch : CompoundButton
-    {
-        public Switch(Context context) : base(context) { }
-        public Switch(Context context, IAttributeSet attrs) : base(context, attrs) { }
-    }
-
     public class ImageView : View
     {
         public ImageView(Context context) : base(context) { }
@@ -225,13 +166,10 @@ namespace Android.Widget
 
         public Drawable Drawable { get; private set; }
         public string ImageName { get; private set; }
-        public ScaleType GetScaleType() => _scale;
         ScaleType _scale = ScaleType.FitCenter;
         public void SetScaleType(ScaleType t) => _scale = t;
         public bool AdjustViewBounds { get; private set; }
         public void SetAdjustViewBounds(bool b) => AdjustViewBounds = b;
-        public void SetMaxHeight(int h) { }
-        public void SetMaxWidth(int w) { }
         public void SetImageResource(int resId)
         {
             if (resId == 0) { Drawable = null; ImageName = null; return; }
@@ -240,15 +178,7 @@ namespace Android.Widget
         }
         public void SetImageBitmap(Bitmap bm) { Drawable = bm == null ? null : new BitmapDrawable(bm); ImageName = bm == null ? null : "bitmap " + bm.Width + "x" + bm.Height; }
         public void SetImageDrawable(Drawable d) { Drawable = d; ImageName = d?.ToString(); }
-        public void SetColorFilter(Color c) { }
-        public void ClearColorFilter() { }
         public override string Describe() => ImageName == null ? "" : "image " + ImageName;
-    }
-
-    public class ImageButton : ImageView
-    {
-        public ImageButton(Context context) : base(context) { Clickable = true; }
-        public ImageButton(Context context, IAttributeSet attrs) : base(context, attrs) { Clickable = true; }
     }
 
     public class ProgressBar : View
@@ -283,27 +213,9 @@ namespace Android.Widget
             void OnStartTrackingTouch(SeekBar seekBar);
             void OnStopTrackingTouch(SeekBar seekBar);
         }
-        public class ProgressChangedEventArgs : EventArgs
-        {
-            public ProgressChangedEventArgs(SeekBar s, int p, bool u) { SeekBar = s; Progress = p; FromUser = u; }
-            public SeekBar SeekBar { get; } public int Progress { get; } public bool FromUser { get; }
-        }
         IOnSeekBarChangeListener _l;
         public void SetOnSeekBarChangeListener(IOnSeekBarChangeListener l) => _l = l;
-        public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
-        internal override void OnProgress(bool fromUser)
-        {
-            _l?.OnProgressChanged(this, Progress, fromUser);
-            ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(this, Progress, fromUser));
-        }
-        /// <summary>The user drags the thumb to a value.</summary>
-        public void SlideTo(int progress)
-        {
-            _l?.OnStartTrackingTouch(this);
-            var p = Math.Max(0, Math.Min(progress, Max));
-            base.Progress = p;
-            _l?.OnStopTrackingTouch(this);
-        }
+        internal override void OnProgress(bool fromUser) => _l?.OnProgressChanged(this, Progress, fromUser);
         public override int Progress { get => base.Progress; set => base.Progress = value; }
     }
 
@@ -324,9 +236,6 @@ namespace Android.Widget
         public LinearLayout(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
         protected LinearLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
         public Orientation Orientation { get; set; }
-        public float WeightSum { get; set; }
-        public void SetGravity(GravityFlags g) { }
-        public GravityFlags Gravity { get; set; }
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(Orientation == Orientation.Vertical ? LayoutParams.MatchParent : LayoutParams.WrapContent, LayoutParams.WrapContent);
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
 
@@ -349,10 +258,6 @@ namespace Android.Widget
     {
         public TableLayout(Context context) : base(context) { Orientation = Orientation.Vertical; }
         public TableLayout(Context context, IAttributeSet attrs) : base(context, attrs) { Orientation = Orientation.Vertical; }
-        public void SetColumnStretchable(int column, bool stretchable) { }
-        public void SetColumnShrinkable(int column, bool shrinkable) { }
-        public bool StretchAllColumns { get; set; }
-        public bool ShrinkAllColumns { get; set; }
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.MatchParent, LayoutParams.WrapContent);
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
         public new class LayoutParams : LinearLayout.LayoutParams
@@ -368,7 +273,6 @@ namespace Android.Widget
     {
         public TableRow(Context context) : base(context) { }
         public TableRow(Context context, IAttributeSet attrs) : base(context, attrs) { }
-        public View GetVirtualChildAt(int i) => GetChildAt(i);
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams();
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
         public new class LayoutParams : LinearLayout.LayoutParams
@@ -417,7 +321,6 @@ namespace Android.Widget
             if (id != -1) SetChecked(id, true);
             SetCheckedId(id);
         }
-        public void ClearCheck() => Check(-1);
         void SetChecked(int id, bool value)
         {
             if (FindViewById(id) is RadioButton rb) { _protect = true; try { rb.Checked = value; } finally { _protect = false; } }
@@ -441,7 +344,6 @@ namespace Android.Widget
         public RelativeLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public RelativeLayout(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
         protected RelativeLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
-        public void SetGravity(GravityFlags g) { }
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
         public new class LayoutParams : MarginLayoutParams
@@ -452,8 +354,6 @@ namespace Android.Widget
             public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs) { }
             public void AddRule(LayoutRules verb) => _rules[(int)verb] = -1;
             public void AddRule(LayoutRules verb, int anchor) => _rules[(int)verb] = anchor;
-            public void RemoveRule(LayoutRules verb) => _rules[(int)verb] = 0;
-            public int[] GetRules() => (int[])_rules.Clone();
         }
     }
 
@@ -463,7 +363,6 @@ namespace Android.Widget
         public FrameLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public FrameLayout(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
         protected FrameLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
-        public Drawable Foreground { get; set; }
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
         public new class LayoutParams : MarginLayoutParams
@@ -483,13 +382,8 @@ namespace Android.Widget
         public int ScrollX { get; private set; }
         public int ScrollY { get; private set; }
         public bool SmoothScrollingEnabled { get; set; } = true;
-        public bool FillViewport { get; set; }
         public void ScrollTo(int x, int y) { ScrollX = Math.Max(0, x); ScrollY = Math.Max(0, y); }
-        public void ScrollBy(int x, int y) => ScrollTo(ScrollX + x, ScrollY + y);
-        public void SmoothScrollTo(int x, int y) => ScrollTo(x, y);
-        public void SmoothScrollBy(int dx, int dy) => ScrollBy(dx, dy);
         public bool FullScroll(FocusSearchDirection direction) { ScrollY = direction == FocusSearchDirection.Up ? 0 : int.MaxValue / 2; return true; }
-        public bool PageScroll(FocusSearchDirection direction) => FullScroll(direction);
     }
 
     public class HorizontalScrollView : FrameLayout
@@ -499,12 +393,9 @@ namespace Android.Widget
         public int ScrollX { get; private set; }
         public bool HorizontalScrollBarEnabled { get; set; } = true;
         public bool VerticalFadingEdgeEnabled { get; set; }
-        public bool HorizontalFadingEdgeEnabled { get; set; }
-        public bool SmoothScrollingEnabled { get; set; } = true;
         public void ScrollTo(int x, int y) => ScrollX = Math.Max(0, x);
         public void SmoothScrollTo(int x, int y) => ScrollTo(x, y);
         public void SmoothScrollBy(int dx, int dy) => ScrollTo(ScrollX + dx, 0);
-        public bool FullScroll(FocusSearchDirection direction) { ScrollX = direction == FocusSearchDirection.Left ? 0 : int.MaxValue / 2; return true; }
     }
 
     public class ViewAnimator : FrameLayout
@@ -526,7 +417,6 @@ namespace Android.Widget
                 for (int i = 0; i < n; i++) _children[i].Visibility = i == _displayed ? ViewStates.Visible : ViewStates.Gone;
             }
         }
-        public View CurrentView => GetChildAt(_displayed);
         public void ShowNext() => DisplayedChild = _displayed + 1;
         public void ShowPrevious() => DisplayedChild = _displayed - 1;
         internal override void OnChildAdded(View child) { child.Visibility = _children.Count == 1 ? ViewStates.Visible : ViewStates.Gone; }
@@ -536,13 +426,6 @@ namespace Android.Widget
     {
         public ViewSwitcher(Context context) : base(context) { }
         public ViewSwitcher(Context context, IAttributeSet attrs) : base(context, attrs) { }
-        public View NextView => GetChildAt(DisplayedChild == 0 ? 1 : 0);
-    }
-
-    public class ViewFlipper : ViewAnimator
-    {
-        public ViewFlipper(Context context) : base(context) { }
-        public ViewFlipper(Context context, IAttributeSet attrs) : base(context, attrs) { }
     }
 
     public class TimePicker : FrameLayout
@@ -551,27 +434,18 @@ namespace Android.Widget
         public TimePicker(Context context) : base(context) { }
         public TimePicker(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public interface IOnTimeChangedListener : IJavaObject { void OnTimeChanged(TimePicker view, int hourOfDay, int minute); }
-        public class TimeChangedEventArgs : EventArgs
-        {
-            public TimeChangedEventArgs(int h, int m) { HourOfDay = h; Minute = m; }
-            public int HourOfDay { get; } public int Minute { get; }
-        }
         IOnTimeChangedListener _l;
-        public event EventHandler<TimeChangedEventArgs> TimeChanged;
         public void SetOnTimeChangedListener(IOnTimeChangedListener l) => _l = l;
         public bool Is24HourView { get; private set; }
         public void SetIs24HourView(Java.Lang.Boolean is24) => Is24HourView = is24?.Value == true;
         public Java.Lang.Integer CurrentHour { get => new Java.Lang.Integer(_hour); set => Set(value.Value, _minute); }
         public Java.Lang.Integer CurrentMinute { get => new Java.Lang.Integer(_minute); set => Set(_hour, value.Value); }
-        public int Hour { get => _hour; set => Set(value, _minute); }
-        public int Minute { get => _minute; set => Set(_hour, value); }
         /// <summary>Sets the time and tells the listeners, as the spinners do.</summary>
         public void Set(int hour, int minute)
         {
             if (hour == _hour && minute == _minute) return;
             _hour = hour; _minute = minute;
             _l?.OnTimeChanged(this, hour, minute);
-            TimeChanged?.Invoke(this, new TimeChangedEventArgs(hour, minute));
         }
         public override string Describe() => _hour.ToString("00") + ":" + _minute.ToString("00");
     }
@@ -582,19 +456,12 @@ namespace Android.Widget
         public DatePicker(Context context) : base(context) { }
         public DatePicker(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public interface IOnDateChangedListener : IJavaObject { void OnDateChanged(DatePicker view, int year, int monthOfYear, int dayOfMonth); }
-        public class DateChangedEventArgs : EventArgs
-        {
-            public DateChangedEventArgs(int y, int m, int d) { Year = y; MonthOfYear = m; DayOfMonth = d; }
-            public int Year { get; } public int MonthOfYear { get; } public int DayOfMonth { get; }
-        }
         IOnDateChangedListener _l;
-        public event EventHandler<DateChangedEventArgs> DateChanged;
         public int Year => _date.Year;
         /// <summary>Zero-based, as on Android.</summary>
         public int Month => _date.Month - 1;
         public int DayOfMonth => _date.Day;
         public bool CalendarViewShown { get; set; } = true;
-        public bool SpinnersShown { get; set; } = true;
         public long MinDate { get; set; } = long.MinValue;
         public long MaxDate { get; set; } = long.MaxValue;
         public void Init(int year, int monthOfYear, int dayOfMonth, IOnDateChangedListener l) { _date = new DateTime(year, monthOfYear + 1, dayOfMonth); _l = l; }
@@ -607,7 +474,6 @@ namespace Android.Widget
             if (d == _date) return;
             _date = d;
             _l?.OnDateChanged(this, d.Year, d.Month - 1, d.Day);
-            DateChanged?.Invoke(this, new DateChangedEventArgs(d.Year, d.Month - 1, d.Day));
         }
         public override string Describe() => _date.ToString("yyyy-MM-dd");
     }
@@ -620,19 +486,15 @@ namespace Android.Widget
         Java.Lang.Object GetItem(int position);
         long GetItemId(int position);
         View GetView(int position, View convertView, ViewGroup parent);
-        int GetItemViewType(int position);
         int ViewTypeCount { get; }
-        bool HasStableIds { get; }
-        bool IsEmpty { get; }
         void RegisterDataSetObserver(DataSetObserver observer);
         void UnregisterDataSetObserver(DataSetObserver observer);
     }
     public interface IListAdapter : IAdapter
     {
-        bool AreAllItemsEnabled();
         bool IsEnabled(int position);
     }
-    public interface ISpinnerAdapter : IAdapter { View GetDropDownView(int position, View convertView, ViewGroup parent); }
+    public interface ISpinnerAdapter : IAdapter { }
 
     public abstract class BaseAdapter : Java.Lang.Object, IListAdapter, ISpinnerAdapter
     {
@@ -643,11 +505,7 @@ namespace Android.Widget
         public abstract Java.Lang.Object GetItem(int position);
         public abstract long GetItemId(int position);
         public abstract View GetView(int position, View convertView, ViewGroup parent);
-        public virtual View GetDropDownView(int position, View convertView, ViewGroup parent) => GetView(position, convertView, parent);
-        public virtual int GetItemViewType(int position) => 0;
         public virtual int ViewTypeCount => 1;
-        public virtual bool HasStableIds => false;
-        public virtual bool IsEmpty => Count == 0;
         public virtual bool AreAllItemsEnabled() => true;
         public virtual bool IsEnabled(int position) => true;
         public void RegisterDataSetObserver(DataSetObserver observer) { lock (_observers) _observers.Add(observer); }
@@ -705,14 +563,10 @@ namespace Android.Widget
         static Java.Lang.UnsupportedOperationException Fixed() => new Java.Lang.UnsupportedOperationException();
         void Edit(Action<IList<T>> a) { if (_objects.IsFixedSize) throw Fixed(); a(Items); Changed(); }
         public new T GetItem(int position) => (T)_objects[position];
-        public int GetPosition(T item) => Items.IndexOf(item);
         public void Add(T item) => Edit(l => l.Add(item));
         public void AddAll(ICollection<T> items) => Edit(l => { foreach (var i in items) l.Add(i); });
-        public void AddAll(params T[] items) => Edit(l => { foreach (var i in items) l.Add(i); });
-        public void Insert(T item, int index) => Edit(l => l.Insert(index, item));
         public void Remove(T item) => Edit(l => l.Remove(item));
         public void Clear() => Edit(l => l.Clear());
-        public void Sort(IComparer<T> comparer) { var l = Items.ToList(); l.Sort(comparer); for (int i = 0; i < l.Count; i++) Items[i] = l[i]; Changed(); }
     }
 
     public abstract class AdapterView : ViewGroup
@@ -729,27 +583,7 @@ namespace Android.Widget
             public int Position { get; }
             public long Id { get; }
         }
-        public class ItemLongClickEventArgs : EventArgs
-        {
-            public ItemLongClickEventArgs(bool handled, AdapterView parent, View view, int position, long id) { Handled = handled; Parent = parent; View = view; Position = position; Id = id; }
-            public bool Handled { get; set; }
-            public AdapterView Parent { get; }
-            public View View { get; }
-            public int Position { get; }
-            public long Id { get; }
-        }
-        public class ItemSelectedEventArgs : EventArgs
-        {
-            public ItemSelectedEventArgs(AdapterView parent, View view, int position, long id) { Parent = parent; View = view; Position = position; Id = id; }
-            public AdapterView Parent { get; }
-            public View View { get; }
-            public int Position { get; }
-            public long Id { get; }
-        }
         public event EventHandler<ItemClickEventArgs> ItemClick;
-        public event EventHandler<ItemLongClickEventArgs> ItemLongClick;
-        public event EventHandler<ItemSelectedEventArgs> ItemSelected;
-        public bool HasItemClick => ItemClick != null;
 
         /// <summary>A tap on a row: raises ItemClick as Android's performItemClick does.</summary>
         public virtual bool PerformItemClick(View view, int position, long id)
@@ -759,15 +593,6 @@ namespace Android.Widget
             h(this, new ItemClickEventArgs(this, view, position, id));
             return true;
         }
-        public bool PerformItemLongClick(View view, int position, long id)
-        {
-            var h = ItemLongClick;
-            if (h == null) return false;
-            var e = new ItemLongClickEventArgs(true, this, view, position, id);
-            h(this, e);
-            return e.Handled;
-        }
-        protected void RaiseItemSelected(View view, int position, long id) => ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, view, position, id));
     }
 
     public abstract class AdapterView<T> : AdapterView where T : class, IAdapter
@@ -789,19 +614,8 @@ namespace Android.Widget
             public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs) { }
         }
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
-        public ChoiceMode ChoiceMode { get; set; }
-        public bool FastScrollEnabled { get; set; }
-        public bool SmoothScrollbarEnabled { get; set; } = true;
-        public bool ScrollingCacheEnabled { get; set; }
-        public bool StackFromBottom { get; set; }
-        public Drawable Selector { get; set; }
-        public void SetSelector(int resId) { }
-        public void SetItemChecked(int position, bool value) { }
         public int FirstVisiblePosition { get; protected set; }
-        public int LastVisiblePosition => Math.Max(0, ChildCount - 1);
-        public void SmoothScrollToPosition(int position) => FirstVisiblePosition = Math.Max(0, position);
         public void SmoothScrollByOffset(int offset) => FirstVisiblePosition = Math.Max(0, FirstVisiblePosition + offset);
-        public void SmoothScrollBy(int distance, int duration) { }
     }
 
     /// <summary>A list: its rows are the adapter's views, rebuilt on the UI thread when the adapter changes.</summary>
@@ -861,19 +675,10 @@ namespace Android.Widget
             _rows = rows;
         }
         public override IReadOnlyList<View> Children { get { if (_dirty && Host.IsUiThread) Refresh(); return _headers.Concat(_rows).Concat(_footers).ToList(); } }
-        public IReadOnlyList<View> Rows => Children;
-        public int HeaderViewsCount => _headers.Count;
-        public int FooterViewsCount => _footers.Count;
-        public void AddHeaderView(View v) => AddHeaderView(v, null, true);
         public void AddHeaderView(View v, Java.Lang.Object data, bool isSelectable) { _headers.Add(v); v.Parent = this; }
         public void AddFooterView(View v) => AddFooterView(v, null, true);
         public void AddFooterView(View v, Java.Lang.Object data, bool isSelectable) { _footers.Add(v); v.Parent = this; }
-        public bool RemoveHeaderView(View v) => _headers.Remove(v);
-        public bool RemoveFooterView(View v) => _footers.Remove(v);
         public int Count => _headers.Count + (_adapter?.Count ?? 0) + _footers.Count;
-        public Drawable Divider { get; set; }
-        public int DividerHeight { get; set; }
-        public bool ItemsCanFocus { get; set; }
         public int SelectedItemPosition { get; private set; } = InvalidPosition;
         public void SetSelection(int position) { SelectedItemPosition = position; FirstVisiblePosition = Math.Max(0, position); }
         public void SetSelectionFromTop(int position, int y) => SetSelection(position);
@@ -901,23 +706,6 @@ namespace Android.Widget
         public override void RemoveAllViews() => throw new Java.Lang.RuntimeException("removeAllViews() is not supported in AdapterView");
         public override string Describe() => Count + " rows";
     }
-
-    public class GridView : ListView
-    {
-        public GridView(Context context) : base(context) { }
-        public GridView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-        public int NumColumns { get; set; } = 1;
-    }
-
-    public class Toast : Java.Lang.Object
-    {
-        public const int LengthShort = 0, LengthLong = 1;
-        readonly string _text;
-        Toast(string t) { _text = t; }
-        public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text);
-        public void Show() => Host.Say("toast: " + _text);
-    }
-    public enum ToastLength { Short = 0, Long = 1 }
 }
 
 namespace Android.Database
@@ -927,5 +715,4 @@ namespace Android.Database
         public virtual void OnChanged() { }
         public virtual void OnInvalidated() { }
     }
-    public interface ICursor : Android.Runtime.IJavaObject { }
 }

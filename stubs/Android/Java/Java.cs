@@ -16,7 +16,6 @@ namespace Java.Lang
         public IntPtr Handle { get; protected set; }
         public virtual void Dispose() { Dispose(true); }
         protected virtual void Dispose(bool disposing) { }
-        public virtual string ToString(string format) => ToString();
 
         public static implicit operator Object(string v) => v == null ? null : new String(v);
         public static implicit operator Object(int v) => new Integer(v);
@@ -52,13 +51,12 @@ namespace Java.Lang
 
     public sealed class String : Boxed<string> { public String(string v) : base(v) { } public override string ToString() => Value; }
     public class Integer : Boxed<int> { public Integer(int v) : base(v) { } public int IntValue() => Value; }
-    public class Long : Boxed<long> { public Long(long v) : base(v) { } public long LongValue() => Value; }
-    public class Float : Boxed<float> { public Float(float v) : base(v) { } public float FloatValue() => Value; }
-    public class Double : Boxed<double> { public Double(double v) : base(v) { } public double DoubleValue() => Value; }
+    public class Long : Boxed<long> { public Long(long v) : base(v) { } }
+    public class Float : Boxed<float> { public Float(float v) : base(v) { } }
+    public class Double : Boxed<double> { public Double(double v) : base(v) { } }
     public class Boolean : Boxed<bool>
     {
         public Boolean(bool v) : base(v) { }
-        public bool BooleanValue() => Value;
         public override string ToString() => Value ? "true" : "false";
         public static implicit operator bool(Boolean b) => b.Value;
     }
@@ -76,14 +74,6 @@ namespace Java.Lang
     public class IllegalStateException : RuntimeException { public IllegalStateException(string m) : base(m) { } }
     public class UnsupportedOperationException : RuntimeException { public UnsupportedOperationException() { } }
     public class IllegalArgumentException : RuntimeException { public IllegalArgumentException(string m) : base(m) { } }
-
-    public interface IRunnable { void Run(); }
-    public class Runnable : Object, IRunnable
-    {
-        readonly Action _a;
-        public Runnable(Action a) { _a = a; }
-        public void Run() => _a();
-    }
 }
 
 namespace Java.IO
@@ -96,7 +86,6 @@ namespace Java.IO
         public File(File parent, string child) : this(parent?.Path, child) { }
         public string Path { get; }
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
-        public string Name => System.IO.Path.GetFileName(Path);
         public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
         public bool Mkdirs()
         {
@@ -104,14 +93,6 @@ namespace Java.IO
             Directory.CreateDirectory(Path);
             return true;
         }
-        public bool IsDirectory => Directory.Exists(Path);
-        public bool Delete()
-        {
-            if (System.IO.File.Exists(Path)) { System.IO.File.Delete(Path); return true; }
-            if (Directory.Exists(Path)) { Directory.Delete(Path); return true; }
-            return false;
-        }
-        public long Length() => System.IO.File.Exists(Path) ? new FileInfo(Path).Length : 0;
         public override string ToString() => Path;
     }
     public class IOException : Java.Lang.Exception { public IOException(string m) : base(m) { } }
@@ -119,7 +100,7 @@ namespace Java.IO
 
 namespace Java.Util
 {
-    public enum TimeZoneStyle { Short = 0, Long = 1 }
+    public enum TimeZoneStyle { Long = 1 }
 
     /// <summary>java.util.TimeZone over the system's time zones.</summary>
     public class TimeZone : Java.Lang.Object
@@ -127,7 +108,6 @@ namespace Java.Util
         readonly TimeZoneInfo _tz;
         TimeZone(TimeZoneInfo tz) { _tz = tz; }
         public static TimeZone Default => new TimeZone(TimeZoneInfo.Local);
-        public string ID => _tz.Id;
         public int RawOffset => (int)_tz.BaseUtcOffset.TotalMilliseconds;
         public int DSTSavings => _tz.SupportsDaylightSavingTime ? 3600000 : 0;
         public static string[] GetAvailableIDs() => TimeZoneInfo.GetSystemTimeZones().Select(z => z.Id).ToArray();
@@ -141,7 +121,6 @@ namespace Java.Util
             string name = daylight ? _tz.DaylightName : _tz.StandardName;
             return style == TimeZoneStyle.Long || string.IsNullOrEmpty(name) ? (string.IsNullOrEmpty(name) ? _tz.Id : name) : name;
         }
-        public string DisplayName => GetDisplayName(false, TimeZoneStyle.Long);
         public override string ToString() => _tz.Id;
     }
 
@@ -149,8 +128,6 @@ namespace Java.Util
     {
         public static Calendar Instance => new Calendar();
         public TimeZone TimeZone { get; set; } = TimeZone.Default;
-        public Date Time => new Date();
-        public long TimeInMillis => new Date().Time;
     }
 
     /// <summary>java.util.Date: milliseconds since 1970 UTC.</summary>
@@ -177,7 +154,6 @@ namespace Java.Util
         public static Locale Default => new Locale(System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName,
             System.Globalization.CultureInfo.CurrentCulture.Name.Contains("-") ? System.Globalization.CultureInfo.CurrentCulture.Name.Split('-')[1] : "");
         public static Locale English => new Locale("en");
-        public static Locale Us => new Locale("en", "US");
         public override string ToString() => string.IsNullOrEmpty(Country) ? Language : Language + "_" + Country;
     }
 }
@@ -246,7 +222,6 @@ namespace Java.Text
         readonly string _pattern;
         public SimpleDateFormat(string pattern) { _pattern = pattern; }
         public string Format(Java.Util.Date date) => date.ToLocal().ToString(ToNet(_pattern));
-        public string Format(Java.Lang.Object date) => Format((Java.Util.Date)date);
         static string ToNet(string p) => p.Replace("a", "tt").Replace("E", "ddd").Replace("u", "d");
     }
 }

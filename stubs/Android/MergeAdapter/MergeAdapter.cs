@@ -32,7 +32,6 @@ namespace Xamarin.Android.MergeAdapter
         }
         public void AddView(View view) => AddView(view, false);
         public void AddView(View view, bool enabled) { _pieces.Add(new Piece { View = view }); NotifyDataSetChanged(); }
-        public void AddViews(IList<View> views) { foreach (var v in views) _pieces.Add(new Piece { View = v }); NotifyDataSetChanged(); }
 
         public void SetActive(IListAdapter adapter, bool isActive) { foreach (var p in _pieces.Where(p => p.Adapter == adapter)) p.Active = isActive; NotifyDataSetChanged(); }
         public void SetActive(View view, bool isActive) { foreach (var p in _pieces.Where(p => p.View == view)) p.Active = isActive; NotifyDataSetChanged(); }

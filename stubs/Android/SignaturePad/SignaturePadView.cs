@@ -41,10 +41,6 @@ namespace SignaturePad
         public float StrokeWidth { get; set; } = 2f;
         public bool IsBlank => _strokes.Count == 0;
 
-        /// <summary>All points, strokes separated by PointF.Empty, as the component gives them.</summary>
-        public PointF[] Points => _strokes.SelectMany((s, i) => i == 0 ? s : new[] { PointF.Empty }.Concat(s)).ToArray();
-        public IReadOnlyList<PointF[]> Strokes => _strokes.ToList();
-
         /// <summary>A stroke drawn on the pad (the host's finger).</summary>
         public void AddStroke(IEnumerable<PointF> points)
         {
@@ -59,12 +55,6 @@ namespace SignaturePad
             _strokes.Clear();
             ClearLabel.Visibility = ViewStates.Invisible;
         }
-
-        public Android.Graphics.Bitmap GetImage(bool shouldCrop = true) => GetImage(StrokeColor, BackgroundColor, shouldCrop);
-        public Android.Graphics.Bitmap GetImage(AColor strokeColor, AColor fillColor, bool shouldCrop = true) =>
-            GetImage(strokeColor, fillColor, new SizeF(Math.Max(1, Width), Math.Max(1, Height)), shouldCrop);
-        public Android.Graphics.Bitmap GetImage(AColor strokeColor, AColor fillColor, SizeF size, bool shouldCrop = true) =>
-            GetImage(strokeColor, fillColor, size, shouldCrop, true);
 
         /// <summary>The strokes scaled into an image of the given size (cropped to them when asked).</summary>
         public Android.Graphics.Bitmap GetImage(AColor strokeColor, AColor fillColor, SizeF size, bool shouldCrop, bool keepAspectRatio)

@@ -5,7 +5,7 @@ using Android.Runtime;
 
 namespace ZXing
 {
-    public enum BarcodeFormat { QR_CODE = 256, CODE_128 = 16, CODE_39 = 4, EAN_13 = 128, EAN_8 = 64, UPC_A = 16384, DATA_MATRIX = 32, All_1D = 61918 }
+    public enum BarcodeFormat { CODE_128 = 16 }
 
     public class Result
     {
@@ -21,24 +21,17 @@ namespace ZXing.Mobile
 {
     public class MobileBarcodeScanningOptions
     {
-        public bool? TryHarder { get; set; }
-        public bool? AutoRotate { get; set; }
-        public System.Collections.Generic.List<BarcodeFormat> PossibleFormats { get; set; } = new System.Collections.Generic.List<BarcodeFormat>();
         public static MobileBarcodeScanningOptions Default => new MobileBarcodeScanningOptions();
     }
 
     public class MobileBarcodeScanner
     {
         static Android.App.Application _app;
-        HostRequest _pending;
         public static void Initialize(Android.App.Application app) { _app = app; }
 
         public bool UseCustomOverlay { get; set; }
         public string TopText { get; set; }
         public string BottomText { get; set; }
-        public string CancelButtonText { get; set; } = "Cancel";
-        public string FlashButtonText { get; set; } = "Flash";
-        public bool IsTorchOn { get; private set; }
 
         public Task<Result> Scan() => Scan(MobileBarcodeScanningOptions.Default);
 
@@ -46,16 +39,10 @@ namespace ZXing.Mobile
         public async Task<Result> Scan(MobileBarcodeScanningOptions options)
         {
             var answer = new TaskCompletionSourceString();
-            _pending = Host.Ask(new HostRequest { What = "scan barcode" + (string.IsNullOrEmpty(TopText) ? "" : ": " + TopText.Replace('\n', ' ')), Answer = answer });
+            Host.Ask(new HostRequest { What = "scan barcode" + (string.IsNullOrEmpty(TopText) ? "" : ": " + TopText.Replace('\n', ' ')), Answer = answer });
             var text = await answer.Task.ConfigureAwait(false);
-            _pending = null;
             return text == null ? null : new Result(text, BarcodeFormat.CODE_128);
         }
-
-        public void Cancel() { var p = _pending; if (p != null) Host.Answer(p, Android.App.Result.Canceled, null); }
-        public void Torch(bool on) => IsTorchOn = on;
-        public void ToggleTorch() => IsTorchOn = !IsTorchOn;
-        public void AutoFocus() { }
     }
 
     /// <summary>ZXing's resource ids, which the app's Resource.UpdateIdValues sets.</summary>
