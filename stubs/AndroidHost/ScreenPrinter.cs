@@ -1,3 +1,5 @@
+// Part of the host (see Program.cs), which stands in for Android's screen: prints the current activity, its dialogs
+// and each visible view as text (id name, type, text or state), and lists the views a tap can reach.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,3 +1,5 @@
+// Stand-in for the in-cab units (see Program.cs): the bar code scanner on its serial port served over TCP, written
+// from the app's BarCodeService, which reads it through RemoteCOMPortSerialIOFactory.
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -1,3 +1,5 @@
+// Stand-in for the in-cab units (see Program.cs): the M16 on UDP, written from the app's M16Communicator and its
+// IDP classes (IDPGeneralPacket, IDPPacketParser, IDPMessageTypes), which build and read the frames here too.
 using System;
 using System.Collections.Generic;
 using System.Net;

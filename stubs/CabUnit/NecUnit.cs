@@ -1,3 +1,5 @@
+// Stand-in for the in-cab units (see Program.cs): the NEC unit and its phone on a serial link served over TCP,
+// written from the app's NECComs and NEC message classes, which frame and read the messages here too.
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -1,3 +1,5 @@
+// Stand-in for the in-cab units (see Program.cs): the printer on its serial port served over TCP, written from the
+// app's PrinterService, which writes to it through RemoteCOMPortSerialIOFactory.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,3 +1,5 @@
+// Stand-in for the in-cab units (see Program.cs): the unit end of a serial port served over TCP (settings port and
+// data port), written from the app's RemoteCOMPortSerialIOFactory; the scanner, printer and NEC unit sit behind one.
 using System;
 using System.Collections.Generic;
 using System.Net;

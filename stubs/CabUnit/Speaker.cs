@@ -1,3 +1,5 @@
+// Stand-in for the in-cab units (see Program.cs): the cab speaker on TCP, written from the app's Speaker4000, which
+// sends it the sounds to play.
 using System;
 using System.IO;
 using System.Net;

@@ -1,3 +1,5 @@
+// Stand-in for the in-cab units (see Program.cs): the units' values, read from data/unit.xml (ids, versions, SIM,
+// GPRS, volume, engine readings, driver points rules), which M16Unit and NecUnit answer from.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
