@@ -73,7 +73,6 @@ namespace Android.App
             FragmentManager = new FragmentManager(this, null);
             Window = new Window(this);
         }
-        public Activity(IntPtr handle, JniHandleOwnership transfer) : this() { }
 
         public Intent Intent { get; set; }
         public Application Application => Host.Application;
@@ -330,9 +329,6 @@ namespace Android.App
         public class LayoutParams : ViewGroup.MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height) { }
-            public LayoutParams(int width, int height, GravityFlags gravity) : base(width, height) { Gravity = gravity; }
-            public LayoutParams(GravityFlags gravity) : base(WrapContent, MatchParent) { Gravity = gravity; }
-            public GravityFlags Gravity { get; set; }
         }
     }
 
@@ -346,7 +342,6 @@ namespace Android.App
         internal FragmentManager _childManager;
 
         public Fragment() { }
-        public Fragment(IntPtr handle, JniHandleOwnership transfer) { }
 
         public Activity Activity { get; internal set; }
         public View View { get; internal set; }
@@ -764,7 +759,6 @@ namespace Android.App
             View _view;
             EventHandler<DialogClickEventArgs> _onPos, _onNeg;
             public Builder(Context context) { _ctx = context; }
-            public Builder(Context context, int theme) : this(context) { }
             public Builder SetTitle(string title) { _title = title; return this; }
             public Builder SetView(View view) { _view = view; return this; }
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { _pos = text; _onPos = handler; return this; }
@@ -798,7 +792,6 @@ namespace Android.App
     {
         bool _viewDestroyed, _dismissed, _shownByMe;
         public DialogFragment() { }
-        public DialogFragment(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
         public Dialog Dialog { get; private set; }
         public bool Cancelable { get; set; } = true;
         public bool ShowsDialog { get; set; } = true;

@@ -80,8 +80,6 @@ namespace Android.Content
     {
         Context _base;
         public ContextWrapper() { }
-        public ContextWrapper(Context b) { _base = b; }
-        public ContextWrapper(IntPtr handle, JniHandleOwnership transfer) { }
         protected void AttachBaseContext(Context b) { _base = b; }
         public override Context BaseContext => _base ?? this;
     }
@@ -90,7 +88,6 @@ namespace Android.Content
     {
         public ComponentName(string pkg, string cls) { PackageName = pkg; ClassName = cls; }
         public ComponentName(Context ctx, Type type) : this(ctx?.PackageName, type.FullName) { Type = type; }
-        public ComponentName(Context ctx, string cls) : this(ctx?.PackageName, cls) { }
         public string PackageName { get; }
         public string ClassName { get; }
         internal Type Type { get; }
@@ -149,14 +146,6 @@ namespace Android.Content
         public override string ToString() =>
             "Intent { " + string.Join(" ", new[] { Action == null ? null : "act=" + Action, Data == null ? null : "dat=" + Data, Type == null ? null : "typ=" + Type,
                 Package == null ? null : "pkg=" + Package, Component == null ? null : "cmp=" + Component.ClassName, Extras == null ? null : "(has extras)" }.Where(s => s != null)) + " }";
-    }
-
-    public class IntentFilter : Java.Lang.Object
-    {
-        readonly List<string> _actions = new List<string>();
-        public IntentFilter() { }
-        public IntentFilter(string action) { _actions.Add(action); }
-        public bool Matches(string action) => _actions.Contains(action);
     }
 
     public abstract class BroadcastReceiver : Java.Lang.Object

@@ -10,15 +10,11 @@ using SD = System.Drawing;
 namespace Android.Graphics
 {
     public enum TypefaceStyle { Normal = 0, Bold = 1 }
-    [Flags] public enum PaintFlags { AntiAlias = 1 }
 
     public struct Color : IEquatable<Color>
     {
         readonly int _argb;
         public Color(int argb) { _argb = argb; }
-        public Color(int r, int g, int b) : this(255, r, g, b, true) { }
-        public Color(int r, int g, int b, int a) : this(a, r, g, b, true) { }
-        Color(int a, int r, int g, int b, bool _) { _argb = ((a & 255) << 24) | ((r & 255) << 16) | ((g & 255) << 8) | (b & 255); }
         public int ToArgb() => _argb;
         public static implicit operator int(Color c) => c._argb;
         public bool Equals(Color o) => _argb == o._argb;
@@ -157,7 +153,6 @@ namespace Android.Graphics
     public class Paint : Java.Lang.Object
     {
         public Paint() { }
-        public Paint(PaintFlags flags) { AntiAlias = (flags & PaintFlags.AntiAlias) != 0; }
         public sealed class Style : Java.Lang.Object
         {
             Style() { }
@@ -176,7 +171,6 @@ namespace Android.Graphics
         readonly Bitmap _bmp;
         readonly int _w, _h;
         public Canvas(Bitmap bitmap) { _bmp = bitmap; _w = bitmap.Width; _h = bitmap.Height; }
-        public Canvas(int width, int height) { _w = width; _h = height; }
         public int Width => _w;
         public int Height => _h;
         public int DrawCalls { get; private set; }
@@ -244,7 +238,6 @@ namespace Android.Graphics.Drawables
 
     public class ColorDrawable : Drawable
     {
-        public ColorDrawable() { }
         public ColorDrawable(Color color) { Color = color; Name = color.ToString(); }
         public Color Color { get; set; }
     }
@@ -252,7 +245,6 @@ namespace Android.Graphics.Drawables
     public class BitmapDrawable : Drawable
     {
         public BitmapDrawable(Bitmap bitmap) { Bitmap = bitmap; Name = "bitmap"; }
-        public BitmapDrawable(Android.Content.Res.Resources res, Bitmap bitmap) : this(bitmap) { }
         public Bitmap Bitmap { get; }
         public override int IntrinsicWidth => Bitmap?.Width ?? -1;
         public override int IntrinsicHeight => Bitmap?.Height ?? -1;
@@ -260,9 +252,7 @@ namespace Android.Graphics.Drawables
 
     public class GradientDrawable : Drawable
     {
-        public enum Orientation { }
         public GradientDrawable() { Name = "gradient"; }
-        public GradientDrawable(Orientation o, int[] colors) : this() { }
         public Color Color { get; private set; }
         public int StrokeWidth { get; private set; }
         public Color StrokeColor { get; private set; }

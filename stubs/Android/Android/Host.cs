@@ -111,7 +111,6 @@ namespace Android.Runtime
         public static Activity CurrentActivity { get { lock (_activities) return _activities.LastOrDefault(a => !a.IsFinishing); } }
         internal static readonly Dictionary<Type, Service> _services = new Dictionary<Type, Service>();
         public static IReadOnlyList<Service> Services { get { lock (_services) return _services.Values.ToList(); } }
-        internal static readonly List<Tuple<BroadcastReceiver, IntentFilter>> _registered = new List<Tuple<BroadcastReceiver, IntentFilter>>();
         internal static readonly SortedDictionary<int, Notification> _notifications = new SortedDictionary<int, Notification>();
         public static IDictionary<int, Notification> Notifications { get { lock (_notifications) return new SortedDictionary<int, Notification>(_notifications); } }
         internal static readonly List<AlarmManager.Alarm> _alarms = new List<AlarmManager.Alarm>();
@@ -165,14 +164,10 @@ namespace Android.Runtime
             Application.OnCreate();
         }
 
-        /// <summary>Delivers a broadcast to registered receivers and to the app's [BroadcastReceiver] classes whose [IntentFilter] names the action.</summary>
+        /// <summary>Delivers a broadcast to the app's [BroadcastReceiver] classes whose [IntentFilter] names the action.</summary>
         public static void SendBroadcast(Intent intent)
         {
             var ctx = (Context)Application;
-            List<Tuple<BroadcastReceiver, IntentFilter>> registered;
-            lock (_registered) registered = _registered.ToList();
-            foreach (var r in registered.Where(r => r.Item2.Matches(intent.Action)))
-                Post(() => r.Item1.OnReceive(ctx, intent));
             foreach (var t in TypesWith<BroadcastReceiverAttribute>())
             {
                 bool explicitTarget = intent.ComponentType == t;

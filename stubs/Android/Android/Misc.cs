@@ -49,7 +49,6 @@ namespace Android.Text
     {
         readonly List<Tuple<object, int, int>> _spans = new List<Tuple<object, int, int>>();
         public SpannableString(string text) : base(text) { }
-        public SpannableString(Java.Lang.ICharSequence text) : base(text?.ToString()) { }
         public void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags) => _spans.Add(Tuple.Create((object)what, start, end));
     }
 
@@ -227,7 +226,6 @@ namespace Android.Locations
     public class Address : Java.Lang.Object
     {
         readonly SortedDictionary<int, string> _lines = new SortedDictionary<int, string>();
-        public Address(Java.Util.Locale locale) { }
         public string GetAddressLine(int index) => _lines.TryGetValue(index, out var l) ? l : null;
         public int MaxAddressLineIndex => _lines.Count == 0 ? -1 : _lines.Keys.Max();
     }
@@ -236,7 +234,6 @@ namespace Android.Locations
     public class Geocoder : Java.Lang.Object
     {
         public static Func<double, double, int, IList<Address>> Service;
-        public Geocoder(Context context) { }
         public Geocoder(Context context, Java.Util.Locale locale) { }
         public IList<Address> GetFromLocation(double latitude, double longitude, int maxResults) =>
             (Service ?? throw new Java.IO.IOException("Service not Available"))(latitude, longitude, maxResults);
@@ -325,7 +322,6 @@ namespace Android.Support.Percent
     /// <summary>RelativeLayout whose children size by percent; the stand-in keeps the percentages.</summary>
     public class PercentRelativeLayout : Android.Widget.RelativeLayout
     {
-        public PercentRelativeLayout(Context context) : base(context) { }
         public PercentRelativeLayout(Context context, Android.Util.IAttributeSet attrs) : base(context, attrs) { }
         public override Android.Views.ViewGroup.LayoutParams GenerateLayoutParams(Android.Util.IAttributeSet attrs) => new LayoutParams(Context, attrs);
         protected override Android.Views.ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
@@ -347,7 +343,6 @@ namespace Android.Webkit
 {
     public class WebView : Android.Views.View
     {
-        public WebView(Context context) : base(context) { }
         public WebView(Context context, Android.Util.IAttributeSet attrs) : base(context, attrs) { }
     }
 }

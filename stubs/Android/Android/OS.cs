@@ -81,7 +81,6 @@ namespace Android.OS
     {
         public int What;
         public Handler Target { get; internal set; }
-        internal Action Callback;
     }
 
     /// <summary>A thread with a message queue; the main one is the app's only UI thread.</summary>
@@ -187,12 +186,9 @@ namespace Android.OS
     public class Handler : Java.Lang.Object
     {
         readonly Looper _looper;
-        readonly Action<Message> _callback;
         public Handler() { _looper = Looper.MyLooper() ?? Looper.MainLooper; }
-        public Handler(Looper looper) { _looper = looper; }
-        public Handler(Action<Message> handler) : this() { _callback = handler; }
-        public virtual void HandleMessage(Message msg) { _callback?.Invoke(msg); }
-        public virtual void DispatchMessage(Message msg) { if (msg.Callback != null) msg.Callback(); else HandleMessage(msg); }
+        public virtual void HandleMessage(Message msg) { }
+        public virtual void DispatchMessage(Message msg) => HandleMessage(msg);
         public bool SendMessage(Message msg) { msg.Target = this; _looper.Post(() => DispatchMessage(msg)); return true; }
         public bool SendEmptyMessage(int what) => SendMessage(new Message { What = what });
     }

@@ -27,7 +27,6 @@ namespace Android.Views
     [Flags] public enum SystemUiFlags { LowProfile = 1 }
     [Flags] public enum StatusBarVisibility { }
     [Flags] public enum MotionEventActions { Down = 0, Up = 1, Move = 2 }
-    public enum KeyEventActions { }
     public enum Keycode { Home = 3, VolumeUp = 24, VolumeDown = 25 }
 
     public interface IViewParent : IJavaObject { IViewParent Parent { get; } }
@@ -46,9 +45,6 @@ namespace Android.Views
 
     public class KeyEvent : Java.Lang.Object
     {
-        public KeyEvent(KeyEventActions action, Keycode code) { Action = action; KeyCode = code; }
-        public KeyEventActions Action { get; }
-        public Keycode KeyCode { get; }
     }
 
     public static class MeasureSpec
@@ -257,7 +253,6 @@ namespace Android.Views
         {
             public const int MatchParent = -1, FillParent = -1, WrapContent = -2;
             public LayoutParams(int width, int height) { Width = width; Height = height; }
-            public LayoutParams(LayoutParams source) : this(source.Width, source.Height) { }
             public LayoutParams(Context c, IAttributeSet attrs)
             {
                 var x = attrs as XmlAttributeSet;
@@ -271,10 +266,6 @@ namespace Android.Views
         public class MarginLayoutParams : LayoutParams
         {
             public MarginLayoutParams(int width, int height) : base(width, height) { }
-            public MarginLayoutParams(LayoutParams source) : base(source)
-            {
-                if (source is MarginLayoutParams m) SetMargins(m.LeftMargin, m.TopMargin, m.RightMargin, m.BottomMargin);
-            }
             public MarginLayoutParams(Context c, IAttributeSet attrs) : base(c, attrs)
             {
                 var x = attrs as XmlAttributeSet;
@@ -299,7 +290,6 @@ namespace Android.Views
     public class ContextThemeWrapper : ContextWrapper
     {
         public ContextThemeWrapper() { }
-        public ContextThemeWrapper(Context b, int theme) : base(b) { ThemeResId = theme; }
         public int ThemeResId { get; private set; }
         public virtual void SetTheme(int resid) { ThemeResId = resid; }
     }
@@ -584,12 +574,10 @@ namespace Android.Views.Animations
 
     public class RotateAnimation : Animation
     {
-        public RotateAnimation(float fromDegrees, float toDegrees) { }
         public RotateAnimation(float fromDegrees, float toDegrees, Dimension pivotXType, float pivotXValue, Dimension pivotYType, float pivotYValue) { }
     }
     public class ScaleAnimation : Animation
     {
-        public ScaleAnimation(float fromX, float toX, float fromY, float toY) { }
         public ScaleAnimation(float fromX, float toX, float fromY, float toY, Dimension pivotXType, float pivotXValue, Dimension pivotYType, float pivotYValue) { }
     }
 

@@ -34,7 +34,6 @@ namespace Android.Widget
             var c = x.Get("textColor"); if (c != null) { try { CurrentTextColor = x.ResolveColor(c); } catch (Exception) { } }
             if (x.Get("inputType") != null) InputType = x.Get("inputType").Contains("number") ? InputTypes.ClassNumber : InputTypes.ClassText;
         }
-        public TextView(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
         protected TextView(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
 
         public enum BufferType { Spannable = 1 }
@@ -84,14 +83,12 @@ namespace Android.Widget
     {
         public EditText(Context context) : base(context) { Focusable = true; }
         public EditText(Context context, IAttributeSet attrs) : base(context, attrs) { Focusable = true; }
-        public EditText(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
     }
 
     public class Button : TextView
     {
         public Button(Context context) : base(context) { Clickable = true; }
         public Button(Context context, IAttributeSet attrs) : base(context, attrs) { Clickable = true; }
-        public Button(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
     }
 
     public abstract class CompoundButton : Button
@@ -136,7 +133,6 @@ namespace Android.Widget
 
     public class ToggleButton : CompoundButton
     {
-        public ToggleButton(Context context) : base(context) { }
         public ToggleButton(Context context, IAttributeSet attrs) : base(context, attrs)
         {
             if (attrs is XmlAttributeSet x) { TextOn = x.ResolveText(x.Get("textOn")); TextOff = x.ResolveText(x.Get("textOff")); }
@@ -188,7 +184,6 @@ namespace Android.Widget
         {
             if (attrs is XmlAttributeSet x) { if (int.TryParse(x.Get("max"), out var m)) _max = m; if (int.TryParse(x.Get("progress"), out var p)) _progress = p; Indeterminate = x.Get("indeterminate") == "true"; }
         }
-        public ProgressBar(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
         int _max = 100, _progress;
         public virtual int Max { get => _max; set => _max = value; }
         public virtual int Progress { get => _progress; set { _progress = Math.Max(0, Math.Min(value, _max)); OnProgress(false); } }
@@ -205,7 +200,6 @@ namespace Android.Widget
 
     public class SeekBar : AbsSeekBar
     {
-        public SeekBar(Context context) : base(context) { }
         public SeekBar(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public interface IOnSeekBarChangeListener : IJavaObject
         {
@@ -233,7 +227,6 @@ namespace Android.Widget
         {
             if (attrs is XmlAttributeSet x && x.Get("orientation") == "vertical") Orientation = Orientation.Vertical;
         }
-        public LinearLayout(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
         protected LinearLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
         public Orientation Orientation { get; set; }
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(Orientation == Orientation.Vertical ? LayoutParams.MatchParent : LayoutParams.WrapContent, LayoutParams.WrapContent);
@@ -243,7 +236,6 @@ namespace Android.Widget
         {
             public LayoutParams(int width, int height) : base(width, height) { }
             public LayoutParams(int width, int height, float weight) : base(width, height) { Weight = weight; }
-            public LayoutParams(ViewGroup.LayoutParams p) : base(p) { }
             public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs)
             {
                 var x = attrs as XmlAttributeSet;
@@ -256,13 +248,11 @@ namespace Android.Widget
 
     public class TableLayout : LinearLayout
     {
-        public TableLayout(Context context) : base(context) { Orientation = Orientation.Vertical; }
         public TableLayout(Context context, IAttributeSet attrs) : base(context, attrs) { Orientation = Orientation.Vertical; }
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.MatchParent, LayoutParams.WrapContent);
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
         public new class LayoutParams : LinearLayout.LayoutParams
         {
-            public LayoutParams() : base(MatchParent, WrapContent) { }
             public LayoutParams(int width, int height) : base(width, height) { }
             public LayoutParams(int width, int height, float weight) : base(width, height, weight) { }
             public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs) { }
@@ -278,9 +268,7 @@ namespace Android.Widget
         public new class LayoutParams : LinearLayout.LayoutParams
         {
             public LayoutParams() : base(MatchParent, WrapContent) { }
-            public LayoutParams(int column) : this() { Column = column; }
             public LayoutParams(int width, int height) : base(width, height) { }
-            public LayoutParams(int width, int height, float weight) : base(width, height, weight) { }
             public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs)
             {
                 var x = attrs as XmlAttributeSet;
@@ -296,7 +284,6 @@ namespace Android.Widget
     {
         int _checkedId = -1;
         bool _protect;
-        public RadioGroup(Context context) : base(context) { Orientation = Orientation.Vertical; }
         public RadioGroup(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public class CheckedChangeEventArgs : EventArgs
         {
@@ -342,7 +329,6 @@ namespace Android.Widget
     {
         public RelativeLayout(Context context) : base(context) { }
         public RelativeLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
-        public RelativeLayout(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
         protected RelativeLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
@@ -350,7 +336,6 @@ namespace Android.Widget
         {
             readonly int[] _rules = new int[22];
             public LayoutParams(int width, int height) : base(width, height) { }
-            public LayoutParams(ViewGroup.LayoutParams p) : base(p) { }
             public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs) { }
             public void AddRule(LayoutRules verb) => _rules[(int)verb] = -1;
             public void AddRule(LayoutRules verb, int anchor) => _rules[(int)verb] = anchor;
@@ -361,23 +346,18 @@ namespace Android.Widget
     {
         public FrameLayout(Context context) : base(context) { }
         public FrameLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
-        public FrameLayout(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
         protected FrameLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
         protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
         public new class LayoutParams : MarginLayoutParams
         {
             public LayoutParams(int width, int height) : base(width, height) { }
-            public LayoutParams(int width, int height, GravityFlags gravity) : base(width, height) { Gravity = gravity; }
-            public LayoutParams(ViewGroup.LayoutParams p) : base(p) { }
             public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs) { }
-            public GravityFlags Gravity { get; set; } = (GravityFlags)(-1);
         }
     }
 
     public class ScrollView : FrameLayout
     {
-        public ScrollView(Context context) : base(context) { }
         public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public int ScrollX { get; private set; }
         public int ScrollY { get; private set; }
@@ -388,7 +368,6 @@ namespace Android.Widget
 
     public class HorizontalScrollView : FrameLayout
     {
-        public HorizontalScrollView(Context context) : base(context) { }
         public HorizontalScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public int ScrollX { get; private set; }
         public bool HorizontalScrollBarEnabled { get; set; } = true;
@@ -401,7 +380,6 @@ namespace Android.Widget
     public class ViewAnimator : FrameLayout
     {
         int _displayed;
-        public ViewAnimator(Context context) : base(context) { }
         public ViewAnimator(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public Animation InAnimation { get; set; }
         public Animation OutAnimation { get; set; }
@@ -424,14 +402,12 @@ namespace Android.Widget
 
     public class ViewSwitcher : ViewAnimator
     {
-        public ViewSwitcher(Context context) : base(context) { }
         public ViewSwitcher(Context context, IAttributeSet attrs) : base(context, attrs) { }
     }
 
     public class TimePicker : FrameLayout
     {
         int _hour = DateTime.Now.Hour, _minute = DateTime.Now.Minute;
-        public TimePicker(Context context) : base(context) { }
         public TimePicker(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public interface IOnTimeChangedListener : IJavaObject { void OnTimeChanged(TimePicker view, int hourOfDay, int minute); }
         IOnTimeChangedListener _l;
@@ -453,7 +429,6 @@ namespace Android.Widget
     public class DatePicker : FrameLayout
     {
         DateTime _date = DateTime.Today;
-        public DatePicker(Context context) : base(context) { }
         public DatePicker(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public interface IOnDateChangedListener : IJavaObject { void OnDateChanged(DatePicker view, int year, int monthOfYear, int dayOfMonth); }
         IOnDateChangedListener _l;
@@ -529,7 +504,6 @@ namespace Android.Widget
         readonly Context _context;
         protected readonly int _resource, _textViewResourceId;
         internal readonly IList _objects;
-        public ArrayAdapter(Context context, int resource) : this(context, resource, 0, new List<object>()) { }
         internal ArrayAdapter(Context context, int resource, int textViewResourceId, IList objects) { _context = context; _resource = resource; _textViewResourceId = textViewResourceId; _objects = objects; }
         protected ArrayAdapter(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { _objects = new List<object>(); }
         public Context Context => _context;
@@ -609,8 +583,6 @@ namespace Android.Widget
         public new class LayoutParams : ViewGroup.LayoutParams
         {
             public LayoutParams(int w, int h) : base(w, h) { }
-            public LayoutParams(int w, int h, int viewType) : base(w, h) { }
-            public LayoutParams(ViewGroup.LayoutParams p) : base(p) { }
             public LayoutParams(Context c, IAttributeSet attrs) : base(c, attrs) { }
         }
         public override ViewGroup.LayoutParams GenerateLayoutParams(IAttributeSet attrs) => new LayoutParams(Context, attrs);
@@ -626,9 +598,7 @@ namespace Android.Widget
         List<View> _rows = new List<View>();
         bool _dirty;
         readonly Observer _observer;
-        public ListView(Context context) : base(context) { _observer = new Observer(this); }
         public ListView(Context context, IAttributeSet attrs) : base(context, attrs) { _observer = new Observer(this); }
-        public ListView(Context context, IAttributeSet attrs, int defStyle) : this(context, attrs) { }
 
         sealed class Observer : DataSetObserver
         {

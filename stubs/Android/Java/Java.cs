@@ -12,8 +12,6 @@ namespace Java.Lang
     public class Object : Android.Runtime.IJavaObject
     {
         public Object() { }
-        public Object(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) { Handle = handle; }
-        public IntPtr Handle { get; protected set; }
         public virtual void Dispose() { Dispose(true); }
         protected virtual void Dispose(bool disposing) { }
 
@@ -65,7 +63,6 @@ namespace Java.Lang
     {
         public Throwable() { }
         public Throwable(string message) : base(message) { }
-        public Throwable(string message, System.Exception inner) : base(message, inner) { }
     }
     public class Exception : Throwable { public Exception() { } public Exception(string m) : base(m) { } }
     public class RuntimeException : Exception { public RuntimeException() { } public RuntimeException(string m) : base(m) { } }
@@ -134,7 +131,6 @@ namespace Java.Util
     public class Date : Java.Lang.Object
     {
         static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        public Date() : this((long)(DateTime.UtcNow - Epoch).TotalMilliseconds) { }
         public Date(long millis) { Time = millis; }
         public Date(int year, int month, int day, int hrs, int min, int sec)
         {

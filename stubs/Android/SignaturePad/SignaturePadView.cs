@@ -15,10 +15,7 @@ namespace SignaturePad
     public class SignaturePadView : RelativeLayout
     {
         readonly List<PointF[]> _strokes = new List<PointF[]>();
-
-        public SignaturePadView(Context context) : base(context) { Init(); }
         public SignaturePadView(Context context, IAttributeSet attrs) : base(context, attrs) { Init(); }
-        public SignaturePadView(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs) { Init(); }
 
         void Init()
         {
