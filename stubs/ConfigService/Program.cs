@@ -20,19 +20,9 @@ namespace MelbeMex.Stubs.ConfigService
 		public static int Main(string[] args)
 		{
 			int port = 8081;
-			string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
-			for (int i = 0; i + 1 < args.Length; i += 2)
-			{
-				if (args[i] == "--port")
-					port = int.Parse(args[i + 1]);
-				else if (args[i] == "--data")
-					data = args[i + 1];
-			}
-			if (args.Length % 2 != 0)
-			{
-				Console.Error.WriteLine("ConfigService [--port 8081] [--data DIR]");
+			string data;
+			if (!SoapHost.Options(args, "ConfigService", ref port, out data))
 				return 2;
-			}
 			_file = Path.Combine(data, "profiles.xml");
 			var host = new SoapHost(Ns);
 			host.Add("GetProfileList", GetProfileList);

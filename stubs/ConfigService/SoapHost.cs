@@ -118,6 +118,24 @@ namespace MelbeMex.Stubs
 			}
 		}
 
+		/// <summary>A service's command line, [--port PORT] [--data DIR] (by default the program's data folder); false when it doesn't parse.</summary>
+		public static bool Options(string[] args, string program, ref int port, out string data)
+		{
+			string usage = string.Format("{0} [--port {1}] [--data DIR]", program, port);
+			data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+			for (int i = 0; i + 1 < args.Length; i += 2)
+			{
+				if (args[i] == "--port")
+					port = int.Parse(args[i + 1]);
+				else if (args[i] == "--data")
+					data = args[i + 1];
+			}
+			if (args.Length % 2 == 0)
+				return true;
+			Console.Error.WriteLine(usage);
+			return false;
+		}
+
 		/// <summary>The text of the request's child element with this name ("" when absent).</summary>
 		public static string Arg(XmlElement e, string name)
 		{

@@ -14,19 +14,9 @@ namespace MelbeMex.Stubs.FileService
 		public static int Main(string[] args)
 		{
 			int port = 8082;
-			string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
-			for (int i = 0; i + 1 < args.Length; i += 2)
-			{
-				if (args[i] == "--port")
-					port = int.Parse(args[i + 1]);
-				else if (args[i] == "--data")
-					data = args[i + 1];
-			}
-			if (args.Length % 2 != 0)
-			{
-				Console.Error.WriteLine("FileService [--port 8082] [--data DIR]");
+			string data;
+			if (!SoapHost.Options(args, "FileService", ref port, out data))
 				return 2;
-			}
 			string libraries = Path.Combine(data, "libraries");
 			var host = new SoapHost(Ns);
 			host.Add("DownloadDocumentLibraryFileForVehicle", (request, w) =>
