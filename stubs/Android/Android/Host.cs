@@ -75,7 +75,6 @@ namespace Android.Runtime
     public static class Host
     {
         // ---------- UI thread ----------
-        public static Looper UiLooper => Looper.MainLooper;
         public static bool IsUiThread => Looper.MainLooper.IsCurrentThread;
         public static void Post(Action a) => Looper.MainLooper.Post(a);
         public static void RunOnUi(Action a) { if (IsUiThread) Run(a); else Post(a); }
@@ -109,15 +108,12 @@ namespace Android.Runtime
         public static List<Assembly> AppAssemblies { get; } = new List<Assembly>();
         public static Application Application { get; internal set; }
         internal static readonly List<Activity> _activities = new List<Activity>();
-        public static IReadOnlyList<Activity> Activities { get { lock (_activities) return _activities.ToList(); } }
         public static Activity CurrentActivity { get { lock (_activities) return _activities.LastOrDefault(a => !a.IsFinishing); } }
         internal static readonly Dictionary<Type, Service> _services = new Dictionary<Type, Service>();
         public static IReadOnlyList<Service> Services { get { lock (_services) return _services.Values.ToList(); } }
-        internal static readonly List<Tuple<BroadcastReceiver, IntentFilter>> _registered = new List<Tuple<BroadcastReceiver, IntentFilter>>();
         internal static readonly SortedDictionary<int, Notification> _notifications = new SortedDictionary<int, Notification>();
         public static IDictionary<int, Notification> Notifications { get { lock (_notifications) return new SortedDictionary<int, Notification>(_notifications); } }
         internal static readonly List<AlarmManager.Alarm> _alarms = new List<AlarmManager.Alarm>();
-        public static IReadOnlyList<AlarmManager.Alarm> Alarms { get { lock (_alarms) return _alarms.ToList(); } }
         internal static readonly List<HostRequest> _requests = new List<HostRequest>();
         public static IReadOnlyList<HostRequest> Requests { get { lock (_requests) return _requests.ToList(); } }
 
@@ -168,14 +164,10 @@ namespace Android.Runtime
             Application.OnCreate();
         }
 
-        /// <summary>Delivers a broadcast to registered receivers and to the app's [BroadcastReceiver] classes whose [IntentFilter] names the action.</summary>
+        /// <summary>Delivers a broadcast to the app's [BroadcastReceiver] classes whose [IntentFilter] names the action.</summary>
         public static void SendBroadcast(Intent intent)
         {
             var ctx = (Context)Application;
-            List<Tuple<BroadcastReceiver, IntentFilter>> registered;
-            lock (_registered) registered = _registered.ToList();
-            foreach (var r in registered.Where(r => r.Item2.Matches(intent.Action)))
-                Post(() => r.Item1.OnReceive(ctx, intent));
             foreach (var t in TypesWith<BroadcastReceiverAttribute>())
             {
                 bool explicitTarget = intent.ComponentType == t;
@@ -188,20 +180,6 @@ namespace Android.Runtime
                     r.OnReceive(ctx, intent);
                 });
             }
-        }
-
-        /// <summary>Fires the alarms that are due (or all with force); each one sends its PendingIntent.</summary>
-        public static int FireAlarms(bool force)
-        {
-            int n = 0;
-            foreach (var a in Alarms)
-            {
-                if (!force && a.NextMillis > SystemClock.ElapsedRealtime()) continue;
-                a.NextMillis = a.IntervalMillis > 0 ? SystemClock.ElapsedRealtime() + a.IntervalMillis : long.MaxValue;
-                a.Operation.Send();
-                n++;
-            }
-            return n;
         }
 
         /// <summary>Back key on the current activity.</summary>
