@@ -526,6 +526,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
     public JobsViewModel() 
     {
+      QuestionToAsk = JobQuestions.None;
       LastMessagesScrollerY = -1;
       SelectedPredefinedMessageIndex = -1;
       _assetActions = new List<TrackableAssetLegAction>();
@@ -874,6 +875,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
       {
         return;
       }
+      // Done when answered: the screens read it at once (JobStarted), the MCC is told in the background.
+      jobAction.Status = JobActionStatus.Completed;
       Task.Factory.StartNew(() =>
       {
         answers.EncodeSignatures();
@@ -1612,7 +1615,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
     private void SelectedJob_OnJobStatusChanged(ShellJob job)
     {
-      if (job.Job.Status == JobStatus.Completed)
+      if (job.Job.Status == JobStatus.AllLegsCompleted)
       {
         if (_selectedJob == job)
         {
