@@ -62,7 +62,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
         /// <summary>
         /// A completed leg is always read-only, whatever its status; otherwise actuals show once
-        /// the leg is Complete, or once the action's skip flags let it pass arrive and start.
+        /// the leg is started (EnRoute), or once the action's skip flags let it pass arrive and start.
         /// </summary>
         public ShowActualsEnum ShowActuals
         {
@@ -73,16 +73,16 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
                 switch (_jobsViewModel.SelectedLeg.Status)
                 {
-                    case LegStatus.WaitingToStart:
-                    case LegStatus.Arrived:
+                    case LegStatus.NotArrived:
+                    case LegStatus.Changed:
                         if (_currentAction.SkipArrive && _currentAction.SkipStart)
                             return ShowActualsEnum.Yes;
                         break;
-                    case LegStatus.Started:
+                    case LegStatus.Loading:
                         if (_currentAction.SkipStart)
                             return ShowActualsEnum.Yes;
                         break;
-                    case LegStatus.Complete:
+                    case LegStatus.EnRoute:
                         return ShowActualsEnum.Yes;
                 }
 

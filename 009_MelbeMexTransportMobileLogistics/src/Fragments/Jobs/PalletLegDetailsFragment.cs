@@ -182,6 +182,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
                         actionImageId = Resource.Drawable.job_en_route;
                         break;
                     case LegStatus.Started:
+                    case LegStatus.Ended:
                         actionText = "Complete";
                         actionImageId = Resource.Drawable.completed_job;
                         break;

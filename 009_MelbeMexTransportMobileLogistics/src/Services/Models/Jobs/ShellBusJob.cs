@@ -243,7 +243,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     _lastCompletedStop = CurrentStop;
                 }
             }
-            else if (leg.Status == LegStatus.Arrived)
+            else if (leg.Status == LegStatus.Loading)
             {
                 if (_jobsModel != null)
                 {

@@ -2034,7 +2034,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
         {
             // While a signature is being captured, completion is held back.
             // SignatureStarted(false, ...) later completes the leg and checks for departure.
-            if (!_signatureStarted && (leg.Status == LegStatus.Arrived || leg.Status == LegStatus.InProgress || leg.Status == LegStatus.AwaitingConfirmation))
+            if (!_signatureStarted && (leg.Status == LegStatus.InProgress || leg.Status == LegStatus.AwaitingConfirmation))
             {
                 CompleteLeg(leg);
             }

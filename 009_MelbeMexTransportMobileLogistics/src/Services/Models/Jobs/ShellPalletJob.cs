@@ -518,12 +518,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
             }
 
             /*Some jobs require all the other legs on the same workflow to be put back to 'OnRoute' when the current leg is being executed*/
-            if (leg.LegType == LegTypes.Delivery && leg.Status == LegStatus.Arrived)
+            if (leg.LegType == LegTypes.Delivery && leg.Status == LegStatus.Loading)
             {
                 InsertArriveTime(leg.LegId);
                 foreach (ILeg otherJobLeg in Job)
                 {
-                    if (otherJobLeg.LegType == LegTypes.Delivery && otherJobLeg.LegId != leg.LegId && otherJobLeg.Status == LegStatus.Arrived)
+                    if (otherJobLeg.LegType == LegTypes.Delivery && otherJobLeg.LegId != leg.LegId && otherJobLeg.Status == LegStatus.Loading)
                     {
                         otherJobLeg.Status = LegStatus.OnRoute;
                     }
