@@ -59,7 +59,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
         private bool _manualArrive;
         /// <summary>
         /// LegActionIds with a Board or Attend record on manifest jobs. Entries are kept unique, so
-        /// AttendanceComplete can compare the count against the number of distinct passengers.
+        /// AttendanceComplete can compare the count against the number of passenger actions.
         /// </summary>
         private List<int> _attendanceRecorded;
         /// <summary>
@@ -1817,8 +1817,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
         private int GetManifestPassengerCount()
         {
-            // PassengerIds are counted distinctly, so a passenger appearing at several stops
-            // counts once.
+            // Attendance is marked per passenger action, so a passenger appearing at several
+            // stops counts once at each.
             List<int> passengers = new List<int>();
             foreach (ILeg leg in SummaryLegs)
             {
@@ -1827,9 +1827,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 {
                     foreach (PassengerStopLegAction passengerAction in passengerStopLeg)
                     {
-                        if (passengers.Contains(passengerAction.PassengerId) == false)
+                        if (passengers.Contains(passengerAction.LegActionId) == false)
                         {
-                            passengers.Add(passengerAction.PassengerId);
+                            passengers.Add(passengerAction.LegActionId);
                         }
                     }
                 }
