@@ -349,8 +349,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             // Validation is rerun only on a row already showing an error, so that finishing its
             // inspection can clear the error.
             if (CurrentItem != null)
+            {
+                CurrentItem.AssetCompletedAction.Inspection.InspectionComplete = true;
                 if (CurrentItem.HasError)
                     CurrentItem.IsValid();
+            }
         }
 
         public void StopWork()
