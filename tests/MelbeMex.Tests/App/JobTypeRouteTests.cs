@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -192,6 +193,154 @@ namespace MelbeMex.Tests.App
 			templates.ListItems.Add(new JobTemplateItem(1, "Pallets", 2, JobTypes.Pallets));
 			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = templates }, MCCPacketType.List_Job_Templates);
 			Assert.NotNull(((JobTemplateItem)_jobs.JobTemplates.ListItems.Single()).PalletJobTemplateInfo);
+		}
+
+		[Fact]
+		public void StartingAJobAndCompletingAllItsLegsShowAtOnceOnTheLegsScreen()
+		{
+			var list = new QuestionList { Id = new ListId(11001, 1) };
+			list.ListItems.Add(new QuestionItem(1, "Ready?", QuestionTypes.Text));
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = list });
+			IJob job = CreateJobSegment.CreateJob(JobTypes.Delivery);
+			foreach (JobActionTypes type in new[] { JobActionTypes.Start, JobActionTypes.Finish })
+				job.AddJobAction(new QuestionsJobAction(type) { DispatchId = 11000, JobActionId = 11010 + (int)type, QuestionListId = list.Id });
+			var made = Send(job, 11000, Leg(new Leg(), 11001, 1), Leg(new Leg(), 11002, 2));
+			_vm.SelectedJob = made;
+			var shown = new List<string>();
+			System.ComponentModel.PropertyChangedEventHandler screen = (s, e) =>
+			{
+				if (e.PropertyName == "JobStarted") lock (shown) shown.Add("start shown " + made.JobNotStarted);
+				if (e.PropertyName == "AllLegsCompleted") lock (shown) shown.Add("finish shown " + (made.Job.Status == JobStatus.Finished));
+			};
+			_vm.PropertyChanged += screen;
+			_vm.StartJobActionQuestions(JobActionTypes.Start, list);
+			var q = ServiceContainer.Resolve<QuestionsViewModel>();
+			q.Answers.Answers.Add(new Answer(1, "Yes"));
+			q.SaveButtonPressed();
+			foreach (ILeg leg in made.Job.ToList())
+			{
+				_vm.SelectedLeg = leg;
+				_vm.CompleteSelectedLeg();
+			}
+			Assert.True(SpinWait.SpinUntil(() => { lock (shown) return shown.Count == 2; }, 5000), string.Join(", ", shown));
+			_vm.PropertyChanged -= screen;
+			Assert.Equal(new[] { "start shown False", "finish shown True" }, shown);
+		}
+
+		[Fact]
+		public void ArrivingAtAPassengerStopShowsItAsTheCurrentStop()
+		{
+			_jobs.CurrentJob = null;
+			var made = (ShellPassengerJob)Send(CreateJobSegment.CreateJob(JobTypes.Passenger), 11100, Leg(new PassengerStopLeg(), 11101, 1), Leg(new PassengerStopLeg(), 11102, 2));
+			int shown = 0;
+			made.OnCurrentStopChanged += j => shown++;
+			made.ArrivedAtLeg(made.CurrentStop, ArriveTypes.Arrive);
+			Assert.Equal(1, shown);
+			Assert.Same(made, _jobs.CurrentJob);
+		}
+
+		[Fact]
+		public void ABusStopSellsTicketsFromTheTicketListSentBeforeItsJobAndCompletesOnlyWhenCompleted()
+		{
+			var tickets = new List(ListTypes.Unknown) { Id = new ListId(11201, 1) };
+			tickets.ListItems.Add(new ListItem(1, "Adult", "AD"));
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = tickets });
+			_jobs.CurrentJob = null;
+			var job = (BusJob)CreateJobSegment.CreateJob(JobTypes.Bus);
+			job.TicketListId = tickets.Id;
+			var made = (ShellBusJob)Send(job, 11200, Leg(new StopLeg(), 11201, 1), Leg(new StopLeg(), 11202, 2));
+			var early = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 11202, 2000);
+			made.Job[1].Status = LegStatus.Arrived; // a stop the driver picks for a boarding passenger
+			Assert.Null(early());
+
+			var bus = ServiceContainer.Resolve<BusJobViewModel>();
+			made.ArrivedAtLeg(made.Job[0], ArriveTypes.Arrive);
+			Assert.Same(made, bus.BusJob);
+			Assert.Equal(11201, made.CurrentStop.LegId);
+			var sold = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreateLegAction, s => new UnitCreateLegActionSegment(s).DispatchId == 11200);
+			bus.Tickets.Add(new Ticket(1, 2.5m, "Adult")); // the ticket type and fare answered
+			bus.TransactionComplete();
+			Assert.Equal(2.5f, ((TicketCompletedLegAction)new UnitCreateLegActionSegment(sold()).CompletedLegAction).Fare);
+			Assert.Equal(1, _app.BusPrintModel.Routes[11200].ManualTickets.Single(t => t.Ref == "AD").Count);
+		}
+
+		[Fact]
+		public void AStartedDeliveryLegTakesItsActualItems()
+		{
+			var made = Send(CreateJobSegment.CreateJob(JobTypes.Delivery), 11300, Leg(new Leg(), 11301, 1, LegActionTypes.Deliver));
+			_vm.SelectedJob = made;
+			_vm.SelectedLeg = made.Job[0];
+			var items = ServiceContainer.Resolve<DeliveryItemsViewModel>();
+			items.Intialise((ItemsLegAction)made.Job[0][0], (ItemsCompletedLegAction)made.Job[0].CompletedActions.Single());
+			made.Job[0].Status = LegStatus.EnRoute; // the delivery screen's Start
+			Assert.Equal(ShowActualsEnum.Yes, items.ShowActuals);
+		}
+
+		[Fact]
+		public void ALegAssetPickedUpAndInspectedCompletesTheLegsAssets()
+		{
+			var assets = new TrackableAssetList { Id = new ListId(11401, 1) };
+			assets.ListItems.Add(new TrackableAssetListItem { ItemId = 1, UniqueKey = 11402, Name = "Trailer T-9" });
+			_peer.SendHandled(_app, new DefaultMultiListSegment { DefaultMultiList = new ListDefaultList(ListFleetDefaultsMultiTypes.TrackableAsset) { Lists = { assets.Id } } }, MCCPacketType.MultiList);
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = assets });
+			var leg = Leg(new Leg(), 11401, 1, LegActionTypes.Pickup, LegActionTypes.AddAsset);
+			var pickup = (TrackableAssetLegAction)leg[1];
+			pickup.TrackableAssetListId = 11401;
+			pickup.TrackableAssetUniqueKey = 11402;
+			pickup.InspectionRequired = true;
+			_vm.SelectedJob = Send(CreateJobSegment.CreateJob(JobTypes.Delivery), 11400, leg);
+			_vm.SelectedLeg = _vm.SelectedJob.Job[0];
+			var legAssets = ServiceContainer.Resolve<LegAssetsViewModel>();
+			legAssets.InititialiseAssets();
+			var item = legAssets.AssetItems.Single();
+			item.ActionCompleted = true;
+			legAssets.StartInspection(item);
+			legAssets.InspectionComplete();
+			Assert.True(legAssets.AssetsComplete());
+		}
+
+		[Fact]
+		public void AManifestWithAPassengerAtTwoStopsIsCompleteOnceAllIsMarked()
+		{
+			var people = new List(ListTypes.Person) { Id = new ListId(11501, 1) };
+			people.ListItems.Add(new PersonItem { ItemId = 1, Name = "Sam Lee" });
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = people });
+			var job = (PassengerJob)CreateJobSegment.CreateJob(JobTypes.Passenger);
+			job.PassengerManifestJob = true;
+			Func<int, int, ILeg> stop = (id, number) =>
+			{
+				var l = Leg(new PassengerStopLeg(), id, number, LegActionTypes.PassengerStop);
+				((PassengerStopLegAction)l[0]).PassengerId = 1;
+				((PassengerStopLegAction)l[0]).PassengerListId = people.Id;
+				return l;
+			};
+			var made = (ShellPassengerJob)Send(job, 11500, stop(11501, 1), stop(11502, 2));
+			var passengers = ServiceContainer.Resolve<PassengerJobViewModel>();
+			passengers.PassengerJob = made;
+			Assert.Equal(2, passengers.ManifestPassengers.Count);
+			passengers.ManifestSelectAll();
+			Assert.True(passengers.ManifestComplete());
+		}
+
+		[Fact]
+		public void APalletDeliveryArrivedAfterItsWindowAsksADelayReasonAndTheCompletedJobReachesTheMcc()
+		{
+			var delivery = Leg(new PalletsDeliveryLeg(), 11602, 2, LegActionTypes.PalletDelivery, LegActionTypes.PalletQuestions);
+			delivery.Time.DeliveryWindowEnd = 0; // closed at midnight
+			var made = (ShellPalletJob)Send(CreateJobSegment.CreateJob(JobTypes.Pallets), 11600, Leg(new PalletsPickupLeg(), 11601, 1, LegActionTypes.PalletPickup), delivery);
+			_vm.SelectedJob = made;
+			_vm.SelectedLeg = made.Job[0];
+			_vm.CompleteSelectedLeg();
+			_vm.SelectedLeg = made.Job[1];
+			made.ArrivedAtLeg(made.Job[1], ArriveTypes.Manual);
+			Assert.True(_vm.RequiresDelayReason);
+			made.CompleteDelayed(new ListId(11603, 1), made.Job[1], new AnsweredQuestions { Answers = { new Answer(1, "2") } });
+			Assert.False(_vm.RequiresDelayReason);
+			var done = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobStatusChanged, s => new JobStatusChangedSegment(s).JobDispatchId == 11600);
+			_vm.CompleteSelectedLeg();
+			Assert.True(SpinWait.SpinUntil(() => made.Job.All(l => l.IsLegComplete), 3000), "legs not complete");
+			_vm.CompleteJob();
+			Assert.NotNull(done());
 		}
 	}
 }

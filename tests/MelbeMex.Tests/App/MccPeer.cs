@@ -97,15 +97,15 @@ namespace MelbeMex.Tests.App
 			}
 		}
 
-		/// <summary>The first segment of the type (that is the given one's, if a test names it) the app sends on the channel from now on (within 15 s: the app resends every 5 s), or null.</summary>
-		public Func<SegmentLayer> Expect(int channel, int type, Func<SegmentLayer, bool> mine = null)
+		/// <summary>The first segment of the type (that is the given one's, if a test names it) the app sends on the channel from now on (within 15 s: the app resends every 5 s; or the given ms), or null.</summary>
+		public Func<SegmentLayer> Expect(int channel, int type, Func<SegmentLayer, bool> mine = null, int ms = 15000)
 		{
 			int from;
 			lock (_got) from = _got.Count;
 			return () =>
 			{
 				Tuple<int, SegmentLayer> hit = null;
-				SpinWait.SpinUntil(() => { lock (_got) hit = _got.Skip(from).FirstOrDefault(g => g.Item1 == channel && g.Item2.Type == type && (mine == null || mine(g.Item2))); return hit != null; }, 15000);
+				SpinWait.SpinUntil(() => { lock (_got) hit = _got.Skip(from).FirstOrDefault(g => g.Item1 == channel && g.Item2.Type == type && (mine == null || mine(g.Item2))); return hit != null; }, ms);
 				return hit == null ? null : hit.Item2;
 			};
 		}
