@@ -15,8 +15,8 @@ using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 {
     /// <summary>
-    /// Driver screen for a leg reached outside its delivery window: shows one multiline
-    /// delay-reason question and completes the stop once it is answered.
+    /// Driver screen for a leg reached outside its delivery window: shows one delay-reason
+    /// question (a pick from the delay-reason list) and completes the stop once it is answered.
     /// </summary>
     public class PalletDelayReasonFragment : Fragment
     {
