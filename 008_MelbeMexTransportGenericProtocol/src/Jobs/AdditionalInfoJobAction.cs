@@ -25,7 +25,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
 			base.Decode(data, ref index);
-			QuestionListId = ReadListId(data, ref index);
+			QuestionListId.Decode(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -42,13 +42,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static ListId ReadListId(byte[] data, ref int index)
-		{
-			ListId listId = new ListId();
-			listId.Decode(data, ref index);
-			return listId;
 		}
 	}
 }

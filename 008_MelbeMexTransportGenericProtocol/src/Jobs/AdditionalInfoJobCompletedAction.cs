@@ -25,7 +25,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
 			base.Decode(data, ref index);
-			AnsweredQuestions = ReadAnswers(data, ref index);
+			if (BaseLayer.ReadBool(data, ref index))
+			{
+				AnsweredQuestions = new AnsweredQuestions();
+				AnsweredQuestions.Decode(data, ref index);
+			}
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -36,28 +40,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			using (MemoryStream m = new MemoryStream())
 			{
 				base.Encode(m);
-				WriteAnswers(m, AnsweredQuestions);
+				BaseLayer.WriteBool(m, AnsweredQuestions != null);
+				if (AnsweredQuestions != null)
+					AnsweredQuestions.Encode(m);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static AnsweredQuestions ReadAnswers(byte[] data, ref int index)
-		{
-			if (!BaseLayer.ReadBool(data, ref index))
-				return null;
-			AnsweredQuestions answers = new AnsweredQuestions();
-			answers.Decode(data, ref index);
-			return answers;
-		}
-
-		private static void WriteAnswers(MemoryStream m, AnsweredQuestions answers)
-		{
-			BaseLayer.WriteBool(m, answers != null);
-			if (answers != null)
-				answers.Encode(m);
 		}
 	}
 }

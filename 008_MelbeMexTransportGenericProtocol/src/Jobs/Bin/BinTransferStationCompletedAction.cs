@@ -28,7 +28,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
 			base.Decode(data, ref index);
-			TransferStationGroup = ReadListId(data, ref index);
+			TransferStationGroup.Decode(data, ref index);
 			TransferStationId = BaseLayer.Read4ByteInteger(data, ref index);
 			WeightKg = BaseLayer.Read4ByteInteger(data, ref index);
 			DocketNumber = BaseLayer.ReadString(data, ref index, 18);
@@ -51,13 +51,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static ListId ReadListId(byte[] data, ref int index)
-		{
-			ListId listId = new ListId();
-			listId.Decode(data, ref index);
-			return listId;
 		}
 	}
 }

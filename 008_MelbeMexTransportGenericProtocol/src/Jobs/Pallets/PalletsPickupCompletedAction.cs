@@ -30,12 +30,16 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
 			base.Decode(data, ref index);
-			PalletListId = ReadListId(data, ref index);
-			DivisionListId = ReadListId(data, ref index);
+			PalletListId.Decode(data, ref index);
+			DivisionListId.Decode(data, ref index);
 			DivisionId = BaseLayer.Read4ByteInteger(data, ref index);
 			DelayReasonId = BaseLayer.Read4ByteInteger(data, ref index);
 			Pallets = PalletLoad.ReadList(data, ref index);
-			RejectedAnswers = ReadAnswers(data, ref index);
+			if (BaseLayer.ReadBool(data, ref index))
+			{
+				RejectedAnswers = new AnsweredQuestions();
+				RejectedAnswers.Decode(data, ref index);
+			}
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -51,35 +55,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				BaseLayer.Write4ByteInteger(m, DivisionId);
 				BaseLayer.Write4ByteInteger(m, DelayReasonId);
 				PalletLoad.WriteList(m, Pallets);
-				WriteAnswers(m, RejectedAnswers);
+				BaseLayer.WriteBool(m, RejectedAnswers != null);
+				if (RejectedAnswers != null)
+					RejectedAnswers.Encode(m);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static ListId ReadListId(byte[] data, ref int index)
-		{
-			ListId listId = new ListId();
-			listId.Decode(data, ref index);
-			return listId;
-		}
-
-		private static AnsweredQuestions ReadAnswers(byte[] data, ref int index)
-		{
-			if (!BaseLayer.ReadBool(data, ref index))
-				return null;
-			AnsweredQuestions answers = new AnsweredQuestions();
-			answers.Decode(data, ref index);
-			return answers;
-		}
-
-		private static void WriteAnswers(MemoryStream m, AnsweredQuestions answers)
-		{
-			BaseLayer.WriteBool(m, answers != null);
-			if (answers != null)
-				answers.Encode(m);
 		}
 	}
 }

@@ -38,11 +38,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
 			int start = index;
 			base.Decode(data, ref index);
 			PassengerStopAction = (PassengerStopAction)data[index++];
-			PassengerListId = ReadListId(data, ref index);
+			PassengerListId.Decode(data, ref index);
 			PassengerId = BaseLayer.Read4ByteInteger(data, ref index);
-			OrganisationListId = ReadListId(data, ref index);
+			OrganisationListId.Decode(data, ref index);
 			OrganisationId = BaseLayer.Read4ByteInteger(data, ref index);
-			PassengerStopListId = ReadListId(data, ref index);
+			PassengerStopListId.Decode(data, ref index);
 			PassengerStopId = BaseLayer.Read4ByteInteger(data, ref index);
 			AutoExternalRef = BaseLayer.ReadString(data, ref index, 18);
 			ManualExternalRef = BaseLayer.ReadString(data, ref index, 18);
@@ -78,13 +78,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static ListId ReadListId(byte[] data, ref int index)
-		{
-			ListId listId = new ListId();
-			listId.Decode(data, ref index);
-			return listId;
 		}
 	}
 }

@@ -27,9 +27,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
 			base.Decode(data, ref index);
-			TowingServiceListId = ReadListId(data, ref index);
-			ActualProblemListId = ReadListId(data, ref index);
-			ActionTakenListId = ReadListId(data, ref index);
+			TowingServiceListId.Decode(data, ref index);
+			ActualProblemListId.Decode(data, ref index);
+			ActionTakenListId.Decode(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -48,13 +48,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
 				BaseLayer.CopyStream(m, stream);
 			}
-		}
-
-		private static ListId ReadListId(byte[] data, ref int index)
-		{
-			ListId listId = new ListId();
-			listId.Decode(data, ref index);
-			return listId;
 		}
 	}
 }

@@ -29,8 +29,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service
             int length = BaseLayer.ReadMoreFlag(data, ref index);
             int start = index;
             base.Decode(data, ref index);
-            PartsListId = ReadListId(data, ref index);
-            ServiceJobTypeList = ReadListId(data, ref index);
+            PartsListId.Decode(data, ref index);
+            ServiceJobTypeList.Decode(data, ref index);
             ServiceJobTypeId = BaseLayer.Read4ByteInteger(data, ref index);
             PriorityList = new ListId();
             PriorityList.Decode(data, ref index);
@@ -55,13 +55,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service
                 BaseLayer.WriteMoreFlag(stream, (int)m.Length);
                 BaseLayer.CopyStream(m, stream);
             }
-        }
-
-        private static ListId ReadListId(byte[] data, ref int index)
-        {
-            ListId listId = new ListId();
-            listId.Decode(data, ref index);
-            return listId;
         }
     }
 }
