@@ -43,6 +43,14 @@ namespace MelbeMex.Tests.App
 			return Shown<MainActivity>();
 		}
 
+		/// <summary>The alerts the summary shows (another test's config update...) are dealt with first: a screen other than the summary closes while one waits.</summary>
+		static void NoAlerts()
+		{
+			var alerts = ServiceContainer.Resolve<AlertViewModel>();
+			for (int i = 0; i < 50 && alerts.FirstDisplayAlert != null; i++)
+				alerts.FirstDisplayAlert.AlertCancelled(true);
+		}
+
 		static T Shown<T>() where T : Activity
 		{
 			Assert.True(SpinWait.SpinUntil(() => { Host.WaitIdle(); return Host.CurrentActivity is T; }, 10000), typeof(T).Name + " not shown, but " + Host.CurrentActivity);
@@ -116,6 +124,7 @@ namespace MelbeMex.Tests.App
 				_login.ValidateLogin();
 				Assert.True(_login.ShowPreTrip);
 				var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.TripTemplateAnswer);
+				NoAlerts();
 				var main = Main();
 				Host.Send(() => main.Login()); // the Login tile while the pre-trip is under way
 				var trip = Shown<TripActivity>();
@@ -194,10 +203,7 @@ namespace MelbeMex.Tests.App
 		[Fact]
 		public void CancellingTheUnknownSourcesQuestionGivesTheProfilesScreenBackItsButtons()
 		{
-			// the alerts the summary shows are dealt with first: a screen other than the summary closes while one waits
-			var alerts = ServiceContainer.Resolve<AlertViewModel>();
-			for (int i = 0; i < 50 && alerts.FirstDisplayAlert != null; i++)
-				alerts.FirstDisplayAlert.AlertCancelled(true);
+			NoAlerts();
 			HostSettings.SystemInts["install_non_market_apps"] = 0;
 			try
 			{

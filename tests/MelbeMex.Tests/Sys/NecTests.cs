@@ -66,7 +66,7 @@ namespace MelbeMex.Tests.Sys
 				app.SendPacket(packet, 2);
 
 				Assert.True(sent.WaitOne(3000));
-				Assert.True(SpinWait.SpinUntil(() => atUnit.Count > 0, 3000));
+				Assert.True(SpinWait.SpinUntil(() => { lock (atUnit) return atUnit.Count > 0; }, 3000));
 				NECPacket got = Assert.Single(atUnit);
 				Assert.Equal(MessageType.Direct, got.MessageType);
 				Assert.Equal(packet.Payload, got.Payload);
