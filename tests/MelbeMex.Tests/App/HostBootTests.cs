@@ -28,6 +28,7 @@ namespace MelbeMex.Tests.App
 			if (!(bool)typeof(Database).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
 				AppSession.UseDatabase(Path.Combine(dir, "Database.db"));
 			HostSettings.DataFolder = dir;
+			Environment.CurrentDirectory = dir; // as the host: the app's relative paths (TransportShell's files/...) start there
 			HostSettings.SystemInts["install_non_market_apps"] = 1;
 			Host.Start(typeof(MelbeMex.Transport.Mobile.Swift.Application).Assembly);
 			_crash = Host.CrashException;
