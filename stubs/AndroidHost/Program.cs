@@ -60,6 +60,7 @@ namespace AndroidHost
             app = Path.GetFullPath(app ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelbeMex.Transport.Mobile.Swift.dll"));
             if (!File.Exists(app)) { Console.Error.WriteLine("no app assembly " + app + "\n" + Usage.Substring(0, Usage.IndexOf('\n'))); return 2; }
             Environment.CurrentDirectory = HostSettings.DataFolder; // the app's relative paths (TransportShell's files/...) start there
+            if (File.Exists("timezone")) new AlarmManager().SetTimeZone(File.ReadAllText("timezone")); // the time zone the app last set
             if (!Directory.Exists(Host.ResourcesFolder)) Console.WriteLine("* no Resources folder beside the host: " + Host.ResourcesFolder);
 
             Host.Message += m => Console.WriteLine("* " + m);

@@ -983,10 +983,11 @@ namespace Android.App
         }
         static bool Same(PendingIntent a, PendingIntent b) => a.RequestCode == b.RequestCode && a.Intent.ComponentType == b.Intent.ComponentType && a.Intent.Action == b.Intent.Action;
 
-        /// <summary>Sets the device's time zone (the host's setting; the process's zone follows through TZ).</summary>
+        /// <summary>Sets the device's time zone (the host's setting, kept in its data folder as a device keeps it; the process's zone follows through TZ).</summary>
         public void SetTimeZone(string timeZone)
         {
             HostSettings.TimeZone = timeZone;
+            System.IO.File.WriteAllText(System.IO.Path.Combine(HostSettings.DataFolder, "timezone"), timeZone);
             System.Environment.SetEnvironmentVariable("TZ", timeZone);
             TimeZoneInfo.ClearCachedData();
             Android.Runtime.Host.Say("time zone set to " + timeZone);
