@@ -167,9 +167,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 var rulesList = await conn.Table<Rules>().Where(c => c.ProfileId == profileId).ToListAsync();
                 if (rulesList.Count > 0)
                 {
-                    _rules = rulesList[0];
-                    _rules.DriverRules =
-                        await conn.Table<RuleData>().Where(c => c.RulesId == _rules.Id).ToListAsync();
+                    // Set once its rules are read: a rule group from the MCC saved meanwhile reads them.
+                    var rules = rulesList[0];
+                    rules.DriverRules =
+                        await conn.Table<RuleData>().Where(c => c.RulesId == rules.Id).ToListAsync();
+                    _rules = rules;
                 }
 
                 _mdtRules =
