@@ -66,7 +66,7 @@ namespace MelbeMex.Stubs.MccServer
 				return o is string ? "\"" + o + "\"" : Convert.ToString(o, CultureInfo.InvariantCulture);
 			if (o is byte[])
 				return BitConverter.ToString((byte[])o);
-			if (depth > 4)
+			if (depth > 5)	// deep enough for a trip template's answers
 				return t.Name;
 			string items = o is IEnumerable ? "[" + string.Join(", ", ((IEnumerable)o).Cast<object>().Select(x => Describe(x, depth + 1))) + "]" : null;
 			if (o is ICollection)
