@@ -169,7 +169,9 @@ namespace Android.Widget
         public void SetImageResource(int resId)
         {
             if (resId == 0) { Drawable = null; ImageName = null; return; }
-            Drawable = Drawable.FromResource(resId);
+            // An id that names no drawable leaves the view empty (Android logs "Unable to find resource").
+            try { Drawable = Drawable.FromResource(resId); }
+            catch (Android.Content.Res.Resources.NotFoundException) { Drawable = null; ImageName = null; return; }
             ImageName = Host.ResourceName("Drawable", resId);
         }
         public void SetImageBitmap(Bitmap bm) { Drawable = bm == null ? null : new BitmapDrawable(bm); ImageName = bm == null ? null : "bitmap " + bm.Width + "x" + bm.Height; }
