@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading;
 using Android.App;
-using Android.Content;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
@@ -15,7 +14,6 @@ using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
-using MelbeMex.Transport.Mobile.Logistics.Activities;
 using Xunit;
 using Id = MelbeMex.Transport.Mobile.Swift.Resource.Id;
 
@@ -31,16 +29,7 @@ namespace MelbeMex.Tests.App
 		{
 			Host.WaitIdle();
 			Thread.Sleep(250); // the button row takes one tap in 200 ms
-			return Host.Send(() => Views(a.Window.DecorView).First(v => v.Visibility == ViewStates.Visible && which(v)));
-		}
-
-		static System.Collections.Generic.IEnumerable<View> Views(View v) =>
-			new[] { v }.Concat((v as ViewGroup)?.Children.SelectMany(Views) ?? Enumerable.Empty<View>());
-
-		static void Tap(View v)
-		{
-			Host.Send(() => { while (!v.Tap()) v = (View)v.Parent; });
-			Host.WaitIdle();
+			return Host.Send(() => TripQuestionTests.Views(a.Window.DecorView).First(v => v.Visibility == ViewStates.Visible && which(v)));
 		}
 
 		[Fact]
@@ -61,15 +50,12 @@ namespace MelbeMex.Tests.App
 			jobs.SelectedLeg = jobs.SelectedJob.Job[0];
 			var answers = ServiceContainer.Resolve<PalletItemsViewModel>().DelayReasonAnswers = new AnsweredQuestions { QuestionListId = reasons.Id };
 
-			Host.Send(() => Host.Application.StartActivity(new Intent(Host.Application, typeof(MainActivity)).AddFlags(ActivityFlags.ClearTop)));
-			Assert.True(SpinWait.SpinUntil(() => { Host.WaitIdle(); return Host.CurrentActivity is MainActivity; }, 10000), "no summary");
-			var main = (MainActivity)Host.CurrentActivity;
+			var main = TripQuestionTests.Main();
 			Host.Send(() => main.ReplaceContentFragment(new PalletDelayReasonFragment(), "PalletDelayReasonFragment"));
-			Tap(Find(main, v => v.Id == Id.ivEdit));
-			Host.WaitIdle();
-			Assert.Equal("QuestionListFragment", Host.Send(() => (main.FragmentManager.FindFragmentById(Id.content_frame) as QuestionFragment)?.ChildFragmentManager.FindFragmentById(Id.questionAnchor)?.GetType().Name));
-			Tap(Find(main, v => v is RadioButton && ((RadioButton)v).Text.Trim() == "Breakdown"));
-			Tap(Find(main, v => v is TextView && ((TextView)v).Text == "Next"));
+			TripQuestionTests.Tap(Find(main, v => v.Id == Id.ivEdit));
+			Assert.Equal("QuestionListFragment", TripQuestionTests.Control(main));
+			TripQuestionTests.Tap(Find(main, v => v is RadioButton && ((RadioButton)v).Text.Trim() == "Breakdown"));
+			TripQuestionTests.Tap(Find(main, v => v is TextView && ((TextView)v).Text == "Next"));
 			Assert.Equal("2", answers.Answers.Single().QuestionAnswer); // CompleteDelayed reads the reason's number
 		}
 	}

@@ -58,14 +58,14 @@ namespace MelbeMex.Tests.App
 		}
 
 		/// <summary>The control the question on screen is drawn with.</summary>
-		static string Control(Activity a)
+		internal static string Control(Activity a)
 		{
 			Host.WaitIdle();
 			return Host.Send(() => (a.FragmentManager.FindFragmentById(Id.content_frame) as QuestionFragment)?.ChildFragmentManager.FindFragmentById(Id.questionAnchor)?.GetType().Name);
 		}
 
 		/// <summary>A finger on the view: a view that does not take it (an unclickable button, one with no handler) leaves it to its parent.</summary>
-		static void Tap(View v)
+		internal static void Tap(View v)
 		{
 			Host.Send(() => { while (!((v.Clickable || !(v is Button)) && v.Tap())) v = (View)v.Parent; });
 			Host.WaitIdle();
@@ -79,7 +79,7 @@ namespace MelbeMex.Tests.App
 			Tap(Host.Send(() => Views(a.FindViewById<View>(Id.frmButtons)).OfType<TextView>().First(t => t.Text == text)));
 		}
 
-		static System.Collections.Generic.IEnumerable<View> Views(View v) =>
+		internal static System.Collections.Generic.IEnumerable<View> Views(View v) =>
 			new[] { v }.Concat((v as ViewGroup)?.Children.SelectMany(Views) ?? Enumerable.Empty<View>());
 
 		void Send(IList list, MCCPacketType type) => _peer.SendHandled(_app, new SendListSegment { DefaultList = type != MCCPacketType.List_Generic, List = list }, type);
