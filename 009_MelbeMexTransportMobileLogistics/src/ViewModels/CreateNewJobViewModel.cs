@@ -261,7 +261,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 return _isNewLegPickup.Value;
             }
             // Setting the leg type also swaps in the matching pickup or delivery customer list of
-            // the selected job. Job types other than Pallets and PalletsWithDelivery, or a list
+            // the selected job. Job types other than Pallets, Delivery and PalletsWithDelivery, or a list
             // that cannot be loaded, get the empty (-1,-1) placeholder list.
             set
             {
@@ -275,6 +275,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                         var palletJob = selectedJob as ShellPalletJob;
                         listId = (_isNewLegPickup.Value == true) ? palletJob.PickupCustomersListId : palletJob.DeliveryCustomersListId;
                         break;
+                    case JobTypes.Delivery:
                     case JobTypes.PalletsWithDelivery:
                         var deliveryJob = selectedJob as ShellDeliveryJob;
                         listId = (_isNewLegPickup.Value == true) ? deliveryJob.PickupCustomerListId : deliveryJob.DeliveryCustomerListId;
@@ -679,7 +680,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
         #region Create New Leg
         /// <summary>
-        /// Only Pallets and PalletsWithDelivery jobs get a leg. For other types nothing is added
+        /// Only Pallets, Delivery and PalletsWithDelivery jobs get a leg. For other types nothing is added
         /// and NewLegAdded is not raised. A customer must be set before this runs.
         /// </summary>
         void CreateNewLeg()
@@ -698,6 +699,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                         newLeg = CreateNewPalletDeliveryLeg(selectedJob as ShellPalletJob);
                     }
                     break;
+                case JobTypes.Delivery:
                 case JobTypes.PalletsWithDelivery:
                     newLeg = CreateNewDeliveryLeg(selectedJob as ShellDeliveryJob);
                     break;

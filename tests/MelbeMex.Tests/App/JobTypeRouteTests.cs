@@ -196,6 +196,30 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void ADeliveryJobFromATemplateTakesTheLegTheDriverAddsAndSendsIt()
+		{
+			var customers = new List(ListTypes.Customers) { Id = new ListId(12001, 1) };
+			customers.ListItems.Add(new AddressItem(1, "Depot", "12 Dock Road", "", 10, 10, 100));
+			_peer.SendHandled(_app, new SendListSegment { List = customers }, MCCPacketType.List_Generic);
+			var created = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreateJob);
+			var template = new JobTemplateItem(1, "Delivery run", 12000, JobTypes.Delivery) { ListIds = { customers.Id }, JobFieldIds = { 2 } }; // its pickup customers
+			_jobs.SendCreateNewJob(template, "", 0, "", "Run", null, new[] { new ListId(-1, -1) }, new List<int>(), -1, new ListId(-1, -1));
+			var made = _jobs.FindJob(new UnitCreateJobSegment(created()).DispatchId);
+			_vm.SelectedJob = made;
+			var create = ServiceContainer.Resolve<CreateNewJobViewModel>();
+			var q = ServiceContainer.Resolve<QuestionsViewModel>();
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreateLeg, s => new UnitCreateLegSegment(s).Leg.DispatchId == made.Job.DispatchId);
+			foreach (var step in new[] { Tuple.Create(CreateNewJobViewModel.CreateNewJobQuestions.ChooseLegType, "1"), Tuple.Create(CreateNewJobViewModel.CreateNewJobQuestions.LegCustomer, "1") })
+			{
+				create.AskSingleQuestion(step.Item1); // Add Leg: a pickup at the first customer
+				q.CurrentQuestionAnswered.Answer = new Answer(q.CurrentQuestionAnswered.Question.ItemId, step.Item2);
+				q.NextButtonPressed();
+			}
+			Assert.Equal("Depot", new UnitCreateLegSegment(sent()).Leg.Title);
+			Assert.Equal(1, made.Job.LegsCount);
+		}
+
+		[Fact]
 		public void StartingAJobAndCompletingAllItsLegsShowAtOnceOnTheLegsScreen()
 		{
 			var list = new QuestionList { Id = new ListId(11001, 1) };
