@@ -45,7 +45,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 				case JobTypes.Bin: return new BinJob();
 				case JobTypes.Container:
 				case JobTypes.ContainerPickup:
-				case JobTypes.ContractorDelivery:
 				case JobTypes.MultiWindowPickupContainer: return new ContainerJob(jobType);
 				case JobTypes.Bus: return new BusJob();
 				case JobTypes.Concrete: return new ConcreteJob();

@@ -14,7 +14,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		Bed = 7,
 		Container = 12,
 		ContainerPickup = 13,
-		ContractorDelivery = 14,
+		ContractorDelivery = MultiWindowPickupContainer,
 		Delivery = 15,
 		DeliveryJobTemplate = 16,
 		General = Simple, // one job type: JobsViewModel selects its only leg, MainActivity shows it (SimpleLegDetails)

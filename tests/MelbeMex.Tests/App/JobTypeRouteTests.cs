@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Android.Runtime;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
@@ -13,11 +14,13 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.Mobile.Logistics.Data;
+using MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using Xunit;
+using Id = MelbeMex.Transport.Mobile.Swift.Resource.Id;
 
 namespace MelbeMex.Tests.App
 {
@@ -84,7 +87,6 @@ namespace MelbeMex.Tests.App
 		[InlineData(JobTypes.Pallet, typeof(ShellPalletJob), LegActionTypes.Questions)]
 		[InlineData(JobTypes.BusJob, typeof(ShellBusJob), LegActionTypes.Ticket)]
 		[InlineData(JobTypes.BusJobPassenger, typeof(ShellPassengerJob), LegActionTypes.Passenger)]
-		[InlineData(JobTypes.ContractorDelivery, typeof(ShellContainerJob), LegActionTypes.Container)]
 		[InlineData(JobTypes.MultiWindowPickupContainer, typeof(ShellContainerJob), LegActionTypes.Container)]
 		public void AJobOfEachTypeTheScreensRouteIsMadeIntoTheirModelAndLoadsAgain(JobTypes type, Type shell, LegActionTypes action)
 		{
@@ -217,6 +219,21 @@ namespace MelbeMex.Tests.App
 			}
 			Assert.Equal("Depot", new UnitCreateLegSegment(sent()).Leg.Title);
 			Assert.Equal(1, made.Job.LegsCount);
+		}
+
+		[Fact]
+		public void TappingAMultiWindowContainerJobsLegOpensTheContainerLegScreen()
+		{
+			var job = (ContainerJob)CreateJobSegment.CreateJob(JobTypes.MultiWindowPickupContainer);
+			job.ContainerInfo = new Container();
+			var made = Send(job, 12100, Leg(new Leg(), 12101, 1, LegActionTypes.Container));
+			TripQuestionTests.NoAlerts();
+			var main = TripQuestionTests.Main();
+			Host.Send(() => main.ShowJob(made));
+			Host.WaitIdle();
+			Host.Send(() => main.FindViewById<Android.Widget.ListView>(Id.legsListView).TapRow(1)); // the row under the job's header
+			Host.WaitIdle();
+			Assert.IsType<ContainerLegDetailsFragment>(Host.Send(() => main.FragmentManager.FindFragmentById(Id.content_frame)));
 		}
 
 		[Fact]

@@ -44,7 +44,7 @@ namespace MelbeMex.Tests.App
 		}
 
 		/// <summary>The alerts the summary shows (another test's config update...) are dealt with first: a screen other than the summary closes while one waits.</summary>
-		static void NoAlerts()
+		internal static void NoAlerts()
 		{
 			var alerts = ServiceContainer.Resolve<AlertViewModel>();
 			for (int i = 0; i < 50 && alerts.FirstDisplayAlert != null; i++)

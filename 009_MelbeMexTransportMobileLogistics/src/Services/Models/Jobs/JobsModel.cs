@@ -1977,7 +1977,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
                 case JobTypes.Container:
                 case JobTypes.MultiWindowPickupContainer:
-                case JobTypes.ContractorDelivery:
                     if (job != null)
                         shellJob = new Container.ShellContainerJob(job);
                     else

@@ -1368,7 +1368,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
                 case JobTypes.Container:
                 case JobTypes.ContainerPickup:
-                case JobTypes.ContractorDelivery:
                 case JobTypes.MultiWindowPickupContainer:
                     _job = new ContainerJob(type);
                     break;
