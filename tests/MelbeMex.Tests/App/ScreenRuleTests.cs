@@ -154,5 +154,14 @@ namespace MelbeMex.Tests.App
 			if (stopWork != null)
 				Assert.Equal(stopWork, vm.LastStopWork.Instructions);
 		}
+
+		[Fact]
+		public void AnIncidentTemplateFromTheMccBecomesTheProfilesIncidentTemplate()
+		{
+			var template = new List(ListTypes.IncidentTemplate) { Id = new ListId(12201, 1) };
+			template.ListItems.Add(new IncidentTemplateItem { ItemId = 1, UniqueKey = 12211, Name = "Collision", QuestionListId = 9 });
+			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = template }, MCCPacketType.List_Incident_Template);
+			Assert.Equal(12201, _app.CurrentProfile.IncidentTemplateListId); // the incident screen's type list, before any restart
+		}
 	}
 }

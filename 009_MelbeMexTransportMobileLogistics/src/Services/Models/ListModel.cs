@@ -1432,7 +1432,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             dataHandler.OnFleetTrailersReceived += DataHandler_OnFleetTrailersReceived;
             dataHandler.OnSafeJourneyPlanReceived += DataHandler_OnSafeJourneyPlanReceived;
             dataHandler.OnDefectTemplateListReceived += new MccDataReceived<IList>(ListReceived);
-            dataHandler.OnIncidentTemplateListReceived += new MccDataReceived<IList>(ListReceived);
+            dataHandler.OnIncidentTemplateListReceived += list => OwnerListReceived(list, 0);
             dataHandler.OnRequestListAckSegmentReceived += new MccDataReceived<RequestListAckSegment>(RequestListAckSegmentReceived);
             dataHandler.OnPreTripTemplate += new MccDataReceived(PreTripReceived);
             dataHandler.OnPostTripTemplate += new MccDataReceived(ListReceived);
