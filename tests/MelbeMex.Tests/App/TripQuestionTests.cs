@@ -155,6 +155,14 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void TheTripServicesStartAfterTheListsTheyReadTheirSavedTemplatesFrom()
+		{
+			// at a restart PreTripService.Run reads the cached template from the Lists model, which loads its cache in its own Run
+			var order = global::MelbeMex.Sys.Services.ServicesList.Instance.Cast<global::MelbeMex.Sys.Services.IService>().Select(s => s.Name).ToList();
+			Assert.True(order.IndexOf("Models") < order.IndexOf("PreTrip") && order.IndexOf("Models") < order.IndexOf("PostTrip"), string.Join(", ", order));
+		}
+
+		[Fact]
 		public void LogoutIsConfirmedOnScreenThenThePostTripCheckRuns()
 		{
 			MccPeer.LoggedIn(_app);
