@@ -593,7 +593,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 if (item != null && item.ItemId > 0)
                 {
                     // The answer stores the ItemId, not the UniqueKey. CheckFuelTypeAnswer then
-                    // sets SelectedFuelTypeUniqueKey from the ItemId.
+                    // sets SelectedFuelTypeUniqueKey from the answered item's UniqueKey.
                     _questionsViewModel.Answers.Answers.Add(new Answer((int)q, (item?.ItemId ?? 0).ToString()));
                 }
             }
@@ -628,7 +628,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             {
                 var sAnswer = StandaloneList.ListItems.Find(n => n.ItemId == ansId);
                 // Selecting an ItemId that is not in the list resets the selection to 0.
-                SelectedFuelTypeUniqueKey = sAnswer?.ItemId ?? 0;
+                SelectedFuelTypeUniqueKey = sAnswer?.UniqueKey ?? 0;
             }
         }
         private void ChangeWizardStage(Stage newStage)

@@ -163,5 +163,20 @@ namespace MelbeMex.Tests.App
 			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = template }, MCCPacketType.List_Incident_Template);
 			Assert.Equal(12201, _app.CurrentProfile.IncidentTemplateListId); // the incident screen's type list, before any restart
 		}
+
+		[Fact]
+		public void TheChosenFuelTypeIsKeptByItsUniqueKey()
+		{
+			var fuel = ServiceContainer.Resolve<FuelViewModel>();
+			var q = ServiceContainer.Resolve<QuestionsViewModel>();
+			fuel.AvaliableFuleTypeList = new List(ListTypes.FuelTypes) { Id = new ListId(12301, 1) };
+			fuel.AvaliableFuleTypeList.ListItems.Add(new ListItem(1, "Diesel", "D", 12311));
+			fuel.AvaliableFuleTypeList.ListItems.Add(new ListItem(2, "AdBlue", "AB", 12312));
+			typeof(FuelViewModel).GetProperty("QuestionType").SetValue(fuel, FuelViewModel.QuestionStep.FuelType);
+			typeof(FuelViewModel).GetMethod("AskQuestion", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(fuel, null);
+			q.CurrentQuestionAnswered.Answer = new Answer(q.CurrentQuestionAnswered.Question.ItemId, "2"); // the list answers the item's id
+			q.NextButtonPressed();
+			Assert.Equal(12312, fuel.SelectedFuelTypeUniqueKey); // what the fuel report sends
+		}
 	}
 }
