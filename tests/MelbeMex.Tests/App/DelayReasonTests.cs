@@ -25,7 +25,7 @@ namespace MelbeMex.Tests.App
 	{
 		readonly AppSession _app = AppSession.Get();
 
-		static View Find(Activity a, System.Func<View, bool> which)
+		internal static View Find(Activity a, System.Func<View, bool> which)
 		{
 			Host.WaitIdle();
 			Thread.Sleep(250); // the button row takes one tap in 200 ms

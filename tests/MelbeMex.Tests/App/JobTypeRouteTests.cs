@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Android.Runtime;
 using System.Threading;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Logistics;
@@ -13,11 +14,13 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.Mobile.Logistics.Data;
+using MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using Xunit;
+using Id = MelbeMex.Transport.Mobile.Swift.Resource.Id;
 
 namespace MelbeMex.Tests.App
 {
@@ -249,14 +252,15 @@ namespace MelbeMex.Tests.App
 			var job = (BusJob)CreateJobSegment.CreateJob(JobTypes.Bus);
 			job.TicketListId = tickets.Id;
 			var made = (ShellBusJob)Send(job, 11200, Leg(new StopLeg(), 11201, 1), Leg(new StopLeg(), 11202, 2));
-			var early = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 11202, 2000);
-			made.Job[1].Status = LegStatus.Arrived; // a stop the driver picks for a boarding passenger
-			Assert.Null(early());
-
 			var bus = ServiceContainer.Resolve<BusJobViewModel>();
 			made.ArrivedAtLeg(made.Job[0], ArriveTypes.Arrive);
 			Assert.Same(made, bus.BusJob);
 			Assert.Equal(11201, made.CurrentStop.LegId);
+
+			var early = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 11202, 2000);
+			made.Job[1].Status = LegStatus.Arrived; // a stop the driver picks for a boarding passenger
+			Assert.Null(early());
+			Assert.Equal(11202, made.CurrentStop.LegId);
 			var sold = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreateLegAction, s => new UnitCreateLegActionSegment(s).DispatchId == 11200);
 			bus.Tickets.Add(new Ticket(1, 2.5m, "Adult")); // the ticket type and fare answered
 			bus.TransactionComplete();
@@ -277,7 +281,7 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
-		public void ALegAssetPickedUpAndInspectedCompletesTheLegsAssets()
+		public void AnAssetOnAStartedLegIsPickedUpOnItsScreenAndInspected()
 		{
 			var assets = new TrackableAssetList { Id = new ListId(11401, 1) };
 			assets.ListItems.Add(new TrackableAssetListItem { ItemId = 1, UniqueKey = 11402, Name = "Trailer T-9" });
@@ -293,7 +297,11 @@ namespace MelbeMex.Tests.App
 			var legAssets = ServiceContainer.Resolve<LegAssetsViewModel>();
 			legAssets.InititialiseAssets();
 			var item = legAssets.AssetItems.Single();
-			item.ActionCompleted = true;
+			_vm.SelectedLeg.Status = LegStatus.EnRoute; // the delivery screen's Start
+			var main = TripQuestionTests.Main();
+			Host.Send(() => main.ReplaceContentFragment(new LegAssetsFragment(), "LegAssets"));
+			TripQuestionTests.Tap(DelayReasonTests.Find(main, v => v.Id == Id.layYes));
+			Assert.True(item.ActionCompleted);
 			legAssets.StartInspection(item);
 			legAssets.InspectionComplete();
 			Assert.True(legAssets.AssetsComplete());

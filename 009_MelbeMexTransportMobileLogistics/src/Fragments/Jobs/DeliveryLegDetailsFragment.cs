@@ -273,13 +273,13 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 			// Work out if we show the arrive, start or completed button
 			switch (_jobsViewModel.SelectedLeg.Status)
 			{
-				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.NotArrived:
+				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.New:
 				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.Changed:
 
 					text = "Arrive";
 					image = Resource.Drawable.arrived_at_job;
 					break;
-				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.Loading:
+				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.Arrived:
 					text = "Start";
 					image = Resource.Drawable.job_en_route;
 					break;

@@ -96,15 +96,23 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
             }
         }
 
+        /// <summary>
+        /// The leg is started as its screen's Start leaves it: a delivery leg EnRoute, a pallet leg Started.
+        /// </summary>
+        private bool LegStarted
+        {
+            get { return _jobsViewModel.SelectedLeg.Status == LegStatus.EnRoute || _jobsViewModel.SelectedLeg.Status == LegStatus.Started; }
+        }
+
         protected override void InitialiseButtons()
         {
             _buttonsViewModel.RefreshUI(() =>
             {
                 _buttonsViewModel.ClearButtons();
                 _buttonsViewModel.AddButton(_backButton, -1);
-                // Complete, Pickup and Drop are offered only while the leg is in Loading status;
-                // at any other time only Back is shown.
-                if (_jobsViewModel.SelectedLeg.Status == LegStatus.Loading)
+                // Complete, Pickup and Drop are offered only while the leg is started; at any
+                // other time only Back is shown.
+                if (LegStarted)
                 {
                     _buttonsViewModel.AddButton(_completeButton, -1);
                     _buttonsViewModel.AddButton(_pickupButton, -1);
@@ -225,9 +233,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 
         private void Inspect_Click(object sender, EventArgs e)
         {
-            // Inspection and yes/no actions need the leg to be in Loading status, even though the
+            // Inspection and yes/no actions need the leg to be started, even though the
             // handlers are attached to every row of an incomplete leg.
-            if (_jobsViewModel.SelectedLeg.Status != LegStatus.Loading)
+            if (!LegStarted)
             {
                 ServiceContainer.Resolve<StatusBarViewModel>().UpdateStatusText("Please start the leg", true);
                 return;
@@ -245,7 +253,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 
         private void SetActionComplete(object sender, bool complete)
         {
-            if (_jobsViewModel.SelectedLeg.Status != LegStatus.Loading)
+            if (!LegStarted)
             {
                 ServiceContainer.Resolve<StatusBarViewModel>().UpdateStatusText("Please start the leg", true);
                 return;
