@@ -263,12 +263,12 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		New,
 		ToDo,
 		Pending,
-		Outstanding,
 		Alert,
 		Skipped,
 		Failed,
 		Represent,
 		Completed = Complete,
+		Outstanding = NotStarted,
 	}
 
 	/// <summary>

@@ -11,7 +11,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 	/// <summary>
 	/// A job: its legs, its job actions and the completed job actions. The job status follows the legs:
 	/// a leg at site makes it AtLeg, leaving it makes it OnRoute, and when every leg is complete it is
-	/// Complete (or AllLegsCompleted when CompleteJobWhenAllLegsAreComplete is off).
+	/// Complete (or AllLegsCompleted when CompleteJobWhenAllLegsAreComplete is off), each time after the
+	/// leg's own listeners, so a leg's completion goes out before its job's.
 	/// Wire form: version, length, job type, dispatch id, title, reference, notes, docket number,
 	/// docket editable, status, then legs, job actions and completed job actions, each with a type byte.
 	/// </summary>
@@ -96,7 +97,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public void AddLeg(ILeg leg)
 		{
-			leg.OnLegStatusChanged += Leg_OnLegStatusChanged;
+			((Leg)leg).OnLegStatusChangedForJob += Leg_OnLegStatusChanged;
 			_legs.Add(leg);
 			CheckJobStatus();
 		}
@@ -106,7 +107,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			ILeg leg = GetLegWithId(legId);
 			if (leg != null)
 			{
-				leg.OnLegStatusChanged -= Leg_OnLegStatusChanged;
+				((Leg)leg).OnLegStatusChangedForJob -= Leg_OnLegStatusChanged;
 				_legs.Remove(leg);
 			}
 			CheckJobStatus();
@@ -235,14 +236,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			_status = (JobStatus)data[index++];
 
 			foreach (ILeg leg in _legs)
-				leg.OnLegStatusChanged -= Leg_OnLegStatusChanged;
+				((Leg)leg).OnLegStatusChangedForJob -= Leg_OnLegStatusChanged;
 			_legs.Clear();
 			int count = BaseLayer.Read2ByteInteger(data, ref index);
 			for (int i = 0; i < count; i++)
 			{
 				ILeg leg = CreateJobLeg((LegTypes)data[index++]);
 				leg.Decode(data, ref index);
-				leg.OnLegStatusChanged += Leg_OnLegStatusChanged;
+				((Leg)leg).OnLegStatusChangedForJob += Leg_OnLegStatusChanged;
 				_legs.Add(leg);
 			}
 

@@ -160,6 +160,12 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
                     {
                         OnLegStatusChanged(this);
                     }
+                    // The job holding the leg follows last, once the leg's own listeners (that send
+                    // the leg's completion) have run.
+                    if (OnLegStatusChangedForJob != null)
+                    {
+                        OnLegStatusChangedForJob(this);
+                    }
                 }
             }
         }
@@ -260,6 +266,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
         /// Triggered when the leg status is changed.
         /// </summary>
         public event LegEvent OnLegStatusChanged;
+
+        internal event LegEvent OnLegStatusChangedForJob;
 
         /// <summary>
         /// Add one action to this leg.

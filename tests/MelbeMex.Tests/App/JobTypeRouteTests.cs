@@ -331,6 +331,32 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void AManifestStopStaysOpenUntilEachPassengerIsMarkedAndGoesOutWithThemBeforeItsJob()
+		{
+			var people = new List(ListTypes.Person) { Id = new ListId(11801, 1) };
+			var stop = Leg(new PassengerStopLeg(), 11801, 1, LegActionTypes.PassengerStop, LegActionTypes.PassengerStop, LegActionTypes.PassengerStop);
+			for (int p = 1; p <= 3; p++)
+			{
+				people.ListItems.Add(new PersonItem { ItemId = p, Name = "Passenger " + p });
+				((PassengerStopLegAction)stop[p - 1]).PassengerId = p;
+				((PassengerStopLegAction)stop[p - 1]).PassengerListId = people.Id;
+			}
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = people });
+			var job = (PassengerJob)CreateJobSegment.CreateJob(JobTypes.Passenger);
+			job.PassengerManifestJob = true;
+			var made = (ShellPassengerJob)Send(job, 11800, stop);
+			var passengers = ServiceContainer.Resolve<PassengerJobViewModel>();
+			passengers.PassengerJob = made;
+			var leg = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 11801);
+			var done = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobStatusChanged, s => new JobStatusChangedSegment(s).JobDispatchId == 11800);
+			passengers.ManifestPassengers[0].ActionCompleted = PassengerStopAction.Board;
+			Assert.False(made.Job[0].IsLegComplete);
+			passengers.ManifestSelectAll();
+			Assert.Equal(new[] { 1, 2, 3 }, new JobLegCompletedSegment(leg()).CompletedActions.Cast<PassengerStopCompletedLegAction>().Select(a => a.PassengerId).OrderBy(p => p));
+			Assert.True(_peer.Position(leg()) < _peer.Position(done()), "the job's completion went out before its leg's");
+		}
+
+		[Fact]
 		public void APalletDeliveryArrivedAfterItsWindowAsksADelayReasonAndTheCompletedJobReachesTheMcc()
 		{
 			var delivery = Leg(new PalletsDeliveryLeg(), 11602, 2, LegActionTypes.PalletDelivery, LegActionTypes.PalletQuestions);

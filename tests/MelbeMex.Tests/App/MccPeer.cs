@@ -110,6 +110,12 @@ namespace MelbeMex.Tests.App
 			};
 		}
 
+		/// <summary>Where a segment the app sent stands among all it sent: their order on the wire.</summary>
+		public int Position(SegmentLayer seg)
+		{
+			lock (_got) return _got.FindIndex(g => g.Item2 == seg);
+		}
+
 		/// <summary>Logs the driver in through the login screen's model when nobody is, as the screen does.</summary>
 		public static void LoggedIn(AppSession app)
 		{
