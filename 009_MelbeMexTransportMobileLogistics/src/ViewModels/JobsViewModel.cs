@@ -94,11 +94,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             l.OnLegStatusChanged += LegStatusChanged;
           }
 
-          // A General job is shown one leg at a time, so its next leg not yet done (else its first)
-          // is selected automatically. This assumes the job has at least one leg.
+          // A General job is treated as one leg, so its first leg is selected automatically. This
+          // assumes the job has at least one leg.
           if (_selectedJob.Job.JobType == JobTypes.General)
           {
-            SelectedLeg = _selectedJob.NextLeg ?? _selectedJob.Job[0];
+            SelectedLeg = _selectedJob.Job[0];
           }
 
           _selectedJob.OnJobStatusChanged += SelectedJob_OnJobStatusChanged;

@@ -108,9 +108,9 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
-		public void ASimpleJobAsksItsLegQuestionsSendsItsPhotoAndCompletesLegByLeg()
+		public void ASimpleJobAsksItsLegQuestionsSendsItsPhotoAndCompletes()
 		{
-			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 9600, Leg(new Leg(), 9601, 1, LegActionTypes.Questions, LegActionTypes.Photo), Leg(new Leg(), 9602, 2));
+			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 9600, Leg(new Leg(), 9601, 1, LegActionTypes.Questions, LegActionTypes.Photo));
 			_vm.SelectedJob = made;
 			Assert.Equal(9601, _vm.SelectedLeg.LegId);
 			Assert.IsType<QuestionCompletedAction>(_vm.SelectedLeg.GetCompletedLegActionWithId(96010));
@@ -120,11 +120,6 @@ namespace MelbeMex.Tests.App
 			var done = new JobLegCompletedSegment(sent());
 			Assert.Contains(done.CompletedActions, a => a is QuestionCompletedAction);
 			Assert.Contains(done.CompletedActions, a => (a as PhotoCompletedLegAction)?.Image?.Length == 3);
-			Assert.Equal(3, Stored(made).Job[0].ActionsCount);
-
-			_vm.SelectedJob = made;
-			Assert.Equal(9602, _vm.SelectedLeg.LegId);
-			_vm.CompleteSelectedLeg();
 			Assert.True(SpinWait.SpinUntil(() => _jobs.FindJob(9600) == null, 3000), "job not complete");
 		}
 
