@@ -93,7 +93,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.DefectReport
 		/// </summary>
 		N_A,
 		Initial = None,
-		NotInspected = None,
 		Unchecked = None,
 		Pass = Yes,
 		Okay = Yes,
@@ -102,5 +101,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.DefectReport
 		Defect = No,
 		NA = N_A,
 		NotAchecked = N_A,
+		NotInspected = N_A,
 	}
 }

@@ -51,8 +51,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 case InspectionResults.Pass:
                     {
                         HasError = false;
-                        // Passed or uninspected items drop any recorded defect, so clearing a
-                        // failure also discards its defect data.
+                        // Passed or N/A items drop any recorded defect, so clearing a failure
+                        // also discards its defect data.
                         ExistingDefectId = -1;
                         ExistingDefectNote = string.Empty;
                         NewDefect = null;

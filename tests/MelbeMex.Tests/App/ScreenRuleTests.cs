@@ -56,6 +56,14 @@ namespace MelbeMex.Tests.App
 			Assert.Equal(9102, done.LegId);
 		}
 
+		[Theory]
+		[InlineData(InspectionResults.N_A, true)]
+		[InlineData(InspectionResults.None, false)]
+		public void AnInspectionItemMarkedNotApplicableIsAnsweredAndOneLeftUnansweredIsNot(InspectionResults result, bool answered)
+		{
+			Assert.Equal(answered, new InspectionDisplayItem { InspectionResults = result }.Validate());
+		}
+
 		[Fact]
 		public void ReplyingToAMessageSendsTheReplyForThatMessage()
 		{
