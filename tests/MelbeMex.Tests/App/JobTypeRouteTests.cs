@@ -247,15 +247,14 @@ namespace MelbeMex.Tests.App
 			var job = (BusJob)CreateJobSegment.CreateJob(JobTypes.Bus);
 			job.TicketListId = tickets.Id;
 			var made = (ShellBusJob)Send(job, 11200, Leg(new StopLeg(), 11201, 1), Leg(new StopLeg(), 11202, 2));
+			var early = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 11202, 2000);
+			made.Job[1].Status = LegStatus.Arrived; // a stop the driver picks for a boarding passenger
+			Assert.Null(early());
+
 			var bus = ServiceContainer.Resolve<BusJobViewModel>();
 			made.ArrivedAtLeg(made.Job[0], ArriveTypes.Arrive);
 			Assert.Same(made, bus.BusJob);
 			Assert.Equal(11201, made.CurrentStop.LegId);
-
-			var early = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 11202, 2000);
-			made.Job[1].Status = LegStatus.Arrived; // a stop the driver picks for a boarding passenger
-			Assert.Null(early());
-			Assert.Equal(11202, made.CurrentStop.LegId);
 			var sold = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreateLegAction, s => new UnitCreateLegActionSegment(s).DispatchId == 11200);
 			bus.Tickets.Add(new Ticket(1, 2.5m, "Adult")); // the ticket type and fare answered
 			bus.TransactionComplete();

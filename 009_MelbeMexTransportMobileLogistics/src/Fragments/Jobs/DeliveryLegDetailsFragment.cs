@@ -219,7 +219,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 				// be complete :a) to show the user that this is a blocking operation
 				// b) because we don't keep track of mass actions that are created for leg actions that 
 				// don't yet exist 
-				if (selectedLeg.Status == LegStatus.EnRoute || (selectedLeg.Status == LegStatus.Arrived && _skipStart) || ((selectedLeg.Status == LegStatus.Changed || selectedLeg.Status == LegStatus.New) && (_skipStart && _skipArrive)))
+				if (selectedLeg.Status == LegStatus.EnRoute || (selectedLeg.Status == LegStatus.Loading && _skipStart) || ((selectedLeg.Status == LegStatus.Changed || selectedLeg.Status == LegStatus.New) && (_skipStart && _skipArrive)))
 				{
 					AddMass(true);
 				}
@@ -279,7 +279,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 					text = "Arrive";
 					image = Resource.Drawable.arrived_at_job;
 					break;
-				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.Arrived:
+				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.Loading:
 					text = "Start";
 					image = Resource.Drawable.job_en_route;
 					break;
