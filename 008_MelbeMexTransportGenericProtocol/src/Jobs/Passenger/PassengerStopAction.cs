@@ -12,7 +12,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
 		Disembark = 2,
 
 		Absent = 3,
-		None = 4,
 		Unspecified = 5,
 		Attend = 6,
 		PresentShow = 7,
@@ -23,5 +22,6 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
 		NotSentToServer = 12,
 		Boarded = Board,
 		Disembarked = Disembark,
+		None = Unspecified,
 	}
 }
