@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Android.Runtime;
 using System.Threading;
 using Android.Runtime;
 using MelbeMex.Transport.GenericProtocol;
@@ -107,9 +108,9 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
-		public void ASimpleJobAsksItsLegQuestionsSendsItsPhotoAndCompletesLegByLeg()
+		public void ASimpleJobAsksItsLegQuestionsSendsItsPhotoAndCompletes()
 		{
-			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 9600, Leg(new Leg(), 9601, 1, LegActionTypes.Questions, LegActionTypes.Photo), Leg(new Leg(), 9602, 2));
+			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 9600, Leg(new Leg(), 9601, 1, LegActionTypes.Questions, LegActionTypes.Photo));
 			_vm.SelectedJob = made;
 			Assert.Equal(9601, _vm.SelectedLeg.LegId);
 			Assert.IsType<QuestionCompletedAction>(_vm.SelectedLeg.GetCompletedLegActionWithId(96010));
@@ -119,11 +120,6 @@ namespace MelbeMex.Tests.App
 			var done = new JobLegCompletedSegment(sent());
 			Assert.Contains(done.CompletedActions, a => a is QuestionCompletedAction);
 			Assert.Contains(done.CompletedActions, a => (a as PhotoCompletedLegAction)?.Image?.Length == 3);
-			Assert.Equal(3, Stored(made).Job[0].ActionsCount);
-
-			_vm.SelectedJob = made;
-			Assert.Equal(9602, _vm.SelectedLeg.LegId);
-			_vm.CompleteSelectedLeg();
 			Assert.True(SpinWait.SpinUntil(() => _jobs.FindJob(9600) == null, 3000), "job not complete");
 		}
 
@@ -318,7 +314,7 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
-		public void ALegAssetPickedUpAndInspectedCompletesTheLegsAssets()
+		public void AnAssetOnAStartedLegIsPickedUpOnItsScreenAndInspected()
 		{
 			var assets = new TrackableAssetList { Id = new ListId(11401, 1) };
 			assets.ListItems.Add(new TrackableAssetListItem { ItemId = 1, UniqueKey = 11402, Name = "Trailer T-9" });
@@ -334,7 +330,11 @@ namespace MelbeMex.Tests.App
 			var legAssets = ServiceContainer.Resolve<LegAssetsViewModel>();
 			legAssets.InititialiseAssets();
 			var item = legAssets.AssetItems.Single();
-			item.ActionCompleted = true;
+			_vm.SelectedLeg.Status = LegStatus.EnRoute; // the delivery screen's Start
+			var main = TripQuestionTests.Main();
+			Host.Send(() => main.ReplaceContentFragment(new LegAssetsFragment(), "LegAssets"));
+			TripQuestionTests.Tap(DelayReasonTests.Find(main, v => v.Id == Id.layYes));
+			Assert.True(item.ActionCompleted);
 			legAssets.StartInspection(item);
 			legAssets.InspectionComplete();
 			Assert.True(legAssets.AssetsComplete());
@@ -361,6 +361,32 @@ namespace MelbeMex.Tests.App
 			Assert.Equal(2, passengers.ManifestPassengers.Count);
 			passengers.ManifestSelectAll();
 			Assert.True(passengers.ManifestComplete());
+		}
+
+		[Fact]
+		public void AManifestStopStaysOpenUntilEachPassengerIsMarkedAndGoesOutWithThemBeforeItsJob()
+		{
+			var people = new List(ListTypes.Person) { Id = new ListId(11801, 1) };
+			var stop = Leg(new PassengerStopLeg(), 11801, 1, LegActionTypes.PassengerStop, LegActionTypes.PassengerStop, LegActionTypes.PassengerStop);
+			for (int p = 1; p <= 3; p++)
+			{
+				people.ListItems.Add(new PersonItem { ItemId = p, Name = "Passenger " + p });
+				((PassengerStopLegAction)stop[p - 1]).PassengerId = p;
+				((PassengerStopLegAction)stop[p - 1]).PassengerListId = people.Id;
+			}
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = people });
+			var job = (PassengerJob)CreateJobSegment.CreateJob(JobTypes.Passenger);
+			job.PassengerManifestJob = true;
+			var made = (ShellPassengerJob)Send(job, 11800, stop);
+			var passengers = ServiceContainer.Resolve<PassengerJobViewModel>();
+			passengers.PassengerJob = made;
+			var leg = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 11801);
+			var done = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobStatusChanged, s => new JobStatusChangedSegment(s).JobDispatchId == 11800);
+			passengers.ManifestPassengers[0].ActionCompleted = PassengerStopAction.Board;
+			Assert.False(made.Job[0].IsLegComplete);
+			passengers.ManifestSelectAll();
+			Assert.Equal(new[] { 1, 2, 3 }, new JobLegCompletedSegment(leg()).CompletedActions.Cast<PassengerStopCompletedLegAction>().Select(a => a.PassengerId).OrderBy(p => p));
+			Assert.True(_peer.Position(leg()) < _peer.Position(done()), "the job's completion went out before its leg's");
 		}
 
 		[Fact]

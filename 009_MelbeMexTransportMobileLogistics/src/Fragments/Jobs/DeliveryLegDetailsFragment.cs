@@ -219,7 +219,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 				// be complete :a) to show the user that this is a blocking operation
 				// b) because we don't keep track of mass actions that are created for leg actions that 
 				// don't yet exist 
-				if (selectedLeg.Status == LegStatus.EnRoute || (selectedLeg.Status == LegStatus.Arrived && _skipStart) || ((selectedLeg.Status == LegStatus.Changed || selectedLeg.Status == LegStatus.New) && (_skipStart && _skipArrive)))
+				if (selectedLeg.Status == LegStatus.EnRoute || (selectedLeg.Status == LegStatus.Loading && _skipStart) || ((selectedLeg.Status == LegStatus.Changed || selectedLeg.Status == LegStatus.New) && (_skipStart && _skipArrive)))
 				{
 					AddMass(true);
 				}
@@ -273,7 +273,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 			// Work out if we show the arrive, start or completed button
 			switch (_jobsViewModel.SelectedLeg.Status)
 			{
-				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.NotArrived:
+				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.New:
 				case MelbeMex.Transport.GenericProtocol.Logistics.Jobs.LegStatus.Changed:
 
 					text = "Arrive";
