@@ -82,6 +82,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 		TextBoxMultiline = List,
 		TimeSpan = TimeLength,
 		Barcode = BarCode,
+		// The trip review (MultiSelect) and the questions screen (Memory, one line an answer) list a question's
+		// answers as typed: only a barcode question keeps several typed answers (a list's are item ids).
 		MultiSelect = BarCode,
 		Memory = BarCode,
 		Picture = Photo,

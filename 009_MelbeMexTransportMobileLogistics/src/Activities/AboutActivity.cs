@@ -453,7 +453,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
             aboutCPLDVersion = FindViewById<TextView>(Resource.Id.aboutCPLDVersion);
             aboutObm = FindViewById<TextView>(Resource.Id.aboutObm);
 
-            //Ignore SatelliteCount and GPSFix as it is never updated.
+            //SatelliteCount and GPSFix are not shown here; the status bar shows the satellites and the fix.
             aboutGPSSatelliteCount.Visibility = ViewStates.Gone;
             aboutGPSFix.Visibility = ViewStates.Gone;
         }

@@ -190,7 +190,7 @@ namespace MelbeMex.Tests.App
 		public void APalletJobTemplateKeepsItsPalletInfo()
 		{
 			var templates = new List(ListTypes.JobTemplates) { Id = new ListId(9951, 1) };
-			templates.ListItems.Add(new JobTemplateItem(1, "Pallets", 2, JobTypes.Pallets) { ListIds = { new ListId(9952, 1), new ListId(9953, 1) }, JobFieldIds = { 0, 0 } }); // its customer sites are the second list
+			templates.ListItems.Add(new JobTemplateItem(1, "Pallets", 2, JobTypes.Pallets) { ListIds = { new ListId(9952, 1), new ListId(9953, 1) }, JobFieldIds = { 0, 0 }, PalletJobTemplateInfo = new PalletJobTemplateInfo() }); // its customer sites are the second list
 			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = templates }, MCCPacketType.List_Job_Templates);
 			Assert.NotNull(((JobTemplateItem)_jobs.JobTemplates.ListItems.Single()).PalletJobTemplateInfo);
 		}

@@ -105,12 +105,6 @@ namespace MelbeMex.Tests.App
 		[Fact]
 		public void NewMessageAndNewJobRaiseTheirSystemNotifications()
 		{
-			if (Host.Application == null)
-			{
-				HostSettings.DataFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "head-" + Guid.NewGuid().ToString("N"))).FullName;
-				HostSettings.SystemInts["install_non_market_apps"] = 1;
-				Host.Start(typeof(MelbeMex.Transport.Mobile.Swift.Application).Assembly);
-			}
 			var head = Host.Services.OfType<AndroidStartupService>().Single();
 			var added = (Alert.AlertMessageDelegate)Delegate.CreateDelegate(typeof(Alert.AlertMessageDelegate), head, "AlertModel_OnAlertAdded");
 			_app.AlertModel.OnAlertAdded += added;

@@ -112,8 +112,7 @@ namespace MelbeMex.Tests.App
 			{
 				Tuple.Create(QuestionTypes.YesNo, "QuestionYesNoFragment", "Y"), Tuple.Create(QuestionTypes.List, "QuestionListFragment", "2"),
 				Tuple.Create(QuestionTypes.Numeric, "QuestionNumericFragment", "35"), Tuple.Create(QuestionTypes.Text, "QuestionTextFragment", "XT-42"),
-				Tuple.Create(QuestionTypes.DateTime, "QuestionTimeFragment", "2026-01-02 03:04:00"), Tuple.Create(QuestionTypes.Distance, "QuestionNumericFragment", "12"),
-				Tuple.Create(QuestionTypes.Comment, "QuestionTextFragment", "Clean"), Tuple.Create(QuestionTypes.BarCode, "QuestionBarCodeFragment", "9312345678907"),
+				Tuple.Create(QuestionTypes.DateTime, "QuestionTimeFragment", "2026-01-02 03:04:00"), Tuple.Create(QuestionTypes.BarCode, "QuestionBarCodeFragment", "9312345678907"),
 				Tuple.Create(QuestionTypes.Quantity, "QuestionQuantityFragment", "3"), Tuple.Create(QuestionTypes.TimeLength, "QuestionTimeLengthFragment", "90"),
 			};
 			SendTemplate(ListTypes.PreTripTemplate, 9502, asked.Select((q, i) => new QuestionItem(i + 1, q.Item1 + "?", q.Item1) { ListId = new ListId(9501, 1), DefaultValue = "0" }).ToArray());

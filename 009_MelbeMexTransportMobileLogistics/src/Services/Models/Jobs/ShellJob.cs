@@ -950,7 +950,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     case LegActionTypes.FreightReady:
                     case LegActionTypes.LegCompleted:
                     case LegActionTypes.LocationArrivedCompleted:
-                    case LegActionTypes.Container:
                         {
                             var completed = new CompletedAction(legAction.LegActionType, legAction.LegActionId);
                             leg.CompletedActions.Add(completed);
@@ -1078,10 +1077,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                             leg.CompletedActions.Add(completed);
                         }
 
-                        break;
-
-                    case LegActionTypes.Photo:
-                        leg.CompletedActions.Add(new PhotoCompletedLegAction { LegActionId = legAction.LegActionId });
                         break;
 
                     case LegActionTypes.Mass:
