@@ -21,7 +21,7 @@ namespace AndroidHost
     {
         const string Usage = "usage: mono AndroidHost.exe [APP.dll] [--data DIR] [--set SETTING=VALUE]...\n  settings (Android.Runtime.HostSettings; NAME.KEY=VALUE for a dictionary): ";
         const string Help = "commands (ID: a view's id name, NAME#K for its K-th visible view; \"TEXT\" a view by its text, -#K the K-th without an id):\n"
-            + "  tap ID | hold ID (long press) | type ID TEXT | key ID [Done|Next|Go|Send|Search] | row LISTID N\n"
+            + "  tap ID | hold ID (long press) | type ID TEXT | key ID [Done|Next|Go|Send|Search] | row LISTID N | slide ID N (drag a slider to N)\n"
             + "  menu (list) | menu ITEM (id name or title; 'home' for the action bar's home) | back\n"
             + "  notifications | notify N (tap notification id N) | requests | answer N [cancel|on|TEXT|FILE] (on: the setting asked for)\n"
             + "  gps LAT LON [KMH [SATELLITES]] (a GPS fix)\n"
@@ -104,6 +104,7 @@ namespace AndroidHost
                 case "type":
                 case "key":
                 case "row":
+                case "slide":
                     {
                         string err = null;
                         var v = Host.Send(() => { try { return Find(arg, out err); } catch (Exception e) { err = e.Message; return null; } });
@@ -121,6 +122,12 @@ namespace AndroidHost
                             if (!(v is TextView t)) return arg + " is a " + v.GetType().Name + ", not a text view";
                             var action = more == "" ? (t.ImeOptions != ImeAction.Unspecified ? t.ImeOptions : ImeAction.Done) : (ImeAction)Enum.Parse(typeof(ImeAction), more, true);
                             Host.Send(() => { if (!t.OnEditorAction(action)) Note("nothing answers " + action + " on " + arg); });
+                        }
+                        else if (cmd == "slide")
+                        {
+                            if (!(v is SeekBar b)) return arg + " is a " + v.GetType().Name + ", not a slider";
+                            int n = int.Parse(more);
+                            Host.Send(() => b.Drag(n));
                         }
                         else
                         {

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Xml;
 using MelbeMex.Sys.IO;
 using MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints;
+using MelbeMex.Transport.Mobile.Logistics.Data.OverSpeed;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16;
 
 namespace MelbeMex.Stubs.CabUnit
@@ -17,7 +18,8 @@ namespace MelbeMex.Stubs.CabUnit
 	/// The M16 on UDP (IDP frames, one a datagram). It acks each of the app's frames with 0xAC, answers the
 	/// requests for fleet/unit id, MDT server address, revision, watch-list state, driver points rule group and MDT
 	/// rules from unit.xml and for the MDT state the app last set, and reports its keep-alive time every 2 s once the
-	/// app has spoken, so the app sees a frame at least every 5 s. The operator sends engine data and broken rules.
+	/// app has spoken, so the app sees a frame at least every 5 s. The operator sends engine data, broken rules and
+	/// speed-zone alerts.
 	/// </summary>
 	public class M16Unit
 	{
@@ -190,6 +192,27 @@ namespace MelbeMex.Stubs.CabUnit
 			ByteStreamWriter w = new ByteStreamWriter();
 			RuleHead(w, rule, Interlocked.Increment(ref _ruleBreaks));
 			Send(new IDPGeneralPacket(IDPMessageTypes.CmdM16MdtDriverPointsEvent, w.ToByteArray()));
+		}
+
+		/// <summary>
+		/// The M16 saw the vehicle over a speed zone's limit (km/h): it reports the breach now, at that speed (GPS and
+		/// engine alike, the highest so far), with the zone's limit and the seconds the breach has lasted.
+		/// </summary>
+		public void SpeedZoneAlert(OverspeedAlertTypes breach, double limitKmh, double speedKmh, int seconds)
+		{
+			ByteStreamWriter w = new ByteStreamWriter();
+			Action<DateTime> time = t => { foreach (int v in new[] { t.Year - 2000, t.Month, t.Day, t.Hour, t.Minute, t.Second }) w.WriteByte((byte)v); };
+			Action<double> knots = kmh => w.WriteByteArray(BitConverter.GetBytes((float)(kmh / 1.852)));
+			DateTime now = DateTime.UtcNow;
+			w.WriteByte((byte)breach);
+			knots(limitKmh);
+			w.WriteByte(0); // zone tolerance seconds
+			time(now);
+			for (int i = 0; i < 4; i++)
+				knots(speedKmh); // current GPS and engine speeds, highest GPS and engine speeds
+			time(now);
+			w.Write4ByteInteger(seconds);
+			Send(new IDPGeneralPacket(IDPMessageTypes.CmdM16SpeedZoneAlert, w.ToByteArray()));
 		}
 
 		private static void RuleHead(ByteStreamWriter w, XmlElement rule, int unique)

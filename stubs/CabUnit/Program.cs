@@ -2,12 +2,13 @@
 // frames), the NEC unit (NEC frames on a serial port served over TCP, with its phone), the speaker (TCP), and the
 // bar code scanner and printer (serial ports served over TCP). Each answers from data/unit.xml; the operator types
 // bar code scans, switches GPRS and the ignition, calls and texts the cab's phone, sends engine data and broken
-// driver points rules on standard input; prints go to files.
+// driver points rules and speed-zone alerts on standard input; prints go to files.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using MelbeMex.Transport.Mobile.Logistics.Data.OverSpeed;
 
 namespace MelbeMex.Stubs.CabUnit
 {
@@ -16,7 +17,8 @@ namespace MelbeMex.Stubs.CabUnit
 		private const string Usage = "CabUnit [--address 127.0.0.1] [--nec 9010] [--m16 8852] [--speaker 9002] [--barcode 9020] [--printer 9030]"
 			+ " [--data DIR] [--prints prints]   (a port of 0 leaves that unit out; a serial port also takes PORT+1 for its settings)";
 		private const string Help = "commands: scan CODE | gprs on|off | ignition on|off | call NUMBER (rings the cab) | answer | hangup (the other party)"
-			+ " | sms NUMBER TEXT | engine [NAME=VALUE...] (unit.xml's engine values) | broken RULEID | quit";
+			+ " | sms NUMBER TEXT | engine [NAME=VALUE...] (unit.xml's engine values) | broken RULEID"
+			+ " | overspeed BREACH LIMIT SPEED [SECONDS] (a speed-zone alert, km/h; BREACH Zone1Start_GPS..Zone4Start_ECM) | quit";
 		private static readonly object _logLock = new object();
 
 		public static void Log(string format, params object[] args)
@@ -129,6 +131,18 @@ namespace MelbeMex.Stubs.CabUnit
 							Log("no M16 unit, or no rule id");
 						else
 							m16.RuleBroken(rule);
+						break;
+					case "overspeed":
+						string[] zone = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+						OverspeedAlertTypes breach;
+						double limit = 0, speed = 0;
+						int seconds = 0;
+						if (m16 == null || zone.Length < 3 || !Enum.TryParse(zone[0], out breach) || !Enum.IsDefined(typeof(OverspeedAlertTypes), breach)
+							|| !double.TryParse(zone[1], NumberStyles.Float, CultureInfo.InvariantCulture, out limit)
+							|| !double.TryParse(zone[2], NumberStyles.Float, CultureInfo.InvariantCulture, out speed) || (zone.Length > 3 && !int.TryParse(zone[3], out seconds)))
+							Log("no M16 unit, or not overspeed BREACH LIMIT SPEED [SECONDS], BREACH one of {0}", String.Join(" ", Enum.GetNames(typeof(OverspeedAlertTypes))));
+						else
+							m16.SpeedZoneAlert(breach, limit, speed, seconds);
 						break;
 					case "quit":
 						return 0;

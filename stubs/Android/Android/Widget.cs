@@ -188,7 +188,8 @@ namespace Android.Widget
         }
         int _max = 100, _progress;
         public virtual int Max { get => _max; set => _max = value; }
-        public virtual int Progress { get => _progress; set { _progress = Math.Max(0, Math.Min(value, _max)); OnProgress(false); } }
+        public virtual int Progress { get => _progress; set => SetProgress(value, false); }
+        internal void SetProgress(int value, bool fromUser) { _progress = Math.Max(0, Math.Min(value, _max)); OnProgress(fromUser); }
         public bool Indeterminate { get; set; }
         internal virtual void OnProgress(bool fromUser) { }
         public override string Describe() => Indeterminate ? "(busy)" : Progress + "/" + Max;
@@ -212,6 +213,13 @@ namespace Android.Widget
         IOnSeekBarChangeListener _l;
         public void SetOnSeekBarChangeListener(IOnSeekBarChangeListener l) => _l = l;
         internal override void OnProgress(bool fromUser) => _l?.OnProgressChanged(this, Progress, fromUser);
+        /// <summary>A finger's drag to a progress: the touch starts tracking, moves the progress (from the user) and ends.</summary>
+        public void Drag(int progress)
+        {
+            _l?.OnStartTrackingTouch(this);
+            SetProgress(progress, true);
+            _l?.OnStopTrackingTouch(this);
+        }
         public override int Progress { get => base.Progress; set => base.Progress = value; }
     }
 
