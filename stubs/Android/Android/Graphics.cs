@@ -114,7 +114,7 @@ namespace Android.Graphics
         static Bitmap Decode(Stream s, Options o)
         {
             SD.Bitmap img;
-            try { img = new SD.Bitmap(s); }
+            try { img = new SD.Bitmap(s); _ = img.Size; } // libgdiplus takes bytes that are no image and fails at the first read of its size
             catch (ArgumentException) { if (o != null) { o.OutWidth = -1; o.OutHeight = -1; } return null; }
             if (o != null) { o.OutWidth = img.Width; o.OutHeight = img.Height; o.OutMimeType = "image/" + (img.RawFormat.Equals(SD.Imaging.ImageFormat.Png) ? "png" : "jpeg"); }
             if (o != null && o.InJustDecodeBounds) { img.Dispose(); return null; }
