@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 
 namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
@@ -40,7 +41,13 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		protected override void DecodeFields(byte[] d, ref int i)
 		{
-			Leg = Job.CreateLeg((LegTypes)d[i++]);
+			var legType = (LegTypes)d[i++];
+			// A pallet job's leg wraps the plain leg in a version and length of its own, so its body does not start, after
+			// the version and length, with the leg type (the segment names no job whose class would read it).
+			int body = i;
+			ReadMoreFlag(d, ref body);
+			ReadMoreFlag(d, ref body);
+			Leg = d[body] == (byte)legType ? Job.CreateLeg(legType) : legType == LegTypes.Delivery ? new PalletsDeliveryLeg() : new PalletsPickupLeg();
 			Leg.Decode(d, ref i);
 			CustomerId = Read4ByteInteger(d, ref i);
 			CustomerListId.Decode(d, ref i);
