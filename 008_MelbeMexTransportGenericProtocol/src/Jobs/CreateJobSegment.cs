@@ -33,7 +33,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		public int AllocationId { get; set; }
 		public int OriginalDispatchId { get; set; }
 		public IJob Job { get; set; }
-		public const int JOB_WAS_NOT_CREATED_ON_UNIT = -1;
+		/// <summary>
+		/// No job's id: the base's ids are positive and the unit's count down from -1.
+		/// </summary>
+		public const int JOB_WAS_NOT_CREATED_ON_UNIT = 0;
 
 		/// <summary>
 		/// The job class that decodes a job of the given type; a plain Job for the others.

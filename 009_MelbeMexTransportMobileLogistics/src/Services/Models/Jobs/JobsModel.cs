@@ -859,7 +859,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     action.LegActionId = NewJobItemId;
                     action.LegActionNumber = 0;
                     action.LegId = leg.LegId;
-                    action.LegActionType = LegActionTypes.Pickup;
+                    action.LegActionType = LegActionTypes.PalletPickup;
                     if (extraInfo != null && extraInfo.Length > 0 && extraInfo[0] is List<PalletLoad>)
                     {
                         action.Pallets = extraInfo[0] as List<PalletLoad>;
@@ -870,7 +870,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     action2.LegActionId = NewJobItemId;
                     action2.LegActionNumber = 0;
                     action2.LegId = leg.LegId;
-                    action2.LegActionType = LegActionTypes.Question;
+                    action2.LegActionType = LegActionTypes.PalletPickupQuestions;
                     leg.AddLegAction(action2);
 
                     job.AddLeg(leg);
