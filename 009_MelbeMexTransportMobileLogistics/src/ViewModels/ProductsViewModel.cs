@@ -174,6 +174,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
     {
       Product newItem = new Product();
       newItem.Count = 1;
+      newItem.ProductId = item.ItemId;
       newItem.ProductListId = listId.Id;
       newItem.ProductListVersion = listId.Version;
       newItem.Weight = (float)((PalletTypeItem)item).Weight;
