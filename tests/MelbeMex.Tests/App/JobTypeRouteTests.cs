@@ -196,6 +196,32 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void APalletJobMadeFromATemplateTakesTheMccsIdsForItselfAndItsLeg()
+		{
+			var templates = new List(ListTypes.JobTemplates) { Id = new ListId(9961, 1) };
+			templates.ListItems.Add(new JobTemplateItem(1, "Pallet run", 3, JobTypes.Pallets) { ListIds = { new ListId(9962, 1), new ListId(9963, 1) }, JobFieldIds = { 1, 2 } }); // pallet types, customer sites
+			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = templates }, MCCPacketType.List_Job_Templates);
+			var created = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreateJob);
+			var legMade = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreateLeg);
+			var none = new ListId(-1, -1);
+			_jobs.SendCreateNewJob((JobTemplateItem)_jobs.JobTemplates.ListItems.Single(), "", 0, "", "Unit run", new AddressItem(1, "Depot", "12 Dock Road", "", 10, 10, 100),
+				new[] { new ListId(9963, 1), none, none, none }, new List<int>(), -1, none, new List<PalletLoad> { new PalletLoad(1, 2, new ListId(9962, 1)) }, new ListId(9962, 1));
+			int unitId = new UnitCreateJobSegment(created()).DispatchId;
+			ILeg leg = new UnitCreateLegSegment(legMade()).Leg;
+			Assert.True(unitId < 0 && leg.LegId < 0);
+
+			_peer.SendHandled(_app, new CreateJobSegment { AllocationId = 9960, OriginalDispatchId = unitId, Job = new PalletsJob { DispatchId = 9960, Title = "Unit run" } }, MCCPacketType.Job);
+			var legIds = new SendCreatedLegIdSegment { JobDispatchId = unitId, OriginalLegId = leg.LegId, LegId = 9961 };
+			foreach (ILegAction action in leg)
+				legIds.LegActionIds[action.LegActionId] = 99610 + legIds.LegActionIds.Count;
+			_peer.SendHandled(_app, legIds, MCCPacketType.Leg_New_Ids);
+			IJob job = _jobs.FindJob(unitId).Job;
+			Assert.Equal(9960, job.DispatchId);
+			Assert.Equal(new[] { 9961 }, job.Select(l => l.LegId));
+			Assert.Equal(new[] { 99610, 99611 }, job[0].Select(a => a.LegActionId));
+		}
+
+		[Fact]
 		public void StartingAJobAndCompletingAllItsLegsShowAtOnceOnTheLegsScreen()
 		{
 			var list = new QuestionList { Id = new ListId(11001, 1) };
