@@ -111,6 +111,7 @@ namespace MelbeMex.Tests.App
 		public void ASimpleJobAsksItsLegQuestionsSendsItsPhotoAndCompletes()
 		{
 			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 9600, Leg(new Leg(), 9601, 1, LegActionTypes.Questions, LegActionTypes.Photo));
+			Stored(made); // kept as it came
 			_vm.SelectedJob = made;
 			Assert.Equal(9601, _vm.SelectedLeg.LegId);
 			Assert.IsType<QuestionCompletedAction>(_vm.SelectedLeg.GetCompletedLegActionWithId(96010));
@@ -118,9 +119,10 @@ namespace MelbeMex.Tests.App
 			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 9601);
 			_vm.CompleteSelectedLeg();
 			var done = new JobLegCompletedSegment(sent());
+			Assert.Equal(9600, done.JobDispatchId);
 			Assert.Contains(done.CompletedActions, a => a is QuestionCompletedAction);
 			Assert.Contains(done.CompletedActions, a => (a as PhotoCompletedLegAction)?.Image?.Length == 3);
-			Assert.True(SpinWait.SpinUntil(() => _jobs.FindJob(9600) == null, 3000), "job not complete");
+			Assert.True(SpinWait.SpinUntil(() => made.Job.Status == JobStatus.Complete, 3000), "job not complete");
 		}
 
 		[Fact]

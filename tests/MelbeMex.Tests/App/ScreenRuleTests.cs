@@ -32,30 +32,6 @@ namespace MelbeMex.Tests.App
 			_peer = MccPeer.Get(_app);
 		}
 
-		[Fact]
-		public void CompletingALegTellsTheMcc()
-		{
-			var jobs = _app.Model<JobsModel>("Jobs");
-			IJob job = CreateJobSegment.CreateJob(JobTypes.Simple);
-			job.DispatchId = 9101;
-			job.AddLeg(new Leg { LegId = 9102, DispatchId = 9101, LegNumber = 1, LegType = LegTypes.Delivery, Title = "Site" });
-			_peer.SendHandled(_app, new CreateJobSegment { AllocationId = 9100, Job = job }, MCCPacketType.Job);
-			Assert.NotNull(jobs.FindJob(9101));
-			IJob stored = CreateJobSegment.CreateJob(JobTypes.Simple);
-			int index = 0;
-			((IPacketEncode)stored).Decode(Database.GetConnection(CancellationToken.None).Table<JobData>().ToListAsync().Result.Last(d => d.JobTypeInt == (int)JobTypes.Simple).Data, ref index);
-			Assert.Equal(9101, stored.DispatchId);
-
-			var vm = ServiceContainer.Resolve<JobsViewModel>();
-			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete);
-			vm.SelectedJob = jobs.FindJob(9101);
-			vm.SelectedLeg = vm.SelectedJob.Job.GetLegWithId(9102);
-			vm.CompleteSelectedLeg();
-			var done = new JobLegCompletedSegment(sent());
-			Assert.Equal(9101, done.JobDispatchId);
-			Assert.Equal(9102, done.LegId);
-		}
-
 		[Theory]
 		[InlineData(InspectionResults.N_A, true)]
 		[InlineData(InspectionResults.None, false)]
