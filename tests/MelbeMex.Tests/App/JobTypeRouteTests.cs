@@ -424,7 +424,7 @@ namespace MelbeMex.Tests.App
 			Assert.False(_vm.RequiresDelayReason);
 			var done = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobStatusChanged, s => new JobStatusChangedSegment(s).JobDispatchId == 11600);
 			_vm.CompleteSelectedLeg();
-			Assert.True(SpinWait.SpinUntil(() => made.Job.All(l => l.IsLegComplete), 3000), "legs not complete");
+			Assert.True(SpinWait.SpinUntil(() => made.Job.Status == JobStatus.AllLegsCompleted, 3000), "legs not complete"); // the job hears its legs last
 			_vm.CompleteJob();
 			Assert.NotNull(done());
 		}
