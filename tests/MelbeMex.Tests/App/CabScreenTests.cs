@@ -13,6 +13,7 @@ using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using Xunit;
 using Id = MelbeMex.Transport.Mobile.Swift.Resource.Id;
+using Layout = MelbeMex.Transport.Mobile.Swift.Resource.Layout;
 
 namespace MelbeMex.Tests.App
 {
@@ -44,6 +45,16 @@ namespace MelbeMex.Tests.App
 
 			Host.Send(() => main.OnBackPressed());
 			Assert.Null(_app.AlertModel.FindAlertWithId(shown.Id));
+		}
+
+		[Fact]
+		public void AnInspectionRowsAnswersSitFourLevelsUnderTheRowThatTheirTapRedraws()
+		{
+			var inflater = Host.CurrentActivity.LayoutInflater;
+			var row = Host.Send(() => inflater.Inflate(Layout.TreeListItemLayout, null)); // as InspectionSummaryFragment builds a row
+			Host.Send(() => row.FindViewById<FrameLayout>(Id.TreeviewListItemFrame).AddView(inflater.Inflate(Layout.InspectionItemLayout, null)));
+			foreach (int answer in new[] { Id.layYes, Id.layNo, Id.layNA })
+				Assert.Same(row, row.FindViewById(answer).Parent.Parent.Parent.Parent);
 		}
 
 		[Fact]
