@@ -226,6 +226,20 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void AcceptingAContainerJobSendsItsDriverReadyActionsCompletion()
+		{
+			var job = (ContainerJob)CreateJobSegment.CreateJob(JobTypes.MultiWindowPickupContainer);
+			job.ContainerInfo = new Container();
+			job.AddJobAction(new JobAction { JobActionType = JobActionTypes.DriverReady, DispatchId = 12400, JobActionId = 12410 });
+			_vm.SelectedJob = Send(job, 12400, Leg(new Leg(), 12401, 1, LegActionTypes.Container));
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobActionComplete, s => new JobActionCompletedSegment(s).JobDispatchId == 12400);
+			_vm.AcceptContainerJob(); // Yes to "Comfirm Accept Status?"
+			var done = new JobActionCompletedSegment(sent()).CompletedAction;
+			Assert.Equal(JobActionTypes.DriverReady, done.JobActionType);
+			Assert.Equal(12410, done.JobActionId);
+		}
+
+		[Fact]
 		public void APalletJobMadeFromATemplateTakesTheMccsIdsForItselfAndItsLeg()
 		{
 			var templates = new List(ListTypes.JobTemplates) { Id = new ListId(9961, 1) };

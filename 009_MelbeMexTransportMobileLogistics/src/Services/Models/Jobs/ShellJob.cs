@@ -1166,6 +1166,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                             break;
 
                         case JobActionTypes.JobCompleted:
+                        case JobActionTypes.DriverReady:
+                        case JobActionTypes.DriverReject:
                             {
                                 var completed = new CompletedJobAction(jobAction.JobActionType, jobAction.JobActionId);
                                 _job.CompletedJobActions.Add(completed);
