@@ -199,8 +199,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 				// the shown leg.
 				if (ShowLegWhichIsNotCurrentLeg != null)
 				{
+					ILeg shownLeg = ShowLegWhichIsNotCurrentLeg;
 					BusJob.CompleteCurrentStop();
-					BusJob.ManualArriveAtLeg(ShowLegWhichIsNotCurrentLeg);
+					BusJob.ManualArriveAtLeg(shownLeg);
 				}
 				else
 				{

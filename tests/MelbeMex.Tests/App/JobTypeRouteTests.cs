@@ -320,6 +320,32 @@ namespace MelbeMex.Tests.App
 			Assert.Equal(1, _app.BusPrintModel.Routes[11200].ManualTickets.Single(t => t.Ref == "AD").Count);
 		}
 
+		/// <summary>A fix from the host's GPS, handled before the test goes on.</summary>
+		void Fix(double latitude, double longitude)
+		{
+			Android.Locations.LocationManager.Deliver(new Android.Locations.Location(Android.Locations.LocationManager.GpsProvider) { Latitude = latitude, Longitude = longitude });
+			Assert.True(SpinWait.SpinUntil(() => _app.Gps.LastLocation != null && _app.Gps.LastLocation.Latitude == latitude, 3000));
+			Host.WaitIdle();
+		}
+
+		[Fact]
+		public void ABusStopPickedFromTheStopsIsArrivedAtWithArrive()
+		{
+			Fix(-30, 140); // the unit away from the stops (a manual arrival reads its position)
+			_jobs.CurrentJob = null;
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = new List(ListTypes.Unknown) { Id = new ListId(12200, 1) } }); // its tickets
+			var job = (BusJob)CreateJobSegment.CreateJob(JobTypes.Bus);
+			job.TicketListId = new ListId(12200, 1);
+			var made = (ShellBusJob)Send(job, 12200, Leg(new StopLeg(), 12201, 1), Leg(new StopLeg(), 12202, 2));
+			made.ArrivedAtLeg(made.Job[0], ArriveTypes.Arrive);
+			var bus = ServiceContainer.Resolve<BusJobViewModel>();
+			var arrived = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).LegId == 12202);
+			bus.ShowLeg(made.Job[1]); // the stop picked from Stops
+			Assert.True(bus.Arrived());
+			Assert.Equal(ArriveTypes.ManualArrive, new JobArriveSiteSegment(arrived()).ArriveType);
+			Assert.Equal(12202, made.CurrentStop.LegId);
+		}
+
 		[Fact]
 		public void AStartedDeliveryLegTakesItsActualItems()
 		{
