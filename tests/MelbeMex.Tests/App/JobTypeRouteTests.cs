@@ -347,6 +347,21 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void ABusStopTheDriverMakesForAPassengerSendsItsArrival()
+		{
+			Fix(-31, 141); // the unit away from the stops
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = new List(ListTypes.Unknown) { Id = new ListId(12300, 1) } }); // its tickets
+			var job = (BusJob)CreateJobSegment.CreateJob(JobTypes.Bus);
+			job.TicketListId = new ListId(12300, 1);
+			job.CreateManualStops = true;
+			job.MinDistanceBetweenStops = job.DefaultRadiusForStop = 100;
+			_jobs.CurrentJob = Send(job, 12300, Leg(new StopLeg(), 12301, 1));
+			var arrived = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).JobDispatchId == 12300 && new JobArriveSiteSegment(s).LegId < 0, 3000);
+			ServiceContainer.Resolve<BusJobViewModel>().StartAddPassenger(); // Add Passenger: a new stop here
+			Assert.NotNull(arrived());
+		}
+
+		[Fact]
 		public void AStartedDeliveryLegTakesItsActualItems()
 		{
 			var made = Send(CreateJobSegment.CreateJob(JobTypes.Delivery), 11300, Leg(new Leg(), 11301, 1, LegActionTypes.Deliver));

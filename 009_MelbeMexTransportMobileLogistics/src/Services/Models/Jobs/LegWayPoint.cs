@@ -128,7 +128,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
         {
             // Only a leg not yet arrived reports arrival, so a repeated arrival event sends no
             // second packet or alert.
-            if (_leg.Status == LegStatus.QueuedBySystem || _leg.Status == LegStatus.Approaching)
+            if (_leg.Status == LegStatus.QueuedBySystem || _leg.Status == LegStatus.Approaching || _leg.Status == LegStatus.Arrived)
             {
                 //Send arrive
                 _dataHandler.SendArriveSitePacket(_leg.DispatchId, _leg.LegId, arrive, _leg.LegType);
