@@ -1693,7 +1693,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     // If this point is at the way point then switch it to depart way point
                     // this will prevent it sending a arrive/depart again when the job is
                     // finished
-                    if (l.Leg.Status == LegStatus.Arrived)
+                    if (l.Leg.Status == LegStatus.AwaitingConfirmation)
                     {
                         if (_checkWaypointModel.IsWaypointInside(l))
                         {
