@@ -334,6 +334,66 @@ namespace MelbeMex.Tests.App
 			Assert.Equal(1, _app.BusPrintModel.Routes[11200].ManualTickets.Single(t => t.Ref == "AD").Count);
 		}
 
+		/// <summary>A fix from the host's GPS, handled before the test goes on.</summary>
+		void Fix(double latitude, double longitude)
+		{
+			Android.Locations.LocationManager.Deliver(new Android.Locations.Location(Android.Locations.LocationManager.GpsProvider) { Latitude = latitude, Longitude = longitude });
+			Assert.True(SpinWait.SpinUntil(() => _app.Gps.LastLocation != null && _app.Gps.LastLocation.Latitude == latitude, 3000));
+			Host.WaitIdle();
+		}
+
+		[Fact]
+		public void ABusStopPickedFromTheStopsIsArrivedAtWithArrive()
+		{
+			Fix(-30, 140); // the unit away from the stops (a manual arrival reads its position)
+			_jobs.CurrentJob = null;
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = new List(ListTypes.Unknown) { Id = new ListId(12200, 1) } }); // its tickets
+			var job = (BusJob)CreateJobSegment.CreateJob(JobTypes.Bus);
+			job.TicketListId = new ListId(12200, 1);
+			var made = (ShellBusJob)Send(job, 12200, Leg(new StopLeg(), 12201, 1), Leg(new StopLeg(), 12202, 2));
+			made.ArrivedAtLeg(made.Job[0], ArriveTypes.Arrive);
+			var bus = ServiceContainer.Resolve<BusJobViewModel>();
+			var arrived = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).LegId == 12202);
+			bus.ShowLeg(made.Job[1]); // the stop picked from Stops
+			Assert.True(bus.Arrived());
+			Assert.Equal(ArriveTypes.ManualArrive, new JobArriveSiteSegment(arrived()).ArriveType);
+			Assert.Equal(12202, made.CurrentStop.LegId);
+		}
+
+		[Fact]
+		public void ABusStopTheDriverMakesForAPassengerSendsItsArrival()
+		{
+			Fix(-31, 141); // the unit away from the stops
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = new List(ListTypes.Unknown) { Id = new ListId(12300, 1) } }); // its tickets
+			var job = (BusJob)CreateJobSegment.CreateJob(JobTypes.Bus);
+			job.TicketListId = new ListId(12300, 1);
+			job.CreateManualStops = true;
+			job.MinDistanceBetweenStops = job.DefaultRadiusForStop = 100;
+			_jobs.CurrentJob = Send(job, 12300, Leg(new StopLeg(), 12301, 1));
+			var arrived = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).JobDispatchId == 12300 && new JobArriveSiteSegment(s).LegId < 0, 3000);
+			ServiceContainer.Resolve<BusJobViewModel>().StartAddPassenger(); // Add Passenger: a new stop here
+			Assert.NotNull(arrived());
+		}
+
+		[Fact]
+		public void ALegCompletedInsideItsGeofenceSendsItsDepartOnceTheUnitLeaves()
+		{
+			var leg = Leg(new Leg(), 12401, 1);
+			leg.Location.Latitude = -32;
+			leg.Location.Longitude = 142;
+			leg.Location.Radius = 100;
+			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 12400, leg);
+			Fix(-32, 142); // at the leg: arrived
+			_vm.SelectedJob = made;
+			var completed = new ManualResetEventSlim();
+			made.OnJobStatusChanged += j => { if (j.Job.Status == JobStatus.Complete) completed.Set(); };
+			_vm.CompleteSelectedLeg();
+			Assert.True(completed.Wait(3000), "job not complete");
+			var departed = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).LegId == 12401 && new JobArriveSiteSegment(s).ArriveType == ArriveTypes.Depot_Other, 3000);
+			Fix(-32.1, 142.1); // driven away
+			Assert.NotNull(departed());
+		}
+
 		[Fact]
 		public void AStartedDeliveryLegTakesItsActualItems()
 		{
