@@ -378,18 +378,18 @@ namespace MelbeMex.Tests.App
 		[Fact]
 		public void ALegCompletedInsideItsGeofenceSendsItsDepartOnceTheUnitLeaves()
 		{
-			var leg = Leg(new Leg(), 12401, 1);
+			var leg = Leg(new Leg(), 12601, 1);
 			leg.Location.Latitude = -32;
 			leg.Location.Longitude = 142;
 			leg.Location.Radius = 100;
-			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 12400, leg);
+			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 12600, leg);
 			Fix(-32, 142); // at the leg: arrived
 			_vm.SelectedJob = made;
 			var completed = new ManualResetEventSlim();
 			made.OnJobStatusChanged += j => { if (j.Job.Status == JobStatus.Complete) completed.Set(); };
 			_vm.CompleteSelectedLeg();
 			Assert.True(completed.Wait(3000), "job not complete");
-			var departed = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).LegId == 12401 && new JobArriveSiteSegment(s).ArriveType == ArriveTypes.Depot_Other, 3000);
+			var departed = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).LegId == 12601 && new JobArriveSiteSegment(s).ArriveType == ArriveTypes.Depot_Other, 3000);
 			Fix(-32.1, 142.1); // driven away
 			Assert.NotNull(departed());
 		}
