@@ -261,14 +261,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		/// </summary>
 		CompleteWithChanges,
 		New,
-		ToDo,
-		Pending,
 		Alert,
 		Skipped,
 		Failed,
 		Represent,
 		Completed = Complete,
 		Outstanding = NotStarted,
+		ToDo = NotStarted,
+		Pending = NotStarted,
 	}
 
 	/// <summary>

@@ -178,6 +178,40 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void ALegsAlertActionReachesTheMccOnceItsTimeLimitPassesAfterItsTriggerStatus()
+		{
+			var leg = Leg(new Leg(), 14601, 1, LegActionTypes.Alert);
+			var alert = (AlertLegAction)leg[0];
+			alert.TriggerStatus = LegStatus.Started;
+			alert.StopStatus = LegStatus.Complete;
+			alert.TimeLimit = 300;
+			var made = Send(CreateJobSegment.CreateJob(JobTypes.Simple), 14600, leg);
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegActionStatusChanged, s => new ActionStatusChangedSegment(s).LegId == 14601, 5000);
+			made.Job[0].Status = LegStatus.Started; // the leg screen's Start
+			Assert.Equal(LegActionStatus.Alert, new ActionStatusChangedSegment(sent()).ActionStatus);
+		}
+
+		[Fact]
+		public void APassengerNotYetMarkedShowsNoTickOnItsStop()
+		{
+			var stop = Leg(new PassengerStopLeg(), 14701, 1, LegActionTypes.PassengerStop, LegActionTypes.PassengerStop);
+			stop[0].Title = "Jo Park";
+			stop[1].Title = "Sam Lee";
+			stop[1].Status = LegActionStatus.Completed;
+			var made = Send(CreateJobSegment.CreateJob(JobTypes.Passenger), 14700, stop, Leg(new PassengerStopLeg(), 14702, 2));
+			TripQuestionTests.NoAlerts();
+			var main = TripQuestionTests.Main();
+			Host.Send(() => main.ShowJob(made));
+			Func<string, Android.Views.ViewStates> tick = name =>
+			{
+				var row = (Android.Views.View)DelayReasonTests.Find(main, v => (v as Android.Widget.TextView)?.Text == name).Parent;
+				return Host.Send(() => row.FindViewById(Id.ivComplete).Visibility);
+			};
+			Assert.Equal(Android.Views.ViewStates.Invisible, tick("Jo Park"));
+			Assert.Equal(Android.Views.ViewStates.Visible, tick("Sam Lee"));
+		}
+
+		[Fact]
 		public void AnAssetActionOnALegShowsTheAssetsRow()
 		{
 			_vm.SelectedJob = Send(CreateJobSegment.CreateJob(JobTypes.Delivery), 9900, Leg(new Leg(), 9901, 1, LegActionTypes.AddAsset, LegActionTypes.DropAsset));
