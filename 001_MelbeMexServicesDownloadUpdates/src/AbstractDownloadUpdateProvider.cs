@@ -78,7 +78,7 @@ namespace MelbeMex.Services.DownloadUpdates
       //Download was aborted so see if this is a continuation of that download
       if (_state == DownloadUpdateState.DownloadAborted)
       {
-        if (_currentVersion.Major == majorVersion && _currentVersion.Minor == minorVersion)
+        if (_currentVersion.Major == majorVersion && _currentVersion.Minor == minorVersion && _data != null)
         {
           _state = DownloadUpdateState.DownloadingFile;
           _lastSeqmentRequested = -1;
