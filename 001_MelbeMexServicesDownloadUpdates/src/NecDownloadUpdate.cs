@@ -34,11 +34,14 @@ namespace MelbeMex.Services.DownloadUpdates
             State = DownloadUpdateState.InstallingFile;
             _necComms = ServicesList.Instance["NEC"] as INECComs;
 
-            _uploadPacketFailEvent = _eventFactory.CreateAutoResetEvent(false);
-            _uploadPacketSentEvent = _eventFactory.CreateAutoResetEvent(false);
+            if (_uploadPacketFailEvent == null)
+            {
+                _uploadPacketFailEvent = _eventFactory.CreateAutoResetEvent(false);
+                _uploadPacketSentEvent = _eventFactory.CreateAutoResetEvent(false);
 
-            new Thread(SentPacketThread).Start();
-            new Thread(FailedPacketThread).Start();
+                new Thread(SentPacketThread).Start();
+                new Thread(FailedPacketThread).Start();
+            }
 
 
             new Thread(InstallFileThread).Start();
@@ -88,6 +91,11 @@ namespace MelbeMex.Services.DownloadUpdates
         public override void Dispose()
         {
             _shutdownThreads = true;
+            if (_uploadPacketFailEvent != null)
+            {
+                _uploadPacketFailEvent.Set();
+                _uploadPacketSentEvent.Set();
+            }
         }
 
 
