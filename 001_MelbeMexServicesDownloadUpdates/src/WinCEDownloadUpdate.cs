@@ -68,7 +68,7 @@ namespace MelbeMex.Services.DownloadUpdates
         public override void Configure(object context, Config config, string path, XmlNode configNode)
         {
             base.Configure(context, config, path, configNode);
-            if (configNode != null)
+            if (configNode != null && configNode.Attributes.GetNamedItem("ScriptFile") != null)
                 _veltevexScriptXml = configNode.Attributes.GetNamedItem("ScriptFile").Value;
         }
 
