@@ -64,9 +64,9 @@ namespace MelbeMex.Services.Phone.NecPhone
 			base.Parse( data, ref byteIndex );
 			ReadBigEndian( data, ref byteIndex, ref _id );
             _sent = false;
-            // Reads the flag without advancing byteIndex, so the caller's index still points at
-            // the flag byte afterwards.
-            if (data[byteIndex] == 0x01)
+            // Reads the flag and advances byteIndex past it, so the caller's index points at
+            // the byte after the flag afterwards.
+            if (data[byteIndex++] == 0x01)
             {
                 _sent = true;
             }
