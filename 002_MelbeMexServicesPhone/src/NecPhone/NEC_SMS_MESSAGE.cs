@@ -41,9 +41,9 @@ namespace MelbeMex.Services.Phone.NecPhone
             get { return _message; }
             set
             {
-                // Strictly below 160, so a stored message is at most 159 characters, one less than
+                // At most 160 characters, matching the maximum
                 // Parse accepts.
-                if (value.Length < SMS_MAX_LENGTH)
+                if (value.Length <= SMS_MAX_LENGTH)
                     _message = value;
                 else
                     throw new Exception("trying to set SMS message which is too long");
