@@ -626,6 +626,7 @@ namespace MelbeMex.Services.Phone.NecPhone
                 CheckIncomingNumber(packet);
                 CheckSignalStrength(packet);
                 CheckSimCardSlot(packet);
+                CheckVolume(packet);
             }
             else if (VoiceSubCommand.RequestSMS == packet.SubCommand)
             {
