@@ -102,13 +102,18 @@ namespace MelbeMex.Sys
 
 				if (!hadTimeOut)
 				{
+					bool stillCurrent;
 					lock(_lockObj)
 					{
+						// Only the entry that was scanned is expired; one replaced or cleared since is left alone.
+						stillCurrent = object.ReferenceEquals(_cookieTimers[firstExpireTime.Cookie], firstExpireTime);
 						// Removed before the callback so the handler may call SetTimer with the
 						// same cookie to re-arm it.
-						_cookieTimers.Remove(firstExpireTime.Cookie);
+						if (stillCurrent)
+							_cookieTimers.Remove(firstExpireTime.Cookie);
 					}
 
+					if (stillCurrent)
 					try
 					{
 						if (CookieTimedOut != null)
