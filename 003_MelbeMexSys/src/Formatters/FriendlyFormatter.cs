@@ -65,8 +65,8 @@ namespace MelbeMex.Sys.Formatters
 						// string.
 						DateTime dt = new DateTime(nSecs * TimeSpan.TicksPerSecond);
 
-						// The hour part of the time of day wraps at 24, so a value of a day or
-						// more shows only the remainder hours.
+						// The hours are counted in total, so a value of a day or more shows
+						// every elapsed hour.
 						if (nSecs < 60)
 							formattedString = String.Format("{0:%s} Seconds", dt);
 						else if (nSecs < 120)
@@ -76,7 +76,7 @@ namespace MelbeMex.Sys.Formatters
 						else if (nSecs < 7200)
 							formattedString = String.Format("1 Hour {0:%m} Minutes {0:%s} Seconds", dt);
 						else
-							formattedString = String.Format("{0:%H} Hours {0:%m} Minutes {0:%s} Seconds", dt);
+							formattedString = String.Format("{1} Hours {0:%m} Minutes {0:%s} Seconds", dt, nSecs / 3600);
 						break;
 
 					// Format a minutes duration friendly
@@ -97,8 +97,7 @@ namespace MelbeMex.Sys.Formatters
 							dt1 = (DateTime)arg;
 						}
 
-						// The day part of a DateTime starts at 1, so "%d" reads one more than the
-						// whole days elapsed, e.g. 2 days gives "3 Days".
+						// Whole days are counted from the ticks, e.g. 2 days gives "2 Days".
 						if (dt1.Ticks < TimeSpan.TicksPerHour)
 							formattedString = String.Format("{0:%m} Minutes", dt1);
 						else if (dt1.Ticks < (2 * TimeSpan.TicksPerHour))
@@ -108,7 +107,7 @@ namespace MelbeMex.Sys.Formatters
 						else if (dt1.Ticks < (2 * TimeSpan.TicksPerDay))
 							formattedString = String.Format("1 Day {0:%H} Hours {0:%m} Minutes", dt1);
 						else 
-							formattedString = String.Format("{0:%d} Days {0:%H} Hours {0:%m} Minutes", dt1);
+							formattedString = String.Format("{1} Days {0:%H} Hours {0:%m} Minutes", dt1, dt1.Ticks / TimeSpan.TicksPerDay);
 						break;
 
 					// Look if this is one of our proper formats
