@@ -171,6 +171,11 @@ namespace MelbeMex.Sys.IO.Nec
 
 			_providers = null;
 
+			if ( _timer != null )
+			{
+				_timer.Dispose();
+			}
+
 			if ( _necComms != null )
 			{
 				_necComms.Dispose();
@@ -255,7 +260,7 @@ namespace MelbeMex.Sys.IO.Nec
 				return _necComms.SendPacket(necPacket, retries );
 			}
 
-			return necPacket;
+			return null;
 		}
 
 		/// <summary>
