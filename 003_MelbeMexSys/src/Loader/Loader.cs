@@ -253,10 +253,10 @@ namespace MelbeMex.Sys.Loader
 				if (_codeBase != null)
 				{
 					string[] typeParts = convertedTypeName.Split(',');
-					// Only the first two comma parts are used, and typeParts[1] keeps any leading
-					// space from "class, assembly".
+					// Only the first two comma parts are used, trimmed of the spaces from
+					// "class, assembly".
 					if (typeParts.Length >= 2)
-                       type = Assembly.LoadFrom(Path.Combine(_codeBase, typeParts[1] + ".dll")).GetType(typeParts[0]);
+                       type = Assembly.LoadFrom(Path.Combine(_codeBase, typeParts[1].Trim() + ".dll")).GetType(typeParts[0].Trim());
 				}
 
 			if (type == null)
@@ -428,8 +428,12 @@ namespace MelbeMex.Sys.Loader
 					if (property.PropertyType.IsEnum)
 					{
 						// Check the value
-						if (Enum.IsDefined(property.PropertyType, value))
-							property.SetValue(instance, Convert.ChangeType(Enum.Parse(property.PropertyType, value, true), property.PropertyType), null);
+						object enumValue = null;
+						try { enumValue = Enum.Parse(property.PropertyType, value, true); }
+						catch (ArgumentException) { }
+						catch (OverflowException) { }
+						if (enumValue != null)
+							property.SetValue(instance, Convert.ChangeType(enumValue, property.PropertyType), null);
 					}
 					else
 					{
