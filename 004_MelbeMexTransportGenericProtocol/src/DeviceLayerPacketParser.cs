@@ -178,14 +178,14 @@ namespace MelbeMex.Transport.GenericProtocol
 						break;
 					case PacketState.CheckSum:
 						_buffer.WriteByte(b);
-						_packetState = PacketState.SOD;	// reset the state to wait for the next packet
+						byte[] packetData = _buffer.ToArray();
+						Reset();	// reset the state to wait for the next packet
 						if (_checksum == b)
 						{
 							// we now have a full packet
 							try
 							{
 								_lastPacket = new DeviceLayerExtended();
-								byte[] packetData = _buffer.ToArray();
 								int packetBytesRead = _lastPacket.Decode(packetData);
 								if(packetBytesRead == packetData.Length)
 									return AddByteResult.PacketReady;
