@@ -868,11 +868,11 @@ namespace MelbeMex.Transport.GenericProtocol.DriverPoints
                 BaseLayer.Write4ByteInteger(stream, _driver);
                 BaseLayer.Write4ByteInteger(stream, _graphLabelId);
                 BaseLayer.WriteDateTime(stream, _start);
-                // The count is a single byte, so more than 255 points wraps the count while every
-                // point is still written. The reader would then misread the data. For example, 300
-                // points give a count of 44.
-                stream.WriteByte((byte)_labelData.Count);
-                foreach (var dataPoint in _labelData)
+                // The count is a single byte, so at most 255 points are sent; any beyond that are
+                // left out so that the count always matches the points written.
+                int pointCount = Math.Min(_labelData.Count, byte.MaxValue);
+                stream.WriteByte((byte)pointCount);
+                foreach (var dataPoint in _labelData.Take(pointCount))
                 {
                     BaseLayer.Write4ByteInteger(stream, dataPoint);
                 }
