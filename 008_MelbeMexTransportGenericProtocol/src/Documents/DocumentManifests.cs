@@ -74,8 +74,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Documents {
         {
             #region read the versions and length
 
-            // The leading version value is read only to move past it.
-            BaseLayer.ReadMoreFlag(data, ref index);
+            // The leading version value tells which optional fields the body carries.
+            int version = BaseLayer.ReadMoreFlag(data, ref index);
             // Byte length of the body that follows; it lets a reader skip trailing fields it does
             // not know about.
             int totalLength = BaseLayer.ReadMoreFlag(data, ref index);
@@ -96,7 +96,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Documents {
                 file.Decode(data, ref index);
                 _files.Add(file);
             }
-            if (_versionNumber > 1)
+            if (version > 1)
             {
                 _privateLibrary = BaseLayer.ReadBool(data, ref index);
             }
