@@ -242,7 +242,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
                 if(_versionNumber >= 3)
                 {
                     // For example, 7.5 hours is sent as 750.
-                    int unitedHours = (int)(_maxHours * 100f);
+                    // Values beyond the int range, such as the no-maximum default, are sent as int.MaxValue.
+                    float scaledHours = _maxHours * 100f;
+                    int unitedHours = scaledHours >= int.MaxValue ? int.MaxValue : (int)scaledHours;
                     BaseLayer.Write4ByteInteger(localStream, unitedHours);
                 }
                 
