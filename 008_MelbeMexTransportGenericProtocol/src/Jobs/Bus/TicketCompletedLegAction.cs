@@ -77,7 +77,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus
             // scaled to integers.
             _fare = ReadFloat(data, ref index);
             // The ticket type travels as a single byte, so its values must stay within 0 to 255.
-            _ticketType = (TicketTypes)data[index++];
+            byte ticketTypeByte = data[index++];
+            _ticketType = ticketTypeByte == unchecked((byte)TicketTypes.Unknown) ? TicketTypes.Unknown : (TicketTypes)ticketTypeByte;
 
             int headerDecoded = index - start;
             if (headerByteSize > headerDecoded)
