@@ -189,9 +189,9 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
                 if (_versionNumber >= 4)
                 {
-                    if (this.JobType == JobTypes.Pallet && _palletJobTemplateInfo != null)
+                    if (this.JobType == JobTypes.Pallet)
                     {
-                        _palletJobTemplateInfo.Encode(memStream);
+                        (_palletJobTemplateInfo ?? new PalletJobTemplateInfo()).Encode(memStream);
                     }
                 }
 
