@@ -228,14 +228,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
                 ms.WriteByte((byte)_speed);
                 // Heading takes two bytes, enough for 0 to 359.
                 BaseLayer.Write2ByteInteger(ms, _heading);
-                // GetBytes always writes the four-byte timer and the version 3 and 4 fields,
-                // regardless of Version.
+                // GetBytes always writes the four-byte timer and the version 3 and 4 fields, so it
+                // marks the segment version 4 whatever version it was decoded from.
                 BaseLayer.Write4ByteInteger(ms, _deviceTimer);
                 BaseLayer.Write4ByteInteger(ms, _ecmOdometer);
                 BaseLayer.Write4ByteInteger(ms, _gpsOdometer);
                 BaseLayer.Write4ByteInteger(ms, _totalFuel);
                 BaseLayer.WriteBool(ms, _manualOdo);
                 Data = ms.ToArray();
+                Version = 4;
                 ms.Close();
 
                 // Data must be set before the base call, which serialises it.
