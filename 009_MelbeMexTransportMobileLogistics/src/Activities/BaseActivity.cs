@@ -870,7 +870,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
         /// <param name="fragmentName"></param>
         public void PopBackStack(string fragmentName)
         {
-            while (!(CurrentFragmentName == "Summary" || CurrentFragmentName == fragmentName))
+            while (FragmentManager.BackStackEntryCount > 0 && !(CurrentFragmentName == "Summary" || CurrentFragmentName == fragmentName))
             {
                 OnBackPressed();
             }
