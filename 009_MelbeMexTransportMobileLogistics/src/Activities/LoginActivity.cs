@@ -53,9 +53,18 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
                     _loginViewModel.LoginQuestionType = LoginViewModel.LogoutQuestions.ConfirmLogout;
                 }
 
+                var single = _loginViewModel.LoginQuestionType;
+
                 _loginViewModel.AskSingleQuestion();
 
-                ReplaceContentFragment(new QuestionFragment(), "Question");
+                if (single == LoginViewModel.LogoutQuestions.NDWDuration)
+                {
+                    ReplaceContentFragment(new NDWQuestionFragment(), "Question");
+                }
+                else
+                {
+                    ReplaceContentFragment(new QuestionFragment(), "Question");
+                }
             }
             else if (_loginViewModel.LoginStep == LoginStep.Disclaimer)
             {
