@@ -152,15 +152,22 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
       Finish();
     }
 
-    private void SaveProfileCredential()
+    private async void SaveProfileCredential()
     {
       var profileCredential = new ProfileCredential();
       profileCredential.Key = _username.Text;
       profileCredential.Password = _password.Text;
 
-      // Blocks the UI thread for up to two seconds; if the save takes longer, the code goes on and
-      // the screen closes without waiting for it.
-      _profileCredentialsViewModel.SaveProfileCredentialAsync(profileCredential).Wait(2000);
+      // Waits for the save without blocking the UI thread; the screen stays open if the save fails.
+      try
+      {
+        await _profileCredentialsViewModel.SaveProfileCredentialAsync(profileCredential);
+      }
+      catch (System.Exception)
+      {
+        Message("Profile Credential", "Save failed");
+        return;
+      }
       // The credential built from the fields becomes the selection, so it holds the typed values
       // and not an instance returned by the save.
       _profileCredentialsViewModel.SelectedProfileCredential = profileCredential;
