@@ -123,6 +123,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Adapters
 
             //Resolve to the type of job icon you require....
             var jobIcon = row.FindViewById<ImageView>(Resource.Id.jobIcon);
+            jobIcon.Visibility = ViewStates.Visible;
 
             // Passenger pickups use their own icon scheme; every other type uses the status-based
             // one.
@@ -250,8 +251,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Adapters
                     break;
 
                 default:
-                    // Any status but Completed hides the icon, and nothing here makes it visible
-                    // again on a recycled row.
+                    // Any status but Completed hides the icon; GetView makes it visible again
+                    // before each bind of a recycled row.
                     image.Visibility = ViewStates.Invisible;
                     break;
             }
