@@ -50,11 +50,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Adapters
             ImageView btnCall = row.FindViewById<ImageView>(Resource.Id.ivCall);
             ImageView btnDelete = (ImageView)row.FindViewById<ImageView>(Resource.Id.ivDelete);
 
-            // Only new calls are highlighted; a recycled row is not reset to its normal
+            // Only new calls are highlighted; a recycled row is reset to a clear
             // background.
             if (tm.New)
             {
                 layItem.SetBackgroundColor(_activity.HighlightColor);
+            }
+            else
+            {
+                layItem.SetBackgroundColor(Android.Graphics.Color.Transparent);
             }
 
             // Buttons carry the row position, not the call, so clicks index MissedCalls as it
