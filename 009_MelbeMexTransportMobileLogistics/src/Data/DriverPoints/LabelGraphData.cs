@@ -63,7 +63,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints{
                 var thisWeek = new DateTime(startOfWeekDate.Year, startOfWeekDate.Month, startOfWeekDate.Day, 0, 0, 0);
                 _log.InfoFormat("start of week {0}, day Index {1}", thisWeek, dayIndex);
 
-                return GetDataForWeek(thisWeek).UpdateData(dayIndex, score);
+                var weekData = GetDataForWeek(thisWeek);
+                var updated = weekData.UpdateData(dayIndex, score);
+                if (updated && !Data.Contains(weekData))
+                    AddData(weekData);
+                return updated;
             }
             return false;
         }
