@@ -6,8 +6,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints
 {
     /// <summary>
     /// A timed rule: after the state has stayed on for Duration ms the rule breaks, and Reset ms
-    /// then pass before it can break again. The timers run on pool threads and share fields without
-    /// locks.
+    /// then pass before it can break again. The timers run on pool threads and share fields under a
+    /// single lock.
     /// </summary>
     public class MDTRule
     {
@@ -30,6 +30,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints
         private System.Threading.Timer _resetTimer;
         private bool _awaitingReset;
         private bool _oneOffRuleBreak;
+        private readonly object _lock = new object();
+        private int _durationGeneration;
+        private int _resetGeneration;
 
         /// <summary>
         /// Must be called before any break, because BreakRule calls the model without a null check.
@@ -45,14 +48,17 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints
         /// </summary>
         public void RuleStateChanged(bool state)
         {
-            if (_state != state)
+            lock (_lock)
             {
-                _state = state;
-                // turn off the timer
-                StopDurationTimer();
-                if (_state && !_awaitingReset)
+                if (_state != state)
                 {
-                    CheckDuration();
+                    _state = state;
+                    // turn off the timer
+                    StopDurationTimer();
+                    if (_state && !_awaitingReset)
+                    {
+                        CheckDuration();
+                    }
                 }
             }
         }
@@ -62,10 +68,13 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints
         /// </summary>
         public void OneOffRuleBreak()
         {
-            if (!_awaitingReset)
+            lock (_lock)
             {
-                _oneOffRuleBreak = true;
-                RuleStateChanged(true);
+                if (!_awaitingReset)
+                {
+                    _oneOffRuleBreak = true;
+                    RuleStateChanged(true);
+                }
             }
         }
 
@@ -77,7 +86,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints
         {
             if (Duration > 0)
             {
-                _durationTimer = new System.Threading.Timer(DurationTimerFinished, null, Duration,
+                _durationTimer = new System.Threading.Timer(DurationTimerFinished, _durationGeneration, Duration,
                     System.Threading.Timeout.Infinite);
             }
             else
@@ -102,32 +111,47 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints
             {
                 _awaitingReset = true;
                 StopResetTimer();
-                _resetTimer = new System.Threading.Timer(ResetTimerFinished, null, Reset,
+                _resetTimer = new System.Threading.Timer(ResetTimerFinished, _resetGeneration, Reset,
                     System.Threading.Timeout.Infinite);
             }
         }
 
         private void DurationTimerFinished(object state)
         {
-            StopDurationTimer();
-            if (_state)
+            lock (_lock)
             {
-                BreakRule();
+                if (!state.Equals(_durationGeneration))
+                {
+                    return;
+                }
+                StopDurationTimer();
+                if (_state)
+                {
+                    BreakRule();
+                }
             }
         }
 
         private void ResetTimerFinished(object state)
         {
-            StopResetTimer();
-            _awaitingReset = false;
-            if (_state)
+            lock (_lock)
             {
-                CheckDuration();
+                if (!state.Equals(_resetGeneration))
+                {
+                    return;
+                }
+                StopResetTimer();
+                _awaitingReset = false;
+                if (_state)
+                {
+                    CheckDuration();
+                }
             }
         }
 
         private void StopDurationTimer()
         {
+            _durationGeneration++;
             if (_durationTimer != null)
             {
                 _durationTimer.Dispose();
@@ -137,6 +161,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints
 
         private void StopResetTimer()
         {
+            _resetGeneration++;
             if (_resetTimer != null)
             {
                 _resetTimer.Dispose();
@@ -149,8 +174,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data.DriverPoints
         /// </summary>
         public void Dispose()
         {
-            StopDurationTimer();
-            StopResetTimer();
+            lock (_lock)
+            {
+                StopDurationTimer();
+                StopResetTimer();
+            }
         }
 
         /// <summary>
