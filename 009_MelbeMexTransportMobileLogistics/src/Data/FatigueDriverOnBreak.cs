@@ -63,10 +63,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
                 else
                 {
                     ProfileId = ((CurrentProfileService)ServicesList.Instance["CurrentProfile"]).CurrentProfileId;
-                    // The delete is not awaited, so it can still be running while the insert after
+                    // The delete is waited on, so it finishes before the insert after
                     // it runs.
                     Database.GetConnection(CancellationToken.None).ExecuteAsync(
-                        String.Format("DELETE FROM FatigueDriverOnBreak WHERE ProfileId = {0} AND DriverID = {1}", ProfileId, DriverID));
+                        String.Format("DELETE FROM FatigueDriverOnBreak WHERE ProfileId = {0} AND DriverID = {1}", ProfileId, DriverID)).Wait();
                     Database.GetConnection(CancellationToken.None).InsertAsync(this).Wait();
                 }
             }
