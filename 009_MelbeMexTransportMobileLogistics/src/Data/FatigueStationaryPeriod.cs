@@ -42,6 +42,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
                 EndTime = sp.EndTime;
                 overlap = true;
             }
+            else if (EndTime != null && sp.EndTime == null && sp.StartTime < EndTime)
+            {
+                if (sp.StartTime < StartTime)
+                    StartTime = sp.StartTime;
+                overlap = true;
+            }
             else if (EndTime != null &&
                 sp.EndTime != null &&
                 StartTime < sp.EndTime &&
@@ -180,7 +186,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Data
             else
             {
                 Database.GetConnection(CancellationToken.None).ExecuteAsync(
-                    String.Format("DELETE FROM FatigueStationaryPeriod WHERE ProfileId = {0} AND DriverID = {1}", ProfileId, DriverID));
+                    "DELETE FROM FatigueStationaryPeriod WHERE ProfileId = ? AND DriverID = ? AND StartTime = ?", ProfileId, DriverID, StartTime);
             }
         }
 
