@@ -82,6 +82,7 @@ namespace MelbeMex.Transport.Mobile.Logistics
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
             var title = Arguments.GetString("title");
+            _activity = Activity as Activities.BaseActivity;
             // The value is passed in with DateTime.ToBinary; sending plain ticks instead would
             // lose the Kind.
             Value = DateTime.FromBinary(Arguments.GetLong("value"));
