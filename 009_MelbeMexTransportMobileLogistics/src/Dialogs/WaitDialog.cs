@@ -157,8 +157,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Dialogs
             _viewModel.DialogTask = Task.Run(() =>
             {
                 // Cancelling the token aborts the worker thread that runs the task body.
-                _viewModel.CancellationToken.Token.Register(Thread.CurrentThread.Abort);
-                _viewModel.TaskEvent(this, EventArgs.Empty, _activity);
+                using (_viewModel.CancellationToken.Token.Register(Thread.CurrentThread.Abort))
+                {
+                    _viewModel.TaskEvent(this, EventArgs.Empty, _activity);
+                }
             });
 		}
 
@@ -212,8 +214,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Dialogs
 					_viewModel.PreTaskEnded(this, EventArgs.Empty, _activity);
 				}
 
-				// Wait rethrows a faulted task's exception, which skips PostTaskEnded and Dismiss.
-				_viewModel.TaskResultFinal = _viewModel.DialogTask.Wait(timeout);
+				// Wait rethrows a faulted task's exception; it is caught so PostTaskEnded and Dismiss still run.
+				try
+				{
+					_viewModel.TaskResultFinal = _viewModel.DialogTask.Wait(timeout);
+				}
+				catch (AggregateException)
+				{
+					_viewModel.TaskResultFinal = false;
+				}
 
 				if (!_viewModel.TaskResultFinal)
 				{
