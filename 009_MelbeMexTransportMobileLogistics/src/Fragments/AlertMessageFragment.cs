@@ -76,6 +76,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
         {
             base.OnPause();
             _alertViewModel.OnDisplayAlertMessage -= AlertViewModel_OnDisplayAlertMessage;
+            if (Alert != null)
+            {
+                Alert.OnAlertFinished -= Alert_OnAlertFinished;
+                Alert.OnMessageScreenTimeout -= Alert_OnMessageScreenTimeout;
+            }
         }
 
         /// <summary>
