@@ -60,6 +60,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
             _buttonHeight = Utility.GetPercent(_activity.DeviceWidth, 18);
             _spaceSize = Utility.GetPercent(_activity.DeviceWidth, 1);
 
+            _buttonsViewModel.PropertyChanged -= ButtonsViewModel_PropertyChanged;
             _buttonsViewModel.PropertyChanged += ButtonsViewModel_PropertyChanged;
 
             _imageViews = new Dictionary<ButtonsViewModel.Button, ImageView>();
@@ -95,7 +96,23 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
         {
             base.OnDestroy();
 
+            _buttonsViewModel.PropertyChanged -= ButtonsViewModel_PropertyChanged;
+            UnsubscribeButtons();
             _activity = null;
+        }
+
+        private void UnsubscribeButtons()
+        {
+            if (_imageViews == null)
+            {
+                return;
+            }
+
+            foreach (var b in _imageViews.Keys)
+            {
+                b.OnButtonImageUpdated -= Button_OnButtonImageUpdated;
+                b.OnButtonTextUpdated -= Button_OnButtonTextUpdated;
+            }
         }
 
         private void DisplayButtons()
@@ -126,6 +143,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     _layButtons = _scollButtons;
                 }
 
+                UnsubscribeButtons();
                 _imageViews.Clear();
                 _textViews.Clear();
 
@@ -163,9 +181,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     {
                         btnLayout.LongClick += ButtonLayout_LongClick;
                     }
-                    // These handlers are added on every rebuild and never removed here. The
+                    // These handlers are removed from the previous buttons before each rebuild. The
                     // dictionaries are cleared above, so an update for a button no longer shown is
                     // ignored by the ContainsKey checks.
+                    b.OnButtonImageUpdated -= Button_OnButtonImageUpdated;
+                    b.OnButtonTextUpdated -= Button_OnButtonTextUpdated;
                     b.OnButtonImageUpdated += Button_OnButtonImageUpdated;
                     b.OnButtonTextUpdated += Button_OnButtonTextUpdated;
                     // Dictionary.Add throws on a duplicate button. The catch below logs the error,
