@@ -23,6 +23,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport
         /// rebuilt or the fragment is destroyed.
         /// </summary>
         private List<Bitmap> _images;
+        private readonly Dictionary<LinearLayout, List<Bitmap>> _rowImages = new Dictionary<LinearLayout, List<Bitmap>>();
 
         public DefectQuestionAnswerFragment()
         {
@@ -57,6 +58,17 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport
             // Row views are reused, so earlier answer or photo views are cleared before adding new
             // ones.
             listItemDetails.RemoveAllViews();
+            List<Bitmap> rowImages;
+            if (_rowImages.TryGetValue(listItemDetails, out rowImages))
+            {
+                foreach (var img in rowImages) { _images.Remove(img); img.Recycle(); }
+                rowImages.Clear();
+            }
+            else
+            {
+                rowImages = new List<Bitmap>();
+                _rowImages[listItemDetails] = rowImages;
+            }
 
             // A text answer takes precedence; photos are shown only when the answer is empty or
             // whitespace.
@@ -81,6 +93,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport
                             if (bitmap != null)
                             { 
                                 _images.Add(bitmap);
+                                rowImages.Add(bitmap);
                             }
                         }
                         catch
@@ -145,6 +158,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport
             // recycling twice.
             foreach (var img in _images) { img.Recycle(); }
             _images.Clear();
+            _rowImages.Clear();
         }
     }
 }
