@@ -146,9 +146,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport
 
             Android.Text.SpannableString tvTitleText;
 
-            // CreateTime must have a value here. It is converted to device local time before
-            // formatting.
-            tvTitleText = new Android.Text.SpannableString(string.Format("{0} - {1}", Utility.ToLocalString(item.CreateTime.Value.ToLocalTime(), locality, DateTimeFormatType.ShortDayMonthYearHourMinute), item.DefectType));
+            // CreateTime, when set, is converted to device local time before formatting.
+            // A missing CreateTime shows as an empty time.
+            tvTitleText = new Android.Text.SpannableString(string.Format("{0} - {1}", item.CreateTime.HasValue ? Utility.ToLocalString(item.CreateTime.Value.ToLocalTime(), locality, DateTimeFormatType.ShortDayMonthYearHourMinute) : string.Empty, item.DefectType));
             tvTitleText.SetSpan(new Android.Text.Style.StyleSpan(Android.Graphics.TypefaceStyle.Bold), 0, tvTitleText.Length(), Android.Text.SpanTypes.ExclusiveExclusive);
 
             tvTitle.SetText(tvTitleText, TextView.BufferType.Spannable);
