@@ -904,6 +904,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 
         private void CreateListViews()
         {
+            _listTextViews.Clear();
             EngineData blankData = _activity.LogisticsService.M16.GetBlankEngineData();
             // Rows are created in name order from the blank data and tagged with the reading name,
             // which UpdateEngineData uses to find them.
