@@ -60,6 +60,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 			// Shows whatever the view model has now; later updates arrive through the event.
 			LoadBreaches(_viewModel.DriverBreaches);
 
+			_viewModel.OnFatigueBreachesUpdated -= LoadBreaches;
 			_viewModel.OnFatigueBreachesUpdated += LoadBreaches;
 		}
 
