@@ -90,6 +90,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
             _tvValue.TextChanged += Value_TextChanged;
         }
 
+        public override void OnDestroyView()
+        {
+            _viewModel.OnCurrentStageChange -= ViewModel_OnCurrentStageChange;
+            base.OnDestroyView();
+        }
+
         public override void OnResume()
         {
             base.OnResume();
@@ -236,7 +242,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     case FuelViewModel.Stage.PricePerLitre:
                         try
                         {
-                            _tvValue.Text = Convert.ToString(Convert.ToDecimal(wizStage.ValueAsString) * 3.78541m);
+                            _tvValue.Text = Convert.ToString(Math.Round(Convert.ToDecimal(wizStage.ValueAsString) * 3.78541m, wizStage.DecimalPlaces));
                         }
                         catch
                         {
