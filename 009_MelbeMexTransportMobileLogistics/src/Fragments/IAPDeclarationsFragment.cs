@@ -56,7 +56,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 
             // Subscribed on resume and removed on pause so a hidden fragment never rebuilds views;
             // this relies on IAPModel being the same object at both points.
-            _iapDeclarationsViewModel.IAPModel.DeclarationListChanged += DeclarationListChanged;
+            if (_iapDeclarationsViewModel.IAPModel != null)
+                _iapDeclarationsViewModel.IAPModel.DeclarationListChanged += DeclarationListChanged;
             LoadDeclarationsList();
 
             // The buttons are only offered when an IAP model exists, since both actions open
@@ -86,7 +87,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
         {
             _log.Debug("CompletedPalletSummaryFragment OnPause");
             base.OnPause();
-            _iapDeclarationsViewModel.IAPModel.DeclarationListChanged -= DeclarationListChanged;
+            if (_iapDeclarationsViewModel.IAPModel != null)
+                _iapDeclarationsViewModel.IAPModel.DeclarationListChanged -= DeclarationListChanged;
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
