@@ -96,7 +96,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                 validationErrors += "Comment Code & ";
             }
 
-            if (_viewModel.CommentCodeText == string.Empty && _viewModel.CommentCodeText == "Other")
+            if (string.IsNullOrEmpty(_viewModel.CommentCodeText) && _viewModel.CommentCodeDescription == "Other")
             {
                 validationErrors += "Comment Text & ";
             }
