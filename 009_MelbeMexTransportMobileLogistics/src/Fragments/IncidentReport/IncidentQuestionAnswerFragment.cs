@@ -18,6 +18,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
 		private readonly IncidentReportViewModel _incidentReportViewModel = ServiceContainer.Resolve<IncidentReportViewModel>();
 		private ButtonsViewModel.Button _refreshButton;
 		private List<Bitmap> _images;
+		private readonly Dictionary<LinearLayout, List<Bitmap>> _shownImages = new Dictionary<LinearLayout, List<Bitmap>>();
 		public IncidentQuestionAnswerFragment()
 		{
 			_refreshButton = new ButtonsViewModel.Button("Refresh", Resource.Drawable.refresh, (object sender, EventArgs e) =>
@@ -57,6 +58,21 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
 			var details = view.FindViewById<LinearLayout>(Resource.Id.listItemDetails);
 			questionTitle.Text = item.Question;
 			details.RemoveAllViews();
+			List<Bitmap> shownImages;
+			if (_shownImages.TryGetValue(details, out shownImages))
+			{
+				foreach (var shown in shownImages)
+				{
+					_images.Remove(shown);
+					shown.Recycle();
+				}
+				shownImages.Clear();
+			}
+			else
+			{
+				shownImages = new List<Bitmap>();
+				_shownImages[details] = shownImages;
+			}
 			// A text answer takes priority; photos are only shown when there is no answer text.
 			if (!string.IsNullOrWhiteSpace(item.Answer))
 			{
@@ -77,7 +93,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
 						details.AddView(BaseActivity.GetPhotoPadImage(photo.Photo, ref image));
 #pragma warning restore CS0618 // Type or member is obsolete
 						if (image != null)
+						{
 							_images.Add(image);
+							shownImages.Add(image);
+						}
 					}
 					catch { }
 				}
@@ -140,6 +159,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
 			}
 
 			_images.Clear();
+			_shownImages.Clear();
 		}
 	}
 }
