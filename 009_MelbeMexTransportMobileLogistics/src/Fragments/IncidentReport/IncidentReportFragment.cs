@@ -189,10 +189,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
                 }
                 else if (selectedIncident.VehicleID != null)
                 {
-                    if (selectedIncident.VehicleID.Value > 0)
+                    if (selectedIncident.VehicleID.Value > 0 && selectedIncident.FleetID != null)
                     {
-                        // Matches on both fleet and vehicle id. FleetID.Value throws if FleetID is
-                        // null while VehicleID is set.
+                        // Matches on both fleet and vehicle id. Skipped when FleetID is null.
                         var asset = ServiceContainer.Resolve<TrackableAssetsViewModel>().Assets.FirstOrDefault(a => a.SlaveFleetId == selectedIncident.FleetID.Value && a.SlaveVehicleId == selectedIncident.VehicleID.Value);
                         if (asset != null) AddTableRow("Asset", asset.Name);
                         
