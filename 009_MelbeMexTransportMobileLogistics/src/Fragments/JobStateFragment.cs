@@ -52,9 +52,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                 _activity.SetTitleTypeface(tvTitle);
             });
 
-            // Subscribed each time the view is created and never removed, so the handler stays
-            // attached after this fragment leaves.
+            // Subscribed each time the view is created and removed again in OnDestroyView.
             _jobStateViewModel.OnJobStateChanged += _ViewModel_OnJobStateChanged;
+        }
+
+        public override void OnDestroyView()
+        {
+            _jobStateViewModel.OnJobStateChanged -= _ViewModel_OnJobStateChanged;
+            base.OnDestroyView();
         }
 
         public override void OnResume()
