@@ -256,6 +256,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
             quantityDown.Click += (sender, e) =>
             {
                 var tt = ((Holder<Ticket>) quantityDown.Tag).Value;
+                if (tt.Quantity <= 0)
+                {
+                    return;
+                }
                 tt.Quantity--;
 
                 // The lookup works because the map is keyed by the same Ticket instance held in
