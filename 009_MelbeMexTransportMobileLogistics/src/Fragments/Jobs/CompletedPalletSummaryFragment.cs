@@ -497,8 +497,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 
     protected void AddQuestions()
     {
-      // Reads QuestionAction without a null check, so a question action must exist whenever
-      // UpdateGui runs.
+      // Without a question action there are no delivery questions to load.
+      if (_palletsViewModel.QuestionAction == null)
+      {
+        return;
+      }
+
       var questionList =
         _questionsModel.ListModel.GetListNoDownload(_palletsViewModel.QuestionAction.QuestionListId) as QuestionList;
       if (questionList != null)
