@@ -195,6 +195,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 				tvDeliveryItemRef.Visibility = ViewStates.Gone;
 				tvDeliveryItemNotes.Visibility = ViewStates.Gone;
 			}
+			else
+			{
+				tvDeliveryItemRef.Visibility = ViewStates.Visible;
+				tvDeliveryItemNotes.Visibility = ViewStates.Visible;
+			}
 
 			view.LayoutParameters = new AbsListView.LayoutParams(
 				AbsListView.LayoutParams.MatchParent, height);
