@@ -631,9 +631,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
         private void StartButtonClick()
         {
             // Start is added for any job that has not started, but this cast assumes a
-            // ShellDeliveryJob; for other types deliveryJob is null and the next line throws.
+            // ShellDeliveryJob; for other types deliveryJob is null and no question list is found.
             var deliveryJob = _jobsViewModel.SelectedJob as ShellDeliveryJob;
-            var questionList = deliveryJob.GetQuestionList(deliveryJob.StartListId);
+            var questionList = deliveryJob != null ? deliveryJob.GetQuestionList(deliveryJob.StartListId) : null;
             if (questionList != null)
             {
                 _jobsViewModel.StartJobActionQuestions(JobActionTypes.StartingJob, questionList);
@@ -648,7 +648,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
         private void FinishButtonClick()
         {
             var deliveryJob = _jobsViewModel.SelectedJob as ShellDeliveryJob;
-            var questionList = deliveryJob.GetQuestionList(deliveryJob.FinishListId);
+            var questionList = deliveryJob != null ? deliveryJob.GetQuestionList(deliveryJob.FinishListId) : null;
             if (questionList != null)
             {
                 _jobsViewModel.StartJobActionQuestions(JobActionTypes.FinishingJob, questionList);
