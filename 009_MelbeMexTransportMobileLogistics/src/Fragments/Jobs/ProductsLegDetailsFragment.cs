@@ -61,7 +61,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
                 }
                 // When a product action exists this also reads the completed action, which is null
                 // if the leg has no completed action with that id.
-                if (_productAction.Products.Count == 0 && _productCompletedAction.Products.Count == 0)
+                if (_productAction.Products.Count == 0 && (_productCompletedAction == null || _productCompletedAction.Products.Count == 0))
                 {
                     AddTableRow("Products", "No Products specfied");
                 }
