@@ -259,11 +259,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
 
         public bool OnEditorAction(TextView v, [GeneratedEnum] ImeAction actionId, KeyEvent e)
         {
-            // The editor's tag must hold the boxed item index. Convert.ToInt32 throws on text that
-            // is not numeric.
+            // The editor's tag must hold the boxed item index. Text that is not numeric is not
+            // stored.
             var index = (int)v.Tag;
-            var count = Convert.ToInt32(v.Text);
-            _palletsViewModel.RejectItem.SetRejectCount(index, count);
+            if (int.TryParse(v.Text, out var count))
+                _palletsViewModel.RejectItem.SetRejectCount(index, count);
 
             if (actionId == ImeAction.Done)
             {
