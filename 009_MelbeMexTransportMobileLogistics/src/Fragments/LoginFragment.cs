@@ -399,9 +399,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                 {
                     _log.DebugFormat("Registration Error");
                     dlg.Dismiss();
-                    // Shows the message two wrapper exceptions deep. This relies on the failure
-                    // always being nested that way.
-                    _activity.Message("Registration Error", dlg.TaskResultWithContinueWithoutRanToCompletion.Exception.InnerException.InnerException.Message);
+                    // Shows the message two wrapper exceptions deep, or the reason when there is
+                    // none, as when the driver cancels and the task has no exception.
+                    _activity.Message("Registration Error", dlg.TaskResultWithContinueWithoutRanToCompletion.Exception?.InnerException?.InnerException?.Message ?? "Registration did not complete because " + reason);
                 });
             });
 
@@ -580,8 +580,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
         {
             Activity.RunOnUiThread(() =>
             {
-                // Throws if no profile is selected.
-                _tvCurrentProfile.Text = _profilesViewModel.SelectedProfile.Title;
+                // Shows an empty name if no profile is selected.
+                _tvCurrentProfile.Text = _profilesViewModel.SelectedProfile?.Title ?? string.Empty;
 
                 switch (_loginViewModel.LoginStep)
                 {
