@@ -423,8 +423,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                 // Refresh mass section on scheme change
                 var layout = _activity.FindViewById<LinearLayout>(Resource.Id.sectionLayout);
                 var sections = _viewModel.CurrentVehicle.Sections;
-                // Rows are added to the existing layout and the list is replaced, so the new list
+                // Old rows are removed, new rows are added and the list is replaced, so the new list
                 // matches the new sections.
+                layout.RemoveAllViews();
                 _axleMasses = PopulateSections(Activity, layout, sections);
             }
         }
