@@ -61,7 +61,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 
             // The Map button is only created when the message has an address, and LoadButtons adds
             // it only when it exists.
-            if (_jobsViewModel.SelectedMessage.HasAddress)
+            if (_jobsViewModel.SelectedMessage != null && _jobsViewModel.SelectedMessage.HasAddress)
             {
                 _mapButton = new ButtonsViewModel.Button("Map", Resource.Drawable.map, MapButton_Click);
             }
