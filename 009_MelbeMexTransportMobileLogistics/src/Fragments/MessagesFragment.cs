@@ -326,7 +326,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 			// the UI thread.
 			_activity.RunOnUiThread(() =>
 				{
-					LoadMessageList();
+					if (IsResumed)
+					{
+						LoadMessageList();
+					}
 				});
 		}
 

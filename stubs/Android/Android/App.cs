@@ -352,6 +352,7 @@ namespace Android.App
         public Bundle Arguments { get; set; }
         public string Tag { get; internal set; }
         public bool HasOptionsMenu { get; private set; }
+        public bool IsResumed => _state >= FragmentManager.Resumed;
 
         public virtual void OnAttach(Context context) { if (context is Activity a) OnAttach(a); }
         public virtual void OnAttach(Activity activity) { }
