@@ -3,6 +3,7 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using System;
+using System.Globalization;
 using MelbeMex.Transport.Mobile.Logistics.Activities;
 using Android.Runtime;
 
@@ -98,7 +99,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 
             // Checks the value the text would have after appending, so the field never exceeds
             // MaxValue. For example, with a maximum of 100, "10" followed by "5" is rejected.
-            var val = Convert.ToDouble(_tvTarget.Text + btn.Text);
+            var val = Convert.ToDouble(_tvTarget.Text + btn.Text, CultureInfo.InvariantCulture);
 
             if (MaxValue > 0 && val > MaxValue)
                 return;
