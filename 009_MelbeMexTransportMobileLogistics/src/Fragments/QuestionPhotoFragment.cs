@@ -149,10 +149,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     // becomes usable again.
                     _deleteViewHidden.Visibility = ViewStates.Visible;
                 }
-                // Only bitmaps are freed here; existing rows stay, so their thumbnails are
-                // recycled while still shown.
-                RecycleBitmaps();
-                AddPhotoControl(answer, false);
+                // All rows are rebuilt, including the new prompt row, so old thumbnails are
+                // freed together with the rows that showed them.
+                UpdateUi();
                 TakePhotoClick(_photoCount -1);
             }
         }
