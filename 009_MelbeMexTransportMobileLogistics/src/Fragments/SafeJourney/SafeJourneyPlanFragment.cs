@@ -60,9 +60,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.SafeJourney
         {
             base.OnViewCreated(view, savedInstanceState);
 
-            // The table is looked up through the activity rather than this fragment's view. The
-            // title is looked up in the fragment's own view.
-            _table = Activity.FindViewById<TableLayout>(Resource.Id.detailsTable);
+            // The table and the title are looked up in this fragment's own view.
+            _table = view.FindViewById<TableLayout>(Resource.Id.detailsTable);
             _tvTitle = View.FindViewById<TextView>(Resource.Id.tvTitle);
             _activity.SetTitleTypeface(_tvTitle);
             _tvTitle.Text = "SAFE JOURNEY PLAN";
