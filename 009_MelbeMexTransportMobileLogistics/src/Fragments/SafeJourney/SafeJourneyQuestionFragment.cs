@@ -22,6 +22,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.SafeJourney
 		private readonly ButtonsViewModel _buttonsViewModel = ServiceContainer.Resolve<ButtonsViewModel>();
 		private readonly QuestionsViewModel _questionsModel = ServiceContainer.Resolve<QuestionsViewModel>();
 
+		// The question the signature screen was last started for, so resuming does not start it again.
+		private object _signatureQuestion;
+
 		public SafeJourneyQuestionFragment()
 		{
 		}
@@ -83,6 +86,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.SafeJourney
 						}
 					case QuestionTag.TagTypes.Signature:
 						{
+							if (ReferenceEquals(_signatureQuestion, _safeJourneyViewModel.CurrentQuestion))
+								break;
+
+							_signatureQuestion = _safeJourneyViewModel.CurrentQuestion;
 							Intent serviceIntent = new Intent(Activity, typeof(SignatureActivity));
 							// The result goes to the hosting activity, not to this fragment.
 							Activity.StartActivityForResult(serviceIntent, 0);
@@ -105,6 +112,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.SafeJourney
 			{
 				case "QuestionChanged":
 					{
+						_signatureQuestion = null;
 						LoadCurrentQuestion();
 						break;
 					}
