@@ -147,6 +147,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
         {
             // The read-aloud uses the selected message text; the second argument is passed as
             // true.
+            if (_phoneViewModel.SelectedSmsMessage == null)
+            {
+                return;
+            }
             ServiceContainer.Resolve<AlertViewModel>().PlaySpeech(_phoneViewModel.SelectedSmsMessage.Message, true);
         }
     }
