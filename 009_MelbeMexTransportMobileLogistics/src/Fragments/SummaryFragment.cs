@@ -325,8 +325,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
             if (e.PropertyName == "CurrentPageNumber")
                 _activity.RunOnUiThread(() => { ScrollToCurrentPage();});
 
-            // Only buttons whose count changed are touched. A null count hides the badge, and any
-            // other value shows it, including 0.
+            // Only buttons whose count changed are touched. A null or zero count hides the badge,
+            // as at creation, and any other value shows it.
             if (e.PropertyName == "SummaryChanged")
                 _activity.RunOnUiThread(() =>
                     {
@@ -334,13 +334,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                         {
                             var newCount = _summaryViewModel.GetAppSummaryCount(summaryButton.App);
 
-                            // Count is never written back after a change, so it keeps the value
-                            // from InsertButton and the same update can repeat on later
-                            // notifications.
+                            // Count is written back after a change, so the same update does not
+                            // repeat on later notifications.
                             if (newCount == summaryButton.Count)
                                 continue;
 
-                            if (newCount != null)
+                            summaryButton.Count = newCount;
+
+                            if (newCount != null && newCount > 0)
                             {
                                 // Create a local copy because of the nature of the lambda below
                                 bool throb = _summaryViewModel.ShouldCountThrob(summaryButton.App);
@@ -398,6 +399,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
         /// </summary>
         private void LoadPages()
         { 
+            _summaryButtons.Clear();
+
             if (_activity.IsPortrait)
                 CreatePortratePages();
             else
@@ -533,16 +536,16 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 
             var summaryCount = _summaryViewModel.GetAppSummaryCount(app);
 
-            // At creation the badge shows only for a positive count. Later updates in
-            // SummaryViewModel_PropertyChanged show any non-null count.
+            // The badge shows only for a positive count, here and in later updates in
+            // SummaryViewModel_PropertyChanged.
             if (summaryCount != null && (int) summaryCount > 0)
             {
                 var throb = _summaryViewModel.ShouldCountThrob(app);
                 ShowCount(incLayout, (int)summaryCount, throb);
             }
 
-            // Buttons are appended on every page build and never removed, so the list keeps
-            // entries for layouts that have been discarded.
+            // Buttons are appended on every page build, and LoadPages clears the list before
+            // each rebuild.
             _summaryButtons.Add(new SummaryButton
             {
                 App = app,
