@@ -129,7 +129,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     _activity.RunOnUiThread(LoadUsageList);
                     break;
                 case "IsOnBreak":
-                    _activity.RunOnUiThread(SetupUsageGui);
+                    if (_viewModel.UsageStarted)
+                    {
+                        _activity.RunOnUiThread(SetupUsageGui);
+                    }
                     break;
                 // Only the transition to "not started" is handled here; a started usage is shown
                 // by UsageSelected or by OnResume.
