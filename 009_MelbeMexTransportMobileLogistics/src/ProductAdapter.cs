@@ -2,6 +2,9 @@
 
 namespace MelbeMex.Transport.Mobile.Logistics
 {
+    using System;
+    using System.Collections.Generic;
+
     using Android.App;
     using Android.Content;
     using Android.Text;
@@ -23,6 +26,8 @@ namespace MelbeMex.Transport.Mobile.Logistics
         private readonly int _resourceId;
 
         private readonly ProductsViewModel _viewModel;
+
+        private readonly Dictionary<EditText, EventHandler<TextChangedEventArgs>> _actualHandlers = new Dictionary<EditText, EventHandler<TextChangedEventArgs>>();
 
         public ProductAdapter(Activities.BaseActivity activity, int resourceId, ProductsViewModel viewModel)
             : base(activity, resourceId, viewModel.Products)
@@ -73,10 +78,16 @@ namespace MelbeMex.Transport.Mobile.Logistics
             titleText.Text = item.FirstLine;
             refText.Text = item.SecondLine;
             notesText.Text = item.Notes;
+            EventHandler<TextChangedEventArgs> oldHandler;
+            if (_actualHandlers.TryGetValue(actual, out oldHandler))
+            {
+                actual.TextChanged -= oldHandler;
+            }
+
             actual.Text = item.ActualCount.ToString();
-            // A new handler is added each time the view is bound, so a recycled EditText keeps
-            // handlers from the rows it showed before.
-            actual.TextChanged += (sender, e) =>
+            // The handler from the row this EditText showed before is removed above, so only the
+            // current row's handler is attached.
+            EventHandler<TextChangedEventArgs> handler = (sender, e) =>
             {
                 try
                 {
@@ -88,6 +99,8 @@ namespace MelbeMex.Transport.Mobile.Logistics
                 {
                 }
             };
+            actual.TextChanged += handler;
+            _actualHandlers[actual] = handler;
 
             _activity.SetTypefaceToSettings(view);
 
