@@ -933,12 +933,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
             }
             else if (function == PreDefinedFunction.PredefinedFunction.MccPendingDelete)
             {
-                // Dequeue throws when the queue is empty, and the deleted packet remains in the
+                // The head packet, if there is one, is removed from the queue and from the
                 // database.
-                lock (_queuedPackets)
-                {
-                    _queuedPackets.Dequeue();
-                }
+                RemovePacket();
                 SendNextPacket();
                 DataHandler.SendPredefinedFunctionResult(function, true, new byte[] { 1 });
             }
@@ -955,6 +952,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
                         logFile.Delete();
                     }
                     File.Copy(originalLogFile.FullName, logFile.FullName);
+                    logFile.Refresh();
                     if (logFile.Exists)
                     {
                         ByteStreamReader bsr = new ByteStreamReader(parameters);
