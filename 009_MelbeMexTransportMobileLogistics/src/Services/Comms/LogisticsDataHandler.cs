@@ -1549,15 +1549,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
                     _driverId = loginResp.DriverId;
 
                     string webServiceUrl = loginResp.WebServiceUrl;
-                    // WebServiceUrl is expected in the form user:pass@host. If there is no '@',
-                    // IndexOf returns -1 and Substring throws, which stops the rest of the success
-                    // path.
+                    // WebServiceUrl is expected in the form user:pass@host. If there is no '@' or
+                    // ':', the missing part is taken as empty and the rest of the success path
+                    // still runs.
                     var usernamePasswordSeparatorPos = webServiceUrl.IndexOf('@');
-                    var usernamePassword = webServiceUrl.Substring(0, usernamePasswordSeparatorPos);
+                    var usernamePassword = webServiceUrl.Substring(0, Math.Max(0, usernamePasswordSeparatorPos));
                     var hostPort = webServiceUrl.Substring(usernamePasswordSeparatorPos + 1);
                     usernamePasswordSeparatorPos = usernamePassword.IndexOf(':');
                     usernamePassword.Substring(usernamePasswordSeparatorPos + 1);
-                    usernamePassword = usernamePassword.Substring(0, usernamePasswordSeparatorPos);
+                    usernamePassword = usernamePassword.Substring(0, Math.Max(0, usernamePasswordSeparatorPos));
                     LoginData = new LoginResponseData(loginResp.NewPreTripQuestions, loginResp.DriverName, loginResp.LoadType, _driverId);
 
                     var profile = (CurrentProfileService) ServicesList.Instance["CurrentProfile"];
