@@ -200,10 +200,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
                     }
                     else
                     {
-                        mcc.SequenceNumber = NextSequenceId();
-
-                        lock (_messageQueue)
+                        lock (_messageQueueLock)
                         {
+                            mcc.SequenceNumber = NextSequenceId();
+
                             _messageQueue.Enqueue(mcc);
                         }
                         
@@ -721,7 +721,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
 
             result.iSequenceNumber = sequence;
 
-            result.iUnitId = (uint)_unitKey.UnitId;
+            result.iUnitId = _unitKey != null ? (uint)_unitKey.UnitId : 0u;
 
             return result;
         }
