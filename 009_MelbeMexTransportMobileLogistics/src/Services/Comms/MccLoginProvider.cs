@@ -97,7 +97,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
         public IDriverInfo GetDriverInfo()
         {
             if (_user == null) return null;
-            var user = _cachedLogins[_user.UserName];
+            CachedLogin user;
+            if (!_cachedLogins.TryGetValue(_user.UserName, out user)) return null;
             return new DriverInfo(user.DriverId, Convert.ToInt32(user.UserName), Convert.ToInt32(user.Password), user.LoginTime.ToUniversalTime(), user.DriverName);
         }
 
@@ -390,9 +391,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms
                 odometer = statusModel.Odometer;
             }
             _dataHandler.Logout(odometer, false);
-            _userProcessing = null;
             if (_dataHandler.IsLoginCacheBeingProcessed)
             {
+                _userProcessing = null;
                 _status = ProcessStatus.None;
                 FireLoginStatusEvent(new LoginResult(user, LoginStatus.LoggedOut));
                 UpdateIsLoggedIn(user.UserName, false);
