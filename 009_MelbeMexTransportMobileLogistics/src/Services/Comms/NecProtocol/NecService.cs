@@ -283,6 +283,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol
     /// </summary>
     void CloseNec()
     {
+      if (_timer != null)
+      {
+        _timer.Dispose();
+      }
       try
       {
         if (_necComms != null)
