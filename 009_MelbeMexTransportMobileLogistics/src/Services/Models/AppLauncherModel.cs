@@ -46,7 +46,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             {
                 foreach (XmlNode node in configSection.CustomNode.ChildNodes)
                 {
-                    // Every child node must have a packageName attribute.
+                    if (node.NodeType != XmlNodeType.Element)
+                        continue;
+                    // Every child element must have a packageName attribute.
                     _allowedPackagesInBuildConfig.Add(node.Attributes["packageName"].Value);
                 }
             }
