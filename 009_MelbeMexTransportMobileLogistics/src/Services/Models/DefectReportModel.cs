@@ -178,15 +178,16 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             }
 
             // A held defect for this asset that is absent from the incoming list is dropped. Its
-            // logs, answers and answer photos are deleted along with it, by profile and DefectId.
+            // logs, answers and answer photos are deleted along with it, by profile and DefectId,
+            // and by its table Id while it still awaits its DefectId.
             foreach (var d in existingDefects.Except(newDefects, idComparer).ToList())
             {
-                Defects.RemoveAll(oldD => oldD.DefectId == d.DefectId);
+                Defects.RemoveAll(oldD => oldD.DefectId == d.DefectId && (d.DefectId > 0 || oldD.Id == d.Id));
 
                 conn.DeleteAsync(d);
-                conn.ExecuteAsync("DELETE FROM DefectLog WHERE ProfileId = ? AND DefectId = ?", profileID, d.DefectId);
-                conn.ExecuteAsync("DELETE FROM DefectQuestionAnswer WHERE ProfileId = ? AND DefectId = ?", profileID, d.DefectId);
-                conn.ExecuteAsync("DELETE FROM DefectAnswerPhoto WHERE ProfileId = ? AND DefectId = ?", profileID, d.DefectId);
+                conn.ExecuteAsync("DELETE FROM DefectLog WHERE ProfileId = ? AND DefectId = ? AND (DefectId > 0 OR DefectTableId = ?)", profileID, d.DefectId, d.Id);
+                conn.ExecuteAsync("DELETE FROM DefectAnswerPhoto WHERE ProfileId = ? AND DefectId = ? AND (DefectId > 0 OR QuestionAnswerId IN (SELECT Id FROM DefectQuestionAnswer WHERE ProfileId = ? AND DefectTableId = ?))", profileID, d.DefectId, profileID, d.Id).ContinueWith(t =>
+                    conn.ExecuteAsync("DELETE FROM DefectQuestionAnswer WHERE ProfileId = ? AND DefectId = ? AND (DefectId > 0 OR DefectTableId = ?)", profileID, d.DefectId, d.Id));
             }
 
             if (DefectsUpdated != null)
@@ -683,7 +684,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                     {
                         DefectTableId = d.Id,
                         ProfileId = profileID,
-                        Question = q.Name,
+                        Question = q?.Name,
                         Answer = string.Join("\n", answer.Select(n=>n.QuestionAnswer))
                     };
                     if (q != null)
@@ -733,7 +734,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                                 }
                                 break;
                             case QuestionTypes.Date:
-                                defectAnswer.Answer = DateTime.Parse(defectAnswer.Answer).ToLocalTime().ToLocalString(locality, DateTimeFormatType.ShortDayMonthYearHourMinute);
+                                DateTime dateAnswer;
+                                if (DateTime.TryParse(answer.First().QuestionAnswer, out dateAnswer))
+                                    defectAnswer.Answer = dateAnswer.ToLocalTime().ToLocalString(locality, DateTimeFormatType.ShortDayMonthYearHourMinute);
                                 break;
                             default:
                                 break;
@@ -836,8 +839,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
         #region private methods
         /// <summary>
         /// Reloads the profile's defects from the database. Rows with the same DefectId are
-        /// collapsed to the first one, but each unacknowledged defect with DefectId 0 is kept only
-        /// once.
+        /// collapsed to the first one, but every unacknowledged defect with DefectId 0 is kept.
         /// </summary>
         private void LoadDefects()
         {
@@ -848,7 +850,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 Defects.Clear();
                 foreach (var defect in t.Result)
                 {
-                    if (Defects.FirstOrDefault(d => d.DefectId == defect.DefectId) == null)
+                    if (defect.DefectId == 0 || Defects.FirstOrDefault(d => d.DefectId == defect.DefectId) == null)
                     {
                         Defects.Add(defect);
                     }
@@ -960,7 +962,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             {
                 Defects.Remove(d);
                 conn.DeleteAsync(d);
-                conn.ExecuteAsync("DELETE FROM DefectLog WHERE ProfileId = ? AND DefectId = ?", profileID, d.DefectId);
+                conn.ExecuteAsync("DELETE FROM DefectLog WHERE ProfileId = ? AND DefectId = ? AND (DefectId > 0 OR DefectTableId = ?)", profileID, d.DefectId, d.Id);
             }
         }
         #endregion
