@@ -41,6 +41,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
         private List<DocumentLibrary> _documentLibraries;
         private string _rootFolder;
         private string _errorMessage;
+        private readonly object _syncLock = new object();
+        private bool _downloading;
 
         /// <summary>
         /// get the id of the current profile
@@ -113,7 +115,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 		{
             // The manifest is processed on a pool thread, so the event handler returns at once; a
             // segment of another type arrives as null and is ignored by the load.
-            ThreadPool.QueueUserWorkItem(a =>  LoadDocsFromReceived(data as DocumentManifestSegment));
+            ThreadPool.QueueUserWorkItem(a =>
+            {
+                lock (_syncLock)
+                    LoadDocsFromReceived(data as DocumentManifestSegment);
+            });
 		}
 
         /// <summary>
@@ -372,7 +378,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
                 // Downloads run in the background; the loop ends only when the database holds no
                 // undownloaded file.
-                Task.Factory.StartNew(() => KeepDownloadingAllDocuments());
+                if (!_downloading)
+                {
+                    _downloading = true;
+                    Task.Factory.StartNew(() => KeepDownloadingAllDocuments());
+                }
                 
             }
             catch (Exception ex)
@@ -591,17 +601,28 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
         private void KeepDownloadingAllDocuments()
         {
             //While there are files that have not been downloaded
-            while (AnyUndownloadedFileInDatabase())
+            while (true)
             {
+                lock (_syncLock)
+                {
+                    if (!AnyUndownloadedFileInDatabase())
+                    {
+                        _downloading = false;
+                        return;
+                    }
+                }
                 try
                 {
                     //wait so as not to pound the service if something went wrong
                     Thread.Sleep(2000);
 
-                    // Reads the in-memory list, which can disagree with the database check above;
-                    // First throws when none is found, landing in the 5 second back-off.
-                    var undownloadedManifestFile = GetProfilesManifestFiles().First(d => d.Downloaded == false);
-                    ProcessDownload(undownloadedManifestFile);
+                    lock (_syncLock)
+                    {
+                        // Reads the in-memory list, which can disagree with the database check above;
+                        // First throws when none is found, landing in the 5 second back-off.
+                        var undownloadedManifestFile = GetProfilesManifestFiles().First(d => d.Downloaded == false);
+                        ProcessDownload(undownloadedManifestFile);
+                    }
                 } catch
                 {
                     //wait so as not to pound the service if something went wrong
