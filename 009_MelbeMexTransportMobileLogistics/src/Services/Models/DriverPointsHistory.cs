@@ -39,7 +39,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
         public DriverDeductions CurrentDeductions
         { 
             get { return _deductions; }
-            set { _deductions = value; }
+            set
+            {
+                if (_deductions != null)
+                    _deductions.OnDeductionsChanged -= DeductionsChanged;
+                _deductions = value;
+                if (_deductions != null)
+                    _deductions.OnDeductionsChanged += DeductionsChanged;
+            }
         }
 
         public DriverPointsMcc MccInterface
