@@ -160,9 +160,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 var dataList =
                     await conn.Table<DriverPointsData>().Where(c => c.ProfileId == profileId)
                         .ToListAsync();
-                // Is null when the profile has no row yet. SpeedLimitRequired,
-                // m16SpeedLimitRequired and SaveDriverPointsData would then dereference null.
-                _driverPointsData = dataList.FirstOrDefault();
+                // A new, unsaved row is used when the profile has no row yet, so it is inserted on
+                // the first save.
+                _driverPointsData = dataList.FirstOrDefault() ?? new DriverPointsData();
 
                 var rulesList = await conn.Table<Rules>().Where(c => c.ProfileId == profileId).ToListAsync();
                 if (rulesList.Count > 0)
@@ -808,8 +808,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 hasChanged = false;
             }
 
-            // _mdtRules and mdtRules are dereferenced here whatever the null checks above found.
-            if (mdtRules.Count != _mdtRules.Count)
+            // Counts are compared only when both lists exist.
+            else if (mdtRules.Count != _mdtRules.Count)
             {
                 hasChanged = true;
             }
@@ -835,7 +835,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 return;
             }
 
-            _mdtRules = mdtRules;
+            _mdtRules = mdtRules ?? new List<MDTRule>();
             // New rules need this model attached before they can report breaks.
             foreach (var mdtRule in _mdtRules)
             {
