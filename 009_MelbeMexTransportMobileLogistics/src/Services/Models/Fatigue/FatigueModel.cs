@@ -801,7 +801,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Fatigue
 						// A stationary period and break prompt start at login only when the
 						// ignition is off or the vehicle is below the on-break speed; with the
 						// ignition on and no GPS fix neither starts.
-						if (FatigueEnabled && (!IgnitionOn || (IgnitionOn && Gps.LastLocation != null && Gps.LastLocation.SpeedAsKmh < _speedLimitWhenOnBreak)))
+						if (FatigueEnabled && (!IgnitionOn || (IgnitionOn && Gps != null && Gps.LastLocation != null && Gps.LastLocation.SpeedAsKmh < _speedLimitWhenOnBreak)))
 						{
 							StartOnBreakAlert();
 							_log.DebugFormat("LoginServiceLoginStatusChanged.SetStationaryPeriodStart {0}", VehicleStopTime);
@@ -1281,10 +1281,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Fatigue
 					}
 
 					// Only the seconds component of the remaining time is used, so the next
-					// refresh lands 0 to 59 seconds out; e.g. 14m 25s left gives 25 * 1000 = 25000
+					// refresh lands 1 to 60 seconds out, a zero seconds component waiting a full
+					// minute; e.g. 14m 25s left gives 25 * 1000 = 25000
 					// ms. When diff is negative this branch is not reached, so millis is never
 					// negative here.
 					var millis = (diff.Seconds % 60) * 1000;
+					if (millis == 0)
+					{
+						millis = 60 * 1000;
+					}
 
 					Timer.SetTimer(UPDATE_NEXT_BREAK_TEXT, null, millis);
 				}
