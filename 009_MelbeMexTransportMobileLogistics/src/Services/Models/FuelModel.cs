@@ -42,9 +42,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             get
             {
                 var total = 0;
-                if (_currentTrip != null)
+                lock (_currentTripSync)
                 {
-                    lock (_currentTripSync)
+                    if (_currentTrip != null)
                     {
                         // End minus start read under the lock so both values come from the same
                         // update.
@@ -256,6 +256,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 bool updated = false;
                 lock (_currentTripSync)
                 {
+                    if (_currentTrip == null)
+                        return;
                     _currentTrip.End = DateTime.Now;
                     var totalMinutesInTrip = _currentTrip.End - _currentTrip.Start;
                     // Only a reading that differs from the stored end value is checked, so
