@@ -577,6 +577,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 return;
             }
 
+            if (_sdCategoryUpdatePacket == null)
+            {
+                return;
+            }
+
             // Categories and comments are applied as a pair from the held category packet; a
             // comment update arriving without a preceding category update in this exchange leaves
             // that packet null.
@@ -601,6 +606,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
         private void LoadVersion()
         {
+            _IAPVersion = null;
             try
             {
                 int profileId = ((CurrentProfileService)ServicesList.Instance["CurrentProfile"]).CurrentProfileId;
