@@ -335,18 +335,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                     task = conn.ExecuteAsync("DELETE FROM IncidentLog WHERE ProfileId = ? AND IncidentId = ?", profileID, d.IncidentId);
                     tasks.Add(task);
                     // The log insert runs in the continuation of the delete, so it lands after the
-                    // old logs are gone. The insert task is added to the list only once the delete
-                    // finishes, so WhenAll may not wait for it.
-                    task.ContinueWith(t2 =>
-                    {
-                        tasks.Add(conn.InsertAllAsync(d.Logs));
-                    });
+                    // old logs are gone. The unwrapped insert task is added to the list, so WhenAll
+                    // waits for it.
+                    task = task.ContinueWith(t2 => conn.InsertAllAsync(d.Logs)).Unwrap();
                     tasks.Add(task);
                 }
 
 
                 //Items that no longer exist in the update will need to be removed
-                foreach (var d in existing.Except(newList, new IncidentIDComparer()).ToList())
+                foreach (var d in existing.Except(newList, new IncidentIDComparer()).Where(n => n.IncidentId != 0).ToList())
                 {
                     task = conn.DeleteAsync(d);
                     tasks.Add(task);
