@@ -404,10 +404,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 	                task2.Wait();
 	                if (task2.Result.Count > 0)
 	                {
-	                    _currentState.AdditionalInfo = task2.Result;
-	
 	                    // set the values
-	                    foreach (JobStateAdditionalInfo addInfo in _currentState.AdditionalInfo)
+	                    foreach (JobStateAdditionalInfo addInfo in task2.Result)
 	                    {
 	                        // The indexer looks items up by label, and only labels present on the
 	                        // state get the saved value.
@@ -433,6 +431,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
                 // there was no job state for this profile before
                 Database.GetConnection().ExecuteAsync("DELETE FROM JobState WHERE ProfileId = ?", currentProfileId);
+                // Waited on so that it cannot run after the info inserts below.
+                Database.GetConnection().ExecuteAsync("DELETE FROM JobStateAdditionalInfo WHERE ProfileId = ?", currentProfileId).Wait();
                 Database.GetConnection().InsertAsync(_currentState);
             }
             else
