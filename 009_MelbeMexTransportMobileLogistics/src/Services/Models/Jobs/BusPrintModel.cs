@@ -234,8 +234,13 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 				}
 			}
 
-			// The jobs model is read here even when the null check above was false, so this step
-			// relies on Run having found it.
+			if (_jobsModel == null)
+			{
+				if(OnModelUpdated!=null)
+					OnModelUpdated (this);
+				return;
+			}
+			// The jobs model is read here only when Run has found it.
 			var currentJobs = _jobsModel.JobDispatchIDs;
 			var jobIds = new List<int>( _jobs.Keys );
 			var routeIds = new List<int>( _routes.Keys );
@@ -333,9 +338,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 					}
 					else if(forceAddEventHandler)
 					{
+						job.OnJobStatusChanged -= job_OnJobStatusChanged;
 						job.OnJobStatusChanged += job_OnJobStatusChanged;
 						var shellJob = job as ShellBusJob;
+						shellJob.OnPassengerAdded -= PassengerAdded;
 						shellJob.OnPassengerAdded += PassengerAdded;
+						shellJob.OnBusJobDispatchIDChanged -= JobDispatchIDChanged;
 						shellJob.OnBusJobDispatchIDChanged += JobDispatchIDChanged;
 					}
 				}
@@ -387,9 +395,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 			if (_jobs.ContainsKey (newJob.Job.DispatchId) == false) {
 				_jobs.Add (newJob.Job.DispatchId, newJob.Job.JobReference);
 			}
-			if (_routes.ContainsKey (newJob.Job.DispatchId) == false) {
-				// When the old ID had no route, routeData is still null here, so a null entry is
-				// stored under the new ID.
+			if (routeData == null) {
+				// When the old ID had no route, a new route is created for the new ID.
+				CheckJobRoute (newJob);
+			} else if (_routes.ContainsKey (newJob.Job.DispatchId) == false) {
 				_routes.Add (newJob.Job.DispatchId, routeData);
 			}
 
