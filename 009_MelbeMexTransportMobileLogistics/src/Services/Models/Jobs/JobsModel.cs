@@ -555,13 +555,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
             {
                 _currentUsage = value;
                 // Setting the usage to null also deletes the profile's stored usage row. A
-                // non-null value is inserted for the current profile.
+                // non-null value replaces it with a row for the current profile.
                 if (value == null)
                 {
                     Database.GetConnection(CancellationToken.None).ExecuteAsync(string.Format("DELETE FROM VehicleUsageData WHERE ProfileId = {0}", ProfileId));
                 }
                 else
                 {
+                    Database.GetConnection(CancellationToken.None).ExecuteAsync("DELETE FROM VehicleUsageData WHERE ProfileId = ?", ProfileId).Wait();
                     _currentUsage.ProfileId = ProfileId;
                     Database.GetConnection(CancellationToken.None).InsertAsync(_currentUsage);
                 }
@@ -2273,9 +2274,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     job.DeleteJobFromDatabase();
                     SafeSummaryChanged();
                     SafeJobCompleted(String.Format("The {0} job is complete", job.Job.Title), job.Job.DispatchId);
+                    return;
                 }
             }
-            // The job is saved after every leg change, even one that leaves the job in the list.
+            // The job is saved after every leg change that leaves the job in the list.
             job.SaveJob();
         }
 
@@ -2681,7 +2683,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 {
                     continue;
                 }
-                if (((job is Passenger.ShellPassengerJob) && (job.Job.Status != JobStatus.ToDo)) || job.IsJobReadByDriver)
+                if ((job is Passenger.ShellPassengerJob) && ((job.Job.Status != JobStatus.ToDo) || job.IsJobReadByDriver))
                 {
                     return true;
                 }
