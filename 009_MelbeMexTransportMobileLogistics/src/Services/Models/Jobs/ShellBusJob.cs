@@ -81,7 +81,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     {
                         _manualArrive = false;
                         GpsLocation gpsPosition = GetCurrentGpsPosition();
-                        _currentStopsArea = new Area(Utility.CreateCircleLocation(checkRange, gpsPosition.Latitude, gpsPosition.Longitude), _currentStop);
+                        _currentStopsArea = new Area(Utility.CreateCircleLocation(checkRange, gpsPosition != null ? gpsPosition.Latitude : _currentStop.Location.Latitude, gpsPosition != null ? gpsPosition.Longitude : _currentStop.Location.Longitude), _currentStop);
                         _stopWaypoint = new StopWaypoint(_currentStop, _currentStopsArea);
                         AddWaypoint(_stopWaypoint);
                     }
@@ -321,6 +321,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     if (gpsPosition != null)
                     {
                         CreateNewStop(gpsPosition);
+                    }
+                    else if (CurrentStop == null)
+                    {
+                        PassengerError(barCode, "Unable to create a stop as no GPS position is available");
+                        return;
                     }
                 }
                 else
