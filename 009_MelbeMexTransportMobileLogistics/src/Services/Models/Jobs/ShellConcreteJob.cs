@@ -75,6 +75,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 		{
 			if (leg.Status == LegStatus.Completed)
 			{
+				if (leg.CompletedActions.Count == 0)
+					CreateCompleteActions(leg);
 				foreach (ICompetedAction completedAction in leg.CompletedActions)
 				{
 					if (completedAction.LegActionType == LegActionTypes.LoadProducts)
@@ -102,6 +104,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 							var index = 0;
 							foreach (Product product in deliverAction.Products)
 							{
+								if (index >= loadAction.Products.Count)
+									break;
 								product.Count = loadAction.Products[index].Count;
 								index++;
 							}
