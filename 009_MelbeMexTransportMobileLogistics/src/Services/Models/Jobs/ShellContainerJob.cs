@@ -79,12 +79,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 		public Boolean Rejected
 		{
 			get { return _jobRejected; }
-			// The DriverReject action is completed on every set, even when the value is false.
+			// Setting false is ignored, so rejection cannot be undone.
 			set
 			{
 				if (value)
+				{
 					_jobRejected = value;
-				CompleteJobAction(JobActionTypes.DriverReject);
+					CompleteJobAction(JobActionTypes.DriverReject);
+				}
 			}
 		}
 
