@@ -280,7 +280,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
             // Existing rows for this job are deleted first, so saving replaces the stored contents
             // rather than adding to them.
-            Database.GetConnection(CancellationToken.None).ExecuteAsync("DELETE from DeliveryJobData where ProfileId = ? and JobId = ?", profileId, this.JobDataId);
+            Database.GetConnection(CancellationToken.None).ExecuteAsync("DELETE from DeliveryJobData where ProfileId = ? and JobId = ?", profileId, this.JobDataId).Wait();
 
             foreach (DeliveryJobData data in _itemsLoadedOnTruck.Values)
             {
@@ -288,7 +288,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 // LoadJob can select it again with the same two keys.
                 data.ProfileId = profileId;
                 data.JobId = this.JobDataId;
-                Database.GetConnection(CancellationToken.None).InsertAsync(data);
+                Database.GetConnection(CancellationToken.None).InsertAsync(data).Wait();
             }
 
         }
@@ -480,6 +480,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                                     ItemsLegAction deliveryItems = deliveryAction as ItemsLegAction;
 
                                     ItemsCompletedLegAction deliveryItemsCompleted = deliveryLeg.GetCompletedLegActionWithId(deliveryAction.LegActionId) as ItemsCompletedLegAction;
+                                    if (deliveryItemsCompleted == null)
+                                    {
+                                        continue;
+                                    }
 
                                     // The completed dispatch entry gets the pickup total weight,
                                     // overwriting whatever it held before.
