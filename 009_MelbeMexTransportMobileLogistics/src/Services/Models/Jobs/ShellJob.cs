@@ -200,7 +200,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 // Dictionary.Add throws if the id is still present. This holds only because any
                 // existing leg with this id was removed above.
                 _checkWaypoints.Add(leg.LegId, new LegWayPoint(leg));
-                AddLegToWaypointsModel(leg);
+                if (IsUserLoggedIn() && !JobNotStarted)
+                {
+                    AddLegToWaypointsModel(leg);
+                }
                 leg.OnLegStatusChanged += LegStatusChanged;
 
                 _log.DebugFormat("Adding leg {0} to job {1}", leg.LegId, _job.DispatchId);
@@ -1865,11 +1868,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                         OnQuestionAnswersUpdated(this);
                     }
 
-                    // QuestionAction is a different type from QuestionCompletedAction, so this
-                    // cast can give null. The next call then reads qa.Validation.
-                    QuestionAction qa = legAction as QuestionAction;
+                    // The question leg action with the same id holds the validation.
+                    QuestionAction qa = leg.GetLegActionWithId(action.LegActionId) as QuestionAction;
 
-                    if (!CheckIfAllValidationsCorrect(qa, action.AnsweredQuestions.Answers))
+                    if (qa == null || !CheckIfAllValidationsCorrect(qa, action.AnsweredQuestions.Answers))
                     {
                         break;
                     }
