@@ -1283,10 +1283,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                         {
                             deliveryCompletedAction.ExchangedPallets.Add(pl);
                         }
-
-                        // The completed delivery action is added to CompletedActions again here,
-                        // even though GetCompletedLegActionWithId already returned it.
-                        leg.CompletedActions.Add(deliveryCompletedAction);
                         break;
                     case LegActionTypes.PalletQuestions:
                         var questionCompletedAction = (PalletsQuestionCompletedAction)leg.GetCompletedLegActionWithId(action.LegActionId);
