@@ -46,7 +46,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
         private PassengerJobData _passengerJobData;
         /// <summary>
         /// A scan kept while the driver is asked to pick a stop. DriverSelectedLeg adds it to the
-        /// chosen leg, but nothing in this class clears it afterwards.
+        /// chosen leg and clears it.
         /// </summary>
         private BarCode _unusedBarCode;
         private StopWaypoint _stopWaypoint;
@@ -237,13 +237,20 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
                     // After a manual arrive, the area is centred on the device's last GPS fix
                     // instead of the stored stop location, and an extra waypoint is added. If
-                    // there is no GPS fix yet, this path throws.
+                    // there is no GPS fix yet, the stored stop location is used.
                     if (_manualArrive == true)
                     {
                         _manualArrive = false;
                         GpsLocation currentGpsPosition = GetCurrentGpsPosition();
 
-                        _currentStopsArea = new Area(Utility.CreateCircleLocation(stopMinDistance, currentGpsPosition.Latitude, currentGpsPosition.Longitude), _currentStop);
+                        if (currentGpsPosition != null)
+                        {
+                            _currentStopsArea = new Area(Utility.CreateCircleLocation(stopMinDistance, currentGpsPosition.Latitude, currentGpsPosition.Longitude), _currentStop);
+                        }
+                        else
+                        {
+                            _currentStopsArea = new Area(Utility.CreateCircleLocation(stopMinDistance, _currentStop.Location.Latitude, _currentStop.Location.Longitude), _currentStop);
+                        }
                         _stopWaypoint = new StopWaypoint(_currentStop, _currentStopsArea);
                         AddWaypoint(_stopWaypoint);
                     }
@@ -697,11 +704,16 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                 {
                     _log.Debug("Creating a new leg");
                     GpsLocation gpsPosition = GetCurrentGpsPosition();
-                    // With no GPS fix, no stop is created, and AddBarCodeToLeg below still runs on
-                    // whatever CurrentStop is.
+                    // With no GPS fix, no stop is created. The scan goes to the open stop, or is
+                    // rejected if there is none.
                     if (gpsPosition != null)
                     {
                         CreateNewStop(gpsPosition);
+                    }
+                    else if (CurrentStop == null)
+                    {
+                        PassengerError(barCode, "Unable to use barcode as no GPS position is available, Please try again.");
+                        return;
                     }
                 }
                 else
@@ -867,9 +879,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
         public IList GetPassengerList(int listId)
         {
-            // Matches on id only and ignores the version. A null entry in the dictionary would
-            // throw here.
-            return _passengerLists.Values.FirstOrDefault(p => p.Id.Id == listId);
+            // Matches on id only and ignores the version. Null entries in the dictionary are
+            // skipped.
+            return _passengerLists.Values.FirstOrDefault(p => p != null && p.Id.Id == listId);
         }
 
         public IList GetOrganisationList(ListId listId)
@@ -1188,7 +1200,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
             if (_unusedBarCode != null)
             {
-                AddBarCodeToLeg(_unusedBarCode);
+                BarCode barCode = _unusedBarCode;
+                _unusedBarCode = null;
+                AddBarCodeToLeg(barCode);
             }
         }
 
