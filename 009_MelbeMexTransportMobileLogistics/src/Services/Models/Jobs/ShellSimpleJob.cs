@@ -36,6 +36,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
             // Reset first so a job without a qualifying question action reports no list in use and
             // ListAdded ignores late arrivals.
             _questionsId = new ListId(-1, -1);
+            _questions = null;
 
             if (Job.LegsCount > 0 && 
                 Job[0].ActionsCount > 0)
