@@ -571,7 +571,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                     if (!_lists.ContainsKey(list.Id))
                     {
                         _lists.Add(list.Id, list);
-                        _listDbPrimaryKeys.Add(list.Id, lo.Id);
+                        lock (_listDbPrimaryKeys)
+                        {
+                            _listDbPrimaryKeys.Add(list.Id, lo.Id);
+                        }
                         if (list.ListType == ListTypes.PoiCategory)
                         {
                             _categoryLists.Add(list.Id);
@@ -683,7 +686,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
             Database.GetConnection().InsertAsync(lo).ContinueWith(t =>
                 {
-                    _listDbPrimaryKeys.Add(list.Id, lo.Id);
+                    lock (_listDbPrimaryKeys)
+                    {
+                        _listDbPrimaryKeys.Add(list.Id, lo.Id);
+                    }
                 }
             );
         }
@@ -705,7 +711,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
             Database.GetConnection().DeleteAsync(lo).ContinueWith(t =>
                 {
-                    _listDbPrimaryKeys.Remove(list.Id);
+                    lock (_listDbPrimaryKeys)
+                    {
+                        _listDbPrimaryKeys.Remove(list.Id);
+                    }
                 }
             );
         }
@@ -719,13 +728,16 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 lo.Data = ms.ToArray();
             }
             // Id 0 marks a row without a known key.
-            if (_listDbPrimaryKeys.ContainsKey(list.Id))
+            lock (_listDbPrimaryKeys)
             {
-                lo.Id = _listDbPrimaryKeys[list.Id];
-            }
-            else
-            {
-                lo.Id = 0;
+                if (_listDbPrimaryKeys.ContainsKey(list.Id))
+                {
+                    lo.Id = _listDbPrimaryKeys[list.Id];
+                }
+                else
+                {
+                    lo.Id = 0;
+                }
             }
             lo.ListType = (int)list.ListType;
             lo.ProfileId = ((CurrentProfileService)ServicesList.Instance["CurrentProfile"]).CurrentProfileId;
