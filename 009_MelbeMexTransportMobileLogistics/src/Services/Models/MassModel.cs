@@ -363,7 +363,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
         if (mass.DeclaredDate < cutOff)
         {
           _history.Remove(mass);
-          await conn.DeleteAsync(mass);
+          await conn.DeleteAsync(mass).ConfigureAwait(false);
         }
       }
     }
