@@ -528,9 +528,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             var deletedTrailerIDs = ft.Select(n => n.VehicleID).Except(sfftVehicles);
 
             // and remove from the database
-            Trailers
+            foreach (var t in Trailers
                 .Where(n => n.FleetID == fleetID && n.ProfileId == profileID && deletedTrailerIDs.Contains(n.VehicleID))
-                .ToList().ForEach(async t => await conn.DeleteAsync(t));
+                .ToList())
+                await conn.DeleteAsync(t);
 
             // Find altered trailers and update the datastore
             var updateTrailers = Trailers
