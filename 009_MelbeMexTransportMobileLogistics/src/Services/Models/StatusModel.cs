@@ -746,18 +746,19 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
         private void LoadSettings()
         {
+            int profileId = 0;
             try
             {
                 CurrentProfileService currentProfile = ServicesList.Instance["CurrentProfile"] as CurrentProfileService;
                 currentProfile.OnAndroidConfigUpdated += new CurrentProfileService.ProfileChangedDelegate(this.Profile_OnAndroidConfigUpdated);
 
-                int profileId = currentProfile.CurrentProfileId;
+                profileId = currentProfile.CurrentProfileId;
                 Task<List<Data.StatusModelData>> loadTask = Database.GetConnection().Table<Data.StatusModelData>().Where(c => c.ProfileId == profileId).ToListAsync();
                 // Blocks the calling thread until the query completes, so that _data is set before
                 // Initialise returns.
                 Task.WaitAll(loadTask);
                 // Only the first row for the profile is used; if the query fails, the catch below
-                // leaves _data null, and later property reads will throw.
+                // falls back to default settings.
                 if (loadTask.Result.Count > 0)
                 {
                     _data = loadTask.Result[0];
@@ -783,6 +784,16 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             catch (Exception ex)
             {
                 _log.Error(ex);
+                if (_data == null)
+                {
+                    _data = new Data.StatusModelData
+                    {
+                        ProfileId = profileId,
+                        DistanceSetting = DistanceSpeed.Km,
+                        Currency = Currency.Dollar,
+                        IsMuteOn = false,
+                    };
+                }
             }
         }
 
