@@ -57,20 +57,18 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 		}
 
 		/// <summary>
-		/// The list is replaced with an empty one at once and filled when the query completes, so
-		/// it can read as empty until then.
+		/// The stored assets are read before this returns, so the relinking that follows sees
+		/// them; the list stays empty when the query gives nothing.
 		/// </summary>
 		private void LoadAssets()
 		{
 			_trackableAssets = new List<AssetOnBoard>();
 
-			Database.GetConnection(new CancellationToken()).Table<AssetOnBoard>().Where(c => c.ProfileId == currentProfileId).ToListAsync().ContinueWith(t =>
+			var loaded = Database.GetConnection(new CancellationToken()).Table<AssetOnBoard>().Where(c => c.ProfileId == currentProfileId).ToListAsync().Result;
+			if (loaded != null)
 			{
-				if (t.Result != null)
-				{
-					_trackableAssets = t.Result;
-				}
-			});
+				_trackableAssets = loaded;
+			}
 		}
 
 		private async Task<int> InsertAsset(AssetOnBoard asset)
@@ -431,7 +429,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 							asset.AssetId = 0;
 							if (item.SlaveVehicleId != null)
 							{
-								var vehicle = _safeJourneyModel.Trailers.FirstOrDefault(s => s.FleetID == item.SlaveFleetId.Value && s.VehicleID == item.SlaveVehicleId.Value);
+								var vehicle = _safeJourneyModel.Trailers.FirstOrDefault(s => (item.SlaveFleetId == null || s.FleetID == item.SlaveFleetId.Value) && s.VehicleID == item.SlaveVehicleId.Value);
 								asset.DefectTemplateUniqueKey = vehicle == null ? null : vehicle.DefectTemplateUniqueKey;
 							}
 						}
@@ -607,7 +605,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 							asset.DefectTemplateUniqueKey = null;
 							if (item.SlaveVehicleId != null)
 							{
-								var vehicle = _safeJourneyModel.Trailers.FirstOrDefault(s => s.FleetID == item.SlaveFleetId.Value && s.VehicleID == item.SlaveVehicleId.Value);
+								var vehicle = _safeJourneyModel.Trailers.FirstOrDefault(s => (item.SlaveFleetId == null || s.FleetID == item.SlaveFleetId.Value) && s.VehicleID == item.SlaveVehicleId.Value);
 								asset.DefectTemplateUniqueKey = vehicle?.DefectTemplateUniqueKey;
 							}
 						}
