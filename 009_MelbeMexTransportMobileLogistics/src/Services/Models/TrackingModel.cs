@@ -67,6 +67,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             get { return _trackWhenLoggedOut; }
             set
             {
+                if (_trackingModelData == null)
+                {
+                    LoadTrackingModelData(((CurrentProfileService)ServicesList.Instance["CurrentProfile"]).CurrentProfileId);
+                }
                 _trackWhenLoggedOut = value;
                 _trackingModelData.TrackWhenLoggedOut = value;
                 // Persist before touching tracking, so the choice survives a restart even if the
@@ -137,7 +141,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
             // Saved per-profile data is loaded only when the user may change the setting;
             // otherwise the profile override set in ProfileUpdated stands. Without this load,
-            // _trackingModelData stays null and the TrackWhenLoggedOut setter would fail.
+            // _trackingModelData stays null until the TrackWhenLoggedOut setter loads it.
             if (_canUserChangeTrackWhenLoggedOut)
             {
                 LoadTrackingModelData(cps.CurrentProfileId);
