@@ -291,6 +291,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Network
         private IPhoneModel _phoneModel;
         private void PlayThread()
         {
+            bool stopped = false;
             try
             {
                 _log.Info("Start thread to play sounds");
@@ -310,6 +311,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Network
                         else
                         {
                             _playThreadRunning = false;
+                            stopped = true;
                         }
                     }
 
@@ -348,12 +350,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Network
                                                     false)
                                                 && buf[0] == 1)
                                         {
+                                            IAsyncResult read;
                                             do
                                             {
                                                 _log.Info("waiting again");
-                                            } while (lokiSound.BeginRead(buf, 0, 1, null, null).AsyncWaitHandle
+                                                read = lokiSound.BeginRead(buf, 0, 1, null, null);
+                                            } while (read.AsyncWaitHandle
                                                             .WaitOne(
                                                                 20000, false)
+                                                     && lokiSound.EndRead(read) > 0
                                                      && buf[0] != 3);
                                         }
 
@@ -387,10 +392,13 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Network
             }
             finally
             {
-                CloseComms();
-                lock (_playQueue)
+                if (!stopped)
                 {
-                    _playThreadRunning = false;
+                    CloseComms();
+                    lock (_playQueue)
+                    {
+                        _playThreadRunning = false;
+                    }
                 }
             }
         }
