@@ -22,7 +22,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Network
         public StreamSerialIO(Stream stream)
         {
             _stream = stream;
-            _stream.BeginRead(_rxBuffer, 0, _rxBuffer.Length, StreamEndRead, _stream);
+            _stream.BeginRead(_rxBuffer, 0, _rxBuffer.Length, StreamEndRead, new object[] { _stream, _rxBuffer });
         }
         private Stream GetStream()
         {
@@ -35,7 +35,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Network
                     if (_stream == null)
                     {
                         _stream = _createStreamCallback.Invoke();
-                        _stream.BeginRead(_rxBuffer, 0, _rxBuffer.Length, StreamEndRead, _stream);
+                        _rxBuffer = new byte[_rxBuffer.Length];
+                        _stream.BeginRead(_rxBuffer, 0, _rxBuffer.Length, StreamEndRead, new object[] { _stream, _rxBuffer });
                     }
                 }
             }
@@ -48,26 +49,32 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Network
         }
 
         /// <summary>
-        /// Each completed read immediately starts the next one into the shared buffer. The data is
+        /// Each completed read immediately starts the next one into the stream's buffer. The data is
         /// copied out first so that the handler gets its own array.
         /// </summary>
         private void StreamEndRead(IAsyncResult ar)
         {
+            Stream str = null;
             try
             {
-                Stream str = (Stream)ar.AsyncState;
+                object[] state = (object[])ar.AsyncState;
+                str = (Stream)state[0];
+                byte[] buffer = (byte[])state[1];
                 if (str != null)
                 {
-                    // A read count of 0 does not end the loop. Another read is issued on the same
-                    // stream.
+                    // A read count of 0 ends the loop and is reported as a disconnect.
                     int readCount = str.EndRead(ar);
+                    if (readCount == 0)
+                    {
+                        throw new EndOfStreamException();
+                    }
                     if (readCount > 0 && _rxHandler != null)
                     {
                         byte[] output = new byte[readCount];
-                        Array.Copy(_rxBuffer, 0, output, 0, readCount);
+                        Array.Copy(buffer, 0, output, 0, readCount);
                         _rxHandler(this, output);
                     }
-                    str.BeginRead(_rxBuffer, 0, _rxBuffer.Length, StreamEndRead, str);
+                    str.BeginRead(buffer, 0, buffer.Length, StreamEndRead, state);
                 }
             }
             catch (Exception ex)
@@ -75,7 +82,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Network
                 _log.Error("StreamSerialIO_StreamEndRead Exception", ex);
                 // Clearing the stream makes the next TxBytes reconnect through the callback. A
                 // stream that was passed in directly is never replaced.
-                if (_createStreamCallback != null)
+                if (_createStreamCallback != null && _stream == str)
                 {
                     _stream = null;
                 }
