@@ -607,7 +607,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
 
                 // For a failed item, a new defect takes priority over an existing one. A failed
                 // item with neither defect is stored without a Defect.
-                if (inspDisp.InspectionResults == InspectionResults.Failed)
+                if (inspDisp != null && inspDisp.InspectionResults == InspectionResults.Failed)
                 {
 
                     if ( inspDisp.NewDefect != null)
@@ -750,7 +750,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
 			        
 			        if (qType == QuestionTypes.Photo)
 			        {
-				        ca.Photo = (byte[]) answer.Photo.Clone();
+				        ca.Photo = (byte[]) answer.Photo?.Clone();
 			        }
 
 			        // Conditional answers are converted recursively, using the same rules.
