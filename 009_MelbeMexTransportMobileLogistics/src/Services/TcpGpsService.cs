@@ -46,6 +46,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
     object _syncTime;
     Timer _timer;
     IReachabilityService _reachabilityService;
+    Thread _watchdogThread;
     #endregion
 
     #region IGpsService Members
@@ -270,6 +271,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
         // away.
         _lastReceivedTime = DateTime.Now;
         Thread thread = new Thread(DataReceivedThread) { Name = "Check GPS Data being received" };
+        _watchdogThread = thread;
         thread.Start();
       }
       catch (Exception x)
@@ -286,7 +288,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
     {
       // Each timer fires once; the next failure creates a new one.
       _timer.Dispose();
-      CreateGpsModel();
+      if (!_disposed)
+        CreateGpsModel();
     }
 
     private void TcpError(TcpSerialIO sender, Exception ex)
@@ -334,7 +337,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services
     {
       int count = 0;
       bool reset = false;
-      while (!_stopThread)
+      while (!_stopThread && _watchdogThread == Thread.CurrentThread)
       {
         if (count >= 10)
         {
