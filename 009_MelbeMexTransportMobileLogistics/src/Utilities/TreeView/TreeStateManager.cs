@@ -40,7 +40,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Utilities.TreeView
 
         public static IEnumerable<T> FlatenTree<T, TKey>(IEnumerable<TreeNodeInfo<T>> tree) where T : class
         {
-            return tree.Select(n => n.Id).Union(FlatenTree<T, TKey>(tree.SelectMany(n => n.Children)));
+            return tree.Select(n => n.Id).Union(tree.SelectMany(n => FlatenTree<T, TKey>(n.Children)));
         }
 
         public static IEnumerable<TreeNodeInfo<T>> FlatenTreeNodes<T>(IEnumerable<TreeNodeInfo<T>> tree) where T : class
