@@ -43,12 +43,18 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 			_logisticsViewModel = ServiceContainer.Resolve<LogisticsViewModel>();
 			_logisticsViewModel.PropertyChanged += LogisticsViewModelPropertyChanged;
 
-			// Constructed mid-run, this picks up the models but does not subscribe to
-			// AllowedPackagesUpdated; that only happens on a later state change to Running.
+			// Constructed mid-run, this picks up the models and subscribes to
+			// AllowedPackagesUpdated straight away.
 			if (_logisticsViewModel.CurrentLogisticsState == LogisticsViewModel.LogisticsStates.Running)
 			{
 				_mapsModel = _logisticsViewModel.Logistics.MapsModel as MapsModel;
 				_appLauncherModel = _logisticsViewModel.Logistics.AppLauncherModel as AppLauncherModel;
+
+				if (null != _appLauncherModel)
+				{
+					_appLauncherModel.AllowedPackagesUpdated += OnAllowedPackagesUpdated;
+					OnAllowedPackagesUpdated(_appLauncherModel.AllowedPackages);
+				}
 			}
 		}
 
@@ -61,7 +67,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
 		public string GetMapUri(double latitude, double longitude)
 		{
-			return $"google.navigation:q={latitude},{longitude}";
+			return FormattableString.Invariant($"google.navigation:q={latitude},{longitude}");
 		}
 
 		public string GetMapUri(string address)
