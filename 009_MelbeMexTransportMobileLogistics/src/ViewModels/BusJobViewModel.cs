@@ -472,7 +472,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 		{
 			// Raises an update only when the looked-up leg is the one on screen.
 			if ((ShowLegWhichIsNotCurrentLeg != null && ShowLegWhichIsNotCurrentLeg.LegId == leg.LegId) ||
-				(ShowLegWhichIsNotCurrentLeg == null && leg.LegId == _currentJob.CurrentStop.LegId))
+				(ShowLegWhichIsNotCurrentLeg == null && _currentJob.CurrentStop != null && leg.LegId == _currentJob.CurrentStop.LegId))
 			{
 				OnPropertyChanged("AddressUpdated");
 			}
