@@ -89,7 +89,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                             {
                                 _currentState = CheckForUpdateStates.FileToDownload;
                                 CurrentAppToDownload = appVersion.PackageName;
-                                bool silentDownload = _currentProfile.GetOverrideBool("SilentDownload", false);
+                                bool silentDownload = _currentProfile?.GetOverrideBool("SilentDownload", false) ?? false;
                                 _log.InfoFormat("File To Download, check silent download {0}", silentDownload);
                                 if (silentDownload)
                                 {
@@ -273,7 +273,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 _log.Error(string.Format("Unable to unzip downloaded file {0}", DownloadedFileName), ex);
                 _currentState = CheckForUpdateStates.Nothing;
                 OnPropertyChanged("DownloadCancelled");
-                throw new Exception("Unable to unzip downloaded file");
             }
         }
 
