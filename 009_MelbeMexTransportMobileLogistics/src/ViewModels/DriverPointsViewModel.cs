@@ -188,10 +188,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
         }
 
         /// <summary>
-        /// Needs a non-null model; today reads live deductions, other days read the stored history.
+        /// Does nothing without a model; today reads live deductions, other days read the stored history.
         /// </summary>
         private void UpdateCurrentHistoryDeductions()
         {
+            if (_driverPointsModel == null)
+            {
+                return;
+            }
+
             if (_currentHistoryDate == DateTime.Today)
             {
                 _currentHistoryDeductions = _driverPointsModel.CurrentDriver.CurrentDeductions;
