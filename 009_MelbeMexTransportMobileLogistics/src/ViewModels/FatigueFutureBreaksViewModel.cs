@@ -75,6 +75,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 // the next model update.
                 FatigueModel_OnDriverBreaksUpdated(FatigueModel.Breaks);
             }
+            else
+            {
+                FatigueModel_OnDriverBreaksUpdated(null);
+            }
         }
 
         private void FatigueModel_OnDriverBreaksUpdated(List<DriverBreak> breaks)
