@@ -34,7 +34,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
         public List<Declaration> Declarations
         {
-            get { return _IAPModel.Declarations; }
+            get { return _IAPModel != null ? _IAPModel.Declarations : new List<Declaration>(); }
         }
 
         public int DeclarationCount
