@@ -133,11 +133,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                     _questionsViewModel.AnswerSingleQuestion(rootQuestion, QuestionAnswered, null, CancelledPressed);
                     break;
                 case IncidentQuestions.IncidentAsset:
+                    StandaloneList = new QuestionList();
                     if (_logisticsViewModel.Logistics != null && _logisticsViewModel.Logistics.CurrentProfile != null)
                     {
                         string primeMoverName = _logisticsViewModel.Logistics.CurrentProfile.VehicleDisplayName;
+                        StandaloneList.ListItems.Add(new ListItem(0, primeMoverName ?? "Prime Mover"));
                     }
-                    StandaloneList = new QuestionList();
                     StandaloneList.ListItems.AddRange(_logisticsViewModel.Logistics.TrackableAssetsModel.Assets.Select((n) => new ListItem(n.Id, n.Name)));
 
                     rootQuestion = new QuestionTag(new QuestionItem((int)QuestionType, "Select Asset", GenericProtocol.Logistics.Lists.QuestionTypes.List),
