@@ -412,7 +412,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             {
                 // The tree is only built when at least one type is inspectable. Otherwise the tree
                 // is emptied below and the step is left unchanged.
-                if (defectTypeList.ListItems.OfType<DefectTypeItem>().Any(n => n.Inspectable == true))
+                if (defectTypeList.ListItems.OfType<DefectTypeItem>().Any(n => n.Inspectable ?? true))
                 {
                     var listModel = _logisticsViewModel.Logistics.ListModel as ListModel;
                     inspection.SeverityList = listModel.GetList(new ListId(defectTypeList.DefectSeverityListId), result =>
