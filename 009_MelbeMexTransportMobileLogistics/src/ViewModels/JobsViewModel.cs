@@ -1049,8 +1049,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
               standaloneListItems.ListItems.Add(new ListItem(j.Job.DispatchId, j.Job.Title));
             }
           }
-          // Item id 0 stands for "Create New Job". SingleQuestionAnswered treats any id of 0 or
-          // less as a request to create a job.
+          // Item id 0 stands for "Create New Job". SingleQuestionAnswered treats an id of 0 as a
+          // request to create a job.
           standaloneListItems.ListItems.Add(new ListItem(0, "Create New Job"));
             
           break;
@@ -1526,7 +1526,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
         case JobQuestions.SelectBarCodeJob:
           int dispatchId = Convert.ToInt32(a.QuestionAnswer);
-          if (dispatchId > 0)
+          if (dispatchId != 0)
           {
             _jobsModel.CurrentJob = _jobsModel.FindJob(dispatchId);
           }
