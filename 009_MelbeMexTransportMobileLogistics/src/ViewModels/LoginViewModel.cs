@@ -321,14 +321,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             ShowPreTrip = false;
             LoginSuccessful = false;
             _log.DebugFormat("Calling LogisticsService.LoginService.Login");
+            var odometer = _odometer;
             if (_statusModel != null && _statusModel.DistanceSetting == DistanceSpeed.Miles)
             {
                 // The service expects kilometres. A miles reading is converted and rounded to the
-                // nearest whole number, for example 100 mi becomes 161 km. This writes the backing
-                // field, so calling the method again converts the value a second time.
-                _odometer = (int)(_odometer * 1.609344 + 0.5);
+                // nearest whole number, for example 100 mi becomes 161 km. The backing field keeps
+                // the entered value, so calling the method again converts it only once.
+                odometer = (int)(_odometer * 1.609344 + 0.5);
             }
-            _loginService.Login("MccLoginProvider", Username, Password, _odometer);
+            _loginService.Login("MccLoginProvider", Username, Password, odometer);
             while (LoginInProgress)
             {
                 _log.DebugFormat("_loginInProgress true");
