@@ -50,9 +50,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 // leg by LegActionId. Later settings only change the stored action in place.
                 if (PassengerCompletedAction == null) {
 
-                    // A newly created record leaves this action Failed. Failed is not Outstanding
+                    // A newly created record leaves this action Completed. Completed is not Outstanding
                     // or InProgress, so it still counts as closed in the leg check below.
-                    PassengerAction.Status = GenericProtocol.Logistics.Jobs.LegActionStatus.Failed;
+                    PassengerAction.Status = GenericProtocol.Logistics.Jobs.LegActionStatus.Completed;
 
                     // Record new punch attendance record.  We do not need to remove because the stop does not exist yet.
                     attendanceJob.CreateAttendanceAction (PassengerName, PassengerLeg, PassengerAction, value);
