@@ -91,7 +91,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             {
                 // Returns each state once, in first-seen order; with no model list it returns an
                 // empty list rather than null.
-                return _massModel.MassSchemes?.GroupBy(x => x.State, (key, group) => key).ToList() ?? new List<string>();
+                return _massModel?.MassSchemes?.GroupBy(x => x.State, (key, group) => key).ToList() ?? new List<string>();
             }
         }
 
@@ -101,7 +101,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             {
                 // Groups on state and scheme together so a scheme name used by two states is kept
                 // apart, then keeps only those of the selected state.
-                return _massModel.MassSchemes?.GroupBy(x => new { x.State, x.Scheme }, (key, group) => key).Where(key => key.State == SelectedState).Select(key => key.Scheme).ToList() ?? new List<string>();
+                return _massModel?.MassSchemes?.GroupBy(x => new { x.State, x.Scheme }, (key, group) => key).Where(key => key.State == SelectedState).Select(key => key.Scheme).ToList() ?? new List<string>();
             }
         }
 
@@ -110,7 +110,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             get
             {
                 // Yields nothing until both a state and a scheme are selected.
-                return _massModel.MassSchemes?.Where(x => x.State == SelectedState && x.Scheme == SelectedScheme).ToList() ?? new List<MassSchemeItem>();
+                return _massModel?.MassSchemes?.Where(x => x.State == SelectedState && x.Scheme == SelectedScheme).ToList() ?? new List<MassSchemeItem>();
             }
         }
 
