@@ -189,6 +189,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             _deliveredPallets = new List<PalletLoad>();
             _compDeliveredPallets = new List<PalletLoad>();
             _compDeliveredAction = null;
+            _questionAction = null;
+            _questionCompletedAction = null;
 
             bool returnsCollected = false;
 
@@ -865,7 +867,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 _deliveryCompletedAction.RejectedPallets.Clear();
                 foreach (PalletItem palletItem in _items)
                 {
-                    for (int i = 0; i < palletItem.DispatchedItems.Count; i++)
+                    for (int i = 0; palletItem.DispatchedItems != null && i < palletItem.DispatchedItems.Count; i++)
                     {
                         if (palletItem.DispatchedItems[i].Count != palletItem.ActualItems[i].Count)
                         {
