@@ -137,7 +137,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             AccountList = listModel.GetListNoDownload(job.PalletTransferAccountIdsListId);
             VendorList = listModel.GetListNoDownload(job.PalletTransferVendorsListId);
             
-            IListItem client = listModel.GetListNoDownload(new ListId(job.PalletTransferClientListId)).ListItems.FirstOrDefault(i => i.UniqueKey == job.PalletTransferClientUniqueKey);
+            IList clientList = listModel.GetListNoDownload(new ListId(job.PalletTransferClientListId));
+            IListItem client = clientList != null ? clientList.ListItems.FirstOrDefault(i => i.UniqueKey == job.PalletTransferClientUniqueKey) : null;
             // Falls back to the label "Client" when the client item is not found in its list.
             Client = client != null ? client.Name: "Client";
             // When the client's list is the customer list, the client already appears among the
