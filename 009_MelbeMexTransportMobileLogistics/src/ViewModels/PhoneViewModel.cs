@@ -480,6 +480,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 _phoneModel.OnSmsUpdated += ModelSmsUpdated;
                 _phoneModel.OnVolumeChanged += ModelVolumeChanged;
                 _phoneModel.OnPhoneNumberChanged += PhoneModelOnPhoneNumberChanged;
+                this._conversations = new List<Conversation>();
                 LoadConversations();
             }
         }
