@@ -95,6 +95,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
       return _service.SaveProfileCredentialAsync(profileCredential, new CancellationToken(false))
         .ContinueWith(t =>
         {
+          t.GetAwaiter().GetResult();
           if (newProfile)
           {
             if (_profileCredentials == null)
@@ -108,11 +109,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
     public Task DeleteProfileCredentialAsync(ProfileCredential profileCredential)
     {
-      // The local entry is removed by Key after the service call completes, even if that call
-      // faulted, since the continuation does not check the task.
+      // The local entry is removed by Key after the service call completes successfully; a failed
+      // call is rethrown from the returned task.
       return _service.DeleteProfileCredentialAsync(profileCredential, new CancellationToken(false))
         .ContinueWith(t =>
         {
+          t.GetAwaiter().GetResult();
           if (_profileCredentials != null)
           {
             var profile = _profileCredentials.Find(p => p.Key == profileCredential.Key);
