@@ -107,6 +107,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
       return _service.SaveProfileAsync(profile, new CancellationToken(false))
         .ContinueWith(t =>
         {
+          // A failed save is rethrown from the returned task; an insert sets the new Id itself.
+          t.Wait();
+
           if (newProfile && _profiles == null)
               _profiles = new List<Profile>();
 
@@ -142,6 +145,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
       return _service.DeleteProfileAsync(profile, new CancellationToken(false))
         .ContinueWith(t =>
         {
+          t.Wait();
           if (_profiles != null)
             _profiles.Remove(profile);
         });
@@ -258,10 +262,17 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
         case ProfilesQuestions.ConfirmDeleteProfile:
           if (answer.QuestionAnswer.Equals("Y") && EditProfile != null)
           {
-            // Not awaited, so the status text and the OnQuestionAnswered handlers can run before
-            // the delete finishes.
-            DeleteProfileAsync(EditProfile);
-            ServiceContainer.Resolve<StatusBarViewModel>().UpdateStatusText("Profile Deleted", true);
+            // Not awaited, so the OnQuestionAnswered handlers can run before the delete finishes.
+            // The status text is set only once the delete has succeeded.
+            DeleteProfileAsync(EditProfile).ContinueWith(t =>
+            {
+              if (t.IsFaulted || t.IsCanceled)
+              {
+                _log.ErrorFormat("Error deleting profile - {0}", t.Exception != null ? t.Exception.Message : "cancelled");
+                return;
+              }
+              ServiceContainer.Resolve<StatusBarViewModel>().UpdateStatusText("Profile Deleted", true);
+            });
           }
           break;
       }
