@@ -694,6 +694,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 				// The cancel delegate started another standalone question, so its state is kept.
 				if (!_singleQuestionUpdated) 
 				{
+					_singleQuestionAnswered = null;
+					_singleQuestionAnswers = null;
 					CurrentQuestionAnswered = null;
 					return;
 				}
