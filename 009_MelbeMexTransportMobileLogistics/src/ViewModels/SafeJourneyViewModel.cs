@@ -328,9 +328,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
         {
             QuestionList = list as QuestionList;
             ResetAnswers();
-            // ResetAnswers already sets Answers to null when the cast fails, so this call assumes
-            // the list really is a QuestionList.
-            Answers.ClearAnswers();
+            // ResetAnswers sets Answers to null when the cast fails, so answers are cleared only
+            // when the list really is a QuestionList.
+            if (Answers != null)
+                Answers.ClearAnswers();
             if (QuestionList != null)
             {
                 // This subscription is removed only on Save or Cancel. Displaying the list twice
@@ -1549,9 +1550,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 // 1-based and contiguous.
                 case DeclareStep.AddNewTrailer:
                     CheckAddNewTrailer(a);
-                    // After a trailer is added, the flow goes back to AmendTrailer, which copies
-                    // SelectedSJP.Trailers again when it is next asked.
-                    SJPDeclareStep = DeclareStep.AmendTrailer;
+                    // After a trailer is added, the flow ends and TrailersToAmend keeps the new
+                    // trailer until SaveAmendedTrailers runs.
+                    SJPDeclareStep = DeclareStep.None;
                     break;
 
                 #endregion
@@ -1710,9 +1711,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             {
                 if (!string.IsNullOrEmpty(a.QuestionAnswer))
                 {
-                    // Unlike the other estimates, this one is only set on the plan. It is not
-                    // flagged as amended and not saved here.
-                    SelectedSJP.DrivingMinsEstimate = Convert.ToInt32(a.QuestionAnswer);
+                    // Like the other estimates, this one is flagged as amended and saved when it
+                    // changes.
+                    var temp = Convert.ToInt32(a.QuestionAnswer);
+                    if (temp != SelectedSJP.DrivingMinsEstimate)
+                    {
+                        SelectedSJP.DrivingMinsEstimate = temp;
+                        SelectedSJP.ActualAmendFlag |= SafeJourneyAmendFlag.AmendCollectTime;
+                        SafeJourneyModel.SaveSJP(SelectedSJP, false, false);
+                    }
                 }
             }
             catch (Exception)
@@ -1814,7 +1821,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                     // figure above about 2147483 overflows the int, the exception is swallowed,
                     // and nothing is saved.
                     var temp = Convert.ToInt32(a.QuestionAnswer) * 1000;
-                    if (temp != SelectedSJP.DistanceMetresEstimate)
+                    if (temp != SelectedSJP.DistanceMetresEstimate / 1000 * 1000)
                     {
                         SelectedSJP.DistanceMetresEstimate = temp;
                         SelectedSJP.ActualAmendFlag |= SafeJourneyAmendFlag.AmendCollectTime;
