@@ -501,16 +501,23 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 _mcc = _logisticsViewModel.Logistics.Mcc;
                 _m16 = _logisticsViewModel.Logistics.M16;
                 // Driver points and fatigue are assigned only when their app is enabled in the
-                // profile. If an app has been disabled, the field keeps its old object from the
-                // last bind. That old object is not resubscribed, because the unsubscribe step has
-                // already removed its handler.
+                // profile. If an app has been disabled, the field is cleared, so the old object from
+                // the last bind is neither kept nor resubscribed.
                 if (_logisticsViewModel.Logistics.CurrentProfile.IsAppEnabled(AppNames.DriverPoints))
                 {
                     _driverPoints = _logisticsViewModel.Logistics.DriverPoints;
                 }
+                else
+                {
+                    _driverPoints = null;
+                }
                 if (_logisticsViewModel.Logistics.CurrentProfile.IsAppEnabled(AppNames.Break))
                 {
                     _fatigueModel = _logisticsViewModel.Logistics.FatigueModel;
+                }
+                else
+                {
+                    _fatigueModel = null;
                 }
                 _statusModel = _logisticsViewModel.Logistics.StatusModel;
                 _jobsModel = _logisticsViewModel.Logistics.JobsModel;
