@@ -231,7 +231,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             if (preTrip)
             {
                 _tripState = TripState.PreTrip;
-                _preTripService.ResetAnswers();
+                _preTripService?.ResetAnswers();
                 if (_preTripService == null || !_preTripService.IsPreTripQuestions)
                 {//no pretrip forms so we are complete
                     CompleteTrip();
@@ -243,7 +243,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             else
             {
                 _tripState = TripState.PostTrip;
-                _postTripService.ResetAnswers();
+                _postTripService?.ResetAnswers();
                 if (_postTripService == null || !_postTripService.IsPreTripQuestions)
                 {//no posttrip forms so we are complete
                     CompleteTrip();
@@ -971,7 +971,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             SetAnswers();
 
             if (answetCorrect)
-                CurrentService.SendAnswers();
+                CurrentService?.SendAnswers();
             else
                 CurrentService.QuestionsAnsweredIncorrectly();
 
