@@ -216,6 +216,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             {
                 _loginService.OnLoginStatusChanged -= LoginService_OnLoginStatusChanged;
             }
+            if (_gps != null)
+            {
+                _gps.LocationChanged -= _gps_LocationChanged;
+            }
 
             // Outside Running all models are null, so Usages returns null and IsOnBreak returns
             // false.
@@ -345,6 +349,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
         private void LoadCurrentUsage()
         {
+            _timer?.Dispose();
             if (_jobsModel.CurrentUsage == null)
             {
                 _currentUsage = null;
@@ -356,6 +361,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             _currentUsage =
                 _jobsModel.VehicleUsages.ListItems.Find(
                     i => i.UniqueKey == _jobsModel.CurrentUsage.UsageItemUniqueKey);
+            if (_currentUsage == null)
+            {
+                return;
+            }
             _startTime = _jobsModel.CurrentUsage.UsageStartTime;
             SetupUsage();
         }
