@@ -237,6 +237,9 @@ namespace MelbeMex.Transport.Mobile.Swift
 
             _alertViewModel.OnPlaySpeech -= PlaySpeech;
             _alertViewModel.OnForcePlaySpeech -= ForcePlaySpeech;
+            _profilesViewModel.PropertyChanged -= ProfilesViewModelOnPropertyChanged;
+
+            StopLogisticsService();
 
             if (_tts != null)
             {
