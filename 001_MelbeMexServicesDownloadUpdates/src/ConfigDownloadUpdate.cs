@@ -70,7 +70,7 @@ namespace MelbeMex.Services.DownloadUpdates
         {
             base.Configure(context, config, path, configNode);
 
-            if (configNode != null)
+            if (configNode != null && configNode.Attributes.GetNamedItem("ScriptFile") != null)
                 _veltevexScriptXml = configNode.Attributes.GetNamedItem("ScriptFile").Value;
         }
 
