@@ -42,9 +42,9 @@ namespace MelbeMex.Sys.Loader
 				{
 					try
 					{
-						Assembly assembly = Assembly.LoadFrom(parts[1] + ".dll");
+						Assembly assembly = Assembly.LoadFrom(parts[1].Trim() + ".dll");
 						if (assembly != null)
-							type = assembly.GetType(parts[0], true);
+							type = assembly.GetType(parts[0].Trim(), true);
 
 					}
 					catch(Exception)
