@@ -300,6 +300,19 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void APalletTemplateSentWithoutPalletInfoKeepsItsOwnAndTheNextTemplatesFields()
+		{
+			var templates = new List(ListTypes.JobTemplates) { Id = new ListId(9971, 1) };
+			templates.ListItems.Add(new JobTemplateItem(1, "Pallet run", 3, JobTypes.Pallets) { GenericInfo = { DocketNumberRequired = RefRequiredEnum.Required } });
+			templates.ListItems.Add(new JobTemplateItem(2, "Delivery run", 4, JobTypes.Delivery));
+			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = templates }, MCCPacketType.List_Job_Templates);
+			var got = _jobs.JobTemplates.ListItems.Cast<JobTemplateItem>().ToList();
+			Assert.Equal(new[] { "Pallet run", "Delivery run" }, got.Select(t => t.Name));
+			Assert.Equal(RefRequiredEnum.Required, got[0].GenericInfo.DocketNumberRequired);
+			Assert.Equal(JobTypes.Delivery, got[1].JobType);
+		}
+
+		[Fact]
 		public void StartingAJobAndCompletingAllItsLegsShowAtOnceOnTheLegsScreen()
 		{
 			var list = new QuestionList { Id = new ListId(11001, 1) };
