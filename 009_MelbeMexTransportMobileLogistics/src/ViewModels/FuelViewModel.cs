@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using log4net;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
@@ -894,9 +895,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                 {
                     try
                     {
-                        // Convert parses with the current culture, so the decimal separator
-                        // follows the device locale.
-                        return Convert.ToSingle(ValueAsString);
+                        // The keypad types a point whatever the device locale, so the text is
+                        // parsed with the invariant culture.
+                        return Convert.ToSingle(ValueAsString, CultureInfo.InvariantCulture);
                     }
                     catch
                     {
