@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Android.Graphics;
 using Android.Views;
 using Android.Widget;
@@ -181,7 +182,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     case FuelViewModel.Stage.AmountOfFuel:
                         try
                         {
-                            stage.ValueAsString = Convert.ToString(Convert.ToDecimal(_tvValue.Text) * 3.78541m);
+                            stage.ValueAsString = Convert.ToString(Convert.ToDecimal(_tvValue.Text, CultureInfo.InvariantCulture) * 3.78541m, CultureInfo.InvariantCulture);
                         }
                         catch
                         {
@@ -193,7 +194,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     case FuelViewModel.Stage.PricePerLitre:
                         try
                         {
-                            stage.ValueAsString = Convert.ToString(Convert.ToDecimal(_tvValue.Text) / 3.78541m);
+                            stage.ValueAsString = Convert.ToString(Convert.ToDecimal(_tvValue.Text, CultureInfo.InvariantCulture) / 3.78541m, CultureInfo.InvariantCulture);
                         }
                         catch
                         {
@@ -232,7 +233,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     case FuelViewModel.Stage.AmountOfFuel:
                         try
                         {
-                            _tvValue.Text = Convert.ToString(Convert.ToDecimal(wizStage.ValueAsString) / 3.78541m);
+                            _tvValue.Text = Convert.ToString(Convert.ToDecimal(wizStage.ValueAsString, CultureInfo.InvariantCulture) / 3.78541m, CultureInfo.InvariantCulture);
                         }
                         catch
                         {
@@ -242,7 +243,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
                     case FuelViewModel.Stage.PricePerLitre:
                         try
                         {
-                            _tvValue.Text = Convert.ToString(Math.Round(Convert.ToDecimal(wizStage.ValueAsString) * 3.78541m, wizStage.DecimalPlaces));
+                            _tvValue.Text = Convert.ToString(Math.Round(Convert.ToDecimal(wizStage.ValueAsString, CultureInfo.InvariantCulture) * 3.78541m, wizStage.DecimalPlaces), CultureInfo.InvariantCulture);
                         }
                         catch
                         {
