@@ -1438,10 +1438,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             if (itemsCompleted != null)
             {
               // The answer is in tonnes and is stored multiplied by 1000 and truncated, so "2.5"
-              // becomes 2500. float.Parse uses the current culture and throws on text it cannot
-              // read.
+              // becomes 2500. float.Parse reads the keypad's point with the invariant culture and
+              // throws on text it cannot read.
               itemsCompleted.TotalWeight =
-                (int)(float.Parse(a.QuestionAnswer) * 1000);
+                (int)(float.Parse(a.QuestionAnswer, System.Globalization.CultureInfo.InvariantCulture) * 1000);
             }
           }
           break;
@@ -1455,7 +1455,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             {
               // Uses the same tonnes-to-stored scaling as the pickup weight: "0.75" becomes 750.
               itemsCompleted.TotalWeight =
-                (int) (float.Parse(a.QuestionAnswer)*1000);
+                (int) (float.Parse(a.QuestionAnswer, System.Globalization.CultureInfo.InvariantCulture)*1000);
             }
           }
           break;
