@@ -393,9 +393,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 					break;
 
 				case BusJobQuestions.SelectFare:
-					// decimal.Parse uses the current culture and throws on empty or non-numeric
-					// input.
-					var fare = decimal.Parse(a.QuestionAnswer);
+					// decimal.Parse reads the keypad's point with the invariant culture and throws
+					// on empty or non-numeric input.
+					var fare = decimal.Parse(a.QuestionAnswer, System.Globalization.CultureInfo.InvariantCulture);
 					if (_selectedTicketType == null)
 					{
 						// -1 and "Unknown" mark a fare entered with no ticket type.
