@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using MelbeMex.Transport.Mobile.Logistics.Data.Mass;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms.NecProtocol;
@@ -358,7 +359,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                     decimal val;
                     // The result of TryParse is ignored, so an answer that won't parse stores 0
                     // and still marks the group as manually declared.
-                    decimal.TryParse(a.QuestionAnswer, out val);
+                    decimal.TryParse(a.QuestionAnswer, NumberStyles.Number, CultureInfo.InvariantCulture, out val);
 
                     // For a single-axle-group section, AskAxleWeight can still be called with
                     // front false. The value then goes to the second group.
@@ -385,7 +386,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
                     // Unlike the axle case, an answer that won't parse leaves the total mass
                     // unchanged.
-                    if (decimal.TryParse(a.QuestionAnswer, out val2))
+                    if (decimal.TryParse(a.QuestionAnswer, NumberStyles.Number, CultureInfo.InvariantCulture, out val2))
                     {
                         CurrentVehicle.TotalMass = val2;
                     }
