@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using log4net;
@@ -389,7 +390,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                     else
                     {
                         NoLoad = false;
-                        TotalCombinedMass = float.Parse(a.QuestionAnswer);
+                        TotalCombinedMass = float.Parse(a.QuestionAnswer, CultureInfo.InvariantCulture);
                     }
                     break;
                 case IAPDeclareMassQuestions.ObmTcmConfirmation:
