@@ -1,6 +1,9 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
+using Android.Runtime;
+using Android.Widget;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Fatigue;
 using MelbeMex.Transport.GenericProtocol.Logistics;
@@ -9,6 +12,7 @@ using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.GenericProtocol.Logistics.Message;
 using MelbeMex.Transport.Mobile.Logistics.Data;
+using MelbeMex.Transport.Mobile.Logistics.Fragments;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Fatigue;
@@ -58,6 +62,23 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void AMessageThatArrivesWhileTheDriverReadsAnotherIsNotMarkedRead()
+		{
+			var jobs = _app.Model<JobsModel>("Jobs");
+			_peer.SendHandled(_app, new SendMessageToUnitSegment { MessageId = 9211, Message = "Load at gate 2", Name = "Base", Address = "", PhoneNumber = "", ExpiryDate = DateTime.MinValue }, MCCPacketType.Message_Received);
+			var main = TripQuestionTests.Main();
+			TripQuestionTests.NoAlerts();
+			Host.Send(() => main.ReplaceContentFragment(new MessagesFragment(), "Messages"));
+			TripQuestionTests.Tap(DelayReasonTests.Find(main, v => v is TextView && ((TextView)v).Text == "Load at gate 2")); // the list stays below the message
+			var read = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.MessageRead, s => new MessageReadSegment(s).MessageId == 9212, 3000);
+			_peer.SendHandled(_app, new SendMessageToUnitSegment { MessageId = 9212, Message = "Then gate 5", Name = "Base", Address = "", PhoneNumber = "", ExpiryDate = DateTime.MinValue }, MCCPacketType.Message_Received);
+			Host.WaitIdle();
+			Assert.Null(read());
+			Assert.False(jobs.Messages.Single(m => m.MessageId == 9212).IsRead);
+			TripQuestionTests.NoAlerts();
+		}
+
+		[Fact]
 		public void StartingAndEndingABreakTellsTheModelAndTheMcc()
 		{
 			var vm = ServiceContainer.Resolve<FatigueBreakViewModel>();
@@ -96,6 +117,38 @@ namespace MelbeMex.Tests.App
 			var report = new FuelReportSegment(sent());
 			Assert.Equal(50f, report.NumberOfLitres);
 			Assert.Equal(123456, report.Odometer);
+		}
+
+		[Fact]
+		public void OnACommaLocaleDeviceTheFuelScreenSendsTheFiguresTypedWithTheKeypadsPoint()
+		{
+			var vm = ServiceContainer.Resolve<FuelViewModel>();
+			var main = TripQuestionTests.Main();
+			TripQuestionTests.NoAlerts();
+			var culture = Host.Send(() => Thread.CurrentThread.CurrentCulture);
+			Host.Send(() => Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE"));
+			try
+			{
+				vm.ReloadWizardStages();
+				typeof(FuelViewModel).GetProperty("QuestionType").SetValue(vm, FuelViewModel.QuestionStep.FuelDeclare);
+				Host.Send(() => main.ReplaceContentFragment(new FuelFragment(), "Fuel"));
+				var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.FuelReport);
+				foreach (string[] stage in new[] { new[] { ".5", "Next" }, new[] { "2.000", "Next" }, new[] { "1.00", "Next" }, new[] { "12345", "Submit" } })
+				{
+					foreach (char key in stage[0])
+						TripQuestionTests.Tap(DelayReasonTests.Find(main, v => v is Button && ((Button)v).Text == key.ToString()));
+					TripQuestionTests.Tap(DelayReasonTests.Find(main, v => v is TextView && ((TextView)v).Text == stage[1]));
+				}
+				var seg = sent();
+				Assert.NotNull(seg); // not refused, nor lost to a key that threw
+				var report = new FuelReportSegment(seg);
+				Assert.Equal(0.5f, report.NumberOfLitres);
+				Assert.Equal(2f, report.PricePerLitre);
+			}
+			finally
+			{
+				Host.Send(() => Thread.CurrentThread.CurrentCulture = culture);
+			}
 		}
 
 		[Theory]
