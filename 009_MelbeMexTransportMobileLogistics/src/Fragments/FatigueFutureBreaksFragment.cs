@@ -59,6 +59,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 			// Shows whatever the view model has now; later updates arrive through the event.
 			LoadFutureBreaks(_viewModel.FutureBreaks);
 
+			_viewModel.OnFatigueFutureBreaksUpdated -= LoadFutureBreaks;
 			_viewModel.OnFatigueFutureBreaksUpdated += LoadFutureBreaks;
 		}
 
