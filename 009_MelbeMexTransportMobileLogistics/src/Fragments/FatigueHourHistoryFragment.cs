@@ -62,6 +62,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 
             // Unsubscribed in OnDestroy, so an update can come after the view is gone; the try in
             // LoadFatigueHours logs that failure.
+            _viewModel.OnFatigueHoursUpdated -= LoadFatigueHours;
             _viewModel.OnFatigueHoursUpdated += LoadFatigueHours;
 
             _refreshButton = new ButtonsViewModel.Button("Refresh", Resource.Drawable.refresh, (sender, e) =>
