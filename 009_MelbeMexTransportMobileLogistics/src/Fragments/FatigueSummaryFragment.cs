@@ -54,6 +54,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
             // Draws whatever summary the view model holds now (a null one shows the loading text),
             // then subscribes so later updates redraw the list.
             LoadSummary(_viewModel.FatigueSummary);
+            _viewModel.OnFatigueSummaryUpdated -= LoadSummary;
             _viewModel.OnFatigueSummaryUpdated += LoadSummary;
 
             // Built here rather than in OnResume so the same instance is cleared and re-added each
