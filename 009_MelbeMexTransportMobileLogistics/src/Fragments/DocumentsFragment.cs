@@ -85,6 +85,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments
 
 			// Unsubscribed in OnDestroy, not in OnDestroyView, so an event can arrive while the
 			// view is gone; the handler swallows the resulting failure.
+			_documentsViewModel.OnDocumentDownloaded -= DocumetsDownloadedEvent;
 			_documentsViewModel.OnDocumentDownloaded += DocumetsDownloadedEvent;
 		}
 
