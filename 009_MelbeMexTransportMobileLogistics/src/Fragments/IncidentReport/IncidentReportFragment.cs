@@ -51,9 +51,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
         {
             base.OnViewCreated(view, savedInstanceState);
 
-            // The table is looked up through the activity, not this fragment's own view, so the
-            // activity's current layout must contain detailsTable by the time this runs.
-            _table = Activity.FindViewById<TableLayout>(Resource.Id.detailsTable);
+            // The table is looked up in this fragment's own view.
+            _table = view.FindViewById<TableLayout>(Resource.Id.detailsTable);
             _tvTitle = View.FindViewById<TextView>(Resource.Id.tvTitle);
             _activity.SetTitleTypeface(_tvTitle);
             _tvTitle.Text = "INCIDENT REPORT";
