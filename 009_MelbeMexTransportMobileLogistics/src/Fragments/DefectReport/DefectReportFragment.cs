@@ -50,9 +50,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport
         {
             base.OnViewCreated(view, savedInstanceState);
 
-            // The table is looked up through the activity, not this fragment's view, so it must be
-            // present in the activity's view hierarchy.
-            _table = Activity.FindViewById<TableLayout>(Resource.Id.detailsTable);
+            // The table is looked up in this fragment's own view.
+            _table = view.FindViewById<TableLayout>(Resource.Id.detailsTable);
 
             _tvTitle = View.FindViewById<TextView>(Resource.Id.tvTitle);
             _activity.SetTitleTypeface(_tvTitle);
