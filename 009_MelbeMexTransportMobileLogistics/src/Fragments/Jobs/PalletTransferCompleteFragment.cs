@@ -61,7 +61,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
         {
             base.OnViewCreated(view, savedInstanceState);
 
-            _table = Activity.FindViewById<TableLayout>(Resource.Id.detailsTable);
+            _table = view.FindViewById<TableLayout>(Resource.Id.detailsTable);
             _tvTitle = View.FindViewById<TextView>(Resource.Id.tvTitle);
             _activity.SetTitleTypeface(_tvTitle);
             _tvTitle.Text = "Pallet Transfer";
