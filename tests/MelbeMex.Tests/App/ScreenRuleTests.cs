@@ -193,6 +193,20 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void ADefectTheMccSendsWithoutItsRaisedLogShowsInTheDefectList()
+		{
+			var item = new DefectItem { DefectID = 12501, DefectTypeName = "Mirrors", Asset = "Prime mover", Description = "Mirror cracked" };
+			item.Logs.Add(new DefectLog { EventType = EventType.DefectNote, TimeStamp = DateTime.UtcNow, User = "Workshop", Description = "Raised by phone" }); // no creation time
+			_peer.SendHandled(_app, new DefectsSegment { DefectItems = { item } }, MCCPacketType.Defects);
+			var vm = ServiceContainer.Resolve<DefectReportViewModel>();
+			Assert.True(SpinWait.SpinUntil(() => vm.Defects?.Any(d => d.DefectId == 12501) == true, 5000), "defect not stored");
+			TripQuestionTests.NoAlerts();
+			var main = TripQuestionTests.Main();
+			Android.Runtime.Host.Send(() => main.ReplaceContentFragment(new MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport.DefectReportListFragment(), "DefectReportList"));
+			Assert.NotNull(DelayReasonTests.Find(main, v => (v as Android.Widget.TextView)?.Text == " - Mirrors"));
+		}
+
+		[Fact]
 		public void AnIncidentTemplateFromTheMccBecomesTheProfilesIncidentTemplate()
 		{
 			var template = new List(ListTypes.IncidentTemplate) { Id = new ListId(12201, 1) };
