@@ -3,6 +3,7 @@ using System.Threading;
 using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Fatigue;
 using MelbeMex.Transport.GenericProtocol.Logistics;
+using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Fatigue;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
@@ -36,6 +37,32 @@ namespace MelbeMex.Tests.App
 			Assert.Equal(refusal == null, _app.LoginService.IsLoggedIn("MccLoginProvider", driver.ToString()) != null);
 			if (refusal != null)
 				Assert.Equal(refusal, login.LoginErrorMessage);
+		}
+
+		[Fact]
+		public void ALoginAnswerWhoseWebServiceAddressNamesNoUserLogsTheDriverIn()
+		{
+			MccPeer peer = MccPeer.Get(_app);
+			if (_app.LoginService.AnyUserLoggedIn("MccLoginProvider"))
+				ServiceContainer.Resolve<LoginViewModel>().PerformLogout();
+			using (var answered = new ManualResetEventSlim())
+			{
+				MccPacketDelegate seen = (t, p) => { if (p == MCCPacketType.Login) answered.Set(); };
+				_app.Mcc.OnPacketReceived += seen;
+				peer.WebServiceUrl = "127.0.0.1:8082";
+				try
+				{
+					_app.LoginService.Login("MccLoginProvider", MccPeer.Driver.ToString(), "1234", 0);
+					Assert.True(answered.Wait(5000), "the MCC's login answer was not handled");
+				}
+				finally
+				{
+					_app.Mcc.OnPacketReceived -= seen;
+					peer.WebServiceUrl = "101:1234@127.0.0.1";
+				}
+			}
+			Assert.NotNull(_app.LoginService.IsLoggedIn("MccLoginProvider", MccPeer.Driver.ToString()));
+			Assert.Equal("Dan", _app.Handler.LoginData.DriverName);
 		}
 
 		[Fact]

@@ -20,6 +20,8 @@ namespace MelbeMex.Tests.App
 	public class MccPeer
 	{
 		public const int Driver = 101, Logistics = 2, Fatigue = 3;
+		/// <summary>The web service address that its login answers give.</summary>
+		public string WebServiceUrl = "101:1234@127.0.0.1";
 		static MccPeer _peer;
 		readonly UdpClient _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
 		readonly List<Tuple<int, SegmentLayer>> _got = new List<Tuple<int, SegmentLayer>>();
@@ -68,7 +70,7 @@ namespace MelbeMex.Tests.App
 						bool ok = login.DriverId == Driver && login.Pin == 1234;
 						Send(Logistics, new SendLoginResponseSegment { DriverId = login.DriverId, DriverName = "Dan", LoadType = "", VehicleDisplayName = "",
 							LoginResult = ok ? SendLoginResponseSegment.ELoginResult.Success : SendLoginResponseSegment.ELoginResult.InvalidPin,
-							WebServiceUrl = "101:1234@127.0.0.1", ShellConfigVersion = login.ShellConfigVersion });
+							WebServiceUrl = this.WebServiceUrl, ShellConfigVersion = login.ShellConfigVersion });
 					}
 				}
 			}
