@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -13,6 +14,7 @@ using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Message;
+using MelbeMex.Transport.GenericProtocol.Logistics.PreDefinedFunction;
 using MelbeMex.Transport.Mobile.Logistics.Data;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16;
@@ -158,6 +160,31 @@ namespace MelbeMex.Tests.App
 			Func<List<DriverMessage>> rows = () => Database.GetConnection(CancellationToken.None).Table<DriverMessage>().Where(d => d.MessageId >= 9301 && d.MessageId < 9341).ToListAsync().Result;
 			Assert.True(SpinWait.SpinUntil(() => rows().Count(d => d.IsRead) == 20, 3000), "read flags not stored");
 			Assert.All(rows(), d => Assert.True(d.MessageId % 2 == 0 && d.IsRead));
+		}
+
+		[Fact]
+		public void TheMccsLogRequestIsAnsweredWithTheLog()
+		{
+			string log = Path.GetTempFileName(), oldLog = Transport.Mobile.Logistics.Logger.FileName, oldCopy = Transport.Mobile.Logistics.Logger.FileNameCopy;
+			File.WriteAllText(log, "unit log\n");
+			Transport.Mobile.Logistics.Logger.FileName = log;
+			Transport.Mobile.Logistics.Logger.FileNameCopy = log + ".copy";
+			try
+			{
+				var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.PreDefinedFunctionResult, s => new PreDefinedFunctionResultSegment(s).Function == PredefinedFunction.MccPendingEnd);
+				_peer.Send(MccPeer.Logistics, new PreDefinedFunctionSegment { Function = PredefinedFunction.MccPendingEnd, Start = true, Parameters = new byte[4] });
+				SegmentLayer result = sent();
+				Assert.NotNull(result);
+				using (var zip = new ZipArchive(new MemoryStream(new PreDefinedFunctionResultSegment(result).Result)))
+				using (var entry = new StreamReader(zip.GetEntry("Log.txt").Open()))
+					Assert.Equal("unit log\n", entry.ReadToEnd());
+			}
+			finally
+			{
+				Transport.Mobile.Logistics.Logger.FileName = oldLog;
+				Transport.Mobile.Logistics.Logger.FileNameCopy = oldCopy;
+				File.Delete(log);
+			}
 		}
 	}
 }
