@@ -568,14 +568,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                     foreach (var question in answers.Answers.GroupBy(n => n.QuestionId))
                     {
                         var questionID = question.Key;
-                        // This is null when no template item has the answer's question ID. In that
-                        // case the line below fails and the whole call returns null.
+                        // This is null when no template item has the answer's question ID. The
+                        // answer is then stored as given, without a question name.
                         var q = selectedTemplateIncidentQuestionList.ListItems.Find(n => n.ItemId == questionID) as QuestionItem;
                         var incidentAnswer = new IncidentQuestionAnswer
                         {
                             IncidentTableId = newIncident.Id,
                             ProfileId = profileID,
-                            Question = q.Name,
+                            Question = q?.Name,
                             Answer = String.Join("\n", question.Select(n => n.QuestionAnswer)),
 
                         };
@@ -629,9 +629,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                                 case QuestionTypes.DateTime:
                                     #region Convert the date to a local datetime string
                                     // The stored answer is the parsed time as a local display
-                                    // string. An unparseable value throws, and SendNewIncident
-                                    // returns null.
-                                    incidentAnswer.Answer = DateTime.Parse(incidentAnswer.Answer).ToLocalTime().ToLocalString(locality, DateTimeFormatType.ShortDayMonthYearHourMinute);
+                                    // string. An unparseable value is stored as given.
+                                    DateTime dateAnswer;
+                                    if (DateTime.TryParse(question.First().QuestionAnswer, out dateAnswer))
+                                        incidentAnswer.Answer = dateAnswer.ToLocalTime().ToLocalString(locality, DateTimeFormatType.ShortDayMonthYearHourMinute);
                                     #endregion
                                     break;
                             }
