@@ -113,7 +113,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
 
             //Items that no longer exist in the update will need to be removed
-            foreach (var d in existing.Except(newList, new IncidentIDComparer()).ToList())
+            foreach (var d in existing.Except(newList, new IncidentIDComparer()).Where(n => n.IncidentId != 0).ToList())
             {
                 Incidents.RemoveAll(oldD => oldD.IncidentId == d.IncidentId);
                 conn.DeleteAsync(d);
@@ -223,9 +223,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             {
                 Incidents.Remove(d);
                 conn.DeleteAsync(d);
-                conn.ExecuteAsync("DELETE FROM IncidentLog WHERE ProfileId = ? AND IncidentId = ?", profileID, d.IncidentId);
-                conn.ExecuteAsync("DELETE FROM IncidentQuestionAnswer WHERE ProfileId = ? AND IncidentId = ?", profileID, d.IncidentId);
-                conn.ExecuteAsync("DELETE FROM IncidentAnswerPhoto WHERE ProfileId = ? AND IncidentId = ?", profileID, d.IncidentId);
+                conn.ExecuteAsync("DELETE FROM IncidentLog WHERE ProfileId = ? AND IncidentId = ? AND (IncidentId > 0 OR IncidentTableId = ?)", profileID, d.IncidentId, d.Id);
+                conn.ExecuteAsync("DELETE FROM IncidentAnswerPhoto WHERE ProfileId = ? AND IncidentId = ? AND (IncidentId > 0 OR QuestionAnswerId IN (SELECT Id FROM IncidentQuestionAnswer WHERE ProfileId = ? AND IncidentTableId = ?))", profileID, d.IncidentId, profileID, d.Id).ContinueWith(t =>
+                    conn.ExecuteAsync("DELETE FROM IncidentQuestionAnswer WHERE ProfileId = ? AND IncidentId = ? AND (IncidentId > 0 OR IncidentTableId = ?)", profileID, d.IncidentId, d.Id));
             }
         }
 
