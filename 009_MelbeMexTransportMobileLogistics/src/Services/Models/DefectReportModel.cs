@@ -400,8 +400,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 var existingDefects = existingAllDefectsTask.Result;
                 var idComparer = new DefectIDComparer();
 
-                // Any defect not yet acknowledged has DefectId 0. Unless the incoming list holds
-                // that id, such defects fall into the delete set below.
+                // Any defect not yet acknowledged has DefectId 0. The base cannot list it yet, so
+                // such defects are kept out of the delete set below.
                 var newDefectToAdd = newDefects.Except(existingDefects, idComparer).ToList();
 
                 var newDefectLogs = newDefectToAdd.SelectMany(n=>n.Logs).ToList();
@@ -445,7 +445,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                     tasks.Add(t);
                 }
 
-                var newDefectToDelete = existingDefects.Except(newDefects, idComparer).ToList();
+                var newDefectToDelete = existingDefects.Except(newDefects, idComparer).Where(n => n.DefectId != 0).ToList();
                 foreach (var d in newDefectToDelete.ToList())
                 {
                     t = conn.DeleteAsync(d);
