@@ -524,7 +524,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
             if (_unusedBarCode != null)
             {
-                AddBarCodeToLeg(_unusedBarCode);
+                BarCode barCode = _unusedBarCode;
+                _unusedBarCode = null;
+                AddBarCodeToLeg(barCode);
             }
         }
 
