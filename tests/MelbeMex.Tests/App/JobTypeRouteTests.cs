@@ -9,6 +9,7 @@ using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Common;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
@@ -451,6 +452,48 @@ namespace MelbeMex.Tests.App
 			items.Intialise((ItemsLegAction)made.Job[0][0], (ItemsCompletedLegAction)made.Job[0].CompletedActions.Single());
 			made.Job[0].Status = LegStatus.EnRoute; // the delivery screen's Start
 			Assert.Equal(ShowActualsEnum.Yes, items.ShowActuals);
+		}
+
+		[Fact]
+		public void ALegTheMccAddsToAJobNotYetStartedIsArrivedAtOnceTheJobIsStarted()
+		{
+			var list = new QuestionList { Id = new ListId(12901, 1) };
+			list.ListItems.Add(new QuestionItem(1, "Ready?", QuestionTypes.Text));
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = list });
+			IJob job = CreateJobSegment.CreateJob(JobTypes.Delivery);
+			job.AddJobAction(new QuestionsJobAction(JobActionTypes.Start) { DispatchId = 12900, JobActionId = 12910, QuestionListId = list.Id });
+			var made = Send(job, 12900, Leg(new Leg(), 12901, 1));
+			var added = Leg(new Leg(), 12902, 2);
+			added.Location.Latitude = -34;
+			added.Location.Longitude = 144;
+			added.Location.Radius = 100;
+			var early = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).LegId == 12902, 3000);
+			_peer.SendHandled(_app, new AddLegsSegment { AllocationId = 12902, Legs = { added } }, MCCPacketType.Job_Add_Leg);
+			Fix(-34, 144); // the unit at the added leg
+			Assert.Null(early());
+			var arrived = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).LegId == 12902, 3000);
+			_vm.SelectedJob = made;
+			_vm.StartJobActionQuestions(JobActionTypes.Start, list);
+			var q = ServiceContainer.Resolve<QuestionsViewModel>();
+			q.Answers.Answers.Add(new Answer(1, "Yes"));
+			q.SaveButtonPressed();
+			Fix(-34.0001, 144.0001);
+			Assert.NotNull(arrived());
+		}
+
+		[Fact]
+		public void AProductsLoadLegCompletesWhenItsPourLegListsMoreProducts()
+		{
+			var load = Leg(new Leg(), 13001, 1, LegActionTypes.Load);
+			((ProductLegAction)load[0]).Products.Add(new Product { ProductId = 1, ProductListId = 13001, ProductListVersion = 1, Count = 6 });
+			var pour = Leg(new Leg(), 13002, 2, LegActionTypes.Pour);
+			((ProductLegAction)pour[0]).Products.Add(new Product { ProductId = 1, ProductListId = 13001, ProductListVersion = 1, Count = 4 });
+			((ProductLegAction)pour[0]).Products.Add(new Product { ProductId = 2, ProductListId = 13001, ProductListVersion = 1, Count = 2 });
+			_vm.SelectedJob = Send(CreateJobSegment.CreateJob(JobTypes.Products), 13000, load, pour);
+			_vm.SelectedLeg = _vm.SelectedJob.Job[0];
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 13001);
+			_vm.CompleteSelectedLeg();
+			Assert.NotNull(sent());
 		}
 
 		[Fact]
