@@ -497,6 +497,20 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void AnAutoCompletedPalletDeliverySendsItsDeliveryOnce()
+		{
+			var pickup = (PalletsPickupLeg)Leg(new PalletsPickupLeg(), 13101, 1, LegActionTypes.PalletPickup);
+			pickup.AutoComplete = true;
+			((PalletsPickupAction)pickup[0]).Pallets.Add(new PalletLoad(4, 3, new ListId(13101, 1)));
+			var delivery = (PalletsDeliveryLeg)Leg(new PalletsDeliveryLeg(), 13102, 2, LegActionTypes.PalletDelivery);
+			delivery.AutoComplete = true;
+			((PalletsDeliveryAction)delivery[0]).Pallets.Add(new PalletLoad(4, 3, new ListId(13101, 1)));
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 13102);
+			Send(CreateJobSegment.CreateJob(JobTypes.Pallets), 13100, pickup, delivery);
+			Assert.Single(new JobLegCompletedSegment(sent()).CompletedActions, a => a is PalletsDeliveryCompletedAction);
+		}
+
+		[Fact]
 		public void AnAssetOnAStartedLegIsPickedUpOnItsScreenAndInspected()
 		{
 			var assets = new TrackableAssetList { Id = new ListId(11401, 1) };
