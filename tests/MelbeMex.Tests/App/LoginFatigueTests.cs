@@ -4,6 +4,7 @@ using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Fatigue;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
+using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models.Fatigue;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
@@ -63,6 +64,31 @@ namespace MelbeMex.Tests.App
 			}
 			Assert.NotNull(_app.LoginService.IsLoggedIn("MccLoginProvider", MccPeer.Driver.ToString()));
 			Assert.Equal("Dan", _app.Handler.LoginData.DriverName);
+		}
+
+		[Fact]
+		public void AMilesOdometerGoesToTheMccInKilometresOnceWhenALoginIsTriedAgain()
+		{
+			MccPeer peer = MccPeer.Get(_app);
+			var login = ServiceContainer.Resolve<LoginViewModel>();
+			if (_app.LoginService.AnyUserLoggedIn("MccLoginProvider"))
+				login.PerformLogout();
+			_app.StatusModel.DistanceSetting = DistanceSpeed.Miles;
+			try
+			{
+				login.Username = MccPeer.Driver.ToString();
+				login.Odometer = 100;
+				login.Password = "9";
+				Assert.ThrowsAny<Exception>(() => login.ValidateLogin());
+				var sent = peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.Login);
+				login.Password = "1234";
+				login.ValidateLogin();
+				Assert.Equal(161, new LoginSegment(sent()).Odometer); // 100 mi, not converted twice
+			}
+			finally
+			{
+				_app.StatusModel.DistanceSetting = DistanceSpeed.Km;
+			}
 		}
 
 		[Fact]
