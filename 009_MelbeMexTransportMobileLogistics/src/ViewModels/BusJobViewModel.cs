@@ -393,9 +393,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 					break;
 
 				case BusJobQuestions.SelectFare:
-					// decimal.Parse uses the current culture and throws on empty or non-numeric
-					// input.
-					var fare = decimal.Parse(a.QuestionAnswer);
+					// decimal.Parse reads the keypad's point with the invariant culture and throws
+					// on empty or non-numeric input.
+					var fare = decimal.Parse(a.QuestionAnswer, System.Globalization.CultureInfo.InvariantCulture);
 					if (_selectedTicketType == null)
 					{
 						// -1 and "Unknown" mark a fare entered with no ticket type.
@@ -472,7 +472,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 		{
 			// Raises an update only when the looked-up leg is the one on screen.
 			if ((ShowLegWhichIsNotCurrentLeg != null && ShowLegWhichIsNotCurrentLeg.LegId == leg.LegId) ||
-				(ShowLegWhichIsNotCurrentLeg == null && leg.LegId == _currentJob.CurrentStop.LegId))
+				(ShowLegWhichIsNotCurrentLeg == null && _currentJob.CurrentStop != null && leg.LegId == _currentJob.CurrentStop.LegId))
 			{
 				OnPropertyChanged("AddressUpdated");
 			}

@@ -1049,8 +1049,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
               standaloneListItems.ListItems.Add(new ListItem(j.Job.DispatchId, j.Job.Title));
             }
           }
-          // Item id 0 stands for "Create New Job". SingleQuestionAnswered treats any id of 0 or
-          // less as a request to create a job.
+          // Item id 0 stands for "Create New Job". SingleQuestionAnswered treats an id of 0 as a
+          // request to create a job.
           standaloneListItems.ListItems.Add(new ListItem(0, "Create New Job"));
             
           break;
@@ -1438,10 +1438,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             if (itemsCompleted != null)
             {
               // The answer is in tonnes and is stored multiplied by 1000 and truncated, so "2.5"
-              // becomes 2500. float.Parse uses the current culture and throws on text it cannot
-              // read.
+              // becomes 2500. float.Parse reads the keypad's point with the invariant culture and
+              // throws on text it cannot read.
               itemsCompleted.TotalWeight =
-                (int)(float.Parse(a.QuestionAnswer) * 1000);
+                (int)(float.Parse(a.QuestionAnswer, System.Globalization.CultureInfo.InvariantCulture) * 1000);
             }
           }
           break;
@@ -1455,7 +1455,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             {
               // Uses the same tonnes-to-stored scaling as the pickup weight: "0.75" becomes 750.
               itemsCompleted.TotalWeight =
-                (int) (float.Parse(a.QuestionAnswer)*1000);
+                (int) (float.Parse(a.QuestionAnswer, System.Globalization.CultureInfo.InvariantCulture)*1000);
             }
           }
           break;
@@ -1526,7 +1526,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
         case JobQuestions.SelectBarCodeJob:
           int dispatchId = Convert.ToInt32(a.QuestionAnswer);
-          if (dispatchId > 0)
+          if (dispatchId != 0)
           {
             _jobsModel.CurrentJob = _jobsModel.FindJob(dispatchId);
           }

@@ -9,6 +9,7 @@ using MelbeMex.Transport.GenericProtocol;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bus;
+using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Common;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery;
 using MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets;
@@ -300,6 +301,19 @@ namespace MelbeMex.Tests.App
 		}
 
 		[Fact]
+		public void APalletTemplateSentWithoutPalletInfoKeepsItsOwnAndTheNextTemplatesFields()
+		{
+			var templates = new List(ListTypes.JobTemplates) { Id = new ListId(9971, 1) };
+			templates.ListItems.Add(new JobTemplateItem(1, "Pallet run", 3, JobTypes.Pallets) { GenericInfo = { DocketNumberRequired = RefRequiredEnum.Required } });
+			templates.ListItems.Add(new JobTemplateItem(2, "Delivery run", 4, JobTypes.Delivery));
+			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = templates }, MCCPacketType.List_Job_Templates);
+			var got = _jobs.JobTemplates.ListItems.Cast<JobTemplateItem>().ToList();
+			Assert.Equal(new[] { "Pallet run", "Delivery run" }, got.Select(t => t.Name));
+			Assert.Equal(RefRequiredEnum.Required, got[0].GenericInfo.DocketNumberRequired);
+			Assert.Equal(JobTypes.Delivery, got[1].JobType);
+		}
+
+		[Fact]
 		public void StartingAJobAndCompletingAllItsLegsShowAtOnceOnTheLegsScreen()
 		{
 			var list = new QuestionList { Id = new ListId(11001, 1) };
@@ -438,6 +452,62 @@ namespace MelbeMex.Tests.App
 			items.Intialise((ItemsLegAction)made.Job[0][0], (ItemsCompletedLegAction)made.Job[0].CompletedActions.Single());
 			made.Job[0].Status = LegStatus.EnRoute; // the delivery screen's Start
 			Assert.Equal(ShowActualsEnum.Yes, items.ShowActuals);
+		}
+
+		[Fact]
+		public void ALegTheMccAddsToAJobNotYetStartedIsArrivedAtOnceTheJobIsStarted()
+		{
+			var list = new QuestionList { Id = new ListId(12901, 1) };
+			list.ListItems.Add(new QuestionItem(1, "Ready?", QuestionTypes.Text));
+			_peer.Send(MccPeer.Logistics, new SendListSegment { List = list });
+			IJob job = CreateJobSegment.CreateJob(JobTypes.Delivery);
+			job.AddJobAction(new QuestionsJobAction(JobActionTypes.Start) { DispatchId = 12900, JobActionId = 12910, QuestionListId = list.Id });
+			var made = Send(job, 12900, Leg(new Leg(), 12901, 1));
+			var added = Leg(new Leg(), 12902, 2);
+			added.Location.Latitude = -34;
+			added.Location.Longitude = 144;
+			added.Location.Radius = 100;
+			var early = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).LegId == 12902, 3000);
+			_peer.SendHandled(_app, new AddLegsSegment { AllocationId = 12902, Legs = { added } }, MCCPacketType.Job_Add_Leg);
+			Fix(-34, 144); // the unit at the added leg
+			Assert.Null(early());
+			var arrived = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobArriveSite, s => new JobArriveSiteSegment(s).LegId == 12902, 3000);
+			_vm.SelectedJob = made;
+			_vm.StartJobActionQuestions(JobActionTypes.Start, list);
+			var q = ServiceContainer.Resolve<QuestionsViewModel>();
+			q.Answers.Answers.Add(new Answer(1, "Yes"));
+			q.SaveButtonPressed();
+			Fix(-34.0001, 144.0001);
+			Assert.NotNull(arrived());
+		}
+
+		[Fact]
+		public void AProductsLoadLegCompletesWhenItsPourLegListsMoreProducts()
+		{
+			var load = Leg(new Leg(), 13001, 1, LegActionTypes.Load);
+			((ProductLegAction)load[0]).Products.Add(new Product { ProductId = 1, ProductListId = 13001, ProductListVersion = 1, Count = 6 });
+			var pour = Leg(new Leg(), 13002, 2, LegActionTypes.Pour);
+			((ProductLegAction)pour[0]).Products.Add(new Product { ProductId = 1, ProductListId = 13001, ProductListVersion = 1, Count = 4 });
+			((ProductLegAction)pour[0]).Products.Add(new Product { ProductId = 2, ProductListId = 13001, ProductListVersion = 1, Count = 2 });
+			_vm.SelectedJob = Send(CreateJobSegment.CreateJob(JobTypes.Products), 13000, load, pour);
+			_vm.SelectedLeg = _vm.SelectedJob.Job[0];
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 13001);
+			_vm.CompleteSelectedLeg();
+			Assert.NotNull(sent());
+		}
+
+		[Fact]
+		public void AnAutoCompletedPalletDeliverySendsItsDeliveryOnce()
+		{
+			var pickup = (PalletsPickupLeg)Leg(new PalletsPickupLeg(), 13101, 1, LegActionTypes.PalletPickup);
+			pickup.AutoComplete = true;
+			((PalletsPickupAction)pickup[0]).Pallets.Add(new PalletLoad(4, 3, new ListId(13101, 1)));
+			var delivery = (PalletsDeliveryLeg)Leg(new PalletsDeliveryLeg(), 13102, 2, LegActionTypes.PalletDelivery);
+			delivery.AutoComplete = true;
+			((PalletsDeliveryAction)delivery[0]).Pallets.Add(new PalletLoad(4, 3, new ListId(13101, 1)));
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.JobLegComplete, s => new JobLegCompletedSegment(s).LegId == 13102);
+			Send(CreateJobSegment.CreateJob(JobTypes.Pallets), 13100, pickup, delivery);
+			Assert.Single(new JobLegCompletedSegment(sent()).CompletedActions, a => a is PalletsDeliveryCompletedAction);
 		}
 
 		[Fact]

@@ -51,9 +51,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
         {
             base.OnViewCreated(view, savedInstanceState);
 
-            // The table is looked up through the activity, not this fragment's own view, so the
-            // activity's current layout must contain detailsTable by the time this runs.
-            _table = Activity.FindViewById<TableLayout>(Resource.Id.detailsTable);
+            // The table is looked up in this fragment's own view.
+            _table = view.FindViewById<TableLayout>(Resource.Id.detailsTable);
             _tvTitle = View.FindViewById<TextView>(Resource.Id.tvTitle);
             _activity.SetTitleTypeface(_tvTitle);
             _tvTitle.Text = "INCIDENT REPORT";
@@ -189,10 +188,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.IncidentReport
                 }
                 else if (selectedIncident.VehicleID != null)
                 {
-                    if (selectedIncident.VehicleID.Value > 0)
+                    if (selectedIncident.VehicleID.Value > 0 && selectedIncident.FleetID != null)
                     {
-                        // Matches on both fleet and vehicle id. FleetID.Value throws if FleetID is
-                        // null while VehicleID is set.
+                        // Matches on both fleet and vehicle id. Skipped when FleetID is null.
                         var asset = ServiceContainer.Resolve<TrackableAssetsViewModel>().Assets.FirstOrDefault(a => a.SlaveFleetId == selectedIncident.FleetID.Value && a.SlaveVehicleId == selectedIncident.VehicleID.Value);
                         if (asset != null) AddTableRow("Asset", asset.Name);
                         

@@ -113,7 +113,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
 
             //Items that no longer exist in the update will need to be removed
-            foreach (var d in existing.Except(newList, new IncidentIDComparer()).ToList())
+            foreach (var d in existing.Except(newList, new IncidentIDComparer()).Where(n => n.IncidentId != 0).ToList())
             {
                 Incidents.RemoveAll(oldD => oldD.IncidentId == d.IncidentId);
                 conn.DeleteAsync(d);
@@ -223,9 +223,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
             {
                 Incidents.Remove(d);
                 conn.DeleteAsync(d);
-                conn.ExecuteAsync("DELETE FROM IncidentLog WHERE ProfileId = ? AND IncidentId = ?", profileID, d.IncidentId);
-                conn.ExecuteAsync("DELETE FROM IncidentQuestionAnswer WHERE ProfileId = ? AND IncidentId = ?", profileID, d.IncidentId);
-                conn.ExecuteAsync("DELETE FROM IncidentAnswerPhoto WHERE ProfileId = ? AND IncidentId = ?", profileID, d.IncidentId);
+                conn.ExecuteAsync("DELETE FROM IncidentLog WHERE ProfileId = ? AND IncidentId = ? AND (IncidentId > 0 OR IncidentTableId = ?)", profileID, d.IncidentId, d.Id);
+                conn.ExecuteAsync("DELETE FROM IncidentAnswerPhoto WHERE ProfileId = ? AND IncidentId = ? AND (IncidentId > 0 OR QuestionAnswerId IN (SELECT Id FROM IncidentQuestionAnswer WHERE ProfileId = ? AND IncidentTableId = ?))", profileID, d.IncidentId, profileID, d.Id).ContinueWith(t =>
+                    conn.ExecuteAsync("DELETE FROM IncidentQuestionAnswer WHERE ProfileId = ? AND IncidentId = ? AND (IncidentId > 0 OR IncidentTableId = ?)", profileID, d.IncidentId, d.Id));
             }
         }
 
@@ -335,18 +335,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                     task = conn.ExecuteAsync("DELETE FROM IncidentLog WHERE ProfileId = ? AND IncidentId = ?", profileID, d.IncidentId);
                     tasks.Add(task);
                     // The log insert runs in the continuation of the delete, so it lands after the
-                    // old logs are gone. The insert task is added to the list only once the delete
-                    // finishes, so WhenAll may not wait for it.
-                    task.ContinueWith(t2 =>
-                    {
-                        tasks.Add(conn.InsertAllAsync(d.Logs));
-                    });
+                    // old logs are gone. The unwrapped insert task is added to the list, so WhenAll
+                    // waits for it.
+                    task = task.ContinueWith(t2 => conn.InsertAllAsync(d.Logs)).Unwrap();
                     tasks.Add(task);
                 }
 
 
                 //Items that no longer exist in the update will need to be removed
-                foreach (var d in existing.Except(newList, new IncidentIDComparer()).ToList())
+                foreach (var d in existing.Except(newList, new IncidentIDComparer()).Where(n => n.IncidentId != 0).ToList())
                 {
                     task = conn.DeleteAsync(d);
                     tasks.Add(task);
@@ -571,14 +568,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                     foreach (var question in answers.Answers.GroupBy(n => n.QuestionId))
                     {
                         var questionID = question.Key;
-                        // This is null when no template item has the answer's question ID. In that
-                        // case the line below fails and the whole call returns null.
+                        // This is null when no template item has the answer's question ID. The
+                        // answer is then stored as given, without a question name.
                         var q = selectedTemplateIncidentQuestionList.ListItems.Find(n => n.ItemId == questionID) as QuestionItem;
                         var incidentAnswer = new IncidentQuestionAnswer
                         {
                             IncidentTableId = newIncident.Id,
                             ProfileId = profileID,
-                            Question = q.Name,
+                            Question = q?.Name,
                             Answer = String.Join("\n", question.Select(n => n.QuestionAnswer)),
 
                         };
@@ -632,9 +629,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                                 case QuestionTypes.DateTime:
                                     #region Convert the date to a local datetime string
                                     // The stored answer is the parsed time as a local display
-                                    // string. An unparseable value throws, and SendNewIncident
-                                    // returns null.
-                                    incidentAnswer.Answer = DateTime.Parse(incidentAnswer.Answer).ToLocalTime().ToLocalString(locality, DateTimeFormatType.ShortDayMonthYearHourMinute);
+                                    // string. An unparseable value is stored as given.
+                                    DateTime dateAnswer;
+                                    if (DateTime.TryParse(question.First().QuestionAnswer, out dateAnswer))
+                                        incidentAnswer.Answer = dateAnswer.ToLocalTime().ToLocalString(locality, DateTimeFormatType.ShortDayMonthYearHourMinute);
                                     #endregion
                                     break;
                             }

@@ -81,7 +81,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     {
                         _manualArrive = false;
                         GpsLocation gpsPosition = GetCurrentGpsPosition();
-                        _currentStopsArea = new Area(Utility.CreateCircleLocation(checkRange, gpsPosition.Latitude, gpsPosition.Longitude), _currentStop);
+                        _currentStopsArea = new Area(Utility.CreateCircleLocation(checkRange, gpsPosition != null ? gpsPosition.Latitude : _currentStop.Location.Latitude, gpsPosition != null ? gpsPosition.Longitude : _currentStop.Location.Longitude), _currentStop);
                         _stopWaypoint = new StopWaypoint(_currentStop, _currentStopsArea);
                         AddWaypoint(_stopWaypoint);
                     }
@@ -322,6 +322,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
                     {
                         CreateNewStop(gpsPosition);
                     }
+                    else if (CurrentStop == null)
+                    {
+                        PassengerError(barCode, "Unable to create a stop as no GPS position is available");
+                        return;
+                    }
                 }
                 else
                 {
@@ -519,7 +524,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
 
             if (_unusedBarCode != null)
             {
-                AddBarCodeToLeg(_unusedBarCode);
+                BarCode barCode = _unusedBarCode;
+                _unusedBarCode = null;
+                AddBarCodeToLeg(barCode);
             }
         }
 
