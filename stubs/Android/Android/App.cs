@@ -402,7 +402,7 @@ namespace Android.App
 
         internal FragmentManager(Activity activity, Fragment parent) { _activity = activity; _parent = parent; _state = parent == null ? Created : Math.Min(parent._state, Resumed); }
 
-        Activity Host_ => _activity ?? _parent?.Activity;
+        Activity HostActivity => _activity ?? _parent?.Activity;
         public event EventHandler BackStackChanged;
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
         public int BackStackEntryCount => _backStack.Count;
@@ -420,7 +420,7 @@ namespace Android.App
         {
             if (t._committed) throw new Java.Lang.IllegalStateException("commit already called");
             t._committed = true;
-            var host = Host_;
+            var host = HostActivity;
             if (host == null || host.IsDestroyed) throw new Java.Lang.IllegalStateException("Activity has been destroyed");
             t.Index = t._addToBackStack ? _nextIndex++ : -1;
             Enqueue(() => { Execute(t); return true; });
@@ -611,7 +611,7 @@ namespace Android.App
             {
                 if (f._state < Created)
                 {
-                    f.Activity = Host_;
+                    f.Activity = HostActivity;
                     f.FragmentManager = this;
                     f.ParentFragment = _parent;
                     f.OnAttach((Context)f.Activity);

@@ -614,8 +614,8 @@ namespace Android.Widget
         {
             readonly ListView _l;
             public Observer(ListView l) { _l = l; }
-            public override void OnChanged() => _l.Invalidate_();
-            public override void OnInvalidated() => _l.Invalidate_();
+            public override void OnChanged() => _l.ScheduleRefresh();
+            public override void OnInvalidated() => _l.ScheduleRefresh();
         }
 
         public override IListAdapter Adapter
@@ -627,10 +627,10 @@ namespace Android.Widget
                 _adapter = value;
                 _adapter?.RegisterDataSetObserver(_observer);
                 FirstVisiblePosition = 0;
-                Invalidate_();
+                ScheduleRefresh();
             }
         }
-        void Invalidate_()
+        void ScheduleRefresh()
         {
             _dirty = true;
             Host.Post(Refresh);
