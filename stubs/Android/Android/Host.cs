@@ -63,13 +63,11 @@ namespace Android.Runtime
         public int RequestCode = -1;
         public Fragment Fragment;
         public string What;
-        public TaskCompletionSourceString Answer;
+        public System.Threading.Tasks.TaskCompletionSource<string> Answer;
         /// <summary>Where a camera request wants its picture (MediaStore.ExtraOutput), or null.</summary>
         public string OutputFile => (Intent?.Extras?.Get("output") as Android.Net.Uri)?.Path;
         public override string ToString() => What ?? Intent?.ToString();
     }
-
-    public class TaskCompletionSourceString : System.Threading.Tasks.TaskCompletionSource<string> { }
 
     /// <summary>The hub the host drives: UI thread, app components, resources.</summary>
     public static class Host

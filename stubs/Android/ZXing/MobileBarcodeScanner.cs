@@ -38,7 +38,7 @@ namespace ZXing.Mobile
         /// <summary>Opens the "camera": waits for the operator's code (null when cancelled, as the scanner returns).</summary>
         public async Task<Result> Scan(MobileBarcodeScanningOptions options)
         {
-            var answer = new TaskCompletionSourceString();
+            var answer = new TaskCompletionSource<string>();
             Host.Ask(new HostRequest { What = "scan barcode" + (string.IsNullOrEmpty(TopText) ? "" : ": " + TopText.Replace('\n', ' ')), Answer = answer });
             var text = await answer.Task.ConfigureAwait(false);
             return text == null ? null : new Result(text, BarcodeFormat.CODE_128);
