@@ -940,7 +940,7 @@ namespace Android.App
         public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, [GeneratedEnum] PendingIntentFlags flags) => new PendingIntent(Kind.Broadcast, context, requestCode, intent);
         public void Send()
         {
-            var ctx = (Context)Android.Runtime.Host.Application ?? _ctx;
+            var ctx = Android.Runtime.Host.Application ?? _ctx;
             switch (_kind)
             {
                 case Kind.Activity: ctx.StartActivity(new Intent(Intent).AddFlags(ActivityFlags.NewTask)); break;

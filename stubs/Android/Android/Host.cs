@@ -165,7 +165,7 @@ namespace Android.Runtime
         /// <summary>Delivers a broadcast to the app's [BroadcastReceiver] classes whose [IntentFilter] names the action.</summary>
         public static void SendBroadcast(Intent intent)
         {
-            var ctx = (Context)Application;
+            var ctx = Application;
             foreach (var t in TypesWith<BroadcastReceiverAttribute>())
             {
                 bool explicitTarget = intent.ComponentType == t;
