@@ -306,8 +306,7 @@ namespace Android.Views
         internal static int ResolveId(string v)
         {
             if (v.StartsWith("@android:id/")) return Host.ResourceId("Id", v.Substring(12), false);
-            var name = v.Substring(v.IndexOf('/') + 1);
-            return Host.ResourceId("Id", name, true);
+            return Host.ResourceId("Id", v.Substring(v.IndexOf('/') + 1), true);
         }
         internal string ResolveText(string v)
         {
@@ -346,8 +345,7 @@ namespace Android.Views
         public View Inflate(int resource, ViewGroup root, bool attachToRoot)
         {
             var file = Host.ResourceFile("Layout", resource);
-            var doc = XDocument.Load(file, LoadOptions.SetLineInfo);
-            var e = doc.Root;
+            var e = XDocument.Load(file, LoadOptions.SetLineInfo).Root;
             if (e.Name.LocalName == "merge")
             {
                 if (root == null || !attachToRoot) throw new InflateException("<merge /> can be used only with a valid ViewGroup root and attachToRoot=true");
@@ -477,8 +475,7 @@ namespace Android.Views
         public Context Context { get; }
         public void Inflate(int menuRes, IMenu menu)
         {
-            var doc = XDocument.Load(Host.ResourceFile("Menu", menuRes));
-            Fill(doc.Root, menu, 0);
+            Fill(XDocument.Load(Host.ResourceFile("Menu", menuRes)).Root, menu, 0);
         }
         static void Fill(XElement e, IMenu menu, int group)
         {
