@@ -180,7 +180,6 @@ namespace Android.Runtime
             }
         }
 
-        /// <summary>Back key on the current activity.</summary>
         /// <summary>Back key: to the top dialog when one shows (it cancels if cancelable), else to the current activity.</summary>
         public static void Back() => Send(() =>
         {

@@ -230,7 +230,7 @@ namespace Android.Locations
         public int MaxAddressLineIndex => _lines.Count == 0 ? -1 : _lines.Keys.Max();
     }
 
-    /// <summary>Reverse geocoding by the host's service (HostSettings.Geocoder); with none, "Service not Available" as on a device without one.</summary>
+    /// <summary>Reverse geocoding by the host's service (Geocoder.Service); with none, "Service not Available" as on a device without one.</summary>
     public class Geocoder : Java.Lang.Object
     {
         public static Func<double, double, int, IList<Address>> Service;
