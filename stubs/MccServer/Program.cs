@@ -30,7 +30,7 @@ namespace MelbeMex.Stubs.MccServer
 			+ "(FILE is looked up under the data folder too)";
 
 		private readonly string _data;
-		private readonly int _logistics, _fatigueChannel, _driverPoints;
+		private readonly int _logisticsChannel, _fatigueChannel, _driverPointsChannel;
 		private readonly MccLink _link;
 		private readonly FatigueLog _fatigue;
 		private readonly SegmentFile _file;
@@ -59,9 +59,9 @@ namespace MelbeMex.Stubs.MccServer
 		private Program(Dictionary<string, string> opt)
 		{
 			_data = opt["data"];
-			_logistics = int.Parse(opt["logistics"]);
+			_logisticsChannel = int.Parse(opt["logistics"]);
 			_fatigueChannel = int.Parse(opt["fatigue"]);
-			_driverPoints = int.Parse(opt["driverpoints"]);
+			_driverPointsChannel = int.Parse(opt["driverpoints"]);
 			_fatigue = new FatigueLog(Path.Combine(_data, "fatigue.xml"));
 			_file = new SegmentFile(() => _nextId++);
 			_replies = new Replies(_data, _file, () => _nextId++);
@@ -90,7 +90,7 @@ namespace MelbeMex.Stubs.MccServer
 						case "fatigue": SendFatigue(_driver); break;
 						case "logout": SendLogistics(new SendForceLogoutSegment { DriverUserId = _driver, FleetId = _fleet, VehicleId = _vehicle, Message = rest, FromBase = true }); break;
 						case "manifest": SendManifest(Load(rest)); break;
-						case "update": _downloads.Offer(_logistics, rest); break;
+						case "update": _downloads.Offer(_logisticsChannel, rest); break;
 						case "damage": _downloads.Damage(rest); break;
 						case "status": Console.WriteLine("unit {0} at {1}, fleet {2} vehicle {3}, driver {4}", _link.UnitKey, _link.Unit, _fleet, _vehicle, _driver); break;
 						case "quit": return;
@@ -113,7 +113,7 @@ namespace MelbeMex.Stubs.MccServer
 
 		private void SendLogistics(SegmentLayer seg)
 		{
-			Send(_logistics, seg);
+			Send(_logisticsChannel, seg);
 		}
 
 		private void Send(int channel, SegmentLayer seg)
@@ -124,7 +124,7 @@ namespace MelbeMex.Stubs.MccServer
 
 		private void Received(int channel, DeviceLayer dev)
 		{
-			string family = channel == _fatigueChannel ? "Fatigue" : channel == _driverPoints ? "DriverPoints" : "Logistics";
+			string family = channel == _fatigueChannel ? "Fatigue" : channel == _driverPointsChannel ? "DriverPoints" : "Logistics";
 			DateTime now = DateTime.Now;
 			foreach (SegmentLayer raw in dev.Segments)
 			{
@@ -275,7 +275,7 @@ namespace MelbeMex.Stubs.MccServer
 		{
 			SegmentLayer seg = _file.Build(e);
 			string family = SegmentFile.Family(seg);
-			Send(family == "Fatigue" ? _fatigueChannel : family == "DriverPoints" ? _driverPoints : _logistics, seg);
+			Send(family == "Fatigue" ? _fatigueChannel : family == "DriverPoints" ? _driverPointsChannel : _logisticsChannel, seg);
 		}
 
 		private void SendFatigue(int driver)
