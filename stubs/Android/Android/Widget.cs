@@ -293,7 +293,7 @@ namespace Android.Widget
     public class RadioGroup : LinearLayout
     {
         int _checkedId = -1;
-        bool _protect;
+        bool _protectFromCheckedChange;
         public RadioGroup(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public class CheckedChangeEventArgs : EventArgs
         {
@@ -320,7 +320,7 @@ namespace Android.Widget
         }
         void SetChecked(int id, bool value)
         {
-            if (FindViewById(id) is RadioButton rb) { _protect = true; try { rb.Checked = value; } finally { _protect = false; } }
+            if (FindViewById(id) is RadioButton rb) { _protectFromCheckedChange = true; try { rb.Checked = value; } finally { _protectFromCheckedChange = false; } }
         }
         void SetCheckedId(int id)
         {
@@ -329,7 +329,7 @@ namespace Android.Widget
         }
         internal void ChildChecked(RadioButton rb, bool isChecked)
         {
-            if (_protect || rb == null || !isChecked) return;
+            if (_protectFromCheckedChange || rb == null || !isChecked) return;
             if (_checkedId != -1 && _checkedId != rb.Id) SetChecked(_checkedId, false);
             SetCheckedId(rb.Id);
         }
