@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Android.Runtime;
 using System.Threading;
 using Android.Runtime;
 using MelbeMex.Transport.GenericProtocol;
