@@ -18,7 +18,7 @@ namespace MelbeMex.Tests.GenericProtocol
 		// segment -> DeviceLayer -> MccLayer -> bytes -> MccPackets -> DeviceLayer -> the segment after the header
 		static SegmentLayer ThroughMcc(SegmentLayer segment)
 		{
-			var dev = new DeviceLayer { Type = 2, SerialNumber = Unit.SerialNumber, Hardware = Unit.Hardware, StandardDeviceFlag = true };
+			var dev = new DeviceLayer { Type = (int)ProtocolCommand.SendMesg, SerialNumber = Unit.SerialNumber, Hardware = Unit.Hardware, StandardDeviceFlag = true };
 			dev.Segments = new List<SegmentLayer> { new LogisticsHeaderSegment(), segment };
 			var mcc = new MccLayer { Channel = 5, Type = (int)MccPacketType.MCC_INTERNODE_DATA, Data = dev.GetBytes(), SerialNumber = Unit.SerialNumber, Hardware = Unit.Hardware, SequenceNumber = 300 };
 			IMccPacket packet = MccPackets.DecodeMccPacket(mcc.ToByteArray);
@@ -100,10 +100,10 @@ namespace MelbeMex.Tests.GenericProtocol
 			Assert.Equal(Unit, ack.CreateUnitKey());
 			Assert.Equal(77, ack.SequenceNumber);
 			Assert.Equal(3, ack.Channel);
-			byte[] bytes = new MccLayer { Type = 4, Data = new byte[] { 1, 2, 3 } }.ToByteArray;
+			byte[] bytes = new MccLayer { Type = (int)MccPacketType.MCC_INTERNODE_DATA, Data = new byte[] { 1, 2, 3 } }.ToByteArray;
 			bytes[bytes.Length - 2]++;
 			Assert.ThrowsAny<Exception>(() => MccPackets.DecodeMccPacket(bytes));
-			Assert.ThrowsAny<Exception>(() => MccPackets.DecodeMccPacket(new byte[] { MccLayer.START_OF_PACKET, 4 }));
+			Assert.ThrowsAny<Exception>(() => MccPackets.DecodeMccPacket(new byte[] { MccLayer.START_OF_PACKET, (byte)MccPacketType.MCC_INTERNODE_DATA }));
 		}
 	}
 }

@@ -14,7 +14,7 @@ namespace MelbeMex.Tests.GenericProtocol
 	{
 		static byte[] Packet()
 		{
-			var dev = new DeviceLayer { Type = 2, SerialNumber = 123456789012L, Hardware = HardwareType.Swift, Md5HashDeviceFlag = true };
+			var dev = new DeviceLayer { Type = (int)ProtocolCommand.SendMesg, SerialNumber = 123456789012L, Hardware = HardwareType.Swift, Md5HashDeviceFlag = true };
 			var created = new SendCreatedLegIdSegment { JobDispatchId = 7, OriginalLegId = -1, LegId = 70 };
 			created.LegActionIds.Add(-5, 500);
 			dev.Segments = new List<SegmentLayer> { new LogoutSegment { Odometer = 1000, Serial = "S1", PalletsCount = 3 }, created };
