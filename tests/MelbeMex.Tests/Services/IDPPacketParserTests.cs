@@ -14,7 +14,7 @@ namespace MelbeMex.Tests.Services
 			Assert.Equal(IDPPacketParser.AddByteResult.UnexpectedByte, parser.AddByte(0x55));
 			Assert.Equal(IDPPacketParser.AddByteResult.PacketReady, parser.AddByte(IDPGeneralPacket.IDP_ACK));
 			Assert.IsType<IDPACKPacket>(parser.LastPacket);
-			byte[] frame = new byte[] { 1, 105, 1, 44 }.Concat(payload).Concat(new byte[] { 4 }).ToArray();
+			byte[] frame = new byte[] { IDPGeneralPacket.IDP_SOF, 105, 1, 44 }.Concat(payload).Concat(new byte[] { IDPGeneralPacket.IDP_EOF }).ToArray();
 			var results = frame.Select(parser.AddByte).ToList();
 			Assert.Equal(IDPPacketParser.AddByteResult.PacketReady, results.Last());
 			var p = parser.LastPacket;
