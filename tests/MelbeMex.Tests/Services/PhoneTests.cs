@@ -81,22 +81,22 @@ namespace MelbeMex.Tests.Services
 			phone.PhoneStateChanged += p => states.Add(p.PhoneState);
 			try
 			{
-				Take(0x30, (byte)VoiceSubCommand.Status);
+				Take((byte)NECPhoneMessageType.NEC_VOICE_COMMAND, (byte)VoiceSubCommand.Status);
 				Send(unit, Status(false, false));
 				Assert.True(SpinWait.SpinUntil(() => phone.GprsActive, 3000));
 
 				// a call out: dial, ring, answer, a DTMF key, hang up
 				phone.StartCall("0412345678");
 				NEC_GSM_VOICE_DIAL dial = new NEC_GSM_VOICE_DIAL();
-				dial.Parse(Take(0x4e));
+				dial.Parse(Take((byte)NECPhoneMessageType.NEC_GSM_VOICE_DIAL));
 				Assert.Equal("0412345678", dial.PhoneNumber);
 				Send(unit, Status(true, false));
 				Send(unit, Status(false, true));
 				Assert.True(SpinWait.SpinUntil(() => phone.PhoneState == PhoneStateEnum.Connected, 3000));
 				phone.DtmfKeyPress('5');
-				Assert.Equal(new byte[] { 0x30, (byte)VoiceSubCommand.DTMF, (byte)'5' }, Take(0x30, (byte)VoiceSubCommand.DTMF));
+				Assert.Equal(new byte[] { (byte)NECPhoneMessageType.NEC_VOICE_COMMAND, (byte)VoiceSubCommand.DTMF, (byte)'5' }, Take((byte)NECPhoneMessageType.NEC_VOICE_COMMAND, (byte)VoiceSubCommand.DTMF));
 				phone.StopCall();
-				Take(0x30, (byte)VoiceSubCommand.EndCall);
+				Take((byte)NECPhoneMessageType.NEC_VOICE_COMMAND, (byte)VoiceSubCommand.EndCall);
 				Send(unit, Status(false, false));
 				Assert.True(SpinWait.SpinUntil(() => phone.PhoneState == PhoneStateEnum.Idle, 3000));
 				Assert.Equal(new[] { PhoneStateEnum.Dialling, PhoneStateEnum.Ringing, PhoneStateEnum.Connected, PhoneStateEnum.Idle }, states.ToArray());
@@ -107,12 +107,12 @@ namespace MelbeMex.Tests.Services
 				Assert.Equal(1, phone.SendSmsMessage("0412", "on [my] way"));
 				Assert.Equal(2, phone.SendSmsMessage("0413", "late"));
 				NEC_SMS_MESSAGE sms = new NEC_SMS_MESSAGE();
-				sms.Parse(Take(0x4f));
+				sms.Parse(Take((byte)NECPhoneMessageType.NEC_SMS_MESSAGE));
 				Assert.Equal(new object[] { 1, "0412", "on  my  way" }, new object[] { sms.Id, sms.PhoneNumber, sms.Message });
 				Thread.Sleep(300);
-				lock (_atUnit) Assert.DoesNotContain(_atUnit, p => p[0] == 0x4f);
+				lock (_atUnit) Assert.DoesNotContain(_atUnit, p => p[0] == (byte)NECPhoneMessageType.NEC_SMS_MESSAGE);
 				Send(unit, new CE_SMS_SENDING_REPORT { Id = 1, Sent = true });
-				sms.Parse(Take(0x4f));
+				sms.Parse(Take((byte)NECPhoneMessageType.NEC_SMS_MESSAGE));
 				Assert.Equal(2, sms.Id);
 				Assert.True(SpinWait.SpinUntil(() => reports.Count == 1, 3000));
 
