@@ -162,8 +162,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
         public bool CombinedPhoneBookContains(string number)
         {
-            var wanted = Digits(number);
-            return !string.IsNullOrEmpty(wanted) && CombinedPhoneBook.OfType<PhoneItem>().Any(p => Digits(p.PhoneNumber) == wanted);
+            var wanted = WithoutSpaces(number);
+            return !string.IsNullOrEmpty(wanted) && CombinedPhoneBook.OfType<PhoneItem>().Any(p => WithoutSpaces(p.PhoneNumber) == wanted);
         }
 
         public override void Initialise(string name, IConfigSection configSection)
@@ -688,13 +688,13 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
         private string FindName(string number)
         {
-            var wanted = Digits(number);
+            var wanted = WithoutSpaces(number);
             if (string.IsNullOrEmpty(wanted))
                 return string.Empty;
-            return CombinedPhoneBook.OfType<PhoneItem>().FirstOrDefault(p => Digits(p.PhoneNumber) == wanted)?.Name ?? string.Empty;
+            return CombinedPhoneBook.OfType<PhoneItem>().FirstOrDefault(p => WithoutSpaces(p.PhoneNumber) == wanted)?.Name ?? string.Empty;
         }
 
-        private static string Digits(string number)
+        private static string WithoutSpaces(string number)
         {
             return (number ?? string.Empty).Replace(" ", string.Empty);
         }
