@@ -54,15 +54,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 
 		public void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.WriteCoordinate(m, CentrePoint.Latitude);
-				BaseLayer.WriteCoordinate(m, CentrePoint.Longitude);
-				BaseLayer.Write4ByteInteger(m, Radius);
+				BaseLayer.WriteCoordinate(payload, CentrePoint.Latitude);
+				BaseLayer.WriteCoordinate(payload, CentrePoint.Longitude);
+				BaseLayer.Write4ByteInteger(payload, Radius);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -37,16 +37,16 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				BaseLayer.WriteBool(m, AnsweredQuestions != null);
+				base.Encode(payload);
+				BaseLayer.WriteBool(payload, AnsweredQuestions != null);
 				if (AnsweredQuestions != null)
-					AnsweredQuestions.Encode(m);
+					AnsweredQuestions.Encode(payload);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -35,14 +35,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public virtual void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				tmpStream.WriteByte((byte)LegActionType);
-				BaseLayer.Write4ByteInteger(tmpStream, LegActionId);
+				payload.WriteByte((byte)LegActionType);
+				BaseLayer.Write4ByteInteger(payload, LegActionId);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -35,14 +35,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public virtual void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				tmpStream.WriteByte((byte)JobActionType);
-				BaseLayer.Write4ByteInteger(tmpStream, JobActionId);
+				payload.WriteByte((byte)JobActionType);
+				BaseLayer.Write4ByteInteger(payload, JobActionId);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -37,15 +37,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				BaseLayer.WriteString(m, OldDocketNumber, BaseLayer.NO_MAX_LENGTH);
-				BaseLayer.WriteString(m, NewDocketNumber, BaseLayer.NO_MAX_LENGTH);
+				base.Encode(payload);
+				BaseLayer.WriteString(payload, OldDocketNumber, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, NewDocketNumber, BaseLayer.NO_MAX_LENGTH);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

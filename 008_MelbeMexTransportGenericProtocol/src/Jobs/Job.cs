@@ -272,39 +272,39 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public virtual void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				tmpStream.WriteByte((byte)JobType);
-				BaseLayer.Write4ByteInteger(tmpStream, DispatchId);
-				BaseLayer.WriteString(tmpStream, Title, 18);
-				BaseLayer.WriteString(tmpStream, JobReference, 18);
-				BaseLayer.WriteString(tmpStream, JobNotes, 18);
-				BaseLayer.WriteString(tmpStream, DocketNumber, 18);
-				BaseLayer.WriteBool(tmpStream, CanDriverEditDocketNumber);
-				tmpStream.WriteByte((byte)_status);
+				payload.WriteByte((byte)JobType);
+				BaseLayer.Write4ByteInteger(payload, DispatchId);
+				BaseLayer.WriteString(payload, Title, 18);
+				BaseLayer.WriteString(payload, JobReference, 18);
+				BaseLayer.WriteString(payload, JobNotes, 18);
+				BaseLayer.WriteString(payload, DocketNumber, 18);
+				BaseLayer.WriteBool(payload, CanDriverEditDocketNumber);
+				payload.WriteByte((byte)_status);
 
-				BaseLayer.Write2ByteInteger(tmpStream, _legs.Count);
+				BaseLayer.Write2ByteInteger(payload, _legs.Count);
 				foreach (ILeg leg in _legs)
 				{
-					tmpStream.WriteByte((byte)leg.LegType);
-					leg.Encode(tmpStream);
+					payload.WriteByte((byte)leg.LegType);
+					leg.Encode(payload);
 				}
-				BaseLayer.Write2ByteInteger(tmpStream, _jobActions.Count);
+				BaseLayer.Write2ByteInteger(payload, _jobActions.Count);
 				foreach (IJobAction jobAction in _jobActions)
 				{
-					tmpStream.WriteByte((byte)jobAction.JobActionType);
-					jobAction.Encode(tmpStream);
+					payload.WriteByte((byte)jobAction.JobActionType);
+					jobAction.Encode(payload);
 				}
-				BaseLayer.Write2ByteInteger(tmpStream, _completedJobActions.Count);
+				BaseLayer.Write2ByteInteger(payload, _completedJobActions.Count);
 				foreach (ICompletedJobAction completed in _completedJobActions)
 				{
-					tmpStream.WriteByte((byte)completed.JobActionType);
-					completed.Encode(tmpStream);
+					payload.WriteByte((byte)completed.JobActionType);
+					completed.Encode(payload);
 				}
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -74,20 +74,20 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public virtual void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				tmpStream.WriteByte((byte)JobActionType);
-				BaseLayer.Write4ByteInteger(tmpStream, DispatchId);
-				BaseLayer.Write4ByteInteger(tmpStream, JobActionId);
-				BaseLayer.Write4ByteInteger(tmpStream, JobActionNumber);
-				BaseLayer.WriteString(tmpStream, Title, 18);
-				BaseLayer.WriteString(tmpStream, Notes, 18);
-				tmpStream.WriteByte((byte)_status);
-				BaseLayer.WriteString(tmpStream, ExternalReference, 18);
+				payload.WriteByte((byte)JobActionType);
+				BaseLayer.Write4ByteInteger(payload, DispatchId);
+				BaseLayer.Write4ByteInteger(payload, JobActionId);
+				BaseLayer.Write4ByteInteger(payload, JobActionNumber);
+				BaseLayer.WriteString(payload, Title, 18);
+				BaseLayer.WriteString(payload, Notes, 18);
+				payload.WriteByte((byte)_status);
+				BaseLayer.WriteString(payload, ExternalReference, 18);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

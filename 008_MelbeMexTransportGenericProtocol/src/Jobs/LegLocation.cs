@@ -64,21 +64,21 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.WriteString(tmpStream, Name, 18);
-				BaseLayer.WriteString(tmpStream, Address, 18);
-				BaseLayer.WriteCoordinate(tmpStream, Latitude);
-				BaseLayer.WriteCoordinate(tmpStream, Longitude);
-				BaseLayer.Write4ByteInteger(tmpStream, Radius);
-				BaseLayer.WriteString(tmpStream, ContactName, 18);
-				BaseLayer.WriteString(tmpStream, PhoneNumber, 18);
-				tmpStream.WriteByte((byte)EmailFlags);
-				BaseLayer.Write4ByteInteger(tmpStream, EmailAtDistance);
+				BaseLayer.WriteString(payload, Name, 18);
+				BaseLayer.WriteString(payload, Address, 18);
+				BaseLayer.WriteCoordinate(payload, Latitude);
+				BaseLayer.WriteCoordinate(payload, Longitude);
+				BaseLayer.Write4ByteInteger(payload, Radius);
+				BaseLayer.WriteString(payload, ContactName, 18);
+				BaseLayer.WriteString(payload, PhoneNumber, 18);
+				payload.WriteByte((byte)EmailFlags);
+				BaseLayer.Write4ByteInteger(payload, EmailAtDistance);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

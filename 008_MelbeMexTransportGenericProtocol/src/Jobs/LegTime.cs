@@ -31,16 +31,16 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 
 		public void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.WriteDateTime(tmpStream, ArriveTime);
-				BaseLayer.WriteDateTime(tmpStream, DepartTime);
-				BaseLayer.Write4ByteInteger(tmpStream, DeliveryWindowStart);
-				BaseLayer.Write4ByteInteger(tmpStream, DeliveryWindowEnd);
+				BaseLayer.WriteDateTime(payload, ArriveTime);
+				BaseLayer.WriteDateTime(payload, DepartTime);
+				BaseLayer.Write4ByteInteger(payload, DeliveryWindowStart);
+				BaseLayer.Write4ByteInteger(payload, DeliveryWindowEnd);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -83,18 +83,18 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(tmpStream);
-				BaseLayer.WriteString(tmpStream, _address, 18);
-				BaseLayer.WriteString(tmpStream, _note, 18);
-				BaseLayer.WriteCoordinate(tmpStream, _latitude);
-				BaseLayer.WriteCoordinate(tmpStream, _longitude);
-				BaseLayer.Write4ByteInteger(tmpStream, _radius);
+				base.Encode(payload);
+				BaseLayer.WriteString(payload, _address, 18);
+				BaseLayer.WriteString(payload, _note, 18);
+				BaseLayer.WriteCoordinate(payload, _latitude);
+				BaseLayer.WriteCoordinate(payload, _longitude);
+				BaseLayer.Write4ByteInteger(payload, _radius);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -89,23 +89,23 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 		public void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
 				bool hasPhoto = _photo != null && _photo.Length > 0;
-				BaseLayer.Write4ByteInteger(tmpStream, _questionId);
-				BaseLayer.WriteString(tmpStream, _questionAnswer, 18);
-				BaseLayer.WriteMoreFlag(tmpStream, (hasPhoto ? 1 : 0) | (_conditionalAnsweredQuestions != null ? 2 : 0));
+				BaseLayer.Write4ByteInteger(payload, _questionId);
+				BaseLayer.WriteString(payload, _questionAnswer, 18);
+				BaseLayer.WriteMoreFlag(payload, (hasPhoto ? 1 : 0) | (_conditionalAnsweredQuestions != null ? 2 : 0));
 				if (hasPhoto)
 				{
-					BaseLayer.WriteMoreFlag(tmpStream, _photo.Length);
-					tmpStream.Write(_photo, 0, _photo.Length);
+					BaseLayer.WriteMoreFlag(payload, _photo.Length);
+					payload.Write(_photo, 0, _photo.Length);
 				}
 				if (_conditionalAnsweredQuestions != null)
-					_conditionalAnsweredQuestions.Encode(tmpStream);
+					_conditionalAnsweredQuestions.Encode(payload);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

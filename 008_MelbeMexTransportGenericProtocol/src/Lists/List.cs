@@ -122,17 +122,17 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 		public virtual void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				tmpStream.WriteByte((byte)_listType);
-				_id.Encode(tmpStream);
-				BaseLayer.WriteMoreFlag(tmpStream, _listItems.Count);
+				payload.WriteByte((byte)_listType);
+				_id.Encode(payload);
+				BaseLayer.WriteMoreFlag(payload, _listItems.Count);
 				foreach (IListItem item in _listItems)
-					item.Encode(tmpStream);
+					item.Encode(payload);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

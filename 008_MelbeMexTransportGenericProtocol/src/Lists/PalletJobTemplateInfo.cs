@@ -44,17 +44,17 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 		public void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.WriteMoreFlag(tmpStream, (SinglePickupDeliveryLeg ? 1 : 0) | (SelectDivision ? 2 : 0) | (DriverAdhocItems ? 4 : 0)
+				BaseLayer.WriteMoreFlag(payload, (SinglePickupDeliveryLeg ? 1 : 0) | (SelectDivision ? 2 : 0) | (DriverAdhocItems ? 4 : 0)
 					| (PalletTransferUsed ? 8 : 0) | (TrackableAssetLegActionsUsed ? 16 : 0));
-				BaseLayer.Write4ByteInteger(tmpStream, AtSite);
-				BaseLayer.Write4ByteInteger(tmpStream, PalletTransferClientListId);
-				BaseLayer.Write4ByteInteger(tmpStream, PalletTransferClientUniqueKey);
+				BaseLayer.Write4ByteInteger(payload, AtSite);
+				BaseLayer.Write4ByteInteger(payload, PalletTransferClientListId);
+				BaseLayer.Write4ByteInteger(payload, PalletTransferClientUniqueKey);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

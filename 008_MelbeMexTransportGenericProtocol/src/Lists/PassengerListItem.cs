@@ -48,15 +48,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 		public void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				_passengerListId.Encode(tmpStream);
-				_organisationListId.Encode(tmpStream);
-				BaseLayer.Write4ByteInteger(tmpStream, _organisationId);
+				_passengerListId.Encode(payload);
+				_organisationListId.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, _organisationId);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -77,25 +77,25 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(tmpStream);
-				BaseLayer.WriteMoreFlag(tmpStream, (int)QuestionType);
-				(ListId ?? new ListId()).Encode(tmpStream);
-				(YesQuestionList ?? new ListId()).Encode(tmpStream);
-				(NoQuestionList ?? new ListId()).Encode(tmpStream);
-				BaseLayer.WriteString(tmpStream, ShortName, 18);
-				BaseLayer.WriteString(tmpStream, DefaultValue, 18);
-				BaseLayer.WriteString(tmpStream, IncorrectAnswerMessage, 18);
-				BaseLayer.WriteBool(tmpStream, IsMandatory);
-				BaseLayer.WriteBool(tmpStream, MultiSelect);
-				BaseLayer.WriteBool(tmpStream, IsAnswerChecked);
-				BaseLayer.WriteBool(tmpStream, IsCheckList);
-				BaseLayer.WriteString(tmpStream, CorrectAnswer, 18);
+				base.Encode(payload);
+				BaseLayer.WriteMoreFlag(payload, (int)QuestionType);
+				(ListId ?? new ListId()).Encode(payload);
+				(YesQuestionList ?? new ListId()).Encode(payload);
+				(NoQuestionList ?? new ListId()).Encode(payload);
+				BaseLayer.WriteString(payload, ShortName, 18);
+				BaseLayer.WriteString(payload, DefaultValue, 18);
+				BaseLayer.WriteString(payload, IncorrectAnswerMessage, 18);
+				BaseLayer.WriteBool(payload, IsMandatory);
+				BaseLayer.WriteBool(payload, MultiSelect);
+				BaseLayer.WriteBool(payload, IsAnswerChecked);
+				BaseLayer.WriteBool(payload, IsCheckList);
+				BaseLayer.WriteString(payload, CorrectAnswer, 18);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -36,19 +36,19 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(tmpStream);
-				tmpStream.WriteByte((byte)TripTemplateType);
-				(ItemListId ?? new ListId()).Encode(tmpStream);
-				(YesIncidentList ?? new ListId()).Encode(tmpStream);
-				BaseLayer.Write4ByteInteger(tmpStream, YesIncidentUniqueKey);
-				(NoIncidentList ?? new ListId()).Encode(tmpStream);
-				BaseLayer.Write4ByteInteger(tmpStream, NoIncidentUniqueKey);
+				base.Encode(payload);
+				payload.WriteByte((byte)TripTemplateType);
+				(ItemListId ?? new ListId()).Encode(payload);
+				(YesIncidentList ?? new ListId()).Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, YesIncidentUniqueKey);
+				(NoIncidentList ?? new ListId()).Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, NoIncidentUniqueKey);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -92,40 +92,40 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 
 		public void Encode(MemoryStream stream)
 		{
-			using (MemoryStream tmpStream = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.Write4ByteInteger(tmpStream, TemplateItemId);
-				tmpStream.WriteByte((byte)ItemType);
+				BaseLayer.Write4ByteInteger(payload, TemplateItemId);
+				payload.WriteByte((byte)ItemType);
 				switch (ItemType)
 				{
 					case TripTemplateTypes.Questions:
-						(QuestionAnswers ?? new AnsweredQuestions()).Encode(tmpStream);
+						(QuestionAnswers ?? new AnsweredQuestions()).Encode(payload);
 						break;
 					case TripTemplateTypes.Association:
-						(Association ?? new Association()).Encode(tmpStream);
+						(Association ?? new Association()).Encode(payload);
 						break;
 					case TripTemplateTypes.Inspection:
-						(Inspection ?? new Inspection()).Encode(tmpStream);
+						(Inspection ?? new Inspection()).Encode(payload);
 						break;
 					case TripTemplateTypes.Signature:
 						byte[] signature = Signature ?? new byte[0];
-						BaseLayer.Write2ByteInteger(tmpStream, signature.Length);
-						tmpStream.Write(signature, 0, signature.Length);
+						BaseLayer.Write2ByteInteger(payload, signature.Length);
+						payload.Write(signature, 0, signature.Length);
 						break;
 					case TripTemplateTypes.Incident:
-						tmpStream.WriteByte((byte)(IncidentYesAnswer == null ? 0 : IncidentYesAnswer.Value ? 1 : 2));
-						BaseLayer.WriteBool(tmpStream, Incident != null);
+						payload.WriteByte((byte)(IncidentYesAnswer == null ? 0 : IncidentYesAnswer.Value ? 1 : 2));
+						BaseLayer.WriteBool(payload, Incident != null);
 						if (Incident != null)
 						{
-							byte[] payload = Incident.EncodePayload();
-							tmpStream.Write(payload, 0, payload.Length);
+							byte[] incidentPayload = Incident.EncodePayload();
+							payload.Write(incidentPayload, 0, incidentPayload.Length);
 						}
 						break;
 				}
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)tmpStream.Length);
-				BaseLayer.CopyStream(tmpStream, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

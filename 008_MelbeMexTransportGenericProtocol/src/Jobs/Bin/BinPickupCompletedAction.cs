@@ -57,24 +57,24 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				BaseLayer.Write4ByteInteger(m, Quantity);
-				BaseLayer.Write4ByteInteger(m, ActualWeightKg);
-				BaseLayer.WriteString(m, DocketNumber, 18);
-				(DelayReasonGroup ?? new ListId()).Encode(m);
-				BaseLayer.Write4ByteInteger(m, DelayReasonId);
-				(FutileGroup ?? new ListId()).Encode(m);
-				BaseLayer.Write4ByteInteger(m, FutileId);
-				(MissedGroup ?? new ListId()).Encode(m);
-				BaseLayer.Write4ByteInteger(m, MissedId);
-				(MiscellaneousGroup ?? new ListId()).Encode(m);
-				BaseLayer.Write4ByteInteger(m, MiscellaneousId);
+				base.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, Quantity);
+				BaseLayer.Write4ByteInteger(payload, ActualWeightKg);
+				BaseLayer.WriteString(payload, DocketNumber, 18);
+				(DelayReasonGroup ?? new ListId()).Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, DelayReasonId);
+				(FutileGroup ?? new ListId()).Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, FutileId);
+				(MissedGroup ?? new ListId()).Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, MissedId);
+				(MiscellaneousGroup ?? new ListId()).Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, MiscellaneousId);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

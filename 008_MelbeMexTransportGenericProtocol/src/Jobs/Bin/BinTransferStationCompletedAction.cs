@@ -39,17 +39,17 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				TransferStationGroup.Encode(m);
-				BaseLayer.Write4ByteInteger(m, TransferStationId);
-				BaseLayer.Write4ByteInteger(m, WeightKg);
-				BaseLayer.WriteString(m, DocketNumber, 18);
+				base.Encode(payload);
+				TransferStationGroup.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, TransferStationId);
+				BaseLayer.Write4ByteInteger(payload, WeightKg);
+				BaseLayer.WriteString(payload, DocketNumber, 18);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -69,35 +69,35 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
 
         public void Encode(MemoryStream stream)
         {
-            using (MemoryStream m = new MemoryStream())
+            using (MemoryStream payload = new MemoryStream())
             {
-                BaseLayer.WriteString(m, Release, 18);
-                BaseLayer.WriteString(m, Customer, 18);
-                BaseLayer.WriteString(m, Consignee, 18);
-                BaseLayer.WriteString(m, CustomerRef, 18);
-                BaseLayer.WriteString(m, IsoCode, 18);
-                BaseLayer.WriteString(m, TypeSize, 18);
-                BaseLayer.WriteString(m, MovementCode, 18);
-                BaseLayer.WriteString(m, SealNo, 18);
-                BaseLayer.WriteString(m, CargoType, 18);
-                BaseLayer.WriteString(m, ShipmentType, 18);
-                BaseLayer.WriteString(m, TimeSlot, 18);
-                BaseLayer.WriteString(m, Vessel, 18);
-                BaseLayer.WriteString(m, VesselId, 18);
-                BaseLayer.WriteString(m, Voyage, 18);
-                BaseLayer.WriteString(m, ShippingAgent, 18);
-                BaseLayer.Write4ByteInteger(m, Weight);
-                BaseLayer.WriteBool(m, PodRequired);
-                BaseLayer.WriteBool(m, Cargo != null);
+                BaseLayer.WriteString(payload, Release, 18);
+                BaseLayer.WriteString(payload, Customer, 18);
+                BaseLayer.WriteString(payload, Consignee, 18);
+                BaseLayer.WriteString(payload, CustomerRef, 18);
+                BaseLayer.WriteString(payload, IsoCode, 18);
+                BaseLayer.WriteString(payload, TypeSize, 18);
+                BaseLayer.WriteString(payload, MovementCode, 18);
+                BaseLayer.WriteString(payload, SealNo, 18);
+                BaseLayer.WriteString(payload, CargoType, 18);
+                BaseLayer.WriteString(payload, ShipmentType, 18);
+                BaseLayer.WriteString(payload, TimeSlot, 18);
+                BaseLayer.WriteString(payload, Vessel, 18);
+                BaseLayer.WriteString(payload, VesselId, 18);
+                BaseLayer.WriteString(payload, Voyage, 18);
+                BaseLayer.WriteString(payload, ShippingAgent, 18);
+                BaseLayer.Write4ByteInteger(payload, Weight);
+                BaseLayer.WriteBool(payload, PodRequired);
+                BaseLayer.WriteBool(payload, Cargo != null);
                 if (Cargo != null)
-                    Cargo.Encode(m);
-                BaseLayer.WriteMoreFlag(m, ContainerRefs.Count);
+                    Cargo.Encode(payload);
+                BaseLayer.WriteMoreFlag(payload, ContainerRefs.Count);
                 foreach (string s in ContainerRefs)
-                    BaseLayer.WriteString(m, s, 18);
+                    BaseLayer.WriteString(payload, s, 18);
 
                 BaseLayer.WriteMoreFlag(stream, _versionNumber);
-                BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-                BaseLayer.CopyStream(m, stream);
+                BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+                BaseLayer.CopyStream(payload, stream);
             }
         }
     }

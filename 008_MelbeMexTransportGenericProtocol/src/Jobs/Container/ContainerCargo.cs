@@ -56,29 +56,29 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
 
         public void Encode(MemoryStream stream)
         {
-            using (MemoryStream m = new MemoryStream())
+            using (MemoryStream payload = new MemoryStream())
             {
-                BaseLayer.WriteString(m, ConsigneeName, 18);
-                BaseLayer.WriteString(m, ConsigneeCode, 18);
-                BaseLayer.WriteString(m, Units, 18);
-                BaseLayer.WriteString(m, Volume, 18);
-                BaseLayer.WriteString(m, Weight, 18);
-                BaseLayer.WriteString(m, ImoCode, 18);
-                BaseLayer.WriteString(m, UnCode, 18);
-                BaseLayer.WriteString(m, ConsignmentNo, 18);
-                BaseLayer.WriteString(m, BatchNo, 18);
-                BaseLayer.WriteString(m, PoNo, 18);
-                BaseLayer.WriteString(m, MasterHousebillNumber, 18);
-                BaseLayer.WriteString(m, HousebillNumber, 18);
-                BaseLayer.WriteString(m, MarksAndNumbers, 18);
-                BaseLayer.WriteString(m, Remarks, 18);
-                BaseLayer.WriteString(m, ShipperInvNo, 18);
-                BaseLayer.Write4ByteInteger(m, Quantity);
-                BaseLayer.Write4ByteInteger(m, NumberOfPallets);
+                BaseLayer.WriteString(payload, ConsigneeName, 18);
+                BaseLayer.WriteString(payload, ConsigneeCode, 18);
+                BaseLayer.WriteString(payload, Units, 18);
+                BaseLayer.WriteString(payload, Volume, 18);
+                BaseLayer.WriteString(payload, Weight, 18);
+                BaseLayer.WriteString(payload, ImoCode, 18);
+                BaseLayer.WriteString(payload, UnCode, 18);
+                BaseLayer.WriteString(payload, ConsignmentNo, 18);
+                BaseLayer.WriteString(payload, BatchNo, 18);
+                BaseLayer.WriteString(payload, PoNo, 18);
+                BaseLayer.WriteString(payload, MasterHousebillNumber, 18);
+                BaseLayer.WriteString(payload, HousebillNumber, 18);
+                BaseLayer.WriteString(payload, MarksAndNumbers, 18);
+                BaseLayer.WriteString(payload, Remarks, 18);
+                BaseLayer.WriteString(payload, ShipperInvNo, 18);
+                BaseLayer.Write4ByteInteger(payload, Quantity);
+                BaseLayer.Write4ByteInteger(payload, NumberOfPallets);
 
                 BaseLayer.WriteMoreFlag(stream, _versionNumber);
-                BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-                BaseLayer.CopyStream(m, stream);
+                BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+                BaseLayer.CopyStream(payload, stream);
             }
         }
     }

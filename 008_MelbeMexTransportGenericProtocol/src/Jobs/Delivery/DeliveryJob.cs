@@ -73,24 +73,24 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream temp = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(temp);
-				WriteBool(temp, _autoComplete);
-				WriteBool(temp, DriverCanCreateLegs);
-				WriteBool(temp, DriverCanCreateActions);
-				WriteBool(temp, DriverAdhocItems);
-				WriteBool(temp, TotalWeightRequired);
-				WriteBool(temp, TrackableAssetLegActionsEnabled);
-				WriteBool(temp, InspectAssetOnDrop);
-				WriteBool(temp, InspectAssetOnPickup);
-				temp.WriteByte((byte)MassDecRequired);
+				base.Encode(payload);
+				WriteBool(payload, _autoComplete);
+				WriteBool(payload, DriverCanCreateLegs);
+				WriteBool(payload, DriverCanCreateActions);
+				WriteBool(payload, DriverAdhocItems);
+				WriteBool(payload, TotalWeightRequired);
+				WriteBool(payload, TrackableAssetLegActionsEnabled);
+				WriteBool(payload, InspectAssetOnDrop);
+				WriteBool(payload, InspectAssetOnPickup);
+				payload.WriteByte((byte)MassDecRequired);
 				foreach (ListId listId in Lists())
-					listId.Encode(temp);
+					listId.Encode(payload);
 
 				WriteMoreFlag(stream, _versionNumber);
-				WriteMoreFlag(stream, (int)temp.Length);
-				CopyStream(temp, stream);
+				WriteMoreFlag(stream, (int)payload.Length);
+				CopyStream(payload, stream);
 			}
 		}
 	}

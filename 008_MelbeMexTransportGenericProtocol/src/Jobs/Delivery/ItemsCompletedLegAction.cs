@@ -36,15 +36,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				PalletLoad.WriteList(m, Items);
-				BaseLayer.Write4ByteInteger(m, TotalWeight);
+				base.Encode(payload);
+				PalletLoad.WriteList(payload, Items);
+				BaseLayer.Write4ByteInteger(payload, TotalWeight);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -44,19 +44,19 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				BaseLayer.Write4ByteInteger(m, TrackableAssetListId);
-				BaseLayer.Write4ByteInteger(m, TrackableAssetUniqueKey);
-				BaseLayer.WriteString(m, Name, 18);
-				BaseLayer.Write4ByteInteger(m, SlaveFleetId);
-				BaseLayer.Write4ByteInteger(m, SlaveVehicleId);
-				BaseLayer.WriteBool(m, InspectionRequired);
+				base.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, TrackableAssetListId);
+				BaseLayer.Write4ByteInteger(payload, TrackableAssetUniqueKey);
+				BaseLayer.WriteString(payload, Name, 18);
+				BaseLayer.Write4ByteInteger(payload, SlaveFleetId);
+				BaseLayer.Write4ByteInteger(payload, SlaveVehicleId);
+				BaseLayer.WriteBool(payload, InspectionRequired);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -38,18 +38,18 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		public void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.WriteString(m, BookingRef, 18);
-				BaseLayer.Write4ByteInteger(m, VendorListId);
-				BaseLayer.Write4ByteInteger(m, VendorUniqueKey);
-				BaseLayer.WriteMoreFlag(m, Pallets.Count);
+				BaseLayer.WriteString(payload, BookingRef, 18);
+				BaseLayer.Write4ByteInteger(payload, VendorListId);
+				BaseLayer.Write4ByteInteger(payload, VendorUniqueKey);
+				BaseLayer.WriteMoreFlag(payload, Pallets.Count);
 				foreach (PalletTransferPallet pallet in Pallets)
-					pallet.Encode(m);
+					pallet.Encode(payload);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

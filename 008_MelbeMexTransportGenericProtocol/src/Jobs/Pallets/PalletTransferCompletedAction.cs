@@ -57,25 +57,25 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				BaseLayer.Write4ByteInteger(m, (int)TransferType);
-				BaseLayer.Write4ByteInteger(m, SenderListId);
-				BaseLayer.Write4ByteInteger(m, SenderUniqueKey);
-				BaseLayer.WriteString(m, SenderAccount, 18);
-				BaseLayer.Write4ByteInteger(m, ReceiverListId);
-				BaseLayer.Write4ByteInteger(m, ReceiverUniqueKey);
-				BaseLayer.WriteString(m, ReceiverAccount, 18);
-				BaseLayer.WriteString(m, DocketNumber, 18);
-				PalletLoad.WriteList(m, Pallets);
-				BaseLayer.WriteMoreFlag(m, BookingRefs.Count);
+				base.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, (int)TransferType);
+				BaseLayer.Write4ByteInteger(payload, SenderListId);
+				BaseLayer.Write4ByteInteger(payload, SenderUniqueKey);
+				BaseLayer.WriteString(payload, SenderAccount, 18);
+				BaseLayer.Write4ByteInteger(payload, ReceiverListId);
+				BaseLayer.Write4ByteInteger(payload, ReceiverUniqueKey);
+				BaseLayer.WriteString(payload, ReceiverAccount, 18);
+				BaseLayer.WriteString(payload, DocketNumber, 18);
+				PalletLoad.WriteList(payload, Pallets);
+				BaseLayer.WriteMoreFlag(payload, BookingRefs.Count);
 				foreach (PalletTransferBookingRef bookingRef in BookingRefs)
-					bookingRef.Encode(m);
+					bookingRef.Encode(payload);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

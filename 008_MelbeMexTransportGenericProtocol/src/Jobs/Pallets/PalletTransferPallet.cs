@@ -27,14 +27,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		public void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.WriteString(m, Pallet, 18);
-				BaseLayer.Write4ByteInteger(m, Quantity);
+				BaseLayer.WriteString(payload, Pallet, 18);
+				BaseLayer.Write4ByteInteger(payload, Quantity);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

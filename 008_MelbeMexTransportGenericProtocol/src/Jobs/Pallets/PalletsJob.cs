@@ -97,27 +97,27 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream temp = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(temp);
-				WriteBool(temp, _autoComplete);
-				WriteBool(temp, ShowTimes);
-				WriteBool(temp, CreateRejectItemsLeg);
-				WriteBool(temp, DriverCanCreateLegs);
-				WriteBool(temp, DriverAdhocItems);
-				WriteBool(temp, PalletTransferUsed);
-				WriteBool(temp, TrackableAssetLegActionsEnabled);
-				WriteBool(temp, InspectAssetOnDrop);
-				WriteBool(temp, InspectAssetOnPickup);
-				WriteString(temp, LoadType, 18);
-				Write4ByteInteger(temp, PalletTransferClientListId);
-				Write4ByteInteger(temp, PalletTransferClientUniqueKey);
+				base.Encode(payload);
+				WriteBool(payload, _autoComplete);
+				WriteBool(payload, ShowTimes);
+				WriteBool(payload, CreateRejectItemsLeg);
+				WriteBool(payload, DriverCanCreateLegs);
+				WriteBool(payload, DriverAdhocItems);
+				WriteBool(payload, PalletTransferUsed);
+				WriteBool(payload, TrackableAssetLegActionsEnabled);
+				WriteBool(payload, InspectAssetOnDrop);
+				WriteBool(payload, InspectAssetOnPickup);
+				WriteString(payload, LoadType, 18);
+				Write4ByteInteger(payload, PalletTransferClientListId);
+				Write4ByteInteger(payload, PalletTransferClientUniqueKey);
 				foreach (ListId listId in Lists())
-					listId.Encode(temp);
+					listId.Encode(payload);
 
 				WriteMoreFlag(stream, _versionNumber);
-				WriteMoreFlag(stream, (int)temp.Length);
-				CopyStream(temp, stream);
+				WriteMoreFlag(stream, (int)payload.Length);
+				CopyStream(payload, stream);
 			}
 		}
 	}

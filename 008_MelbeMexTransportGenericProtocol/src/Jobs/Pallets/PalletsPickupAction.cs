@@ -41,18 +41,18 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				BaseLayer.WriteBool(m, SkipPalletQuestions);
-				BaseLayer.Write4ByteInteger(m, DivisionId);
-				PalletLoad.WriteList(m, Pallets);
-				BaseLayer.WriteString(m, DivisionName, 18);
-				BaseLayer.Write4ByteInteger(m, TotalWeightKg);
+				base.Encode(payload);
+				BaseLayer.WriteBool(payload, SkipPalletQuestions);
+				BaseLayer.Write4ByteInteger(payload, DivisionId);
+				PalletLoad.WriteList(payload, Pallets);
+				BaseLayer.WriteString(payload, DivisionName, 18);
+				BaseLayer.Write4ByteInteger(payload, TotalWeightKg);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -47,21 +47,21 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				PalletListId.Encode(m);
-				DivisionListId.Encode(m);
-				BaseLayer.Write4ByteInteger(m, DivisionId);
-				BaseLayer.Write4ByteInteger(m, DelayReasonId);
-				PalletLoad.WriteList(m, Pallets);
-				BaseLayer.WriteBool(m, RejectedAnswers != null);
+				base.Encode(payload);
+				PalletListId.Encode(payload);
+				DivisionListId.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, DivisionId);
+				BaseLayer.Write4ByteInteger(payload, DelayReasonId);
+				PalletLoad.WriteList(payload, Pallets);
+				BaseLayer.WriteBool(payload, RejectedAnswers != null);
 				if (RejectedAnswers != null)
-					RejectedAnswers.Encode(m);
+					RejectedAnswers.Encode(payload);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -46,16 +46,16 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream temp = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(temp);
-				WriteBool(temp, _autoComplete);
-				WriteBool(temp, SkipStart);
-				EncodeMore(temp);
+				base.Encode(payload);
+				WriteBool(payload, _autoComplete);
+				WriteBool(payload, SkipStart);
+				EncodeMore(payload);
 
 				WriteMoreFlag(stream, _versionNumber);
-				WriteMoreFlag(stream, (int)temp.Length);
-				CopyStream(temp, stream);
+				WriteMoreFlag(stream, (int)payload.Length);
+				CopyStream(payload, stream);
 			}
 		}
 

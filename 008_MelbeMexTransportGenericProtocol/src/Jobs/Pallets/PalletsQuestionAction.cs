@@ -34,15 +34,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				BaseLayer.WriteBool(m, PodRequired);
-				BaseLayer.WriteBool(m, DelayReasonRequired);
+				base.Encode(payload);
+				BaseLayer.WriteBool(payload, PodRequired);
+				BaseLayer.WriteBool(payload, DelayReasonRequired);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

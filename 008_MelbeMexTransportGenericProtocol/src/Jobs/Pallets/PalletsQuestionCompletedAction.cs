@@ -37,16 +37,16 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				BaseLayer.Write4ByteInteger(m, DelayReasonId);
-				(DelayListId ?? new ListId()).Encode(m);
-				BaseLayer.WriteBool(m, HasDocumentation);
+				base.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, DelayReasonId);
+				(DelayListId ?? new ListId()).Encode(payload);
+				BaseLayer.WriteBool(payload, HasDocumentation);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

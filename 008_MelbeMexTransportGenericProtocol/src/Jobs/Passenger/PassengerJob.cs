@@ -55,21 +55,21 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream temp = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(temp);
-				WriteBool(temp, CreateManualStops);
-				WriteBool(temp, PassengerManifestJob);
-				Write4ByteInteger(temp, DefaultRadiusForStop);
-				Write4ByteInteger(temp, MinDistanceBetweenStops);
-				PassengerStopListId.Encode(temp);
-				WriteMoreFlag(temp, PassengerLists.Count);
+				base.Encode(payload);
+				WriteBool(payload, CreateManualStops);
+				WriteBool(payload, PassengerManifestJob);
+				Write4ByteInteger(payload, DefaultRadiusForStop);
+				Write4ByteInteger(payload, MinDistanceBetweenStops);
+				PassengerStopListId.Encode(payload);
+				WriteMoreFlag(payload, PassengerLists.Count);
 				foreach (PassengerListItem item in PassengerLists)
-					item.Encode(temp);
+					item.Encode(payload);
 
 				WriteMoreFlag(stream, _versionNumber);
-				WriteMoreFlag(stream, (int)temp.Length);
-				CopyStream(temp, stream);
+				WriteMoreFlag(stream, (int)payload.Length);
+				CopyStream(payload, stream);
 			}
 		}
 	}

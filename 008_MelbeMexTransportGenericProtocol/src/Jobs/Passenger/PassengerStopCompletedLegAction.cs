@@ -57,26 +57,26 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				m.WriteByte((byte)PassengerStopAction);
-				PassengerListId.Encode(m);
-				BaseLayer.Write4ByteInteger(m, PassengerId);
-				OrganisationListId.Encode(m);
-				BaseLayer.Write4ByteInteger(m, OrganisationId);
-				PassengerStopListId.Encode(m);
-				BaseLayer.Write4ByteInteger(m, PassengerStopId);
-				BaseLayer.WriteString(m, AutoExternalRef, 18);
-				BaseLayer.WriteString(m, ManualExternalRef, 18);
-				BaseLayer.WriteString(m, ManualPassengerName, 18);
-				BaseLayer.WriteString(m, ManualOrganisationName, 18);
-				BaseLayer.WriteBool(m, IsValidPassengerForStop);
-				BaseLayer.WriteBool(m, IsValidPassengerForStopList);
+				base.Encode(payload);
+				payload.WriteByte((byte)PassengerStopAction);
+				PassengerListId.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, PassengerId);
+				OrganisationListId.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, OrganisationId);
+				PassengerStopListId.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, PassengerStopId);
+				BaseLayer.WriteString(payload, AutoExternalRef, 18);
+				BaseLayer.WriteString(payload, ManualExternalRef, 18);
+				BaseLayer.WriteString(payload, ManualPassengerName, 18);
+				BaseLayer.WriteString(payload, ManualOrganisationName, 18);
+				BaseLayer.WriteBool(payload, IsValidPassengerForStop);
+				BaseLayer.WriteBool(payload, IsValidPassengerForStopList);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -53,22 +53,22 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				BaseLayer.Write4ByteInteger(m, TowingServiceId);
-				BaseLayer.Write4ByteInteger(m, ActualProblemId);
-				BaseLayer.Write4ByteInteger(m, ActionTakenId);
-				BaseLayer.WriteString(m, Comment, 18);
-				(TowingServiceListId ?? new ListId()).Encode(m);
-				(ActualProblemListId ?? new ListId()).Encode(m);
-				(ActionTakenListId ?? new ListId()).Encode(m);
-				(PartsListId ?? new ListId()).Encode(m);
-				BaseLayer.Write4ByteInteger(m, PassengerCount);
+				base.Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, TowingServiceId);
+				BaseLayer.Write4ByteInteger(payload, ActualProblemId);
+				BaseLayer.Write4ByteInteger(payload, ActionTakenId);
+				BaseLayer.WriteString(payload, Comment, 18);
+				(TowingServiceListId ?? new ListId()).Encode(payload);
+				(ActualProblemListId ?? new ListId()).Encode(payload);
+				(ActionTakenListId ?? new ListId()).Encode(payload);
+				(PartsListId ?? new ListId()).Encode(payload);
+				BaseLayer.Write4ByteInteger(payload, PassengerCount);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

@@ -36,15 +36,15 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream temp = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(temp);
+				base.Encode(payload);
 				foreach (ListId listId in new[] { TowingServiceListId, ActualProblemListId, ActionTakenListId, PartsListId })
-					listId.Encode(temp);
+					listId.Encode(payload);
 
 				WriteMoreFlag(stream, _versionNumber);
-				WriteMoreFlag(stream, (int)temp.Length);
-				CopyStream(temp, stream);
+				WriteMoreFlag(stream, (int)payload.Length);
+				CopyStream(payload, stream);
 			}
 		}
 	}

@@ -37,16 +37,16 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 
 		public override void Encode(MemoryStream stream)
 		{
-			using (MemoryStream m = new MemoryStream())
+			using (MemoryStream payload = new MemoryStream())
 			{
-				base.Encode(m);
-				TowingServiceListId.Encode(m);
-				ActualProblemListId.Encode(m);
-				ActionTakenListId.Encode(m);
+				base.Encode(payload);
+				TowingServiceListId.Encode(payload);
+				ActualProblemListId.Encode(payload);
+				ActionTakenListId.Encode(payload);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
-				BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-				BaseLayer.CopyStream(m, stream);
+				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+				BaseLayer.CopyStream(payload, stream);
 			}
 		}
 	}

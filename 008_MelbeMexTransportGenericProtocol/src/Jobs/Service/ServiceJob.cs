@@ -44,19 +44,19 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service
 
         public override void Encode(MemoryStream stream)
         {
-            using (MemoryStream temp = new MemoryStream())
+            using (MemoryStream payload = new MemoryStream())
             {
-                base.Encode(temp);
+                base.Encode(payload);
                 foreach (List<ListId> lists in new[] { PartsListForDispatch, PartsListForDriver })
                 {
-                    WriteMoreFlag(temp, lists.Count);
+                    WriteMoreFlag(payload, lists.Count);
                     foreach (ListId listId in lists)
-                        listId.Encode(temp);
+                        listId.Encode(payload);
                 }
 
                 WriteMoreFlag(stream, _versionNumber);
-                WriteMoreFlag(stream, (int)temp.Length);
-                CopyStream(temp, stream);
+                WriteMoreFlag(stream, (int)payload.Length);
+                CopyStream(payload, stream);
             }
         }
     }

@@ -42,18 +42,18 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Service
 
         public override void Encode(MemoryStream stream)
         {
-            using (MemoryStream m = new MemoryStream())
+            using (MemoryStream payload = new MemoryStream())
             {
-                base.Encode(m);
-                PartsListId.Encode(m);
-                ServiceJobTypeList.Encode(m);
-                BaseLayer.Write4ByteInteger(m, ServiceJobTypeId);
-                (PriorityList ?? new ListId()).Encode(m);
-                BaseLayer.Write4ByteInteger(m, PriorityId);
+                base.Encode(payload);
+                PartsListId.Encode(payload);
+                ServiceJobTypeList.Encode(payload);
+                BaseLayer.Write4ByteInteger(payload, ServiceJobTypeId);
+                (PriorityList ?? new ListId()).Encode(payload);
+                BaseLayer.Write4ByteInteger(payload, PriorityId);
 
                 BaseLayer.WriteMoreFlag(stream, _versionNumber);
-                BaseLayer.WriteMoreFlag(stream, (int)m.Length);
-                BaseLayer.CopyStream(m, stream);
+                BaseLayer.WriteMoreFlag(stream, (int)payload.Length);
+                BaseLayer.CopyStream(payload, stream);
             }
         }
     }
