@@ -228,10 +228,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			int start = index;
 			JobType = (JobTypes)data[index++];
 			DispatchId = BaseLayer.Read4ByteInteger(data, ref index);
-			Title = BaseLayer.ReadString(data, ref index, 18);
-			JobReference = BaseLayer.ReadString(data, ref index, 18);
-			JobNotes = BaseLayer.ReadString(data, ref index, 18);
-			DocketNumber = BaseLayer.ReadString(data, ref index, 18);
+			Title = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			JobReference = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			JobNotes = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			DocketNumber = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			CanDriverEditDocketNumber = BaseLayer.ReadBool(data, ref index);
 			_status = (JobStatus)data[index++];
 
@@ -276,10 +276,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			{
 				payload.WriteByte((byte)JobType);
 				BaseLayer.Write4ByteInteger(payload, DispatchId);
-				BaseLayer.WriteString(payload, Title, 18);
-				BaseLayer.WriteString(payload, JobReference, 18);
-				BaseLayer.WriteString(payload, JobNotes, 18);
-				BaseLayer.WriteString(payload, DocketNumber, 18);
+				BaseLayer.WriteString(payload, Title, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, JobReference, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, JobNotes, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, DocketNumber, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.WriteBool(payload, CanDriverEditDocketNumber);
 				payload.WriteByte((byte)_status);
 

@@ -63,10 +63,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			DispatchId = BaseLayer.Read4ByteInteger(data, ref index);
 			JobActionId = BaseLayer.Read4ByteInteger(data, ref index);
 			JobActionNumber = BaseLayer.Read4ByteInteger(data, ref index);
-			Title = BaseLayer.ReadString(data, ref index, 18);
-			Notes = BaseLayer.ReadString(data, ref index, 18);
+			Title = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			Notes = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			_status = (JobActionStatus)data[index++];
-			ExternalReference = BaseLayer.ReadString(data, ref index, 18);
+			ExternalReference = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -80,10 +80,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 				BaseLayer.Write4ByteInteger(payload, DispatchId);
 				BaseLayer.Write4ByteInteger(payload, JobActionId);
 				BaseLayer.Write4ByteInteger(payload, JobActionNumber);
-				BaseLayer.WriteString(payload, Title, 18);
-				BaseLayer.WriteString(payload, Notes, 18);
+				BaseLayer.WriteString(payload, Title, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, Notes, BaseLayer.NO_MAX_LENGTH);
 				payload.WriteByte((byte)_status);
-				BaseLayer.WriteString(payload, ExternalReference, 18);
+				BaseLayer.WriteString(payload, ExternalReference, BaseLayer.NO_MAX_LENGTH);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);

@@ -48,13 +48,13 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 			BaseLayer.ReadMoreFlag(data, ref index);
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
-			Name = BaseLayer.ReadString(data, ref index, 18);
-			Address = BaseLayer.ReadString(data, ref index, 18);
+			Name = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			Address = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			Latitude = BaseLayer.ReadCoordinate(data, ref index);
 			Longitude = BaseLayer.ReadCoordinate(data, ref index);
 			Radius = BaseLayer.Read4ByteInteger(data, ref index);
-			ContactName = BaseLayer.ReadString(data, ref index, 18);
-			PhoneNumber = BaseLayer.ReadString(data, ref index, 18);
+			ContactName = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			PhoneNumber = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			EmailFlags = (EMailFlag)data[index++];
 			EmailAtDistance = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
@@ -66,13 +66,13 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs
 		{
 			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.WriteString(payload, Name, 18);
-				BaseLayer.WriteString(payload, Address, 18);
+				BaseLayer.WriteString(payload, Name, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, Address, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.WriteCoordinate(payload, Latitude);
 				BaseLayer.WriteCoordinate(payload, Longitude);
 				BaseLayer.Write4ByteInteger(payload, Radius);
-				BaseLayer.WriteString(payload, ContactName, 18);
-				BaseLayer.WriteString(payload, PhoneNumber, 18);
+				BaseLayer.WriteString(payload, ContactName, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, PhoneNumber, BaseLayer.NO_MAX_LENGTH);
 				payload.WriteByte((byte)EmailFlags);
 				BaseLayer.Write4ByteInteger(payload, EmailAtDistance);
 

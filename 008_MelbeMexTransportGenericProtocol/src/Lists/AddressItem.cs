@@ -71,8 +71,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
 			base.Decode(data, ref index);
-			_address = BaseLayer.ReadString(data, ref index, 18);
-			_note = BaseLayer.ReadString(data, ref index, 18);
+			_address = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			_note = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			_latitude = BaseLayer.ReadCoordinate(data, ref index);
 			_longitude = BaseLayer.ReadCoordinate(data, ref index);
 			_radius = BaseLayer.Read4ByteInteger(data, ref index);
@@ -86,8 +86,8 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 			using (MemoryStream payload = new MemoryStream())
 			{
 				base.Encode(payload);
-				BaseLayer.WriteString(payload, _address, 18);
-				BaseLayer.WriteString(payload, _note, 18);
+				BaseLayer.WriteString(payload, _address, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, _note, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.WriteCoordinate(payload, _latitude);
 				BaseLayer.WriteCoordinate(payload, _longitude);
 				BaseLayer.Write4ByteInteger(payload, _radius);

@@ -67,7 +67,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
 			_questionId = BaseLayer.Read4ByteInteger(data, ref index);
-			_questionAnswer = BaseLayer.ReadString(data, ref index, 18);
+			_questionAnswer = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			int flags = BaseLayer.ReadMoreFlag(data, ref index);
 			_photo = new byte[0];
 			if ((flags & 1) != 0)
@@ -93,7 +93,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 			{
 				bool hasPhoto = _photo != null && _photo.Length > 0;
 				BaseLayer.Write4ByteInteger(payload, _questionId);
-				BaseLayer.WriteString(payload, _questionAnswer, 18);
+				BaseLayer.WriteString(payload, _questionAnswer, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.WriteMoreFlag(payload, (hasPhoto ? 1 : 0) | (_conditionalAnsweredQuestions != null ? 2 : 0));
 				if (hasPhoto)
 				{

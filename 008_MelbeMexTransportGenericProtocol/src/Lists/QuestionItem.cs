@@ -62,14 +62,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 			YesQuestionList.Decode(data, ref index);
 			NoQuestionList = new ListId();
 			NoQuestionList.Decode(data, ref index);
-			ShortName = BaseLayer.ReadString(data, ref index, 18);
-			DefaultValue = BaseLayer.ReadString(data, ref index, 18);
-			IncorrectAnswerMessage = BaseLayer.ReadString(data, ref index, 18);
+			ShortName = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			DefaultValue = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			IncorrectAnswerMessage = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			IsMandatory = BaseLayer.ReadBool(data, ref index);
 			MultiSelect = BaseLayer.ReadBool(data, ref index);
 			IsAnswerChecked = BaseLayer.ReadBool(data, ref index);
 			IsCheckList = BaseLayer.ReadBool(data, ref index);
-			CorrectAnswer = BaseLayer.ReadString(data, ref index, 18);
+			CorrectAnswer = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -84,14 +84,14 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Lists
 				(ListId ?? new ListId()).Encode(payload);
 				(YesQuestionList ?? new ListId()).Encode(payload);
 				(NoQuestionList ?? new ListId()).Encode(payload);
-				BaseLayer.WriteString(payload, ShortName, 18);
-				BaseLayer.WriteString(payload, DefaultValue, 18);
-				BaseLayer.WriteString(payload, IncorrectAnswerMessage, 18);
+				BaseLayer.WriteString(payload, ShortName, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, DefaultValue, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, IncorrectAnswerMessage, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.WriteBool(payload, IsMandatory);
 				BaseLayer.WriteBool(payload, MultiSelect);
 				BaseLayer.WriteBool(payload, IsAnswerChecked);
 				BaseLayer.WriteBool(payload, IsCheckList);
-				BaseLayer.WriteString(payload, CorrectAnswer, 18);
+				BaseLayer.WriteString(payload, CorrectAnswer, BaseLayer.NO_MAX_LENGTH);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);

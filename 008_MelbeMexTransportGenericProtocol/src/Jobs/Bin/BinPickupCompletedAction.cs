@@ -37,7 +37,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 			base.Decode(data, ref index);
 			Quantity = BaseLayer.Read4ByteInteger(data, ref index);
 			ActualWeightKg = BaseLayer.Read4ByteInteger(data, ref index);
-			DocketNumber = BaseLayer.ReadString(data, ref index, 18);
+			DocketNumber = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			DelayReasonGroup = new ListId();
 			DelayReasonGroup.Decode(data, ref index);
 			DelayReasonId = BaseLayer.Read4ByteInteger(data, ref index);
@@ -62,7 +62,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 				base.Encode(payload);
 				BaseLayer.Write4ByteInteger(payload, Quantity);
 				BaseLayer.Write4ByteInteger(payload, ActualWeightKg);
-				BaseLayer.WriteString(payload, DocketNumber, 18);
+				BaseLayer.WriteString(payload, DocketNumber, BaseLayer.NO_MAX_LENGTH);
 				(DelayReasonGroup ?? new ListId()).Encode(payload);
 				BaseLayer.Write4ByteInteger(payload, DelayReasonId);
 				(FutileGroup ?? new ListId()).Encode(payload);

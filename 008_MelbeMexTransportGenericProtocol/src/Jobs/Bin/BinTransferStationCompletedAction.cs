@@ -31,7 +31,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 			TransferStationGroup.Decode(data, ref index);
 			TransferStationId = BaseLayer.Read4ByteInteger(data, ref index);
 			WeightKg = BaseLayer.Read4ByteInteger(data, ref index);
-			DocketNumber = BaseLayer.ReadString(data, ref index, 18);
+			DocketNumber = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			int parsedLength = index - start;
 			if (length > parsedLength)
 				index += (length - parsedLength);
@@ -45,7 +45,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Bin
 				TransferStationGroup.Encode(payload);
 				BaseLayer.Write4ByteInteger(payload, TransferStationId);
 				BaseLayer.Write4ByteInteger(payload, WeightKg);
-				BaseLayer.WriteString(payload, DocketNumber, 18);
+				BaseLayer.WriteString(payload, DocketNumber, BaseLayer.NO_MAX_LENGTH);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);
 				BaseLayer.WriteMoreFlag(stream, (int)payload.Length);

@@ -36,21 +36,21 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
             BaseLayer.ReadMoreFlag(data, ref index);
             int length = BaseLayer.ReadMoreFlag(data, ref index);
             int start = index;
-            Release = BaseLayer.ReadString(data, ref index, 18);
-            Customer = BaseLayer.ReadString(data, ref index, 18);
-            Consignee = BaseLayer.ReadString(data, ref index, 18);
-            CustomerRef = BaseLayer.ReadString(data, ref index, 18);
-            IsoCode = BaseLayer.ReadString(data, ref index, 18);
-            TypeSize = BaseLayer.ReadString(data, ref index, 18);
-            MovementCode = BaseLayer.ReadString(data, ref index, 18);
-            SealNo = BaseLayer.ReadString(data, ref index, 18);
-            CargoType = BaseLayer.ReadString(data, ref index, 18);
-            ShipmentType = BaseLayer.ReadString(data, ref index, 18);
-            TimeSlot = BaseLayer.ReadString(data, ref index, 18);
-            Vessel = BaseLayer.ReadString(data, ref index, 18);
-            VesselId = BaseLayer.ReadString(data, ref index, 18);
-            Voyage = BaseLayer.ReadString(data, ref index, 18);
-            ShippingAgent = BaseLayer.ReadString(data, ref index, 18);
+            Release = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            Customer = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            Consignee = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            CustomerRef = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            IsoCode = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            TypeSize = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            MovementCode = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            SealNo = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            CargoType = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            ShipmentType = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            TimeSlot = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            Vessel = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            VesselId = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            Voyage = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+            ShippingAgent = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
             Weight = BaseLayer.Read4ByteInteger(data, ref index);
             PodRequired = BaseLayer.ReadBool(data, ref index);
             Cargo = null;
@@ -61,7 +61,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
             }
             ContainerRefs = new List<string>();
             for (int n = BaseLayer.ReadMoreFlag(data, ref index); n > 0; n--)
-                ContainerRefs.Add(BaseLayer.ReadString(data, ref index, 18));
+                ContainerRefs.Add(BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH));
             int parsedLength = index - start;
             if (length > parsedLength)
                 index += (length - parsedLength);
@@ -71,21 +71,21 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
         {
             using (MemoryStream payload = new MemoryStream())
             {
-                BaseLayer.WriteString(payload, Release, 18);
-                BaseLayer.WriteString(payload, Customer, 18);
-                BaseLayer.WriteString(payload, Consignee, 18);
-                BaseLayer.WriteString(payload, CustomerRef, 18);
-                BaseLayer.WriteString(payload, IsoCode, 18);
-                BaseLayer.WriteString(payload, TypeSize, 18);
-                BaseLayer.WriteString(payload, MovementCode, 18);
-                BaseLayer.WriteString(payload, SealNo, 18);
-                BaseLayer.WriteString(payload, CargoType, 18);
-                BaseLayer.WriteString(payload, ShipmentType, 18);
-                BaseLayer.WriteString(payload, TimeSlot, 18);
-                BaseLayer.WriteString(payload, Vessel, 18);
-                BaseLayer.WriteString(payload, VesselId, 18);
-                BaseLayer.WriteString(payload, Voyage, 18);
-                BaseLayer.WriteString(payload, ShippingAgent, 18);
+                BaseLayer.WriteString(payload, Release, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, Customer, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, Consignee, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, CustomerRef, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, IsoCode, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, TypeSize, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, MovementCode, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, SealNo, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, CargoType, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, ShipmentType, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, TimeSlot, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, Vessel, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, VesselId, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, Voyage, BaseLayer.NO_MAX_LENGTH);
+                BaseLayer.WriteString(payload, ShippingAgent, BaseLayer.NO_MAX_LENGTH);
                 BaseLayer.Write4ByteInteger(payload, Weight);
                 BaseLayer.WriteBool(payload, PodRequired);
                 BaseLayer.WriteBool(payload, Cargo != null);
@@ -93,7 +93,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Container
                     Cargo.Encode(payload);
                 BaseLayer.WriteMoreFlag(payload, ContainerRefs.Count);
                 foreach (string s in ContainerRefs)
-                    BaseLayer.WriteString(payload, s, 18);
+                    BaseLayer.WriteString(payload, s, BaseLayer.NO_MAX_LENGTH);
 
                 BaseLayer.WriteMoreFlag(stream, _versionNumber);
                 BaseLayer.WriteMoreFlag(stream, (int)payload.Length);

@@ -33,7 +33,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 			base.Decode(data, ref index);
 			TrackableAssetListId = BaseLayer.Read4ByteInteger(data, ref index);
 			TrackableAssetUniqueKey = BaseLayer.Read4ByteInteger(data, ref index);
-			Name = BaseLayer.ReadString(data, ref index, 18);
+			Name = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			SlaveFleetId = BaseLayer.Read4ByteInteger(data, ref index);
 			SlaveVehicleId = BaseLayer.Read4ByteInteger(data, ref index);
 			InspectionRequired = BaseLayer.ReadBool(data, ref index);
@@ -49,7 +49,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Delivery
 				base.Encode(payload);
 				BaseLayer.Write4ByteInteger(payload, TrackableAssetListId);
 				BaseLayer.Write4ByteInteger(payload, TrackableAssetUniqueKey);
-				BaseLayer.WriteString(payload, Name, 18);
+				BaseLayer.WriteString(payload, Name, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.Write4ByteInteger(payload, SlaveFleetId);
 				BaseLayer.Write4ByteInteger(payload, SlaveVehicleId);
 				BaseLayer.WriteBool(payload, InspectionRequired);

@@ -21,7 +21,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			BaseLayer.ReadMoreFlag(data, ref index);
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
-			BookingRef = BaseLayer.ReadString(data, ref index, 18);
+			BookingRef = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			VendorListId = BaseLayer.Read4ByteInteger(data, ref index);
 			VendorUniqueKey = BaseLayer.Read4ByteInteger(data, ref index);
 			Pallets = new List<PalletTransferPallet>();
@@ -40,7 +40,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 		{
 			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.WriteString(payload, BookingRef, 18);
+				BaseLayer.WriteString(payload, BookingRef, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.Write4ByteInteger(payload, VendorListId);
 				BaseLayer.Write4ByteInteger(payload, VendorUniqueKey);
 				BaseLayer.WriteMoreFlag(payload, Pallets.Count);

@@ -37,11 +37,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			TransferType = (PalletTransferTypes)BaseLayer.Read4ByteInteger(data, ref index);
 			SenderListId = BaseLayer.Read4ByteInteger(data, ref index);
 			SenderUniqueKey = BaseLayer.Read4ByteInteger(data, ref index);
-			SenderAccount = BaseLayer.ReadString(data, ref index, 18);
+			SenderAccount = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			ReceiverListId = BaseLayer.Read4ByteInteger(data, ref index);
 			ReceiverUniqueKey = BaseLayer.Read4ByteInteger(data, ref index);
-			ReceiverAccount = BaseLayer.ReadString(data, ref index, 18);
-			DocketNumber = BaseLayer.ReadString(data, ref index, 18);
+			ReceiverAccount = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			DocketNumber = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			Pallets = PalletLoad.ReadList(data, ref index);
 			BookingRefs = new List<PalletTransferBookingRef>();
 			for (int n = index - start < length ? BaseLayer.ReadMoreFlag(data, ref index) : 0; n > 0; n--)
@@ -63,11 +63,11 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				BaseLayer.Write4ByteInteger(payload, (int)TransferType);
 				BaseLayer.Write4ByteInteger(payload, SenderListId);
 				BaseLayer.Write4ByteInteger(payload, SenderUniqueKey);
-				BaseLayer.WriteString(payload, SenderAccount, 18);
+				BaseLayer.WriteString(payload, SenderAccount, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.Write4ByteInteger(payload, ReceiverListId);
 				BaseLayer.Write4ByteInteger(payload, ReceiverUniqueKey);
-				BaseLayer.WriteString(payload, ReceiverAccount, 18);
-				BaseLayer.WriteString(payload, DocketNumber, 18);
+				BaseLayer.WriteString(payload, ReceiverAccount, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, DocketNumber, BaseLayer.NO_MAX_LENGTH);
 				PalletLoad.WriteList(payload, Pallets);
 				BaseLayer.WriteMoreFlag(payload, BookingRefs.Count);
 				foreach (PalletTransferBookingRef bookingRef in BookingRefs)

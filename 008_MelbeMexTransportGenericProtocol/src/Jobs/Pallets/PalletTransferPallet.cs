@@ -18,7 +18,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			BaseLayer.ReadMoreFlag(data, ref index);
 			int length = BaseLayer.ReadMoreFlag(data, ref index);
 			int start = index;
-			Pallet = BaseLayer.ReadString(data, ref index, 18);
+			Pallet = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			Quantity = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
@@ -29,7 +29,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 		{
 			using (MemoryStream payload = new MemoryStream())
 			{
-				BaseLayer.WriteString(payload, Pallet, 18);
+				BaseLayer.WriteString(payload, Pallet, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.Write4ByteInteger(payload, Quantity);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);

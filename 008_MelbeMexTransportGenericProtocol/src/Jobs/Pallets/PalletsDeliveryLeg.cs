@@ -21,13 +21,13 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 		protected override void DecodeMore(byte[] data, ref int index)
 		{
 			IsReturnRejectedItemsLeg = ReadBool(data, ref index);
-			ExchangePalletOrderNo = ReadString(data, ref index, 18);
+			ExchangePalletOrderNo = ReadString(data, ref index, NO_MAX_LENGTH);
 		}
 
 		protected override void EncodeMore(MemoryStream stream)
 		{
 			WriteBool(stream, IsReturnRejectedItemsLeg);
-			WriteString(stream, ExchangePalletOrderNo, 18);
+			WriteString(stream, ExchangePalletOrderNo, NO_MAX_LENGTH);
 		}
 	}
 }

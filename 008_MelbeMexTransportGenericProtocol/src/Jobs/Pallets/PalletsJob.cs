@@ -85,7 +85,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			TrackableAssetLegActionsEnabled = ReadBool(data, ref index);
 			InspectAssetOnDrop = ReadBool(data, ref index);
 			InspectAssetOnPickup = ReadBool(data, ref index);
-			LoadType = ReadString(data, ref index, 18);
+			LoadType = ReadString(data, ref index, NO_MAX_LENGTH);
 			PalletTransferClientListId = Read4ByteInteger(data, ref index);
 			PalletTransferClientUniqueKey = Read4ByteInteger(data, ref index);
 			foreach (ListId listId in Lists())
@@ -109,7 +109,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				WriteBool(payload, TrackableAssetLegActionsEnabled);
 				WriteBool(payload, InspectAssetOnDrop);
 				WriteBool(payload, InspectAssetOnPickup);
-				WriteString(payload, LoadType, 18);
+				WriteString(payload, LoadType, NO_MAX_LENGTH);
 				Write4ByteInteger(payload, PalletTransferClientListId);
 				Write4ByteInteger(payload, PalletTransferClientUniqueKey);
 				foreach (ListId listId in Lists())

@@ -32,7 +32,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 			SkipPalletQuestions = BaseLayer.ReadBool(data, ref index);
 			DivisionId = BaseLayer.Read4ByteInteger(data, ref index);
 			Pallets = PalletLoad.ReadList(data, ref index);
-			DivisionName = BaseLayer.ReadString(data, ref index, 18);
+			DivisionName = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			TotalWeightKg = BaseLayer.Read4ByteInteger(data, ref index);
 			int parsedLength = index - start;
 			if (length > parsedLength)
@@ -47,7 +47,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Pallets
 				BaseLayer.WriteBool(payload, SkipPalletQuestions);
 				BaseLayer.Write4ByteInteger(payload, DivisionId);
 				PalletLoad.WriteList(payload, Pallets);
-				BaseLayer.WriteString(payload, DivisionName, 18);
+				BaseLayer.WriteString(payload, DivisionName, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.Write4ByteInteger(payload, TotalWeightKg);
 
 				BaseLayer.WriteMoreFlag(stream, _versionNumber);

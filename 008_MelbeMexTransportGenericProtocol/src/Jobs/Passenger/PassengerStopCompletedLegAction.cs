@@ -44,10 +44,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
 			OrganisationId = BaseLayer.Read4ByteInteger(data, ref index);
 			PassengerStopListId.Decode(data, ref index);
 			PassengerStopId = BaseLayer.Read4ByteInteger(data, ref index);
-			AutoExternalRef = BaseLayer.ReadString(data, ref index, 18);
-			ManualExternalRef = BaseLayer.ReadString(data, ref index, 18);
-			ManualPassengerName = BaseLayer.ReadString(data, ref index, 18);
-			ManualOrganisationName = BaseLayer.ReadString(data, ref index, 18);
+			AutoExternalRef = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			ManualExternalRef = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			ManualPassengerName = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
+			ManualOrganisationName = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			IsValidPassengerForStop = BaseLayer.ReadBool(data, ref index);
 			IsValidPassengerForStopList = BaseLayer.ReadBool(data, ref index);
 			int parsedLength = index - start;
@@ -67,10 +67,10 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Passenger
 				BaseLayer.Write4ByteInteger(payload, OrganisationId);
 				PassengerStopListId.Encode(payload);
 				BaseLayer.Write4ByteInteger(payload, PassengerStopId);
-				BaseLayer.WriteString(payload, AutoExternalRef, 18);
-				BaseLayer.WriteString(payload, ManualExternalRef, 18);
-				BaseLayer.WriteString(payload, ManualPassengerName, 18);
-				BaseLayer.WriteString(payload, ManualOrganisationName, 18);
+				BaseLayer.WriteString(payload, AutoExternalRef, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, ManualExternalRef, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, ManualPassengerName, BaseLayer.NO_MAX_LENGTH);
+				BaseLayer.WriteString(payload, ManualOrganisationName, BaseLayer.NO_MAX_LENGTH);
 				BaseLayer.WriteBool(payload, IsValidPassengerForStop);
 				BaseLayer.WriteBool(payload, IsValidPassengerForStopList);
 

@@ -36,7 +36,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 			TowingServiceId = BaseLayer.Read4ByteInteger(data, ref index);
 			ActualProblemId = BaseLayer.Read4ByteInteger(data, ref index);
 			ActionTakenId = BaseLayer.Read4ByteInteger(data, ref index);
-			Comment = BaseLayer.ReadString(data, ref index, 18);
+			Comment = BaseLayer.ReadString(data, ref index, BaseLayer.NO_MAX_LENGTH);
 			TowingServiceListId = new ListId();
 			TowingServiceListId.Decode(data, ref index);
 			ActualProblemListId = new ListId();
@@ -59,7 +59,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics.Jobs.Recovery
 				BaseLayer.Write4ByteInteger(payload, TowingServiceId);
 				BaseLayer.Write4ByteInteger(payload, ActualProblemId);
 				BaseLayer.Write4ByteInteger(payload, ActionTakenId);
-				BaseLayer.WriteString(payload, Comment, 18);
+				BaseLayer.WriteString(payload, Comment, BaseLayer.NO_MAX_LENGTH);
 				(TowingServiceListId ?? new ListId()).Encode(payload);
 				(ActualProblemListId ?? new ListId()).Encode(payload);
 				(ActionTakenListId ?? new ListId()).Encode(payload);
