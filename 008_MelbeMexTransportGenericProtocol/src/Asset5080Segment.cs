@@ -28,29 +28,29 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 		public int StorageCardCapacity { get; set; }
 		public int StorageCardFreeSpace { get; set; }
 
-		private VersionInfo V(int i) { return _versions[i] ?? (_versions[i] = new VersionInfo()); }
-		public VersionInfo ApiDll { get { return V(0); } set { _versions[0] = value; } }
-		public VersionInfo CoreDll { get { return V(1); } set { _versions[1] = value; } }
-		public VersionInfo CoreUiDll { get { return V(2); } set { _versions[2] = value; } }
-		public VersionInfo DownloadUpdatesDll { get { return V(3); } set { _versions[3] = value; } }
-		public VersionInfo GuiDll { get { return V(4); } set { _versions[4] = value; } }
-		public VersionInfo IapDll { get { return V(5); } set { _versions[5] = value; } }
-		public VersionInfo JobsDll { get { return V(6); } set { _versions[6] = value; } }
-		public VersionInfo MapData { get { return V(7); } set { _versions[7] = value; } }
-		public VersionInfo MapDll { get { return V(8); } set { _versions[8] = value; } }
-		public VersionInfo MetroviewDll { get { return V(9); } set { _versions[9] = value; } }
-		public VersionInfo PaltfromCeDll { get { return V(10); } set { _versions[10] = value; } }
-		public VersionInfo PhoneDll { get { return V(11); } set { _versions[11] = value; } }
-		public VersionInfo PreTripDll { get { return V(12); } set { _versions[12] = value; } }
-		public VersionInfo ResourcesDll { get { return V(13); } set { _versions[13] = value; } }
-		public VersionInfo RouteDll { get { return V(14); } set { _versions[14] = value; } }
-		public VersionInfo ScreenDll { get { return V(15); } set { _versions[15] = value; } }
-		public VersionInfo ShellExe { get { return V(16); } set { _versions[16] = value; } }
-		public VersionInfo ShellConfig { get { return V(17); } set { _versions[17] = value; } }
-		public VersionInfo SysDll { get { return V(18); } set { _versions[18] = value; } }
-		public VersionInfo WebServiceDll { get { return V(19); } set { _versions[19] = value; } }
-		public VersionInfo WinCEShell { get { return V(20); } set { _versions[20] = value; } }
-		public VersionInfo WindowsOS { get { return V(21); } set { _versions[21] = value; } }
+		private VersionInfo VersionAt(int i) { return _versions[i] ?? (_versions[i] = new VersionInfo()); }
+		public VersionInfo ApiDll { get { return VersionAt(0); } set { _versions[0] = value; } }
+		public VersionInfo CoreDll { get { return VersionAt(1); } set { _versions[1] = value; } }
+		public VersionInfo CoreUiDll { get { return VersionAt(2); } set { _versions[2] = value; } }
+		public VersionInfo DownloadUpdatesDll { get { return VersionAt(3); } set { _versions[3] = value; } }
+		public VersionInfo GuiDll { get { return VersionAt(4); } set { _versions[4] = value; } }
+		public VersionInfo IapDll { get { return VersionAt(5); } set { _versions[5] = value; } }
+		public VersionInfo JobsDll { get { return VersionAt(6); } set { _versions[6] = value; } }
+		public VersionInfo MapData { get { return VersionAt(7); } set { _versions[7] = value; } }
+		public VersionInfo MapDll { get { return VersionAt(8); } set { _versions[8] = value; } }
+		public VersionInfo MetroviewDll { get { return VersionAt(9); } set { _versions[9] = value; } }
+		public VersionInfo PaltfromCeDll { get { return VersionAt(10); } set { _versions[10] = value; } }
+		public VersionInfo PhoneDll { get { return VersionAt(11); } set { _versions[11] = value; } }
+		public VersionInfo PreTripDll { get { return VersionAt(12); } set { _versions[12] = value; } }
+		public VersionInfo ResourcesDll { get { return VersionAt(13); } set { _versions[13] = value; } }
+		public VersionInfo RouteDll { get { return VersionAt(14); } set { _versions[14] = value; } }
+		public VersionInfo ScreenDll { get { return VersionAt(15); } set { _versions[15] = value; } }
+		public VersionInfo ShellExe { get { return VersionAt(16); } set { _versions[16] = value; } }
+		public VersionInfo ShellConfig { get { return VersionAt(17); } set { _versions[17] = value; } }
+		public VersionInfo SysDll { get { return VersionAt(18); } set { _versions[18] = value; } }
+		public VersionInfo WebServiceDll { get { return VersionAt(19); } set { _versions[19] = value; } }
+		public VersionInfo WinCEShell { get { return VersionAt(20); } set { _versions[20] = value; } }
+		public VersionInfo WindowsOS { get { return VersionAt(21); } set { _versions[21] = value; } }
 
 		protected override bool EncodeFields(MemoryStream ms)
 		{
@@ -63,7 +63,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 			Write4ByteInteger(ms, StorageCardCapacity);
 			Write4ByteInteger(ms, StorageCardFreeSpace);
 			for (int i = 0; i < 22; i++)
-				V(i).Encode(ms);
+				VersionAt(i).Encode(ms);
 			return true;
 		}
 
@@ -78,7 +78,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 			StorageCardCapacity = Read4ByteInteger(d, ref i);
 			StorageCardFreeSpace = Read4ByteInteger(d, ref i);
 			for (int n = 0; n < 22; n++)
-				V(n).Decode(d, ref i);
+				VersionAt(n).Decode(d, ref i);
 		}
 	}
 }

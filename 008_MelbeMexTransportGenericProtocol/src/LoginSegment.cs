@@ -36,30 +36,30 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 		public VersionInfo HardwareVersion { get { return _hardwareVersion; } set { _hardwareVersion = value ?? new VersionInfo(); } }
 		public VersionInfo ShellConfigVersion { get { return _shellConfigVersion; } set { _shellConfigVersion = value ?? new VersionInfo(); } }
 
-		private ListId L(int i) { return _lists[i] ?? (_lists[i] = new ListId()); }
-		public ListId FleetPhoneBook { get { return L(0); } set { _lists[0] = value; } }
-		public ListId DriverPhoneBook { get { return L(1); } set { _lists[1] = value; } }
-		public ListId DelayReasons { get { return L(2); } set { _lists[2] = value; } }
-		public ListId DeliveryQuestions { get { return L(3); } set { _lists[3] = value; } }
-		public ListId DivisionsList { get { return L(4); } set { _lists[4] = value; } }
-		public ListId FuelStations { get { return L(5); } set { _lists[5] = value; } }
-		public ListId Pallets { get { return L(6); } set { _lists[6] = value; } }
-		public ListId PickupQuestions { get { return L(7); } set { _lists[7] = value; } }
-		public ListId PredefinedMessages { get { return L(8); } set { _lists[8] = value; } }
-		public ListId RejectReasons { get { return L(9); } set { _lists[9] = value; } }
-		public ListId Trailers { get { return L(10); } set { _lists[10] = value; } }
-		public ListId VehicleUsages { get { return L(11); } set { _lists[11] = value; } }
-		public ListId FleetEmailAddressBook { get { return L(12); } set { _lists[12] = value; } }
-		public ListId DriverEmailAddressBook { get { return L(13); } set { _lists[13] = value; } }
-		public ListId JobTemplates { get { return L(14); } set { _lists[14] = value; } }
-		public ListId PreTripTemplate { get { return L(15); } set { _lists[15] = value; } }
-		public ListId PreTripQuestions { get { return L(16); } set { _lists[16] = value; } }
-		public ListId PostTripTemplate { get { return L(17); } set { _lists[17] = value; } }
-		public ListId PostTripQuestions { get { return L(18); } set { _lists[18] = value; } }
-		public ListId DefectTemplate { get { return L(19); } set { _lists[19] = value; } }
-		public ListId FleetAddressBook { get { return L(20); } set { _lists[20] = value; } }
-		public ListId DriverAddressBook { get { return L(21); } set { _lists[21] = value; } }
-		public ListId FuelTypes { get { return L(22); } set { _lists[22] = value; } }
+		private ListId ListAt(int i) { return _lists[i] ?? (_lists[i] = new ListId()); }
+		public ListId FleetPhoneBook { get { return ListAt(0); } set { _lists[0] = value; } }
+		public ListId DriverPhoneBook { get { return ListAt(1); } set { _lists[1] = value; } }
+		public ListId DelayReasons { get { return ListAt(2); } set { _lists[2] = value; } }
+		public ListId DeliveryQuestions { get { return ListAt(3); } set { _lists[3] = value; } }
+		public ListId DivisionsList { get { return ListAt(4); } set { _lists[4] = value; } }
+		public ListId FuelStations { get { return ListAt(5); } set { _lists[5] = value; } }
+		public ListId Pallets { get { return ListAt(6); } set { _lists[6] = value; } }
+		public ListId PickupQuestions { get { return ListAt(7); } set { _lists[7] = value; } }
+		public ListId PredefinedMessages { get { return ListAt(8); } set { _lists[8] = value; } }
+		public ListId RejectReasons { get { return ListAt(9); } set { _lists[9] = value; } }
+		public ListId Trailers { get { return ListAt(10); } set { _lists[10] = value; } }
+		public ListId VehicleUsages { get { return ListAt(11); } set { _lists[11] = value; } }
+		public ListId FleetEmailAddressBook { get { return ListAt(12); } set { _lists[12] = value; } }
+		public ListId DriverEmailAddressBook { get { return ListAt(13); } set { _lists[13] = value; } }
+		public ListId JobTemplates { get { return ListAt(14); } set { _lists[14] = value; } }
+		public ListId PreTripTemplate { get { return ListAt(15); } set { _lists[15] = value; } }
+		public ListId PreTripQuestions { get { return ListAt(16); } set { _lists[16] = value; } }
+		public ListId PostTripTemplate { get { return ListAt(17); } set { _lists[17] = value; } }
+		public ListId PostTripQuestions { get { return ListAt(18); } set { _lists[18] = value; } }
+		public ListId DefectTemplate { get { return ListAt(19); } set { _lists[19] = value; } }
+		public ListId FleetAddressBook { get { return ListAt(20); } set { _lists[20] = value; } }
+		public ListId DriverAddressBook { get { return ListAt(21); } set { _lists[21] = value; } }
+		public ListId FuelTypes { get { return ListAt(22); } set { _lists[22] = value; } }
 
 		protected override bool EncodeFields(MemoryStream ms)
 		{
@@ -77,7 +77,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 			Write4ByteInteger(ms, LastAssociationId);
 			WriteBool(ms, UseTripTemplate);
 			for (int i = 0; i < _lists.Length; i++)
-				L(i).Encode(ms);
+				ListAt(i).Encode(ms);
 			return true;
 		}
 
@@ -97,7 +97,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 			LastAssociationId = Read4ByteInteger(d, ref i);
 			UseTripTemplate = ReadBool(d, ref i);
 			for (int n = 0; n < _lists.Length; n++)
-				L(n).Decode(d, ref i);
+				ListAt(n).Decode(d, ref i);
 		}
 	}
 }
