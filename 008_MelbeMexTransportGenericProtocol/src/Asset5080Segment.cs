@@ -62,7 +62,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 			WriteString(ms, WindowsBuild);
 			Write4ByteInteger(ms, StorageCardCapacity);
 			Write4ByteInteger(ms, StorageCardFreeSpace);
-			for (int i = 0; i < 22; i++)
+			for (int i = 0; i < _versions.Length; i++)
 				VersionAt(i).Encode(ms);
 			return true;
 		}
@@ -77,7 +77,7 @@ namespace MelbeMex.Transport.GenericProtocol.Logistics
 			WindowsBuild = ReadString(d, ref i);
 			StorageCardCapacity = Read4ByteInteger(d, ref i);
 			StorageCardFreeSpace = Read4ByteInteger(d, ref i);
-			for (int n = 0; n < 22; n++)
+			for (int n = 0; n < _versions.Length; n++)
 				VersionAt(n).Decode(d, ref i);
 		}
 	}
