@@ -379,7 +379,7 @@ namespace MelbeMex.Sys.GPS
                 try
                 {
                     int year = 0;
-                    if (dateText.Length > 6) // YYYYMMDD
+                    if (dateText.Length > 6) // DDMMYYYY
                     {
                         year = GetLastBytesAsInteger(ref dateText, 4);
                     }
@@ -387,8 +387,8 @@ namespace MelbeMex.Sys.GPS
                     {	// Gps returns two digits for the year.
                         year = 2000 + GetLastBytesAsInteger(ref dateText, 2);
                     }
-                    int day = GetLastBytesAsInteger(ref dateText, 2);
                     int month = GetLastBytesAsInteger(ref dateText, 2);
+                    int day = GetLastBytesAsInteger(ref dateText, 2);
 
                     if (_position.Year != year || _position.Month != month || _position.Day != day)
                     {
