@@ -117,6 +117,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16
         {
             _stopThread = true;
             _reachabilityService.CurrentProfileConnectionChanged -= ReachabilityServiceCurrentProfileConnectionChanged;
+            CloseComms();
             if (_watchlistTimer != null)
             {
                 _watchlistTimer.Dispose();
@@ -140,8 +141,6 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16
                 }
             }
             _providers = null;
-
-            CloseComms();
         }
 
         /// <summary>
