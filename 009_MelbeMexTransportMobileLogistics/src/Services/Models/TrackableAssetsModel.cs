@@ -170,7 +170,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
 
 					var assoc = new TrackableAsset.Association { AssetListId = assetOnBoard.AssetListId,
 																AssetUniqueId = assetOnBoard.AssetUniqueId,
-																AssociationType = TrackableAsset.AssociationTypes.Association,
+																AssociationType = TrackableAsset.AssociationTypes.Disassociation,
 																TerminalCreationId = id,
 																SlaveVehicleId = assetOnBoard.SlaveVehicleId };
 
