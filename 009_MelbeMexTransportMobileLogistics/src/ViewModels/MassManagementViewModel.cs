@@ -357,24 +357,25 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
                     }
 
                     decimal val;
-                    // The result of TryParse is ignored, so an answer that won't parse stores 0
-                    // and still marks the group as manually declared.
-                    decimal.TryParse(a.QuestionAnswer, NumberStyles.Number, CultureInfo.InvariantCulture, out val);
-
-                    // For a single-axle-group section, AskAxleWeight can still be called with
-                    // front false. The value then goes to the second group.
-                    if (_editFront)
+                    // As for the total mass, an answer that won't parse leaves the axle group
+                    // unchanged.
+                    if (decimal.TryParse(a.QuestionAnswer, NumberStyles.Number, CultureInfo.InvariantCulture, out val))
                     {
-                        _sectionEdit.FirstGroupManualDeclare = true;
-                        _sectionEdit.MassFirstGroup = val;
-                    }
-                    else
-                    {
-                        _sectionEdit.SecondGroupManualDeclare = true;
-                        _sectionEdit.MassSecondGroup = val;
-                    }
+                        // For a single-axle-group section, AskAxleWeight can still be called with
+                        // front false. The value then goes to the second group.
+                        if (_editFront)
+                        {
+                            _sectionEdit.FirstGroupManualDeclare = true;
+                            _sectionEdit.MassFirstGroup = val;
+                        }
+                        else
+                        {
+                            _sectionEdit.SecondGroupManualDeclare = true;
+                            _sectionEdit.MassSecondGroup = val;
+                        }
 
-                    _sectionEdit.SaveToDB();
+                        _sectionEdit.SaveToDB();
+                    }
 
                     OnPropertyChanged("MassChanged");
        
@@ -384,8 +385,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
                     decimal val2;
 
-                    // Unlike the axle case, an answer that won't parse leaves the total mass
-                    // unchanged.
+                    // An answer that won't parse leaves the total mass unchanged.
                     if (decimal.TryParse(a.QuestionAnswer, NumberStyles.Number, CultureInfo.InvariantCulture, out val2))
                     {
                         CurrentVehicle.TotalMass = val2;
