@@ -77,10 +77,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
             get => _vehicleCategoryOBM;
             set
             {
+                _vehicleCategoryOBM = value;
+                OnPropertyChanged(nameof(VehicleCategoryOBM));
                 if (_vehicleCategoryOBM.HasValue)
                 {
-                    _vehicleCategoryOBM = value;
-                    OnPropertyChanged(nameof(VehicleCategoryOBM));
                     VehicleCategoryDescriptionOBM = IAPModel.VehicleCategories[_vehicleCategoryOBM.Value].CategoryDescription;
                 }
                 else
