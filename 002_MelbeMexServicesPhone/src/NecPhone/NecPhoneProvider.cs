@@ -729,6 +729,7 @@ namespace MelbeMex.Services.Phone.NecPhone
             if (currentState != _phoneState)
             {
                 _phoneState = currentState;
+                _dialingNewCall = false;
                 _log.DebugFormat("setting PhoneState to {0}", _phoneState);
                 if (null != PhoneStateChanged)
                     PhoneStateChanged(this);
