@@ -97,6 +97,7 @@ namespace MelbeMex.Tests.Services
 				Assert.Equal(new byte[] { (byte)NECPhoneMessageType.NEC_VOICE_COMMAND, (byte)VoiceSubCommand.DTMF, (byte)'5' }, Take((byte)NECPhoneMessageType.NEC_VOICE_COMMAND, (byte)VoiceSubCommand.DTMF));
 				phone.StopCall();
 				Take((byte)NECPhoneMessageType.NEC_VOICE_COMMAND, (byte)VoiceSubCommand.EndCall);
+				Assert.Equal(PhoneStateEnum.Connected, phone.PhoneState); // until the unit reports the call ended
 				Send(unit, Status(false, false));
 				Assert.True(SpinWait.SpinUntil(() => phone.PhoneState == PhoneStateEnum.Idle, 3000));
 				Assert.Equal(new[] { PhoneStateEnum.Dialling, PhoneStateEnum.Ringing, PhoneStateEnum.Connected, PhoneStateEnum.Idle }, states.ToArray());
