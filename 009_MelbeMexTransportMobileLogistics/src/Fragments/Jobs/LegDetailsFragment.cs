@@ -140,7 +140,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Jobs
                 {
                     var folder = new File(new File(Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryPictures), ServiceContainer.AppName), "JobImage.jpg");
                     var filePath = folder.AbsolutePath;
-                    var imageBytes = filePath.GetBytesFromImage();
+                    var imageBytes = filePath.GetBytesFromImage(32000);
                     _jobsViewModel.SelectedJob.AddPhotoImage(_jobsViewModel.SelectedLeg.LegId, imageBytes);
                    
 		            // The full rebuild reruns UpdateGui. That recycles the old thumbnails and
