@@ -50,6 +50,7 @@ namespace MelbeMex.Tests.App
 
 		void Receive()
 		{
+			var parts = new List<MccLayer>();
 			while (true)
 			{
 				var from = new IPEndPoint(IPAddress.Any, 0);
@@ -59,6 +60,14 @@ namespace MelbeMex.Tests.App
 				_unit = from;
 				byte[] ack = MccPackets.CreateMccAckPacket(packet.Channel, _key, packet.SequenceNumber).ToByteArray;
 				_udp.Send(ack, ack.Length, from);
+				if (packet.PacketTotal > 1) // a split packet is read once its last part is in, as MccServer's link does
+				{
+					if (packet.PacketNumber == 1) parts.Clear();
+					parts.Add(packet);
+					if (packet.PacketNumber != packet.PacketTotal) continue;
+					packet = MccLayer.ReformMccPacket(parts.ToArray());
+					parts.Clear();
+				}
 				var dev = new DeviceLayer();
 				dev.Decode(packet.Payload);
 				foreach (SegmentLayer seg in dev.Segments)
