@@ -886,7 +886,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Comms.M16
             int second = reader.ReadByte();
 
             DateTime brokenTime = DateTime.MinValue;
-            if (year != 0 && month != 0 && day != 0 && hour != 0 && minute != 0 && second != 0)
+            if (year != 0 && month != 0 && day != 0)
             {
                 brokenTime = new DateTime(year, month, day, hour, minute, second, DateTimeKind.Utc).ToLocalTime();
             }
