@@ -82,7 +82,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 
 		internal void SendNewDefect()
 		{
-			DefectReportModel.SendNewDefect(_selectedTemplateListItemID, _selectedDefect.ItemId, _selectedDefect.Name, _selectedAssetUniqueId, _selectedAssetName, _statusBarViewModel.DriverName, _selectedTemplateDefectQuestionList, Answers, _defectComment ?? string.Empty, _selectedSeverityListItem?.ItemId, _selectedFleetId, _selectedVehicleId, _selectedAssetUniqueId, _selectedDefect.UniqueKey);
+			DefectReportModel.SendNewDefect(_selectedTemplateListItemID, _selectedDefect.ItemId, _selectedDefect.Name, _selectedAssetUniqueId, _selectedAssetName, _statusBarViewModel.DriverName, _selectedTemplateDefectQuestionList, Answers ?? new AnsweredQuestions(), _defectComment ?? string.Empty, _selectedSeverityListItem?.ItemId, _selectedFleetId, _selectedVehicleId, _selectedAssetUniqueId, _selectedDefect.UniqueKey);
 
 			StopWork stopWork = null;
 			// Uses the comment as the text of the stop-work defect; a null comment is stored as
@@ -104,21 +104,21 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 		public bool SetupQuestion()
 		{
 			var questionList = _selectedTemplateDefectQuestionList;
+			// A template list with no questions and no signature, or none (not loaded), sends the
+			// defect at once; true means the question screen is shown and the send waits for
+			// SavePressed.
 			if (questionList != null)
 			{
-				// A template list with no questions and no signature sends the defect at once;
-				// true means the question screen is shown and the send waits for SavePressed.
 				if (questionList.SignatureRequired || questionList.ListItems.Count > 0)
 				{
 					DisplayList(questionList);
 				    return true;
 				}
-				QuestionList = questionList;
-				ResetAnswers();
-				SendNewDefect();
-			    return false;
 			}
-			return false;
+			QuestionList = questionList;
+			ResetAnswers();
+			SendNewDefect();
+		    return false;
 		}
 
 		private void DisplayList(QuestionList list)

@@ -1,0 +1,68 @@
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using MelbeMex.Transport.GenericProtocol.Logistics;
+using MelbeMex.Transport.GenericProtocol.Logistics.DefectReport;
+using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
+using MelbeMex.Transport.Mobile.Logistics.Data;
+using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
+using MelbeMex.Transport.Mobile.Logistics.Services.Models;
+using MelbeMex.Transport.Mobile.Logistics.Utilities;
+using MelbeMex.Transport.Mobile.Logistics.ViewModels;
+using Xunit;
+
+namespace MelbeMex.Tests.App
+{
+	/// <summary>New defects as the defect screen reports them: asset, type and comment, then the template's questions.</summary>
+	[Collection("ServicesList")]
+	public class DefectReportViewModelTests
+	{
+		readonly AppSession _app = AppSession.Get();
+		readonly MccPeer _peer;
+		readonly DefectReportViewModel _vm = ServiceContainer.Resolve<DefectReportViewModel>();
+		readonly QuestionsViewModel _questions = ServiceContainer.Resolve<QuestionsViewModel>();
+
+		public DefectReportViewModelTests()
+		{
+			MccPeer.LoggedIn(_app);
+			_peer = MccPeer.Get(_app);
+		}
+
+		/// <summary>Sends defect template `key` (its type list key + 1 with type `key`, its question list key + 2 only if given) and makes it the vehicle's.</summary>
+		void Template(int key, QuestionList questions)
+		{
+			var types = new DefectTypeList { Id = new ListId(key + 1, 1) };
+			types.ListItems.Add(new DefectTypeItem { ItemId = key, UniqueKey = key, Name = "Mirror" });
+			var template = new List(ListTypes.DefectTemplate) { Id = new ListId(key, 1) };
+			template.ListItems.Add(new DefectTemplateItem { ItemId = 1, UniqueKey = key, Name = "Truck", DefectTypeListID = key + 1, QuestionListId = key + 2 });
+			_peer.SendHandled(_app, new SendListSegment { List = types }, MCCPacketType.List_Generic);
+			if (questions != null)
+				_peer.SendHandled(_app, new SendListSegment { List = questions }, MCCPacketType.List_Generic);
+			_peer.SendHandled(_app, new SendListSegment { DefaultList = true, List = template }, MCCPacketType.List_Defect_Template);
+			_app.CurrentProfile.DefectTemplateUniqueKey = key;
+		}
+
+		/// <summary>Reports a defect of type `type` on the asset (its row Id; 0: the prime mover); returns what the base got, or null.</summary>
+		UnitCreatedDefect Report(string asset, int type, string comment)
+		{
+			_vm.QuestionType = DefectReportViewModel.DefectQuestions.DefectAsset;
+			foreach (string answer in new[] { asset, type.ToString(), comment })
+			{
+				typeof(DefectReportViewModel).GetMethod("AskQuestion", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_vm, null);
+				_questions.CurrentQuestionAnswered.Answer = new Answer(_questions.CurrentQuestionAnswered.Question.ItemId, answer);
+				_questions.NextButtonPressed();
+			}
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreatedDefect, s => new UnitCreatedDefectSegment(s).Defect.Comment == comment, 5000);
+			Assert.False(_vm.SetupQuestion());
+			var got = sent();
+			return got == null ? null : new UnitCreatedDefectSegment(got).Defect;
+		}
+
+		[Fact]
+		public void ADefectWhoseTemplateQuestionsHaveNotArrivedIsSentWithoutThem()
+		{
+			Template(9611, null); // the base never answers for question list 9613
+			Assert.NotNull(Report("0", 9611, "Mirror cracked 9611"));
+		}
+	}
+}
