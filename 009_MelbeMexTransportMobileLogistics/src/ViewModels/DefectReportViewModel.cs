@@ -352,10 +352,11 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 				var listModel = _logisticsViewModel.Logistics.ListModel as ListModel;
 				int defectTemplateUniqueKey = 0;
 				// Item 0 is the prime mover entry added in AskQuestion, so its template, fleet and
-				// unit come from the current profile instead of the asset list. The asset name is
-				// left as it was.
+				// unit come from the current profile instead of the asset list, and it has no asset
+				// name: the defect list shows the vehicle's name for it.
 				if (_selectedAssetUniqueId == 0)
 				{
+					_selectedAssetName = string.Empty;
 					defectTemplateUniqueKey = _logisticsViewModel.Logistics.CurrentProfile.DefectTemplateUniqueKey;
 					_selectedFleetId = _logisticsViewModel.Logistics.CurrentProfile.CurrentFleetId;
 					_selectedVehicleId = _logisticsViewModel.Logistics.CurrentProfile.CurrentUnitId;

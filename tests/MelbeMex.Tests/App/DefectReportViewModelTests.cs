@@ -64,5 +64,20 @@ namespace MelbeMex.Tests.App
 			Template(9611, null); // the base never answers for question list 9613
 			Assert.NotNull(Report("0", 9611, "Mirror cracked 9611"));
 		}
+
+		[Fact]
+		public void APrimeMoverDefectAfterATrailerDefectIsNotListedOnTheTrailer()
+		{
+			Template(9621, new QuestionList { Id = new ListId(9623, 1) });
+			var trailer = new AssetOnBoard { AssetUniqueId = 9651, Name = "Trailer 9651", DefectTemplateUniqueKey = 9621, SlaveFleetId = 1, SlaveVehicleId = 9651 };
+			_app.TrackableAssetsModel.StartAssociation(trailer, false).Wait();
+			try
+			{
+				Assert.NotNull(Report(trailer.Id.ToString(), 9621, "Lamp out 9651"));
+				Assert.NotNull(Report("0", 9621, "Mirror cracked 9621"));
+				Assert.True(string.IsNullOrEmpty(_vm.Defects.Single(d => d.Description == "Mirror cracked 9621").Asset));
+			}
+			finally { _app.TrackableAssetsModel.EndAssociation(trailer, false).Wait(); }
+		}
 	}
 }
