@@ -498,9 +498,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
 		{
 			if (SelectedDefect != null)
 			{
-				// Matches on DefectId only; a selected defect with DefectId 0 matches the first
-				// defect that also has 0.
-				var selectedDefect = Defects.Find(d => d.DefectId == SelectedDefect.DefectId);
+				// A defect not yet given a server DefectId (0) is matched by its local Id, as in
+				// DefectReportModel_DefectUpdated.
+				var selectedDefect = Defects.Find(d => (SelectedDefect.DefectId > 0 && d.DefectId == SelectedDefect.DefectId) || (SelectedDefect.DefectId == 0 && d.Id == SelectedDefect.Id));
 				if (selectedDefect != null)
 				{
 					SelectedDefect = selectedDefect;

@@ -79,5 +79,23 @@ namespace MelbeMex.Tests.App
 			}
 			finally { _app.TrackableAssetsModel.EndAssociation(trailer, false).Wait(); }
 		}
+
+		[Fact]
+		public void ASelectedDefectAwaitingItsAckStaysSelectedWhenTheDefectListChanges()
+		{
+			Template(9631, new QuestionList { Id = new ListId(9633, 1) });
+			Report("0", 9631, "Mirror cracked 9631");
+			Report("0", 9631, "Wiper torn 9631");
+			_vm.SelectedDefect = _vm.Defects.Single(d => d.Description == "Wiper torn 9631");
+			using (var listed = new ManualResetEventSlim())
+			{
+				System.ComponentModel.PropertyChangedEventHandler changed = (s, e) => { if (e.PropertyName == "Defects") listed.Set(); };
+				_vm.PropertyChanged += changed;
+				_peer.SendHandled(_app, new DefectsSegment { DefectItems = { new DefectItem { DefectID = 9731, DefectTypeName = "Tyres", Description = "Worn tyre" } } }, MCCPacketType.Defects);
+				Assert.True(listed.Wait(5000), "the defect list did not change");
+				_vm.PropertyChanged -= changed;
+			}
+			Assert.Equal("Wiper torn 9631", _vm.SelectedDefect.Description);
+		}
 	}
 }
