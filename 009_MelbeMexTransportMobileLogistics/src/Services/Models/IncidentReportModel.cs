@@ -683,7 +683,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 var newUnitCreatedIncident = new UnitCreatedIncident
                 {
                     Answers = answers,
-                    TemplateListItemId = incidentTemplate.ItemId,
+                    TemplateListItemId = incidentTemplate?.ItemId ?? 0,
                     UnitCreatedId = newIncident.Id,
                     Description = description,
                     IncidentTime = incidentTime,
@@ -698,7 +698,7 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                     // already saved and returned, and the ack later fills in its office ID.
                     Task.Factory.StartNew(() =>
                         {
-                            answers.EncodeSignatures();
+                            answers?.EncodeSignatures();
 
                             var incidentSeg = new UnitCreatedIncidentSegment
                             {
