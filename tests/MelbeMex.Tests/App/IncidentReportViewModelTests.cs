@@ -26,6 +26,7 @@ namespace MelbeMex.Tests.App
 
 		[Theory]
 		[InlineData("99")] // a type the list lacks: no template
+		[InlineData("1")] // its question list has no questions
 		public void AnIncidentWithNoQuestionsToAskIsSent(string type)
 		{
 			var templates = new List(ListTypes.IncidentTemplate) { Id = new ListId(9661, 1) };

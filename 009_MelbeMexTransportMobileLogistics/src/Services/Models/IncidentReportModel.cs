@@ -551,8 +551,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models
                 // answers and the log reference it through IncidentTableId.
                 conn.InsertAsync(newIncident).Wait();
 
-                //Save the answers related to the incident
-                if (selectedTemplateIncidentQuestionList != null)
+                //Save the answers related to the incident (none when the list had no questions to ask)
+                if (selectedTemplateIncidentQuestionList != null && answers != null)
                 {
                     var listModel = GetModel<ListModel>("Lists");
                     // Each list used by a multiple-selection question is fetched once and shared
