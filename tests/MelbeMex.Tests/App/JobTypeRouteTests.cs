@@ -605,5 +605,37 @@ namespace MelbeMex.Tests.App
 			_vm.CompleteJob();
 			Assert.NotNull(done());
 		}
+
+		[Theory]
+		[InlineData(JobTypes.Passenger, 15100)]
+		public void AStopTheDriverMakesIsStoredOnceUnderTheMccsIdHoweverOftenItsJobIsSavedOrLoaded(JobTypes type, int id)
+		{
+			IJob job = CreateJobSegment.CreateJob(type);
+			var here = new GpsLocation { Latitude = -34, Longitude = 144 };
+			ShellJob made;
+			if (job is BusJob)
+			{
+				((BusJob)job).TicketListId = new ListId(id, 1);
+				_peer.Send(MccPeer.Logistics, new SendListSegment { List = new List(ListTypes.Unknown) { Id = new ListId(id, 1) } });
+				made = Send(job, id, Leg(new StopLeg(), id + 1, 1));
+				((ShellBusJob)made).CreateNewStop(here);
+			}
+			else
+			{
+				made = Send(job, id, Leg(new PassengerStopLeg(), id + 1, 1), Leg(new PassengerStopLeg(), id + 3, 2)); // the trip goes on after the stop made
+				((ShellPassengerJob)made).CreateNewStop(here);
+			}
+			int unitLegId = made.Job.Single(l => l.LegId < 0).LegId, mccLegId = id + 2;
+			_peer.SendHandled(_app, new SendCreatedLegIdSegment { JobDispatchId = id, OriginalLegId = unitLegId, LegId = mccLegId }, MCCPacketType.Leg_New_Ids);
+			made.SaveJob();
+			Func<int[]> rows = () => Database.GetConnection(CancellationToken.None).Table<UserCreatedLegsData>()
+				.Where(r => r.UserCreatedLegId == unitLegId || r.UserCreatedLegId == mccLegId).ToListAsync().Result.Select(r => r.UserCreatedLegId).ToArray();
+			Assert.True(SpinWait.SpinUntil(() => rows().Contains(mccLegId), 5000), "the MCC's leg id not stored");
+			SpinWait.SpinUntil(() => rows().Length > 1, 1000); // a row too many shows within a second
+			Assert.Equal(new[] { mccLegId }, rows());
+			Stored(made).SaveJob(); // after a restart
+			SpinWait.SpinUntil(() => rows().Length > 1, 1000);
+			Assert.Equal(new[] { mccLegId }, rows());
+		}
 	}
 }

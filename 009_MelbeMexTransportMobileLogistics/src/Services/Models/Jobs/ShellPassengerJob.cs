@@ -403,8 +403,8 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
         }
 
         /// <summary>
-        /// Database writes are started but not awaited. Each save inserts every user-created leg
-        /// row again, since no update path is used for them.
+        /// Updates are started but not awaited. A user-created leg row not stored yet is inserted
+        /// and waited on, so its row id is set before the next save updates it.
         /// </summary>
         public override void SaveJob()
         {
@@ -415,7 +415,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
             {
                 legsData.ProfileId = profileId;
                 legsData.JobId = JobDataId;
-                Database.GetConnection().InsertAsync(legsData);
+                if (legsData.Id > 0)
+                {
+                    Database.GetConnection().UpdateAsync(legsData);
+                }
+                else
+                {
+                    Database.GetConnection().InsertAsync(legsData).Wait();
+                }
             }
 
             _passengerJobData.ProfileId = profileId;
