@@ -608,6 +608,7 @@ namespace MelbeMex.Tests.App
 
 		[Theory]
 		[InlineData(JobTypes.Passenger, 15100)]
+		[InlineData(JobTypes.Bus, 15200)]
 		public void AStopTheDriverMakesIsStoredOnceUnderTheMccsIdHoweverOftenItsJobIsSavedOrLoaded(JobTypes type, int id)
 		{
 			IJob job = CreateJobSegment.CreateJob(type);

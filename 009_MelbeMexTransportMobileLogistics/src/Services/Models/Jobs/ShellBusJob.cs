@@ -168,7 +168,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Services.Models.Jobs
             {
                 userCreatedLeg.ProfileId = profileId;
                 userCreatedLeg.JobId = JobDataId;
-                Database.GetConnection().InsertAsync(userCreatedLeg);
+                if (userCreatedLeg.Id > 0)
+                {
+                    Database.GetConnection().UpdateAsync(userCreatedLeg);
+                }
+                else
+                {
+                    Database.GetConnection().InsertAsync(userCreatedLeg).Wait();
+                }
             }
         }
       
