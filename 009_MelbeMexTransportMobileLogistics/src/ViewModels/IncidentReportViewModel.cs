@@ -650,10 +650,10 @@ namespace MelbeMex.Transport.Mobile.Logistics.ViewModels
         {
             if (SelectedIncident != null)
             {
-                // Matching is by IncidentId only, so an incident still at 0 matches the first
-                // listed incident that is also 0. Incidents is filtered to this driver, so a
+                // An incident not yet given a server IncidentId (0) is matched by its local Id, as in
+                // IncidentReportModel_IncidentUpdated. Incidents is filtered to this driver, so a
                 // selected incident of another driver is not refreshed here.
-                var incident = Incidents.Find((i) => i.IncidentId == SelectedIncident.IncidentId);
+                var incident = Incidents.Find((i) => (SelectedIncident.IncidentId > 0 && i.IncidentId == SelectedIncident.IncidentId) || (SelectedIncident.IncidentId == 0 && i.Id == SelectedIncident.Id));
                 if (incident != null)
                 {
                     SelectedIncident = incident;

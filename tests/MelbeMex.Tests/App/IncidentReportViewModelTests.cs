@@ -35,7 +35,15 @@ namespace MelbeMex.Tests.App
 			_peer.SendHandled(_app, new SendListSegment { List = templates }, MCCPacketType.List_Generic);
 			string description = "Scraped a post " + type;
 			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreatedIncident, s => new UnitCreatedIncidentSegment(s).Incident.Description == description, 5000);
-			_vm.IncidentTemplateListId = templates.Id;
+			Report(templates.Id, type, description);
+			Assert.Equal(IncidentReportViewModel.IncidentQuestions.None, _vm.QuestionType);
+			Assert.NotNull(sent());
+		}
+
+		/// <summary>Answers the incident screen's type, description and time questions, as the driver does.</summary>
+		void Report(ListId templateListId, string type, string description)
+		{
+			_vm.IncidentTemplateListId = templateListId;
 			_vm.QuestionType = IncidentReportViewModel.IncidentQuestions.IncidentTemplate;
 			foreach (string answer in new[] { type, description, "" })
 			{
@@ -44,8 +52,17 @@ namespace MelbeMex.Tests.App
 				_questions.NextButtonPressed();
 			}
 			_vm.IncidentTemplateListId = null;
-			Assert.Equal(IncidentReportViewModel.IncidentQuestions.None, _vm.QuestionType);
-			Assert.NotNull(sent());
+		}
+
+		[Fact]
+		public void ASelectedIncidentAwaitingItsAckStaysSelectedWhenAnotherIsReported()
+		{
+			var templates = new List(ListTypes.IncidentTemplate) { Id = new ListId(9671, 1) };
+			_peer.SendHandled(_app, new SendListSegment { List = templates }, MCCPacketType.List_Generic);
+			Report(templates.Id, "99", "Dented door 9671");
+			_vm.SelectedIncident = _vm.Incidents.Find(i => i.Description == "Dented door 9671");
+			Report(templates.Id, "99", "Broken lamp 9671");
+			Assert.Equal("Dented door 9671", _vm.SelectedIncident.Description);
 		}
 	}
 }
