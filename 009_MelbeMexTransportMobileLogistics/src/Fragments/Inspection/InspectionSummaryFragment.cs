@@ -456,14 +456,14 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.Inspection
                     layYes.SetBackgroundColor(selectedColor);
                     layNo.SetBackgroundColor(yesColor);
                     layNA.SetBackgroundColor(yesColor);
-                    // The defect area is shown only for Pass.
-                    defectView.Visibility = ViewStates.Visible;
+                    defectView.Visibility = ViewStates.Gone;
                     break;
                 case InspectionResults.Failed:
                     layYes.SetBackgroundColor(yesColor);
                     layNo.SetBackgroundColor(selectedColor);
                     layNA.SetBackgroundColor(yesColor);
-                    defectView.Visibility = ViewStates.Gone;
+                    // The defect area is shown only for Failed.
+                    defectView.Visibility = ViewStates.Visible;
                     break;
                 case InspectionResults.NA:
                     layYes.SetBackgroundColor(yesColor);
