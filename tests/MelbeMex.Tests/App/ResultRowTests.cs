@@ -49,5 +49,22 @@ namespace MelbeMex.Tests.App
 				Assert.Equal(answer.Item2, All(main, Id.inspectionItemDefectLayout).Single().Visibility);
 			}
 		}
+
+		[Fact]
+		public void APastTripsDefectRowShowsItsCommentAndAnswersAndAnOkayRowNeither()
+		{
+			var answers = new CachedAnsweredQuestions { Answers = new List<CachedAnswer> { new CachedAnswer { QuestionId = 1, QuestionAnswer = "Yes" } } };
+			ServiceContainer.Resolve<TripViewModel>().SelectedTripDisplayItem = new List<CachedTripAnswerDisplayItem>
+			{
+				new CachedTripAnswerDisplayItem { Type = DisplayType.Inspection, Question = "Tyres", InspectionResults = InspectionResults.Defect, Answer = "Tread worn", AdditionalAnswers = answers },
+				new CachedTripAnswerDisplayItem { Type = DisplayType.Inspection, Question = "Lights", InspectionResults = InspectionResults.Okay },
+			};
+			TripQuestionTests.NoAlerts();
+			var main = TripQuestionTests.Main();
+			Host.Send(() => main.ReplaceContentFragment(new TripDetailFragment(), "TripDetail"));
+			Assert.Equal(new[] { ViewStates.Visible, ViewStates.Gone }, All(main, Id.inspectionItemDefectLayout).Select(v => v.Visibility).ToArray());
+			Assert.Equal("Tread worn", ((TextView)All(main, Id.tvDefect)[0]).Text);
+			Assert.Equal(ViewStates.Visible, All(main, Id.ivDefectQuestions)[0].Visibility);
+		}
 	}
 }

@@ -167,12 +167,12 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.TripAnswers
                                     btnNA.SetBackgroundColor(unselected);
                                     inspectionItemDefectLayout.Visibility = ViewStates.Gone;
                                     break;
-                                case InspectionResults.Okay:
-                                    btnOkay.SetBackgroundColor(selected);
-                                    btnDefect.SetBackgroundColor(unselected);
+                                case InspectionResults.Defect:
+                                    btnOkay.SetBackgroundColor(unselected);
+                                    btnDefect.SetBackgroundColor(selected);
                                     btnNA.SetBackgroundColor(unselected);
 
-                                    // The Okay result shows the defect area only when there is a
+                                    // The Defect result shows the defect area only when there is a
                                     // comment or at least one additional answer; a null
                                     // AdditionalAnswers counts as zero.
                                     if (!string.IsNullOrEmpty(item.Answer) || (item.AdditionalAnswers?.Answers.Count ?? 0) > 0)
@@ -195,9 +195,9 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.TripAnswers
                                     }
 
                                     break;
-                                case InspectionResults.Defect:
-                                    btnOkay.SetBackgroundColor(unselected);
-                                    btnDefect.SetBackgroundColor(selected);
+                                case InspectionResults.Okay:
+                                    btnOkay.SetBackgroundColor(selected);
+                                    btnDefect.SetBackgroundColor(unselected);
                                     btnNA.SetBackgroundColor(unselected);
                                     inspectionItemDefectLayout.Visibility = ViewStates.Gone;
                                     break;
