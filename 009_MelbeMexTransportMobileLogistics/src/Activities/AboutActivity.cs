@@ -733,13 +733,13 @@ namespace MelbeMex.Transport.Mobile.Logistics.Activities
 
             if (e.PropertyName == "M16PacketSentOrRecieved")
             {
-                RunOnUiThread(() => Nec_OnPacketSentOrRecieved());
+                RunOnUiThread(() => M16_OnPacketSentOrRecieved());
                 return;
             }
 
             if (e.PropertyName == "NecPacketSentOrRecieved")
             {
-                RunOnUiThread(() => M16_OnPacketSentOrRecieved());
+                RunOnUiThread(() => Nec_OnPacketSentOrRecieved());
                 return;
             }
 

@@ -66,5 +66,30 @@ namespace MelbeMex.Tests.App
 			Assert.Equal("Tread worn", ((TextView)All(main, Id.tvDefect)[0]).Text);
 			Assert.Equal(ViewStates.Visible, All(main, Id.ivDefectQuestions)[0].Visibility);
 		}
+
+		[Fact]
+		public void AboutRefreshesTheIdpRowsWhenTheM16ReceivesAPacket()
+		{
+			TripQuestionTests.NoAlerts();
+			var main = TripQuestionTests.Main();
+			Host.Send(() => main.StartActivity(new Intent(main, typeof(AboutActivity))));
+			Host.WaitIdle();
+			var about = Assert.IsType<AboutActivity>(Host.CurrentActivity);
+			object m16 = ServicesList.Instance["M16"];
+			PropertyInfo received = m16.GetType().GetProperty("LastPacketReceived"); // the tests have no unit to answer the M16
+			object before = received.GetValue(m16);
+			try
+			{
+				received.SetValue(m16, new DateTime(2019, 6, 15, 12, 0, 0, DateTimeKind.Utc));
+				((CommsPacketSentOrReceived)m16.GetType().GetField("OnPacketSentOrRecieved", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m16))(false);
+				Host.WaitIdle();
+				Assert.Contains("2019", Host.Send(() => about.FindViewById<TextView>(Id.aboutIdpPacketReceived).Text));
+			}
+			finally
+			{
+				received.SetValue(m16, before);
+				Host.Send(() => about.Finish());
+			}
+		}
 	}
 }
