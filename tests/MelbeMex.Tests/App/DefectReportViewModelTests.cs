@@ -1,15 +1,20 @@
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Android.Runtime;
+using Android.Widget;
 using MelbeMex.Transport.GenericProtocol.Logistics;
 using MelbeMex.Transport.GenericProtocol.Logistics.DefectReport;
 using MelbeMex.Transport.GenericProtocol.Logistics.Lists;
 using MelbeMex.Transport.Mobile.Logistics.Data;
+using MelbeMex.Transport.Mobile.Logistics.Data.DefectReport;
+using MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport;
 using MelbeMex.Transport.Mobile.Logistics.Services.Comms;
 using MelbeMex.Transport.Mobile.Logistics.Services.Models;
 using MelbeMex.Transport.Mobile.Logistics.Utilities;
 using MelbeMex.Transport.Mobile.Logistics.ViewModels;
 using Xunit;
+using Id = MelbeMex.Transport.Mobile.Swift.Resource.Id;
 
 namespace MelbeMex.Tests.App
 {
@@ -45,6 +50,16 @@ namespace MelbeMex.Tests.App
 		/// <summary>Reports a defect of type `type` on the asset (its row Id; 0: the prime mover); returns what the base got, or null.</summary>
 		UnitCreatedDefect Report(string asset, int type, string comment)
 		{
+			Answer(asset, type, comment);
+			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreatedDefect, s => new UnitCreatedDefectSegment(s).Defect.Comment == comment, 5000);
+			Assert.False(_vm.SetupQuestion());
+			var got = sent();
+			return got == null ? null : new UnitCreatedDefectSegment(got).Defect;
+		}
+
+		/// <summary>Answers the defect screen's asset, type and comment questions, as the driver does.</summary>
+		void Answer(string asset, int type, string comment)
+		{
 			_vm.QuestionType = DefectReportViewModel.DefectQuestions.DefectAsset;
 			foreach (string answer in new[] { asset, type.ToString(), comment })
 			{
@@ -52,10 +67,6 @@ namespace MelbeMex.Tests.App
 				_questions.CurrentQuestionAnswered.Answer = new Answer(_questions.CurrentQuestionAnswered.Question.ItemId, answer);
 				_questions.NextButtonPressed();
 			}
-			var sent = _peer.Expect(MccPeer.Logistics, (int)LogisticsSegmentTypes.UnitCreatedDefect, s => new UnitCreatedDefectSegment(s).Defect.Comment == comment, 5000);
-			Assert.False(_vm.SetupQuestion());
-			var got = sent();
-			return got == null ? null : new UnitCreatedDefectSegment(got).Defect;
 		}
 
 		[Fact]
@@ -63,6 +74,20 @@ namespace MelbeMex.Tests.App
 		{
 			Template(9611, null); // the base never answers for question list 9613
 			Assert.NotNull(Report("0", 9611, "Mirror cracked 9611"));
+		}
+
+		[Fact]
+		public void ADefectWithNoQuestionsToAskIsListedOnTheDefectScreenOnceItsCommentIsGiven()
+		{
+			Template(9641, new QuestionList { Id = new ListId(9643, 1) });
+			Answer("0", 9641, "Mirror cracked 9641");
+			TripQuestionTests.NoAlerts();
+			var main = TripQuestionTests.Main();
+			Host.Send(() => main.ReplaceContentFragment(new DefectReportListFragment(), "DefectReportList"));
+			Host.WaitIdle();
+			Assert.Equal("DefectReportList", Host.Send(() => main.CurrentFragmentName));
+			var rows = (ArrayAdapter<Defect>)((ListView)TripQuestionTests.Views(main.Window.DecorView).Single(v => v.Id == Id.listView)).Adapter;
+			Assert.Contains(Enumerable.Range(0, rows.Count), i => rows.GetItem(i).Description == "Mirror cracked 9641");
 		}
 
 		[Fact]

@@ -201,8 +201,15 @@ namespace MelbeMex.Transport.Mobile.Logistics.Fragments.DefectReport
                     break;
 
                 case DefectReportViewModel.DefectQuestions.DefectQuestion:
-                    _defectReportViewModel.SetupQuestion();
-                    BaseActivity.ReplaceContentFragment(new QuestionsWithButtonsFragment(), "DefectQuestions");
+                    // With no questions to show the defect is sent at once: the list shows it and
+                    // its next step is loaded.
+                    if (_defectReportViewModel.SetupQuestion())
+                        BaseActivity.ReplaceContentFragment(new QuestionsWithButtonsFragment(), "DefectQuestions");
+                    else
+                    {
+                        InitialiseAdapter();
+                        LoadQuestionType();
+                    }
                     break;
 
                 case DefectReportViewModel.DefectQuestions.StopWork:
