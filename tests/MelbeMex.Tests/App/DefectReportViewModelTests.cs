@@ -86,7 +86,7 @@ namespace MelbeMex.Tests.App
 			Host.Send(() => main.ReplaceContentFragment(new DefectReportListFragment(), "DefectReportList"));
 			Host.WaitIdle();
 			Assert.Equal("DefectReportList", Host.Send(() => main.CurrentFragmentName));
-			var rows = (ArrayAdapter<Defect>)((ListView)TripQuestionTests.Views(main.Window.DecorView).Single(v => v.Id == Id.listView)).Adapter;
+			var rows = (ArrayAdapter<Defect>)((ListView)DelayReasonTests.Find(main, v => v.Id == Id.listView)).Adapter;
 			Assert.Contains(Enumerable.Range(0, rows.Count), i => rows.GetItem(i).Description == "Mirror cracked 9641");
 		}
 
